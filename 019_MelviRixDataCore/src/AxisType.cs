@@ -1,0 +1,11 @@
+namespace MelviRix.Data.Core
+{
+    /// <summary>
+    /// The numeric values are stored, so keep them stable.
+    /// </summary>
+    public enum AxisType
+    {
+        Linear = 0,
+        Log = 1
+    }
+}

@@ -1,0 +1,61 @@
+namespace MelviRix.Data.Core
+{
+    /// <summary>
+    /// 物理チャネルステータス列挙型
+    /// </summary>
+    public enum DataStatus : byte
+    {
+        /// <summary>
+        /// ステータス無し
+        /// </summary>
+        STATUS_None = 0,
+        /// <summary>
+        /// 処理エラー
+        /// </summary>
+        STATUS_Error = 1,
+        /// <summary>
+        /// 入力不定
+        /// </summary>
+        STATUS_NA = 2,
+        /// <summary>
+        /// データなし
+        /// </summary>
+        STATUS_NoData = 3,
+        /// <summary>
+        /// 下限値未満
+        /// </summary>
+        STATUS_NoIsUnder = 4,
+        /// <summary>
+        /// 上限値超過
+        /// </summary>
+        STATUS_NoIsOver = 5,
+        /// <summary>
+        /// ＋オーバフロー
+        /// </summary>
+        STATUS_PlusOver = 6,
+        /// <summary>
+        /// ーオーバフロー
+        /// </summary>
+        STATUS_MinusOver = 7,
+        /// <summary>
+        /// フィルタリングによりスキップ
+        /// </summary>
+        STATUS_Skip = 8,
+        /// <summary>
+        /// 演算エラー
+        /// </summary>
+        STATUS_Illegal = 9,
+        /// <summary>
+        /// データ欠損
+        /// </summary>
+        STATUS_Lack = 10,
+        /// <summary>
+        /// データ不正
+        /// </summary>
+        STATUS_Invalid = 11,
+        /// <summary>
+        /// 測定レンジ外
+        /// </summary>
+        STATUS_Burnout = 12
+    }
+}

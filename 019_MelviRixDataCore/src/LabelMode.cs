@@ -1,0 +1,17 @@
+namespace MelviRix.Data.Core
+{
+    /// <summary>
+    /// TAGのインデックス、番号、コメントの３つの標準
+    /// プロパティをビットマスクを組み合わせてTAG表示文字列の情報を
+    /// 制御することが可能。ビットは重ねられる。
+    /// </summary>
+    public enum LabelMode
+    {
+        /// <summary>
+        /// Single bits that can be ORed together, e.g. 0x03 shows index and number.
+        /// </summary>
+        TagIndex = 0x01,
+        TagNo = 0x02,
+        TagComment = 0x04
+    }
+}

@@ -1,0 +1,12 @@
+namespace MelviRix.Data.Core
+{
+    public enum MeterType
+    {
+        /// <summary>
+        /// The numeric values are stored, so keep them stable.
+        /// </summary>
+        Bar = 0,
+        Analog = 1,
+        Thermo = 2
+    }
+}

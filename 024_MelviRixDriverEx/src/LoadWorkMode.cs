@@ -1,0 +1,14 @@
+namespace MelviRix.DriverEx
+{
+    /// <summary>
+    /// DC load modes; None comes first, so it is the default value.
+    /// </summary>
+    public enum LoadWorkMode
+    {
+        None,
+        CC,
+        CV,
+        CR,
+        CP,
+    }
+}

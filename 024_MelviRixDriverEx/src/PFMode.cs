@@ -1,0 +1,11 @@
+namespace MelviRix.DriverEx
+{
+    /// <summary>
+    /// Values are fixed at Lead 0 and Lag 1.
+    /// </summary>
+    public enum PFMode
+    {
+        Lead = 0,
+        Lag = 1,
+    }
+}

@@ -1,0 +1,100 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Drawing;
+using MelviRix.Platform;
+using MelviRix.Graph.Core;
+using MelviRix.Data.Core;
+
+namespace MelviRix.Graph.Control
+{
+    /// <summary>線(直線のみ)を表すクラスです。</summary>
+    public class Line : GraphItem
+    {
+        /// <summary>
+        /// The line colour is stored in BackColor, so setting either one changes both.
+        /// </summary>
+        public PColor LineColor
+        {
+            get { return BackColor; }
+            set { BackColor = value; }
+        }
+        public LineTypes LineType
+        {
+            get;
+            set;
+        }
+        public int LineWidth
+        {
+            get;
+            set;
+        }
+        public LineArrow LineArrow
+        {
+            get;
+            set;
+        }
+        public Point Start
+        {
+            get;
+            set;
+        }
+        public Point End
+        {
+            get;
+            set;
+        }
+
+        /// <summary>コンストラクタです。</summary>
+        public Line()
+        {
+            BackColor = PColor.Black;
+            LineType = LineTypes.Normal;
+            LineWidth = 1;
+            LineArrow = LineArrow.Disable;
+        }
+
+        /// <summary>
+        /// Unlike the base keys, these are read without an existence check: a missing LineType,
+        /// LineWidth, LineArrow or coordinate key makes the cast throw.
+        /// </summary>
+        public override void SetSetting(List<string> setting, ResourceManager resMgr, GraphEventManager eventMgr)
+        {
+            base.SetSetting(setting, resMgr, eventMgr);
+
+            LineType = (LineTypes)ParamHelper.GetParamValue(setting, "LineType", typeof(LineTypes));
+            LineWidth = (int)ParamHelper.GetParamValue(setting, "LineWidth", typeof(int));
+            LineArrow = (LineArrow)ParamHelper.GetParamValue(setting, "LineArrow", typeof(LineArrow));
+            Start = new Point((int)ParamHelper.GetParamValue(setting, "StartX", typeof(int)), (int)ParamHelper.GetParamValue(setting, "StartY", typeof(int)));
+            End = new Point((int)ParamHelper.GetParamValue(setting, "EndX", typeof(int)), (int)ParamHelper.GetParamValue(setting, "EndY", typeof(int)));
+
+            // The bounding box includes both endpoints, e.g. (10,5) to (3,5) gives X=3, Width=8,
+            // Height=1.
+            Width = Math.Abs(Start.X - End.X) + 1;
+            Height = Math.Abs(Start.Y - End.Y) + 1;
+            X = Math.Min(Start.X, End.X);
+            Y = Math.Min(Start.Y, End.Y);
+
+            // Overwrites the Black constructor default. With a two-field colour line the line
+            // becomes transparent.
+            LineColor = (PColor)ParamHelper.GetParamValue(setting, "LineColorDef", typeof(PColor));
+        }
+
+        public override void DrawPrivate(object dc)
+        {
+            if (IsVisible() == true)
+            {
+                // LineWidth is not passed to the draw call here.
+                Drawer.DrawIF.DrawArrowLine(dc, Start, End, LineColor, LineType, LineArrow);
+            }
+        }
+    }
+
+    public class LineExtAction : GraphExtAction
+    {
+        public override void SetSetting(List<string> setting, ResourceManager resMgr, GraphEventManager eventMgr)
+        {
+            base.SetSetting(setting, resMgr, eventMgr);
+        }
+    }
+}

@@ -1,0 +1,9 @@
+namespace MelviRix.Message
+{
+    public enum MessageType
+    {
+        Information,
+        Warning,
+        Error
+    }
+}

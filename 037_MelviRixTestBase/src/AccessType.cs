@@ -1,0 +1,11 @@
+namespace MelviRix.Test.Base
+{
+    public enum AccessType
+    {
+        None,
+        Monitor,
+        Operator,
+        Editor,
+        Owner,
+    }
+}

@@ -1,0 +1,70 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+using MelviRix.Test.Condition;
+
+namespace MelviRix.Test.Logic
+{
+    /// <summary>
+    /// 计算：>X%
+    /// </summary>
+    public class FormulaGreaterThanPc : IFormula
+    {
+        public string FormulaExpression
+        {
+            get 
+            { 
+                if(CheckParamValid())
+                {
+                    // The text shows the raw parameter, for example "＞95%", while the check uses
+                    // it divided by 100.
+                    return string.Format("＞{0}%", paramList[0]);
+                }
+                else
+                {
+                    return string.Empty;
+                }
+            }
+        }
+
+        public List<double> paramList
+        {
+            get;
+            set;
+        }
+
+        public bool CheckResult(double measuredValue)
+        {
+            // 95 becomes 0.95, so the measured value must be a ratio. An empty list makes First
+            // throw.
+            double paramValue = paramList.First() / 100;
+
+            // Strict comparison, so a value equal to the limit fails.
+            return measuredValue > paramValue;
+        }
+
+        public bool CheckParamValid()
+        {
+            return paramList.Count >= 1;
+        }
+
+        public FormulaGreaterThanPc()
+            : base()
+        {
+            paramList = new List<double>();
+        }
+
+        public IFormula Copy()
+        {
+            FormulaGreaterThanPc newForml = new FormulaGreaterThanPc();
+            double[] arrParams = new double[this.paramList.Count];
+            // The copy gets its own list, so edits to either formula's parameters stay separate.
+            this.paramList.CopyTo(arrParams);
+
+            newForml.paramList = arrParams.ToList();
+
+            return newForml;
+        }
+    }
+}

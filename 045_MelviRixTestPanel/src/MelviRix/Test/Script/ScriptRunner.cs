@@ -1,0 +1,7 @@
+namespace MelviRix.Test.Script
+{
+    /// <summary>
+    /// The message string is passed directly rather than wrapped in an EventArgs.
+    /// </summary>
+    public delegate void RunScriptMessageEventHandler(object sender, string message);
+}

@@ -1,0 +1,6 @@
+using System;
+
+namespace MelviRix.Monitor
+{
+	public delegate void CursorCalcEventHandler(Type calcType);
+}

@@ -1,0 +1,4 @@
+namespace MelviRix.Monitor
+{
+	public delegate void DataFileEventHandler(object sender, string fileName);
+}

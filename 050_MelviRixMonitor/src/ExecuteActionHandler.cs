@@ -1,0 +1,4 @@
+namespace MelviRix.Monitor
+{
+	public delegate bool ExecuteActionHandler();
+}

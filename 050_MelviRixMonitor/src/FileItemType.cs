@@ -1,0 +1,9 @@
+namespace MelviRix.Monitor
+{
+	public enum FileItemType
+	{
+		File,
+		Directory,
+		Link
+	}
+}

@@ -1,0 +1,12 @@
+namespace MelviRix.Monitor
+{
+	public enum PicturePanelError
+	{
+		None,
+		OpenDataFileError,
+		DataFileNotExist,
+		OpenBimapFileError,
+		DataViewWindowSizeError,
+		DataViewNotRun
+	}
+}

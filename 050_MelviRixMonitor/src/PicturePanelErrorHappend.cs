@@ -1,0 +1,4 @@
+namespace MelviRix.Monitor
+{
+	public delegate void PicturePanelErrorHappendHandler(object sender, PicturePanelError error);
+}

@@ -1,0 +1,8 @@
+namespace MelviRix.Monitor
+{
+    public enum XYGraphPanelError
+    {
+        None,
+        OpenBimapFileError
+    }
+}

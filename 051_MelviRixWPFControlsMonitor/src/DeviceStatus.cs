@@ -1,0 +1,13 @@
+namespace MelviRix.WPF.Controls.Monitor
+{
+  /// <summary>
+  /// None is the default value, so an unset field reads as None.
+  /// </summary>
+  public enum DeviceStatus
+  {
+    None,
+    Normal,
+    Error,
+    Retrying
+  }
+}

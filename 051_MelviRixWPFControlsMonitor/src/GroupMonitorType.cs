@@ -1,0 +1,19 @@
+namespace MelviRix.WPF.Controls.Monitor
+{
+  /// <summary>
+  /// BothV and BothH carry their own summaries; Trend is the default value.
+  /// </summary>
+  public enum GroupMonitorType
+  {
+    Trend,
+    Digital,
+    /// <summary>
+    /// 垂直分割
+    /// </summary>
+    BothV,
+    /// <summary>
+    /// 水平分割
+    /// </summary>
+    BothH
+  }
+}
