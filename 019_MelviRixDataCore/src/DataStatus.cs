@@ -9,6 +9,7 @@ namespace MelviRix.Data.Core
         /// ステータス無し
         /// </summary>
         STATUS_None = 0,
+        STATUS_Normal = STATUS_None,
         /// <summary>
         /// 処理エラー
         /// </summary>

@@ -1,6 +1,5 @@
 using System;
 using System.Runtime.Serialization;
-using LibLog;
 
 
 namespace MelviRix.Data.Core
