@@ -77,7 +77,7 @@ namespace MelviRix.Data.CSVFile
         /// <returns>True 成功/False 不成功</returns>
         public bool WriteHeader(IDataProvider data, List<ExportSetting> settings = null)
         {
-            int measCh = settings.Count;
+            int measCh = settings?.Count ?? data.TagNum;
 
             // v3.3.0.1 取得データ数指定時は指定値
             var startNo = data.GetDataNo(this.setting.StartTime);
@@ -108,9 +108,9 @@ namespace MelviRix.Data.CSVFile
         public bool WriteHeader(IDataProvider data, long dataCount, List<ExportSetting> settings = null)
         {
             // Channels numbered below CHTYPE_INI_MATH count as measurement channels. All the
-            // others are counted as math channels.
-            var measCh = settings.Count(c => c.Channel < (int)PCF.CHTYPE.CHTYPE_INI_MATH);
-            var mathCh = settings.Count() - measCh;
+            // others are counted as math channels. Without settings every tag counts.
+            var measCh = (settings?.Select(c => c.Channel) ?? data.Tags.Select(t => t.channelInfo.no)).Count(c => c < (int)PCF.CHTYPE.CHTYPE_INI_MATH);
+            var mathCh = (settings?.Count ?? data.TagNum) - measCh;
             if (FileHeaderOutput)
             {
                 this.WriteCommonHeader(data, dataCount, measCh, mathCh);
@@ -140,9 +140,9 @@ namespace MelviRix.Data.CSVFile
             // Writes one row for each data number from startNo to endNo, inclusive of both ends.
             for (int i = 0; i < endNo - startNo + 1; i++)
             {
-                // The settings list passed here is empty but not null, so MakeExportChList matches
-                // nothing and the rows carry only the time columns.
-                this.AppendOneDataRecord(data, startNo + i, new List<ExportSetting>());
+                // No settings: MakeExportChList takes every channel, as WriteHeader without
+                // settings does.
+                this.AppendOneDataRecord(data, startNo + i, null);
             }
             return true;
         }
@@ -775,7 +775,7 @@ namespace MelviRix.Data.CSVFile
                 var channel = channels[chIndex];
                 if (!IsDispData(channel))
                 {
-                    channel.GetData(dataNo, ref oneData, ref status, ref flag);
+                    channel.GetData(dataNo, out oneData, out status, out flag);
                     if (status == 0)
                     {
                         // Each channel's own decimal position sets the digits. For example, a
@@ -797,7 +797,7 @@ namespace MelviRix.Data.CSVFile
                 }
                 else
                 {
-                    ((IDispChannel)channel).GetData(dataNo, ref oneData1, ref oneData2, ref status, ref flag);
+                    ((IDispChannel)channel).GetData(dataNo, out oneData1, out oneData2, out status, out flag);
                     if (status == 0)
                     {
                         string format = string.Format("F{0}", channel.GetDeciPos());

@@ -10,6 +10,8 @@ namespace MelviRix.Data.Core
         /// gap between 8 and 21.
         /// </summary>
         None = 0,               // アラーム無し
+        NON = None,
+        NONE = None,
         High = 1,               // ＨＩＧＨアラーム
         Low = 2,                // ＬＯＷアラーム
         DifferenceHigh = 3,     // 差異、差（高）アラーム

@@ -36,6 +36,8 @@ namespace MelviRix.Data.Core
         /// The M* members are the base types with this bit added, e.g. MFloat = 0x01000000|Float.
         /// </summary>
         MinMaxMask = 0x01000000,
+        DISPLAY = MinMaxMask,
+        WaveDisp = MinMaxMask,
         OutputMask = 0x80000000,
         TimeMask = 0x10000000,
         /// <summary>

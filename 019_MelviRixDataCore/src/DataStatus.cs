@@ -10,6 +10,22 @@ namespace MelviRix.Data.Core
         /// </summary>
         STATUS_None = 0,
         STATUS_Normal = STATUS_None,
+        Normal = STATUS_None,
+        Valid = STATUS_None,
+        Good = STATUS_None,
+        VALID = STATUS_None,
+        NORMAL_DATA = STATUS_None,
+        InternalError = STATUS_Error,
+        NoData = STATUS_NoData,
+        DATA_STATUS = STATUS_NoData,
+        MIN_MAX_STATUS = STATUS_NoData,
+        MIXED_DATA = STATUS_NA,
+        Predict = STATUS_NA,
+        PositiveOver = STATUS_PlusOver,
+        MAX_OVER_DATA = STATUS_PlusOver,
+        NegativeOver = STATUS_MinusOver,
+        MIN_OVER_DATA = STATUS_MinusOver,
+        Invalid = STATUS_Invalid,
         /// <summary>
         /// 処理エラー
         /// </summary>

@@ -49,6 +49,30 @@ namespace MelviRix.Data.Core
         /// データはdouble型
         /// </summary>
         Double = 1032,
+        BYTE = Bool,
+        Bool8 = Bool,
+        INTEGER = Bool,
+        WORD = Short,
+        HALF = Short,
+        Int16 = Short,
+        UWORD = UShort,
+        HALF_U = UShort,
+        UInt16 = UShort,
+        Word16 = UShort,
+        DWORD = Long,
+        INT = Long,
+        Int32 = Long,
+        UDWORD = ULong,
+        INT_U = ULong,
+        UInt32 = ULong,
+        Word32 = ULong,
+        FLOAT = Float,
+        DOUBLE = Double,
+        BOOL = Bool,
+        INT16 = Short,
+        UINT16 = UShort,
+        INT32 = Long,
+        UINT32 = ULong,
         /// <summary>
         /// データサイズ判定のビットマスク
         /// </summary>

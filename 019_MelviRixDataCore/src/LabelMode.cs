@@ -11,6 +11,7 @@ namespace MelviRix.Data.Core
         /// Single bits that can be ORed together, e.g. 0x03 shows index and number.
         /// </summary>
         TagIndex = 0x01,
+        Channel = TagIndex,
         TagNo = 0x02,
         TagComment = 0x04
     }

@@ -180,7 +180,7 @@ namespace MelviRix.DataPredict.LibDataPredictImpl
             {
                 dynamic sys = Py.Import("sys");
                 // Scripts load from PredictScripts beside this assembly.
-                string curDir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\PredictScripts";
+                string curDir = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "PredictScripts");
                 string[] sysPaths = (string[])sys.path;
                 // The path is appended only when missing, so repeated loads do not grow sys.path.
                 if (sysPaths != null && !sysPaths.Contains(curDir))

@@ -12,7 +12,7 @@ namespace MelviRix.DataPredict.LibDataPredictImpl
         /// <summary>
         /// Get python dll path. 
         /// </summary>
-        /// <returns>Full path of python3*.dll if found, or empty string if failed.</returns>
+        /// <returns>Full path of python3*.dll (libpython3.*.so on Linux) if found, or empty string if failed.</returns>
         public static string FindPythonDllPath()
         {
             // Stays null when nothing is found. Callers test with IsNullOrEmpty, so null and empty
@@ -26,6 +26,11 @@ namespace MelviRix.DataPredict.LibDataPredictImpl
                 if (!string.IsNullOrEmpty(pythonDir))
                 {
                     pythonDllPath = FindPythonDllPathInDir(pythonDir);
+                    // On Linux PythonHome is a prefix and the shared library sits under its lib folder.
+                    if (string.IsNullOrEmpty(pythonDllPath))
+                    {
+                        pythonDllPath = FindPythonDllPathInPrefix(pythonDir);
+                    }
                 }
 
                 // If not found, then try to find python in 'Path'
@@ -36,7 +41,7 @@ namespace MelviRix.DataPredict.LibDataPredictImpl
                     {
                         // Directories are searched in Path order and the first one with a match
                         // wins. Empty entries, such as from ";;", give empty and are skipped.
-                        string[] splits = path.Split(';');
+                        string[] splits = path.Split(';', Path.PathSeparator);
                         foreach (string split in splits)
                         {
                             pythonDllPath = FindPythonDllPathInDir(split);
@@ -44,6 +49,54 @@ namespace MelviRix.DataPredict.LibDataPredictImpl
                             {
                                 break;
                             }
+                        }
+                    }
+                }
+
+                // If still not found, then try the standard library folders of Linux, where Path
+                // holds only program folders.
+                if (string.IsNullOrEmpty(pythonDllPath))
+                {
+                    foreach (string prefix in new string[] { "/usr/local", "/usr" })
+                    {
+                        pythonDllPath = FindPythonDllPathInPrefix(prefix);
+                        if (!string.IsNullOrEmpty(pythonDllPath))
+                        {
+                            break;
+                        }
+                    }
+                }
+            }
+            catch
+            {
+                // ignored
+            }
+
+            return pythonDllPath;
+        }
+
+        /// <summary>
+        /// Try to find the python shared library in the lib folders of an install prefix:
+        /// 'lib/*-linux-gnu' (Debian multiarch), then 'lib'. Empty when not found or not on Linux.
+        /// </summary>
+        /// <param name="prefix"></param>
+        /// <returns></returns>
+        private static string FindPythonDllPathInPrefix(string prefix)
+        {
+            string pythonDllPath = "";
+            try
+            {
+                string libDir = Path.Combine(prefix, "lib");
+                if (Path.DirectorySeparatorChar == '/' && Directory.Exists(libDir))
+                {
+                    List<string> dirs = new List<string>(Directory.EnumerateDirectories(libDir, "*-linux-gnu"));
+                    dirs.Add(libDir);
+                    foreach (string dir in dirs)
+                    {
+                        pythonDllPath = FindPythonDllPathInDir(dir);
+                        if (!string.IsNullOrEmpty(pythonDllPath))
+                        {
+                            break;
                         }
                     }
                 }
@@ -120,7 +173,7 @@ namespace MelviRix.DataPredict.LibDataPredictImpl
         }
 
         /// <summary>
-        /// Try to get python dll file by get all files in specified dir with 'python3XXX.dll'.
+        /// Try to get python dll file by get all files in specified dir with 'python3XXX.dll' (or 'libpython3.XX.so' on Linux).
         /// </summary>
         /// <param name="dir"></param>
         /// <returns></returns>
@@ -158,6 +211,24 @@ namespace MelviRix.DataPredict.LibDataPredictImpl
                             }
                         }
                     } 
+
+                    // On Linux the library is 'libpython3.XX.so' (or with a version suffix). The
+                    // text between "libpython3." and ".so" must parse as an int, so the stable-ABI
+                    // 'libpython3.so' is rejected.
+                    if (string.IsNullOrEmpty(pythonDllPath))
+                    {
+                        foreach (string file in Directory.EnumerateFiles(dir, "libpython3.*.so*"))
+                        {
+                            string fileName = Path.GetFileName(file);
+                            int soPos = fileName.IndexOf(".so");
+                            int num;
+                            if (soPos > 11 && int.TryParse(fileName.Substring(11, soPos - 11), out num))
+                            {
+                                pythonDllPath = file;
+                                break;
+                            }
+                        }
+                    }
                 }
             }
             catch

@@ -425,6 +425,8 @@ namespace MelviRix.Data.Provider
                 }
                 else
                 {
+                    // The first number the channels append at, taken before they move NextNo.
+                    long scanStartNo = NextNo;
                     for (int i = 0; i < provider.TagNum && i < TagNum; i++)
                     {
                         IChannel remoteChannel = provider.GetChannel(i);
@@ -438,7 +440,7 @@ namespace MelviRix.Data.Provider
                     }
                     if (enableRedundancyScanBuf)
                     {
-                        for (long no = NextNo; no < provider.NextNo; no++)
+                        for (long no = scanStartNo; no < provider.NextNo; no++)
                         {
                             byte[] scanData = provider.GetScanData(no);
                             scanDataBuffer.AppendData(no, scanData, 0);

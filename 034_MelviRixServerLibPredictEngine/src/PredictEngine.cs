@@ -170,7 +170,7 @@ namespace MelviRix.Server.LibPredictEngine
                 for (long i = (predictCh as IChannel).GetNextNo() - PredictInputDataNum; i < (predictCh as IChannel).GetNextNo(); ++i)
                 {
                     double d = 0; DataStatus ds = default(DataStatus); byte filter = 0;
-                    (predictCh as IChannel).GetData(i, ref d, ref ds, ref filter);
+                    (predictCh as IChannel).GetData(i, out d, out ds, out filter);
                     if (ds == DataStatus.VALID)
                     {
                         inDatas.Add(new Point(i, d));
@@ -183,7 +183,7 @@ namespace MelviRix.Server.LibPredictEngine
                 {
                     predictXs.Add(i);
                 }
-                bool ret = calculator.GeneratePredictData(inDatas, predictXs, ref result);
+                bool ret = calculator.GeneratePredictData(inDatas, predictXs, out result);
                 if (!ret)
                 {
                     result = null;
