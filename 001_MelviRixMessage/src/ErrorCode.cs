@@ -163,5 +163,93 @@ namespace MelviRix.Message
 		AlreadyOpen = 3101, //已经打开
 		NotOpen = 3102,  //还没有打开
 
+		/// <summary>
+		/// Other names of the codes above, as the callers spell them; each has the value of the
+		/// code that means the same.
+		/// </summary>
+		NoError = None,
+		NO_ERROR = None,
+		ERROR_0_NOERROR = None,
+		E_NONE = None,
+		NONE = None,
+		Success = None,
+		SUCCESS = None,
+		SUCCEED = None,
+		SUCCEEDED = None,
+		CommonSuccess = None,
+		kSuccess = None,
+		OK = None,
+		Ok = None,
+		OK_CODE = None,
+		AllRight = None,
+
+		FAIL = UnknownError,
+		Failed_Generic = UnknownError,
+		OPERATION_NORMAL = UnknownError, //exception while starting the test
+		TEST_RUNNER_DATA_MODEL_CONTROLLER_CANCLE_FAILED = UnknownError,
+		OPERATION_UPDATE = DatabaseError, //test setting not written to the database
+		MSG_STATUS_FILE_ID_NOT_EXISTED = NotExist,
+		SESSION_TEST_ALREADYOPEN = AlreadyOpen,
+		SESSION_TEST_NOTOPEN = NotOpen,
+		DRIVER_LICENSE_EXCEED = RunningTestCountToMax, //no further acquisition task can be created
+		ReachMaxDBContext = RunningTestCountToMax,
+		OPERATION_GETITEM = GetDataFileFailed,
+		RESULT_NO_MESSAGE = GetDataFileFailed,
+		FileDownloadException = GetDataFileFailed,
+		FileTimeout = GetDataFileFailed,
+		TEST_READRECORD_FILE = OpenDataFileFailed,
+		FAILED_READ_DATA = OpenDataFileFailed,
+		CAN_NOT_OPEN_FILE = OpenDataFileFailed,
+		CannotReadWaveFile = OpenDataFileFailed,
+		TestRunVirtualDataFileInvalid = OpenDataFileFailed,
+		FILE_NOT_FOUND = SpecifiedFileNotExists,
+		CannotFindWaveFile = SpecifiedFileNotExists,
+		CanNotFindResumeDataFile = SpecifiedFileNotExists,
+		TestRunVirtualDataFileNotFound = SpecifiedFileNotExists,
+		ERROR_INVALID_FILE_PATH = SpecifiedFileNotExists,
+		TestRunVirtualDataFileEmpty = RawDataMissed,
+		ERROR_FILE_DISK_OPTION = WriteDataFileFailed,
+		ERROR_FILE_EXISTS = AnnexNameAlreadyExists,
+		FileServiceError = UploadFileFailed,
+		E_INVALID_FILE_PATH = ReportTemplateLoss,
+		E_SAVE_REPORT_FAILED = CreateReportFailed,
+		EXPORT_DATA_FILE_FAILED = ExportBinaryFileFailed,
+		FILE_EXPORT_ERR = ExportBinaryFileFailed,
+		errId_BinaryExportFail = ExportBinaryFileFailed,
+		FailedToStartDAQTest = FailedToLaunch,
+		OPERATION_ADDTEST = FailedToLaunch,
+		WAVEMONITOR_START_ERROR = FailedToLaunch,
+		ERROR_NETWORK_FAILED = CannotConnectDevice,
+		UNABLE_TO_GET_DATA = DataNotReady,
+		USR_WAVE_EXCEED_RECORD_LENGTH = DataNotReady, //read position beyond the recorded length
+		GROUP_CHANNEL_EMPTY = NotAssignedChannelOrTerminalInMonitorGroup,
+		errId_EmptyGroupChannel = NotAssignedChannelOrTerminalInMonitorGroup,
+		MULTIINTERVAL_NO_VALID_CHANNEL = NotAssignedChannelOrTerminalInMonitorGroup,
+		Measure_Start_NoValidChannelFoundInGroup = NotAssignedChannelOrTerminalInMonitorGroup,
+		CONFIGURATION_INPUT_NOT_CHECKED = NotAssignedChannelOrTerminalInMonitorGroup,
+		HasPredictTimeRangeConfig = NoValidPredictChannel, //prediction time set, but no prediction item ticked
+		NoPredictTimeRangeConfig = NotValidPredictTimeLen, //prediction ticked, but no prediction time set
+		/// <summary>
+		/// Shown as a warning asking to reset the password of the user named by the argument,
+		/// the same text as WarningCode.ResetUserPwd.
+		/// </summary>
+		TestServer_User_Reset_Password_Warning = 2008,
+
+		/// <summary>
+		/// Codes the callers use that mean nothing above; they fill the free 3090 to 3099 range.
+		/// </summary>
+		TestCompleted = 3090, //the test has already completed
+		NO_ENOUGH_MEMORY = 3091, //not enough memory
+		ERROR_PARE_COMPENSATION_TIMEOUT = 3092, //compensation timed out
+		WaitVacuumFinish_Timeout = 3093, //waiting for the vacuum to finish timed out; keep waiting?
+		errId_TestStartTimeout = 3094, //the test start timed out; keep waiting?
+		TestRunVirtualDataTimeRangeInconsistent = 3095, //time ranges of the virtual data do not agree
+		TEST_RUNNER_STOPPED_BY_COMPLETE_CONDITION = 3096, //stop condition met, the test has stopped
+		TestComplete_StopConditionHit = TEST_RUNNER_STOPPED_BY_COMPLETE_CONDITION,
+		GENERAL_ERROR_CANNOT_DO_IN_CURRENT_STATE = 3097, //the operation cannot be done in the current state
+		E_API_UNEXEC = GENERAL_ERROR_CANNOT_DO_IN_CURRENT_STATE,
+		HISPEED_DATAMISSED = 3098, //high-speed data lost
+		ERROR_FILE_OCCUPY_OR_LOCKED = 3099, //file in use or locked
+
 	}
 }

@@ -1,6 +1,5 @@
 using System;
 using System.Text;
-using MelviRix.WPF;
 
 namespace MelviRix.Message
 {

@@ -86,5 +86,14 @@ namespace MelviRix.Message
         IMUploadFile = 601,
         #endregion
 
+        /// <summary>
+        /// Other names of the codes above, as the server's tests spell them.
+        /// </summary>
+        TAIL_MSG_TEST_SAVED = IMStopTest, //test ended, data file saved
+        TEST_FINISHED = IMStopTest,
+        DEVICE_CONNECTED = IMDeviceCommRecovery,
+        DEVICE_DISCONNECTED = IMDeviceCommError,
+        TestCoditionMatched = IMTempUpMeetCondition,
+
     }
 }

@@ -10,6 +10,8 @@ namespace MelviRix.Message
 			// Base name must match the embedded resource's namespace-qualified name in this
 			// assembly.
 			ResourceManager manager = new ResourceManager("MelviRix.Message.Resource", typeof(MessageRegister).Assembly);
+			// Alias names differing only in case (None, NONE) share one resource entry.
+			manager.IgnoreCase = true;
 
 			// All three code enums share one resource set, so their names must not clash.
 			MessageHelper.AddMessage(typeof(ErrorCode), manager);
