@@ -4,7 +4,7 @@ namespace MelviRix.Driver
 {
     /// <summary>
     /// The TM_CTL_* values start at 1 and are consecutive. The plain links start at 100, so RS232
-    /// is 100, SOCKET 101, USB 102.
+    /// is 100, SOCKET 101, USB 102, UDP 103, MQTT 104. The other names are aliases of these.
     /// </summary>
     public enum CommType
     {
@@ -20,7 +20,28 @@ namespace MelviRix.Driver
 
         RS232 = 100,
         SOCKET,
-        USB
+        USB,
+        // Links that no IComm of this assembly serves; their drivers open their own link.
+        UDP,
+        MQTT,
+
+        // Names the driver parts use for the same links.
+        Ethernet = SOCKET, ETHERNET = SOCKET, LAN = SOCKET, LAN_TCP = SOCKET, CommType_Ethernet = SOCKET,
+        CommType_ethernet = SOCKET, CT_ETHERNET = SOCKET, SynchronousEthernet = SOCKET, TcpClient = SOCKET,
+        EthernetClient = SOCKET, ETHW = SOCKET, GeneralEth = SOCKET, SocketTelnet = SOCKET,
+        Ethernet_RS232C = SOCKET, CommTypeEthernetPromise = SOCKET, MODBUS_TCP = SOCKET,
+        Serial = RS232, SerialCRLF = RS232, RS232W = RS232, GeneralSerial = RS232, CommTypeLocalPC = RS232,
+        CommX = RS232, MODBUS_RTU = RS232,
+        GeneralUsb = USB,
+        // TMCTL over a serial (or USB-serial) port: wire 2.
+        TMCTL = TM_CTL_RS232, CommTypeTMCTL = TM_CTL_RS232, UsbTmctl = TM_CTL_RS232,
+        GPIB = TM_CTL_GPIB, Gpib = TM_CTL_GPIB, NI_GPIB = TM_CTL_GPIB,
+        USBTMC = TM_CTL_USB,
+        VXI11 = TM_CTL_VXI11, Ethernet_VXI11 = TM_CTL_VXI11, LAN_TMC = TM_CTL_VXI11,
+        VISAUSB = TM_CTL_VISAUSB,
+        Ethernet_ExtTCP = TM_CTL_SOCKET,
+        Udp = UDP, Ethernet_UDP = UDP,
+        ctMqtt = MQTT, MQTTMvn = MQTT,
     }
 
     /// <summary>

@@ -8,5 +8,7 @@ namespace MelviRix.DriverEx
         AC,
         DC,
         AC_DC,
+        ac = AC,
+        dc = DC,
     }
 }

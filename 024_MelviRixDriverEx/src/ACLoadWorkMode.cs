@@ -13,5 +13,6 @@ namespace MelviRix.DriverEx
         CP_Rectifier,
         CC_LeadLag,
         CP_LeadLag,
+        Current = CC,
     }
 }

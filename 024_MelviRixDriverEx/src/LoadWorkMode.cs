@@ -10,5 +10,7 @@ namespace MelviRix.DriverEx
         CV,
         CR,
         CP,
+        // The load is being set up: no work mode yet.
+        SETuP = None,
     }
 }

@@ -7,5 +7,7 @@ namespace MelviRix.DriverEx
     {
         Lead = 0,
         Lag = 1,
+        // A resistive load has neither lead nor lag; it reads as the default, Lead.
+        Resistance = Lead,
     }
 }

@@ -10,5 +10,7 @@ namespace MelviRix.DriverEx
         Unknown,
         Fixed,
         List,
+        // A fixed voltage output.
+        Voltage = Fixed,
     }
 }

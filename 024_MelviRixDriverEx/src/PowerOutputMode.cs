@@ -12,5 +12,7 @@ namespace MelviRix.DriverEx
         CP,
         CC_CV,
         CC_CV_CP,
+        // Independent outputs: no regulation mode is stated.
+        Independent = Unknown,
     }
 }

@@ -7,5 +7,7 @@ namespace MelviRix.DriverEx
     {
         ON, 
         OFF,
+        On = ON,
+        Off = OFF,
     }
 }

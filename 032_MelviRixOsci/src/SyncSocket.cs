@@ -4,13 +4,14 @@ using System.Linq;
 using System.Net.Sockets;
 using System.Text;
 
-namespace MelviRix.Osci
+namespace MelviRix.Driver
 {
     /// <summary>
     /// Blocking TCP link to an instrument; every send and receive returns false instead of
-    /// throwing, and does nothing while the link is not open.
+    /// throwing, and does nothing while the link is not open. The drivers' IComm over TCP
+    /// (LibDriverBase); the oscilloscope layer uses it too.
     /// </summary>
-    internal class SyncSocket
+    public class SyncSocket : IComm
     {
         public delegate bool ParseFun<DataType>(string s, out DataType value);
         private string hostName;
@@ -34,6 +35,14 @@ namespace MelviRix.Osci
             this.socket = null;
             this.EnableDumpData = false;
             this.tMTrimTailSize = trimSize;
+        }
+
+        /// <summary>
+        /// The drivers' form: the line-ending size comes from param.TMTrimTailSize.
+        /// </summary>
+        public SyncSocket(string hostName, int portNo, int timeout, CommParam param)
+            : this(hostName, portNo, timeout, param.TMTrimTailSize)
+        {
         }
 
         public void SetAddress(string hostName, int portNo)
@@ -251,9 +260,7 @@ namespace MelviRix.Osci
                 }
                 else
                 {
-                    // With a null end mark, the helper dereferences endMarks once the last byte of
-                    // a chunk is examined, so a non-1, non-2 trim size cannot be used for string
-                    // replies.
+                    // With a null end mark, RecvString ends the reply at LF.
                     endMarks = null;
                 }
                 byte[] headTrimChars = null;
@@ -274,7 +281,7 @@ namespace MelviRix.Osci
             return result;
         }
 
-        public bool ReceiveSCPIBlock(out byte[] buf, int trimTailSize = 0, int batchDataSize = 2048)
+        public bool ReceiveSCPIBlock(ref byte[] buf, int trimTailSize = 0, int batchDataSize = 2048)
         {
             buf = null;
             // Passes the field tMTrimTailSize, not the trimTailSize parameter, so the tail bytes
@@ -328,8 +335,10 @@ namespace MelviRix.Osci
             return this.Send(bytes, bytes.Length);
         }
 
-        public bool RecvString(out string s, byte[] endMarks, byte[] headTrimChars = null)
+        public bool RecvString(out string s, byte[] endMarks = null, byte[] headTrimChars = null)
         {
+            // With no end marks the reply ends at LF, the SCPI message terminator.
+            endMarks = endMarks ?? new byte[] { 0x0a };
             // Replies longer than 5120 bytes fail with a "too long" log.
             byte[] buf = new byte[1024 * 5];
             int length = 0;

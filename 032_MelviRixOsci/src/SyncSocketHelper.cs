@@ -2,7 +2,7 @@ using MelviRix.Log;
 using System;
 using System.Linq;
 
-namespace MelviRix.Osci
+namespace MelviRix.Driver
 {
     internal class SyncSocketHelper
     {
