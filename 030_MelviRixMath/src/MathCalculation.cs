@@ -245,6 +245,47 @@ namespace MelviRix.Math
             return ret;
         }
 
+        /// <summary>
+        /// 式を検査します。The expression is parsed with the registered functions and constants but
+        /// not evaluated. A tlog call (tlogmax/min/pp/sum/ave) whose argument is a quoted tag number
+        /// or a tag index sets hasVariableTagSymbol and returns that argument (string tag number or
+        /// int index) in argTagInfo, for the TLOG registration.
+        /// </summary>
+        /// <returns>true: 有効, false: 不正 (errMsg に理由)</returns>
+        public bool ValidMathExpression(string expression, ref string errMsg, ref bool hasVariableTagSymbol, ref object argTagInfo)
+        {
+            errMsg = "";
+            hasVariableTagSymbol = false;
+            argTagInfo = null;
+            try
+            {
+                calculator.Build(expression);
+            }
+            catch (Exception ex)
+            {
+                errMsg = ex.Message;
+                return false;
+            }
+            var match = Regex.Match(expression, @"\btlog(?:max|min|pp|sum|ave)\s*\(\s*(?:""([^""]+)""|(\d+))\s*\)", RegexOptions.IgnoreCase);
+            if (match.Success)
+            {
+                hasVariableTagSymbol = true;
+                if (match.Groups[1].Success)
+                {
+                    argTagInfo = match.Groups[1].Value;
+                }
+                else
+                {
+                    int tagIndex;
+                    if (int.TryParse(match.Groups[2].Value, out tagIndex))
+                    {
+                        argTagInfo = tagIndex;
+                    }
+                }
+            }
+            return true;
+        }
+
         // 演算子登録
         public virtual List<IFunction> MakeFunctionList()
         {

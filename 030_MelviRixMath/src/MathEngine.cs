@@ -95,7 +95,7 @@ namespace MelviRix.Math
                     // An empty expression is invalid without being parsed, and the result is
                     // written back into the tag's config.
                     tagCfg.expressionValid = ((tagCfg.expression.Length > 0)
-                        && this.mathCalc.ValidMathExpression(tagCfg.expression, out errMsg, out hasVariableTagSymbol, out argTagInfo));
+                        && this.mathCalc.ValidMathExpression(tagCfg.expression, ref errMsg, ref hasVariableTagSymbol, ref argTagInfo));
                     if (tagCfg.expressionValid && hasVariableTagSymbol &&
                             argTagInfo != null)
                     {
@@ -123,7 +123,7 @@ namespace MelviRix.Math
                     // Stops at the first alarm type that is not NONE.
                     for (int x = 0; (x < tagCfg.alarmTypes.Length) && (!hasAlarmType); x++)
                     {
-                        hasAlarmType = (tagCfg.alarmTypes[x] != AlarmType.NONE);
+                        hasAlarmType = ((AlarmType)tagCfg.alarmTypes[x] != AlarmType.NONE);
                     }
 
                     if (tagCfg.expressionValid && hasAlarmType)
@@ -390,7 +390,7 @@ namespace MelviRix.Math
             }
 
             int offset = 0;
-            ch.UpdateData(dataNo, chData, out offset);
+            ch.UpdateData(dataNo, chData, ref offset);
         }
     }
 }

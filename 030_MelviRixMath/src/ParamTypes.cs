@@ -23,5 +23,9 @@ namespace MelviRix.Math
         /// 実値のチャンネル番号を示すタグインデックス
         /// </summary>
         TagIndex = 3,
+        /// <summary>
+        /// 既定 (043 の応用関数の値パラメータ、Value と同様に扱う)
+        /// </summary>
+        Default = 4,
     }
 }

@@ -6,17 +6,6 @@ using System.Runtime.Serialization;
 namespace MelviRix.Math
 {
     /// <summary>
-    /// The kind of input a parameter expects.
-    /// </summary>
-    public enum ParamTypes
-    {
-        Value,
-        TagID,
-        TagNo,
-        DataChannel
-    };
-
-    /// <summary>
     /// All four properties are serialized, and the type is stored as an enum value.
     /// </summary>
     [DataContract]

@@ -14,7 +14,7 @@ namespace MelviRix.Math
             OrderNo = 1;
             Name = "SIN";
             InterfaceDesc = "SIN(x)";
-            Description = Resource.IDS_ABS;
+            Description = Resource.IDS_SIN;
             Category = "Trigonometric";
             Variables.Add(new Parameter("x", "0", Resource.IDS_Param, ParamTypes.Value));
         }

@@ -127,15 +127,12 @@ namespace MelviRix.Math
 
         private bool CheckFunctionCategory(string category)
         {
-            // Empty categories and the TestGroup and CVC categories are all excluded.
+            // Empty categories and the TestGroup category are excluded. The CVC functions
+            // (REFR_COC, TEMP_EVEN, TEMP_FLUT) stay in, since only this list registers them.
             bool result = category.Length > 0;
             if (result)
             {
                 result = category != "TestGroup";
-            }
-            if (result)
-            {
-                result = category != "CVC";
             }
             return result;
         }

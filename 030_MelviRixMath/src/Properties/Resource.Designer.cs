@@ -258,6 +258,33 @@ namespace MelviRix.Math.Properties {
         }
         
         /// <summary>
+        ///   Index of this fluctuation calculation (one per TEMP_FLUT call) に類似しているローカライズされた文字列を検索します。
+        /// </summary>
+        internal static string IDS_Param_FlutIndex {
+            get {
+                return ResourceManager.GetString("IDS_Param_FlutIndex", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Time window in minutes に類似しているローカライズされた文字列を検索します。
+        /// </summary>
+        internal static string IDS_Param_t {
+            get {
+                return ResourceManager.GetString("IDS_Param_t", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Cooling capacity in W from inlet and outlet dry-bulb temperature (°C), relative humidity (%RH) and air flow (m³/h). に類似しているローカライズされた文字列を検索します。
+        /// </summary>
+        internal static string IDS_REFR_COC {
+            get {
+                return ResourceManager.GetString("IDS_REFR_COC", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Round({param}) に類似しているローカライズされた文字列を検索します。
         /// </summary>
         internal static string IDS_ROUND {
@@ -299,6 +326,33 @@ namespace MelviRix.Math.Properties {
         internal static string IDS_TAN {
             get {
                 return ResourceManager.GetString("IDS_TAN", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Temperature uniformity: sample standard deviation of the points. に類似しているローカライズされた文字列を検索します。
+        /// </summary>
+        internal static string IDS_TEMP_EVEN {
+            get {
+                return ResourceManager.GetString("IDS_TEMP_EVEN", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Temperature fluctuation: mean rolling standard deviation of the points over the time window t. に類似しているローカライズされた文字列を検索します。
+        /// </summary>
+        internal static string IDS_TEMP_FLUT {
+            get {
+                return ResourceManager.GetString("IDS_TEMP_FLUT", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Test function: gives x unchanged. に類似しているローカライズされた文字列を検索します。
+        /// </summary>
+        internal static string IDS_TestExperssion {
+            get {
+                return ResourceManager.GetString("IDS_TestExperssion", resourceCulture);
             }
         }
         
