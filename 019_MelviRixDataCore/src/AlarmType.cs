@@ -12,6 +12,8 @@ namespace MelviRix.Data.Core
         None = 0,               // アラーム無し
         NON = None,
         NONE = None,
+        HiAL = High,
+        LoAL = Low,
         High = 1,               // ＨＩＧＨアラーム
         Low = 2,                // ＬＯＷアラーム
         DifferenceHigh = 3,     // 差異、差（高）アラーム

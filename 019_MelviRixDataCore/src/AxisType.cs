@@ -6,6 +6,9 @@ namespace MelviRix.Data.Core
     public enum AxisType
     {
         Linear = 0,
-        Log = 1
+        Log = 1,
+        // Names the server's tests (036) use.
+        AT_TOP_LEFT = Linear,
+        SHOWSCALE = Linear
     }
 }

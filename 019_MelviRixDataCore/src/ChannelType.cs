@@ -38,6 +38,7 @@ namespace MelviRix.Data.Core
         MinMaxMask = 0x01000000,
         DISPLAY = MinMaxMask,
         WaveDisp = MinMaxMask,
+        REAL = Float,
         OutputMask = 0x80000000,
         TimeMask = 0x10000000,
         /// <summary>

@@ -35,5 +35,137 @@ namespace MelviRix.Data.Core
         {
             return TryParseMarkParam(param, out _, out _, out bool lockMark) && lockMark;
         }
+            // Parameters of the trend marks (LibGraphTrend): "#KIND|field|...|text", numbers in
+        // invariant culture, flags 0/1, the free text last so it may hold '|'.
+        private const string CursorPrefix = "#CURSOR|";
+        private const string VerticalPrefix = "#VERTICAL|";
+        private const string ChannelPrefix = "#CHANNEL|";
+        private const string ImagePrefix = "#IMAGE|";
+
+        private static string Num(double v)
+        {
+            return v.ToString("R", System.Globalization.CultureInfo.InvariantCulture);
+        }
+
+        private static string[] Fields(string param, string prefix, int count)
+        {
+            if (param == null || !param.StartsWith(prefix, StringComparison.Ordinal))
+                return null;
+            string[] parts = param.Substring(prefix.Length).Split(new[] { '|' }, count);
+            return parts.Length == count ? parts : null;
+        }
+
+        private static bool TryNum(string s, out double v)
+        {
+            return double.TryParse(s, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out v);
+        }
+
+        public static string MakeMarkCursorParam(long cursorB, string text, double offsetY, bool showDiffInfo, bool showDiffTime)
+        {
+            return CursorPrefix + cursorB + "|" + Num(offsetY) + "|" + (showDiffInfo ? "1" : "0") + "|" + (showDiffTime ? "1" : "0") + "|" + text;
+        }
+
+        public static bool TryParseMarkCursorParam(string param, out long cursorB, out string text, out double offsetY, out bool showDiffInfo, out bool showDiffTime)
+        {
+            cursorB = -1;
+            text = param;
+            offsetY = 0;
+            showDiffInfo = false;
+            showDiffTime = false;
+            string[] f = Fields(param, CursorPrefix, 5);
+            if (f == null || !long.TryParse(f[0], out cursorB) || !TryNum(f[1], out offsetY))
+                return false;
+            showDiffInfo = f[2] == "1";
+            showDiffTime = f[3] == "1";
+            text = f[4];
+            return true;
+        }
+
+        public static string MakeMarkVerticalParam(int waveNo, double yMin, double yMax, string text, bool showDiff)
+        {
+            return VerticalPrefix + waveNo + "|" + Num(yMin) + "|" + Num(yMax) + "|" + (showDiff ? "1" : "0") + "|" + text;
+        }
+
+        public static bool TryParseMarkVerticalParam(string param, out int waveNo, out double yMin, out double yMax, out string text, out bool showDiff)
+        {
+            waveNo = -1;
+            yMin = 0;
+            yMax = 0;
+            text = param;
+            showDiff = false;
+            string[] f = Fields(param, VerticalPrefix, 5);
+            if (f == null || !int.TryParse(f[0], out waveNo) || !TryNum(f[1], out yMin) || !TryNum(f[2], out yMax))
+                return false;
+            showDiff = f[3] == "1";
+            text = f[4];
+            return true;
+        }
+
+        public static string MakeMarkChannelParam(System.Collections.Generic.List<int> xPads, System.Collections.Generic.List<int> yPads, bool showChNo, bool showChName, bool showValue)
+        {
+            return ChannelPrefix + (showChNo ? "1" : "0") + "|" + (showChName ? "1" : "0") + "|" + (showValue ? "1" : "0") + "|"
+                + string.Join(",", xPads) + "|" + string.Join(",", yPads);
+        }
+
+        /// <summary>The reference arguments are changed only when the parameter parses.</summary>
+        public static bool TryParseMarkChannelParam(string param, ref System.Collections.Generic.List<int> xPads, ref System.Collections.Generic.List<int> yPads, ref bool showChNo, ref bool showChName, ref bool showValue)
+        {
+            string[] f = Fields(param, ChannelPrefix, 5);
+            if (f == null)
+                return false;
+            System.Collections.Generic.List<int> xs = new System.Collections.Generic.List<int>();
+            System.Collections.Generic.List<int> ys = new System.Collections.Generic.List<int>();
+            foreach (string v in f[3].Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                int n;
+                if (!int.TryParse(v, out n))
+                    return false;
+                xs.Add(n);
+            }
+            foreach (string v in f[4].Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                int n;
+                if (!int.TryParse(v, out n))
+                    return false;
+                ys.Add(n);
+            }
+            showChNo = f[0] == "1";
+            showChName = f[1] == "1";
+            showValue = f[2] == "1";
+            xPads = xs;
+            yPads = ys;
+            return true;
+        }
+
+        public static string MakeMarkImageParam(string text, int showBmpMode, int x, int y, int width, int height, bool keepRatio, bool lockMark)
+        {
+            return ImagePrefix + showBmpMode + "|" + x + "|" + y + "|" + width + "|" + height + "|" + (keepRatio ? "1" : "0") + "|" + (lockMark ? "1" : "0") + "|" + text;
+        }
+
+        public static bool TryParseMarkImageParam(string param, out string text, out int showBmpMode, out int x, out int y, out int width, out int height, out bool keepRatio, out bool lockMark)
+        {
+            text = param;
+            showBmpMode = x = y = width = height = 0;
+            keepRatio = true;
+            lockMark = false;
+            string[] f = Fields(param, ImagePrefix, 8);
+            if (f == null || !int.TryParse(f[0], out showBmpMode) || !int.TryParse(f[1], out x) || !int.TryParse(f[2], out y)
+                || !int.TryParse(f[3], out width) || !int.TryParse(f[4], out height))
+                return false;
+            keepRatio = f[5] == "1";
+            lockMark = f[6] == "1";
+            text = f[7];
+            return true;
+        }
+
+        /// <summary>
+        /// File name part that ties a mark image to its data: measurement start, monitor group,
+        /// mark group and data number, e.g. "20240102_030405_G1_M2_100".
+        /// </summary>
+        public static string MakeMarkImageFileSuffixName(long dataNo, int monitorGroupNo, int markNo, IDataProvider provider)
+        {
+            DateTime start = provider != null ? provider.OriginTime : DateTime.MinValue;
+            return string.Format("{0:yyyyMMdd_HHmmss}_G{1}_M{2}_{3}", start, monitorGroupNo, markNo, dataNo);
+        }
     }
 }

@@ -26,6 +26,23 @@ namespace MelviRix.Data.Core
         NegativeOver = STATUS_MinusOver,
         MIN_OVER_DATA = STATUS_MinusOver,
         Invalid = STATUS_Invalid,
+        NotAvailable = STATUS_NA,
+        Overflow = STATUS_PlusOver,
+        Underflow = STATUS_MinusOver,
+        OK = STATUS_None,
+        None = STATUS_None,
+        Caution = STATUS_None,
+        Warning = STATUS_None,
+        DUMMY = STATUS_NA,
+        ERR_DATA_NO = STATUS_NoData,
+        OUTSIDE_PLOT = STATUS_NoIsOver,
+        Outside = STATUS_NoIsOver,
+        PEGGED = STATUS_PlusOver,
+        PosInf = STATUS_PlusOver,
+        NegInf = STATUS_MinusOver,
+        NAN = STATUS_Illegal,
+        FormatError = STATUS_Error,
+        DATA_STS_VALID = STATUS_None,
         /// <summary>
         /// 処理エラー
         /// </summary>

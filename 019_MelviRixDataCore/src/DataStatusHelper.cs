@@ -1,8 +1,8 @@
 namespace MelviRix.Data.Core
 {
-    public class DataStatusHelper
+    public static class DataStatusHelper
     {
-        public static string GetStatusLabel(DataStatus status)
+        public static string GetStatusLabel(this DataStatus status)
         {
             string sValue = "";
             // Only the low four bits pick the label, so any flags in the high nibble are ignored.

@@ -73,6 +73,10 @@ namespace MelviRix.Data.Core
         UINT16 = UShort,
         INT32 = Long,
         UINT32 = ULong,
+        BIT = Bool,
+        SHORT = Short,
+        USHORT = UShort,
+        UINT = ULong,
         /// <summary>
         /// データサイズ判定のビットマスク
         /// </summary>

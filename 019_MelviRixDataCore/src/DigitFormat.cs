@@ -7,5 +7,9 @@ namespace MelviRix.Data.Core
     {
         Float = 0,
         Exponent = 1,
+        FIXED_DIGIT = Float,
+        FORMAT = Float,
+        DIGITFORMAT_THREE = Float,
+        AUTO = Float,
     }
 }

@@ -12,7 +12,11 @@ namespace MelviRix.Data.Core
         /// </summary>
         TagIndex = 0x01,
         Channel = TagIndex,
+        BASIC = TagIndex,
         TagNo = 0x02,
-        TagComment = 0x04
+        TagComment = 0x04,
+        // Names the server's tests (036) use.
+        STARTTIME_CNO = TagIndex,
+        DATA = TagNo
     }
 }

@@ -7,6 +7,9 @@ namespace MelviRix.Data.Core
         /// </summary>
         Bar = 0,
         Analog = 1,
-        Thermo = 2
+        Thermo = 2,
+        // Names the server's tests (036) use.
+        METERTYPE_PLAIN = Bar,
+        DIGIT = Bar
     }
 }

@@ -6,6 +6,9 @@ namespace MelviRix.Data.Core
         /// Tag shows the tag title on the axis; AxisTitle shows the axis title text.
         /// </summary>
         Tag = 0,
-        AxisTitle = 1
+        AxisTitle = 1,
+        // Names the server's tests (036) use.
+        TITLEMODE_USERDEFINE = AxisTitle,
+        USER_DEFINE = AxisTitle
     }
 }

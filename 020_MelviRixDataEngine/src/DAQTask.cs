@@ -201,7 +201,7 @@ namespace MelviRix.Data.Engine
                         && (endNo >= minNo) && (endNo <= maxNo)
                         && (endNo >= startNo))
                     {
-                        this.dataProvider.GetData(startNo, endNo, ref tempProvider);
+                        this.dataProvider.GetData(startNo, endNo, out tempProvider);
                         // The ref arguments are updated to the range actually returned, which may
                         // differ from the one requested.
                         tempProvider.GetDataRange(out startNo, out endNo);
@@ -818,7 +818,7 @@ namespace MelviRix.Data.Engine
 
             // chIndexList is filled by MakeMeasTagInfos. When it returns null tags, names and tag
             // numbers stay empty.
-            List<TagInfo> tags = setting.MakeMeasTagInfos(devSettings, ref chIndexList);
+            List<TagInfo> tags = setting.MakeMeasTagInfos(devSettings, out chIndexList);
             if (tags != null)
             {
                 chNames = tags.Select(t => t.tagComment).ToList();

@@ -142,7 +142,7 @@ namespace MelviRix.Data.Engine
             // Scales the elapsed milliseconds since the origin and rounds half up. For example,
             // with modulus 1.001 and 10000 ms elapsed, the offset is floor(10010 + 0.5) = 10010
             // ms.
-            long offset = (long)(Math.Floor(modulus * (ticks - originTick) + 0.5));
+            long offset = (long)(System.Math.Floor(modulus * (ticks - originTick) + 0.5));
             return originTime.AddMilliseconds(offset);
         }
 
@@ -251,7 +251,7 @@ namespace MelviRix.Data.Engine
                         // expand the data
                         double dvalue = 0;
                         UInt16 status = 0;
-                        srcProvider.GetData(ch, dataNo, ref dvalue, ref status);
+                        srcProvider.GetData(ch, dataNo, out dvalue, out status);
 
                         CalcScaling(ch, ref dvalue, ref status);
 
@@ -374,26 +374,26 @@ namespace MelviRix.Data.Engine
             if (allocType == DataType.BIT)
             {
                 // The BIT type keeps only the low byte of the rounded value.
-                ret[scanPos] = (byte)(Math.Round(dvalue));
+                ret[scanPos] = (byte)(System.Math.Round(dvalue));
             }
             else if (allocType == DataType.SHORT)
             {
-                byte[] tmp = BitConverter.GetBytes((Int16)(Math.Round(dvalue)));
+                byte[] tmp = BitConverter.GetBytes((Int16)(System.Math.Round(dvalue)));
                 Array.Copy(tmp, 0, ret, scanPos, tmp.Length);
             }
             else if (allocType == DataType.USHORT)
             {
-                byte[] tmp = BitConverter.GetBytes((UInt16)(Math.Round(dvalue)));
+                byte[] tmp = BitConverter.GetBytes((UInt16)(System.Math.Round(dvalue)));
                 Array.Copy(tmp, 0, ret, scanPos, tmp.Length);
             }
             else if (allocType == DataType.INT)
             {
-                byte[] tmp = BitConverter.GetBytes((int)(Math.Round(dvalue)));
+                byte[] tmp = BitConverter.GetBytes((int)(System.Math.Round(dvalue)));
                 Array.Copy(tmp, 0, ret, scanPos, tmp.Length);
             }
             else if (allocType == DataType.UINT)
             {
-                byte[] tmp = BitConverter.GetBytes((UInt32)(Math.Round(dvalue)));
+                byte[] tmp = BitConverter.GetBytes((UInt32)(System.Math.Round(dvalue)));
                 Array.Copy(tmp, 0, ret, scanPos, tmp.Length);
             }
             else if (allocType == DataType.FLOAT)

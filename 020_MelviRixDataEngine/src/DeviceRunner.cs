@@ -196,7 +196,7 @@ namespace MelviRix.Data.Engine {
                     // Returns only the newest block of scans, sized by the helper from the current
                     // data interval in seconds, ending at the last stored scan.
                     int dataNum = DataProviderHelper.CalcMaxDataNum(CalcDataInterval(), 15);
-                    provider.GetData(endNo - dataNum, endNo, ref dataProvider);
+                    provider.GetData(endNo - dataNum, endNo, out dataProvider);
                 }
             }
             return dataProvider;
@@ -270,7 +270,7 @@ namespace MelviRix.Data.Engine {
                 // When the device is not connected the action is skipped, result stays false, and
                 // recvMessage comes back empty.
                 SyncExecute(() => {
-                    result = device.ExecuteOnDevice(command, ref msg);
+                    result = device.ExecuteOnDevice(command, out msg);
                 });
             }
             if (result) {
@@ -398,7 +398,7 @@ namespace MelviRix.Data.Engine {
                 bool sessionChanged = false, timeCalibrated = false;
 
                 Stopwatch sw = Stopwatch.StartNew();
-                result = device.ReadData(ref devTime, ref dataDict, ref sessionChanged, ref timeCalibrated);
+                result = device.ReadData(out devTime, out dataDict, out timeCalibrated, out sessionChanged);
 
                 if (result) {
                     if (timeCalibrated) {
@@ -613,7 +613,7 @@ namespace MelviRix.Data.Engine {
 
             // Channel info is read only when the basic info read succeeds; either failure fails
             // the whole connect.
-            bool result = device.ReadBasicInfo(ref serialNo, ref interval, ref fifoMode, ref isTimeCalib) && device.ReadChannelInfo(ref channels);
+            bool result = device.ReadBasicInfo(out serialNo, out interval, out fifoMode, out isTimeCalib) && device.ReadChannelInfo(out channels);
 
             if (result) {
                 #region Handle Device Recipe
@@ -622,7 +622,7 @@ namespace MelviRix.Data.Engine {
                     // normal connect, a stored recipe is pushed to the device.
                     if (registeDev) {
                         byte[] recipeBuf = null;
-                        if (device.ReadConfigRecipe(ref recipeBuf)) {
+                        if (device.ReadConfigRecipe(out recipeBuf)) {
                             using (new WriterLockWrapper(rwLock, lockTimeout)) {
                                 deviceSetting.ext = recipeBuf;
                             }
@@ -687,7 +687,7 @@ namespace MelviRix.Data.Engine {
                         // With ReconstructChannel set, the channel list is re-read from the device
                         // before the buffer is built, and all channels are marked valid again.
                         if (this.ReconstructChannel) {
-                            this.device.ReadChannelInfo(ref this.channels);
+                            this.device.ReadChannelInfo(out this.channels);
                             this.channelValids.Clear();
 
                             foreach (var ch in this.channels) {
@@ -715,7 +715,7 @@ namespace MelviRix.Data.Engine {
         void OnDeviceConfigChanged() {
             LogWriter.Instance.WriteToLog(EventLogEntryType.Information, string.Format("Device[{0}] OnDeviceConfigChanged", deviceSetting.Name));
             List<ChannelInfo> channels = new List<ChannelInfo>();
-            bool ret = device.ReadChannelInfo(ref channels);
+            bool ret = device.ReadChannelInfo(out channels);
             if (ret && channels != null) {
                 device.UpdateChannelInfo(channels);
             }
@@ -831,7 +831,7 @@ namespace MelviRix.Data.Engine {
                     string host = "", remoteAddr = "", user = "", @operator = "", name = "";
                     int port = 0, station = 0, timeout = 0, accessNo = 0;
 
-                    DeviceHelper.ParseModbusAddress(address, ref commTypeDescription, ref host, ref port, ref remoteAddr, ref station, ref accessNo, ref timeout, ref user, ref @operator, ref name);
+                    DeviceHelper.ParseModbusAddress(address, out commTypeDescription, out host, out port, out remoteAddr, out station, out accessNo, out timeout, out user, out @operator, out name);
 
                     param.CommType = CommType.GeneralEth;
                     param.Ethernet.Host = host;
@@ -842,7 +842,7 @@ namespace MelviRix.Data.Engine {
                 else {
                     string host = "", remoteAddr = "";
                     int port = 0;
-                    DeviceHelper.ParseCustomAddress(address, ref commTypeDescription, ref host, ref port, ref remoteAddr);
+                    DeviceHelper.ParseCustomAddress(address, out commTypeDescription, out host, out port, out remoteAddr);
                     param.CommType = CommType.GeneralEth;
                     param.Ethernet.Host = host;
                     param.Ethernet.Port = (ushort)port;
@@ -855,7 +855,7 @@ namespace MelviRix.Data.Engine {
                     string portDescription = "", parity = "", name = "", user = "", @operator = "", extra = "";
                     int port = 0, baudRate = 0, stopBits = 0, station = 0, accessNo = 0, timeout = 0;
 
-                    DeviceHelper.ParseModbusAddress(address, ref commTypeDescription, ref portDescription, ref port, ref baudRate, ref parity, ref stopBits, ref name, ref station, ref accessNo, ref timeout, ref user, ref @operator, ref extra);
+                    DeviceHelper.ParseModbusAddress(address, out commTypeDescription, out portDescription, out port, out baudRate, out parity, out stopBits, out name, out station, out accessNo, out timeout, out user, out @operator, out extra);
 
                     param.CommType = CommType.GeneralSerial;
                     param.RS232.Port = string.Format("COM{0}", port);
@@ -884,7 +884,7 @@ namespace MelviRix.Data.Engine {
                 else {
                     string portDescription = "", parity = "", name = "";
                     int port = 0, baudRate = 0, stopBits = 0;
-                    DeviceHelper.ParseCustomAddress(address, ref commTypeDescription, ref portDescription, ref port, ref baudRate, ref parity, ref stopBits, ref name);
+                    DeviceHelper.ParseCustomAddress(address, out commTypeDescription, out portDescription, out port, out baudRate, out parity, out stopBits, out name);
 
                     param.CommType = CommType.GeneralSerial;
                     param.RS232.Port = string.Format("COM{0}", port);
@@ -911,7 +911,7 @@ namespace MelviRix.Data.Engine {
             else if (commTypeDescription == "GPIB") {
                 string host = "", name = "";
                 int address1 = 0;
-                DeviceHelper.ParseCustomAddress(address, ref commTypeDescription, ref host, ref address1, ref name);
+                DeviceHelper.ParseCustomAddress(address, out commTypeDescription, out host, out address1, out name);
 
                 param.CommType = CommType.Gpib;
                 param.Gpib.Address = address1;
@@ -922,7 +922,7 @@ namespace MelviRix.Data.Engine {
                 string param1 = "", name = "";
                 int port = 0;
 
-                DeviceHelper.ParseUsbAddress(address, ref commTypeDescription, ref param1, ref port, ref name);
+                DeviceHelper.ParseUsbAddress(address, out commTypeDescription, out param1, out port, out name);
 
                 param.CommType = CommType.GeneralUsb;
                 param.GeneralUsb.Param = param1;

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using MelviRix.Driver.Base;
 
 using MelviRix.Data.Core;
 using MelviRix.Test.Base;

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 
 using MelviRix.Data.Core;
 using MelviRix.DriverEx;
-using MelviRix.Driver.Base;
 
 namespace MelviRix.Data.Engine
 {

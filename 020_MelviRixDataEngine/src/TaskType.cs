@@ -8,5 +8,8 @@ namespace MelviRix.Data.Engine
         DAQTask = 0,            // 一般類型，DAQ 任務
         GA10Task = 1,           // GA10, ESM-8010 通訊裝置
         DAQTaskNoResampler = 2, // 一般類型，DAQ 任務, 不用 resampler
+        // Names 036 uses for the general DAQ task.
+        AIO = DAQTask,
+        TT_PTEST = DAQTask,
     };
 }

@@ -1,4 +1,3 @@
-using LibOsciCore.TestBase;
 using Newtonsoft.Json.Linq;
 using System;
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 
-using MelviRix.Data.Access;
 
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

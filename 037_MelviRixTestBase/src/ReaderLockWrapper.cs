@@ -10,6 +10,15 @@ namespace MelviRix.Test.Base
     {
         private ReaderWriterLock _rwlock;
 
+        /// <summary>
+        /// Timeout of the one-argument constructor: the server's default lock timeout, 60 s.
+        /// </summary>
+        public const int DefaultTimeout = 60000;
+
+        public ReaderLockWrapper(ReaderWriterLock rwlock) : this(rwlock, DefaultTimeout)
+        {
+        }
+
         public ReaderLockWrapper(ReaderWriterLock rwlock, int millisecondsTimeout)
         {
             // If acquiring times out it throws, so no object exists and nothing is released.

@@ -1,6 +1,5 @@
 using System;
 using MelviRix.Data;
-using MelviRix.Data.Access;
 
 namespace MelviRix.Test.Base
 {

@@ -6,7 +6,7 @@ namespace MelviRix.Test.Base
         /// Only the RunMask bits decide the run state, so flag bits outside the mask do not affect
         /// these checks.
         /// </summary>
-        public static bool IsTestRunning(TestRunStatus status)
+        public static bool IsTestRunning(this TestRunStatus status)
         {
             return (status & TestRunStatus.RunMask) == TestRunStatus.Running;
         }
@@ -28,7 +28,7 @@ namespace MelviRix.Test.Base
         {
             return (status & TestRunStatus.TestingConditionMatched) > 0;
         }
-        public static bool IsTestPausing(TestRunStatus status)
+        public static bool IsTestPausing(this TestRunStatus status)
         {
             // Pausing is a finished run that also carries every TestPausing bit.
             return IsTestFinished(status) && ((status & TestRunStatus.TestPausing) == TestRunStatus.TestPausing);

@@ -466,7 +466,7 @@ namespace MelviRix.Test.Base
 
                             // set channel data type
                             int dataType = 0;
-                            ChannelTypeConvertor.ConvertChTypeToDataType(chSetting.Channel.type, ref dataType);
+                            ChannelTypeConvertor.ConvertChTypeToDataType(chSetting.Channel.type, out dataType);
                             
                             TagInfo tag = new TagInfo()
                             {

@@ -1,5 +1,4 @@
 using MelviRix.Data;
-using MelviRix.Data.Access;
 
 namespace MelviRix.Test.Base
 {

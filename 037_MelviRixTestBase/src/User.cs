@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 
-using MelviRix.Data.Access;
 
 namespace MelviRix.Test.Base
 {

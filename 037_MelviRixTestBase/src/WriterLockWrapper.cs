@@ -10,6 +10,15 @@ namespace MelviRix.Test.Base
     {
         ReaderWriterLock _rwlock = null;
 
+        /// <summary>
+        /// Timeout of the one-argument constructor: the server's default lock timeout, 60 s.
+        /// </summary>
+        public const int DefaultTimeout = 60000;
+
+        public WriterLockWrapper(ReaderWriterLock rwlock) : this(rwlock, DefaultTimeout)
+        {
+        }
+
         public WriterLockWrapper(ReaderWriterLock rwlock, int millisecondsTimeout)
         {
             rwlock.AcquireWriterLock(millisecondsTimeout);

@@ -9,6 +9,12 @@ namespace MelviRix.Test.Condition
         TimeSpecified,
         TempUpWithTime,
         TempUpWithoutTime,
+        // Names the test logic (042) uses.
+        feedbackedValue = TempUpWithTime,
+        TemperTimeRatio = TempUpWithTime,
+        TemperTimeStable = TempUpWithoutTime,
+        // No stop condition: the test is stopped by hand (036).
+        None = Manual,
     }
 
     public class ConditionSetting

@@ -11,7 +11,6 @@ using MelviRix.Log;
 using MelviRix.DataCore;
 using MelviRix.Test.Base;
 using MelviRix.Test.Condition;
-using System.Data.Objects;
 
 namespace MelviRix.Test.DBAccess
 {

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 
 using MelviRix.Data.Core;
+using MelviRix.Data.Engine;
 using MelviRix.Data.Provider;
 using MelviRix.Osci;
 

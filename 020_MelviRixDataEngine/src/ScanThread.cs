@@ -3,7 +3,7 @@ using System.Threading;
 
 using MelviRix.Log;
 
-namespace MelviRix.DAQEngine
+namespace MelviRix.Data.Engine
 {
 /// <summary>
 /// Scan thread with TimeSpan cycle
@@ -64,7 +64,11 @@ namespace MelviRix.DAQEngine
 
         }
 
-        public void Stop()
+        /// <summary>
+        /// With wait (the default) it returns once the loop has ended and OnStop has run. Without
+        /// wait it only asks the loop to end, which is the form to use from inside OnScan.
+        /// </summary>
+        public void Stop(bool wait = true)
         {
             lock (this.lockObject)
             {
@@ -73,9 +77,12 @@ namespace MelviRix.DAQEngine
                     this.stopEvent.Reset();
                     this.exit = true;
                     // Waits until the loop has finished its current scan and OnStop has run.
-                    // Calling this from inside OnScan would deadlock.
-                    stopEvent.WaitOne();
-                    this.thread = null;
+                    // Waiting from inside OnScan would deadlock.
+                    if (wait)
+                    {
+                        stopEvent.WaitOne();
+                        this.thread = null;
+                    }
                 }
             }
         }
