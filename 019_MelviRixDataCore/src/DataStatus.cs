@@ -42,6 +42,7 @@ namespace MelviRix.Data.Core
         NegInf = STATUS_MinusOver,
         NAN = STATUS_Illegal,
         FormatError = STATUS_Error,
+        NotDefined = STATUS_NA,
         DATA_STS_VALID = STATUS_None,
         /// <summary>
         /// 処理エラー

@@ -221,7 +221,7 @@ namespace MelviRix.Test.Logic
                                     // Ambient values are averaged over the window and rounded to
                                     // two places; with several ambient channels the last one
                                     // processed wins.
-                                    dicptResult["1小时内环境温度"] = Math.Round(result2.Average(t => t.Item2), 2);
+                                    dicptResult["1小时内环境温度"] = System.Math.Round(result2.Average(t => t.Item2), 2);
                                 }
 
                             }
@@ -242,7 +242,7 @@ namespace MelviRix.Test.Logic
                                 }
                                 else
                                 {
-                                    dicptResult["1小时后环境温度"] = Math.Round(result2.Average(t => t.Item2), 2);
+                                    dicptResult["1小时后环境温度"] = System.Math.Round(result2.Average(t => t.Item2), 2);
                                 }
 
                             }
@@ -272,11 +272,11 @@ namespace MelviRix.Test.Logic
                                     // 0.
                                     if (double.TryParse(dicptResult["1小时内最大温度"].ToString(), out chTemp))
                                     {
-                                        dicptResult["1小时内最大温度"] = Math.Round(Math.Max(result2.Max(t => t.Item2), chTemp), 2);
+                                        dicptResult["1小时内最大温度"] = System.Math.Round(System.Math.Max(result2.Max(t => t.Item2), chTemp), 2);
                                     }
                                     else
                                     {
-                                        dicptResult["1小时内最大温度"] = Math.Round(result2.Max(t => t.Item2), 2);
+                                        dicptResult["1小时内最大温度"] = System.Math.Round(result2.Max(t => t.Item2), 2);
                                     }
 
                                 }
@@ -301,11 +301,11 @@ namespace MelviRix.Test.Logic
                                     double chTemp = 0.0;
                                     if (double.TryParse(dicptResult["1小时后最大温度"].ToString(), out chTemp))
                                     {
-                                        dicptResult["1小时后最大温度"] = Math.Round(Math.Max(result2.Max(t => t.Item2), chTemp), 2);
+                                        dicptResult["1小时后最大温度"] = System.Math.Round(System.Math.Max(result2.Max(t => t.Item2), chTemp), 2);
                                     }
                                     else
                                     {
-                                        dicptResult["1小时后最大温度"] = Math.Round(result2.Max(t => t.Item2), 2);
+                                        dicptResult["1小时后最大温度"] = System.Math.Round(result2.Max(t => t.Item2), 2);
                                     }
                                 }
 
@@ -515,7 +515,7 @@ namespace MelviRix.Test.Logic
                                     // time.
                                     if (max1.Item2 > double.Parse(dicptResult["1到2小时内最大温度"].ToString()))
                                     {
-                                        dicptResult["1到2小时内最大温度"] = Math.Round(max1.Item2,2);
+                                        dicptResult["1到2小时内最大温度"] = System.Math.Round(max1.Item2,2);
                                         dicptResult["1到2小时内最大温度NO"] = this.setting.Setting.Groups[i].Channels[j].Name;
                                         DateTime dateTime = DateTime.MinValue;
                                         if (provider.GetTime(max1.Item1, out dateTime))
@@ -531,7 +531,7 @@ namespace MelviRix.Test.Logic
                                     // tuple has Item2 0 and the stored value stays unchanged.
                                     if (max2.Item2 > double.Parse(dicptResult["1到2小时内最大复位温度"].ToString()))
                                     {
-                                        dicptResult["1到2小时内最大复位温度"] = Math.Round(max2.Item2, 2);
+                                        dicptResult["1到2小时内最大复位温度"] = System.Math.Round(max2.Item2, 2);
                                         dicptResult["1到2小时内最大复位温度NO"] = this.setting.Setting.Groups[i].Channels[j].Name;
                                         DateTime dateTime = DateTime.MinValue;
                                         if(provider.GetTime(max2.Item1,out dateTime))
@@ -577,7 +577,7 @@ namespace MelviRix.Test.Logic
                                     var max1 = result1.OrderByDescending(t => t.Item2).FirstOrDefault();
                                     if (max1.Item2 > double.Parse(dicptResult["71到72小时内最大温度"].ToString()))
                                     {
-                                        dicptResult["71到72小时内最大温度"] = Math.Round(max1.Item2, 2);
+                                        dicptResult["71到72小时内最大温度"] = System.Math.Round(max1.Item2, 2);
                                         dicptResult["71到72小时内最大温度NO"] = this.setting.Setting.Groups[i].Channels[j].Name;
                                         DateTime dateTime = DateTime.MinValue;
                                         if (provider.GetTime(max1.Item1, out dateTime))
@@ -589,7 +589,7 @@ namespace MelviRix.Test.Logic
                                     LogWriter.Instance.WriteToLog(EventLogEntryType.Debug, "71小时到72小时 谷 索引" + string.Join(",", maxSignle.Select(t => t.Item1 + ":" + t.Item2)));
                                     if (max2.Item2 > double.Parse(dicptResult["71到72小时内最大复位温度"].ToString()))
                                     {
-                                        dicptResult["71到72小时内最大复位温度"] = Math.Round(max2.Item2, 2);
+                                        dicptResult["71到72小时内最大复位温度"] = System.Math.Round(max2.Item2, 2);
                                         dicptResult["71到72小时内最大复位温度NO"] = this.setting.Setting.Groups[i].Channels[j].Name;
                                         DateTime dateTime = DateTime.MinValue;
                                         if (provider.GetTime(max2.Item1, out dateTime))
@@ -631,7 +631,7 @@ namespace MelviRix.Test.Logic
                                     var max = result1.OrderByDescending(t => t.Item2).FirstOrDefault();
                                     if (max.Item2 > double.Parse(dicptResult["1小时内最大温度"].ToString()))
                                     {
-                                        dicptResult["1小时内最大温度"] = Math.Round(max.Item2, 2);
+                                        dicptResult["1小时内最大温度"] = System.Math.Round(max.Item2, 2);
                                         dicptResult["1小时内最大温度NO"] = this.setting.Setting.Groups[i].Channels[j].Name;
                                         DateTime dateTime = DateTime.MinValue;
                                         if (provider.GetTime(max.Item1, out dateTime))
@@ -667,7 +667,7 @@ namespace MelviRix.Test.Logic
                                     var max = result1.OrderByDescending(t => t.Item2).FirstOrDefault();
                                     if (max.Item2 > double.Parse(dicptResult["2到72小时内最大温度"].ToString()))
                                     {
-                                        dicptResult["2到72小时内最大温度"] = Math.Round(max.Item2, 2);
+                                        dicptResult["2到72小时内最大温度"] = System.Math.Round(max.Item2, 2);
                                         dicptResult["2到72小时内最大温度NO"] = this.setting.Setting.Groups[i].Channels[j].Name;
                                         DateTime dateTime = DateTime.MinValue;
                                         if (provider.GetTime(max.Item1, out dateTime))
@@ -694,13 +694,13 @@ namespace MelviRix.Test.Logic
                     if (double.TryParse(dicptResult["1到2小时内最大温度"].ToString(), out d) &&
                         double.TryParse(dicptResult["1到2小时内最大复位温度"].ToString(), out d))
                     {
-                        dicptResult["1到2小时内平均温度"] = Math.Round((double.Parse(dicptResult["1到2小时内最大温度"].ToString()) +
+                        dicptResult["1到2小时内平均温度"] = System.Math.Round((double.Parse(dicptResult["1到2小时内最大温度"].ToString()) +
                             double.Parse(dicptResult["1到2小时内最大复位温度"].ToString())) / 2, 2); ;
                     }
                     if (double.TryParse(dicptResult["71到72小时内最大温度"].ToString(), out d) &&
                         double.TryParse(dicptResult["71到72小时内最大复位温度"].ToString(), out d))
                     {
-                        dicptResult["71到72小时内平均温度"] = Math.Round((double.Parse(dicptResult["71到72小时内最大温度"].ToString()) +
+                        dicptResult["71到72小时内平均温度"] = System.Math.Round((double.Parse(dicptResult["71到72小时内最大温度"].ToString()) +
                             double.Parse(dicptResult["71到72小时内最大复位温度"].ToString())) / 2, 2); ;
                     }
                     //循环周期判断 //////////////////////
@@ -1053,7 +1053,7 @@ namespace MelviRix.Test.Logic
                 }
                 else if(peakStyle ==2)
                 {
-                    if (Math.Abs(tag[i + 1] - tag[i]) == 2)
+                    if (System.Math.Abs(tag[i + 1] - tag[i]) == 2)
                     {
                         peakIndexList.Add(i + 1);
                     }

@@ -47,7 +47,7 @@ namespace MelviRix.Test.Logic
 
             // Min/Max keep the band ordered for a negative tolerance. For example, 5 and 0.2
             // accept 4.8 through 5.2 inclusive.
-            return measuredValue <= Math.Max(minValue, maxValue) && measuredValue >= Math.Min(minValue, maxValue);
+            return measuredValue <= System.Math.Max(minValue, maxValue) && measuredValue >= System.Math.Min(minValue, maxValue);
         }
 
         public FormulaCalcuRange() : base()

@@ -41,7 +41,7 @@ namespace MelviRix.Test.Logic
             double maxValue = paramList[0] * (paramList[1] + paramList[2] / 100);
 
             // Min/Max keep the bounds ordered when Y or the percent is negative. Both ends pass.
-            return measuredValue <= Math.Max(minValue, maxValue) && measuredValue >= Math.Min(minValue, maxValue);
+            return measuredValue <= System.Math.Max(minValue, maxValue) && measuredValue >= System.Math.Min(minValue, maxValue);
         }
 
         public bool CheckParamValid()

@@ -220,7 +220,7 @@ namespace MelviRix.Test.Logic
         {
             // Math.Round with digits rounds midpoints to even, and deciPos must be within 0..15 or
             // it throws ArgumentOutOfRangeException.
-            return Math.Round(value, deciPos);
+            return System.Math.Round(value, deciPos);
         }
         #endregion
     }
