@@ -318,7 +318,7 @@ namespace MelviRix.Data.Engine
                 DeviceChannelSetting dch = devChList[tagIndex];
 
                 // Bit i of the new status is set when alarm slot i trips. For example, a HiAL in
-                // slot 2 with a value at or below its limit gives status 0x04.
+                // slot 2 with a value at or above its limit gives status 0x04.
                 byte valiStatus = (byte)(status >> 8);
                 byte chAlarm = (byte)0x00;
 
@@ -333,14 +333,14 @@ namespace MelviRix.Data.Engine
                     {
                         if (dch.Channel.alarmTypes[i] == (Int16)AlarmType.LoAL)
                         {
-                            if (value >= dch.Channel.alarmValues[i])
+                            if (value <= dch.Channel.alarmValues[i])
                             {
                                 chAlarm |= (byte)((byte)0x01 << i);
                             }
                         }
                         else if (dch.Channel.alarmTypes[i] == (Int16)AlarmType.HiAL)
                         {
-                            if (value <= dch.Channel.alarmValues[i])
+                            if (value >= dch.Channel.alarmValues[i])
                             {
                                 chAlarm |= (byte)((byte)0x01 << i);
                             }
