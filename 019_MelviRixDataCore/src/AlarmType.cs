@@ -12,6 +12,7 @@ namespace MelviRix.Data.Core
         None = 0,               // アラーム無し
         NON = None,
         NONE = None,
+        CH_ALARM_NONE = None,
         HiAL = High,
         LoAL = Low,
         High = 1,               // ＨＩＧＨアラーム

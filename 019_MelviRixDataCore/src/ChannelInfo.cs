@@ -46,6 +46,23 @@ namespace MelviRix.Data.Core
         [DataMember]
         public double rangeMax;
 
+        /// <summary>
+        /// Type codes by the value a channel carries, for the type field (010 names them so).
+        /// </summary>
+        public static class ValueType
+        {
+            public const int FloatingPoint = (int)ChannelType.Float;
+        }
+
+        /// <summary>
+        /// Channel-type codes for the type field (005 names them so).
+        /// </summary>
+        public enum TYPE
+        {
+            // A measured analog value (temperature, voltage): a float channel.
+            T_TEMP = (int)ChannelType.Float,
+        }
+
         public ChannelInfo()
         {
             this.type = 0;

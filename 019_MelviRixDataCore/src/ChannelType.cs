@@ -39,6 +39,16 @@ namespace MelviRix.Data.Core
         DISPLAY = MinMaxMask,
         WaveDisp = MinMaxMask,
         REAL = Float,
+        // Type names of 016 (RecordDataType) and 017 (ChType): a reading is a float, an enumeration code a small unsigned number.
+        Analog = Float, NumberInCell = Float, NumberInArray = Float, Enum = UShort,
+        // Type names of 006 and 009: a measured (monitor) channel has no output bit, a written one (setpoint) has it;
+        // a value of no stated type is None, a single-precision one Float, one scaled to its range has the scale bit.
+        MonitorChannel = None, WriteChannel = OutputMask, SetPoint = OutputMask, Virtual = Float, BoolType = Bool,
+        TYPE_INV = None, TYPE_SINGLE = Float, TYPE_RANGE = ScaleMask,
+        // 054 (MQTT readings, as 055's channels of the same kind are Float) and 063 (output state code 0/1).
+        ctDigital = Float, enum_device = UShort,
+        // 033 (WT5000Controller): a measured value channel, the float type the other oscilloscope controllers give.
+        TAG_PROPERTY_MEASUREMENT = Float,
         OutputMask = 0x80000000,
         TimeMask = 0x10000000,
         /// <summary>

@@ -43,7 +43,15 @@ namespace MelviRix.Data.Core
         NAN = STATUS_Illegal,
         FormatError = STATUS_Error,
         NotDefined = STATUS_NA,
+        Error = STATUS_Error,
+        InRange = STATUS_None,
+        OverRange = STATUS_PlusOver,
+        UnderRange = STATUS_MinusOver,
         DATA_STS_VALID = STATUS_None,
+        HIGH_OVER = STATUS_PlusOver,
+        LOW_OVER = STATUS_MinusOver,
+        INPUT_ERROR = STATUS_Error,
+        SENSOR_BURNOUT = STATUS_Burnout,
         /// <summary>
         /// 処理エラー
         /// </summary>

@@ -77,6 +77,11 @@ namespace MelviRix.Data.Core
         SHORT = Short,
         USHORT = UShort,
         UINT = ULong,
+        Float32 = Float,
+        Uint32 = ULong,
+        DoubleType = Double,
+        ADT_FLOAT = Float, // 033 WT5000Controller
+        Real = Float, Integer = INTEGER,
         /// <summary>
         /// データサイズ判定のビットマスク
         /// </summary>

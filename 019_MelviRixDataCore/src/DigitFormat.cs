@@ -9,6 +9,10 @@ namespace MelviRix.Data.Core
         Exponent = 1,
         FIXED_DIGIT = Float,
         FORMAT = Float,
+        Fixed = Float,
+        F = Float,
+        Floating = Exponent,
+        E = Exponent,
         DIGITFORMAT_THREE = Float,
         AUTO = Float,
     }

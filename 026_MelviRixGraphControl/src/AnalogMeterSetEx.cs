@@ -112,7 +112,7 @@ namespace MelviRix.Graph.Control
 			}
 
 			Rectangle rect = new Rectangle();
-			GetLocation(ref rect);
+			GetLocation(out rect);
 			byte flag = 0;
 			DataStatus status = DataStatus.Normal;
 			double value = 0;
@@ -122,7 +122,7 @@ namespace MelviRix.Graph.Control
 
 			if (channel != null)
 			{
-				channel.GetData(ref value, ref status, ref flag);
+				channel.GetData(out value, out status, out flag);
 				// Any nonzero alarm flag counts as an alarm; only a held alarm animates the
 				// background.
 				alarmOn = flag > 0;

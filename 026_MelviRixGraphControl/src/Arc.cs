@@ -72,7 +72,7 @@ namespace MelviRix.Graph.Control
             Rectangle rect = new Rectangle();
 			if (IsVisible())
 			{
-				GetLocation(ref rect);
+				GetLocation(out rect);
 				// Shrinks by one pixel so the right and bottom stroke stays inside the item's
 				// bounds.
 				rect.Width -= 1;

@@ -21,7 +21,7 @@ namespace MelviRix.Graph.Control
 		public string BasePictName { get; set; } = "";
 		public ImageConfigs BasePicLoc { get; set; } = ImageConfigs.Stretch;
 		protected PBitmap bitmap;
-		protected Image image = null;
+		protected System.Drawing.Image image = null;
 
 		public Board()
 			: base()
@@ -142,7 +142,7 @@ namespace MelviRix.Graph.Control
 			}
 
 			Rectangle rect = new Rectangle();
-			GetLocation(ref rect);
+			GetLocation(out rect);
 			// Border is always black and one pixel wide; the background is filled only when Fill
 			// is set.
 			DrawBorder(dc, rect, new PColor(0,0,0), 1, BackColor, Fill);

@@ -46,7 +46,7 @@ namespace MelviRix.Graph.Control
 			IChannel channel = GetChannel(provider, tag);
 			if (channel != null)
 			{
-				channel.GetData(ref value, ref status, ref alarm);
+				channel.GetData(out value, out status, out alarm);
 			}
 		}
 

@@ -4,6 +4,7 @@ using MelviRix.Data.Core;
 using MelviRix.Graph.Core;
 using MelviRix.Graph.Monitor;
 using MelviRix.Platform;
+using Drawer = MelviRix.Platform.Drawer;
 using FontStyle = MelviRix.Platform.FontStyle;
 
 namespace MelviRix.Graph.Control
@@ -116,7 +117,7 @@ namespace MelviRix.Graph.Control
             CalcDrawRect(value, statu, unitStr, out valueRect, out unitRect, out barRect);
 
             Rectangle imageRect = new Rectangle();
-            GetLocation(ref imageRect);
+            GetLocation(out imageRect);
             // Rectangles from CalcDrawRect are relative to the item, so each one is offset by the
             // item location before drawing.
             DrawUnit(drawContext, new Rectangle(imageRect.Left + unitRect.Left, imageRect.Top + unitRect.Top, unitRect.Width, unitRect.Height), unitStr);
@@ -171,7 +172,7 @@ namespace MelviRix.Graph.Control
             this.channel = channel;
         }
 
-        public override void SetFormat(DigitFormat format)
+        public virtual void SetFormat(DigitFormat format)
         {
             this.valueFormatType = format;
         }
@@ -210,7 +211,7 @@ namespace MelviRix.Graph.Control
                     string str1 = "";
                     // Any registered formatter rewrites the sample string, so the font is fitted
                     // to the text it will actually produce.
-                    DataHelper.MeasValueFormater(0, DataStatus.InRange, channel.GetDeciPos(), channel.GetUnit(), ref valueStr, ref str1);
+                    DataHelper.MeasValueFormater(0, DataStatus.InRange, channel.GetDeciPos(), channel.GetUnit(), out valueStr, out str1);
                 }
 
                 valueFontSize = Drawer.DrawIF.CaclSuitableFontSize(backDC, valueRect, valueStr, FontStyle.Normal, null);
@@ -455,7 +456,7 @@ namespace MelviRix.Graph.Control
             value = 0;
             byte sourceType = 0;
             if (this.channel != null)
-                this.channel.GetData(ref value, ref statu, ref sourceType);
+                this.channel.GetData(out value, out statu, out sourceType);
 
             status = this.statu;
             valueStr = "";
@@ -469,7 +470,7 @@ namespace MelviRix.Graph.Control
                 // channel is set; it can add a prefix to the unit.
                 if ((valueFormatType == DigitFormat.Fixed) && this.dimensionAutoConvert && this.channel != null)
                 {
-                    DataHelper.ConvertValueToString(value, status, channel.GetDeciPos(), unitStr, ref valueStr, ref preMersureUnit);
+                    DataHelper.ConvertValueToString(value, status, channel.GetDeciPos(), unitStr, out valueStr, out preMersureUnit);
                     // With a value formatter and a unit of "s", the unit is blanked and the method
                     // returns early, leaving the value text as the conversion produced it.
                     if (unitStr == "s" && DataHelper.ValueFormater != null)

@@ -1,6 +1,7 @@
 using MelviRix.Data.Core;
 using MelviRix.Graph.Core;
 using MelviRix.Graph.Core.UI;
+using Scale = MelviRix.Graph.Core.UI.EllipseGrad;
 using MelviRix.Graph.Monitor;
 using MelviRix.Platform;
 using MelviRix.Platform.Drawer;
@@ -146,7 +147,7 @@ namespace MelviRix.Graph.Control
 			Rectangle abs = new Rectangle();
 
 			// 得到绘制区
-			this.GetLocation(ref abs);
+			this.GetLocation(out abs);
 
 			// With no channel these defaults stay, so the panel shows the normal background at its
 			// middle frame.
@@ -158,7 +159,7 @@ namespace MelviRix.Graph.Control
 
 			if (this.channel != null)
 			{
-				this.channel.GetData (ref val, ref status, ref bEventCode);
+				this.channel.GetData (out val, out status, out bEventCode);
 				// Any nonzero event code counts as an alarm, whatever its level.
 				bAlarmOn = bEventCode > 0;
 				bHold = this.channel.GetAlarmHold();

@@ -4,6 +4,7 @@ using System.Drawing;
 using MelviRix.Data.Core;
 using MelviRix.Graph.Core;
 using MelviRix.Platform;
+using Drawer = MelviRix.Platform.Drawer;
 using FontStyle = MelviRix.Platform.FontStyle;
 
 namespace MelviRix.Graph.Control
@@ -260,7 +261,7 @@ namespace MelviRix.Graph.Control
             if (!IsVisible()) return;
 
             Rectangle rect = new Rectangle();
-            GetLocation(ref rect);
+            GetLocation(out rect);
 
             PColor fontColor = this.ForeColor;
             PColor borderColor = BorderColor;
@@ -509,7 +510,7 @@ namespace MelviRix.Graph.Control
                 else
                 {
                     Rectangle loca = new Rectangle();
-                    this.GetLocation(ref loca);
+                    this.GetLocation(out loca);
 
                     // 입력란 띄우기
                     canvas.TextEditEvent?.Invoke(loca, Text, drawFontSize, str =>

@@ -91,7 +91,7 @@ namespace MelviRix.Graph.Control
 			Rectangle abs = new Rectangle();
 
 			// 得到绘制区
-			this.GetLocation(ref abs);
+			this.GetLocation(out abs);
 
 			// Shrinks the rect by one pixel so the outline's right and bottom edges fall inside
 			// the item rect.

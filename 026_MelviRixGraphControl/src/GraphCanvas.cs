@@ -13,7 +13,7 @@ using System.Text;
 
 namespace MelviRix.Graph.Control
 {
-	public delegate void TextEditEventHandler(object sender, TextEditEventArgs e);
+	public delegate void TextEditEventHandler(Rectangle rect, string text, int fontSize, Action<string> finished);
 
 	public class GraphCanvas : GraphPane, IGraph
 	{
@@ -26,7 +26,7 @@ namespace MelviRix.Graph.Control
 
 		public TextEditEventHandler TextEditEvent;
 		public EventHandler TextEditFinishEvent;
-		public Action<Image> ShowImageAction;
+		public Action<System.Drawing.Image> ShowImageAction;
 		public Action<string> ShowMessageAction;
 		public Action<int, double> WriteConstAction;
 		public Action StartAction;
@@ -88,7 +88,7 @@ namespace MelviRix.Graph.Control
 					string displayConf = "";
 
 					// 资源集合
-					var resDict = new Dictionary<string, Image>();
+					var resDict = new Dictionary<string, System.Drawing.Image>();
 
 					// Reading stops at the first block whose marks do not match or whose lengths
 					// go past the end of the stream.
@@ -109,7 +109,7 @@ namespace MelviRix.Graph.Control
 							// 资源
 							using (MemoryStream stream = new MemoryStream(blockContent))
 							{
-								Image resImage = Image.FromStream(stream);
+								System.Drawing.Image resImage = System.Drawing.Image.FromStream(stream);
 								// For a duplicate key, the first image is kept.
 								if (!resDict.ContainsKey(key))
 								{

@@ -1,6 +1,5 @@
 using MelviRix.Graph.Core;
 using MelviRix.Platform;
-using MelviRix.Graph.Trend.Object;
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -81,7 +80,7 @@ namespace MelviRix.Graph.Control
 				backColor = imgExt.BackColor;
 			}
 			Rectangle rect = new Rectangle();
-			GetLocation(ref rect);
+			GetLocation(out rect);
 			DrawBorder(dc, rect, ForeColor, 0, backColor, Fill);
 			// With no picture only the border and background are drawn.
 			if (drawBitmap != null)

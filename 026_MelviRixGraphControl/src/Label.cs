@@ -1,6 +1,5 @@
 using MelviRix.Graph.Core;
 using MelviRix.Platform;
-using MelviRix.Graph.Trend.Object;
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -57,7 +56,7 @@ namespace MelviRix.Graph.Control
 				return;
 			}
 			Rectangle rect = new Rectangle();
-			GetLocation(ref rect);
+			GetLocation(out rect);
 			string labelText = this.Text;
 			int fontSize = base.FontSize;
 			PColor labelFontColor = ForeColor;

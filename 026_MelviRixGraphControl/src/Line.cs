@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Drawing;
 using MelviRix.Platform;
+using Drawer = MelviRix.Platform.Drawer;
 using MelviRix.Graph.Core;
 using MelviRix.Data.Core;
 

@@ -1,6 +1,5 @@
 using MelviRix.Graph.Core;
 using MelviRix.Platform;
-using MelviRix.Graph.Trend.Object;
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -173,7 +172,7 @@ namespace MelviRix.Graph.Control
 			PColor drawTextColor, drawFillColor;
 			GetDrawParam(out drawText, out drawTextColor, out drawFillColor);
 			Rectangle rect = new Rectangle();
-			GetLocation(ref rect);
+			GetLocation(out rect);
 			if (Shape == GraphShapes.Rectangle)
 				DrawRectButtonStatusA(dc, rect, drawText, drawTextColor, FontSize, BorderOn, BorderWidth, BorderColor, Fill, drawFillColor, CornerStatus, FontName);
 			else
@@ -186,7 +185,7 @@ namespace MelviRix.Graph.Control
 			PColor drawTextColor, drawFillColor;
 			GetDrawParam(out drawText, out drawTextColor, out drawFillColor);
 			Rectangle rect = new Rectangle();
-			GetLocation(ref rect);
+			GetLocation(out rect);
 			if (Shape == GraphShapes.Rectangle)
 			{
 				DrawRectButtonStatusB(dc, rect, drawText, drawTextColor, FontSize, BorderOn, BorderWidth, BorderColor, Fill, drawFillColor, CornerStatus, FontName);
@@ -307,7 +306,7 @@ namespace MelviRix.Graph.Control
 			if (fillOn)
 			{
 				PColor lightColor = default(PColor), darkColor = default(PColor);
-				GetShadeColor(fillColor, ref lightColor, ref darkColor);
+				GetShadeColor(fillColor, out lightColor, out darkColor);
 				if (cornerStatus == CornerStatuses.Straight)
 				{
 					DrawIF.FillShadowedRect(dc, rect, buttonShadowSize, fillColor, lightColor, darkColor);
@@ -369,7 +368,7 @@ namespace MelviRix.Graph.Control
 			if (fillOn)
 			{
 				PColor lightColor = default(PColor), darkColor = default(PColor);
-				GetShadeColor(fillColor, ref lightColor, ref darkColor);
+				GetShadeColor(fillColor, out lightColor, out darkColor);
 				Rectangle pieRect = rect;
 				// Angle of the rectangle diagonal in degrees; for 100 wide by 50 high it is about
 				// 26.6, so the two half-pie shades split along that diagonal.

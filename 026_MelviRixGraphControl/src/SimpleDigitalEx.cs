@@ -41,7 +41,7 @@ namespace MelviRix.Graph.Control
 		public override void DrawPrivate(object drawContext)
 		{
 			Rectangle rect = new Rectangle();
-			GetLocation(ref rect);
+			GetLocation(out rect);
 
 			DrawIF.FillRectangle(drawContext, PColor.Gray, new Rectangle(0, 0, rect.Width, rect.Height));
 
@@ -52,7 +52,7 @@ namespace MelviRix.Graph.Control
 			byte alarm = 0;
 			if (channel != null)
 			{
-				channel.GetData(ref value, ref status, ref alarm);
+				channel.GetData(out value, out status, out alarm);
 			}
 			DrawValue(drawContext, rect, value, status);
 
@@ -84,7 +84,7 @@ namespace MelviRix.Graph.Control
 			this.channel = channel;
 		}
 
-		public override void SetFormat(DigitFormat format)
+		public virtual void SetFormat(DigitFormat format)
 		{
 			this.valueFormatType = format;
 		}

@@ -1,5 +1,6 @@
 using System.Drawing;
 using MelviRix.Platform;
+using Drawer = MelviRix.Platform.Drawer;
 
 namespace MelviRix.Graph.Core.UI
 {

@@ -1,6 +1,7 @@
 using System;
 using System.Drawing;
 using MelviRix.Platform;
+using Drawer = MelviRix.Platform.Drawer;
 
 namespace MelviRix.Graph.Core.UI
 {

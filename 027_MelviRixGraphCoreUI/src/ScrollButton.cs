@@ -1,6 +1,7 @@
 using System;
 using System.Drawing;
 using MelviRix.Platform;
+using Drawer = MelviRix.Platform.Drawer;
 using Debug = System.Diagnostics.Debug;
 
 namespace MelviRix.Graph.Core.UI

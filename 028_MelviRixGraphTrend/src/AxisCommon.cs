@@ -7,6 +7,7 @@ namespace MelviRix.Graph.Trend
     {
         Linear,
         Log,
+        SCIENTIFIC = Log,
     }
 
     public enum AxisAreaType
@@ -24,6 +25,8 @@ namespace MelviRix.Graph.Trend
     {
         Right,
         Left,
+        RIGHT = Right,
+        LEFT = Left,
     }
 
     public delegate void CursorChangedHandler(long cursorA, long cursorB);
@@ -45,6 +48,9 @@ namespace MelviRix.Graph.Trend
     {
         Playback,
         Realtime,
+        Pause = Playback,
+        FixData = Playback,
+        run = Realtime,
     }
 
     public enum GridDensity

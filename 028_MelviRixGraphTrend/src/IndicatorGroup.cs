@@ -100,12 +100,12 @@ namespace MelviRix.Graph.Trend
 
                 Point origin;
                 origin = new Point();
-                axis.GetOrigin( ref origin );
+                axis.GetOrigin( out origin );
                 point.Y += origin.Y;
 
                 // Origin is reused: after adding the axis origin to Y it is refilled with this
                 // object's origin for X.
-                GetOrigin( ref origin );
+                GetOrigin( out origin );
                 point.X = origin.X + Rect.Left;
 
                 break;
@@ -121,7 +121,7 @@ namespace MelviRix.Graph.Trend
             byte Flag = 0x00;
             if( channel != null )
             {
-                channel.GetData( ref data, ref status, ref Flag );
+                channel.GetData( out data, out status, out Flag );
             }
         }
     }
@@ -274,7 +274,7 @@ namespace MelviRix.Graph.Trend
             // Show.
             if( !isInsideTrendScreen )
             {
-                GetLocation( ref rect );
+                GetLocation( out rect );
 
                 DrawIF.FillRectangle( dc, BackColor, rect );
             }

@@ -1,9 +1,11 @@
+using MelviRix.Data.Core;
 using MelviRix.Graph.Core;
 using MelviRix.Platform;
 using MelviRix.Platform.Drawer;
 
 using System;
 using System.Drawing;
+using System.Drawing.Drawing2D;
 using FontStyle = MelviRix.Platform.FontStyle;
 
 namespace MelviRix.Graph.Trend
@@ -143,7 +145,7 @@ namespace MelviRix.Graph.Trend
             if( ( GetParent( typeof( YAxisScreen ) ) as YAxisScreen ).GetZoneType() == ZoneType.Auto )
             {
                 Rectangle outRect = new Rectangle();
-                GetLocation( ref outRect );
+                GetLocation( out outRect );
 
                 Rectangle majorRect = new Rectangle( outRect.Right - majorGridLength, outRect.Top, majorGridLength, outRect.Height );
 

@@ -1,8 +1,6 @@
 using MelviRix.Graph.Core;
 using MelviRix.Platform;
 using MelviRix.Platform.Drawer;
-using MelviRix.Platform.Timing;
-using MelviRix.Platform.Utility;
 using MelviRix.Data.Core;
 
 using System;
@@ -225,7 +223,7 @@ namespace MelviRix.Graph.Trend
 
             Point origin = Point.Empty;
             
-            GetOrigin( ref origin );
+            GetOrigin( out origin );
             point.Y = origin.Y + parent.Height - 1;
 
             if( point.X >= axis.Rect.Left && point.X < axis.Rect.Right )
@@ -239,7 +237,7 @@ namespace MelviRix.Graph.Trend
 
             // Origin now holds the parent's origin; it is added to X only, since Y already used
             // this object's own origin.
-            parent.GetOrigin( ref origin );
+            parent.GetOrigin( out origin );
             point.X += origin.X;
         }
 
@@ -379,7 +377,7 @@ namespace MelviRix.Graph.Trend
                 {
                 case DataStatus.OK:
                     Point origin = new Point( 0, 0 );
-                    GetOrigin( ref origin );
+                    GetOrigin( out origin );
 
                     cur.X -= origin.X;
                     cur.Y -= origin.Y;
@@ -518,7 +516,7 @@ namespace MelviRix.Graph.Trend
                     TrendScreen screen = (GetParent( typeof( TrendGraph ) ) as TrendGraph).scroll as TrendScreen;
 
                     Point origin = new Point( 0, 0 );
-                    GetOrigin( ref origin );
+                    GetOrigin( out origin );
 
                     cur.X -= origin.X;
                     cur.Y -= origin.Y;

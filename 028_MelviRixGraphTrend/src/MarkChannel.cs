@@ -153,13 +153,13 @@ namespace MelviRix.Graph.Trend
             TrendGraph tr = GetParent(typeof(TrendGraph)) as TrendGraph;
             TrendScreen ts = tr.scroll as TrendScreen;
             Rectangle drawArea = Rectangle.Empty;
-            ts.GetLocation(ref drawArea);
+            ts.GetLocation(out drawArea);
 
             int top = drawArea.Top;
             int bottom = top + ts.Height;
 
             Point pointOrigin = Point.Empty;
-            ts.GetOrigin(ref pointOrigin);
+            ts.GetOrigin(out pointOrigin);
 
             XAxis xAxis = tr.XAxis;
             DataStatus targetStatus = DataStatus.OK;
@@ -273,10 +273,10 @@ namespace MelviRix.Graph.Trend
                 // is applied here before testing the cursor; in right-to-left flow the origin X is
                 // taken out again.
                 Point pointOffset = sc.Transformation();
-                if (sc.HorizontalAlign == FlowDirection.RIGHTWARD)
+                if (sc.HorizontalAlign == HorizontalAlignType.Right)
                 {
                     Point pt = Point.Empty;
-                    sc.GetOrigin(ref pt);
+                    sc.GetOrigin(out pt);
                     pointOffset.X -= pt.X;
                 }
                 Rectangle rcNote = rcNotes[selectedWaveNo];
@@ -338,12 +338,12 @@ namespace MelviRix.Graph.Trend
             TrendGraph parent = GetParent(typeof(TrendGraph)) as TrendGraph;
             TrendScreen sc = parent.scroll as TrendScreen;
             Rectangle drawArea = Rectangle.Empty;
-            sc.GetLocation(ref drawArea);
+            sc.GetLocation(out drawArea);
             int top = drawArea.Top;
             int bottom = top + sc.Height;
 
             Point pointOrigin = Point.Empty;
-            sc.GetOrigin(ref pointOrigin);
+            sc.GetOrigin(out pointOrigin);
 
             XAxis xAxis = parent.XAxis;
             DataStatus targetStatus = DataStatus.OK;
@@ -445,7 +445,7 @@ namespace MelviRix.Graph.Trend
                     {
                         // The value is shown with up to 4 decimal places and the channel unit. Any
                         // other status shows the status label in place of the value.
-                        ret += DataHelper.ConvertValueToString(val, 0, 4, ch.GetUnit());
+                        ret += DataHelper.ConvertValueToString(val, 0, 4, ch.GetUnit(), 2);
                     }
                     else
                     {
@@ -468,10 +468,10 @@ namespace MelviRix.Graph.Trend
             TrendGraph parent = GetParent(typeof(TrendGraph)) as TrendGraph;
             XAxis xAxis = parent.XAxis;
             TrendScreen sc = parent.scroll as TrendScreen;
-            sc.GetLocation(ref drawRect);
+            sc.GetLocation(out drawRect);
 
             Point pointOrigin = Point.Empty;
-            sc.GetOrigin(ref pointOrigin);
+            sc.GetOrigin(out pointOrigin);
 
             point.X = xAxis.GetX(dataNo, ref status) + pointOrigin.X;
             int y = 0;
@@ -492,7 +492,7 @@ namespace MelviRix.Graph.Trend
                     if (y > short.MinValue && y < short.MaxValue && status != DataStatus.PEGGED)
                     {
                         Rectangle rectWave = Rectangle.Empty;
-                        parent.GetLocation(ref rectWave);
+                        parent.GetLocation(out rectWave);
                         y += rectWave.Top;
                     }
                     else

@@ -140,7 +140,7 @@ namespace MelviRix.Graph.Trend
         {
             bool ret = false;
             Point offsetPoint = new Point(0, 0);
-            GetOrigin(ref offsetPoint);
+            GetOrigin(out offsetPoint);
             // The point is shifted by this group's origin before being tested against the marks.
             point.Offset(offsetPoint);
 

@@ -123,8 +123,8 @@ namespace MelviRix.Graph.Trend
 			DataStatus status = DataStatus.Good;
 			Point origin = Point.Empty;
 			screen.GetOrigin(out origin);
-			int XpA = xaxis.GetX( dataNo, out status) + origin.X;
-			int XpB = xaxis.GetX( cursorB, out status) + origin.X;
+			int XpA = xaxis.GetX( dataNo, ref status) + origin.X;
+			int XpB = xaxis.GetX( cursorB, ref status) + origin.X;
 
 			Rectangle rcTmp;
 			parent.GetLocation( out rcTmp);
@@ -312,7 +312,7 @@ namespace MelviRix.Graph.Trend
 			int Xc = (A+B)/2 - (sz.Width)/2;
 			
 			TrendScreen screen = this.GetParent(typeof(TrendScreen)) as TrendScreen;
-			if( screen.HorizontalAlign == HorizontalAlign.Left)
+			if( screen.HorizontalAlign == HorizontalAlignType.Left)
 			{
 				Point origin = Point.Empty;
 				screen.GetOrigin(out origin);
@@ -335,8 +335,8 @@ namespace MelviRix.Graph.Trend
 			
 			TrendAxis Axis = (this.GetParent(typeof(TrendGraph)) as TrendGraph).XAxis;
 			DataStatus status = DataStatus.Good;
-			int XpA = Axis.GetX(dataNo, out status);
-			int XpB = Axis.GetX(cursorB, out status);
+			int XpA = Axis.GetX(dataNo, ref status);
+			int XpB = Axis.GetX(cursorB, ref status);
 
 			// When the note sticks out past cursor B, rightPadDataNo is pushed to the data number
 			// under the note's right edge.
@@ -397,7 +397,7 @@ namespace MelviRix.Graph.Trend
 			TrendScreen screen = graph.scroll as TrendScreen;
 			Point origin = Point.Empty;
 			screen.GetOrigin(out origin);
-			int x = Axis.GetX( cursor, out status) + origin.X;
+			int x = Axis.GetX( cursor, ref status) + origin.X;
 			return x;
 		}
 		
@@ -448,8 +448,8 @@ namespace MelviRix.Graph.Trend
 			TrendScreen screen = graph.scroll as TrendScreen;
 			TrendAxis Axis = graph.XAxis;
 			DataStatus status = DataStatus.Good;
-			int XpA = Axis.GetVX(dataNo, out status);
-			int XpB = Axis.GetVX(cursorB, out status);
+			int XpA = Axis.GetVX(dataNo, ref status);
+			int XpB = Axis.GetVX(cursorB, ref status);
 
 			Rectangle rectChart;
 			parent.GetLocation( out rectChart);

@@ -96,7 +96,7 @@ namespace MelviRix.Graph.Trend
 			
 			TrendAxis xAxis = (this.GetParent(typeof(TrendGraph)) as TrendGraph).XAxis;
 			
-			point.X = xAxis.GetX(this.DataNo, out status);
+			point.X = xAxis.GetX(this.DataNo, ref status);
 			Point origin = Point.Empty;
 			GetOrigin(out origin);
 			point.Y = origin.Y + this.parent.Height - 1;

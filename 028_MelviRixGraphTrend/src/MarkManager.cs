@@ -58,7 +58,7 @@ namespace MelviRix.Graph.Trend
             {
                 DrawIF.SaveState(dc);
                 this.Clip(dc);
-                this.GetLocation(ref rect);
+                this.GetLocation(out rect);
                 DrawIF.FillRectangle(dc, this.GetBackground(), rect);
                 DrawIF.RestoreState(dc);
             }

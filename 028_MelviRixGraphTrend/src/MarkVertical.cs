@@ -250,7 +250,7 @@ namespace MelviRix.Graph.Trend
 			TrendScreen screen = graph.scroll as TrendScreen;
 			Point origin = Point.Empty;
 			screen.GetOrigin(out origin);
-			int x = graph.XAxis.GetX( dataNo, out status) + origin.X;
+			int x = graph.XAxis.GetX( dataNo, ref status) + origin.X;
 			return x;
 		}
 		
@@ -258,7 +258,7 @@ namespace MelviRix.Graph.Trend
 		{
 			TrendGraph graph = this.GetParent(typeof(TrendGraph)) as TrendGraph;
 			DataStatus status = DataStatus.Good;
-			int top = wave.GetY(value, out status);
+			int top = wave.GetY(value, ref status);
 			Rectangle rcGraph = Rectangle.Empty;
 			graph.GetLocation(out rcGraph);
 			// The wave's Y is relative to the graph, so the graph top is added to get a drawing
@@ -314,7 +314,7 @@ namespace MelviRix.Graph.Trend
 				TrendScreen screen = graph.scroll as TrendScreen;
 				TrendAxis axis = graph.XAxis;
 				DataStatus status = DataStatus.Good;
-				int Xp = axis.GetVX(dataNo, out status);
+				int Xp = axis.GetVX(dataNo, ref status);
 				Point offset = screen.Transformation();
 				int YpTop = GetYPosition(wave, this.yMax) + offset.Y;
 				int YpBottom = GetYPosition(wave, this.yMin) + offset.Y;

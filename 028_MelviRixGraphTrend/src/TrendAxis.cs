@@ -3,8 +3,10 @@ using MelviRix.Data.Core;
 using MelviRix.Graph.Core;
 using MelviRix.Graph.Core.UI;
 using MelviRix.Platform;
+using Drawer = MelviRix.Platform.Drawer;
 using MelviRix.Platform.Drawer;
 using System.Drawing;
+using System.Drawing.Drawing2D;
 using System.Resources;
 using System.Reflection;
 
@@ -102,7 +104,7 @@ namespace MelviRix.Graph.Trend
 			CalcParameter();
 
 			Rectangle r = default(Rectangle);
-			GetLocation(ref r);
+			GetLocation(out r);
 			var bkcol = GetBackground();
 			Drawer.DrawIF.FillRectangle(dc, bkcol, r);
 
@@ -199,7 +201,7 @@ namespace MelviRix.Graph.Trend
 
 			CalcParameter();
 			Rectangle r = default(Rectangle);
-			GetLocation(ref r);
+			GetLocation(out r);
 
 			if (dispMode == TimeMode.Absolute)
 			{
@@ -523,7 +525,7 @@ namespace MelviRix.Graph.Trend
 		/// <summary>
 		/// データNoよりＸ座標を求める。
 		/// </summary>
-		public virtual int GetVX(long no, ref DataStatus status)
+		public override int GetVX(long no, ref DataStatus status)
 		{
 			int x;
 			long origin = GetOriginNo();

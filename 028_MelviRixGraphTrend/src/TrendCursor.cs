@@ -200,11 +200,11 @@ namespace MelviRix.Graph.Trend
 					DrawIF.SaveState(dc);
 					Clip(dc);
 					Rectangle rect = new Rectangle();
-					parent.GetLocation(ref rect);
+					parent.GetLocation(out rect);
 					int top = rect.Top;
 					int bottom = top + parent.Height;
 					Point origin = new Point();
-					parent.GetOrigin(ref origin);
+					parent.GetOrigin(out origin);
 					x += origin.X;
 					if (!isPrint)
 					{
@@ -218,7 +218,7 @@ namespace MelviRix.Graph.Trend
 					}
 
 					// Draw a mark on each waves if possible.
-					((TrendGraph)parent.parent).GetLocation(ref rect);
+					((TrendGraph)parent.parent).GetLocation(out rect);
 					foreach (GraphObj screen in parent.children)
 					{
 						if (screen is Wave && screen != this && screen.Visible)
@@ -707,7 +707,7 @@ namespace MelviRix.Graph.Trend
 			DataStatus status = DataStatus.Normal;
 			Point origin = new Point();
 
-			screen.GetOrigin(ref origin);
+			screen.GetOrigin(out origin);
 			// This is the same 5 px strip around the cursor line that Erase and IsCursorSelected
 			// use, shifted into screen coordinates by the screen origin.
 			left = xAxis.GetX(cursor, ref status) + origin.X - 2;
@@ -934,7 +934,7 @@ namespace MelviRix.Graph.Trend
 				int width;
 				Point origin = new Point();
 				DataStatus status = DataStatus.Normal;
-				screen.GetOrigin(ref origin);
+				screen.GetOrigin(out origin);
 				top = origin.Y;
 				height = screen.Height;
 				// The hit band is 5 px wide, from 2 px left of the line to 2 px right of it, over

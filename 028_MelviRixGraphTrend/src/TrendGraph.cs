@@ -4,7 +4,7 @@ using System.Drawing;
 using MelviRix.Graph.Core;
 using MelviRix.Graph.Core.UI;
 using MelviRix.Platform;
-using MelviRix.Data.Core.Feature;
+using Drawer = MelviRix.Platform.Drawer;
 using MelviRix.Data.Core;
 
 namespace MelviRix.Graph.Trend
@@ -47,17 +47,17 @@ namespace MelviRix.Graph.Trend
 		{
 			Rectangle rect = Rectangle.Empty;
 
-			GetLocation(ref rect);
+			GetLocation(out rect);
 			Drawer.DrawIF.FillRectangle(dc, BackColor, rect);
 
 			PColor c1 = default(PColor), c2 = default(PColor);
 
 			if (scroll != null)
 			{
-				scroll.GetLocation(ref rect);
+				scroll.GetLocation(out rect);
 				rect.Inflate(1, 1);
 
-				GetShadeColor(GetBackground(), ref c1, ref c2);
+				GetShadeColor(GetBackground(), out c1, out c2);
 				Drawer.DrawIF.DrawShadowedRect(dc, rect, borderWidth, c1, c2);
 			}
 		}

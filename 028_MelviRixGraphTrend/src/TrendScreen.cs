@@ -102,7 +102,7 @@ namespace MelviRix.Graph.Trend
 			// マーク線
 			MarkManager mm = tg.GetChild(typeof(MarkManager)) as MarkManager;
 			Rectangle wr = new Rectangle();
-			GetLocation(ref wr);
+			GetLocation(out wr);
 			if (mm != null)
 				mm.DrawMarkLines(dc, wr.Top, wr.Bottom);
 
@@ -139,7 +139,7 @@ namespace MelviRix.Graph.Trend
 		public override void DrawPrivate(object dc)
 		{
 			Rectangle r=new Rectangle();
-			GetLocation(ref r);
+			GetLocation(out r);
 
 			DrawIF.FillRectangle(dc, BackColor, r);
 			// 枠を書く
@@ -343,7 +343,7 @@ namespace MelviRix.Graph.Trend
 			ClipArea(dc, x, width);
 			// 背景を書く
 			Rectangle rect = new Rectangle();
-			GetLocation(ref rect);
+			GetLocation(out rect);
 			// The rectangle is narrowed to the strip from x to x+width, given relative to the
 			// screen's left edge.
 			rect.X += x;
@@ -736,7 +736,7 @@ namespace MelviRix.Graph.Trend
 
 			// マーカーを再描画する
 			Rectangle wr = new Rectangle();
-			GetLocation(ref wr);
+			GetLocation(out wr);
 			MarkManager mm = tg.GetChild(typeof(MarkManager)) as MarkManager;
 			if (mm != null)
 				mm.DrawMarkLines(dc, wr.Top, wr.Bottom);
@@ -856,7 +856,7 @@ namespace MelviRix.Graph.Trend
         public void ScrollCopyX(object dc, int mx)
 		{
 			Rectangle rect = new Rectangle();
-			GetLocation(ref rect);
+			GetLocation(out rect);
 			DrawIF.SaveState(dc);
 			Clip(dc);
 			// For a negative mx the content is copied mx pixels toward the right. For a positive
@@ -883,7 +883,7 @@ namespace MelviRix.Graph.Trend
 		{
 			int lx, rx;
 			Rectangle rect = new Rectangle();
-			GetLocation(ref rect);
+			GetLocation(out rect);
 
 			// もとの画面外へははみ出さない
 			lx = rect.Left;

@@ -14,6 +14,12 @@ namespace MelviRix.Graph.Trend
 		Slide,
 		Auto,
 		Free,
+		FIX_WIDTH = Full,
+		Orverlap = Full,
+		FIX_RATE = Slide,
+		FIX_INTERVAL = Auto,
+		ONLY_ONE = Auto,
+		FIX_NONE = Free,
 	}
 
     public class YAxisScreen : Scroll
@@ -21,6 +27,8 @@ namespace MelviRix.Graph.Trend
         protected int MARGIN_Graph = 1;
         protected int MARGIN_YAxis = 4;
         protected int SIZE_Axis = 20;
+        /// <summary>Length of the axis ticks, for marks drawn against them.</summary>
+        protected int majorGridLength = 5;
 
         private int activeNo;
         private int waveStartY;
@@ -46,7 +54,7 @@ namespace MelviRix.Graph.Trend
             if (this.isPrint == false)
             {
                 Rectangle rect = new Rectangle();
-                this.GetLocation(ref rect);
+                this.GetLocation(out rect);
                 PColor bgColor = this.GetBackground();
                 PColor topColor, bottomColor;
                 GetShadeColor(bgColor, out topColor, out bottomColor);
@@ -733,7 +741,7 @@ namespace MelviRix.Graph.Trend
             if (axis != null && axis.Visible == true)
             {
                 Rectangle rc = new Rectangle();
-                axis.GetLocation(ref rc);
+                axis.GetLocation(out rc);
 
                 // This draws a 6-pixel-high triangle just below the axis's bottom-left corner,
                 // centered 3 pixels in from the left edge.
@@ -756,7 +764,7 @@ namespace MelviRix.Graph.Trend
             if (axis != null && axis.Visible == true)
             {
                 Rectangle rc = new Rectangle();
-                axis.GetLocation(ref rc);
+                axis.GetLocation(out rc);
                 Rectangle msRect = new Rectangle(
                     rc.Left - 4, rc.Top - 4, rc.Width + 8, rc.Height + 18);
 

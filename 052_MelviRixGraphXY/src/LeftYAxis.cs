@@ -1,5 +1,6 @@
 using System;
 using System.Drawing;
+using System.Drawing.Drawing2D;
 
 using MelviRix.Data.Core;
 using MelviRix.Graph.Trend;

@@ -1,10 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Drawing.Drawing2D;
 
 using MelviRix.Data.Core;
 using MelviRix.Graph.Core;
 using MelviRix.Graph.Trend;
+using AxisType = MelviRix.Graph.Trend.AxisType;
 using MelviRix.Platform;
 using MelviRix.Platform.Drawer;
 

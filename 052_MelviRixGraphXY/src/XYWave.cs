@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using MelviRix.Data.Core;
 using MelviRix.Graph.Core;
 using MelviRix.Graph.Trend;
-using MelviRix.Graph.Trend.Cursor;
 using MelviRix.Platform.Drawer;
 using MelviRix.Platform;
 
@@ -208,7 +207,7 @@ namespace MelviRix.Graph.XY
 				long dataTopNo = this.channel.GetOriginNo();
 				long dataNum = this.channel.GetNextNo();
 				Point origin = new Point();
-				parent.GetOrigin(ref origin);
+				parent.GetOrigin(out origin);
 				// Points are built only from samples added since the last update; if nothing new
 				// has come in, the result is false.
 				if (this.nextDataNo < dataNum)

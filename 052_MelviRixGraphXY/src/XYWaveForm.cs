@@ -3,10 +3,9 @@ using System.Drawing;
 using MelviRix.Graph.Core;
 using MelviRix.Graph.Core.UI;
 using MelviRix.Graph.Trend;
-using MelviRix.Graph.Core.Drawer;
+using Drawer = MelviRix.Platform.Drawer.DrawIF;
 using MelviRix.Platform.Drawer;
 using MelviRix.Data.Core;
-using MelviRix.Graph.Core.Serializer;
 using MelviRix.Platform;
 
 namespace MelviRix.Graph.XY
@@ -176,7 +175,7 @@ namespace MelviRix.Graph.XY
 		{
             if (setting != null)
             {
-                setting.Setup(groupNo);
+                setting.Setup(groupNo, setting.use);
             }
 			trendGraph.Reset();
 		}
@@ -502,7 +501,7 @@ namespace MelviRix.Graph.XY
         public override void DrawPrivate(object dc)
 		{
 			Rectangle rt = new Rectangle();
-			GetLocation(ref rt);
+			GetLocation(out rt);
 			
 			PColor pc = GetBackground();
 			Drawer.FillRectangle(dc, pc, rt);

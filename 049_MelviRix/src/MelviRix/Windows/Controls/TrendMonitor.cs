@@ -738,7 +738,7 @@ namespace MelviRix.Windows.Controls
 					{
 						double mtdValue = 0;
 						UInt16 status = 0;
-						dataProvider.GetData((int)(tag.index), no, ref mtdValue, ref status); 
+						dataProvider.GetData((int)(tag.index), no, out mtdValue, out status); 
 
 						wave.Add(mtdValue);
 					}

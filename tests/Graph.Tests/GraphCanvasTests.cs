@@ -1,0 +1,113 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.IO;
+using System.Text;
+using MelviRix.Data.Core;
+using MelviRix.Data.Provider;
+using MelviRix.Graph.Control;
+using MelviRix.Platform;
+using Xunit;
+
+namespace Graph.Tests
+{
+    public class GraphCanvasTests
+    {
+        // One block of a display package: the 30-byte header (a ZIP local file header of a stored
+        // entry), the name, the content.
+        static void WriteBlock(BinaryWriter w, string name, byte[] content)
+        {
+            byte[] key = Encoding.UTF8.GetBytes(name);
+            w.Write((ushort)0x4B50);
+            w.Write(0x00140403u);
+            w.Write(0u);
+            w.Write(0u);
+            w.Write(0u);
+            w.Write((uint)content.Length);
+            w.Write((uint)content.Length);
+            w.Write((uint)key.Length);
+            w.Write(key);
+            w.Write(content);
+        }
+
+        // A board of 300 x 200 filled green, with a Digital part showing tag 1 (the first channel).
+        static string MakeScd()
+        {
+            string[] lines =
+            {
+                "EditorBegin",
+                "PartsType\tBoard", "DisplayNo\t1", "ScreenName\tMain", "Width\t300", "Height\t200",
+                "BgColor\tSelectColor", "BgColorDef\t0\t128\t0", "BasePict\tOff", "BasePictName\t", "ImageConfig\tStretch",
+                "",
+                "PartsType\tDigital", "ID\t1", "X\t20", "Y\t20", "Width\t240", "Height\t160", "Tag\t1", "Format\tF",
+                "TagColor\t255\t0\t0", "ValDispFmt\tNormal", "DecimalPlace\t1", "ScaleUpper\t100", "ScaleLower\t0",
+                "ActAttribute\tNone", "CondBegin", "CondType\tCompValue", "CondEnd",
+                "",
+                "EditorEnd",
+            };
+            string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".scd");
+            using (var w = new BinaryWriter(File.Create(path)))
+                WriteBlock(w, "DisplayConf.SCD", Encoding.UTF8.GetBytes(string.Join("\r\n", lines)));
+            return path;
+        }
+
+        static byte[] Scan(float value)
+        {
+            var scan = new List<byte>();
+            scan.AddRange(BitConverter.GetBytes((ushort)0));
+            scan.AddRange(BitConverter.GetBytes(value));
+            return scan.ToArray();
+        }
+
+        static Bitmap Render(GraphCanvas canvas)
+        {
+            var bmp = new Bitmap(300, 200);
+            using (Graphics g = Graphics.FromImage(bmp))
+                canvas.Draw(g);
+            return bmp;
+        }
+
+        [Fact]
+        public void CanvasLoadsDisplayFileAndShowsTheLiveValue()
+        {
+            var tag = new TagInfo { index = 0, tagNo = "CH1", tagComment = "CH1", dataType = (int)DataType.Float };
+            tag.channelInfo = new ChannelInfo { no = 1, tagNo = "CH1", tagComment = "CH1", unit = "V", decimalPoint = 1 };
+            var provider = new MemDataProvider(new List<TagInfo> { tag }, 0, DateTime.Now, 1.0, 100);
+            provider.AppendData(0, Scan(12.5f));
+
+            string path = MakeScd();
+            try
+            {
+                var canvas = new GraphCanvas(0, 0, 300, 200, 0, MelviRix.Platform.FillMode.Fill, PColor.Black, PColor.White, null, true);
+                Assert.True(canvas.LoadSettingFile(path));
+                canvas.Setup(provider, new DisplaySetting(1, 1));
+                canvas.Arrange();
+                canvas.UpdateData(false);
+
+                Bitmap first = Render(canvas);
+                // The board's fill shows outside the part.
+                Assert.Equal(Color.FromArgb(0, 128, 0).ToArgb(), first.GetPixel(5, 190).ToArgb());
+
+                provider.AppendData(1, Scan(87.5f));
+                canvas.UpdateData(false);
+                Bitmap second = Render(canvas);
+
+                // A new value redraws the digital part, and only it.
+                int changedInside = 0, changedOutside = 0;
+                for (int y = 0; y < 200; y++)
+                    for (int x = 0; x < 300; x++)
+                        if (first.GetPixel(x, y) != second.GetPixel(x, y))
+                        {
+                            if (x >= 20 && x < 260 && y >= 20 && y < 180) changedInside++;
+                            else changedOutside++;
+                        }
+                Assert.True(changedInside > 20, "changed pixels in the part: " + changedInside);
+                Assert.Equal(0, changedOutside);
+            }
+            finally
+            {
+                File.Delete(path);
+            }
+        }
+    }
+}
