@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Threading;
 using MelviRix.Data;
 using MelviRix.Data.Core;
-using MelviRix.Exceptions;
 using MelviRix.Log;
 
 namespace MelviRix.Driver

@@ -4,7 +4,6 @@ using System.Linq;
 using MelviRix.Log;
 using MelviRix.Data;
 using MelviRix.Data.Core;
-using MelviRix.Exceptions;
 using System.Threading;
 
 namespace MelviRix.Driver

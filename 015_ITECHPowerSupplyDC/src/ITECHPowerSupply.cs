@@ -451,8 +451,9 @@ namespace ITECHPowerSupplyDC
         /// <param name="status">Off/On</param>
         public bool SetPowerStatus(StatusMode status)
         {
-            // The state is sent as text, so the echoed reply has to match "1" or "0" exactly.
-            return SendValue(dev_comm, "OUTP", status == StatusMode.Off ? "1" : "0");
+            // OUTP 1 switches the output on, as WriteData channel 3 does. The state is sent as
+            // text, so the echoed reply has to match "1" or "0" exactly.
+            return SendValue(dev_comm, "OUTP", status == StatusMode.On ? "1" : "0");
         }
         /// <summary>
         /// 设置AC电压
@@ -551,14 +552,14 @@ namespace ITECHPowerSupplyDC
         public bool GetPowerStatus(out StatusMode status)
         {
             var response = "";
-            // status is On unless the device answers 1; when the query or the parse fails the
-            // method returns false and status stays On.
-            status = StatusMode.On;
+            // status is Off unless the device answers 1, output on as channel 3 reads it; when the
+            // query or the parse fails the method returns false and status stays Off.
+            status = StatusMode.Off;
             int value = 0;
             if (SendAndRecv(dev_comm, "OUTP?", out response) && int.TryParse(response, out value))
             {
                 if (value == 1)
-                    status = StatusMode.Off;
+                    status = StatusMode.On;
                 return true;
             }
             return false;

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
 using MelviRix.Data.Core;
+using RecordDataType = MelviRix.Data.Core.ChannelType;
 using MelviRix.Log;
 
 namespace MelviRix.Driver

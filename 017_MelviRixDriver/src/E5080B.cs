@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using MelviRix.Data.Core;
+using ChType = MelviRix.Data.Core.ChannelType;
 using MelviRix.Log;
 
 namespace MelviRix.Driver

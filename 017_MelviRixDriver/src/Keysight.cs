@@ -1,6 +1,7 @@
 using System;
 
 using MelviRix.Data.Core;
+using ChType = MelviRix.Data.Core.ChannelType;
 using System.IO.Ports;
 using System.Collections.Generic;
 using MelviRix.Driver;
@@ -724,7 +725,7 @@ namespace MelviRix.Driver
             bool b = false;
             if (_commParam.CommType == CommType.Ethernet)
             {
-                b = comm.RecvString(out dataValue, headTrimBytes);
+                b = comm.RecvString(out dataValue, null, headTrimBytes);
             }
             else
             {

@@ -42,12 +42,12 @@ namespace MelviRix.Driver
                 String deviceName = "";
                 TimeSpan readInterval = new TimeSpan(0, 0, 1);
                 bool isSaveCSV = false, isViewChart = false;
-                result = device.ReadBasicInfo(comm, ref deviceName, ref readInterval, ref isSaveCSV, ref isViewChart);
+                result = device.ReadBasicInfo(comm, out deviceName, out readInterval, out isSaveCSV, out isViewChart);
 
                 List<ChannelInfo> chInfoList = null;
                 if (result)
                 {
-                    result = device.ReadChannelInfo(comm, ref chInfoList);
+                    result = device.ReadChannelInfo(comm, out chInfoList);
                 }
 
                 if (result)
@@ -79,7 +79,7 @@ namespace MelviRix.Driver
                     DateTime readDateTime = DateTime.MinValue;
                     Dictionary<int, List<double>> datas = null;
                     bool isChangedPeriod = false, isChagnedCount = false;
-                    if (device.ReadData(comm, ref readDateTime, ref datas, ref isChangedPeriod, ref isChagnedCount))
+                    if (device.ReadData(comm, out readDateTime, out datas, out isChangedPeriod, out isChagnedCount))
                     {
                         if (datas != null)
                         {
@@ -178,12 +178,12 @@ namespace MelviRix.Driver
                 String deviceName = "";
                 TimeSpan readInterval = new TimeSpan(0, 0, 1);
                 bool isSaveCSV = false, isViewChart = false;
-                result = device.ReadBasicInfo(comm, ref deviceName, ref readInterval, ref isSaveCSV, ref isViewChart);
+                result = device.ReadBasicInfo(comm, out deviceName, out readInterval, out isSaveCSV, out isViewChart);
 
                 List<ChannelInfo> chInfoList = null;
                 if (result)
                 {
-                    result = device.ReadChannelInfo(comm, ref chInfoList);
+                    result = device.ReadChannelInfo(comm, out chInfoList);
                 }
 
                 if (result)
@@ -197,7 +197,7 @@ namespace MelviRix.Driver
                     DateTime readDateTime = DateTime.MinValue;
                     Dictionary<int, List<double>> datas = null;
                     bool isChangedPeriod = false, isChagnedCount = false;
-                    if (device.ReadData(comm, ref readDateTime, ref datas, ref isChangedPeriod, ref isChagnedCount))
+                    if (device.ReadData(comm, out readDateTime, out datas, out isChangedPeriod, out isChagnedCount))
                     {
                         if (datas != null)
                         {

@@ -52,6 +52,8 @@ namespace MelviRix.Data.Core
         LOW_OVER = STATUS_MinusOver,
         INPUT_ERROR = STATUS_Error,
         SENSOR_BURNOUT = STATUS_Burnout,
+        kBaseNoData = STATUS_NoData,
+        kSpecNoData = STATUS_NoData,
         /// <summary>
         /// 処理エラー
         /// </summary>

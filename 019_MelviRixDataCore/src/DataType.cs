@@ -79,6 +79,7 @@ namespace MelviRix.Data.Core
         UINT = ULong,
         Float32 = Float,
         Uint32 = ULong,
+        kInt32 = Long,
         DoubleType = Double,
         ADT_FLOAT = Float, // 033 WT5000Controller
         Real = Float, Integer = INTEGER,
@@ -102,6 +103,8 @@ namespace MelviRix.Data.Core
         /// 実数値データ型判定のビットマスク
         /// </summary>
         FloatMask = 0x0400,
+        // A binary floating-point value (060 names the float bit so).
+        kBin = FloatMask,
         /// <summary>
         /// 符号なしデータ型の判定のビットマスク
         /// </summary>

@@ -64,11 +64,14 @@ namespace MelviRix.Driver
         /// connection string depends on these numbers.
         /// </summary>
         BIT_7None = 0, BIT_7Odd, BIT_7Even, BIT_8None=4, BIT_8Odd, BIT_8Even
+        // Names 017 uses (data bits, parity, stop bits); the format number holds no stop bits.
+        , PD_8_N_1 = BIT_8None, PD_8_N_2 = BIT_8None, PD_8_E_1 = BIT_8Even, PD_8_O_1 = BIT_8Odd
     };
 
     public enum TMHandShake
     { 
         None = 0, XonXoff, Hardware
+        , NoFlowControl = None
     };
 
     /// <summary>

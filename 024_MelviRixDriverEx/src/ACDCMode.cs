@@ -10,5 +10,7 @@ namespace MelviRix.DriverEx
         AC_DC,
         ac = AC,
         dc = DC,
+        // Both outputs together (006, 007, 008).
+        ACDC = AC_DC,
     }
 }

@@ -14,5 +14,10 @@ namespace MelviRix.DriverEx
         CC_LeadLag,
         CP_LeadLag,
         Current = CC,
+        ConstantCurrent = CC,
+        // Range modes of the AN2920X loads: modes of their own, so they stay distinct keys.
+        RangeCC = 8, RangeCP = 9,
+        // 007's names (device texts CR, CPRE, CCPH, CPPH): distinct modes, as they are dictionary keys.
+        CurrentRange = CR, ConstantPower = CP, ChopCurrent = CC_LeadLag, ChopPower = CP_LeadLag,
     }
 }

@@ -12,5 +12,7 @@ namespace MelviRix.DriverEx
         CP,
         // The load is being set up: no work mode yet.
         SETuP = None,
+        NULL = None, ConstantCurrent = CC, ConstantVoltage = CV, ConstantPower = CP, Resistance = CR,
+        Current = CC,
     }
 }

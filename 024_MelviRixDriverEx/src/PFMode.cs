@@ -9,5 +9,7 @@ namespace MelviRix.DriverEx
         Lag = 1,
         // A resistive load has neither lead nor lag; it reads as the default, Lead.
         Resistance = Lead,
+        // A positive phase angle is a lagging power factor.
+        Positive = Lag,
     }
 }

@@ -12,5 +12,10 @@ namespace MelviRix.DriverEx
         List,
         // A fixed voltage output.
         Voltage = Fixed,
+        // The normal output, no sequence running.
+        Normal = Fixed,
+        // 006/008 names: fixed output (CC, Fix, NORMAL) or a sequence (SEQ, SEQ_EDIT, LIST); None is not known.
+        None = Unknown, CC = Fixed, Fix = Fixed, POWER_FUNC_MODE_NORMAL = Fixed,
+        SEQ = List, SEQ_EDIT = List, POWER_FUNC_MODE_LIST = List,
     }
 }

@@ -314,7 +314,7 @@ namespace MelviRix.Driver
         {
             bool rc = false;
             settingList = new List<SettingData>();
-            string sPath = Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName);
+            string sPath = Path.GetDirectoryName(System.Reflection.Assembly.GetEntryAssembly().Location);
             // The device-specific file "MQTTGateway-{name}.csv" is tried first. If it is missing,
             // the shared "MQTTGateway.csv" in the same Drivers\Modbus folder is used.
             string fileName = Path.Combine(sPath, "Drivers", "Modbus", "MQTTGateway-" + name + ".csv");

@@ -19,7 +19,7 @@ namespace MelviRix.Driver
         {
             // The driver only accepts this parameter set when CommType is MQTTMvn, and its
             // SetConfig also forces that type.
-            CommParam c = new CommParam { CommType = MelviRix.CommType.MQTTMvn };
+            CommParam c = new CommParam { CommType = CommType.MQTTMvn };
             c.Ethernet.Host = @"203.0.113.10";
             c.Ethernet.Port = 1883;
             //参数说明：Type,User,Topic,Password

@@ -413,7 +413,7 @@ namespace MelviRix.Driver
             // Reads until the LF byte. Only a reply longer than two bytes is kept; one of two
             // bytes or less, such as a bare CR LF, gives an empty string while still returning
             // success.
-            var ret = comm.Receive(_recvBuffer, out readedLen, timeout, new byte[] { 0x0A }, null);
+            var ret = comm.Receive(_recvBuffer, ref readedLen, timeout, new byte[] { 0x0A }, null);
             if (ret && readedLen > 2)
             {
                 response = Encoding.UTF8.GetString(_recvBuffer, 0, readedLen);

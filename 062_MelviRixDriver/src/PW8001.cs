@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using MelviRix.Data.Core;
-using MelviRix.Data.Utils;
 using MelviRix.Log;
 using System.Globalization;
 
@@ -763,10 +762,10 @@ namespace MelviRix.Driver
                 TimeSpan interval = new TimeSpan(0,0,1);
                 bool fifoMode = false;       // graphtec有效
                 bool timeCalib = false;      // keysight有效
-                if(dev.ReadBasicInfo(comm, ref serialNo, ref interval, ref fifoMode, ref timeCalib))
+                if(dev.ReadBasicInfo(comm, out serialNo, out interval, out fifoMode, out timeCalib))
                 {
                     // 构建通道
-                    dev.ReadChannelInfo(comm, ref chList);
+                    dev.ReadChannelInfo(comm, out chList);
                 }
                 // --------------- MainLoop --------------
                 for (int i = 1; i < 10000; ++i )
@@ -777,7 +776,7 @@ namespace MelviRix.Driver
                     sw.Start();
                     bool reconf = false;
                     bool ssnChg = false;
-                    if (dev.ReadData(comm, ref dataTime, ref dataDict, ref reconf, ref ssnChg))
+                    if (dev.ReadData(comm, out dataTime, out dataDict, out reconf, out ssnChg))
                     {
                         if(dataDict != null)
                         {

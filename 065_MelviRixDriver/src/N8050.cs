@@ -6,7 +6,6 @@ using System.Net;
 using System.Net.Sockets;
 using MelviRix.Data.Core;
 using System.IO.Ports;
-using MelviRix.Comm;
 using MelviRix.Log;
 
 namespace MelviRix.Driver
@@ -54,7 +53,7 @@ namespace MelviRix.Driver
         /// <param name="reconnect">自动尝试重新打开通讯标志</param>
         /// <param name="configRecipe">驱动配置信息，可以用于内嵌网页，需要UrlPathApi才能获取</param>
         /// <returns>是否成功连接</returns>
-        public override bool Connect(MelviRix.Comm.IComm comm, bool reconnect, byte[] configRecipe = null)
+        public override bool Connect(MelviRix.Driver.IComm comm, bool reconnect, byte[] configRecipe = null)
         {
             bool bflag = false;
 
@@ -86,7 +85,7 @@ namespace MelviRix.Driver
         /// </summary>
         /// <param name="comm">Port口通道访问类</param>
         /// <returns>是否成功断开连接</returns>
-        public override bool Disconnect(MelviRix.Comm.IComm comm)
+        public override bool Disconnect(MelviRix.Driver.IComm comm)
         {
             if(_udpClient != null)
             {
@@ -264,7 +263,7 @@ namespace MelviRix.Driver
         /// <param name="interval">间隔</param>
         /// <param name="channels">通道列表</param>
         /// <returns></returns>
-        public override bool SetConfig(MelviRix.Comm.IComm comm, CommParam param, TimeSpan interval, List<ChannelInfo> channels)
+        public override bool SetConfig(MelviRix.Driver.IComm comm, CommParam param, TimeSpan interval, List<ChannelInfo> channels)
         {
             // Connect reads the host, port and type from this field, so SetConfig must run before
             // Connect.

@@ -7,7 +7,7 @@ using MelviRix.Test.DBAccess;
 using MelviRix.Test.Base;
 using System.Collections.ObjectModel;
 
-using System.Data.Objects;
+using MelviRix.DataCore.TestConfigDataAccess;
 
 namespace MelviRix.Server.Base
 {

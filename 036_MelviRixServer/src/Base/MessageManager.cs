@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading;
 using System.Diagnostics;
 using System.IO;
-using System.Data.Objects;
 
 using MelviRix.Message;
 using MelviRix.Test.Base;
@@ -155,7 +154,8 @@ namespace MelviRix.Server.Base
         {
             try
             {
-                string logFolder = Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName) + "/log/";
+                // The program folder: under Mono the main module is the runtime, not this program.
+                string logFolder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "log") + "/";
 
                 foreach (InstantMessage msg in msgs)
                 {

@@ -4,11 +4,6 @@ using MelviRix.Data.Provider;
 using MelviRix.Driver;
 using MelviRix.Log;
 using MelviRix.Math;
-using MelviRix.Math.Function;
-using MelviRix.Math.Logical;
-using MelviRix.Math.Simple;
-using MelviRix.Math.String;
-using MelviRix.Math.Uart;
 using MelviRix.Message;
 using MelviRix.DriverEx;
 using MelviRix.Server.Base;
@@ -275,7 +270,7 @@ namespace MelviRix.Server.Test
                     startNo = -1;
                     endNo = -1;
                     if (fullDataProvider != null)
-                        fullDataProvider.GetDataRange(ref startNo, ref endNo);
+                        fullDataProvider.GetDataRange(out startNo, out endNo);
                 }
                 else
                 {
@@ -372,7 +367,7 @@ namespace MelviRix.Server.Test
                 else
                 {
                     dataBuf = null;
-                    engine.GetRawData(ID, ref startNo, ref endNo, ref dataBuf);
+                    engine.GetRawData(ID, ref startNo, ref endNo, out dataBuf);
                 }
             }
         }
@@ -468,7 +463,7 @@ namespace MelviRix.Server.Test
                                 result = dp.ReadMainInfo(false);
                                 if (result)
                                 {
-                                    result = dp.ReadData(ref start, ref end, ref buffer);
+                                    result = dp.ReadData(ref start, ref end, out buffer);
                                 }
                                 dp.CloseReader();
                                 if (result)
@@ -1110,7 +1105,7 @@ namespace MelviRix.Server.Test
             ErrorCode err = ErrorCode.OK;
             using (WriterLockWrapper lck = new WriterLockWrapper(rwLock, GlobalSetting.LockTimeout))
             {
-                engine.ExecuteOnDevice(ID, tagIndex, command, ref recvMessage);
+                engine.ExecuteOnDevice(ID, tagIndex, command, out recvMessage);
             }
             return err;
         }
@@ -1122,7 +1117,7 @@ namespace MelviRix.Server.Test
             ErrorCode err = ErrorCode.OK;
             using (WriterLockWrapper lck = new WriterLockWrapper(rwLock, GlobalSetting.LockTimeout))
             {
-                engine.ExecuteOnDevice(ID, devName, command, ref recvMessage);
+                engine.ExecuteOnDevice(ID, devName, command, out recvMessage);
             }
             return err;
         }
@@ -1341,7 +1336,7 @@ namespace MelviRix.Server.Test
                         long readerNo = readDataNo;
                         long readerEnd = -1;
                         byte[] buffer = null;
-                        engine.GetRawData(ID, ref readerNo, ref readerEnd, ref buffer);
+                        engine.GetRawData(ID, ref readerNo, ref readerEnd, out buffer);
                         readDataNo = readerEnd + 1;
 
                         if (IsAlarmSetted)
@@ -1617,7 +1612,7 @@ namespace MelviRix.Server.Test
                     {
                         double value = 0;
                         ushort status = 0;
-                        data.GetData(i, dataNo, ref value, ref status);
+                        data.GetData(i, dataNo, out value, out status);
                         channelAlarms[i].UpdateData(status);
                     }
                 }
@@ -1752,7 +1747,7 @@ namespace MelviRix.Server.Test
                 }
 
                 TestRunStatus status = 0;
-                if (DBTest.GetTestStatus(context, ID, ref status))
+                if (DBTest.GetTestStatus(context, ID, out status))
                 {
                     if (newStatus != status)
                     {
@@ -1804,7 +1799,7 @@ namespace MelviRix.Server.Test
             ushort status = 0;
             for (long dataNo = data.OriginNo; dataNo < data.OriginNo + data.DataNum; dataNo++)
             {
-                data.GetData(0, dataNo, ref value, ref status);
+                data.GetData(0, dataNo, out value, out status);
                 Console.WriteLine("Data No:{0} \t value{1} \t status:{2}", dataNo, value, status);
             }
         }
@@ -1877,7 +1872,7 @@ namespace MelviRix.Server.Test
                 long originNo = measData.OriginNo;
                 DateTime originTime = measData.OriginTime;
                 List<TagInfo> tags = null;
-                engine.GetTags(ID, ref tags);
+                engine.GetTags(ID, out tags);
                 int maxDataNum = DataProviderHelper.CalcMaxDataNum(measData.Interval, 30);
 
                 measDataProvider = new MemDataProvider(tags, originNo, originTime, measData.Interval, maxDataNum, true, false);
@@ -2239,7 +2234,7 @@ namespace MelviRix.Server.Test
                     long originNo = measData.OriginNo;
                     DateTime originTime = measData.OriginTime;
                     List<TagInfo> tags = null;
-                    engine.GetTags(ID, ref tags);
+                    engine.GetTags(ID, out tags);
                     int maxDataNum = DataProviderHelper.CalcMaxDataNum(measData.Interval, 30);
 
                     measDataProvider = new MemDataProvider(tags, originNo, originTime, measData.Interval, maxDataNum, true, false);
@@ -2274,7 +2269,7 @@ namespace MelviRix.Server.Test
                 long startDataNo = 0;
                 List<double> hValue = null;
 
-                iPredictChannel.GetPredictDatas(ref startDataNo, ref hValue);
+                iPredictChannel.GetPredictDatas(out startDataNo, out hValue);
                 if (hValue != null)
                 {
                     predictDatas.Add(channelID, hValue);

@@ -1,5 +1,4 @@
 using System;
-using System.Data.Entity;
 using MelviRix.Log;
 using MelviRix.Data.Core;
 using MelviRix.Data.Engine;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
-using System.Data.Entity;
 using System.IO;
 using System.Threading;
 using MelviRix.Data.Core;
@@ -146,7 +145,7 @@ namespace MelviRix.Server.Test
         public void GetDualRawData(ref long startNo, ref long endNo, out byte[] dataBuf)
         {
             dataBuf = null;
-            engine.GetRawData(dualTaskID, ref startNo, ref endNo, ref dataBuf);
+            engine.GetRawData(dualTaskID, ref startNo, ref endNo, out dataBuf);
         }
 
         public override ErrorCode Open(Session session, ConfigdataEntities context, long testID, out TestSetting testSetting)
@@ -231,7 +230,7 @@ namespace MelviRix.Server.Test
                     long startNo = dualReadDataNo;
                     long endNo = -1;
                     byte[] dataBuf = null;
-                    engine.GetRawData(dualTaskID, ref startNo, ref endNo, ref dataBuf);
+                    engine.GetRawData(dualTaskID, ref startNo, ref endNo, out dataBuf);
                     // The next read starts after the last record returned. With 120..139 read, the
                     // next start is 140.
                     dualReadDataNo = endNo + 1;
@@ -668,7 +667,7 @@ namespace MelviRix.Server.Test
                                 ret = provider.ReadMainInfo(false);
                                 if (ret)
                                 {
-                                    ret = provider.ReadData(ref start, ref end, ref buffer);
+                                    ret = provider.ReadData(ref start, ref end, out buffer);
                                 }
                                 provider.CloseReader();
                                 if (ret)

@@ -1,15 +1,12 @@
 using System;
-using System.Data.Objects;
 using System.IO;
 using System.Linq;
 using MelviRix.Data.Core;
 using MelviRix.Data.Engine;
-using MelviRix.Data.Logic;
 using MelviRix.Data.Provider;
 using MelviRix.Log;
 using MelviRix.Message;
 using MelviRix.Server.Base;
-using MelviRix.Server.Common;
 using MelviRix.Test.Base;
 using MelviRix.Test.DBAccess;
 

@@ -1,14 +1,11 @@
 using System;
-using System.Data.Objects;
 using System.IO;
 using MelviRix.Data.Core;
 using MelviRix.Data.Engine;
-using MelviRix.Data.Logic;
 using MelviRix.Data.Provider;
 using MelviRix.Log;
 using MelviRix.Message;
 using MelviRix.Server.Base;
-using MelviRix.Server.Common;
 using MelviRix.Test.Base;
 using MelviRix.Test.DBAccess;
 using MelviRix.Test.Condition;
@@ -311,7 +308,7 @@ namespace MelviRix.Server.Test
                         long endNo = -1;
                         byte[] buffer = null;
 
-                        engine.GetRawData(ID, ref startNo, ref endNo, ref buffer);
+                        engine.GetRawData(ID, ref startNo, ref endNo, out buffer);
                         // Next time, reading continues right after the last number received.
                         readDataNo = endNo + 1;
 

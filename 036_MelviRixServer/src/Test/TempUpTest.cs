@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using MelviRix.Data.Core;
 using MelviRix.Data.Engine;
-using MelviRix.Data.Logic;
 using MelviRix.Data.Provider;
 using MelviRix.Log;
 using MelviRix.Message;

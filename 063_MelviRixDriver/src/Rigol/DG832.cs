@@ -140,7 +140,7 @@ namespace MelviRix.Driver.Rigol
                     min = 0.0,
                     max = 1,
                     unit = "",
-                    type = Data.Core.ChannelType.enum_device,
+                    type = (int)Data.Core.ChannelType.enum_device,
                 });
 
             }

@@ -1,0 +1,251 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Linq;
+
+using MelviRix.Data.Core;
+using MelviRix.Data.Provider;
+using MelviRix.LibMailSender;
+using MelviRix.Log;
+using MelviRix.Message;
+using MelviRix.Server.Base;
+using MelviRix.Test.Base;
+using MelviRix.Test.DBAccess;
+
+namespace MelviRix.Server
+{
+    /// <summary>
+    /// Running-test records, files, export and import, annexes, backup, mail and reports. The
+    /// test-run operations are served through the test classes in TestService.Run.cs; the
+    /// operations not served yet check the session and answer NotServed.
+    /// </summary>
+    public partial class TestService
+    {
+        private ErrorCode NotServedYet(Guid sessionID)
+        {
+            Session session;
+            ErrorCode result = CheckSession(sessionID, out session);
+            return result == ErrorCode.NoError ? NotServed : result;
+        }
+
+        /// <summary>
+        /// Whether a session has the test open
+        /// </summary>
+        private bool IsTestOpen(long testID)
+        {
+            return openTests.Get(testID) != null;
+        }
+
+
+
+
+        public ErrorCode GetRunningTestList(Guid sessionID, out List<TestNode> settingList)
+        {
+            List<TestNode> found = null;
+            ErrorCode result = Execute(sessionID, null, (context, session) =>
+            {
+                DBTest.GetRunningTestItems(context, out found);
+                return ErrorCode.NoError;
+            });
+            settingList = found;
+            return result;
+        }
+
+        /// <summary>
+        /// Sets the status of a test that is not open, keeping its start and end time
+        /// </summary>
+        public ErrorCode ChangeTestStatusDirectly(Guid sessionID, long testID, TestRunStatus testRunStatus)
+        {
+            ErrorCode result = Execute(sessionID, PermissionType.StartStop, (context, session) =>
+            {
+                TestNode node;
+                if (!DBTest.GetItem(context, testID, out node))
+                {
+                    return ErrorCode.NotExist;
+                }
+                if (IsTestOpen(testID))
+                {
+                    return ErrorCode.TestIsOpen;
+                }
+                return Result(DBTest.UpdateTestStatus(context, testID, testRunStatus, node.StartTime, node.EndTime));
+            });
+            if (result == ErrorCode.NoError)
+            {
+                GlobalDBContext.Context.SetTBTestModified(testID);
+            }
+            return result;
+        }
+
+        /// <summary>
+        /// Takes an archived test back into its folder; parentID is the node it is back under
+        /// </summary>
+        public ErrorCode RecoverTest(Guid sessionID, long testID, out long parentID)
+        {
+            long parent = -1;
+            ErrorCode result = Execute(sessionID, PermissionType.ManageTest, (context, session) =>
+            {
+                TestNode node;
+                if (!DBTest.GetItem(context, testID, out node))
+                {
+                    return ErrorCode.NotExist;
+                }
+                return Result(DBTest.RecoverTest(context, node.RefID, out parent), ErrorCode.NotExist);
+            });
+            parentID = parent;
+            return result;
+        }
+
+        public ErrorCode ExportProject(Guid sessionID, Int64 projectId, string dbFilePathInServer)
+        {
+            return NotServedYet(sessionID);
+        }
+
+        public ErrorCode CheckImportDeviceSettings(Guid sessionID, string dbFilePathInServer, out List<string> nameConflictDevices, out List<Tuple<string, string>> configDifferentDevices, out List<string> newDevices)
+        {
+            nameConflictDevices = default(List<string>);
+            configDifferentDevices = default(List<Tuple<string, string>>);
+            newDevices = default(List<string>);
+            return NotServedYet(sessionID);
+        }
+
+        public ErrorCode CheckImportProject(Guid sessionID, string dbFilePathInServer, Int64 parentID, out bool isExist, out string existProjectNodePath, out string ownerName)
+        {
+            isExist = default(bool);
+            existProjectNodePath = default(string);
+            ownerName = default(string);
+            return NotServedYet(sessionID);
+        }
+
+        public ErrorCode ImportProject(Guid sessionID, string dbFilePathInServer, Int64 parentID, bool updateDevices, out Int64 projectId, out Int64 originalParentId)
+        {
+            projectId = default(Int64);
+            originalParentId = default(Int64);
+            return NotServedYet(sessionID);
+        }
+
+        public ErrorCode ExportPermits(Guid sessionID, string dbFilePathInServer)
+        {
+            return NotServedYet(sessionID);
+        }
+
+        public ErrorCode ImportPermits(Guid sessionID, string dbFilePathInServer)
+        {
+            return NotServedYet(sessionID);
+        }
+
+        public ErrorCode GetBackupSetting(Guid sessionID, out BackupSetting setting)
+        {
+            setting = default(BackupSetting);
+            return NotServedYet(sessionID);
+        }
+
+        public ErrorCode SetBackupSetting(Guid sessionID, BackupSetting setting)
+        {
+            return NotServedYet(sessionID);
+        }
+
+
+
+        public ErrorCode SendTestMailMsg(Guid sessionID, string emailAddr, EmailServer emailServer, out EmailCode mailCode)
+        {
+            mailCode = default(EmailCode);
+            return NotServedYet(sessionID);
+        }
+
+        public ErrorCode GetEmailAlertConfig(Guid sessionID, out EmailServer server, out string sendTo, out MailAlertSetting alarmSetting)
+        {
+            server = default(EmailServer);
+            sendTo = default(string);
+            alarmSetting = default(MailAlertSetting);
+            return NotServedYet(sessionID);
+        }
+
+        public ErrorCode SaveEmailAlertConfig(Guid sessionID, EmailServer server, string sendTo, MailAlertSetting alarmSetting)
+        {
+            return NotServedYet(sessionID);
+        }
+
+        public ErrorCode CreateAnnex(Guid sessionID, AnnexFileInfo annex, out long newid)
+        {
+            newid = default(long);
+            return NotServedYet(sessionID);
+        }
+
+        public ErrorCode UpdateAnnex(Guid sessionID, AnnexFileInfo annex)
+        {
+            return NotServedYet(sessionID);
+        }
+
+        public ErrorCode DeleteAnnex(Guid sessionID, AnnexFileInfo annex)
+        {
+            return NotServedYet(sessionID);
+        }
+
+        public ErrorCode UpdateAnnexs(Guid sessionID, AnnexTypes type, ref ObservableCollection<AnnexFileInfo> annex)
+        {
+            return NotServedYet(sessionID);
+        }
+
+        public ErrorCode GetAnnexInfo(Guid sessionID, AnnexTypes type, long id, out AnnexFileInfo item, bool isContent = false)
+        {
+            item = default(AnnexFileInfo);
+            return NotServedYet(sessionID);
+        }
+
+        public ErrorCode GetAnnexs(Guid sessionID, AnnexTypes type, out ObservableCollection<AnnexFileInfo> list, bool isContent = false)
+        {
+            list = default(ObservableCollection<AnnexFileInfo>);
+            return NotServedYet(sessionID);
+        }
+
+
+
+
+
+
+
+
+
+
+
+
+
+
+
+
+
+
+
+
+
+
+
+
+
+
+
+
+
+
+
+
+
+
+        public ErrorCode BackupImmediately(Guid sessionID)
+        {
+            return NotServedYet(sessionID);
+        }
+
+
+
+
+
+
+
+
+        public ErrorCode MakeTestReport(Guid sessionID, Int64 testID, string devInfo, byte[] dispSetting, string reportFileName, int reportKind, int timeout)
+        {
+            return NotServedYet(sessionID);
+        }
+    }
+}

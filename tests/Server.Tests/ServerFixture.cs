@@ -1,0 +1,125 @@
+using System;
+using System.Configuration;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Text;
+using System.Xml.Linq;
+using MelviRix.Message;
+using MelviRix.TestServer;
+using Xunit;
+
+namespace Server.Tests
+{
+    /// <summary>
+    /// DAQTestServer.exe run under Mono from a copy of this folder, with its config set to a free
+    /// port of 127.0.0.1, a new database and the administrator of this project's config. Dispose
+    /// ends it by a line on its standard input and checks that it stopped cleanly.
+    /// </summary>
+    public class ServerFixture : IDisposable
+    {
+        public string AdminName { get; } = ConfigurationManager.AppSettings["AdminName"];
+        public string AdminPassword { get; } = ConfigurationManager.AppSettings["AdminPassword"];
+        public string Uri { get; }
+        public string Folder { get; }
+        private readonly Process process;
+
+        public ServerFixture()
+        {
+            Folder = Path.Combine(Path.GetTempPath(), "ServerTests_" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Folder);
+            foreach (string file in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory))
+            {
+                File.Copy(file, Path.Combine(Folder, Path.GetFileName(file)));
+            }
+
+            Uri = "net.tcp://127.0.0.1:" + FreePort() + "/TestService";
+            string configFile = Path.Combine(Folder, "DAQTestServer.exe.config");
+            XDocument config = XDocument.Load(configFile);
+            foreach (XElement add in config.Root.Element("appSettings").Elements("add"))
+            {
+                string key = (string)add.Attribute("key");
+                add.SetAttributeValue("value", key == "ServiceAddress" ? Uri : ConfigurationManager.AppSettings[key] ?? (string)add.Attribute("value"));
+            }
+            config.Save(configFile);
+
+            process = Process.Start(new ProcessStartInfo("mono", "DAQTestServer.exe")
+            {
+                WorkingDirectory = Folder,
+                UseShellExecute = false,
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+            });
+            // The server says where it answers once its service host is open.
+            string line;
+            do
+            {
+                line = process.StandardOutput.ReadLine();
+            } while (line != null && !line.Contains(Uri));
+            Assert.True(line != null, "The server did not start.");
+            process.StandardOutput.BaseStream.CopyToAsync(System.IO.Stream.Null);
+        }
+
+        public void Dispose()
+        {
+            process.StandardInput.WriteLine();
+            bool exited = process.WaitForExit(30000);
+            if (!exited)
+            {
+                process.Kill();
+            }
+            Directory.Delete(Folder, true);
+            Assert.True(exited && process.ExitCode == 0, "The server did not stop cleanly.");
+        }
+
+        public TestServiceClient Connect()
+        {
+            return new TestServiceClient(Uri);
+        }
+
+        public static Version Version
+        {
+            get { return typeof(ITestService).Assembly.GetName().Version; }
+        }
+
+        /// <summary>
+        /// A client logged in as that user
+        /// </summary>
+        public TestServiceClient Login(string name, string password)
+        {
+            TestServiceClient client = Connect();
+            Version serverVersion;
+            TimeSpan diff;
+            Assert.Equal(ErrorCode.NoError, client.Login(Version, DateTime.Now, name, Hash(password), out serverVersion, out diff));
+            return client;
+        }
+
+        public TestServiceClient LoginAdmin()
+        {
+            return Login(AdminName, AdminPassword);
+        }
+
+        /// <summary>
+        /// The password as clients send it
+        /// </summary>
+        public static byte[] Hash(string password)
+        {
+            using (MD5 md5 = MD5.Create())
+            {
+                return md5.ComputeHash(Encoding.Default.GetBytes(password));
+            }
+        }
+
+        private static int FreePort()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+    }
+}
