@@ -71,7 +71,7 @@ namespace MelviRix.Osci
             var result = _comm.Send(cmd);
             if (result)
             {
-                result = _comm.Receive(ref buf);
+                result = _comm.Receive(out buf);
             }
             return result;
         }
@@ -380,7 +380,7 @@ namespace MelviRix.Osci
                             var cnt = 5;
                             do
                             {
-                                result = _comm.Send(":WAV:DATA?") && _comm.ReceiveBlockData(ref byteBuf, 0, 1280, false);
+                                result = _comm.Send(":WAV:DATA?") && _comm.ReceiveBlockData(out byteBuf, 0, 1280, false);
                                 if(!result)
                                 {
                                     cnt--;
@@ -566,7 +566,7 @@ namespace MelviRix.Osci
                     // The fixed four-second wait gives the instrument time to render the image
                     // before the block is read.
                     Thread.Sleep(4000);
-                    result = _comm.ReceiveBlockData(ref buf, 1, 2048, false);
+                    result = _comm.ReceiveBlockData(out buf, 1, 2048, false);
                 }
                 // An empty or missing image leaves the file unwritten. A write error is printed,
                 // but the result stays true.

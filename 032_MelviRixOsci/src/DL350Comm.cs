@@ -44,7 +44,7 @@ namespace MelviRix.Osci
                 if (ret)
                 {
                     string buf = "";
-                    ret = comm.Receive(ref buf);
+                    ret = comm.Receive(out buf);
 
                     // The *IDN? reply is split on commas: field 1 is the model, field 2 the serial
                     // number and field 3 the firmware version, with its first character dropped. A
@@ -86,7 +86,7 @@ namespace MelviRix.Osci
             bool ret = comm.Send(":system:clock:date?");
             if (ret)
             {
-                ret = comm.Receive(ref strDate);
+                ret = comm.Receive(out strDate);
             }
             if (ret)
             {
@@ -94,7 +94,7 @@ namespace MelviRix.Osci
             }
             if (ret)
             {
-                ret = comm.Receive(ref strTime);
+                ret = comm.Receive(out strTime);
             }
             if (ret)
             {
@@ -545,7 +545,7 @@ namespace MelviRix.Osci
             bool ret = comm.Send(cmd);
             if (ret)
             {
-                ret = comm.Receive(ref buf);
+                ret = comm.Receive(out buf);
             }
             return ret;
         }
@@ -781,7 +781,7 @@ namespace MelviRix.Osci
                 {
                     // The receive limit is twice the partial size because each 16-bit sample takes
                     // 2 bytes.
-                    ret = comm.ReceiveBlockData(ref data, 1, 2 * MAX_PARTIAL_DATA_SIZE, false);
+                    ret = comm.ReceiveBlockData(out data, 1, 2 * MAX_PARTIAL_DATA_SIZE, false);
                 }
             }
 

@@ -69,7 +69,7 @@ namespace MelviRix.Osci
                     string strRcvData = "";
                     // The result of Receive becomes the return value even if the reply could not
                     // be split into four fields.
-                    bSucceeded = comm.Receive(ref strRcvData);
+                    bSucceeded = comm.Receive(out strRcvData);
                     // The identification reply has the form maker,model,serial,version. The first
                     // character of the version field is dropped, and if fewer than four fields
                     // come back the device fields are left unchanged.
@@ -117,7 +117,7 @@ namespace MelviRix.Osci
             bool bSucceeded = comm.Send(":system:clock:date?");
             if (bSucceeded)
             {
-                bSucceeded = comm.Receive(ref strDate);
+                bSucceeded = comm.Receive(out strDate);
             }
             if (bSucceeded)
             {
@@ -125,7 +125,7 @@ namespace MelviRix.Osci
             }
             if (bSucceeded)
             {
-                bSucceeded = comm.Receive(ref strTime);
+                bSucceeded = comm.Receive(out strTime);
             }
             if (bSucceeded)
             {
@@ -498,7 +498,7 @@ namespace MelviRix.Osci
             bool bSucceeded = comm.Send(cmd);
             if (bSucceeded)
             {
-                bSucceeded = comm.Receive(ref buf);
+                bSucceeded = comm.Receive(out buf);
             }
 
             return bSucceeded;
@@ -783,7 +783,7 @@ namespace MelviRix.Osci
                 if (bSucceeded)
                 {
                     // ブロックデータの読込
-                    bSucceeded = comm.ReceiveBlockData(ref data, 1, 204800, false);
+                    bSucceeded = comm.ReceiveBlockData(out data, 1, 204800, false);
                 }
             }
 

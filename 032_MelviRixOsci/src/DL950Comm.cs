@@ -94,7 +94,7 @@ namespace MelviRix.Osci
                 if (retv)
                 {
                     string res = "";
-                    retv = comm.Receive(ref res);
+                    retv = comm.Receive(out res);
 
                     // The *IDN? reply is comma separated as maker, model, serial, firmware. With
                     // fewer than four fields the device info is left unchanged and Open still
@@ -146,7 +146,7 @@ namespace MelviRix.Osci
             bool retv = comm.Send(":system:clock:date?");
             if (retv)
             {
-                retv = comm.Receive(ref dateStr);
+                retv = comm.Receive(out dateStr);
             }
 
             if (retv)
@@ -156,7 +156,7 @@ namespace MelviRix.Osci
 
             if (retv)
             {
-                retv = comm.Receive(ref timeStr);
+                retv = comm.Receive(out timeStr);
             }
 
             if (retv)
@@ -531,7 +531,7 @@ namespace MelviRix.Osci
             bool retv = comm.Send(cmd);
             if (retv)
             {
-                retv = comm.Receive(ref buf);
+                retv = comm.Receive(out buf);
             }
 
             return retv;
@@ -823,7 +823,7 @@ namespace MelviRix.Osci
                 byte[] buf = null;
                 // The block is received with a 200 * 1024 argument. A null buffer counts as a
                 // failure.
-                retv = comm.ReceiveBlockData(ref buf, 1, 200 * 1024, false) && buf != null;
+                retv = comm.ReceiveBlockData(out buf, 1, 200 * 1024, false) && buf != null;
                 if (retv)
                 {
                     chDataList.Clear();

@@ -93,7 +93,7 @@ namespace MelviRix.Osci
             bool result = _comm.Send(cmd);
             if (result)
             {
-                result = _comm.Receive(ref buf);
+                result = _comm.Receive(out buf);
             }
             return result;
         }
@@ -472,7 +472,7 @@ namespace MelviRix.Osci
                     sw.Restart();
                     result = ToggleHeaderOnOff(false)
                         && _comm.Send(":WAVeform:SEND?")
-                        && _comm.ReceiveBlockData(ref data, 1);
+                        && _comm.ReceiveBlockData(out data, 1);
 
                     if (result)
                     {
@@ -607,7 +607,7 @@ namespace MelviRix.Osci
                 {
                     // Gives the instrument time to render the image before the block read.
                     Thread.Sleep(4000);
-                    ret = _comm.ReceiveBlockData(ref data, 1);
+                    ret = _comm.ReceiveBlockData(out data, 1);
                 }
 
                 // An empty reply leaves ret true even though no file is written; a failed write is

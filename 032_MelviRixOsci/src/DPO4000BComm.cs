@@ -55,7 +55,7 @@ namespace MelviRix.Osci
             bool result = _comm.Send(cmd);
             if (result)
             {
-                result = _comm.Receive(ref buf);
+                result = _comm.Receive(out buf);
             }
             return result;
         }
@@ -341,7 +341,7 @@ namespace MelviRix.Osci
                     sw.Restart();
                     result = ToggleHeaderOnOff(false)
                         && _comm.Send("CURVe?")
-                        && _comm.ReceiveBlockData(ref data);
+                        && _comm.ReceiveBlockData(out data);
 
                     if (result)
                     {

@@ -2,7 +2,6 @@ using MelviRix.Osci.SimplenessComm;
 using System;
 using System.Collections.Generic;
 using System.Net.Sockets;
-using WVFDataFileMgrToolLib;
 
 namespace MelviRix.Osci
 {

@@ -533,6 +533,63 @@ namespace MelviRix.Osci
             return res;
         }
 
+        /// <summary>
+        /// 波形データ(2byteで1点)を符号付き整数で取得する
+        /// </summary>
+        public bool GetWaveformData(String ch, long start, long end, out short[] datas)
+        {
+            datas = null;
+            byte[] rawData;
+            var res = GetWaveformData(ch, start, end, out rawData) && rawData != null;
+
+            if (res == true)
+            {
+                datas = new short[rawData.Length / 2];
+                for (int i = 0; i < datas.Length; i++)
+                {
+                    datas[i] = BitConverter.ToInt16(rawData, i * 2);
+                }
+            }
+
+            return res;
+        }
+
+        /// <summary>
+        /// 波形データをY軸パラメータ(scale, offset)で物理値に換算して取得する
+        /// </summary>
+        public bool GetWaveformData(String ch, long start, long end, out double[] datas)
+        {
+            datas = null;
+            short[] rawData;
+            double offset = 0;
+            double scale = 0;
+            var res = GetWaveformData(ch, start, end, out rawData)
+                      && GetWaveformYAxisParam(ch, out offset, out scale);
+
+            if (res == true)
+            {
+                datas = new double[rawData.Length];
+                for (int i = 0; i < datas.Length; i++)
+                {
+                    datas[i] = rawData[i] * scale + offset;
+                }
+            }
+
+            return res;
+        }
+
+        /// <summary>
+        /// 波形データチャンネルリストにチャンネルがあるか
+        /// </summary>
+        public bool IsChWaveformExist(String ch, out bool exist)
+        {
+            List<String> chList;
+            var res = GetWaveformChList(out chList);
+            exist = res && chList != null && chList.Contains(ch);
+
+            return res;
+        }
+
         public bool GetWaveformDataLength(String ch, out long length)
         {
             var res = false;

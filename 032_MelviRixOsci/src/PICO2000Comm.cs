@@ -1,4 +1,5 @@
 using MelviRix.Log;
+using EventLogEntryType = MelviRix.Log.EventLogEntryType;
 using MelviRix.Osci.SimplenessComm;
 using System;
 using System.Collections.Generic;

@@ -510,12 +510,66 @@ namespace MelviRix.Osci
                 {
                     // The end argument here is exclusive, and the provider is given end - 1 as the
                     // last index. For example, start 0 and end 1000 read samples 0 through 999.
-                    _dataProvider.GetData(index, start, end - 1, ref d);
+                    _dataProvider.GetData(index, start, end - 1, out d);
                     ret = true;
                 }
             }
 
             rawData = d;
+
+            return ret;
+        }
+
+        /// <summary>
+        /// 获取通道波形数据（2个字节一个点，有符号）
+        /// </summary>
+        public bool GetWaveformData(string ch, long start, long end, out short[] datas)
+        {
+            datas = null;
+            byte[] rawData = null;
+            bool ret = GetWaveformData(ch, start, end, out rawData) && rawData != null;
+
+            if (ret)
+            {
+                datas = new short[rawData.Length / 2];
+                Buffer.BlockCopy(rawData, 0, datas, 0, datas.Length * 2);
+            }
+
+            return ret;
+        }
+
+        /// <summary>
+        /// 获取通道波形数据（按纵轴的偏移和标度系数换算后的物理值）
+        /// </summary>
+        public bool GetWaveformData(string ch, long start, long end, out double[] datas)
+        {
+            datas = null;
+            short[] data = null;
+            double offset = 0;
+            double scale = 1;
+            bool ret = GetWaveformData(ch, start, end, out data)
+                && GetWaveformYAxisParam(ch, out offset, out scale);
+
+            if (ret)
+            {
+                datas = new double[data.Length];
+                for (int i = 0; i < data.Length; i++)
+                {
+                    datas[i] = data[i] * scale + offset;
+                }
+            }
+
+            return ret;
+        }
+
+        /// <summary>
+        /// 通道是否有波形数据（已载入的触发文件中是否有该通道）
+        /// </summary>
+        public bool IsChWaveformExist(string ch, out bool exist)
+        {
+            List<string> chList = null;
+            bool ret = GetWaveformChList(out chList);
+            exist = ret && chList.Contains(ch);
 
             return ret;
         }

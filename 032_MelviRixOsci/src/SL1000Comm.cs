@@ -59,7 +59,7 @@ namespace MelviRix.Osci
                 if (ret)
                 {
                     string ans = "";
-                    ret = comm.Receive(ref ans);
+                    ret = comm.Receive(out ans);
                     // *IDN? returns comma-separated fields: maker, model, serial and firmware. A
                     // reply with fewer than four fields leaves DevModel, SerialNo and FirmVersion
                     // unchanged, but Open still returns true.
@@ -108,7 +108,7 @@ namespace MelviRix.Osci
             bool ret = comm.Send(":system:clock:date?");
             if (ret)
             {
-                ret = comm.Receive(ref date);
+                ret = comm.Receive(out date);
             }
             if (ret)
             {
@@ -116,7 +116,7 @@ namespace MelviRix.Osci
             }
             if (ret)
             {
-                ret = comm.Receive(ref time);
+                ret = comm.Receive(out time);
             }
             if (ret)
             {
@@ -778,7 +778,7 @@ namespace MelviRix.Osci
             bool ret = comm.Send(cmd);
             if (ret)
             {
-                ret = comm.Receive(ref buf);
+                ret = comm.Receive(out buf);
             }
             return ret;
         }
@@ -950,7 +950,7 @@ namespace MelviRix.Osci
             {
                 // Reads a binary block of up to 204800 bytes. dataCount is set only when the read
                 // succeeds, and it is the requested count, not the number of bytes received.
-                ret = comm.ReceiveBlockData(ref data, 1, 204800, false);
+                ret = comm.ReceiveBlockData(out data, 1, 204800, false);
                 if (ret)
                 {
                     dataCount = latchCount - lastLatchCount;

@@ -3,7 +3,6 @@ using System;
 using System.Linq;
 using System.Threading;
 using MelviRix.TMCTL;
-using LibLog;
 
 namespace MelviRix.Osci
 {
@@ -78,7 +77,7 @@ namespace MelviRix.Osci
             if (ret)
             {
                 string strBuf = "";
-                ret = comm.Receive(ref strBuf);
+                ret = comm.Receive(out strBuf);
 
                 string[] strPart = strBuf.Replace("\n", "").Split(',');
                 if (strPart.Length >= 4)
@@ -683,7 +682,7 @@ namespace MelviRix.Osci
             if (ret)
             {
                 byte[] buf = null;
-                ret = comm.ReceiveBlockData(ref buf, 1, CommonDevParams.WT5000DataNum, false);
+                ret = comm.ReceiveBlockData(out buf, 1, CommonDevParams.WT5000DataNum, false);
                 // A reply of 32 bytes or fewer carries no samples; ret stays true, but data is
                 // null and waveDataNo stays -1, so callers must check those as well.
                 if(ret && buf.Length > 32 )
@@ -766,7 +765,7 @@ namespace MelviRix.Osci
 
             bool ret = comm.Send(cmd);
             if (ret)
-                ret = comm.Receive(ref buf);
+                ret = comm.Receive(out buf);
 
             return ret;
         }

@@ -4,6 +4,7 @@ using System.Linq;
 using MelviRix;
 using MelviRix.TMCTL;
 using MelviRix.Log;
+using SyncSocket = MelviRix.Driver.SyncSocket;
 
 namespace MelviRix.Osci
 {

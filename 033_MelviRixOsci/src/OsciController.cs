@@ -93,11 +93,11 @@ namespace MelviRix.Osci
             }
             else if (devType == OsciDeviceType.PICO2000_P210)
             {
-                comm = new PICO2000Comm(PICO2000Comm.PICODevType.P210);
+                comm = new PICO2000Comm(PICO2000Comm.PICODevType.PICO2K);
             }
             else if (devType == OsciDeviceType.PICO2000_P220)
             {
-                comm = new PICO2000Comm(PICO2000Comm.PICODevType.P220);
+                comm = new PICO2000Comm(PICO2000Comm.PICODevType.PICO4K);
             }
             else
             {
@@ -171,7 +171,7 @@ namespace MelviRix.Osci
             {
                 if( comm != null )
                 {
-                    ret = comm.GetDevStatus(ref isAcq, ref isRec);
+                    ret = comm.GetDevStatus(out isAcq, out isRec);
                 }
             }
 
@@ -422,7 +422,7 @@ namespace MelviRix.Osci
                 // reported.
                 if( memDataProvider != null && commStatus != CommStatus.IDLE_WITH_DISCARD )
                 {
-                    memDataProvider.GetDataRange(ref startDataNo, ref endDataNo);
+                    memDataProvider.GetDataRange(out startDataNo, out endDataNo);
                     ret = true;
                 }
             }
@@ -445,7 +445,7 @@ namespace MelviRix.Osci
                     {
                         if (memDataProvider != null && commStatus != CommStatus.IDLE_WITH_DISCARD)
                         {
-                            memDataProvider.GetData(chIndex, startDataNo, endDataNo, ref dataBytes);
+                            memDataProvider.GetData(chIndex, startDataNo, endDataNo, out dataBytes);
                             // An empty result counts as a failure even when the provider was
                             // present.
                             ret = (dataBytes != null && dataBytes.Length != 0);
@@ -485,7 +485,7 @@ namespace MelviRix.Osci
                     // The origin reported is the newest sample written, not the first one
                     // buffered.
                     originNo = memDataProvider.NextNo - 1;
-                    memDataProvider.GetTime(originNo, ref originTime);
+                    memDataProvider.GetTime(originNo, out originTime);
                     interval = memDataProvider.Interval;
                     scales = FastDataProviderHelper.GetChScales(memDataProvider);
                     offsets = FastDataProviderHelper.GetChOffsets(memDataProvider);
@@ -588,7 +588,7 @@ namespace MelviRix.Osci
                 }
                 else
                 {
-                    return comm.TestCommand(cmd, ref buf);
+                    return comm.TestCommand(cmd, out buf);
                 }
             }
         }
@@ -721,7 +721,7 @@ namespace MelviRix.Osci
                     UpdateCommDevice();
 
                     DateTime originTime = DateTime.MinValue;
-                    if (comm.GetAcqStartTime(ref originTime))
+                    if (comm.GetAcqStartTime(out originTime))
                     {
                         StartTime = originTime;
                         // 创建tag数组
@@ -866,7 +866,7 @@ namespace MelviRix.Osci
                 {
                     long latchCount = 0;
                     long dataNo = 0;
-                    ret = comm.GetLatchCount(ref latchCount, ref isEnd);
+                    ret = comm.GetLatchCount(out latchCount, out isEnd);
                     if (ret)
                     {
                         // 整体数据对应的最新更新点

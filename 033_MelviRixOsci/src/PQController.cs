@@ -269,7 +269,7 @@ namespace MelviRix.Osci
                // though it is still held.
                if (this.commStatus != CommStatus.eStatusError)
                {
-                  this.memDataProvider.GetDataRange(ref startDataNo, ref endDataNo);
+                  this.memDataProvider.GetDataRange(out startDataNo, out endDataNo);
                   result = true;
                }
             }
@@ -298,7 +298,7 @@ namespace MelviRix.Osci
                {
                   if (this.commStatus != CommStatus.eStatusError)
                   {
-                     this.memDataProvider.GetData(chIndex, startDataNo, endDataNo, ref dataBytes);
+                     this.memDataProvider.GetData(chIndex, startDataNo, endDataNo, out dataBytes);
                      result = ((dataBytes != null) && (dataBytes.Length > 0));
                      return result;
                   }
@@ -336,7 +336,7 @@ namespace MelviRix.Osci
                      // originNo is the newest stored sample (NextNo - 1), not the buffer start;
                      // its time is reported as originTime.
                      originNo = memDataProvider.NextNo - 1;
-                     memDataProvider.GetTime(originNo, ref originTime);
+                     memDataProvider.GetTime(originNo, out originTime);
                      interval = memDataProvider.Interval;
 
                      scales = FastDataProviderHelper.GetChScales(this.memDataProvider);
@@ -397,7 +397,7 @@ namespace MelviRix.Osci
          string ret = "";
          bool result = _executor.Execute((PQOsciClient client) =>
             {
-               client.ExecuteOnDeviceOut(cmd, ref ret);
+               client.ExecuteOnDeviceOut(cmd, out ret);
             });
          buf = ret;
 

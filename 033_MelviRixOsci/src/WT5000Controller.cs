@@ -8,6 +8,8 @@ using MelviRix.Data.Core;
 using MelviRix.Data.Provider;
 using MelviRix.Osci;
 using MelviRix.Log;
+using TagProperties = MelviRix.Data.Core.ChannelType;
+using CHAlarmTypes = MelviRix.Data.Core.AlarmType;
 
 namespace MelviRix.Osci
 {
@@ -166,7 +168,7 @@ namespace MelviRix.Osci
             {
                 if (null != this.comm)
                 {
-                    res = this.comm.GetDevStatus(ref isAcq, ref isRec);
+                    res = this.comm.GetDevStatus(out isAcq, out isRec);
                 }
             }
 
@@ -344,7 +346,7 @@ namespace MelviRix.Osci
             {
                 if (this.memDataProvider != null && this.commStatus != CommStatus.COMM_ERROR)
                 {
-                    this.memDataProvider.GetDataRange(ref startDataNo, ref endDataNo);
+                    this.memDataProvider.GetDataRange(out startDataNo, out endDataNo);
                     res = true;
                 }
 

@@ -135,7 +135,7 @@ namespace MelviRix.Osci
 
             lock (_lockObj)
             {
-                retVal = _comm != null && _comm.GetAcqState(ref isAcq);
+                retVal = _comm != null && _comm.GetAcqState(out isAcq);
             }
 
             return retVal;
@@ -215,7 +215,7 @@ namespace MelviRix.Osci
                     List<string> chList = null;
                     // An empty channel list counts as success with no waveform. A failed query
                     // returns false with waveformExist also false.
-                    if (_comm.GetWaveformChList(ref chList))
+                    if (_comm.GetWaveformChList(out chList))
                     {
                         if (chList.Count > 0)
                         {
@@ -459,7 +459,7 @@ namespace MelviRix.Osci
                             {
                                 long end = Math.Min(start + step, dataLength);
                                 byte[] buffer = null;
-                                if (_comm.GetWaveformData(chList[i], start, end, ref buffer))
+                                if (_comm.GetWaveformData(chList[i], start, end, out buffer))
                                 {
                                     // The same chunk is appended at the same channel index and
                                     // sample offset to the in-memory provider and, when a file
@@ -504,7 +504,7 @@ namespace MelviRix.Osci
 
             // The sample length of the first channel is used for every channel. This assumes all
             // captured channels share one record length.
-            return _comm != null && _comm.GetWaveformDataLength(chList.First(), ref len);
+            return _comm != null && _comm.GetWaveformDataLength(chList.First(), out len);
         }
 
         private bool GetWaveformTriggerPos(List<string> chList, out long triggerDataNo)
@@ -517,7 +517,7 @@ namespace MelviRix.Osci
                 string unit = null;
                 double interval = 0;
                 DateTime oriTime = default(DateTime);
-                retVal = _comm.GetWaveformXAxisParam(chList.First(), ref oriTime, ref unit, ref interval, ref triggerDataNo);
+                retVal = _comm.GetWaveformXAxisParam(chList.First(), out oriTime, out unit, out interval, out triggerDataNo);
             }
 
             return retVal;
@@ -558,7 +558,7 @@ namespace MelviRix.Osci
                     long triggerDataNo = 0;
                     DateTime startTime = default(DateTime);
 
-                    if (_comm.GetWaveformXAxisParam(chList.First(), ref startTime, ref unit, ref interval, ref triggerDataNo))
+                    if (_comm.GetWaveformXAxisParam(chList.First(), out startTime, out unit, out interval, out triggerDataNo))
                     {
                         // Only a time-based X axis in seconds is accepted. Any other unit is
                         // logged and the capture is refused.
@@ -587,7 +587,7 @@ namespace MelviRix.Osci
                                     // Each channel's Y scale and offset are copied into its
                                     // channel data. A failure on any channel discards the whole
                                     // provider.
-                                    retVal = _comm.GetWaveformYAxisParam(chList[i], ref offset, ref scale);
+                                    retVal = _comm.GetWaveformYAxisParam(chList[i], out offset, out scale);
                                     if (retVal)
                                     {
                                         channel.Scale = scale;
@@ -690,7 +690,7 @@ namespace MelviRix.Osci
                 string unit = "";
                 // Building the tag list stops at the first channel whose Y unit cannot be read,
                 // and the whole list then counts as failed.
-                retVal = (_comm != null && _comm.GetWaveformYAxisUnit(chList[i], ref unit));
+                retVal = (_comm != null && _comm.GetWaveformYAxisUnit(chList[i], out unit));
                 if (retVal)
                 {
                     // The device channel number and channel no are 1-based, while index is

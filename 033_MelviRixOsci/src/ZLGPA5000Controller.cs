@@ -120,7 +120,7 @@ namespace MelviRix.Osci
             {
                 if (comm != null)
                 {
-                    result = comm.GetDevStatus(ref isAcq, ref isRec);
+                    result = comm.GetDevStatus(out isAcq, out isRec);
                 }
             }
 
@@ -274,7 +274,7 @@ namespace MelviRix.Osci
                     // provider is kept.
                     if (commStatus != CommStatus.ExceptionErrorComm)
                     {
-                        memDataProvider.GetDataRange(ref startDataNo, ref endDataNo);
+                        memDataProvider.GetDataRange(out startDataNo, out endDataNo);
                         result = true;
                     }
                 }
@@ -302,7 +302,7 @@ namespace MelviRix.Osci
                         {
                             if (commStatus != CommStatus.ExceptionErrorComm)
                             {
-                                memDataProvider.GetData(chIndex, startDataNo, endDataNo, ref dataBytes);
+                                memDataProvider.GetData(chIndex, startDataNo, endDataNo, out dataBytes);
                                 result = (dataBytes != null && dataBytes.Length > 0);
                             }
                         }
@@ -354,7 +354,7 @@ namespace MelviRix.Osci
             {
                 if (comm != null)
                 {
-                    result = comm.TestCommand(cmd, ref buf);
+                    result = comm.TestCommand(cmd, out buf);
                 }
             }
             return result;
@@ -390,7 +390,7 @@ namespace MelviRix.Osci
                         tags = memDataProvider.Tags;
                         // Origin is the last appended sample number, NextNo - 1.
                         originNo = memDataProvider.NextNo - 1;
-                        memDataProvider.GetTime(originNo, ref originTime);
+                        memDataProvider.GetTime(originNo, out originTime);
                         interval = memDataProvider.Interval;
                         scales = FastDataProviderHelper.GetChScales(memDataProvider);
                         offsets = FastDataProviderHelper.GetChOffsets(memDataProvider);
@@ -666,7 +666,7 @@ namespace MelviRix.Osci
             for (int chIndex = 0; chIndex < tagCount; chIndex++)
             {
                 FastChannelData ch = memDataProvider.GetChannel(chIndex) as FastChannelData;
-                ch.AppendData(dataNo, tasks[chIndex].Result);
+                ch.AppendData(dataNo, tasks[chIndex].Result, null);
                 ch.CompressData();
                 ch.LimitDataNum();
 
