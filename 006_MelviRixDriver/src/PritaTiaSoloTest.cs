@@ -24,7 +24,7 @@ namespace MelviRix.Driver
             List<ChannelInfo> listChannelInfo = new List<ChannelInfo>();
             IDeviceComm pDev = new ZGX15DCPower();
             // Configuration must come before Connect; the one-second span matches the initial
-            // period passed to ReadBasicInfo, which may replace it.
+            // period, which ReadBasicInfo sets through its out argument.
             pDev.SetConfig(pComm, commParam, TimeSpan.FromSeconds(1), null);
             // The returned driver info is not used below; the call stays in the sequence before
             // Connect.
@@ -35,8 +35,8 @@ namespace MelviRix.Driver
                 TimeSpan period = TimeSpan.FromSeconds(1);
                 bool isConstantMode = false;
                 bool isPulseMode = false;
-                if (pDev.ReadBasicInfo(pComm, ref modelName, ref period, ref isConstantMode, ref isPulseMode) == true)
-                    pDev.ReadChannelInfo(pComm, ref listChannelInfo);
+                if (pDev.ReadBasicInfo(pComm, out modelName, out period, out isConstantMode, out isPulseMode) == true)
+                    pDev.ReadChannelInfo(pComm, out listChannelInfo);
                 // The cast yields null when the driver lacks DC-power control. In that case the
                 // routine still polls readings but neither starts nor stops any output.
                 IDevDCPower pPower = pDev as IDevDCPower;
@@ -56,7 +56,7 @@ namespace MelviRix.Driver
                     Dictionary<int, List<double>> datas = null;
                     bool isAlarm = false;
                     bool isAlert = false;
-                    if (pDev.ReadData(pComm, ref gettime, ref datas, ref isAlarm, ref isAlert) == true)
+                    if (pDev.ReadData(pComm, out gettime, out datas, out isAlarm, out isAlert) == true)
                     {
                         if (datas != null)
                         {
@@ -213,8 +213,8 @@ namespace MelviRix.Driver
                 TimeSpan period = TimeSpan.FromSeconds(1);
                 bool isConstantMode = false;
                 bool isPulseMode = false;
-                if (pDev.ReadBasicInfo(pComm, ref modelName, ref period, ref isConstantMode, ref isPulseMode) == true)
-                    pDev.ReadChannelInfo(pComm, ref listChannelInfo);
+                if (pDev.ReadBasicInfo(pComm, out modelName, out period, out isConstantMode, out isPulseMode) == true)
+                    pDev.ReadChannelInfo(pComm, out listChannelInfo);
                 IDevSACPower pPower = pDev as IDevSACPower;
                 if (pPower != null)
                 {
@@ -230,7 +230,7 @@ namespace MelviRix.Driver
                     Dictionary<int, List<double>> datas = null;
                     bool isAlarm = false;
                     bool isAlert = false;
-                    if (pDev.ReadData(pComm, ref gettime, ref datas, ref isAlarm, ref isAlert) == true)
+                    if (pDev.ReadData(pComm, out gettime, out datas, out isAlarm, out isAlert) == true)
                     {
                         if (datas != null)
                         {
@@ -345,8 +345,8 @@ namespace MelviRix.Driver
                 TimeSpan period = TimeSpan.FromSeconds(1);
                 bool isConstantMode = false;
                 bool isPulseMode = false;
-                if (pDev.ReadBasicInfo(pComm, ref modelName, ref period, ref isConstantMode, ref isPulseMode) == true)
-                    pDev.ReadChannelInfo(pComm, ref listChannelInfo);
+                if (pDev.ReadBasicInfo(pComm, out modelName, out period, out isConstantMode, out isPulseMode) == true)
+                    pDev.ReadChannelInfo(pComm, out listChannelInfo);
                 IDevTACPower pPower = pDev as IDevTACPower;
                 if (pPower != null)
                 {
@@ -361,7 +361,7 @@ namespace MelviRix.Driver
                     Dictionary<int, List<double>> datas = null;
                     bool isAlarm = false;
                     bool isAlert = false;
-                    if (pDev.ReadData(pComm, ref gettime, ref datas, ref isAlarm, ref isAlert) == true)
+                    if (pDev.ReadData(pComm, out gettime, out datas, out isAlarm, out isAlert) == true)
                     {
                         if (datas != null)
                         {

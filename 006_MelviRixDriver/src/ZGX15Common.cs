@@ -611,6 +611,12 @@ namespace MelviRix.Driver
                 this.CommandLine = commandLine;
                 this.IsAction = isAction;
             }
+
+            // A read-only tag: readCmd is the query without its '?' (ZGX15TACPower).
+            public TagHandleInfo(TagType tag, TagValueType valueType, string readCmd)
+                : this(tag, valueType, null, false, readCmd)
+            {
+            }
         }
 
         /// <summary>

@@ -896,9 +896,9 @@ namespace MelviRix.Driver
         {
             CommWrapper csvr = MakeWrapper();
 
-            // The command text comes from the enum name, so StatusMode.ON sends "OUTP:STAT ON".
-            // Renaming the enum members would change what is sent to the device.
-            return (csvr != null && csvr.Send("OUTP:STAT " + status.ToString().ToUpper()));
+            // StatusMode.ON sends "OUTP:STAT ON", anything else "OUTP:STAT OFF". The text is not
+            // taken from the enum name: StatusMode has alias names, and ToString may return any of them.
+            return (csvr != null && csvr.Send("OUTP:STAT " + (status == StatusMode.ON ? "ON" : "OFF")));
         }
 
         public bool SetPowerACVoltage(PhaseSelection phase, double voltage)
@@ -1182,6 +1182,56 @@ namespace MelviRix.Driver
                 && csvr.Send("INST:EDIT EACH")
                 && csvr.Send("INST:NSEL " + phaseCmd)
                 && csvr.QueryValue<double>("SOUR:POW:PROT?", Double.TryParse, ref power));
+        }
+
+        public bool GetPowerDCVoltage(PhaseSelection phase, out double voltage)
+        {
+            voltage = 0;
+
+            CommWrapper csvr = MakeWrapper();
+
+            string phaseCmd = "";
+
+            GetPhaseCommand(phase, out phaseCmd);
+
+            if (phase == PhaseSelection.ALL)
+            {
+                return (
+                    csvr != null
+                    && csvr.Send("INST:EDIT ALL")
+                    && csvr.QueryValue<double>("SOUR:VOLT:LEV:IMM:AMPL:DC?", Double.TryParse, ref voltage));
+            }
+
+            return (
+                csvr != null
+                && csvr.Send("INST:EDIT EACH")
+                && csvr.Send("INST:NSEL " + phaseCmd)
+                && csvr.QueryValue<double>("SOUR:VOLT:LEV:IMM:AMPL:DC?", Double.TryParse, ref voltage));
+        }
+
+        // The driver runs the source in fixed mode only, as the 62180H driver does: the function
+        // mode cannot be changed and sequences are not supported.
+        public bool SetPowerFuncMode(PowerFuncMode funcMode)
+        {
+            LogWriter.Instance.WriteToLog(EventLogEntryType.ERROR, string.Format("SetPowerFuncMode:{0} failed", funcMode.ToString()));
+            return false;
+        }
+
+        public bool GetPowerFuncMode(out PowerFuncMode funcMode)
+        {
+            funcMode = PowerFuncMode.Fixed;
+            return true;
+        }
+
+        public bool StartExecuteSequence(List<TACPowerSequenceStep> stepList, int repeatCount, out string errorMsg)
+        {
+            errorMsg = "Not supported";
+            return false;
+        }
+
+        public bool StopExecuteSequence()
+        {
+            return false;
         }
 
         /// <summary>

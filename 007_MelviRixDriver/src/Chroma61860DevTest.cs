@@ -5,7 +5,6 @@ using System.Linq;
 using System.Threading;
 
 using MelviRix.Data.Core;
-using MelviRix.Device;
 using MelviRix.Driver;
 using MelviRix.TMCTL;
 
@@ -52,15 +51,15 @@ namespace MelviRix.Driver
             if (success)
             {
                 string version = "";
-                // Default of 100 ms; ReadBasicInfo can overwrite it through the ref argument.
+                // 100 ms at first; ReadBasicInfo sets it through the out argument.
                 TimeSpan sampleInterval = new TimeSpan(0, 0, 0, 0, 100);
                 bool supportFinitePreciseLog = false;
                 bool supportContinuousPreciseLog = false;
 
-                success = device.ReadBasicInfo(comm, ref version, ref sampleInterval, ref supportFinitePreciseLog, ref supportContinuousPreciseLog);
+                success = device.ReadBasicInfo(comm, out version, out sampleInterval, out supportFinitePreciseLog, out supportContinuousPreciseLog);
                 if (success)
                 {
-                    success = device.ReadChannelInfo(comm, ref channelInfoList);
+                    success = device.ReadChannelInfo(comm, out channelInfoList);
                 }
 
                 if (success)
@@ -79,7 +78,7 @@ namespace MelviRix.Driver
 
                     Stopwatch sw = new Stopwatch();
                     sw.Start();
-                    if (device.ReadData(comm, ref preciseTimestamp, ref valueCols, ref isNew, ref isValid))
+                    if (device.ReadData(comm, out preciseTimestamp, out valueCols, out isNew, out isValid))
                     {
 
                         sw.Stop();
@@ -207,7 +206,7 @@ namespace MelviRix.Driver
             {
                 // Reads up to and including the '\n' byte, so the terminator and any NUL padding
                 // are trimmed off.
-                success = this._comm.RecvString(ref msg, new byte[] { (byte)'\n' }, null);
+                success = this._comm.RecvString(out msg, new byte[] { (byte)'\n' }, null);
                 if (success && msg != null)
                 {
                     msg = msg.TrimEnd(new char[] { '\0', '\n' });
@@ -217,7 +216,7 @@ namespace MelviRix.Driver
             {
                 // This path returns the message untrimmed; the QueryValue methods strip one
                 // trailing '\n' themselves.
-                success = this._tmctlComm.Receive(ref msg);
+                success = this._tmctlComm.Receive(out msg);
             }
 
             return success;

@@ -303,7 +303,7 @@ namespace MelviRix.Driver
         {
             CommWrapper commWrapper = MakeWrapper();
             if (commWrapper != null)
-                return commWrapper.Send("OUTP:STAT "+status.ToString().ToUpper());
+                return commWrapper.Send("OUTP:STAT "+(status == StatusMode.ON ? "ON" : "OFF"));
             return false;
         }
 
@@ -715,7 +715,7 @@ namespace MelviRix.Driver
             if (_comm != null)
             {
                 // Reads until an LF byte, then trims trailing NULs and LFs.
-                retbool = _comm.RecvString(ref msg, new byte[] { 0x0A });
+                retbool = _comm.RecvString(out msg, new byte[] { 0x0A });
 
                 if (retbool)
                 {
@@ -725,7 +725,7 @@ namespace MelviRix.Driver
             }
             else if (_tmctlComm != null)
             {
-                retbool = _tmctlComm.Receive(ref msg);
+                retbool = _tmctlComm.Receive(out msg);
             }
             return retbool;
         }

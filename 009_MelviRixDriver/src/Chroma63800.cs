@@ -2,9 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO.Ports;
 using MelviRix.Data.Core;
-using MelviRix.Data.File;
-using MelviRix.BaseInterface;
-using MelviRix.Driver.Common;
 using MelviRix.TMCTL;
 
 namespace MelviRix.Driver
@@ -671,9 +668,9 @@ namespace MelviRix.Driver
             msg = null;
 
             if (_comm != null)
-                rc = _comm.RecvString(ref msg);
+                rc = _comm.RecvString(out msg);
             else if (_tmctlComm != null)
-                rc = _tmctlComm.Receive(ref msg);
+                rc = _tmctlComm.Receive(out msg);
 
             return rc;
         }
