@@ -25,7 +25,7 @@ namespace Server.Tests
         public string AdminPassword { get; } = ConfigurationManager.AppSettings["AdminPassword"];
         public string Uri { get; }
         public string Folder { get; }
-        private readonly Process process;
+        private Process process;
 
         public ServerFixture()
         {
@@ -34,6 +34,13 @@ namespace Server.Tests
             foreach (string file in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory))
             {
                 File.Copy(file, Path.Combine(Folder, Path.GetFileName(file)));
+            }
+            // The driver plug-ins (the 067 simulators) go into Drivers/ beside the server.
+            string drivers = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Drivers");
+            Directory.CreateDirectory(Path.Combine(Folder, "Drivers"));
+            foreach (string file in Directory.GetFiles(drivers))
+            {
+                File.Copy(file, Path.Combine(Folder, "Drivers", Path.GetFileName(file)));
             }
 
             Uri = "net.tcp://127.0.0.1:" + FreePort() + "/TestService";
@@ -46,6 +53,14 @@ namespace Server.Tests
             }
             config.Save(configFile);
 
+            Start();
+        }
+
+        /// <summary>
+        /// Starts the server in the folder and waits until it answers
+        /// </summary>
+        private void Start()
+        {
             process = Process.Start(new ProcessStartInfo("mono", "DAQTestServer.exe")
             {
                 WorkingDirectory = Folder,
@@ -63,7 +78,10 @@ namespace Server.Tests
             process.StandardOutput.BaseStream.CopyToAsync(System.IO.Stream.Null);
         }
 
-        public void Dispose()
+        /// <summary>
+        /// Stops the server by a line on its standard input; whether it stopped cleanly
+        /// </summary>
+        private bool Stop()
         {
             process.StandardInput.WriteLine();
             bool exited = process.WaitForExit(30000);
@@ -71,8 +89,23 @@ namespace Server.Tests
             {
                 process.Kill();
             }
+            return exited && process.ExitCode == 0;
+        }
+
+        /// <summary>
+        /// Stops the server and starts it again on the same folder and database
+        /// </summary>
+        public void Restart()
+        {
+            Assert.True(Stop(), "The server did not stop cleanly.");
+            Start();
+        }
+
+        public void Dispose()
+        {
+            bool stopped = Stop();
             Directory.Delete(Folder, true);
-            Assert.True(exited && process.ExitCode == 0, "The server did not stop cleanly.");
+            Assert.True(stopped, "The server did not stop cleanly.");
         }
 
         public TestServiceClient Connect()

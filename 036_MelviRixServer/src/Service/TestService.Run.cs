@@ -204,8 +204,9 @@ namespace MelviRix.Server
         }
 
         /// <summary>
-        /// At server stop: the device checks end; running tests keep their running status in the
-        /// database, so that the next start recovers them.
+        /// At server stop: the device checks end; a running test stops its acquisition and closes
+        /// its data file, but keeps its running status (a stop to the status Running neither
+        /// formalizes the file nor changes the stored status), so that the next start recovers it.
         /// </summary>
         public void CloseAll()
         {
@@ -219,10 +220,7 @@ namespace MelviRix.Server
                     }
                     else if (TestRunnerStatusHelper.IsTestRunning(test.Status))
                     {
-                        // Only the acquisition stops; the data written so far stays in the
-                        // temporary data file for the recovery.
-                        engine.Stop(test.ID);
-                        engine.DeleteTask(test.ID);
+                        ExecuteDB(context => test.Stop(context, TestRunStatus.Running));
                     }
                 }
                 catch (Exception ex)
