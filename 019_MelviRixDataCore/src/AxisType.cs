@@ -9,6 +9,8 @@ namespace MelviRix.Data.Core
         Log = 1,
         // Names the server's tests (036) use.
         AT_TOP_LEFT = Linear,
+        PLUS = Linear, // 029
+        LeftYAxis = Linear, // 029
         SHOWSCALE = Linear
     }
 }

@@ -15,5 +15,7 @@ namespace MelviRix.Data.Core
         E = Exponent,
         DIGITFORMAT_THREE = Float,
         AUTO = Float,
+        VALUE = Float, // 029
+        FormatValue = Float, // 029
     }
 }

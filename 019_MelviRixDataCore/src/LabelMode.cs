@@ -17,6 +17,7 @@ namespace MelviRix.Data.Core
         TagComment = 0x04,
         // Names the server's tests (036) use.
         STARTTIME_CNO = TagIndex,
+        GROUP_AND_CHANNEL = TagIndex | TagNo, // 029: channel index and tag number
         DATA = TagNo
     }
 }

@@ -10,6 +10,8 @@ namespace MelviRix.Data.Core
         Thermo = 2,
         // Names the server's tests (036) use.
         METERTYPE_PLAIN = Bar,
+        MONITOR = Bar, // 029
+        LinePlot = Bar, // 029
         DIGIT = Bar
     }
 }

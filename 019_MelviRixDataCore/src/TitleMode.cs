@@ -9,6 +9,8 @@ namespace MelviRix.Data.Core
         AxisTitle = 1,
         // Names the server's tests (036) use.
         TITLEMODE_USERDEFINE = AxisTitle,
+        YA_1 = Tag, // 029: title from the tag
+        Auto = Tag, // 029
         USER_DEFINE = AxisTitle
     }
 }

@@ -1,11 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
-using MelviRix.Account;
 using MelviRix.Data.Core;
-using MelviRix.IO.Core;
 using MelviRix.Log;
-using MelviRix.Log.Data;
 using MelviRix.Proxy;
 using EventLogEntryType = MelviRix.Log.EventLogEntryType;
 
@@ -37,7 +34,7 @@ namespace MelviRix.Driver
                 ProxyHelper.KillProxy(portNo, proxy);
             }
 
-            bool ret = ProxyHelper.StartProxy(ref this.portNo, ref this.proxy);
+            bool ret = ProxyHelper.StartProxy(out this.portNo, out this.proxy);
 
             LogWriter.Instance.WriteToLog(EventLogEntryType.Information, string.Format("StartProxy portNo:{0}, process not null: {1}, result: {2}.", portNo, (proxy != null), ret));
 

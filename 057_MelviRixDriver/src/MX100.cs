@@ -3,11 +3,8 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Threading;
-using MelviRix.Account;
 using MelviRix.Data.Core;
-using MelviRix.IO.Core;
 using MelviRix.Log;
-using MelviRix.Log.Data;
 using MelviRix.Proxy;
 using EventLogEntryType = MelviRix.Log.EventLogEntryType;
 
@@ -43,7 +40,7 @@ namespace MelviRix.Driver
 
             // StartProxy may reassign portNo and proxy. The endpoint below and the later stop use
             // those updated values.
-            bool ret = ProxyHelper.StartProxy(ref this.portNo, ref this.proxy);
+            bool ret = ProxyHelper.StartProxy(out this.portNo, out this.proxy);
 
             LogWriter.Instance.WriteToLog(EventLogEntryType.Information, string.Format("StartProxy portNo:{0}, process not null: {1}, result: {2}.", this.portNo, (this.proxy != null), ret));
 

@@ -738,7 +738,7 @@ namespace MelviRix.Driver {
 			for (int i = 0; i < bufferSize / 4; i++) {
 				// With little-endian transfer the four bytes are reversed so BitConverter reads
 				// them in the same order as the big-endian branch.
-				if (cmdByteOrder == ByteOrder.LittleEndian) {
+				if (cmdByteOrder == WTCmdByteOrders.LSB_First) {
 					for (int k = 0; k < 4; k++) {
 						val[3 - k] = buffer[i * 4 + k];
 					}

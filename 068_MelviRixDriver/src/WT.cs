@@ -17,7 +17,9 @@ namespace MelviRix.Driver
 
 		public WT()
 		{//default
-			DriverHelper.SetupDllPath();
+			// The native-DLL folder (kernel32 SetDllDirectory) exists on Windows only.
+			if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+				DriverHelper.SetupDllPath();
 		}
 
 		#endregion
@@ -40,7 +42,7 @@ namespace MelviRix.Driver
 					((SyncTMComm)comm).Setup(_commParam, 5000);
 				}
 				else if (_commParam.CommType == CommType.GPIB
-					|| _commParam.CommType == CommType.Ethernet)
+					|| _commParam.CommType == CommType.TM_CTL_ETHER)
 				{
 					comm = new SyncTMCommProxy();
 					((SyncTMCommProxy)comm).Setup(_commParam, 5000);
@@ -105,7 +107,7 @@ namespace MelviRix.Driver
 		{
 			// Reads every ini file under Drivers\WT next to the executable; any file or folder
 			// error ends the scan quietly with what was collected.
-			string path = Path.Combine(Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName), @"Drivers", @"WT");
+			string path = Path.Combine(Path.GetDirectoryName(System.Reflection.Assembly.GetEntryAssembly().Location), @"Drivers", @"WT");
 			var devTypeList = new List<string>();
 			var portNoList = new List<UInt16>();
 			try
@@ -275,7 +277,7 @@ namespace MelviRix.Driver
 			string[] fields = _commParam.ExtData.Split(new char[] { ',' });
 			if (fields.Length >= 1)
 			{
-				string iniFile = Path.Combine(Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName), @"Drivers", @"WT", fields[0] + ".ini");
+				string iniFile = Path.Combine(Path.GetDirectoryName(System.Reflection.Assembly.GetEntryAssembly().Location), @"Drivers", @"WT", fields[0] + ".ini");
 				if (File.Exists(iniFile))
 				{
 					_setting = WTSettingFile.LoadSettingFile(iniFile);
@@ -304,7 +306,7 @@ namespace MelviRix.Driver
 								}
 								else if (_commParam.Ethernet.Port == 10001)
 								{
-									_commParam.CommType = CommType.Ethernet;
+									_commParam.CommType = CommType.TM_CTL_ETHER;
 								}
 								else if(_setting.WTType.Contains("PA") && _setting.WTType.Contains("ZLG"))
 								{

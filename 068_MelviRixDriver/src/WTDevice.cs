@@ -1,6 +1,5 @@
 using MelviRix.Data.Core;
 using MelviRix.Log;
-using MelviRix.Communication;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -15,6 +14,19 @@ namespace MelviRix.Driver
     public enum WTCmdResults { SET_OK = 1, // 设置成功
                                SET_ERR = 0, // 设置失败
                                SET_AUTO_NG = 2, // 自动设置NG
+                               // Command codes (WriteData keys) of the switches: from 9000 on, so
+                               // they are neither power (1000..7999) nor motor (8100..8499) codes;
+                               // each ON code is its OFF code + 1, and a pair's OFF code is its group.
+                               INTEG_RESet = 9000, INTEG_START = 9001, INTEG_STOP = 9002,
+                               WT_NULL_OFF = 9010, WT_NULL_ON = 9011,
+                               LOCK_HOLD_OFF = 9020, LOCK_HOLD_ON = 9021,
+                               LOCK_TLOCK_OFF = 9030, LOCK_TLOCK_ON = 9031,
+                               HARMONIC_STATE_OFF = 9040, HARMONIC_STATE_ON = 9041,
+                               // Update rates: UPDDT_0 + 1 .. UPDDT_0 + 9 pick uCodeTable[0..8].
+                               UPDDT_0 = 9100, UPDDT_9 = UPDDT_0 + 9,
+                               // Measure modes (group 9500) and flicker steps (group 9600) of WT5000/PA5000.
+                               MEAS_NORMAL = 9500, MEAS_IECHARM = 9501, MEAS_FLICKER = 9502,
+                               FLIC_RESET = 9600, FLIC_INITIALIZE = 9601, FLIC_START = 9602,
     }
     /// <summary>
     /// 指令字节顺序

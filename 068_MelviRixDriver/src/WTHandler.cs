@@ -1055,8 +1055,9 @@ namespace MelviRix.Driver {
             bool result = comm.SendString(command);
             if (result)
             {
-                // The reply is read up to CR LF.
-                result = comm.RecvString(ref response, new byte[] { 0x0D, 0x0A }, null);
+                // The reply is read up to CR LF; the parsers compare it without them.
+                result = comm.RecvString(out response, new byte[] { 0x0D, 0x0A }, null);
+                response = response.TrimEnd('\r', '\n');
             }
             if (!result)
             {

@@ -76,7 +76,7 @@ namespace MelviRix.Driver
 			if (comm.Open(host, commType, null))
 			{
 				string idnValue = "";
-				ret = comm.QueryValue("*IDN?", ref idnValue);
+				ret = comm.QueryValue("*IDN?", out idnValue);
 				if (ret && idnValue.Length > 0)
 				{
 					var idnFields = idnValue.Split(new char[] { ',' });
@@ -134,7 +134,7 @@ namespace MelviRix.Driver
 			int addrIndex = 20;	// TCPIP::xxxxx
 			TMCTLComm comm = new TMCTLComm();
 			List<string> hostList = new List<string>();
-			if (comm.SearchDevices(commType, addrIndex, ref hostList) == 0)
+			if (comm.SearchDevices(commType, addrIndex, out hostList) == 0)
 			{
 				// Cancellation is checked only between hosts, so one host's open and query always
 				// finishes.

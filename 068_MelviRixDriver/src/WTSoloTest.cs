@@ -1,4 +1,3 @@
-using MelviRix.Communication;
 using MelviRix.Data.Core;
 using System;
 using System.Collections.Generic;
@@ -34,12 +33,12 @@ namespace MelviRix.Driver
                 TimeSpan period = new TimeSpan(0, 0, 1);
                 bool minmaxmean_avail = false;
                 bool peak_avail=false;
-                bool result=m_driver.ReadBasicInfo(comm, ref extData, ref period,ref minmaxmean_avail, ref peak_avail);
+                bool result=m_driver.ReadBasicInfo(comm, out extData, out period,out minmaxmean_avail, out peak_avail);
                 //Get channel information
                 List<ChannelInfo> channelInfo=null;
                 if(result)
                 {
-                    result=m_driver.ReadChannelInfo(comm, ref channelInfo);                       
+                    result=m_driver.ReadChannelInfo(comm, out channelInfo);                       
                 }
                 if(result)
                 {
@@ -60,7 +59,7 @@ namespace MelviRix.Driver
                     Dictionary<int, List<double>> m_cacheData=null;
                     bool isUnstable = false;
                     bool isOverload = false;
-                    if (m_driver.ReadData(comm, ref readtime, ref m_cacheData, ref isUnstable, ref isOverload) && m_cacheData != null)
+                    if (m_driver.ReadData(comm, out readtime, out m_cacheData, out isUnstable, out isOverload) && m_cacheData != null)
                     {
                         if (m_cacheData.Count > 0)
                             Console.Write("Time:{0}, ChNum:{1}, DataNum:{2},", DateTime.Now, m_cacheData.Count,m_cacheData.FirstOrDefault().Value.Count);

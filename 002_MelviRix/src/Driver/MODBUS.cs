@@ -10,6 +10,7 @@ using Modbus.Device;
 using MelviRix.Data.Core;
 using MelviRix.Log;
 using MelviRix.Modbus;
+using EventLogEntryType = MelviRix.Log.EventLogEntryType;
 
 namespace MelviRix.Driver
 {
@@ -472,7 +473,7 @@ namespace MelviRix.Driver
             string[] args = _commParam.ExtData.Split(',');
             if (args.Length >= 4)
             {
-                string exeFilePath = Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName);
+                string exeFilePath = Path.GetDirectoryName(System.Reflection.Assembly.GetEntryAssembly().Location);
                 // The define file is resolved relative to the running executable, under
                 // Drivers\Modbus\<name>.xml.
                 defineFilePath = Path.Combine(exeFilePath, "Drivers", "Modbus", args[0] + ".xml");
@@ -501,7 +502,7 @@ namespace MelviRix.Driver
         /// <returns></returns>
         public override bool GetDriverInfo(out string[] devTypes, out ushort[] portNos, out string configUrl, out int id)
         {
-            string profileDir = Path.Combine(Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName), "Drivers", "Modbus");
+            string profileDir = Path.Combine(Path.GetDirectoryName(System.Reflection.Assembly.GetEntryAssembly().Location), "Drivers", "Modbus");
             List<string> devTypeList = new List<string>();
             List<ushort> portNoList = new List<ushort>();
             try

@@ -165,7 +165,7 @@ namespace MelviRix.Driver
             IDeviceComm driver = new MODBUSProxy();
 
             // call driver    
-            driver.SetConfig(comm, commParam, new TimeSpan(0, 0, 1));
+            driver.SetConfig(comm, commParam, new TimeSpan(0, 0, 1), null);
             string[] deviceModel;       // Model Name of Supporting Device
             UInt16[] downloadSupport;   // Flag for Download Support
             string strVersion;          // Version of this Driver
@@ -180,12 +180,12 @@ namespace MelviRix.Driver
             TimeSpan recordingInterval = new TimeSpan(0, 0, 1);
             bool prevEndStatus = false;
             bool userSetupStart = false;
-            ret = driver.ReadBasicInfo(comm, ref stationName, ref recordingInterval, ref prevEndStatus, ref userSetupStart);
+            ret = driver.ReadBasicInfo(comm, out stationName, out recordingInterval, out prevEndStatus, out userSetupStart);
 
             List<ChannelInfo> chInfoList = null;
             if (ret)
             {
-                ret = driver.ReadChannelInfo(comm, ref chInfoList);
+                ret = driver.ReadChannelInfo(comm, out chInfoList);
             }
 
             if (ret)
@@ -203,7 +203,7 @@ namespace MelviRix.Driver
                 bool bMemoryFull = false;
                 bool bMemoryNear = false;
 
-                bool retData = driver.ReadData(comm, ref timeStamp, ref data, ref bMemoryFull, ref bMemoryNear);
+                bool retData = driver.ReadData(comm, out timeStamp, out data, out bMemoryFull, out bMemoryNear);
 
                 if (retData && data != null && data.Count > 0)
                 {
@@ -243,7 +243,7 @@ namespace MelviRix.Driver
             IDeviceComm driver = new MODBUS();
 
             // call driver    
-            driver.SetConfig(comm, commParam, new TimeSpan(0, 0, 1));
+            driver.SetConfig(comm, commParam, new TimeSpan(0, 0, 1), null);
             string[] deviceModel;       // Model Name of Supporting Device
             UInt16[] downloadSupport;   // Flag for Download Support
             string strVersion;          // Version of this Driver
@@ -258,12 +258,12 @@ namespace MelviRix.Driver
             TimeSpan recordingInterval = new TimeSpan(0, 0, 1);
             bool prevEndStatus = false;
             bool userSetupStart = false;
-            ret = driver.ReadBasicInfo(comm, ref stationName, ref recordingInterval, ref prevEndStatus, ref userSetupStart);
+            ret = driver.ReadBasicInfo(comm, out stationName, out recordingInterval, out prevEndStatus, out userSetupStart);
 
             List<ChannelInfo> chInfoList = null;
             if (ret)
             {
-                ret = driver.ReadChannelInfo(comm, ref chInfoList);
+                ret = driver.ReadChannelInfo(comm, out chInfoList);
             }
 
             if (ret)
@@ -279,7 +279,7 @@ namespace MelviRix.Driver
                 bool bMemoryFull = false;
                 bool bMemoryNear = false;
 
-                bool retData = driver.ReadData(comm, ref timeStamp, ref data, ref bMemoryFull, ref bMemoryNear);
+                bool retData = driver.ReadData(comm, out timeStamp, out data, out bMemoryFull, out bMemoryNear);
 
                 if (retData && data != null && data.Count > 0)
                 {
@@ -332,7 +332,7 @@ namespace MelviRix.Driver
                     IDeviceComm driver = new MODBUS();
 
                     // call driver    
-                    driver.SetConfig(comm, commParam, new TimeSpan(0, 0, 1));
+                    driver.SetConfig(comm, commParam, new TimeSpan(0, 0, 1), null);
                     string[] deviceModel;       // Model Name of Supporting Device
                     UInt16[] downloadSupport;   // Flag for Download Support
                     string strVersion;          // Version of this Driver
@@ -347,12 +347,12 @@ namespace MelviRix.Driver
                     TimeSpan recordingInterval = new TimeSpan(0, 0, 1);
                     bool prevEndStatus = false;
                     bool userSetupStart = false;
-                    ret = driver.ReadBasicInfo(comm, ref stationName, ref recordingInterval, ref prevEndStatus, ref userSetupStart);
+                    ret = driver.ReadBasicInfo(comm, out stationName, out recordingInterval, out prevEndStatus, out userSetupStart);
 
                     List<ChannelInfo> chInfoList = null;
                     if (ret)
                     {
-                        ret = driver.ReadChannelInfo(comm, ref chInfoList);
+                        ret = driver.ReadChannelInfo(comm, out chInfoList);
                     }
 
                     if (ret)
@@ -368,7 +368,7 @@ namespace MelviRix.Driver
                         bool bMemoryFull = false;
                         bool bMemoryNear = false;
 
-                        bool retData = driver.ReadData(comm, ref timeStamp, ref data, ref bMemoryFull, ref bMemoryNear);
+                        bool retData = driver.ReadData(comm, out timeStamp, out data, out bMemoryFull, out bMemoryNear);
 
                         if (retData && data != null && data.Count > 0)
                         {
