@@ -29,6 +29,7 @@ namespace MelviRix.Test.Base
         TR_RUNNING_MASK = RunMask,
         OperateMask = RunMask,
         TEST_STATUS_MASK = RunMask,
+        StatusMask = RunMask, // 044
         Status_MASK = RunMask,
         StatusDetail_MASK = RunMask,
         // reason / condition masks
@@ -57,6 +58,7 @@ namespace MelviRix.Test.Base
         TR_FINISHED = Finished,
         FINISHED = Finished,
         DONE = Finished,
+        Done = Finished, // 044
         Completed = Finished,
         Stopped = Finished,
         STOPPED = Finished,
@@ -78,6 +80,7 @@ namespace MelviRix.Test.Base
         StoppedByCondition = Finished | StopConditionMatched,
         // pausing: a finished run carrying the TestPausing bit
         TR_PAUSING_MASK = TestPausing,
+        IsPause = TestPausing, // 044
         PauseByUser = Finished | TestPausing,
         kPaused = Finished | TestPausing,
         kMask = RunMask | TestPausing, // run state with the pause bit, so kStopped and kPaused differ

@@ -28,7 +28,7 @@ namespace MelviRix.Test.Navigation
         {
             List<TestDirectory> dirList = null;
             // Uses this item's lcid, unlike the other folders, which fetch with 2052.
-            if (TestServiceExecutor.Execute((c) => { c.GetDirectoryList(node.RefID, ref dirList, lcid); }) == ErrorCode.Success && dirList != null && dirList.Count > 0)
+            if (TestServiceExecutor.Execute((c) => { c.GetDirectoryList(node.RefID, out dirList, lcid); }) == ErrorCode.Success && dirList != null && dirList.Count > 0)
             {
                 childNodes.AddRange(dirList);
 

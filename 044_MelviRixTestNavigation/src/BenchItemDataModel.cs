@@ -25,7 +25,7 @@ namespace MelviRix.Test.Navigation
             if (IsMatched(nodeType, nodeID) && reload)
             {
                 BenchSetting bench = null;
-                TestServiceExecutor.Execute((client) => { client.GetBench(node.ID, ref bench); });
+                TestServiceExecutor.Execute((client) => { client.GetBench(node.ID, out bench); });
 
                 if (bench != null)
                 {

@@ -23,7 +23,7 @@ namespace MelviRix.Test.Navigation
 
             ObservableCollection<BenchSetting> benchList = null;
             // The error code is ignored. A null or empty list just adds no benches.
-            TestServiceExecutor.Execute((c) => { c.GetBenchList(ref benchList); });
+            TestServiceExecutor.Execute((c) => { c.GetBenchList(out benchList); });
             if (benchList != null && benchList.Count > 0)
             {
                 childNodes.AddRange(benchList);

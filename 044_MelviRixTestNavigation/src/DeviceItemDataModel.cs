@@ -45,7 +45,7 @@ namespace MelviRix.Test.Navigation
             if (IsMatched(nodeType, nodeID) && reload)
             {
                 DeviceSetting dev = null;
-                TestServiceExecutor.Execute((client) => { client.GetDevice(node.ID, ref dev); });
+                TestServiceExecutor.Execute((client) => { client.GetDevice(node.ID, out dev); });
 
                 if (dev != null)
                 {

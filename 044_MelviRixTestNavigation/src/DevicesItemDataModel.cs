@@ -22,7 +22,7 @@ namespace MelviRix.Test.Navigation
 
             ObservableCollection<DeviceSetting> deviceList = null;
             // The error code is ignored. A null or empty list just adds no devices.
-            TestServiceExecutor.Execute((c) => { c.GetDeviceList(ref deviceList); });
+            TestServiceExecutor.Execute((c) => { c.GetDeviceList(out deviceList); });
             if (deviceList != null && deviceList.Count > 0)
             {
                 childNodes.AddRange(deviceList);

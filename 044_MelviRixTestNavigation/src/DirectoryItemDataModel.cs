@@ -28,7 +28,7 @@ namespace MelviRix.Test.Navigation
             if (IsMatched(nodeType, nodeID) && reload)
             {
                 TestDirectory dir = null;
-                TestServiceExecutor.Execute((client) => { client.GetDirectory(node.ID, ref dir, lcid); });
+                TestServiceExecutor.Execute((client) => { client.GetDirectory(node.ID, out dir, lcid); });
 
                 // If the fetch fails, the old node is kept, but "Name" is still raised, so the
                 // binding reads the unchanged value.
@@ -50,13 +50,13 @@ namespace MelviRix.Test.Navigation
             base.LoadChildren();
 
             List<Node> nodeList = null;
-            if (TestServiceExecutor.Execute((c) => { c.GetSubNodes(node.RefID, ref nodeList); }) == ErrorCode.Success 
+            if (TestServiceExecutor.Execute((c) => { c.GetSubNodes(node.RefID, out nodeList); }) == ErrorCode.Success 
                 && nodeList != null && nodeList.Count > 0)
             {
                 List<TestDirectory> dirList = null;
                 // The directory result is not kept here, so unlike the root item a failed
                 // directory call does not block tests or projects.
-                if (TestServiceExecutor.Execute((c) => { c.GetDirectoryList(node.RefID, ref dirList, 2052); }) == ErrorCode.Success 
+                if (TestServiceExecutor.Execute((c) => { c.GetDirectoryList(node.RefID, out dirList, 2052); }) == ErrorCode.Success 
                     && dirList != null && dirList.Count > 0)
                 {
                     childNodes.AddRange(dirList);
@@ -75,7 +75,7 @@ namespace MelviRix.Test.Navigation
                 // The test list result gates the project fetch below. If tests cannot be read,
                 // projects are skipped as well.
                 List<TestNode> settingList = null;
-                ErrorCode result = TestServiceExecutor.Execute((c) => { c.GetTestList(node.RefID, ref settingList); });
+                ErrorCode result = TestServiceExecutor.Execute((c) => { c.GetTestList(node.RefID, out settingList); });
                 if (result == ErrorCode.Success 
                     && settingList != null && settingList.Count > 0)
                 {
@@ -99,7 +99,7 @@ namespace MelviRix.Test.Navigation
 
                 List<TestNode> testList = null;
                 if (result == ErrorCode.Success
-                    && TestServiceExecutor.Execute((c) => { c.GetProjectList(node.RefID, ref testList); }) == ErrorCode.Success && testList != null 
+                    && TestServiceExecutor.Execute((c) => { c.GetProjectList(node.RefID, out testList); }) == ErrorCode.Success && testList != null 
                     && testList.Count > 0)
                 {
                     childNodes.AddRange(testList);

@@ -26,7 +26,7 @@ namespace MelviRix.Test.Navigation
             if (IsMatched(nodeType, nodeID) && reload)
             {
                 TestNode test = null;
-                TestServiceExecutor.Execute((client) => { client.GetTestNode(node.ID, ref test); });
+                TestServiceExecutor.Execute((client) => { client.GetTestNode(node.ID, out test); });
 
                 if (test != null)
                 {
@@ -71,7 +71,7 @@ namespace MelviRix.Test.Navigation
             List<TestDirectory> dirList = null;
             // The directory and test fetches are independent here, so a failure in one still lets
             // the other populate.
-            if (TestServiceExecutor.Execute((c) => { c.GetDirectoryList(node.RefID, ref dirList, 2052); }) == ErrorCode.Success
+            if (TestServiceExecutor.Execute((c) => { c.GetDirectoryList(node.RefID, out dirList, 2052); }) == ErrorCode.Success
                 && dirList != null && dirList.Count > 0)
             {
                 childNodes.AddRange(dirList);
@@ -86,7 +86,7 @@ namespace MelviRix.Test.Navigation
             }
 
             List<TestNode> settingList = null;
-            if (TestServiceExecutor.Execute((c) => { c.GetTestList(node.RefID, ref settingList); }) == ErrorCode.Success
+            if (TestServiceExecutor.Execute((c) => { c.GetTestList(node.RefID, out settingList); }) == ErrorCode.Success
                 && settingList != null && settingList.Count > 0)
             {
                 // Ascending by OrderNo. The order among equal OrderNo values is not fixed.

@@ -57,7 +57,7 @@ namespace MelviRix.Test.Navigation
             if (_testNode != null)
             {
                 TestNode setting = null;
-                if (TestServiceExecutor.Execute((c) => { c.GetTestNode(_testNode.ID, ref setting); }) == ErrorCode.Success && setting != null)
+                if (TestServiceExecutor.Execute((c) => { c.GetTestNode(_testNode.ID, out setting); }) == ErrorCode.Success && setting != null)
                 {
                     childNodes.Add(setting);
 

@@ -2,6 +2,7 @@ using System;
 using System.Windows.Media;
 using MelviRix.Message;
 using MelviRix.Test.Base;
+using TestStatus = MelviRix.Test.Base.TestRunStatus;
 using MelviRix.TestServer;
 
 namespace MelviRix.Test.Navigation
@@ -64,7 +65,7 @@ namespace MelviRix.Test.Navigation
             if ((node.Type == nodeType || 17 == nodeType) && node.ID == nodeID && reload)
             {
                 TestNode test = null;
-                TestServiceExecutor.Execute((client) => { client.GetTestNode(node.ID, ref test); });
+                TestServiceExecutor.Execute((client) => { client.GetTestNode(node.ID, out test); });
 
                 if (test != null)
                 {
@@ -88,7 +89,7 @@ namespace MelviRix.Test.Navigation
                 if (node.ID == nodeID)
                 {
                     TestNode test = null;
-                    if (TestServiceExecutor.Execute((client) => { client.GetTestNode(node.ID, ref test); }) == ErrorCode.Success && test != null)
+                    if (TestServiceExecutor.Execute((client) => { client.GetTestNode(node.ID, out test); }) == ErrorCode.Success && test != null)
                     {
                         TestNode localNode = node as TestNode;
                         localNode.Status = test.Status;

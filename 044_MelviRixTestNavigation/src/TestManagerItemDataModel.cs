@@ -23,13 +23,13 @@ namespace MelviRix.Test.Navigation
             List<Node> nodeList = null;
             // A failed call or an empty sub-node list leaves the item with no children, so no
             // folder or project lists are fetched.
-            if (TestServiceExecutor.Execute((c) => { c.GetSubNodes(node.RefID, ref nodeList); }) == Message.ErrorCode.Success
+            if (TestServiceExecutor.Execute((c) => { c.GetSubNodes(node.RefID, out nodeList); }) == Message.ErrorCode.Success
                 && nodeList != null && nodeList.Count > 0)
             {
                 List<TestDirectory> dirList = null;
                 // The directory call's result is kept because it also gates the project fetch
                 // below. If it fails, projects are skipped even when sub-nodes exist.
-                Message.ErrorCode result = TestServiceExecutor.Execute((c) => { c.GetDirectoryList(node.RefID, ref dirList, 2052); });
+                Message.ErrorCode result = TestServiceExecutor.Execute((c) => { c.GetDirectoryList(node.RefID, out dirList, 2052); });
                 if (result == Message.ErrorCode.Success
                     && dirList != null && dirList.Count > 0)
                 {
@@ -54,7 +54,7 @@ namespace MelviRix.Test.Navigation
                 // Type 4 children become project items. Any other type without a handler becomes a
                 // test item with lazy loading off.
                 if (result == Message.ErrorCode.Success
-                    && TestServiceExecutor.Execute((c) => { c.GetProjectList(node.RefID, ref testList); }) == Message.ErrorCode.Success
+                    && TestServiceExecutor.Execute((c) => { c.GetProjectList(node.RefID, out testList); }) == Message.ErrorCode.Success
                     && testList != null && testList.Count > 0)
                 {
                     childNodes.AddRange(testList);

@@ -6,6 +6,8 @@ using System.Threading;
 using System.Threading.Tasks;
 
 using MelviRix.DriverEx;
+using IHighSpeedDataVistor = MelviRix.Test.Script.Parallel.Toolkits.ITriggerDataVistor;
+using IHighSpeedMarkOperator = MelviRix.Test.Script.Parallel.Toolkits.ITriggerMarkOperator;
 
 namespace MelviRix.Test.Script.Parallel
 {

@@ -437,7 +437,7 @@ namespace MelviRix.Test.Editor
             //低速采集设备设置
 
             InitDeviceSetting  lowSpeedDevice = null;
-            if (TestConfigFile.GetTestLowSpeedDeviceSetting(test , ref lowSpeedDevice ) )
+            if (TestConfigFile.GetTestLowSpeedDeviceSetting(test , out lowSpeedDevice ) )
             {
                 if (lowSpeedDevice != null )
                 {
@@ -504,7 +504,7 @@ namespace MelviRix.Test.Editor
 
             //高速采集设备设置
             InitDeviceSetting highSpeedDevice = null;
-            if (TestConfigFile.GetTestHighSpeedDeviceSetting(test , ref highSpeedDevice ) )
+            if (TestConfigFile.GetTestHighSpeedDeviceSetting(test , out highSpeedDevice ) )
             {
                 if (highSpeedDevice != null )
                 {
@@ -645,7 +645,7 @@ namespace MelviRix.Test.Editor
         public bool CheckPredictConfigConsistency()
         {
             double timeLength = 0;
-            Test.GetPredictTimeLengthSetting(ref timeLength);
+            Test.GetPredictTimeLengthSetting(out timeLength);
             bool isPredictEnabled = Test.IsPredictEnabled();
 
             bool ret = (timeLength > 0 && isPredictEnabled == true) || (timeLength <= 0 && isPredictEnabled == false);

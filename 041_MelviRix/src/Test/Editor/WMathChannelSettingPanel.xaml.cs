@@ -113,7 +113,7 @@ namespace MelviRix.Test.Editor
         }
 
         /// <summary>
-        /// Clears the channel rows and rebuilds them from mathSetting. It keeps a reference to
+        /// Clears the channel and constant rows and rebuilds them from mathSetting. It keeps a reference to
         /// mathSetting, which IsModified later serializes. The calculator is bound to a small
         /// in-memory provider made from the measured tags plus math channels.
         /// </summary>
@@ -122,6 +122,7 @@ namespace MelviRix.Test.Editor
             this.calculator = calculator;
             this.measTags = measTags;
             this.ChannelViewItems.Clear();
+            this.ConstViewItems.Clear();
             foreach (var tag in mathSetting.Tags)
             {
                 this.ChannelViewItems.Add(new MathTagInfoSettingViewItem(tag, true));

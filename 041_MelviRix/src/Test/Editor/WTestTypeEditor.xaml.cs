@@ -5,7 +5,6 @@ using MelviRix.Data.Core;
 using MelviRix.Log;
 using MelviRix.Math;
 using MelviRix.Message;
-using MelviRix.Monitor;
 using MelviRix.Test.Base;
 using MelviRix.Test.Logic;
 using MelviRix.Test.Panel;
@@ -166,7 +165,7 @@ namespace MelviRix.Test.Editor
             comoboxInterval.SelectedIndex = systemSetting;
             measChSetting.Setup(groupNum, serverDataModel, dataModel.Test, WorkPanelMode.Edit);
             this.DataContext = dataModel;
-            this.codeTextEditor.NewFile(Path.Combine(Process.GetCurrentProcess().MainModule.FileName, "tmp.cs"), dataModel.TestScript);
+            this.codeTextEditor.NewFile(Path.Combine(Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName), "tmp.cs"), dataModel.TestScript);
             dataModel.OnPropertyChanged("TestReportName");
             dataModel.OnPropertyChanged("TestScriptName");
 

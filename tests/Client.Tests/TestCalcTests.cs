@@ -1,0 +1,40 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using MelviRix.Test.Script;
+using Xunit;
+
+namespace Client.Tests
+{
+    /// <summary>
+    /// The signal maths scripts call (LibTestCalc): sampled lists and a sample rate in, values out.
+    /// </summary>
+    public class TestCalcTests
+    {
+        static List<double> Signal(int rate, double seconds, Func<double, double> f)
+        {
+            return Enumerable.Range(0, (int)(rate * seconds)).Select(i => f((double)i / rate)).ToList();
+        }
+
+        [Fact]
+        public void FrequencyHarmonicsAndRippleOfSampledSignals()
+        {
+            const int rate = 10000;
+            List<double> u = Signal(rate, 0.4, t => 100 * Math.Sin(2 * Math.PI * 49.5 * t) + 10 * Math.Sin(3 * 2 * Math.PI * 49.5 * t));
+
+            double freq;
+            Assert.True(PQAnalyzer.CalcFrequency(u, 1.0 / rate, out freq));
+            Assert.Equal(49.5, freq, 1);
+
+            double[] harm, phase;
+            MathFunctions.CalcHarm(u.ToArray(), rate, 5, freq, out harm, out phase);
+            Assert.Equal(100, harm[0], 0);
+            Assert.True(harm[1] < 0.5);
+            Assert.Equal(10, harm[2], 0);
+
+            // 24 V DC with a 1 V, 20 Hz ripple and 0.5 V of 3 kHz noise that the 100 Hz low pass removes.
+            List<double> dc = Signal(20000, 0.5, t => 24 + Math.Sin(2 * Math.PI * 20 * t) + 0.5 * Math.Sin(2 * Math.PI * 3000 * t));
+            Assert.Equal(1.0, MathFunctions.CalcRippleAmplitude(dc, 20000), 1);
+        }
+    }
+}
