@@ -172,7 +172,9 @@ namespace MelviRix.Driver
         public static void SetupDllPath()
         {
             // Native DLLs are looked up in the x64 or x86 folder, chosen by the pointer size of
-            // this process.
+            // this process. SetDllDirectory is a Windows call; elsewhere there is nothing to set.
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+                return;
             string path = Path.GetDirectoryName(System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName);
 
             string subPath = "";

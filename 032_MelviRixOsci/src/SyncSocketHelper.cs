@@ -54,7 +54,7 @@ namespace MelviRix.Driver
                             {
                                 done = true;
                             }
-                            else if (endMarks.Length == 2 && endMarks[0] == buf[offset + n - 1] && endMarks[1] == buf[offset + n])
+                            else if (endMarks.Length == 2 && offset + n >= 1 && endMarks[0] == buf[offset + n - 1] && endMarks[1] == buf[offset + n])
                             {
                                 done = true;
                             }
