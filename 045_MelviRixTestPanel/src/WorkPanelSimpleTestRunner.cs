@@ -1,6 +1,5 @@
 using Newtonsoft.Json.Linq;
 using MelviRix.Data.Core;
-using MelviRix.Log.Message;
 using MelviRix.Message;
 using MelviRix.Monitor;
 using MelviRix.Test.Base;

@@ -1,4 +1,3 @@
-using LibLog;
 using LibMeasureDevice;
 using LibMessage;
 using LibTestCondition;

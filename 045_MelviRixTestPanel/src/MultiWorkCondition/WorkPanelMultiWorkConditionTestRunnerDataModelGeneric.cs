@@ -1,6 +1,5 @@
 using LibCSVDataFile;
 using LibGraphTrend;
-using LibLog;
 using LibMath;
 using LibMeasureDevice;
 using LibMessage;
