@@ -27,6 +27,7 @@ namespace MelviRix.Graph.Trend
         Left,
         RIGHT = Right,
         LEFT = Left,
+        _RIGHT = Right,
     }
 
     public delegate void CursorChangedHandler(long cursorA, long cursorB);

@@ -74,7 +74,7 @@ namespace MelviRix.Graph.Trend
             return originDate.AddTicks((long)Math.Round(seconds * TimeSpan.TicksPerSecond));
         }
 
-        private static void DrawLabels(object dc, int x, int y, int width, double min, double max, double grid, PColor color, int fontSize, Func<double, string> text)
+        public static void DrawLabels(object dc, int x, int y, int width, double min, double max, double grid, PColor color, int fontSize, Func<double, string> text)
         {
             if (grid <= 0 || max <= min || (max - min) / grid > 1000)
                 return;

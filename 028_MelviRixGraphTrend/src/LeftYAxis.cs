@@ -128,7 +128,7 @@ namespace MelviRix.Graph.Trend
                 #endregion
 
                 #region •`‰æ
-                string v = String.Format( format, cur );
+                string v = ValueText != null ? ValueText( cur ) : String.Format( format, cur );
                 DrawHelper.ChangeDecimalPoint( ref v );
 
                 // Centres the text box vertically on the tick position.

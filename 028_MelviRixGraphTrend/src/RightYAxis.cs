@@ -34,7 +34,7 @@ namespace MelviRix.Graph.Trend
                 for (double v = start; v <= Math.Max(axisMin, axisMax) + Math.Abs(grid) * 1e-9; v += Math.Abs(grid))
                 {
                     int y = rect.Top + (int)DrawHelper.GetPositionFromMax(h, axisMin, axisMax, v);
-                    string s = String.Format(format, v).Trim();
+                    string s = ValueText != null ? ValueText(v) : String.Format(format, v).Trim();
                     DrawHelper.ChangeDecimalPoint(ref s);
                     Rectangle br = new Rectangle(numbers.Left, y - YS(FontSize / 2 + 1), numbers.Width, YS(FontSize + 2));
                     DrawIF.DrawText(dc, br, FontSize, s, color, Alignment.LEFT);

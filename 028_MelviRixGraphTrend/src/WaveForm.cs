@@ -90,7 +90,7 @@ namespace MelviRix.Graph.Trend
 
             trendScreen = new TrendScreen(trendGraph);
             trendScreen.HorizontalAlign = trendGraph.HorizontalAlign;
-            xAxis = new TrendAxis(trendGraph, 0, 0, 0, 0);
+            xAxis = CreateXAxis();
             HScrollbar hs = new HScrollbar(trendGraph, 0, 0, 0, 0, 10);
             hs.Create(1);
             new IndicatorGroup(trendGraph);
@@ -118,7 +118,7 @@ namespace MelviRix.Graph.Trend
 
             new AlarmScreen(trendScreen);
             new TrendRange(trendScreen);
-            trendCursor = new TrendCursor(trendScreen, 0, 0, 0, 0, xAxis);
+            trendCursor = CreateCursor();
             new MarkCursorManager(trendScreen);
             new MarkNoteManager(trendScreen);
             new MarkVerticalManager(trendScreen);
@@ -153,6 +153,17 @@ namespace MelviRix.Graph.Trend
             trendScreen.AxisWheeling += (s, e) => DisplaySettingChanging?.Invoke(this, null);
             splitter.Activated += (s, e) => { trendGraph.Arrange(); yAxisGraph.Arrange(); Display(); };
             yAxisScreen.ZoneTypeChanged += OnZoneTypeChanged;
+        }
+
+        /// <summary>The X axis of the trend graph: time here, another quantity in a variant.</summary>
+        protected virtual TrendAxis CreateXAxis()
+        {
+            return new TrendAxis(trendGraph, 0, 0, 0, 0);
+        }
+
+        protected virtual TrendCursor CreateCursor()
+        {
+            return new TrendCursor(trendScreen, 0, 0, 0, 0, xAxis);
         }
 
         private void HookMarks(GraphObj manager)
@@ -230,8 +241,8 @@ namespace MelviRix.Graph.Trend
             for (int i = 0; i < setting.waves.Length && i < DataHelper.NUM_WavePerGroup; i++)
             {
                 WaveSetting wave = setting.waves[i];
-                TagInfo tagInfo = (wave.IsValid() && dataProvider != null) ? DataHelper.GetProviderTag(dataProvider, wave.logicalChNo, wave.tagID) : null;
-                IChannel channel = tagInfo != null ? dataProvider.GetChannel((int)tagInfo.index) : null;
+                TagInfo tagInfo;
+                IChannel channel = GetWaveChannel(wave, out tagInfo);
                 if (channel == null)
                 {
                     yAxisScreen.SetVisible(i, false);
@@ -270,6 +281,13 @@ namespace MelviRix.Graph.Trend
             }
             if (firstValidNo >= 0)
                 SetActiveWaveNo(firstValidNo);
+        }
+
+        /// <summary>The channel a wave setting shows, with its tag; null when the provider has none.</summary>
+        protected virtual IChannel GetWaveChannel(WaveSetting wave, out TagInfo tagInfo)
+        {
+            tagInfo = (wave.IsValid() && dataProvider != null) ? DataHelper.GetProviderTag(dataProvider, wave.logicalChNo, wave.tagID) : null;
+            return tagInfo != null ? dataProvider.GetChannel((int)tagInfo.index) : null;
         }
 
         private bool IsYAxisUsed(int axisNo)
@@ -495,7 +513,7 @@ namespace MelviRix.Graph.Trend
         }
 
         /// <summary>Halves the data per pixel (two pixels per sample below one).</summary>
-        public void ZoomIn()
+        public virtual void ZoomIn()
         {
             int d = GetDataPerLine();
             int next = d > 1 ? d / 2 : (d == 1 ? -2 : d * 2);
@@ -505,7 +523,7 @@ namespace MelviRix.Graph.Trend
             Display();
         }
 
-        public void ZoomOut()
+        public virtual void ZoomOut()
         {
             int d = GetDataPerLine();
             int next = d < -2 ? d / 2 : (d <= 1 && d >= -2 && d != 1 ? 1 : d * 2);
@@ -519,7 +537,7 @@ namespace MelviRix.Graph.Trend
         /// Chooses the data per pixel that fits all data (or the cursor range) into the screen and
         /// scrolls it into view. Returns the data per pixel set.
         /// </summary>
-        public int AutoZoomXAxis(bool useCursor)
+        public virtual int AutoZoomXAxis(bool useCursor)
         {
             if (dataProvider == null)
                 return GetDataPerLine();
@@ -532,6 +550,12 @@ namespace MelviRix.Graph.Trend
                 start = Math.Min(a, b);
                 end = Math.Max(a, b);
             }
+            return ZoomXAxisTo(start, end);
+        }
+
+        /// <summary>Sets the data per pixel that fits start..end into the screen and scrolls start to the left edge.</summary>
+        protected int ZoomXAxisTo(long start, long end)
+        {
             long n = end - start + 1;
             int width = trendScreen.Width > 0 ? trendScreen.Width : 1;
             int dataPerLine;

@@ -38,6 +38,8 @@ namespace MelviRix.Graph.Trend
 
         public int position;
         public int ColumnNum = 5;
+        /// <summary>Text of a grid value when set (a value drawn on another scale); else the number format.</summary>
+        public Func<double, string> ValueText;
         public double ZoneTop;
         public double ZoneBottom = 1.0;
         public double ZoneUserTop;

@@ -32,6 +32,7 @@ namespace MelviRix.Graph.XY
 		protected XYScreen trendScreen;
 		
 		protected HSplitter splitter;
+		protected XYCursor xyCursor;
 
 
 		//////////////////////////////////////
@@ -108,6 +109,7 @@ namespace MelviRix.Graph.XY
 			
 			// The x axis belongs to trendGraph, so trendGraph must exist before this line.
 			xAxis = new ValueXAxis(trendGraph, 0, 0, 0, 0);
+			xyCursor = new XYCursor(trendGraph);
 			
 			yAxisScreen = new LeftYAxisScreen(yAxisGraph);
 			HScrollbar yAxisHScroll = new HScrollbar(yAxisGraph, 0, 0, 0, 0, 10);
@@ -472,6 +474,7 @@ namespace MelviRix.Graph.XY
 			trendScreen.ForeColor = grid;
 			
 			this.splitter.BackColor = splitter;
+			xyCursor.ForeColor = cursor;
 			
 			GraphObj hs = yAxisGraph.GetChild(typeof(HScrollbar));
 			hs.ForeColor = scroll;
@@ -496,6 +499,21 @@ namespace MelviRix.Graph.XY
 		public void SetScrollbarSize(int size = 16)
 		{
             yAxisGraph.SetButtonSize(size);
+		}
+
+		public void GetCursor(out long cursorA, out long cursorB)
+		{
+			xyCursor.GetCursorPos(out cursorA, out cursorB);
+		}
+
+		public void UpdateCursor(long cursorA, long cursorB)
+		{
+			xyCursor.UpdateCursorPos(cursorA, cursorB);
+		}
+
+		public void HideCursor()
+		{
+			xyCursor.UpdateCursorPos(-1, -1);
 		}
 
         public override void DrawPrivate(object dc)

@@ -93,11 +93,10 @@ namespace Graph.Tests
                 }
             }
         }
-            [Fact]
-        public void XYMonitorPlotsOneChannelAgainstTheOther()
+        // Channel 1 rises 0..99 while channel 2 falls 100..1: plotted against channel 1 the
+        // second channel is a line falling from the top left to the bottom right.
+        static MemDataProvider RampProvider()
         {
-            // Channel 1 rises 0..99 while channel 2 falls 100..1: plotted against channel 1 the
-            // second channel is a line falling from the top left to the bottom right.
             var provider = new MemDataProvider(new List<TagInfo> { Tag(0, 1, "CH1"), Tag(1, 2, "CH2") }, 0, Start, 1.0, 1000);
             var records = new List<byte>();
             for (int i = 0; i < 100; i++)
@@ -108,9 +107,24 @@ namespace Graph.Tests
                 records.AddRange(BitConverter.GetBytes((float)(100 - i)));
             }
             provider.AppendData(0, records.ToArray());
+            return provider;
+        }
+
+        static readonly Color Magenta = Color.FromArgb(200, 0, 200);
+
+        static DisplaySetting XYSetting()
+        {
             var setting = MakeSetting();
-            Color magenta = Color.FromArgb(200, 0, 200);
             setting.groups[0].waves[1].color = new ColorValue(255, 200, 0, 200);
+            return setting;
+        }
+
+        [Fact]
+        public void XYMonitorPlotsOneChannelAgainstTheOther()
+        {
+            var provider = RampProvider();
+            var setting = XYSetting();
+            Color magenta = Magenta;
 
             using (var monitor = new XYMonitor())
             {
@@ -130,5 +144,161 @@ namespace Graph.Tests
                 }
             }
         }
+
+        // Mean position of the pixels of a colour.
+        static PointF Centroid(Bitmap bmp, Color color, out int count)
+        {
+            float sx = 0, sy = 0;
+            count = 0;
+            for (int y = 0; y < bmp.Height; y++)
+                for (int x = 0; x < bmp.Width; x++)
+                    if (bmp.GetPixel(x, y).ToArgb() == color.ToArgb())
+                    {
+                        sx += x;
+                        sy += y;
+                        count++;
+                    }
+            return new PointF(sx / Math.Max(1, count), sy / Math.Max(1, count));
+        }
+
+        [Fact]
+        public void XYMonitorCursorSitsOnTheScanOfItsDataNumber()
+        {
+            var provider = RampProvider();
+            Color lime = Color.FromArgb(0, 255, 0);
+            using (var monitor = new XYMonitor())
+            {
+                monitor.Size = new Size(600, 400);
+                monitor.Setup(provider, XYSetting(), 0);
+                monitor.SetColor(Color.White, Color.Black, Color.Gray, lime, Color.Gray, Color.Gray, Color.Gray, Color.Gray);
+                monitor.UpdateData(false);
+                var marks = new List<PointF>();
+                foreach (long no in new long[] { 20, 80 })
+                {
+                    monitor.UpdateCursor(no, no);
+                    long a, b;
+                    monitor.GetCursor(out a, out b);
+                    Assert.Equal(no, a);
+                    Assert.Equal(no, b);
+                    using (var bmp = (Bitmap)monitor.GetImage())
+                    {
+                        int count;
+                        marks.Add(Centroid(bmp, lime, out count));
+                        Assert.True(count > 10, "cursor pixels: " + count);
+                        // The mark is on the plotted line (scan 20 is x 20, y 80).
+                        bool onLine = false;
+                        for (int dy = -3; dy <= 3; dy++)
+                            for (int dx = -3; dx <= 3; dx++)
+                                onLine |= bmp.GetPixel((int)marks.Last().X + dx, (int)marks.Last().Y + dy).ToArgb() == Magenta.ToArgb();
+                        Assert.True(onLine, "mark at " + marks.Last());
+                    }
+                }
+                // Scan 80 (x 80, y 20) plots right of and below scan 20 (x 20, y 80).
+                Assert.True(marks[1].X - marks[0].X > 200 && marks[1].Y - marks[0].Y > 100, $"{marks[0]} -> {marks[1]}");
+                monitor.HideCursor();
+                using (var bmp = (Bitmap)monitor.GetImage())
+                {
+                    int count;
+                    Centroid(bmp, lime, out count);
+                    Assert.Equal(0, count);
+                }
+            }
+        }
+
+        [Fact]
+        public void TBTrendMonitorPrintsWavesOfTwoProvidersOnOneTimeAxis()
+        {
+            // Provider 1: 10:00..10:05 every second, about 25. Provider 2 starts two minutes later
+            // and samples every 2 s, about 75: on the common time axis its wave begins 2/5 of the
+            // way across.
+            var first = new MemDataProvider(new List<TagInfo> { Tag(0, 1, "CH1") }, 0, Start, 1.0, 1000);
+            var second = new MemDataProvider(new List<TagInfo> { Tag(0, 2, "CH2") }, 0, Start.AddMinutes(2), 2.0, 1000);
+            foreach (var (provider, scans, level) in new[] { (first, 300, 25), (second, 90, 75) })
+            {
+                var records = new List<byte>();
+                for (int i = 0; i < scans; i++)
+                {
+                    records.AddRange(BitConverter.GetBytes((ushort)0));
+                    records.AddRange(BitConverter.GetBytes((float)(level + 10 * Math.Sin(i / 10.0))));
+                }
+                provider.AppendData(0, records.ToArray());
+            }
+            var setting = MakeSetting();
+            setting.groups[0].waves[1].monitorGroupNo = 2;
+
+            using (var monitor = new TBTrendMonitor())
+            {
+                monitor.Size = new Size(800, 400);
+                monitor.Create();
+                monitor.Setup(new List<IDataProvider> { first, second }, setting, 0);
+                monitor.UpdateData(false);
+                using (Bitmap bmp = monitor.PrintToImage(800, 400))
+                {
+                    int red, blue;
+                    double redY = MeanY(bmp, Red, out red);
+                    double blueY = MeanY(bmp, Blue, out blue);
+                    Assert.True(red > 200 && blue > 100, $"red pixels {red}, blue pixels {blue}");
+                    Assert.True(blueY < redY, $"blue at {blueY}, red at {redY}");
+                    Func<Color, int> firstX = c => Enumerable.Range(0, bmp.Width).First(x => Enumerable.Range(0, bmp.Height).Any(y => bmp.GetPixel(x, y).ToArgb() == c.ToArgb()));
+                    Func<Color, int> lastX = c => Enumerable.Range(0, bmp.Width).Last(x => Enumerable.Range(0, bmp.Height).Any(y => bmp.GetPixel(x, y).ToArgb() == c.ToArgb()));
+                    double shift = (firstX(Blue) - firstX(Red)) / (double)(lastX(Red) - firstX(Red));
+                    Assert.True(Math.Abs(shift - 0.4) < 0.05, $"provider 2 starts at {shift:F2} of the time axis");
+                }
+            }
+        }
+
+        [Fact]
+        public void FreqTrendMonitorShowsTheFrequencyRangeSet()
+        {
+            // A spectrum of 1000 lines 10 Hz apart: 1 kHz..5 kHz are lines 100..500.
+            var tag = Tag(0, 1, "SP");
+            var provider = new MemDataProvider(new List<TagInfo> { tag }, 0, Start, 10.0, 2000);
+            var records = new List<byte>();
+            for (int i = 0; i < 1000; i++)
+            {
+                records.AddRange(BitConverter.GetBytes((ushort)0));
+                records.AddRange(BitConverter.GetBytes((float)(i % 50 == 0 ? 20 : -40)));
+            }
+            provider.AppendData(0, records.ToArray());
+            using (var monitor = new FreqTrendMonitor(MelviRix.Graph.Trend.HorizontalAlignType.Left))
+            {
+                monitor.Size = new Size(800, 400);
+                monitor.SetXAxisMinMax(1000, 5000);
+                monitor.Setup(provider, MakeSetting(), 0);
+                long a, b;
+                monitor.GetViewRange(out a, out b);
+                Assert.Equal(100, a);
+                Assert.True(b >= 500 && b < 1000, "view ends at line " + b);
+            }
+        }
+
+        [Fact]
+        public void SpectrumTrendMonitorCursorReportsFrequencyAndLevel()
+        {
+            // Lines 10 Hz apart from 50 Hz: line 100 is 1050 Hz, and every 50th line stands at 20 dB.
+            var provider = new MemDataProvider(new List<TagInfo> { Tag(0, 1, "SP") }, 0, Start, 10.0, 2000);
+            var records = new List<byte>();
+            for (int i = 0; i < 1000; i++)
+            {
+                records.AddRange(BitConverter.GetBytes((ushort)0));
+                records.AddRange(BitConverter.GetBytes((float)(i % 50 == 0 ? 20 : -40)));
+            }
+            provider.AppendData(0, records.ToArray());
+            using (var monitor = new SpectrumTrendMonitor(MelviRix.Graph.Trend.HorizontalAlignType.Left))
+            {
+                monitor.Size = new Size(800, 400);
+                monitor.CreateWaveForm(new WSpectrumTrendDataModel { FreqStart = 50, FreqEnd = 5050 });
+                monitor.ReSetup(provider, MakeSetting(), 0, 50, 5050);
+                foreach (var (line, level) in new[] { (100L, 20.0), (101L, -40.0) })
+                {
+                    monitor.UpdateCursor(line, -1);
+                    double x, y;
+                    monitor.GetCursorAValue(out x, out y);
+                    Assert.Equal(50 + 10 * line, x, 6);
+                    Assert.Equal(level, y, 6);
+                }
+            }
+        }
     }
 }
+

@@ -2,7 +2,6 @@ using System;
 using System.Windows.Forms;
 using System.ComponentModel.Design;
 
-using MelviRix.Windows.Controls.Design;
 using MelviRix.Graph.Core;
 using MelviRix.Graph.Trend;
 

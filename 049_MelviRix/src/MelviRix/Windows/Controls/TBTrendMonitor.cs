@@ -224,8 +224,8 @@ namespace MelviRix.Windows.Controls
         public void AppendMark(int markNo, long group, string mark, bool flush = true)
         {
             // With no cursor A the mark goes on the newest sample, NextNo - 1, of the first
-            // provider; the provider list must not be empty.
-            long dataNo = dataProviderList[0].NextNo - 1;
+            // provider, as a TB number like the cursor; the provider list must not be empty.
+            long dataNo = TBTime.ToDataNo(DataHelper.GetProviderDataTime(dataProviderList[0], dataProviderList[0].NextNo - 1));
             long cursorA, cursorB;
             waveForm.GetCursor(out cursorA, out cursorB);
             if (cursorA >= 0)

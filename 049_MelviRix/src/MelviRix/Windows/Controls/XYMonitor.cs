@@ -221,6 +221,7 @@ namespace MelviRix.Windows.Controls
 
 		public void HideCursor()
 		{
+			this.waveForm.HideCursor();
 		}
 
 
@@ -276,8 +277,7 @@ namespace MelviRix.Windows.Controls
 
 		public void GetCursor(out Int64 cursorA, out Int64 cursorB)
 		{
-			cursorA = 0;
-			cursorB = 0;
+			this.waveForm.GetCursor(out cursorA, out cursorB);
 		}
 
 
@@ -569,6 +569,7 @@ namespace MelviRix.Windows.Controls
 
         public void UpdateCursor(Int64 cursorA, Int64 cursorB)
         {
+			this.waveForm.UpdateCursor(cursorA, cursorB);
         }
 
         public void SetUpdateMode(UpdateMode mode)
