@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.Linq;
 using System.Threading;
 
+using MelviRix.Data.Core;
 using MelviRix.DriverEx;
 using Xunit;
 
@@ -81,6 +82,27 @@ namespace Engine.Tests
                 // CH21 is a manual channel of the simulator: it takes the value written.
                 Assert.True(engine.WriteData(id, 20, 42));
                 WaitFor(server, id, d => d.Item2[20].Last() == 42);
+            }
+        }
+
+        [Fact]
+        public void ChannelAlarms_HiALTripsAtOrAboveItsLimit_LoALAtOrBelow()
+        {
+            using (var server = EngineDomain.Start())
+            {
+                var engine = server.Remote;
+                engine.Setup("", NoLicence());
+                engine.MountDevice(1, "Simulator-DCPower");
+                // The status channel reads 0 (output off): slots 0 and 3 trip, slots 1 and 2 do not.
+                engine.SetAlarm(1, 0, 0, AlarmType.HiAL, -1);
+                engine.SetAlarm(1, 0, 1, AlarmType.LoAL, -1);
+                engine.SetAlarm(1, 0, 2, AlarmType.HiAL, 1);
+                engine.SetAlarm(1, 0, 3, AlarmType.LoAL, 1);
+                long id = engine.CreateTask(10, 1.0, new long[] { 1 });
+                Assert.True(engine.Start(id));
+
+                WaitFor(server, id, d => d.Item2[0].Length >= 1);
+                Assert.Equal(0x09, engine.GetStatus(id, 0));
             }
         }
 

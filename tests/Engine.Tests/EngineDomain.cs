@@ -97,6 +97,15 @@ namespace Engine.Tests
             return engine.MountDevice(registed) ? registed.Channels.Select(c => c.Channel.tagNo).ToArray() : null;
         }
 
+        /// <summary>
+        /// Sets alarm slot `slot` of the device channel, as the channel settings of the database do.
+        /// </summary>
+        public void SetAlarm(long devId, int chIndex, int slot, AlarmType type, double limit)
+        {
+            devices[devId].Channels[chIndex].Channel.alarmTypes[slot] = (short)type;
+            devices[devId].Channels[chIndex].Channel.alarmValues[slot] = limit;
+        }
+
         public bool UnmountDevice(long id)
         {
             return engine.UnmountDevice(devices[id]);
@@ -189,6 +198,24 @@ namespace Engine.Tests
                 }
             }
             return Tuple.Create(provider.Tags.Select(t => t.tagNo).ToArray(), values);
+        }
+
+        /// <summary>
+        /// The status of the tag's newest scan in the task's provider; -1 while it has none.
+        /// </summary>
+        public int GetStatus(long id, int tagIndex)
+        {
+            IDataProvider provider = engine.GetDataProvider(id);
+            long startNo = -1, endNo = -1;
+            provider?.GetDataRange(out startNo, out endNo);
+            if (endNo < 0)
+            {
+                return -1;
+            }
+            double value;
+            ushort status;
+            provider.GetData(tagIndex, endNo, out value, out status);
+            return status;
         }
 
         public bool WriteData(long id, int tagIndex, double value)
