@@ -56,7 +56,35 @@ namespace MelviRix.DataPredict.LibDataPredictImpl
             {
                 // The DLL path must be set before the engine starts.
                 Runtime.PythonDLL = pythonDllPath;
+                // pythonnet scans the public types of the loaded assemblies, and in an AssemblyLoad
+                // handler those of every assembly loaded later, and lets the error of an assembly
+                // whose public types cannot load (WPF types on Mono) escape that handler. Mono runs
+                // the handler under its loader lock and keeps the lock when it throws, so every other
+                // thread then hangs. So what the loaded assemblies' public types need is loaded here
+                // first, and after the start the handler runs inside one that drops its error.
+                int loadedCount;
+                do
+                {
+                    Assembly[] loaded = AppDomain.CurrentDomain.GetAssemblies();
+                    loadedCount = loaded.Length;
+                    foreach (Assembly assembly in loaded)
+                    {
+                        try
+                        {
+                            assembly.GetExportedTypes();
+                        }
+                        catch (Exception)
+                        {
+                        }
+                    }
+                } while (AppDomain.CurrentDomain.GetAssemblies().Length != loadedCount);
                 PythonEngine.Initialize();
+                FieldInfo scanField = typeof(PythonEngine).Assembly.GetType("Python.Runtime.AssemblyManager")?.GetField("lhandler", BindingFlags.NonPublic | BindingFlags.Static);
+                if (scanField?.GetValue(null) is AssemblyLoadEventHandler scan)
+                {
+                    AppDomain.CurrentDomain.AssemblyLoad -= scan;
+                    AppDomain.CurrentDomain.AssemblyLoad += (sender, args) => { try { scan(sender, args); } catch (Exception) { } };
+                }
                 // This releases the GIL held by this thread, so every later call into Python must
                 // take it through Py.GIL(), as the methods below do.
                 PythonEngine.BeginAllowThreads();
@@ -284,8 +312,7 @@ namespace MelviRix.DataPredict.LibDataPredictImpl
         /// <returns></returns>
         public List<string> GetAlgorithmNames()
         {
-            // Matching and GeneralMatching can be created but are not listed here.
-            return new List<string> { "LinearSVR", "PolySVR", "RBFSVR" };
+            return new List<string> { "LinearSVR", "PolySVR", "RBFSVR", "Matching", "GeneralMatching" };
         }
 
         /// <summary>

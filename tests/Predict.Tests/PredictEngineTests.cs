@@ -21,7 +21,7 @@ namespace Predict.Tests
         [Fact]
         public void InitializeListsTheAlgorithmNames()
         {
-            Assert.Equal(new List<string> { "LinearSVR", "PolySVR", "RBFSVR" }, PredictAlgorithmManager.Instance.GetAlgorithmNames());
+            Assert.Equal(new List<string> { "GeneralMatching", "LinearSVR", "Matching", "PolySVR", "RBFSVR" }, PredictAlgorithmManager.Instance.GetAlgorithmNames());
         }
 
         // Two channels rising by 0.01 per scan (the generator's slope, far from its wrap):
@@ -68,8 +68,8 @@ namespace Predict.Tests
         [Fact]
         public void MatchingApproachesTheTargetValue()
         {
-            // Matching is made by the factory only; its script takes the target from the param.
-            IDataPredict matching = new PredictAlgorithmFactory().CreatePredictAlgorithmInstance("Matching", "50");
+            // The Matching script takes the target from the param.
+            IDataPredict matching = PredictAlgorithmManager.Instance.CreateDataPredictInstance("Matching", "50");
             var points = new List<Point>();
             for (int x = 0; x < 100; ++x)
             {

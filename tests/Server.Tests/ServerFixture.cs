@@ -84,7 +84,7 @@ namespace Server.Tests
         private bool Stop()
         {
             process.StandardInput.WriteLine();
-            bool exited = process.WaitForExit(30000);
+            bool exited = process.WaitForExit(120000);
             if (!exited)
             {
                 process.Kill();

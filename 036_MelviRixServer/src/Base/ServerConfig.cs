@@ -21,11 +21,6 @@ namespace MelviRix.Server.Base
         /// A session that calls nothing (not even KeepAlive) for this long is ended
         /// </summary>
         public TimeSpan SessionTimeout { get; set; }
-        /// <summary>
-        /// Whether the start initializes the Python prediction (PredictAlgorithmManager). Under
-        /// Mono 6.8 the runtime deadlocks on the next thread it starts after that initialization.
-        /// </summary>
-        public bool PredictEnabled { get; set; }
 
         public static ServerConfig Read()
         {
@@ -38,7 +33,6 @@ namespace MelviRix.Server.Base
                 AdminName = settings["AdminName"] ?? "admin",
                 AdminPassword = settings["AdminPassword"] ?? "",
                 SessionTimeout = TimeSpan.FromSeconds(int.TryParse(settings["SessionTimeout"], out timeout) ? timeout : 120),
-                PredictEnabled = settings["PredictEnabled"] != "false",
             };
         }
 

@@ -88,16 +88,13 @@ namespace MelviRix.Server
                 DeviceHelper.Setup(modbusDevices.ToList());
             }
 
-            if (config.PredictEnabled)
+            try
             {
-                try
-                {
-                    PredictAlgorithmManager.Instance.Initialize();
-                }
-                catch (Exception ex)
-                {
-                    LogWriter.Instance.WriteToLog(ex);
-                }
+                PredictAlgorithmManager.Instance.Initialize();
+            }
+            catch (Exception ex)
+            {
+                LogWriter.Instance.WriteToLog(ex);
             }
 
             service = new TestService(engine, config, info);
@@ -150,16 +147,13 @@ namespace MelviRix.Server
                 engine = null;
             }
 
-            if (config.PredictEnabled)
+            try
             {
-                try
-                {
-                    PredictAlgorithmManager.Instance.Deinitialize();
-                }
-                catch (Exception ex)
-                {
-                    LogWriter.Instance.WriteToLog(ex);
-                }
+                PredictAlgorithmManager.Instance.Deinitialize();
+            }
+            catch (Exception ex)
+            {
+                LogWriter.Instance.WriteToLog(ex);
             }
 
             MessageManager.Manager.WriteMessageToLogFile();
