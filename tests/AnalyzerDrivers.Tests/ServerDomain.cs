@@ -6,6 +6,9 @@ using System.Linq;
 using MelviRix.Data.Core;
 using MelviRix.Driver;
 
+// Test domains are made one at a time: Mono does not create AppDomains side by side reliably.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace AnalyzerDrivers.Tests
 {
     /// <summary>

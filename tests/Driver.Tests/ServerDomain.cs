@@ -7,6 +7,9 @@ using MelviRix.Data.Core;
 using MelviRix.Driver;
 using MelviRix.DriverEx;
 
+// Test domains are made one at a time: Mono does not create AppDomains side by side reliably.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Driver.Tests
 {
     /// <summary>

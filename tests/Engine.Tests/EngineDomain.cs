@@ -9,6 +9,9 @@ using MelviRix.Data.Engine;
 using MelviRix.DriverEx;
 using MelviRix.Test.Base;
 
+// Test domains are made one at a time: Mono does not create AppDomains side by side reliably.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Engine.Tests
 {
     /// <summary>
