@@ -11,6 +11,8 @@ namespace MelviRix.Data.Core
         AT_TOP_LEFT = Linear,
         PLUS = Linear, // 029
         LeftYAxis = Linear, // 029
-        SHOWSCALE = Linear
+        SHOWSCALE = Linear,
+        LINER = Linear, // 051
+        LOG = Log // 051
     }
 }

@@ -31,7 +31,7 @@ namespace MelviRix.Data.Core
             return true;
         }
 
-        public static bool IsMarkLocked(string param)
+        public static bool IsMarkLocked(this string param)
         {
             return TryParseMarkParam(param, out _, out _, out bool lockMark) && lockMark;
         }
@@ -79,6 +79,40 @@ namespace MelviRix.Data.Core
             showDiffTime = f[3] == "1";
             text = f[4];
             return true;
+        }
+
+        private const string NotePrefix = "#NOTE|";
+
+        public static string MakeMarkNoteParam(int waveNo, int x, int y, string text, bool showChNo, bool showChName, bool showValue, bool showTime)
+        {
+            return NotePrefix + waveNo + "|" + x + "|" + y + "|" + (showChNo ? "1" : "0") + "|" + (showChName ? "1" : "0") + "|"
+                + (showValue ? "1" : "0") + "|" + (showTime ? "1" : "0") + "|" + text;
+        }
+
+        public static bool TryParseMarkNoteParam(string param, out int waveNo, out int x, out int y, out string text, out bool showChNo, out bool showChName, out bool showValue, out bool showTime)
+        {
+            waveNo = -1;
+            x = 0;
+            y = 0;
+            text = param;
+            showChNo = showChName = showValue = showTime = false;
+            string[] f = Fields(param, NotePrefix, 8);
+            if (f == null || !int.TryParse(f[0], out waveNo) || !int.TryParse(f[1], out x) || !int.TryParse(f[2], out y))
+                return false;
+            showChNo = f[3] == "1";
+            showChName = f[4] == "1";
+            showValue = f[5] == "1";
+            showTime = f[6] == "1";
+            text = f[7];
+            return true;
+        }
+
+        /// <summary>A new vertical mark spans the middle half of the displayed Y range.</summary>
+        public static void CalcMarkVerticalValueRange(double dispMin, double dispMax, out double yMin, out double yMax)
+        {
+            double quarter = (dispMax - dispMin) / 4;
+            yMin = dispMin + quarter;
+            yMax = dispMax - quarter;
         }
 
         public static string MakeMarkVerticalParam(int waveNo, double yMin, double yMax, string text, bool showDiff)
@@ -137,9 +171,9 @@ namespace MelviRix.Data.Core
             return true;
         }
 
-        public static string MakeMarkImageParam(string text, int showBmpMode, int x, int y, int width, int height, bool keepRatio, bool lockMark)
+        public static string MakeMarkImageParam(string text, int showBmpMode, int x, int y, int width, int height, bool lockRatio, bool lockMark = false)
         {
-            return ImagePrefix + showBmpMode + "|" + x + "|" + y + "|" + width + "|" + height + "|" + (keepRatio ? "1" : "0") + "|" + (lockMark ? "1" : "0") + "|" + text;
+            return ImagePrefix + showBmpMode + "|" + x + "|" + y + "|" + width + "|" + height + "|" + (lockRatio ? "1" : "0") + "|" + (lockMark ? "1" : "0") + "|" + text;
         }
 
         public static bool TryParseMarkImageParam(string param, out string text, out int showBmpMode, out int x, out int y, out int width, out int height, out bool keepRatio, out bool lockMark)

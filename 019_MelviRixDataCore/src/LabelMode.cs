@@ -18,6 +18,8 @@ namespace MelviRix.Data.Core
         // Names the server's tests (036) use.
         STARTTIME_CNO = TagIndex,
         GROUP_AND_CHANNEL = TagIndex | TagNo, // 029: channel index and tag number
-        DATA = TagNo
+        DATA = TagNo,
+        Name = TagComment, // 045, 050: the channel's name
+        Freq = TagComment // 050 spectrum: the tag comment names the line
     }
 }

@@ -52,6 +52,8 @@ namespace MelviRix.Graph.Trend
         Pause = Playback,
         FixData = Playback,
         run = Realtime,
+        Default = Playback, // 050: a cursor moved from outside fixes the view
+        None = Playback, // 050
     }
 
     public enum GridDensity

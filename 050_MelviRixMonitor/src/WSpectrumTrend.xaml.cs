@@ -6,7 +6,6 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Media;
 using MelviRix.Data.Core;
-using MelviRix.Data.Generic;
 using MelviRix.Data.Provider;
 using MelviRix.Graph.Trend;
 using MelviRix.Log;
@@ -183,12 +182,12 @@ namespace MelviRix.Monitor
         private double CalcDBtoValue(string tagComment, double db)
         {
             // Rounding to 5 decimals makes values below -100 dB show as 0.
-            return Math.Round(Math.Pow(10, db / 20.0), 5);
+            return System.Math.Round(System.Math.Pow(10, db / 20.0), 5);
         }
 
         private double CalcValueToDB(string tagComment, double amp)
         {
-            double db = Math.Log10(amp) * 20.0;
+            double db = System.Math.Log10(amp) * 20.0;
 
             return db;
         }

@@ -5,6 +5,7 @@ using MelviRix.Message;
 using MelviRix.Test.Base;
 using MelviRix.Test.Script;
 using MelviRix.WPF.Controls.Monitor;
+using DeviceStatus = MelviRix.WPF.Controls.Monitor.DeviceStatus;
 using System;
 using System.Collections.Generic;
 using System.Drawing;

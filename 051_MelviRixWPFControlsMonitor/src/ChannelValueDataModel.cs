@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using MelviRix.Data.Core;
 using System.ComponentModel;
 using System.Windows.Data;
-using MelviRix.WPF.Controls.Generic;
 
 namespace MelviRix.WPF.Controls.Monitor
 {

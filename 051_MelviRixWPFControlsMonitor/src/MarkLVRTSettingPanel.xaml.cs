@@ -292,11 +292,11 @@ namespace MelviRix.WPF.Controls.Monitor
 
                 if (ret)
                 {
-                    MessageDialog.ShowMessage(Application.Current.MainWindow, "保存成功", "");
+                    MessageDialog.ShowMessage(Application.Current.MainWindow, "保存成功");
                 }
                 else
                 {
-                    MessageDialog.ShowError(Application.Current.MainWindow, "保存失败！", "");
+                    MessageDialog.ShowError(Application.Current.MainWindow, "保存失败！");
                 }
                 // Raised so the template combo box redraws the changed name.
                 OnPropertyChanged("TemplateList");

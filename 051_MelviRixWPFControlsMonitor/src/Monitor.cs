@@ -2,7 +2,6 @@ using System;
 using System.Windows.Controls;
 using MelviRix.Data.Core;
 using MelviRix.Graph.Trend;
-using MelviRix.WPF.Controls.Generic;
 
 namespace MelviRix.WPF.Controls.Monitor
 {

@@ -6,6 +6,7 @@ using System.Drawing;
 using MelviRix.Windows.Controls;
 using MelviRix.Graph.Trend;
 using MelviRix.Data.Core;
+using AxisType = MelviRix.Data.Core.AxisType;
 
 namespace MelviRix.WPF.Controls.Monitor {
 	/// <summary>

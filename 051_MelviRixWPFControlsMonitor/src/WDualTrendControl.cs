@@ -5,7 +5,6 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using MelviRix.Graph.Trend;
 using MelviRix.Data.Core;
-using MelviRix.Data.DataProvider.Virtual;
 using System.IO;
 using System.Windows.Threading;
 
@@ -831,8 +830,8 @@ namespace MelviRix.WPF.Controls.Monitor {
 					IChannel channel = dataProvider.GetChannel( channelNo );
 					if( channel != null ) {
 						long time=0;
-						double min = channel.GetMin( ref time );
-						double max = channel.GetMax( ref time );
+						double min = channel.GetMin( out time );
+						double max = channel.GetMax( out time );
 						// 現在のスケールを超えていたらスケールを広げる
 						if( min < waveSetting.scaleMin ) {
 							waveSetting.scaleMin = min;

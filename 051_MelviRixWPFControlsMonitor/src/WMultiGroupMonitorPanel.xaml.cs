@@ -11,8 +11,6 @@ using System.Windows.Threading;
 using MelviRix.Graph.Trend;
 using System.Data;
 using System.Windows.Markup;
-using MemoryCacheVirtualDataProvider;
-using MelviRix.Platform.Win;
 using CustomWindow;
 
 namespace MelviRix.WPF.Controls.Monitor
@@ -1518,7 +1516,8 @@ namespace MelviRix.WPF.Controls.Monitor
             bool changeShowChNo = true;
             bool changeShowChName = true;
             bool changeShowValue = true;
-            if (DataMarkHelper.TryParseMarkChannelParam(markChannel.Param, out List<int> chNos, out List<int> chIndices, out bool showChNo, out bool showChName, out bool showValue))
+            List<int> chNos = null, chIndices = null; bool showChNo = false, showChName = false, showValue = false;
+            if (DataMarkHelper.TryParseMarkChannelParam(markChannel.Param, ref chNos, ref chIndices, ref showChNo, ref showChName, ref showValue))
             {
                 // ch名、チャンネル名、値の設定ダイアログを表示する
                 MarkChannelSettingPanel panel = new MarkChannelSettingPanel(showChNo, showChName, showValue);
@@ -1597,7 +1596,7 @@ namespace MelviRix.WPF.Controls.Monitor
             bool changeShowTime = false;
             bool oldLockMark = false;
             bool changeLockMark = false;
-            if (DataMarkHelper.TryParseMarkParam(mark.Param, ref oldText, ref oldShowTime, ref oldLockMark) == false)
+            if (DataMarkHelper.TryParseMarkParam(mark.Param, out oldText, out oldShowTime, out oldLockMark) == false)
             {
                 oldText = mark.Param;
                 oldShowTime = false;

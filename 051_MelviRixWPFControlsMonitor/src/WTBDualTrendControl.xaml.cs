@@ -1,10 +1,9 @@
 using System;
 using System.Windows.Controls;
-using MelviRix.Hardware;
 using MelviRix.Data.Core;
 using MelviRix.Windows.Controls;
-using MelviRix.Graph.Base.TBData;
 using MelviRix.Graph.Trend;
+using MelviRix.Graph.Core;
 using System.Windows.Forms;
 using System.Windows;
 

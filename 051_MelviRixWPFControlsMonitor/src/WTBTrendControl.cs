@@ -7,7 +7,6 @@ using System.Windows.Input;
 using System.Windows.Markup;
 using System.Windows.Media;
 using MelviRix.Data.Core;
-using MelviRix.Controls.WPF;
 using MelviRix.Graph.Trend;
 using MelviRix.Windows.Controls;
 
@@ -346,7 +345,7 @@ namespace MelviRix.WPF.Controls.Monitor
 
         public void SetYAxisZone(TrendZone zoneType)
         {
-            monitor.SetYAxisZone(zoneType);
+            monitor.SetYAxisZone((ZoneType)zoneType);
         }
         public void ZoomInYAxis()
         {

@@ -16,7 +16,6 @@ using MelviRix.Data.Core;
 using MelviRix.Graph.Trend;
 using CustomWindow;
 using System.Windows.Input;
-using MelviRix.WPF.Controls.Dialog;
 using System.Windows.Markup;
 
 namespace MelviRix.WPF.Controls.Monitor
@@ -1556,7 +1555,7 @@ namespace MelviRix.WPF.Controls.Monitor
 
                 MarkNoteSettingPanel panel = new MarkNoteSettingPanel(dataProviderList, waveSettings, waveNo, text, showChNo, showChName, showValue, showTime);
                 // The dialog height depends on the panel's static edit mode.
-                int cHeight = MarkNoteSettingPanel.editMode == MarkNoteSettingPanel.EditMode.Default ? 280 : 250;
+                int cHeight = MarkNoteSettingPanel.editMode == MarkNoteEditMode.Normal ? 280 : 250;
                 var dialogResult = new CustomDialog(Application.Current.MainWindow, Resource.IDS_SingleMarkSetting, true, panel, (sender0) =>
                 {
                     changeWaveNo = panel.waveSettingDisp.index;
@@ -1713,9 +1712,9 @@ namespace MelviRix.WPF.Controls.Monitor
         private void OnChangeMarkChannel(MarkChannel markChannel)
         {
             bool changeShowChNo = true, changeShowChName = true, changeShowValue = true;
-            bool showChNo, showChName, showValue;
-            List<int> ignoreNoList, colorNoList;
-            if (DataMarkHelper.TryParseMarkChannelParam(markChannel.Param, out ignoreNoList, out colorNoList, out showChNo, out showChName, out showValue))
+            bool showChNo = false, showChName = false, showValue = false;
+            List<int> ignoreNoList = null, colorNoList = null;
+            if (DataMarkHelper.TryParseMarkChannelParam(markChannel.Param, ref ignoreNoList, ref colorNoList, ref showChNo, ref showChName, ref showValue))
             {
                 MarkChannelSettingPanel panel = new MarkChannelSettingPanel(showChNo, showChName, showValue);
                 var dialogResult = new CustomDialog(Application.Current.MainWindow, Resource.IDS_SingleMarkSetting, true, panel, (sender0) =>

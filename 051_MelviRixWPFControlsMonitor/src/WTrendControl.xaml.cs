@@ -6,7 +6,6 @@ using MelviRix.Data.Core;
 using MelviRix.Graph.Trend;
 using MelviRix.Windows.Controls;
 using Newtonsoft.Json;
-using MelviRix.Data.Core.Commands;
 using MelviRix.WPF.Controls.Monitor;
 
 namespace MelviRix.WPF.Controls.Monitor
@@ -154,7 +153,7 @@ namespace MelviRix.WPF.Controls.Monitor
         }
         public void DeleteMark(long start, long end) { monitor.DeleteMark(groupNo, start, end); }
         public void UpdateMark(MarkBase mark, long dataNo, string param) { monitor.UpdateMark(mark, dataNo, param); }
-        public void SetYAxisZone(TrendZone zoneType) { monitor.SetYAxisZone(zoneType); }
+        public void SetYAxisZone(TrendZone zoneType) { monitor.SetYAxisZone((ZoneType)zoneType); }
         public void ZoomInYAxis() { monitor.ZoomInYAxis(); }
         public void ZoomOutYAxis() { monitor.ZoomOutYAxis(); }
         public void SetYZoomAutoMode(bool auto)

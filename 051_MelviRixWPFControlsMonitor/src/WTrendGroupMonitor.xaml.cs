@@ -14,7 +14,6 @@ using MelviRix.Graph.Trend;
 using MelviRix.Data.Core;
 using System.Resources;
 using MelviRix.Platform;
-using MelviRix.WPF.Controls.Main;
 using Image = System.Drawing.Image;
 using Point = System.Windows.Point;
 using Brushes = System.Windows.Media.Brushes;
@@ -1262,7 +1261,7 @@ namespace MelviRix.WPF.Controls.Monitor
 
             // If the parameter cannot be parsed, the raw Param is used as the text, and show-time
             // and lock both default to false.
-            if (!DataMarkHelper.TryParseMarkParam( mark.Param, ref markParam, ref showTime, ref lockMark))
+            if (!DataMarkHelper.TryParseMarkParam( mark.Param, out markParam, out showTime, out lockMark))
             {
                 markParam = mark.Param;
                 showTime = false;
@@ -1308,8 +1307,8 @@ namespace MelviRix.WPF.Controls.Monitor
             string text = null;
             bool showChNo = false, showChName = false, showValue = false, showTime = false;
             
-            if (DataMarkHelper.TryParseMarkNoteParam( markNote.Param, ref waveNo, ref baseXaml, ref baseYaml, ref text
-                , ref showChNo, ref showChName, ref showValue , ref showTime ))
+            if (DataMarkHelper.TryParseMarkNoteParam( markNote.Param, out waveNo, out baseXaml, out baseYaml, out text
+                , out showChNo, out showChName, out showValue , out showTime ))
             {
                 // The wave list comes from the focused trend's group, not from the group of the
                 // mark being edited.
@@ -1498,7 +1497,8 @@ namespace MelviRix.WPF.Controls.Monitor
             var changeShowChNo = true;
             var changeShowChName = true;
             var changeShowValue = true;
-            if ( DataMarkHelper.TryParseMarkChannelParam( markChannel.Param, out var chNos, out var colors, out var showChNo, out var showChName, out var showValue ))
+            List<int> chNos = null, colors = null; bool showChNo = false, showChName = false, showValue = false;
+            if ( DataMarkHelper.TryParseMarkChannelParam( markChannel.Param, ref chNos, ref colors, ref showChNo, ref showChName, ref showValue ))
             {
                 var panel = new MarkChannelSettingPanel(showChNo, showChName, showValue);
                 var dialog = new CustomWindow.CustomDialog(Application.Current.MainWindow, Properties.Resource.IDS_ChannelMarkSetting, true, panel

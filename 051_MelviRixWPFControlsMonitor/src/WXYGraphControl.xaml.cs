@@ -245,7 +245,7 @@ namespace MelviRix.WPF.Controls.Monitor
 
         public void SetYAxisZone(TrendZone zoneType)
         {
-            monitor.SetYAxisZone(zoneType);
+            monitor.SetYAxisZone((ZoneType)zoneType);
         }
 
         public void ZoomInYAxis()
@@ -703,10 +703,10 @@ namespace MelviRix.WPF.Controls.Monitor
                             byte alarmLevel = (byte)EnumAlarmStatus.Normal;
 
                             if (!appendDataRange) {
-                                channel.GetNormalMinMax(rangeA, rangeB, ref minVal, ref maxVal, ref status, ref alarmLevel);
+                                channel.GetNormalMinMax(rangeA, rangeB, out minVal, out maxVal, out status, out alarmLevel);
                             }
                             else {
-                                channel.GetNormalMinMax(viewRangeB + 1, rangeB, ref minVal, ref maxVal, ref status, ref alarmLevel);
+                                channel.GetNormalMinMax(viewRangeB + 1, rangeB, out minVal, out maxVal, out status, out alarmLevel);
                             }
                             // The status packs the start status in the high nibble and the end
                             // status in the low one; for example 0x21 gives start 2 and end 1.

@@ -5,6 +5,7 @@ using System.Windows.Input;
 using System.ComponentModel;
 
 using MelviRix.Data.Core;
+using MelviRix.WPF.Controls.Monitor;
 
 namespace MelviRix.WPF.Controls
 {
