@@ -5,6 +5,7 @@ using System.Linq;
 using System.Text;
 
 using MelviRix.Driver;
+using Tests.Shared;
 using Xunit;
 
 namespace AnalyzerDrivers.Tests

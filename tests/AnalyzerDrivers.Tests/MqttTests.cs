@@ -11,6 +11,7 @@ using System.Threading;
 using MelviRix.Driver;
 using uPLibrary.Networking.M2Mqtt;
 using uPLibrary.Networking.M2Mqtt.Messages;
+using Tests.Shared;
 using Xunit;
 
 namespace AnalyzerDrivers.Tests

@@ -7,6 +7,7 @@ using System.Text;
 using System.Threading;
 
 using MelviRix.Driver;
+using Tests.Shared;
 using Xunit;
 
 namespace AnalyzerDrivers.Tests

@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 
+using Tests.Shared;
 using Xunit;
 
 namespace Driver.Tests

@@ -1,60 +1,15 @@
-using System;
-using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 
 using MelviRix.Data.Core;
 using MelviRix.Driver;
-using MelviRix.DriverEx;
 
-// Test domains are made one at a time: Mono does not create AppDomains side by side reliably.
-[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
-
-namespace Driver.Tests
+namespace Tests.Shared
 {
     /// <summary>
-    /// Runs DriverHelper as the server does: in its own AppDomain whose entry assembly is this
-    /// exe, so LoadDrivers reads the Drivers/ folder beside it. DriverDict is static, so every
-    /// test gets a fresh domain.
+    /// What Driver.Tests adds to the shared ServerDomain (../Shared/ServerDomain.cs).
     /// </summary>
-    public class ServerDomain : MarshalByRefObject, IDisposable
+    public partial class ServerDomain
     {
-        public static void Main()
-        {
-        }
-
-        private AppDomain domain;
-        private ServerDomain remote;
-
-        public static ServerDomain Start()
-        {
-            string bin = AppDomain.CurrentDomain.BaseDirectory;
-            var domain = AppDomain.CreateDomain("server", null, new AppDomainSetup { ApplicationBase = bin });
-            domain.ExecuteAssembly(Path.Combine(bin, "Driver.Tests.exe"));
-            var server = new ServerDomain();
-            server.domain = domain;
-            server.remote = (ServerDomain)domain.CreateInstanceAndUnwrap(typeof(ServerDomain).Assembly.FullName, typeof(ServerDomain).FullName);
-            return server;
-        }
-
-        public ServerDomain Remote => remote;
-
-        public void Dispose()
-        {
-            AppDomain.Unload(domain);
-        }
-
-        // ---- run inside the server domain ----
-
-        private DeviceBase device;
-
-        public string[] LoadDrivers(string endUserName, byte[] productInfo)
-        {
-            DriverHelper.Setup(endUserName, productInfo);
-            DriverHelper.LoadDrivers();
-            return DriverHelper.DriverDict.Keys.OrderBy(k => k).ToArray();
-        }
-
         public bool Setup(string driverName, string[] channelTags)
         {
             var channels = (channelTags ?? new string[0]).Select((t, i) => new ChannelInfo() { no = i + 1, tagNo = t }).ToList();
@@ -62,37 +17,10 @@ namespace Driver.Tests
             return device.Setup(new CommParam(), driverName, channels);
         }
 
-        public bool Connect()
-        {
-            return device.Connect(false, null);
-        }
-
         public string[] ReadChannelInfo()
         {
-            List<ChannelInfo> channels;
+            System.Collections.Generic.List<ChannelInfo> channels;
             return device.ReadChannelInfo(out channels) ? channels.Select(c => c.no + ":" + c.tagNo).ToArray() : null;
-        }
-
-        public Dictionary<int, double> ReadData()
-        {
-            DateTime t;
-            Dictionary<int, List<double>> data;
-            bool configChanged, sessionChanged;
-            return device.ReadData(out t, out data, out configChanged, out sessionChanged)
-                ? data.ToDictionary(kv => kv.Key, kv => kv.Value.Single()) : null;
-        }
-
-        /// <summary>
-        /// Calls a driver method as the test layer does; returns its result and out values.
-        /// </summary>
-        public Tuple<bool, Dictionary<string, object>> Execute(string method, string returnType, object[] args, string[] paramNames)
-        {
-            var info = new DevExecuteInfo();
-            info.Method = new Method() { Name = method, ReturnType = returnType, Parameters = args.Select(a => new Paramter()).ToList() };
-            info.Args = args.ToList();
-            info.ParamNames = paramNames.ToList();
-            bool ret = device.ExecuteOnDeviceEx(info);
-            return Tuple.Create(ret, info.OutArgs);
         }
     }
 }

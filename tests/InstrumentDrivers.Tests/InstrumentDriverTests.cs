@@ -5,6 +5,7 @@ using System.Linq;
 using System.Text;
 
 using MelviRix.DriverEx;
+using Tests.Shared;
 using Xunit;
 
 namespace InstrumentDrivers.Tests

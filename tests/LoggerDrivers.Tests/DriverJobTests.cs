@@ -3,6 +3,7 @@ using System.Globalization;
 using System.Linq;
 
 using MelviRix.DriverEx;
+using Tests.Shared;
 using Xunit;
 
 namespace LoggerDrivers.Tests

@@ -4,6 +4,7 @@ using System.Globalization;
 
 using MelviRix.Driver;
 using MelviRix.DriverEx;
+using Tests.Shared;
 using Xunit;
 
 namespace SourceDrivers.Tests
