@@ -24,6 +24,7 @@ namespace Server.Tests
         public string AdminName { get; } = ConfigurationManager.AppSettings["AdminName"];
         public string AdminPassword { get; } = ConfigurationManager.AppSettings["AdminPassword"];
         public string Uri { get; }
+        public string FileUri { get; }
         public string Folder { get; }
         private Process process;
 
@@ -44,12 +45,13 @@ namespace Server.Tests
             }
 
             Uri = "net.tcp://127.0.0.1:" + FreePort() + "/TestService";
+            FileUri = "net.tcp://127.0.0.1:" + FreePort() + "/FileService";
             string configFile = Path.Combine(Folder, "DAQTestServer.exe.config");
             XDocument config = XDocument.Load(configFile);
             foreach (XElement add in config.Root.Element("appSettings").Elements("add"))
             {
                 string key = (string)add.Attribute("key");
-                add.SetAttributeValue("value", key == "ServiceAddress" ? Uri : ConfigurationManager.AppSettings[key] ?? (string)add.Attribute("value"));
+                add.SetAttributeValue("value", key == "ServiceAddress" ? Uri : key == "FileServiceAddress" ? FileUri : ConfigurationManager.AppSettings[key] ?? (string)add.Attribute("value"));
             }
             config.Save(configFile);
 

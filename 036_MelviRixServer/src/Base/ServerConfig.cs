@@ -14,6 +14,10 @@ namespace MelviRix.Server.Base
         /// net.tcp://host:port/path (NetTcpBinding) or http://host:port/path (BasicHttpBinding)
         /// </summary>
         public string ServiceAddress { get; set; }
+        /// <summary>
+        /// Where the file service answers, in the same form as ServiceAddress
+        /// </summary>
+        public string FileServiceAddress { get; set; }
         public string DataFolder { get; set; }
         public string AdminName { get; set; }
         public string AdminPassword { get; set; }
@@ -29,6 +33,7 @@ namespace MelviRix.Server.Base
             return new ServerConfig()
             {
                 ServiceAddress = settings["ServiceAddress"] ?? "net.tcp://127.0.0.1:8732/TestService",
+                FileServiceAddress = settings["FileServiceAddress"] ?? "net.tcp://127.0.0.1:8733/FileService",
                 DataFolder = FullPath(settings["DataFolder"] ?? "data"),
                 AdminName = settings["AdminName"] ?? "admin",
                 AdminPassword = settings["AdminPassword"] ?? "",

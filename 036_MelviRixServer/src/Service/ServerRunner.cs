@@ -8,6 +8,7 @@ using System.Threading;
 
 using MelviRix.Data.Core;
 using MelviRix.Data.Engine;
+using MelviRix.FileService;
 using MelviRix.Log;
 using MelviRix.Message;
 using MelviRix.Server.Base;
@@ -33,6 +34,7 @@ namespace MelviRix.Server
         private DataEngine engine;
         private TestService service;
         private ServiceHost host;
+        private ServiceHost fileHost;
         private Timer timer;
         private long tickCount;
         private int inTick;
@@ -108,11 +110,18 @@ namespace MelviRix.Server
             host.AddServiceEndpoint(typeof(ITestService), CreateBinding(config.ServiceAddress), config.ServiceAddress);
             host.Open();
 
+            fileHost = new ServiceHost(new FileService(config.DataFolder));
+            fileHost.AddServiceEndpoint(typeof(IFileService), CreateBinding(config.FileServiceAddress), config.FileServiceAddress);
+            fileHost.Open();
+
             LogWriter.Instance.WriteToLog(EventLogEntryType.Information, "The test server answers at " + config.ServiceAddress + ".");
         }
 
         public void Stop()
         {
+            CloseHost(fileHost);
+            fileHost = null;
+
             if (host != null)
             {
                 try
@@ -181,6 +190,18 @@ namespace MelviRix.Server
             tcp.MaxBufferSize = int.MaxValue;
             SetLimits(tcp.ReaderQuotas, tcp);
             return tcp;
+        }
+
+        private static void CloseHost(ServiceHost serviceHost)
+        {
+            try
+            {
+                serviceHost?.Close(TimeSpan.FromSeconds(5));
+            }
+            catch (Exception)
+            {
+                serviceHost.Abort();
+            }
         }
 
         private static void SetLimits(System.Xml.XmlDictionaryReaderQuotas quotas, Binding binding)
