@@ -245,7 +245,7 @@ namespace MelviRix.Server
 
         public ErrorCode MakeTestReport(Guid sessionID, Int64 testID, string devInfo, byte[] dispSetting, string reportFileName, int reportKind, int timeout)
         {
-            return NotServedYet(sessionID);
+            return MakeReport(sessionID, testID, devInfo, dispSetting, reportFileName);
         }
     }
 }
