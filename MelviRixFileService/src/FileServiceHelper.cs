@@ -59,11 +59,12 @@ namespace MelviRix.FileService
                         byte[] data;
                         do
                         {
-                            if (client.ReadFileBlock(virtualPath, stream.Position, BlockSize, out data) == FileErrorCode.Success)
+                            // An empty block may come across as null.
+                            if (client.ReadFileBlock(virtualPath, stream.Position, BlockSize, out data) == FileErrorCode.Success && data != null)
                             {
                                 stream.Write(data, 0, data.Length);
                             }
-                        } while (client.LastErrorCode == FileErrorCode.Success && data.Length == BlockSize);
+                        } while (client.LastErrorCode == FileErrorCode.Success && data != null && data.Length == BlockSize);
                     });
                 }
             }

@@ -55,7 +55,10 @@ namespace MelviRix.Server
                 using (FileStream stream = new FileStream(path, offset == 0 ? FileMode.Create : FileMode.Open, FileAccess.Write, FileShare.None))
                 {
                     stream.Seek(offset, SeekOrigin.Begin);
-                    stream.Write(data, 0, data.Length);
+                    if (data != null)
+                    {
+                        stream.Write(data, 0, data.Length);
+                    }
                 }
                 return FileErrorCode.Success;
             });
