@@ -38,5 +38,7 @@ namespace MelviRix.Data.Core
         /// Catch-all for controller alarms that fit no other member.
         /// </summary>
         Etc = 31,
+        // Names the panels (045) use.
+        No = None,
     }
 }

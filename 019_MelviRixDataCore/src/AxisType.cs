@@ -13,6 +13,12 @@ namespace MelviRix.Data.Core
         LeftYAxis = Linear, // 029
         SHOWSCALE = Linear,
         LINER = Linear, // 051
-        LOG = Log // 051
+        LOG = Log, // 051
+        // Names the panels (045) use.
+        AXIS_LEFT = Linear,
+        LEFT = Linear,
+        Left = Linear,
+        LeftY = Linear,
+        Y = Linear,
     }
 }

@@ -66,7 +66,10 @@ namespace MelviRix.Data.Core
         /// <summary>
         /// Keeps the size, float and unsigned bits: 0x3FF = SizeMask|FloatMask|UnsignedMask.
         /// </summary>
-        DataTypeMask = 0x3FF
+        DataTypeMask = 0x3FF,
+        // Names the panels (045) use.
+        Voltage = Float,
+        CHANNEL_OSCI = Float,
     }
     #endregion
 }

@@ -201,5 +201,15 @@ namespace MelviRix.Data.Core
             DateTime start = provider != null ? provider.OriginTime : DateTime.MinValue;
             return string.Format("{0:yyyyMMdd_HHmmss}_G{1}_M{2}_{3}", start, monitorGroupNo, markNo, dataNo);
         }
+
+        /// <summary>
+        /// Path of a mark image stored beside the trend data file: the file's folder (with its
+        /// separator, '\\' or '/') followed by the image file name.
+        /// </summary>
+        public static string MakeMarkImageFilePath(string trendDataFilePath, string fileName)
+        {
+            int sep = (trendDataFilePath ?? "").LastIndexOfAny(new[] { '\\', '/' });
+            return sep < 0 ? fileName : trendDataFilePath.Substring(0, sep + 1) + fileName;
+        }
     }
 }

@@ -82,6 +82,8 @@ namespace MelviRix.Data.Core
         kInt32 = Long,
         DoubleType = Double,
         ADT_FLOAT = Float, // 033 WT5000Controller
+        CHANNEL_FLOAT = Float, // 045
+        Float16 = Float, // 045
         Real = Float, Integer = INTEGER,
         /// <summary>
         /// データサイズ判定のビットマスク

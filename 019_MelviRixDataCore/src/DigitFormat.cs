@@ -17,5 +17,11 @@ namespace MelviRix.Data.Core
         AUTO = Float,
         VALUE = Float, // 029
         FormatValue = Float, // 029
+        // Names the panels (045) use.
+        DEFAULT = Float,
+        Auto = Float,
+        DIGIT_NUMERIC = Float,
+        DecimalPoint = Float,
+        F6 = Float,
     }
 }

@@ -20,6 +20,14 @@ namespace MelviRix.Data.Core
         GROUP_AND_CHANNEL = TagIndex | TagNo, // 029: channel index and tag number
         DATA = TagNo,
         Name = TagComment, // 045, 050: the channel's name
-        Freq = TagComment // 050 spectrum: the tag comment names the line
+        Freq = TagComment, // 050 spectrum: the tag comment names the line
+        // Names the panels (045) use.
+        REGULAR = TagIndex,
+        Label123 = TagIndex,
+        LABEL_TAG = TagNo,
+        Absolute = TagNo,
+        ChDetail = TagComment,
+        DetailName = TagComment,
+        LabelCompare = TagComment,
     }
 }

@@ -12,6 +12,12 @@ namespace MelviRix.Data.Core
         METERTYPE_PLAIN = Bar,
         MONITOR = Bar, // 029
         LinePlot = Bar, // 029
-        DIGIT = Bar
+        DIGIT = Bar,
+        // Names the panels (045) use.
+        NUMERIC_FLOAT = Bar,
+        TYPE_F = Bar,
+        Linear = Bar,
+        Green = Bar,
+        Needle = Analog,
     }
 }

@@ -11,6 +11,13 @@ namespace MelviRix.Data.Core
         TITLEMODE_USERDEFINE = AxisTitle,
         YA_1 = Tag, // 029: title from the tag
         Auto = Tag, // 029
-        USER_DEFINE = AxisTitle
+        USER_DEFINE = AxisTitle,
+        // Names the panels (045) use.
+        TITLE_MANUAL = AxisTitle,
+        OPERATOR = AxisTitle,
+        Detail = Tag,
+        NameUnit = Tag,
+        SameAsScalingName = Tag,
+        Separate = Tag,
     }
 }

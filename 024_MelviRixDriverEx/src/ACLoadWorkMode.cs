@@ -19,5 +19,7 @@ namespace MelviRix.DriverEx
         RangeCC = 8, RangeCP = 9,
         // 007's names (device texts CR, CPRE, CCPH, CPPH): distinct modes, as they are dictionary keys.
         CurrentRange = CR, ConstantPower = CP, ChopCurrent = CC_LeadLag, ChopPower = CP_LeadLag,
+        // 045 device control panel names: constant current, resistance, power.
+        CurrentMode = CC, ResistanceMode = CR, PowerMode = CP,
     }
 }

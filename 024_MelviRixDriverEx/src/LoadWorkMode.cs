@@ -14,5 +14,7 @@ namespace MelviRix.DriverEx
         SETuP = None,
         NULL = None, ConstantCurrent = CC, ConstantVoltage = CV, ConstantPower = CP, Resistance = CR,
         Current = CC,
+        // 045 device control panel names.
+        CurrentMode = CC, ResistanceMode = CR, PowerMode = CP,
     }
 }

@@ -11,5 +11,7 @@ namespace MelviRix.DriverEx
         Resistance = Lead,
         // A positive phase angle is a lagging power factor.
         Positive = Lag,
+        // 045: the value a failed read leaves, the default.
+        PObject = Lead,
     }
 }

@@ -20,5 +20,7 @@ namespace MelviRix.DriverEx
         // ZGX15 TAC Peripheral/OutputAC, Chroma 61860 AC3P4W) are voltage-regulated.
         CVCC = CC_CV, CVCC_CP = CC_CV_CP, POWER_OUTPUT_MODE_VI = CC_CV, POWER_OUTPUT_MODE_CV = CV,
         AC_CV = CV, DC_CV = CV, Peripheral = CV, OutputAC = CV, AC3P4W = CV,
+        // 045 names: source output, series outputs, none; no regulation mode is stated.
+        Sour = Unknown, Series = Unknown, None = Unknown,
     }
 }

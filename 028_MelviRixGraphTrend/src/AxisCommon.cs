@@ -54,6 +54,10 @@ namespace MelviRix.Graph.Trend
         run = Realtime,
         Default = Playback, // 050: a cursor moved from outside fixes the view
         None = Playback, // 050
+        // Names the panels (045) use.
+        AUTO_START_END = Realtime,
+        WhenNewData = Realtime,
+        Passive = Playback,
     }
 
     public enum GridDensity

@@ -8,6 +8,7 @@ namespace MelviRix.Monitor
   {
     public const int LOGGED_TIME = 0;
     public const int RELATIVE_TIME = 1;
+    public const int Absolute = LOGGED_TIME; // 045
   }
 
   /// <summary>
@@ -17,5 +18,6 @@ namespace MelviRix.Monitor
   public static class ZoneMode
   {
     public const int INNER = 1;
+    public const int Vertical = INNER; // 045
   }
 }

@@ -89,5 +89,7 @@ namespace MelviRix.Test.Base
         TR_PARTIAL_MASK = TR_PARTIAL_DACQSTOPPED,
         FILED = 0x200, // archived
         kAbortByProcessDataFull = 0x80, // reason bit: stopped because the data store was full
+        // Names the panels (045) use.
+        初始化完成 = Created,
     }
 }

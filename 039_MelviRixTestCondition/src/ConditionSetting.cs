@@ -15,6 +15,14 @@ namespace MelviRix.Test.Condition
         TemperTimeStable = TempUpWithoutTime,
         // No stop condition: the test is stopped by hand (036).
         None = Manual,
+        // Names the panels (045) use.
+        Infinite = Manual,
+        Timer = TimeSpecified,
+        RunTime = TimeSpecified,
+        TemperatureIndexData = TempUpWithTime,
+        TemperatureIndexTime = TempUpWithoutTime,
+        Complex = TempUpWithTime,
+        Simple = TempUpWithoutTime,
     }
 
     public class ConditionSetting

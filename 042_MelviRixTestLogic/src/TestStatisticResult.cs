@@ -5,7 +5,8 @@ namespace MelviRix.Test.Logic {
     /// <summary>
     /// Kinds of channel a statistic can refer to.
     /// </summary>
-    public enum ChannelKind { BenchTerminal, DeviceChannel};
+    // Bench and Devcie: the names the panels (045) use.
+    public enum ChannelKind { BenchTerminal, DeviceChannel, Bench = BenchTerminal, Devcie = DeviceChannel };
     public struct StatisticChIndex {
         public int groupChlNum;
         public int[] chIndexs;

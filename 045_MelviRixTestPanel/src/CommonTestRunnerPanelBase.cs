@@ -8,6 +8,7 @@ using MelviRix.Test.Panel.Common;
 using MelviRix.Test.Panel.LowSpeedMonitor;
 using MelviRix.TestServer;
 using MelviRix.WPF.Controls.Monitor;
+using DeviceStatus = MelviRix.WPF.Controls.Monitor.DeviceStatus;
 using System;
 using System.Collections.Generic;
 using System.Configuration;
@@ -244,7 +245,7 @@ namespace MelviRix.Test.Panel
             // With no current user, marks and alarm acknowledgement are both refused.
             if (_dataModel.ServerDataModel.CurrentUser != null)
             {
-                canAppend = _dataModel.ServerDataModel.CurrentUser.IsPermitted(PermissionType.EditMark);
+                canAppend = _dataModel.ServerDataModel.CurrentUser.IsPermitted(PermissionType.AddMark);
             }
             return canAppend;
         }
@@ -337,7 +338,7 @@ namespace MelviRix.Test.Panel
 
         protected String GetTemplatePath(String projectTypeName)
         {
-            String exDir = Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName);
+            String exDir = Path.GetDirectoryName(AppDomain.CurrentDomain.BaseDirectory);
             // The path ends with a separator, so the caller can append the file name directly.
             return exDir + @"\template\" + projectTypeName + @"\report\";
         }

@@ -8,22 +8,14 @@ using System.Windows.Controls;
 using Newtonsoft.Json.Linq;
 
 using WPF = MelviRix.WPF.Controls;
-using WPFGraph = MelviRix.WPF.GraphControls;
 
 using Message = MelviRix.Message;
 using MelviRix.Message;
 using MelviRix.Monitor;
 using MelviRix.TestServer;
-using MelviRix.Configure;
-using MelviRix.Logic;
-using MelviRix.DataCore;
 using MelviRix.Log;
 using MelviRix.Math;
 using MelviRix.Test.Base;
-using MelviRix.Test.Panel.TestCondition;
-using MelviRix.Test.Panel.TestCondition.Common;
-using MelviRix.Test.Setting;
-using MelviRix.Warning;
 
 namespace MelviRix.Test.Panel
 {
@@ -55,7 +47,7 @@ namespace MelviRix.Test.Panel
             // テスト設定を取得する
             errCode = TestServiceExecutor.Execute((client) =>
             {
-                client.OpenTest(testID, testType, ref setting);
+                client.OpenTest(testID, testType, out setting);
             });
 
             // 正常に終了しているか？
@@ -87,7 +79,7 @@ namespace MelviRix.Test.Panel
 
             // メンバリストを取得する
             List<TestNode> subNodes = null;
-            if (TestServiceExecutor.Execute((client) => client.GetTestList(parentId, ref subNodes)) == ErrorCode.CommonSuccess 
+            if (TestServiceExecutor.Execute((client) => client.GetTestList(parentId, out subNodes)) == ErrorCode.CommonSuccess 
                 && subNodes != null
                 && subNodes.Any())
             {
@@ -105,7 +97,7 @@ namespace MelviRix.Test.Panel
                     TestSetting setting = null;
 
                     // テスト設定を取得する
-                    if (TestServiceExecutor.Execute((client) => client.OpenTest(node.ID, node.Type, ref setting)) == ErrorCode.CommonSuccess)
+                    if (TestServiceExecutor.Execute((client) => client.OpenTest(node.ID, node.Type, out setting)) == ErrorCode.CommonSuccess)
                     {
                         // Each child is closed right after its setting is kept, so a successful
                         // pass leaves no child open. The close result is not checked.
@@ -135,7 +127,7 @@ namespace MelviRix.Test.Panel
         protected virtual bool CheckPredictConfigConsistency(TestSetting setting)
         {
             double predictTimeLength = 0;
-            setting.GetPredictTimeLengthSetting(ref predictTimeLength);         // 预测时间长度
+            setting.GetPredictTimeLengthSetting(out predictTimeLength);         // 预测时间长度
 
             // A positive time length must go with prediction on, and zero or less with prediction
             // off. For example, 30 with prediction off, or 0 with prediction on, fails.
@@ -178,7 +170,7 @@ namespace MelviRix.Test.Panel
                 // success, the event is raised as ChildrenUpdated.
                 if (dataModel.PanelMode == WorkPanelMode.Create)
                 {
-                    client.AddTest(setting, ref testID);
+                    client.AddTest(setting, out testID);
                     // The new ID is written to the node inside the service call, before the event
                     // below carries that node.
                     dataModel.Node.ID = testID;

@@ -2,7 +2,6 @@ using System;
 
 using Message = MelviRix.Message;
 using MelviRix.Monitor;
-using MelviRix.VirtualDataProvider;
 
 namespace MelviRix.Test.Panel
 {

@@ -4,9 +4,6 @@ using System.Windows.Controls;
 using System.ComponentModel;
 
 using MelviRix.Test.Base;
-using MelviRix.Port;
-using MelviRix.Driver.OsciCommon;
-using MelviRix.Test.Driver;
 using MelviRix.Osci;
 
 namespace MelviRix.Test.Panel

@@ -137,36 +137,36 @@ namespace MelviRix.Test.Panel
             {
                 if(devType.EndsWith("DL850E"))
                 {
-                    InitializeComboBoxItems(supportSampleRateMin, Math.Min(200000, supportSampleRateMax), device.Channels.Count);
+                    InitializeComboBoxItems(supportSampleRateMin, System.Math.Min(200000, supportSampleRateMax), device.Channels.Count);
                 }
                 else if (devType.EndsWith("WT5000DS"))
                 {
-                    InitializeComboBoxItems(supportSampleRateMin, Math.Min(200000, supportSampleRateMax), device.Channels.Count);
+                    InitializeComboBoxItems(supportSampleRateMin, System.Math.Min(200000, supportSampleRateMax), device.Channels.Count);
                 }
                 else if (devType.EndsWith("DL350"))
                 {
-                    InitializeComboBoxItems(supportSampleRateMin, Math.Min(100000, supportSampleRateMax), device.Channels.Count);
+                    InitializeComboBoxItems(supportSampleRateMin, System.Math.Min(100000, supportSampleRateMax), device.Channels.Count);
                 }
                 else if (devType.EndsWith("DL950"))
                 {
-                    InitializeComboBoxItems(supportSampleRateMin, Math.Min(1000000, supportSampleRateMax), device.Channels.Count);
+                    InitializeComboBoxItems(supportSampleRateMin, System.Math.Min(1000000, supportSampleRateMax), device.Channels.Count);
                 }
                 else if (devType.EndsWith("PICO2000"))
                 {
-                    InitializeComboBoxItems(supportSampleRateMin, Math.Min(5000000, supportSampleRateMax), device.Channels.Count, DeviceHelper.DeviceType.PICO2000);
+                    InitializeComboBoxItems(supportSampleRateMin, System.Math.Min(5000000, supportSampleRateMax), device.Channels.Count, DeviceHelper.DeviceType.PICO2000);
                 }
                 else if (devType.EndsWith("PICO4000"))
                 {
-                    InitializeComboBoxItems(supportSampleRateMin, Math.Min(2000000, supportSampleRateMax), device.Channels.Count, DeviceHelper.DeviceType.PICO4000);
+                    InitializeComboBoxItems(supportSampleRateMin, System.Math.Min(2000000, supportSampleRateMax), device.Channels.Count, DeviceHelper.DeviceType.PICO4000);
                 }
                 else
                 {
-                    InitializeComboBoxItems(supportSampleRateMin, Math.Min(100000, supportSampleRateMax), device.Channels.Count);
+                    InitializeComboBoxItems(supportSampleRateMin, System.Math.Min(100000, supportSampleRateMax), device.Channels.Count);
                 }
             }
             else
             {
-                InitializeComboBoxItems(supportSampleRateMin, Math.Min(100000, supportSampleRateMax), 8);
+                InitializeComboBoxItems(supportSampleRateMin, System.Math.Min(100000, supportSampleRateMax), 8);
             }
             // Channel rows are rebuilt from Device.Channels, so relation types set earlier are
             // dropped.
@@ -213,12 +213,12 @@ namespace MelviRix.Test.Panel
         /// channels, 500k for at most 4, 1M for at most 2 or either PICO type, 2M for either PICO
         /// type, 5M for PICO2000 only.
         /// </summary>
-        private void InitializeComboBoxItems(int minSampleRate, int maxSampleRate, int chNum, DeviceHelper.DeviceType devType = DeviceHelper.DeviceType.Unknown)
+        private void InitializeComboBoxItems(int minSampleRate, int maxSampleRate, int chNum, DeviceHelper.DeviceType devType = DeviceHelper.DeviceType.None)
         {
             SampleRateItems = new List<StringValuePair>();
             for(int i = 0; i < AllSampleRateOptions.Count; i++)
             {
-                if(AllSampleRateOptions[i].DataValue >= minSampleRate && AllSampleRateOptions[i].DataValue <= Math.Min(100000, maxSampleRate))
+                if(AllSampleRateOptions[i].DataValue >= minSampleRate && AllSampleRateOptions[i].DataValue <= System.Math.Min(100000, maxSampleRate))
                 {
                     SampleRateItems.Add(AllSampleRateOptions[i]);
                 }

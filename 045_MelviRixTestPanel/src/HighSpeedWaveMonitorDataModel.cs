@@ -1,4 +1,3 @@
-using MelviRix.Common;
 using MelviRix.Data.Core;
 using MelviRix.DriverEx;
 using MelviRix.DriverEx.OsciDevices;

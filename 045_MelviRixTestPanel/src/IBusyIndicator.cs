@@ -2,13 +2,9 @@ namespace MelviRix.Test.Panel
 {
     /// <summary>
     /// Busy and progress indicators are shown and hidden by separate pairs of calls.
+    /// One interface with the monitor panels' (050): the main window implements it once for both.
     /// </summary>
-    public interface IBusyIndicator
+    public interface IBusyIndicator : MelviRix.Monitor.IBusyIndicator
     {
-        void ShowBusyIndicator();
-        void HideBusyIndicator();
-        void ShowProgressIndicator(string tip);
-        void HideProgressIndicator();
-        void UpdateProgressIndicator(int progress, string tip = "");
     }
 }

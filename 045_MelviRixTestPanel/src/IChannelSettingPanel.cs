@@ -32,6 +32,8 @@ namespace MelviRix.Test.Panel
         U10 = 22,   //// Voltage channel of Terminal 10
         U11 = 23,   //// Voltage channel of Terminal 11
         U12 = 24,   //// Voltage channel of Terminal 12
+        // Names the panels (045) use.
+        Unused = None,
     };
     #endregion Parameter
 

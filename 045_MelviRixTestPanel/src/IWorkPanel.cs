@@ -31,12 +31,26 @@ namespace MelviRix.Test.Panel
         SearchedNode,
         /// <summary>
         /// Set to 100 so that panel-specific event values from 100 up stay clear of the built-in
-        /// values 0–7.
+        /// values 0–8.
         /// </summary>
         UserDefine = 100,
+        // Names the panels (045) use.
+        ChildrenAdded = CreateSave,
+        Create = CreateSave,
+        Created = CreateSave,
+        CreateNode = CreateSave,
+        ItemCreated = CreateSave,
+        ChildrenUpdated = EditSave,
+        Update = EditSave,
+        Updated = EditSave,
+        Edit = EditSave,
+        EditNode = EditSave,
+        ItemUpdated = EditSave,
+        // A runner hands its project's metric items (param) to the project panel.
+        SendProjectParam = 8,
     }
 
-    public delegate void PanelEventHandler(object sender, WorkPanelEventType eventType, object param);
+    public delegate void PanelEventHandler(object sender, WorkPanelEventType eventType, object param = null);
 
     public interface IWorkPanel
     {

@@ -32,6 +32,7 @@ namespace MelviRix.Test.Panel.Common
     {
         Test,
         Project,
+        SearchedTest = Test,
     }
 
     public interface ITestRESTExtendable

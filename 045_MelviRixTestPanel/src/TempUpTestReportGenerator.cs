@@ -3,6 +3,7 @@ using Newtonsoft.Json.Linq;
 using MelviRix.Data.Core;
 using MelviRix.Test.Base;
 using MelviRix.Test.Logic;
+using StatisticResult = MelviRix.Test.Logic.StatisticResult;
 using System;
 using System.Collections.Generic;
 using System.Configuration;

@@ -6,6 +6,7 @@ using MelviRix.Test.Base;
 using System.Windows;
 using System.Windows.Data;
 using MelviRix.Test.Logic;
+using StatisticResult = MelviRix.Test.Logic.StatisticResult;
 using MelviRix.Data.Core;
 
 namespace MelviRix.Test.Panel

@@ -234,9 +234,9 @@ namespace MelviRix.Test.Panel
             int minNum = 0;
             for (int i = 0; i < intervalList.Count; i++)
             {
-                if (Math.Abs(intervalList[i] - setting.Interval) < minDiff)
+                if (System.Math.Abs(intervalList[i] - setting.Interval) < minDiff)
                 {
-                    minDiff = Math.Abs(intervalList[i] - setting.Interval);
+                    minDiff = System.Math.Abs(intervalList[i] - setting.Interval);
                     minNum = i;
                 }
             }
@@ -268,7 +268,7 @@ namespace MelviRix.Test.Panel
             double predictTimeLenSetting = 0;
             setting.GetPredictTimeLengthSetting(out predictTimeLenSetting);
             // Math.Round rounds halves to even, so 2.5 gives 2 and 3.5 gives 4.
-            int predictTimeLen = (int)Math.Round(predictTimeLenSetting);
+            int predictTimeLen = (int)System.Math.Round(predictTimeLenSetting);
             this.spPredict.Setup(predictTimeLen);
         }
 

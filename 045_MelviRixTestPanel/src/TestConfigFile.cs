@@ -10,7 +10,6 @@ using Newtonsoft.Json.Linq;
 using MelviRix.Data.Core;
 using MelviRix.Test.Base;
 using MelviRix.Test.Logic;
-using MelviRix.Test.Message;
 using MelviRix.Test.Script;
 
 namespace MelviRix.Test.Panel
@@ -821,9 +820,9 @@ namespace MelviRix.Test.Panel
             // earlier value on a reload, and later lookups throw.
             try
             {
-                // The file is resolved against the executable's directory, not the working
-                // directory.
-                configJObject = JObject.Parse(File.ReadAllText(Path.Combine(Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName), configFileName)));
+                // The file is resolved against the program's folder (under Mono the process's
+                // main module is the runtime, not the program), not the working directory.
+                configJObject = JObject.Parse(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, configFileName)));
             }
             catch
             {

@@ -46,7 +46,7 @@ namespace MelviRix.Test.Panel
 			this.calcStartNo = provider.NextNo - 1;
 			// The window covers ceil(calcTime / Interval) samples after the current one, for
 			// example 5 s at 0.5 s gives NextNo-1 to NextNo+9, which is 11 samples.
-			this.calcEndNo = this.calcStartNo + (int)Math.Ceiling(this.calcTimeSpan / provider.Interval);
+			this.calcEndNo = this.calcStartNo + (int)System.Math.Ceiling(this.calcTimeSpan / provider.Interval);
 			this.valueList.Clear();
 
 			// False means the tag name was not found. TagIndex is then -1, and UpdateData would

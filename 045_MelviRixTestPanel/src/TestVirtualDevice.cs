@@ -286,7 +286,7 @@ namespace MelviRix.Test.Panel
         {
             ErrorCode errorCode;
             var msg = "";
-            errorCode = TestServiceExecutor.Execute(client => client.ExecuteOnDevice(testID, devName, command, ref msg));
+            errorCode = TestServiceExecutor.Execute(client => client.ExecuteOnDevice(testID, devName, command, out msg));
 
             recvMessage = "";
             bool bRet = false;

@@ -70,7 +70,7 @@ namespace MelviRix.Test.Panel
             this.triggerDeviceDemo = new TriggerDeviceControllerDemo(this);
         }
 
-        public void Setup(OsciDevice dev, string devHostName, OsciDeviceType osciDeviceType, bool requireTagAllExist, List<string> desireTagList, TriggerSetting triggerSetting)
+        public void Setup(OsciDevice dev, string devHostName, OsciDeviceType osciDeviceType, bool requireTagAllExist, List<string> desireTagList, TriggerSetting triggerSetting = null)
         {
             this.dataLoaded = false;
             this.Device = dev;
@@ -175,7 +175,7 @@ namespace MelviRix.Test.Panel
                         // Translate to actually start and end data no.
                         if (startNo <= endNo && startNo <= max - min)
                         {
-                            for (long j = startNo + min; j <= Math.Min(max, (endNo + min)); ++j)
+                            for (long j = startNo + min; j <= System.Math.Min(max, (endNo + min)); ++j)
                             {
                                 double val;
                                 ushort status;
@@ -337,18 +337,18 @@ namespace MelviRix.Test.Panel
             }
         }
 
-        public bool Start(bool autoConnect = true)
+        public bool Start(bool controlRun = true)
         {
             // Clearing dataLoaded allows OnExecute to load the next waveform once this acquisition
             // stops.
             this.dataLoaded = false;
             // Only mark start state when the function call succeed.
-            return this.StartOsciAcq(autoConnect) == MelviRix.Message.ErrorCode.Success;
+            return this.StartOsciAcq(controlRun) == MelviRix.Message.ErrorCode.Success;
         }
 
-        public void Stop(bool autoDisconnect = true)
+        public void Stop(bool controlStop = true)
         {
-            this.StopOsciAcq(autoDisconnect);
+            this.StopOsciAcq(controlStop);
             // Display settings and marks are saved beside the current wave file before it is
             // renamed below. The .pts path is derived from waveFilePath.
             if (this.fastDataProvider != null && this.fastDisplaySetting != null)
@@ -509,7 +509,7 @@ namespace MelviRix.Test.Panel
                         int fs = Device != null ? (int)Device.SampleRate : 100000;
                         controller.SetSampleRate(fs, (int)(fs * triggerSetting.DataLength));
                         controller.SetTriggerPosition(triggerSetting.Position);
-                        controller.SetEdgeTrigger(triggerSetting.TriggerCh, (EdgeTriggerType)(triggerSetting.TriggerType - 1),
+                        controller.SetEdgeTrigger(triggerSetting.TriggerCh, (Osci.EdgeTriggerType)(triggerSetting.TriggerType - 1),
                             triggerSetting.Level, triggerSetting.Hysteresis / 100.0);
                     }
                 
@@ -609,7 +609,7 @@ namespace MelviRix.Test.Panel
                     // The total work for progress is samples in the cursor span × used waves.
                     // Cursors may be in either order: A=10 and B=1 gives 10 samples, and with 3
                     // waves the total is 30.
-                    long total = (Math.Abs(cursorB - cursorA) + 1) * GetValidUsedWaveNum(groupNo);
+                    long total = (System.Math.Abs(cursorB - cursorA) + 1) * GetValidUsedWaveNum(groupNo);
                     succeed = GenerateWaveStatisticSync(1, groupNo, cursorA, cursorB, 0, total, out statisticResult
                             , rangeMathCalcWorker.ReportProgress
                             , rangeMathCalcWorker);
@@ -732,7 +732,7 @@ namespace MelviRix.Test.Panel
                         Interlocked.Exchange(ref this.waveformDownloadingFlag, 1);
                         // Exceptions leave loaded false, so the completion handler shows error
                         // 3024 instead of installing a partial waveform.
-                        loaded = controller.GetLastWaveform(ref waveExist, ref wvfDataProvider, ref triggerDataNo);
+                        loaded = controller.GetLastWaveform(out waveExist, out wvfDataProvider, out triggerDataNo);
                         if (!string.IsNullOrEmpty(this.osciPicturePath))
                         {
                             controller.GetDeviceImage(this.osciPicturePath);
@@ -917,12 +917,12 @@ namespace MelviRix.Test.Panel
                     WaveSetting ws = groupSetting.waves[waveIndex++];
                     double scaleMax = 0, scaleMin = 0, min, max;
 		            long flag = 0;
-                    min = this.fastDataProvider.GetChannel(ch).GetMin(ref flag);
-                    max = this.fastDataProvider.GetChannel(ch).GetMax(ref flag);
+                    min = this.fastDataProvider.GetChannel(ch).GetMin(out flag);
+                    max = this.fastDataProvider.GetChannel(ch).GetMax(out flag);
                     // The axis scale is derived from each channel's own min and max, so every
                     // trace fills its own axis.
                     DataUtility.CalcScaleMinMax(min, max,
-						ref scaleMin, ref scaleMax);
+						out scaleMin, out scaleMax);
                     ws.logicalChNo = logicalChNo++;
                     ws.use = true;
 					ws.scaleMin = scaleMin;

@@ -4,16 +4,13 @@ using System.Windows.Controls;
 using System.IO;
 using Newtonsoft.Json.Linq;
 
-using MelviRix.DataCore;
 using WD = System.Drawing;
 using WPF = MelviRix.WPF.Controls;
 using WPFMonitor = MelviRix.WPF.Controls.Monitor;
-using WPFGraph = MelviRix.WPF.GraphControls;
 using MelviRix.Log;
 using MelviRix.Monitor;
 using MelviRix.Test.Base;
 using MelviRix.TestServer;
-using MelviRix.Test.Setting.Indicator;
 using MelviRix.Message;
 using MelviRix.Test.Panel.Common;
 

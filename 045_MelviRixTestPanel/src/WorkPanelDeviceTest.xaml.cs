@@ -280,7 +280,7 @@ namespace MelviRix.Test.Panel {
                     int port = 0, modbusAddr = 0, interval = 0, timeout = 0;
                     // Modbus records carry the device type name themselves, so the combo is chosen
                     // from the parsed name rather than from iType.
-                    DeviceHelper.ParseModbusAddress(dataModel.DevSetting.Address, ref comm, ref ip, ref port, ref name, ref modbusAddr, ref interval, ref timeout, ref option01, ref option02, ref option03);
+                    DeviceHelper.ParseModbusAddress(dataModel.DevSetting.Address, out comm, out ip, out port, out name, out modbusAddr, out interval, out timeout, out option01, out option02, out option03);
                     SetDeviceTypeComboBoxBy(name);
                     tbAddress.Text = ip;
                     tbModbusAddr.Text = modbusAddr.ToString();
@@ -291,7 +291,7 @@ namespace MelviRix.Test.Panel {
                 else if (DeviceHelper.IsCustomDevice(iType)) {
                     string ip = null, application = null;
                     int port = 0;
-                    DeviceHelper.ParseCustomAddress(dataModel.DevSetting.Address, ref comm, ref ip, ref port, ref application);
+                    DeviceHelper.ParseCustomAddress(dataModel.DevSetting.Address, out comm, out ip, out port, out application);
                     SetDeviceTypeComboBoxBy(application);
                     tbAddress.Text = ip;
                 }
@@ -309,11 +309,11 @@ namespace MelviRix.Test.Panel {
                 // A serialAddress of -1 means "not parsed". Only the plain serial parser fills it,
                 // so Modbus and custom devices keep the preselected address.
                 int serialAddress = -1, code = 0, baudrate = 0, stopbitposition = 0, slaveAddr = 0, interval = 0, timeout = 0;
-                // This is the default name. The Modbus and custom parsers take it by ref and may
-                // replace it with the name stored in the address.
+                // This is the default name. The Modbus and custom parsers replace it with the name
+                // stored in the address.
                 application = DeviceHelper.GetDeviceTypeName(iType);
                 if (DeviceHelper.IsModbusDevice(iType)) {
-                    DeviceHelper.ParseModbusAddress(dataModel.DevSetting.Address, ref comm, ref portno, ref code, ref baudrate, ref parity, ref stopbitposition, ref application, ref slaveAddr, ref interval, ref timeout, ref option01, ref option02, ref option03);
+                    DeviceHelper.ParseModbusAddress(dataModel.DevSetting.Address, out comm, out portno, out code, out baudrate, out parity, out stopbitposition, out application, out slaveAddr, out interval, out timeout, out option01, out option02, out option03);
                     SetDeviceTypeComboBoxBy(application);
                     tbModbusAddr.Text = slaveAddr.ToString();
                     cbModbusInterval.SelectedValue = interval;
@@ -321,7 +321,7 @@ namespace MelviRix.Test.Panel {
                     SetModbusOptions(application, option01, option02, option03);
                 }
                 else if (DeviceHelper.IsCustomDevice(iType)) {
-                    DeviceHelper.ParseCustomAddress(dataModel.DevSetting.Address, ref comm, ref portno, ref code, ref baudrate, ref parity, ref stopbitposition, ref application);
+                    DeviceHelper.ParseCustomAddress(dataModel.DevSetting.Address, out comm, out portno, out code, out baudrate, out parity, out stopbitposition, out application);
                     SetDeviceTypeComboBoxBy(application);
                 }
                 else {
@@ -344,7 +344,7 @@ namespace MelviRix.Test.Panel {
                     string application = name;
                     var portno = "";
                     int gpibAddress = 0;
-                    DeviceHelper.ParseCustomAddress(dataModel.DevSetting.Address, ref comm, ref portno, ref gpibAddress, ref application);
+                    DeviceHelper.ParseCustomAddress(dataModel.DevSetting.Address, out comm, out portno, out gpibAddress, out application);
                     SetDeviceTypeComboBoxBy(application);
                     cbGPIBAddress.SelectedValue = gpibAddress;
                 }
@@ -359,7 +359,7 @@ namespace MelviRix.Test.Panel {
             else if (comm == "USB") {
                 string ip = null, name = null;
                 int port = 0;
-                DeviceHelper.ParseUsbAddress(dataModel.DevSetting.Address, ref comm, ref ip, ref port, ref name);
+                DeviceHelper.ParseUsbAddress(dataModel.DevSetting.Address, out comm, out ip, out port, out name);
                 SetDeviceTypeComboBoxBy(name);
                 tbAddress.Text = ip;
             }
@@ -435,7 +435,7 @@ namespace MelviRix.Test.Panel {
             DeviceHelper.ParseAddress(setting.Address, out nPortType, out strEth, out nPortNo);
             if (nPortType == "USB") {
                 string deviceName = null;
-                DeviceHelper.ParseUsbAddress(setting.Address, ref nPortType, ref strEth, ref nPortNo, ref deviceName);
+                DeviceHelper.ParseUsbAddress(setting.Address, out nPortType, out strEth, out nPortNo, out deviceName);
             }
             IOsciConfig oscilloscope = OsciDeviceHelper.MakeOsciConfig(setting);
             OsciDeviceType deviceType = DeviceHelper.ConvertDevType(int.Parse(setting.DeviceType));

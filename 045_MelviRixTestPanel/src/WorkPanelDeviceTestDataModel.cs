@@ -2,12 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Windows;
 
-using MelviRix.Communication;
 using MelviRix.Data.Core;
-using MelviRix.DataHelper;
 using MelviRix.Message;
 using MelviRix.TestServer;
-using MelviRix.TestLogic;
 using MelviRix.Test.Base;
 using MelviRix.Test.Panel.DeviceController;
 
@@ -99,7 +96,7 @@ namespace MelviRix.Test.Panel
                 // 开始计时
                 testStartTime = DateTime.Now;
 
-                ((Application.Current.MainWindow as IBusyIndicator).ShowProgressIndicator(Resource.IDS_LinkToDevice));
+                (Application.Current.MainWindow as IBusyIndicator).ShowProgressIndicator(Resource.IDS_LinkToDevice);
             }
             return retCode;
         }

@@ -1,4 +1,3 @@
-using MelviRix.Communication;
 using MelviRix.Test.Base;
 
 using System;
@@ -45,7 +44,7 @@ namespace MelviRix.Test.Panel
         {
             // The panel is offered only for the all-data node, and only when the background
             // picture exists.
-            return nodeType == (long)NodeType.AllData && IsExistBackGroundPic();
+            return nodeType == (long)NodeType.Root && IsExistBackGroundPic();
         }
         
         public bool IsSupportedPanelMode(WorkPanelMode mode)

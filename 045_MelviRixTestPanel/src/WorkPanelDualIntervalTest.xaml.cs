@@ -3,6 +3,7 @@ namespace MelviRix.Test.Panel
     using Newtonsoft.Json.Linq;
     using MelviRix.Test.Base;
     using MelviRix.Test.Logic;
+    using CustomFormula = MelviRix.Test.Logic.CustomFormula;
     using System;
     using System.Linq;
     using System.Windows;

@@ -1,16 +1,12 @@
 using CustomWindow;
 using Newtonsoft.Json.Linq;
 using MelviRix.Data.Core;
-using MelviRix.DataProvider.OsciCore;
 using MelviRix.Log;
 using MelviRix.Message;
 using MelviRix.Monitor;
-using MelviRix.Report;
-using MelviRix.Report.Json;
 using MelviRix.Test.Base;
 using MelviRix.Test.Logic;
 using MelviRix.Test.Panel.Common;
-using MelviRix.Test.Panel.Normal;
 using MelviRix.Test.Script;
 using MelviRix.TestServer;
 using System;

@@ -10,7 +10,6 @@ using MelviRix.Data.Core;
 
 using MelviRix.Test.Base;
 using MelviRix.Test.Logic;
-using MelviRix.Test.Server;
 using MelviRix.Test.Panel.LowSpeedMonitor;
 
 using MelviRix.Monitor;
@@ -299,7 +298,7 @@ namespace MelviRix.Test.Panel
                 {
                     if(j<chSetting.Channel.alarmTypes.Length)
                     {
-                        ret = (chSetting.Channel.alarmTypes[j] !=AlarmType.None);
+                        ret = ((AlarmType)chSetting.Channel.alarmTypes[j] !=AlarmType.None);
                     }
                 }
             }
@@ -507,8 +506,8 @@ namespace MelviRix.Test.Panel
 
             if (lowSpeedMonitorDataModel.IsDataReady())
             {
-                VirtualDev.SetCursorA(Math.Min(cursorA, cursorB));
-                VirtualDev.SetCursorB(Math.Max(cursorA, cursorB));
+                VirtualDev.SetCursorA(System.Math.Min(cursorA, cursorB));
+                VirtualDev.SetCursorB(System.Math.Max(cursorA, cursorB));
             }
         }
         /// <summary>
@@ -576,7 +575,7 @@ namespace MelviRix.Test.Panel
                     bool runStop = false;
                     List<int> metricIndexes = new List<int>();
                     scriptMessage.showMessage = false;
-                    scriptRunner.ExecuteScript(out runStop, out metricIndexes, out scriptMessage);
+                    scriptRunner.ExecuteScript(ref runStop, ref metricIndexes, ref scriptMessage);
                     // The dialog flags on the returned message are cleared so the UI treats it as
                     // a fresh message.
                     scriptMessage.cancelButtonClicked = false;

@@ -105,7 +105,7 @@ namespace MelviRix.Test.Panel
 
         public bool IsSupportedNodeType(long nodeType)
         {
-            return nodeType == (long)NodeType.TestHighOfflineManualSetting;
+            return nodeType == (long)NodeType.Test;
         }
 
         public bool IsSupportedPanelMode(WorkPanelMode mode)
@@ -160,7 +160,7 @@ namespace MelviRix.Test.Panel
 setting.Ext05, setting.Name
                             );
 
-                        client.AddTest(setting, ref testID);
+                        client.AddTest(setting, out testID);
                         // The node gets the ID the service assigned, so the Create event carries
                         // the saved test.
                         dataModel.Node.ID = testID;
@@ -199,7 +199,7 @@ setting.Ext05, setting.Name
         {
             var tparam = TestSetting.SplitSettingParam(((TestNode)node).InnerName);
             var ret = new HighSpeedOfflineManualTestSetting();
-            ret.Setting.Type = (long)NodeType.TestHighOfflineManualSetting;
+            ret.Setting.Type = (long)NodeType.Test;
             ret.Setting.ParentID = node.ParentID;
             ret.Setting.ParentType = node.ParentType;
             ret.Setting.DisplayName = "";
@@ -310,7 +310,7 @@ setting.Ext05, setting.Name
             TestSetting setting = null;
             ErrorCode errCode = TestServiceExecutor.Execute((client) =>
             {
-                client.OpenTest(testID, testType, ref setting);
+                client.OpenTest(testID, testType, out setting);
             });
             if (errCode == ErrorCode.AllRight)
             {

@@ -7,12 +7,9 @@ using System.IO;
 
 using MelviRix.Data.Core;
 using MelviRix.Data.WVFFile;
-using MelviRix.DataFact;
 using MelviRix.Log;
 using MelviRix.Math;
-using MelviRix.Math.Core;
 using MelviRix.Message;
-using MelviRix.Server.Driver;
 using MelviRix.Test.Base;
 using MelviRix.Test.Logic;
 
@@ -369,7 +366,7 @@ namespace MelviRix.Test.Panel
                 GroupSetting group = fastDisplaySetting.groups[0];
                 group.use = true;
                 group.groupName = "Group01";
-                group.zoneMode = ZoneMode.Vertical;
+                group.zoneMode = Monitor.ZoneMode.Vertical;
                 group.dataPerLine = 1;
                 group.cursorA = -1;
                 group.cursorB = -1;
@@ -383,13 +380,13 @@ namespace MelviRix.Test.Panel
                     Int64 maxIndex = 0;
                     Int64 minIndex = 0;
                     IChannel cha = fastDataProvider.GetChannel(p);
-                    double minValue = cha.GetMin(ref minIndex);
-                    double maxValue = cha.GetMax(ref maxIndex);
+                    double minValue = cha.GetMin(out minIndex);
+                    double maxValue = cha.GetMax(out maxIndex);
                     double scalemin = 0;
                     double scalemax = 0;
                     // The axis scale comes from the recorded min and max, widened by
                     // CalcScaleMinMax, not from the channel's configured range.
-                    DataUtility.CalcScaleMinMax(minValue, maxValue, ref scalemin, ref scalemax);
+                    DataUtility.CalcScaleMinMax(minValue, maxValue, out scalemin, out scalemax);
 
                     TagInfo info = tagList[p];
                     // n counts filled slots and carries on into the next loop, which clears the

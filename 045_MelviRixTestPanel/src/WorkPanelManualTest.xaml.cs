@@ -101,7 +101,7 @@ namespace MelviRix.Test.Panel
         /// <returns></returns>
         public bool IsSupportedNodeType(long nodeType)
         {
-            return nodeType == (long)TestNodeType.ManualTestSetting;
+            return nodeType == (long)NodeType.Test;
         }
 
         /// <summary>
@@ -165,7 +165,7 @@ namespace MelviRix.Test.Panel
                     manualTestSetting.Setting.Ext05 = manualTestSetting.Setting.Ext05 + TestSetting.JoinSettingParam(manualTestSetting.Setting.Ext05, manualTestSetting.Setting.Name);
                     // Ext05 is extended before AddTest so the stored setting includes the name; a
                     // second save in Create mode would extend it again.
-                    client.AddTest(manualTestSetting.GetCompleteSetting(), ref testID);
+                    client.AddTest(manualTestSetting.GetCompleteSetting(), out testID);
                     this.dataModel.Node.ID = testID;
                 }
                 else if (dataModel.PanelMode == WorkPanelMode.Edit)
@@ -257,7 +257,7 @@ namespace MelviRix.Test.Panel
             string[] stringArray = TestSetting.SplitSettingParam((node as TestNode).InnerName);
 
             ManualTestSetting setting = new ManualTestSetting();
-            setting.Setting.Type = (long)TestNodeType.ManualTestSetting;
+            setting.Setting.Type = (long)NodeType.Test;
             setting.Setting.ParentID = node.ParentID;//新規テストの親テストIDに元々のテストの親テストIDを登録する
             setting.Setting.ParentType = node.ParentType;//新規テストの親テスト種別に元々のテストの親テスト種別を登録する
             setting.Setting.DisplayName = ""; // ツリー表示には不要

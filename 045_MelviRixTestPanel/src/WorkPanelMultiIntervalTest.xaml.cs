@@ -95,9 +95,9 @@ namespace MelviRix.Test.Panel
             int index = 0;
             for (int i = 0; i < intervalList.Count; i++)
             {
-                if (Math.Abs(intervalList[i] - setting.Interval) < t)
+                if (System.Math.Abs(intervalList[i] - setting.Interval) < t)
                 {
-                    t = Math.Abs(intervalList[i] - setting.Interval);
+                    t = System.Math.Abs(intervalList[i] - setting.Interval);
                     index = i;
                 }
             }
@@ -230,7 +230,7 @@ namespace MelviRix.Test.Panel
                         // Only new tests get the name joined into Ext05. Edits keep Ext05 as
                         // loaded.
                         setting.Ext05 = TestSetting.JoinSettingParam(setting.Ext05, setting.Name);
-                        client.AddTest(setting, ref testID);
+                        client.AddTest(setting, out testID);
                         // testID stays -1 unless AddTest assigns one, and the node then carries
                         // the server's id for the ItemCreated event.
                         dataModel.Node.ID = testID;

@@ -11,7 +11,6 @@ using MelviRix.Test.Logic;
 using MelviRix.Test.Script;
 using MelviRix.Test.Panel.Common;
 using MelviRix.Osci;
-using MelviRix.File;
 using MelviRix.Data.Provider;
 
 namespace MelviRix.Test.Panel
@@ -69,7 +68,7 @@ namespace MelviRix.Test.Panel
         /// <summary>
         /// スクリプトメッセージ格納
         /// </summary>
-        protected MelviRix.Test.Script.Message scriptMessage = new MelviRix.Test.Script.Message("", false, MessageType.OK);
+        protected MelviRix.Test.Script.Message scriptMessage = new MelviRix.Test.Script.Message("", false, MelviRix.Test.Script.MessageType.OK);
 
         /// <summary>
         /// スクリプトメッセージ取得
@@ -770,8 +769,8 @@ namespace MelviRix.Test.Panel
             //ユーザが操作したカーソルの位置が有効であれば仮想デバイスのカーソルを更新する
             if(lowSpeedMonitorDataModel.IsDataReady())
             {
-                VirtualDev.SetCursorA(Math.Min(tmpCursorA, tmpCursorB));
-                VirtualDev.SetCursorB(Math.Max(tmpCursorA, tmpCursorB));
+                VirtualDev.SetCursorA(System.Math.Min(tmpCursorA, tmpCursorB));
+                VirtualDev.SetCursorB(System.Math.Max(tmpCursorA, tmpCursorB));
             }
 
             tmpCursorA = highSpeedWaveMonitorDataModel.GetWaveDisplaySetting().groups[0].cursorA ;
@@ -781,8 +780,8 @@ namespace MelviRix.Test.Panel
             // being used before that.
             if (highSpeedWaveMonitorDataModel.IsWaveDataProviderReady())
             {
-                SubVirtualDev.SetCursorA(Math.Min(tmpCursorA, tmpCursorB));
-                SubVirtualDev.SetCursorB(Math.Max(tmpCursorA, tmpCursorB));
+                SubVirtualDev.SetCursorA(System.Math.Min(tmpCursorA, tmpCursorB));
+                SubVirtualDev.SetCursorB(System.Math.Max(tmpCursorA, tmpCursorB));
             }
         }
 

@@ -171,7 +171,7 @@ namespace MelviRix.Test.Panel
                         Node foundNode = null;
                         error = TestServiceExecutor.Execute(client =>
                         {
-                            client.GetNode(projectNode.ParentID, ref foundNode, 2052);
+                            client.GetNode(projectNode.ParentID, out foundNode, 2052);
                         });
 
                         if (error != ErrorCode.Success || foundNode == null)
@@ -351,7 +351,7 @@ namespace MelviRix.Test.Panel
                 {
                     TestServiceExecutor.Execute(client =>
                     {
-                        client.GetItemByRefID(node.ParentID, ref testSetting);
+                        client.GetItemByRefID(node.ParentID, out testSetting);
 
                     });
                     if (testSetting != null && node.ParentType == testSetting.Type)
@@ -377,7 +377,7 @@ namespace MelviRix.Test.Panel
                 {
                     TestServiceExecutor.Execute(client =>
                     {
-                        client.GetDirectoryByNodeID(node.ParentID, ref dir);
+                        client.GetDirectoryByNodeID(node.ParentID, out dir);
                     });
 
                     if (dir != null)
@@ -425,14 +425,14 @@ namespace MelviRix.Test.Panel
             {
                 error = TestServiceExecutor.Execute(client =>
                 {
-                    client.SearchTest(searchSetting, startNo, reqNum, ref testList, ref num);
+                    client.SearchTest(searchSetting, startNo, reqNum, out testList, out num);
                 });
             }
             else
             {
                 error = TestServiceExecutor.Execute(client =>
                 {
-                    client.SearchProject(searchSetting, startNo, reqNum, ref testList, ref num);
+                    client.SearchProject(searchSetting, startNo, reqNum, out testList, out num);
                 });
             }
 

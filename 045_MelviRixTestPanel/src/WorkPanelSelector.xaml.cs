@@ -181,7 +181,7 @@ namespace MelviRix.Test.Panel
                                                 // A plugin panel that supports the Searched node
                                                 // type never goes into the list directly, so at most
                                                 // one search panel stays registered.
-                                                if (panel.IsSupportedNodeType((int)TestNodeTypeEnum.Searched) == false)
+                                                if (panel.IsSupportedNodeType((int)NodeType.SearchFolder) == false)
                                                 {
                                                     workPanelList.Add(panel);
                                                 }
@@ -231,7 +231,7 @@ namespace MelviRix.Test.Panel
         {
             foreach (IWorkPanel w in workPanelList)
             {
-                if (w.IsSupportedNodeType((int)TestNodeTypeEnum.Searched) == true)
+                if (w.IsSupportedNodeType((int)NodeType.SearchFolder) == true)
                 {
                     // 已经存在默认Search Panel, 替换掉它
                     if (w.GetType() == typeof(WorkPanelSearch))

@@ -159,12 +159,12 @@ namespace MelviRix.Test.Panel
         private void OnDeviceStatusChanged(object sender, EventArgs e)
         {
             List<DeviceCommStatus> items = this.dataModel.GetDeviceStatus();
-            List<DeviceStatus> status = new List<DeviceStatus>();
+            List<WPF.Controls.Monitor.DeviceStatus> status = new List<WPF.Controls.Monitor.DeviceStatus>();
             // Copied one by one because a List<DeviceCommStatus> cannot be passed where a
             // List<DeviceStatus> is expected.
             foreach (var item in items)
             {
-                status.Add(item);
+                status.Add((WPF.Controls.Monitor.DeviceStatus)item);
             }
             this.monitorPanel.UpdateDeviceStatus(status);
         }
@@ -221,7 +221,7 @@ namespace MelviRix.Test.Panel
                     Name = item.Name,
                     DevType = devTypeName,
                     Address = item.Address,
-                    Status = DeviceStatus.DeviceStatus_None
+                    Status = WPF.Controls.Monitor.DeviceStatus.DeviceStatus_None
                 });
             }
             this.monitorPanel.SetupDeviceStatus(devices);

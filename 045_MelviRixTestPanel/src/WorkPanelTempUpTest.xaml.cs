@@ -488,7 +488,7 @@ namespace MelviRix.Test.Panel
             TestSetting complete = null;
             ErrorCode errorCode = TestServiceExecutor.Execute(delegate (TestServiceClient client)
             {
-                client.OpenTest(testID, testType, ref complete);
+                client.OpenTest(testID, testType, out complete);
             });
 
             if (errorCode == ErrorCode.ERROR_0_NOERROR)
@@ -609,9 +609,9 @@ namespace MelviRix.Test.Panel
             // the first item left in the list.
             for (int i = 0; i < this.intervalList.Count; i++)
             {
-                if (Math.Abs(this.intervalList[i] - this.tempUpTestSetting.Setting.Interval) < diffMin)
+                if (System.Math.Abs(this.intervalList[i] - this.tempUpTestSetting.Setting.Interval) < diffMin)
                 {
-                    diffMin = Math.Abs(this.intervalList[i] - this.tempUpTestSetting.Setting.Interval);
+                    diffMin = System.Math.Abs(this.intervalList[i] - this.tempUpTestSetting.Setting.Interval);
                     minIndex = i;
                 }
             }
@@ -619,12 +619,12 @@ namespace MelviRix.Test.Panel
 
             //予想時間設定に従ってフレームに反映する
             double testTimeLength = 0;
-            this.tempUpTestSetting.Setting.GetPredictTimeLengthSetting(ref testTimeLength);
+            this.tempUpTestSetting.Setting.GetPredictTimeLengthSetting(out testTimeLength);
 
             // Seconds are shown in the largest unit that divides them evenly: 7200 shows 2 hours,
             // 5400 shows 90 minutes, 90 shows 90 seconds, and 0 shows 0 seconds. Math.Round uses
             // banker's rounding, so 2.5 becomes 2.
-            long tempTestTimeLength = (long)(Math.Round(testTimeLength));
+            long tempTestTimeLength = (long)(System.Math.Round(testTimeLength));
             if (tempTestTimeLength > 0 && tempTestTimeLength % 3600 == 0)
             {
                 //完全に時間なら

@@ -3,7 +3,6 @@ using MelviRix.Data.Core;
 using MelviRix.Message;
 using MelviRix.Test.Base;
 using MelviRix.Test.Logic;
-using MelviRix.Test.Report;
 using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
@@ -322,7 +321,7 @@ namespace MelviRix.Test.Panel
       else
       {
         TemplateKind kind = (TemplateKind)obj["kind"].Value<int>();
-        MakeRemoteTestReport("TestReport.docx", kind);
+        MakeRemoteTestReport("TestReport.docx", kind, 60);
       }
     }
 
@@ -506,7 +505,7 @@ namespace MelviRix.Test.Panel
           // Reset and cancel both return every group to one data point per line.
           displaySetting.groups[i].dataPerLine = 1;
         }
-      });
+      }, true);
     }
 
     private void ExecStatisticImpl()

@@ -8,9 +8,7 @@ using System.Windows;
 using System.Windows.Threading;
 using Newtonsoft.Json.Linq;
 using MelviRix.Data.Core;
-using MelviRix.DataProvider.RealtimeDataProvider;
 using MelviRix.FileService;
-using MelviRix.LowSpeedMonitorPanel.Utility;
 using MelviRix.Math;
 using MelviRix.Message;
 using MelviRix.Osci;
@@ -648,7 +646,7 @@ namespace MelviRix.Test.Panel
         {
             // 时间模式
             setting.timeMode = (ServerDataModel.AppSetting.TrendGraphTimeMode == TrendTimeMode.AbsoluteTime)
-                ? (uint)TrendTimeMode.AbsoluteTime : (uint)TrendTimeMode.RelativeTime;
+                ? (int)TrendTimeMode.AbsoluteTime : (int)TrendTimeMode.RelativeTime;
 
             // 趋势图横坐标显示模式
             setting.labelMode = ServerDataModel.AppSetting.ChLableMode;

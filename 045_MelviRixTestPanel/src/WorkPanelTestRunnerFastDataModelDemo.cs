@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using MelviRix.DAQEngine;
 using MelviRix.Data.Core;
 using MelviRix.Data.Provider;
 using MelviRix.Data.WVFFile;

@@ -70,7 +70,7 @@ namespace MelviRix.Test.Panel
             // The monitor stays in live mode until the test is finished.
             monitorPanel.SetMode(!TestRunnerStatusHelper.IsTestFinished(dataModel.TestStatus));
             var virtualDataProvider = dataModel.GetDataProvider();
-            DisplaySetting disSetting;
+            Data.Core.DisplaySetting disSetting;
             bool enableMaker = dataModel.ConstructCtrlChannelDisplaySetting(out disSetting);
             List<string> labelNames;
             List<string> labelFormats;

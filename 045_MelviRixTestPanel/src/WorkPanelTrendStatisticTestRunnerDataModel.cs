@@ -368,8 +368,8 @@ namespace MelviRix.Test.Panel
                 // The device always gets A as the smaller position and B as the larger, so a range
                 // dragged backwards still works; for cursors 900 and 300, A becomes 300 and B
                 // becomes 900.
-                VirtualDev.SetCursorA((long)Math.Min(cursorA, cursorB));
-                VirtualDev.SetCursorB((long)Math.Max(cursorA, cursorB));
+                VirtualDev.SetCursorA((long)System.Math.Min(cursorA, cursorB));
+                VirtualDev.SetCursorB((long)System.Math.Max(cursorA, cursorB));
             }
         }
 

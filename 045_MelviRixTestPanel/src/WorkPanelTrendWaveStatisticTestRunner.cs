@@ -18,8 +18,6 @@ namespace MelviRix.Test.Panel
     using Newtonsoft.Json.Linq;
     using Timer = System.Windows.Forms.Timer;
     using MelviRix.Message;
-    using MelviRix.Measure;
-    using MelviRix.CSVDataFile;
     using MelviRix.Test.Base;
     using MelviRix.Monitor;
     using MelviRix.Data.Core;
@@ -106,7 +104,7 @@ namespace MelviRix.Test.Panel
             List<WPF.Controls.Monitor.DeviceStatus> list = new List<WPF.Controls.Monitor.DeviceStatus>();
             foreach (var item in statusList)
             {
-                list.Add(item);
+                list.Add((WPF.Controls.Monitor.DeviceStatus)item);
             }
 
             this.monitorPanel.UpdateDeviceStatus(list);

@@ -2,7 +2,6 @@ using MelviRix.Data.Core;
 using MelviRix.Message;
 using MelviRix.Osci;
 using MelviRix.Test.Base;
-using MelviRix.Test.Debug;
 using MelviRix.Test.Logic;
 using MelviRix.Test.Panel.Common;
 using System;
@@ -184,8 +183,8 @@ namespace MelviRix.Test.Panel
             // whichever way the user placed them.
             if (triggerWaveMonitorDataModel.IsDataValid())
             {
-                WaveVirtualDev.SetCursorA(Math.Min(tmA, tmB));
-                WaveVirtualDev.SetCursorB(Math.Max(tmA, tmB));
+                WaveVirtualDev.SetCursorA(System.Math.Min(tmA, tmB));
+                WaveVirtualDev.SetCursorB(System.Math.Max(tmA, tmB));
             }           
         }
 

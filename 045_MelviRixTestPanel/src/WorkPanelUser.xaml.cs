@@ -175,7 +175,7 @@ namespace MelviRix.Test.Panel
                     ObservableCollection<User> userList = null;
                     if (TestServiceExecutor.Execute((TestServiceClient client) =>
                     {
-                        client.GetUserList(ref userList);
+                        client.GetUserList(out userList);
                     }) == ErrorCode.OK && userList != null)
                     {
                         this.dataModel.ServerDataModel.UserList = userList;

@@ -1,5 +1,3 @@
-using MelviRix.Device;
-using MelviRix.Framework;
 using MelviRix.Osci;
 using MelviRix.Test.Base;
 using MelviRix.Test.Panel.Utility;

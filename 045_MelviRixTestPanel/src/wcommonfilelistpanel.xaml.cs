@@ -20,7 +20,6 @@ namespace MelviRix.Test.Panel
     using CustomWindow;
     using MelviRix.Message;
     using MelviRix.Test.Logic;
-    using MelviRix.Framework;
     using MelviRix.Test.Base;
     using MelviRix.TestServer;
 
@@ -128,7 +127,7 @@ namespace MelviRix.Test.Panel
 
             ObservableCollection<AnnexFileInfo> list = new ObservableCollection<AnnexFileInfo>();
             if (TestServiceExecutor.Execute(delegate(TestServiceClient client)
-                { client.GetAnnexs(FileType, ref list, true); }) == ErrorCode.SUCCESS)
+                { client.GetAnnexs(FileType, out list, true); }) == ErrorCode.SUCCESS)
             {
                 foreach (var info in list)
                 {

@@ -92,7 +92,7 @@ namespace MelviRix.Test.Panel
             this.DataModel = new ObservableCollection<ExtAnnexFileInfo>();
             ObservableCollection<AnnexFileInfo> list = new ObservableCollection<AnnexFileInfo>();
             if (TestServiceExecutor.Execute(delegate(TestServiceClient client)
-                { client.GetAnnexs(this.AnnexType, ref list, true); }) == ErrorCode.SUCCESS)
+                { client.GetAnnexs(this.AnnexType, out list, true); }) == ErrorCode.SUCCESS)
             {
                 foreach (var info in list)
                 {

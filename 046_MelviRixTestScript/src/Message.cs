@@ -6,6 +6,8 @@ namespace MelviRix.Test.Script
     public enum MessageType
     {
         Information,
+        INFO = Information,
+        OK = Information,
         Warning,
         Error
     }

@@ -34,7 +34,11 @@ namespace MelviRix.Test.Script
         None, /// 什么也没有做
         Outputing, /// 输出中，输出命令经设备Execute命令返回时的状态
         Ok, /// 输出完成，设备状态检测已经达到正确状态，或者超时返回
-        Error /// 输出发生错误
+        Error, /// 输出发生错误
+        // Names the panels (045) use.
+        Idle = None,
+        Busy = Outputing,
+        Completed = Ok,
     }
 
     /// <summary>

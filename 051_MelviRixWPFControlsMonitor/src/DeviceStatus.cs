@@ -8,6 +8,11 @@ namespace MelviRix.WPF.Controls.Monitor
     None,
     Normal,
     Error,
-    Retrying
+    Retrying,
+    // Names the panels (045) use.
+    Uncontacted = None,
+    kUnknown = None,
+    DeviceStatus_None = None,
+    Online = Normal,
   }
 }

@@ -7,6 +7,7 @@ namespace MelviRix.WPF.Controls.Monitor
   {
     Trend,
     Digital,
+    Digit = Digital,
     /// <summary>
     /// 垂直分割
     /// </summary>
@@ -14,6 +15,9 @@ namespace MelviRix.WPF.Controls.Monitor
     /// <summary>
     /// 水平分割
     /// </summary>
-    BothH
+    BothH,
+    // Names the panels (045) use.
+    OriginalStyle = Trend,
+    DigitalStyle = Digital,
   }
 }

@@ -51,6 +51,19 @@ namespace MelviRix.WPF.Controls.Monitor
         Digital,
         Both,
         XYGraph,
-        XYGraphDigital
+        XYGraphDigital,
+        /// <summary>
+        /// The multi-group trend monitor (monitorType 1 of the trend panels' Setup).
+        /// </summary>
+        MULTI_TREND = 1,
+        // Names the panels (045) use.
+        OriginalStyle = Trend,
+        DigitalStyle = Digital,
+        CompositeStyle = Both,
+        NORMAL = Trend,
+        kNone = Trend,
+        kDual = MULTI_TREND,
+        DataViewer = MULTI_TREND,
+        TempUp = MULTI_TREND,
     }
 }

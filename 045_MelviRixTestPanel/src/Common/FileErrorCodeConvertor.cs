@@ -20,6 +20,11 @@ namespace MelviRix.Test.Panel.Common
             Message.ErrorCode result = Message.ErrorCode.FAIL;
             switch (code)
             {
+                case FileErrorCode.Success:
+                    {
+                        result = Message.ErrorCode.Success;
+                    }
+                    break;
                 //文件已存在
                 case FileErrorCode.FileExist:
                     {

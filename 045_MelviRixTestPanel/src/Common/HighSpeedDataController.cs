@@ -206,7 +206,7 @@ namespace MelviRix.Test.Panel.Common
                                 case OsciDeviceType.OSC_DEVICE_TYPE_DYLM100:
                                     {
                                         string recvMessage = "";
-                                        osciConfig.TestCommand(":UPDATE:RATE?", ref recvMessage);
+                                        osciConfig.TestCommand(":UPDATE:RATE?", out recvMessage);
                                         double value = 1.0;
                                         // The device reports its update rate in seconds, and it is
                                         // stored in milliseconds. For example, 0.2 becomes 200. If
@@ -741,7 +741,7 @@ namespace MelviRix.Test.Panel.Common
                 DeviceHelper.ParseAddress(this._devSetting.Address, out convertedType, out extraParam, out portNo);
                 if (convertedType == "USB")
                 {
-                    DeviceHelper.ParseUsbAddress(this._devSetting.Address, ref convertedType, ref extraParam, ref portNo, ref cfgHandleId);
+                    DeviceHelper.ParseUsbAddress(this._devSetting.Address, out convertedType, out extraParam, out portNo, out cfgHandleId);
                     OsciDeviceType osciDeviceType = ConvertDeviceType(this._devSetting);
                     if (osciDeviceType == OsciDeviceType.OSC_DEVICE_TYPE_PICOSCOPE2408B || osciDeviceType == OsciDeviceType.OSC_DEVICE_TYPE_PICOSCOPE4227)
                     {

@@ -565,11 +565,11 @@ namespace MelviRix.Test.Panel.Common
             {
                 if (_intervalIndex == 0)
                 {
-                    errorCode = client.GetTestAllData(_testId, ref data);
+                    errorCode = client.GetTestAllData(_testId, out data);
                 }
                 else
                 {
-                    errorCode = client.GetDualTestAllData(_testId, ref data);
+                    errorCode = client.GetDualTestAllData(_testId, out data);
                 }
             });
 
@@ -663,11 +663,11 @@ namespace MelviRix.Test.Panel.Common
             {
                 if (_intervalIndex == 0)
                 {
-                    client.GetTestData(testID, ref s, ref e, ref d);
+                    client.GetTestData(testID, ref s, ref e, out d);
                 }
                 else
                 {
-                    client.GetDualTestData(testID, ref s, ref e, ref d);
+                    client.GetDualTestData(testID, ref s, ref e, out d);
                 }
             });
 
@@ -694,7 +694,7 @@ namespace MelviRix.Test.Panel.Common
             Dictionary<int, List<double>> pDatas = null;
             ErrorCode errorCode = TestServiceExecutor.Execute(client =>
             {
-                client.GetTestDataWithPredict(testID, ref s, ref e, ref d, ref pId, ref pDatas);
+                client.GetTestDataWithPredict(testID, ref s, ref e, out d, ref pId, out pDatas);
             });
 
             if (errorCode == ErrorCode.SUCCESS)
@@ -743,11 +743,11 @@ namespace MelviRix.Test.Panel.Common
             {
                 if (_intervalIndex == 0)
                 {
-                    client.GetTestRawData(testId, ref s, ref e, ref buf);
+                    client.GetTestRawData(testId, ref s, ref e, out buf);
                 }
                 else
                 {
-                    client.GetDualTestRawData(testId, ref s, ref e, ref buf);
+                    client.GetDualTestRawData(testId, ref s, ref e, out buf);
                 }
             });
 
@@ -771,7 +771,7 @@ namespace MelviRix.Test.Panel.Common
             Dictionary<int, List<double>> pDatas = null;
             ErrorCode errorCode = TestServiceExecutor.Execute(client =>
             {
-                client.GetTestRawDataWithPredict(testId, ref s, ref e, ref buf, ref pId, ref pDatas);
+                client.GetTestRawDataWithPredict(testId, ref s, ref e, out buf, ref pId, out pDatas);
             });
 
             if (errorCode == ErrorCode.SUCCESS)
@@ -838,7 +838,7 @@ namespace MelviRix.Test.Panel.Common
             {
                 errorCode = TestServiceExecutor.Execute(client =>
                 {
-                    client.ReadTestFileScanData(_testId, _intervalIndex, ref startNo, ref endNo, ref dataBuffer);
+                    client.ReadTestFileScanData(_testId, _intervalIndex, ref startNo, ref endNo, out dataBuffer);
                 });
                 if (errorCode == ErrorCode.SUCCESS)
                 {
@@ -868,7 +868,7 @@ namespace MelviRix.Test.Panel.Common
             // / 20 tags gives 50,000, which CheckMaxDataNum may then lower. An empty tag list
             // divides by zero.
             int blockDataNum = _dataBlockSize / tags.Count;
-            MemDataProvider.CheckMaxDataNum(ref blockDataNum); // 判断 blockDataNum 是否超限
+            MemDataProvider.CheckMaxDataNum(ref blockDataNum, false); // 判断 blockDataNum 是否超限
             return blockDataNum;
         }
 
@@ -966,7 +966,7 @@ namespace MelviRix.Test.Panel.Common
             {
                 errorCode = TestServiceExecutor.Execute(client =>
                 {
-                    client.ReadTestDataFileInfo(_testId, _intervalIndex, ref tags, ref originNo, ref originTime, ref interval, ref dataNum);
+                    client.ReadTestDataFileInfo(_testId, _intervalIndex, out tags, out originNo, out originTime, out interval, out dataNum);
                 });
             }
             else
@@ -1065,7 +1065,7 @@ namespace MelviRix.Test.Panel.Common
                     open = provider.ReadMainInfo(false, -1);
                     if (open)
                     {
-                        open = provider.ReadData(ref startNo, ref endNo, ref data);
+                        open = provider.ReadData(ref startNo, ref endNo, out data);
                     }
                     // The reader is closed on both success and failure after a successful open.
                     provider.CloseReader();
@@ -1210,7 +1210,7 @@ namespace MelviRix.Test.Panel.Common
                     {
                         tempNo = endNo;
                     }
-                    provider.GetData(i, tempNo, ref tempProvider);
+                    provider.GetData(i, tempNo, out tempProvider);
                     fileProvider.AppendData(tempProvider);
 
                     // The writer is reopened for every chunk and closed again, so each chunk is
@@ -1661,8 +1661,8 @@ namespace MelviRix.Test.Panel.Common
                                 {
                                     sum += v;
                                     count += 1;
-                                    min = Math.Min(min, v);
-                                    max = Math.Max(max, v);
+                                    min = System.Math.Min(min, v);
+                                    max = System.Math.Max(max, v);
                                 }
                                 else if (!ignoreInvalid)
                                 {

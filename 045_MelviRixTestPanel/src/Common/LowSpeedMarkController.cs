@@ -149,7 +149,7 @@ namespace MelviRix.Test.Panel.Common
             int s = startIndex;
             int e = endIndex;
 
-            var result = TestServiceExecutor.Execute(client => client.GetTestMark(testId, ref s, ref e, ref markList));  // ref引数はラムダ式内で使用できないのでローカル変数を経由する
+            var result = TestServiceExecutor.Execute(client => client.GetTestMark(testId, ref s, ref e, out markList));  // ref引数はラムダ式内で使用できないのでローカル変数を経由する
             if (result == ErrorCode.Success)
             {
                 startIndex = s;

@@ -3,7 +3,6 @@ using Newtonsoft.Json;
 using MelviRix.Message;
 using MelviRix.Osci;
 using MelviRix.Test.Base;
-using MelviRix.Utility;
 
 using System;
 using System.Collections.Generic;
@@ -147,7 +146,7 @@ namespace MelviRix.Test.Panel.Common
                 if (success)
                 {
                     // Receive config
-                    success = device.RecvConfig(null, ref devCfg);
+                    success = device.RecvConfig(null, out devCfg);
                 }
                 if (success)
                 {

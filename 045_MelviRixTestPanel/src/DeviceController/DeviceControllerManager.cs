@@ -136,7 +136,7 @@ namespace MelviRix.Test.Panel.DeviceController
             ErrorCode errorCode;
             // The lambda stores the client result in errorCode, and the return value of Execute
             // then overwrites it, so the final code is the one Execute returns.
-            errorCode = TestServiceExecutor.Execute(client => errorCode = client.ExecuteOnDeviceEx(_testId, devName, commandJson, ref msg));
+            errorCode = TestServiceExecutor.Execute(client => errorCode = client.ExecuteOnDeviceEx(_testId, devName, commandJson, out msg));
             // TestCompleted still parses returned values, but only NoError makes the method return
             // true.
             if (errorCode == ErrorCode.NoError || errorCode == ErrorCode.TestCompleted)
@@ -275,7 +275,7 @@ namespace MelviRix.Test.Panel.DeviceController
 			// interface.
 			errorCode = TestServiceExecutor.Execute(client =>
 			{
-				errorCode = client.CheckDeviceFunctionType(_testId, devName, interfaceName, ref isImplemented);
+				errorCode = client.CheckDeviceFunctionType(_testId, devName, interfaceName, out isImplemented);
 				if (errorCode != ErrorCode.NoError)
 				{
 					isImplemented = false;
@@ -306,7 +306,7 @@ namespace MelviRix.Test.Panel.DeviceController
 				var interfaceName = typeof(DevInterface).Name.Split('.').Last();
 				List<string> devList = null;
 				ErrorCode errorCode;
-				errorCode = TestServiceExecutor.Execute(client => errorCode = client.GetFunctionTypeDevices(_testId, interfaceName, ref devList));
+				errorCode = TestServiceExecutor.Execute(client => errorCode = client.GetFunctionTypeDevices(_testId, interfaceName, out devList));
 				if (errorCode == ErrorCode.NoError && devList != null && devList.Count > 0)
 				{
 					// 遇到对象符合的情况下

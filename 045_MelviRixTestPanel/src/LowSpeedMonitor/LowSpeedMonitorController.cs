@@ -13,7 +13,6 @@ using System.Drawing;
 using System.IO;
 using MelviRix.WPF.Controls.Monitor;
 using System.Windows.Media;
-using MelviRix.WPF.Controls.Tools;
 using System.Windows;
 using CustomWindow;
 
@@ -140,7 +139,7 @@ namespace MelviRix.Test.Panel.LowSpeedMonitor
             List<MelviRix.WPF.Controls.Monitor.DeviceStatus> devices = new List<MelviRix.WPF.Controls.Monitor.DeviceStatus>();
             foreach (var device in deviceListStatus)
             {
-                devices.Add(device);
+                devices.Add((MelviRix.WPF.Controls.Monitor.DeviceStatus)device);
             }
             trendMonitorPanel.UpdateDeviceStatus(devices);
         }
@@ -483,7 +482,7 @@ namespace MelviRix.Test.Panel.LowSpeedMonitor
             {
                 // Hides the main window's busy indicator when the provider becomes ready during a
                 // running test, and only if the main window supports IBusyIndicator.
-                var mw = Application.Current.MainWindow as Interface_Define.IBusyIndicator;
+                var mw = Application.Current.MainWindow as IBusyIndicator;
                 if (mw != null)
                 {
                     mw.HideProgressIndicator();

@@ -12,7 +12,6 @@ using MelviRix.Math;
 using MelviRix.Test.Panel.Utility;
 using System.Windows;
 using MelviRix.Test.Script.Parallel;
-using MelviRix.EconomyGraph.Core;
 using System.Configuration;
 using System.Linq;
 

@@ -1,4 +1,3 @@
-using MelviRix.Test.Panel.Customized;
 using System;
 using System.ComponentModel;
 using System.Windows.Media;

@@ -1,6 +1,4 @@
-using LibMath;
 using MelviRix.Test.Base;
-using MelviRix.Test.Server;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;

@@ -1,4 +1,3 @@
-using LibMath;
 using Newtonsoft.Json.Linq;
 using MelviRix.Test.Base;
 using System.Collections.Generic;

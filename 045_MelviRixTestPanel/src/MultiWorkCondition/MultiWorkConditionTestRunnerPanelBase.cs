@@ -1,11 +1,5 @@
-using LibMeasureDevice;
-using LibMessage;
-using LibTestCondition;
 using MelviRix.Message;
 using MelviRix.Test.Base;
-using MelviRix.Test.Panel.Customized;
-using MelviRix.Test.Panel.LoopRecordOsci;
-using MelviRix.Test.Server;
 using System;
 using System.Collections.Generic;
 using System.Windows;
@@ -89,6 +83,11 @@ namespace MelviRix.Test.Panel.MultiWorkCondition
                 ret = _multiConditionDataModel.ResumeTest();
             }
             return ret;
+        }
+
+        public ErrorCode AbortCurrentConditionAndPause()
+        {
+            return ErrorCode.E_API_UNEXEC;
         }
         #endregion
 

@@ -2,7 +2,6 @@ using MelviRix.Log;
 using MelviRix.Message;
 using MelviRix.Test.Base;
 using MelviRix.Test.Panel.Properties;
-using MelviRix.Test.Panel.TestConditionSheet;
 using System;
 using System.Runtime.CompilerServices;
 using MelviRix.Test.Panel.Utility;

@@ -1,15 +1,11 @@
-using MelviRix.File;
 using MelviRix.Log;
 using MelviRix.Message;
 using MelviRix.Osci;
 using MelviRix.Test.Base;
 using MelviRix.Test.Panel;
 using MelviRix.Test.Panel.Common;
-using MelviRix.Test.Report;
 using MelviRix.Test.Script.Parallel;
 using MelviRix.TestServer;
-using MelviRix.WPFMonitorControls;
-using Report;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

@@ -1,15 +1,4 @@
-using LibCSVDataFile;
-using LibGraphTrend;
-using LibMath;
-using LibMeasureDevice;
-using LibMessage;
-using LibTestScript;
 using MelviRix.Test.Base;
-using MelviRix.Test.Panel.Customized;
-using MelviRix.Test.Panel.Lcd;
-using MelviRix.Test.Panel.LoopRecordOsci;
-using MelviRix.Test.Script.MultiWorkCondition;
-using MelviRix.Test.Server;
 using System.Collections.Generic;
 using System.Linq;
 

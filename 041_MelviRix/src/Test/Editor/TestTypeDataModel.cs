@@ -909,12 +909,12 @@ namespace MelviRix.Test.Editor
         #region 静态工具方法
 
         /// <summary>
-        /// Every path is built from the running executable's folder, not from the working
-        /// directory.
+        /// Every path is built from the program's folder (under Mono the process's main module is
+        /// the runtime, not the program), not from the working directory.
         /// </summary>
         public string GetRootPath()
         {
-            return Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName);
+            return Path.GetDirectoryName(AppDomain.CurrentDomain.BaseDirectory);
         }
 
         public string GetScriptPath()
@@ -955,8 +955,7 @@ namespace MelviRix.Test.Editor
             bool bRet = false;
             try
             {
-                string configPath = Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName)
-                    + "\\" + configFileName;
+                string configPath = GetRootPath() + "\\" + configFileName;
                 string json = configJObject.ToString();
                 File.WriteAllText(configPath, json, Encoding.UTF8);
                 bRet = true;

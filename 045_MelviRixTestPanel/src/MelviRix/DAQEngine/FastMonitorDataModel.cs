@@ -148,8 +148,7 @@ namespace MelviRix.DAQEngine
                 ret = controller.Open(osciHost, deviceType);
                 if (ret)
                 {
-                    string[] sortedLabels;
-                    ret = cfg.RecvConfig(null, out sortedLabels, out dev);
+                    ret = cfg.RecvConfig(null, out dev);
                     controller.Close();
                 }
             }
@@ -571,14 +570,14 @@ namespace MelviRix.DAQEngine
                 index = (short)index,
                 devIndex = 0,
                 devChNo = index,
-                dataType = (short)DataHelper.DataType.CHANNEL_FLOAT,
+                dataType = (short)DataType.CHANNEL_FLOAT,
                 decimalPoint = 6,
                 tagNo = ch.ChLabel,
                 tagComment = ch.ChLabel,
                 channelInfo = new ChannelInfo()
                 {
                     no = index,
-                    type = (short)DataHelper.ChannelType.CHANNEL_OSCI,
+                    type = (short)ChannelType.CHANNEL_OSCI,
                     decimalPoint = 6,
                     min = min,
                     max = max,
@@ -1081,7 +1080,7 @@ namespace MelviRix.DAQEngine
             {
                 // Ratio of file interval to buffer interval. For example, 1e-5 / 1e-6 gives 10, so
                 // every 10th sample is kept.
-                rate = (int)Math.Round(this.fileDataProvider.Interval / this.memDataProvider.Interval);
+                rate = (int)System.Math.Round(this.fileDataProvider.Interval / this.memDataProvider.Interval);
                 needStoreData = true;
             }
 

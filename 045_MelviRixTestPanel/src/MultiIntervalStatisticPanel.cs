@@ -1,0 +1,21 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Windows.Controls;
+using MelviRix.Data.Core;
+
+namespace MelviRix.Test.Panel
+{
+    /// <summary>
+    /// Statistics of a multi-interval test: one table for each result whose cursors are set.
+    /// </summary>
+    public class MultiIntervalStatisticPanel : UserControl
+    {
+        /// <summary>
+        /// The number of results that will be shown: those with both cursors set.
+        /// </summary>
+        public static int CalcValidResultNum(List<StatisticResult> results)
+        {
+            return results == null ? 0 : results.Count(r => r != null && r.Valid);
+        }
+    }
+}

@@ -1,0 +1,119 @@
+using System;
+using System.Collections.ObjectModel;
+using System.IO;
+using System.Linq;
+using MelviRix.DAQTest;
+using MelviRix.Message;
+using MelviRix.Test.Base;
+using MelviRix.Test.Condition;
+using MelviRix.TestServer;
+using Server.Tests;
+using Xunit;
+
+namespace ClientApp.Tests
+{
+    /// <summary>
+    /// The client's start without its windows (ClientSession and ServerDataModel, as the login
+    /// dialog runs them) against the started server.
+    /// </summary>
+    public class ClientStartTests : IClassFixture<ServerFixture>
+    {
+        private readonly ServerFixture server;
+
+        static ClientStartTests()
+        {
+            // Mono's WCF finds a configured contract by its name, else by reading the types of
+            // every loaded assembly, which fails on one that uses WPF (not in Mono): the name
+            // leads it to the contract's assembly.
+            AppDomain.CurrentDomain.TypeResolve += (s, e) => e.Name == typeof(ITestService).FullName ? typeof(ITestService).Assembly : null;
+        }
+
+        public ClientStartTests(ServerFixture server)
+        {
+            this.server = server;
+        }
+
+        private ClientSession Session()
+        {
+            return new ClientSession(server.Uri, server.FileUri);
+        }
+
+        [Fact]
+        public void LoginLoadsWhatTheServerHoldsAndLogoutEndsTheSession()
+        {
+            DeviceSetting scope = new DeviceSetting() { Name = "Scope01", DeviceType = ((int)DeviceHelper.DeviceType.OsciSimulator).ToString(), Address = "127.0.0.1" };
+            DeviceSetting logger = new DeviceSetting() { Name = "Logger01", DeviceType = ((int)DeviceHelper.DeviceType.CustomDev).ToString(), Address = "127.0.0.1" };
+            using (TestServiceClient client = server.LoginAdmin())
+            {
+                Assert.Equal(ErrorCode.NoError, client.AddDevice(scope, out long _));
+                Assert.Equal(ErrorCode.NoError, client.AddDevice(logger, out long _));
+                Assert.Equal(ErrorCode.NoError, client.AddCondition(new ConditionSetting() { Name = "Cond01", Type = ConditionType.TimeSpecified }, out long _));
+            }
+
+            ClientSession session = Session();
+            Assert.Equal(ErrorCode.NoError, session.Login(server.AdminName, server.AdminPassword));
+            Assert.True(session.ServerInfo.IsTrialVersion());
+            ServerDataModel model = new ServerDataModel(session);
+            Assert.Equal(ErrorCode.NoError, model.Load());
+
+            Assert.Equal(server.AdminName, model.CurrentUser.Name);
+            Assert.Contains(model.UserList, u => u.Name == server.AdminName);
+            Assert.Equal(new[] { "Logger01", "Scope01" }, model.DeviceList.Select(d => d.Name).OrderBy(n => n));
+            Assert.Equal("Scope01", Assert.Single(model.OsciloscopeDeviceList).Name);
+            Assert.Equal("Cond01", Assert.Single(model.ConditionList).Name);
+            Assert.Equal(Path.GetFullPath(Path.Combine(server.Folder, "data")), Path.GetFullPath(model.SystemSetting.DataFolder));
+            Assert.NotEqual("", model.GetStringRes((int)NodeType.ProjectFolder, 0x409));
+            Assert.True(model.IsLocalAccess);
+
+            // The panels' calls go through the session.
+            ObservableCollection<DeviceSetting> devices = null;
+            Assert.Equal(ErrorCode.NoError, TestServiceExecutor.Execute(c => c.GetDeviceList(out devices)));
+            Assert.Equal(2, devices.Count);
+            ServerInfo info;
+            Assert.Equal(ErrorCode.NoError, TestServiceExecutor.Execute(c => c.GetServerInfo(out info)));
+
+            Guid sessionID = session.SessionID;
+            Assert.Equal(ErrorCode.NoError, session.Logout());
+            using (TestServiceClient client = new TestServiceClient(server.Uri, sessionID))
+            {
+                Assert.Equal(ErrorCode.NotLogin, client.GetServerInfo(out info));
+            }
+        }
+
+        [Fact]
+        public void WrongPasswordIsRefusedWithTheServersCode()
+        {
+            ClientSession session = Session();
+            Assert.Equal(ErrorCode.LoginFailed, session.Login(server.AdminName, "wrong"));
+            Assert.Equal(Guid.Empty, session.SessionID);
+        }
+
+        [Fact]
+        public void PasswordIsChangedOnlyWithTheOldOneAndReset()
+        {
+            using (TestServiceClient client = server.LoginAdmin())
+            {
+                Assert.Equal(ErrorCode.NoError, client.AddUser(new User() { Name = "tester", Password = ServerFixture.Hash("old") }, out long _));
+            }
+            ClientSession session = Session();
+            Assert.Equal(ErrorCode.NoError, session.Login("tester", "old"));
+            ServerDataModel model = new ServerDataModel(session);
+            Assert.Equal(ErrorCode.NoError, model.Load());
+
+            Assert.Equal(ErrorCode.NotEqualWithConfirmPassword, model.ChangePassword("old", "new", "other"));
+            Assert.Equal(ErrorCode.PasswordError, model.ChangePassword("wrong", "new", "new"));
+            Assert.Equal(ErrorCode.NoError, model.ChangePassword("old", "new", "new"));
+            Assert.Equal(ErrorCode.NoError, session.Logout());
+            Assert.Equal(ErrorCode.LoginFailed, Session().Login("tester", "old"));
+
+            // An administrator resets it to the empty password.
+            Assert.Equal(ErrorCode.NoError, session.Login(server.AdminName, server.AdminPassword));
+            Assert.Equal(ErrorCode.NoError, model.Load());
+            Assert.Equal(ErrorCode.NoError, model.ResetPassword(model.UserList.Single(u => u.Name == "tester")));
+            Assert.Equal(ErrorCode.NoError, session.Logout());
+            ClientSession tester = Session();
+            Assert.Equal(ErrorCode.NoError, tester.Login("tester", ""));
+            tester.Logout();
+        }
+    }
+}
