@@ -12,7 +12,9 @@ namespace MelviRix.Driver
 {
     public class ProxyHelper
     {
-        private const string proxyRelativePath = @"Drivers\Proxy\ProxyProcess.exe";
+        // Built with the system's separator: a child process started by a path holding '\' gets
+        // the wrong program folder under Mono and cannot find its assemblies.
+        private static readonly string proxyRelativePath = Path.Combine("Drivers", "Proxy", "ProxyProcess.exe");
 
         public static bool StartProxy(out ushort portNo, out Process p)
         {

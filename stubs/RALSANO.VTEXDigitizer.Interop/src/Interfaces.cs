@@ -7,6 +7,8 @@ namespace RALSANO.VTEXDigitizer.Interop
     public enum VTEXDigitizerMeasurementStateEnum
     {
         VTEXDigitizerMeasurementStateIdle = 0x3e8,
+        /// <summary>A measurement is initiated and records are being taken.</summary>
+        VTEXDigitizerMeasurementStateRunning = 0x3e9,
     }
 
     public interface IVTEXDigitizer : IIviDriver
