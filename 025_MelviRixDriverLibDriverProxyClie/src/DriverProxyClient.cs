@@ -681,7 +681,9 @@ namespace MelviRix.Driver.LibDriverProxyClient
 
         private string GetDriverDllPath()
         {            
-            string executingPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);            
+            // The driver DLL is the one that holds this proxy class (in Drivers/), not a file beside
+            // this library.
+            string executingPath = Path.GetDirectoryName(GetType().Assembly.Location);            
             return Path.Combine(executingPath, _driverImplDllName);
         }
 

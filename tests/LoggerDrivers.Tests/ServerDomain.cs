@@ -4,6 +4,8 @@ using System.Linq;
 
 using MelviRix.Data.Core;
 using MelviRix.Driver;
+using MelviRix.Driver.DriverProxy;
+using MelviRix.Driver.LibDriverProxyContract;
 
 namespace Tests.Shared
 {
@@ -13,7 +15,6 @@ namespace Tests.Shared
     public partial class ServerDomain
     {
         private CommParam param;
-        private string driverName;
 
         /// <summary>
         /// Loads the drivers with no licence (DESIGN.md: empty end-user name, product bytes all
@@ -23,12 +24,28 @@ namespace Tests.Shared
         public string[] Open(string driver, int port, string extData)
         {
             LoadDrivers();
-            driverName = driver;
+            return Open(() => DriverHelper.CreateDeviceComm(driver), port, extData);
+        }
+
+        /// <summary>
+        /// As Open, for a driver class the server runs only inside DriverProxy.exe (DriverHelper
+        /// registers its *Proxy class): made from the DLL that holds the registered class.
+        /// </summary>
+        public string[] Open(string registered, string driver, int port, string extData)
+        {
+            LoadDrivers();
+            Type type = DriverHelper.DriverDict[registered].Type.Assembly.GetTypes().First(t => t.Name == driver);
+            return Open(() => DriverHelper.CreateDeviceComm(type), port, extData);
+        }
+
+        private string[] Open(Func<IDeviceComm> driver, int port, string extData)
+        {
             param = new CommParam() { CommType = CommType.Ethernet, ExtData = extData, Timeout = 2000 };
             param.Ethernet.Host = "127.0.0.1";
             param.Ethernet.Port = (ushort)port;
             device = new DeviceBase();
-            if (!device.Setup(param, driverName, new List<ChannelInfo>()) || !device.Connect(false, null))
+            IDeviceComm made = driver();
+            if (made == null || !device.Setup(param, made, new List<ChannelInfo>()) || !device.Connect(false, null))
             {
                 return null;
             }
@@ -39,8 +56,38 @@ namespace Tests.Shared
             }
             device.Disconnect();
             device = new DeviceBase();
-            device.Setup(param, driverName, channels);
+            device.Setup(param, driver(), channels);
             return device.Connect(false, null) ? channels.Select(c => c.no + ":" + c.tagNo).ToArray() : null;
+        }
+
+        /// <summary>
+        /// Runs DriverProxy.exe's service class here for a driver class the server runs only in that
+        /// program, from the DLL that holds the registered *Proxy class, as ProxyDeviceBase names it;
+        /// returns the channels (no:tagNo:unit) its ReadChannelInfo answers, or null.
+        /// </summary>
+        public string[] ReadChannelInfoThroughDriverProxy(string registered, string driver)
+        {
+            LoadDrivers();
+            var service = new DriverProxyService(DriverHelper.DriverDict[registered].Type.Assembly.Location, driver);
+            param = new CommParam() { CommType = CommType.Ethernet, Timeout = 2000 };
+            param.Ethernet.Host = "127.0.0.1";
+            var comm = new FakeComm(new SyncSocket(param.Ethernet.Host, param.Ethernet.Port, param.Timeout, param));
+            service.CreateInstance(comm);
+            List<ChannelInfo> channels = null;
+            bool read = service.SetConfig(comm, param, TimeSpan.FromSeconds(1), new List<ChannelInfo>())
+                && service.Connect(comm, false) && service.ReadChannelInfo(comm, out channels);
+            service.Disconnect(comm);
+            service.ShutdownProxy();
+            return read && service.Shutdown.WaitOne(0) ? channels.Select(c => c.no + ":" + c.tagNo + ":" + c.unit).ToArray() : null;
+        }
+
+        /// <summary>Every value of each channel, or null when the read fails.</summary>
+        public Dictionary<int, List<double>> ReadScans()
+        {
+            DateTime t;
+            Dictionary<int, List<double>> data;
+            bool configChanged, sessionChanged;
+            return device.ReadData(out t, out data, out configChanged, out sessionChanged) ? data : null;
         }
 
         public void Close()

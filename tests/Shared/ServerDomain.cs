@@ -29,8 +29,10 @@ namespace Tests.Shared
         public static ServerDomain Start()
         {
             string bin = AppDomain.CurrentDomain.BaseDirectory;
-            var domain = AppDomain.CreateDomain("server", null, new AppDomainSetup { ApplicationBase = bin });
-            domain.ExecuteAssembly(Path.Combine(bin, typeof(ServerDomain).Assembly.GetName().Name + ".exe"));
+            string exe = Path.Combine(bin, typeof(ServerDomain).Assembly.GetName().Name + ".exe");
+            // The exe's config is the domain's, as the server's is its own.
+            var domain = AppDomain.CreateDomain("server", null, new AppDomainSetup { ApplicationBase = bin, ConfigurationFile = exe + ".config" });
+            domain.ExecuteAssembly(exe);
             var server = new ServerDomain();
             server.domain = domain;
             server.remote = (ServerDomain)domain.CreateInstanceAndUnwrap(typeof(ServerDomain).Assembly.FullName, typeof(ServerDomain).FullName);
