@@ -65,12 +65,25 @@ namespace Server.Tests
                 Assert.Equal(ErrorCode.NoError, client.GetTestMark(testID, ref startMark, ref endMark, out marks));
                 Assert.Equal(end, Assert.Single(marks, m => m.label == "mark1").dataNo);
 
+                // Paused and resumed, it takes each scan once, in its live data and in its file.
+                Assert.Equal(ErrorCode.NoError, client.PauseTest(testID));
+                Assert.Equal(ErrorCode.NoError, client.ResumeTest(testID));
+                WaitForData(client, testID, end + 4);
+                long resumed, last;
+                Assert.Equal(ErrorCode.NoError, client.GetTestDataRange(testID, out resumed, out last));
+                MemDataProvider after;
+                Assert.Equal(ErrorCode.NoError, client.GetTestData(testID, ref resumed, ref last, out after));
+                double[] ch1After = Values(after, 0, resumed, last);
+                Assert.Empty(Enumerable.Range(1, ch1After.Length - 1).Where(i => ch1After[i] == ch1After[i - 1]));
+                Assert.Equal(ch1After.Select(v => v * 2 + 1), Values(after, 2, resumed, last), new Tolerance(0.001));
+
                 Assert.Equal(ErrorCode.NoError, client.StopTest(testID));
                 Assert.Equal(TestRunStatus.Finished, StoredStatus(client, testID) & TestRunStatus.RunMask);
 
                 MemDataProvider file = ReadDataFile(client, testID);
                 Assert.Equal(ch1, Values(file, 0, start, end));
                 Assert.Equal(Values(data, 2, start, end), Values(file, 2, start, end));
+                Assert.Equal(ch1After, Values(file, 0, resumed, last));
                 Assert.Equal(ErrorCode.NoError, client.CloseTest(testID));
             }
         }

@@ -295,9 +295,14 @@ namespace MelviRix.Server.Test
                             // data at the configured interval from the offset.
                             int maxNum = DataProviderHelper.CalcMaxDataNum(Setting.Interval, 10d);
                             ((FileDataProvider)fileDataProvider).ExtendProvider(recoveredDataNo, maxNum);
-                            // Reading resumes from the engine's first available number, so nothing
-                            // is appended during this pass.
-                            readDataNo = startNo;
+                            // With math channels SetupMathEngine has taken these scans already:
+                            // they go to the file now and reading goes on after them. Without,
+                            // reading resumes from the engine's first available number.
+                            if (mathEngine != null)
+                            {
+                                AppendFileData(startNo, endNo, DataProviderHelper.MakeScanData(fullDataProvider, ref startNo, ref endNo, int.MaxValue));
+                            }
+                            readDataNo = (mathEngine != null) ? endNo + 1 : startNo;
 
                             OnRecovered(data);
                         }
