@@ -57,6 +57,7 @@ namespace MelviRix.Test.DBAccess
         public DbSet<TBTerminal> TBTerminal { get; set; }
         public DbSet<TBUserRole> TBUserRole { get; set; }
         public DbSet<TBRolePermit> TBRolePermit { get; set; }
+        public DbSet<TBAnnex> TBAnnex { get; set; }
 
         /// <summary>
         /// Marks a row to be deleted by the next SaveChanges
@@ -115,6 +116,7 @@ namespace MelviRix.Test.DBAccess
             MapTable<TBTerminal>(modelBuilder);
             MapTable<TBUserRole>(modelBuilder);
             MapTable<TBRolePermit>(modelBuilder);
+            MapTable<TBAnnex>(modelBuilder);
         }
 
         private static void MapTable<T>(ModelBuilder modelBuilder) where T : class

@@ -59,6 +59,32 @@ namespace MelviRix.Test.DBAccess
             return ret;
         }
 
+        /// <summary>
+        /// Adds the folder under its own ids (ID and RefID), as an import does
+        /// </summary>
+        public static bool Insert(ConfigdataEntities context, TestDirectory dir)
+        {
+            bool ret = false;
+            using (new WriterLockWrapper(DBLocker.rwLock))
+            {
+                if (DBNode.Insert(context, dir))
+                {
+                    TBDirectory item = new TBDirectory();
+                    DataConvertor.Convert(dir, item);
+                    context.TBDirectory.AddObject(item);
+                    try
+                    {
+                        ret = context.SaveChanges() == 1;
+                    }
+                    catch (Exception ex)
+                    {
+                        LogWriter.Instance.WriteToLog(ex);
+                    }
+                }
+            }
+            return ret;
+        }
+
         public static bool Update(ConfigdataEntities context, TestDirectory dir)
         {
             bool ret = false;
