@@ -209,6 +209,7 @@ namespace MelviRix.Server
                 if (count % 10 == 0)
                 {
                     service?.RemoveExpiredSessions();
+                    service?.CheckSchedules();
                 }
             }
             catch (Exception ex)
