@@ -194,7 +194,7 @@ namespace Server.Tests
         /// A simulator device with the one channel of that tag, added and read back (with the
         /// channel ids the database gave)
         /// </summary>
-        private static DeviceSetting AddDevice(TestServiceClient client, string deviceType, string tag)
+        internal static DeviceSetting AddDevice(TestServiceClient client, string deviceType, string tag)
         {
             // The simulators' own channel numbers and types: CH1 is channel 1 of the sine
             // simulator (type 260), Status channel 0 of the DC power supply (type 2).
@@ -228,7 +228,7 @@ namespace Server.Tests
         /// <summary>
         /// A test of one group with the devices' channels, one scan a second
         /// </summary>
-        private static TestSetting NewTest(TestServiceClient client, string name, params DeviceSetting[] devices)
+        internal static TestSetting NewTest(TestServiceClient client, string name, params DeviceSetting[] devices)
         {
             TestSetting test = new TestSetting()
             {
