@@ -171,7 +171,7 @@ namespace Server.Tests
         }
 
         [Fact]
-        public void TestMailReachesTheSmtpServer()
+        public void TestMailReachesTheSmtpServer_AndSoDoesTheAlertOfTheStoredConfig()
         {
             TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
@@ -186,9 +186,23 @@ namespace Server.Tests
                     Assert.Equal(EmailCode.NoError, code);
                     Assert.Equal(ErrorCode.NoError, client.SendTestMailMsg("no address", smtp, out code));
                     Assert.Equal(EmailCode.InvalidAddress, code);
+                    Assert.True(mail.Wait(TimeSpan.FromSeconds(30)));
+                    Assert.Contains("tester@example.com", mail.Result);
+
+                    // Less free space than any disk has: the alert goes out.
+                    mail = Task.Run(() => ReceiveOneMail(listener));
+                    Assert.Equal(ErrorCode.NoError, client.SaveEmailAlertConfig(smtp, "keeper@example.com", new MailAlertSetting() { DiskSpaceCheck = true, SpaceAlert = 1e9 }));
+                    EmailServer storedServer;
+                    string sendTo;
+                    MailAlertSetting stored;
+                    Assert.Equal(ErrorCode.NoError, client.GetEmailAlertConfig(out storedServer, out sendTo, out stored));
+                    Assert.Equal(smtp.Port, storedServer.Port);
+                    Assert.Equal("keeper@example.com", sendTo);
+                    Assert.True(stored.DiskSpaceCheck);
+                    Assert.True(mail.Wait(TimeSpan.FromSeconds(30)));
+                    Assert.Contains("keeper@example.com", mail.Result);
+                    Assert.Contains("free space", mail.Result);
                 }
-                Assert.True(mail.Wait(TimeSpan.FromSeconds(30)));
-                Assert.Contains("tester@example.com", mail.Result);
             }
             finally
             {

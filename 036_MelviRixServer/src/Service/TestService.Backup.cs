@@ -188,7 +188,8 @@ namespace MelviRix.Server
         }
 
         /// <summary>
-        /// Stores the alert configuration. KeyCheck is stored only: the server has no licence key to check.
+        /// Stores the alert configuration; its checks are made at the next tick. KeyCheck is stored
+        /// only: the server has no licence key to check.
         /// </summary>
         public ErrorCode SaveEmailAlertConfig(Guid sessionID, EmailServer server, string sendTo, MailAlertSetting alarmSetting)
         {
@@ -205,6 +206,7 @@ namespace MelviRix.Server
                     mailAlert = new MailAlertConfig() { Server = server, SendTo = sendTo ?? "", Setting = alarmSetting.Clone() };
                     SaveSetting(MailAlertFile, mailAlert);
                     raisedAlerts.Clear();
+                    lastAlertCheck = DateTime.MinValue;
                 }
             }
             return result;
