@@ -15,19 +15,12 @@ using MelviRix.Test.DBAccess;
 namespace MelviRix.Server
 {
     /// <summary>
-    /// Running-test records, files, export and import, annexes, backup, mail and reports. The
-    /// test-run operations are served through the test classes in TestService.Run.cs; the
-    /// operations not served yet check the session and answer NotServed.
+    /// Running-test records and files. The test-run operations are served through the test
+    /// classes in TestService.Run.cs; export and import, annexes, backup, mail and reports in
+    /// TestService.Exchange/Annex/Backup/Report.cs.
     /// </summary>
     public partial class TestService
     {
-        private ErrorCode NotServedYet(Guid sessionID)
-        {
-            Session session;
-            ErrorCode result = CheckSession(sessionID, out session);
-            return result == ErrorCode.NoError ? NotServed : result;
-        }
-
         /// <summary>
         /// Whether a session has the test open
         /// </summary>
