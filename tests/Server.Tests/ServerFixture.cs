@@ -55,7 +55,11 @@ namespace Server.Tests
             }
             config.Save(configFile);
 
+            // Mono's WCF finds a client endpoint's contract by scanning the loaded assemblies; its first
+            // scan stops at LibMessage, whose WPF dialogs Mono cannot load, and later scans pass it by.
             Start();
+            try { new MelviRix.FileService.FileServiceClient(FileUri).Abort(); }
+            catch (System.Reflection.ReflectionTypeLoadException) { }
         }
 
         /// <summary>
