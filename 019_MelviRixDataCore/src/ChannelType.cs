@@ -52,6 +52,18 @@ namespace MelviRix.Data.Core
         OutputMask = 0x80000000,
         TimeMask = 0x10000000,
         /// <summary>
+        /// Kind of channel (bits 16-19; 0 is an ordinary measured channel). A stream channel's samples come in
+        /// frames that a framing channel gives. LatchMask marks a bit channel whose state is latched.
+        /// </summary>
+        KindMask = 0x000F0000,
+        Stream = 0x00010000,
+        Framing = 0x00020000,
+        Transient = 0x00030000,
+        Event = 0x00040000,
+        Status = 0x00050000,
+        Relative = 0x00060000,
+        LatchMask = 0x00100000,
+        /// <summary>
         /// The bit layout differs from DataType, so a value of one enum cannot be tested with the
         /// other enum's masks.
         /// </summary>

@@ -410,6 +410,14 @@ namespace MelviRix.Data.Core
         }
 
         /// <summary>
+        /// The channel of the given logical channel number (or tag ID) among the channels, as GetProviderChannel matches.
+        /// </summary>
+        public static IChannel GetChannel(IChannel[] channels, long logicalChNo, string tagID)
+        {
+            return Array.Find(channels, ch => ch != null && FindTag(new List<TagInfo> { ch.GetTagInfo() }, logicalChNo, tagID) != null);
+        }
+
+        /// <summary>
         /// 리스트에서 주어진 ch번호와 Tag ID에 대한 태그를 찾는다
         /// </summary>
         /// <param name="tags">태그 리스트</param>

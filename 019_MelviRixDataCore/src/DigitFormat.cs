@@ -17,5 +17,6 @@ namespace MelviRix.Data.Core
         AUTO = Float,
         VALUE = Float, // 029
         FormatValue = Float, // 029
+        DF_INT = Float, // 051 WBarControl: fixed point
     }
 }

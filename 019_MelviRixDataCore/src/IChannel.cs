@@ -15,6 +15,10 @@ namespace MelviRix.Data.Core
         /// <returns>TAG情報</returns>
         TagInfo GetTagInfo();
         /// <summary>
+        /// True for a channel that gives the frames of stream channels.
+        /// </summary>
+        bool IsFraming { get; }
+        /// <summary>
         /// 対象チャネルのアラーム情報を取得する
         /// </summary>
         /// <param name="level">アラームNo</param>

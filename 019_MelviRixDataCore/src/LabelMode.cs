@@ -20,6 +20,7 @@ namespace MelviRix.Data.Core
         GROUP_AND_CHANNEL = TagIndex | TagNo, // 029: channel index and tag number
         DATA = TagNo,
         Name = TagComment, // 045, 050: the channel's name
+        HORIZONTAL_NOZONE = TagIndex, // 051 WBarControl: bars labelled by index
         Freq = TagComment // 050 spectrum: the tag comment names the line
     }
 }

@@ -12,6 +12,7 @@ namespace MelviRix.Data.Core
         METERTYPE_PLAIN = Bar,
         MONITOR = Bar, // 029
         LinePlot = Bar, // 029
-        DIGIT = Bar
+        DIGIT = Bar,
+        NO = Bar // 051 WBarControl
     }
 }

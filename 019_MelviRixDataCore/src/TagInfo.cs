@@ -58,6 +58,24 @@ namespace MelviRix.Data.Core
         [DataMember]
         public string tagComment;
 
+        /// <summary>
+        /// Channel kind of a stream channel, as ChannelValue.ChannelType gives it (the kind bits of channelInfo.type).
+        /// </summary>
+        public const int TAG_TYPE_STREAM = (int)ChannelType.Stream;
+
+        private int Kind { get { return channelInfo.type & (int)ChannelType.KindMask; } }
+        public bool IsStream() { return Kind == TAG_TYPE_STREAM; }
+        public bool IsFraming() { return Kind == (int)ChannelType.Framing; }
+        public bool IsTransient() { return Kind == (int)ChannelType.Transient; }
+        public bool IsEvent() { return Kind == (int)ChannelType.Event; }
+        public bool IsStatus() { return Kind == (int)ChannelType.Status; }
+        public bool IsRelative() { return Kind == (int)ChannelType.Relative; }
+        /// <summary>An ordinary measured channel: no kind set.</summary>
+        public bool IsNormal() { return Kind == 0; }
+        /// <summary>A bit channel: its values are stored as one byte (0/1).</summary>
+        public bool IsBit() { return DataTypeHelper.GetAllocDataType((DataType)dataType) == DataType.Bool; }
+        public bool IsLatch() { return IsBit() && (channelInfo.type & (int)ChannelType.LatchMask) != 0; }
+
         #region ICloneableの実装
         /// <summary>
         /// 自身の複製を作成しその参照を戻す

@@ -11,6 +11,7 @@ namespace MelviRix.Data.Core
         TITLEMODE_USERDEFINE = AxisTitle,
         YA_1 = Tag, // 029: title from the tag
         Auto = Tag, // 029
-        USER_DEFINE = AxisTitle
+        USER_DEFINE = AxisTitle,
+        TitleOnly = AxisTitle // 051 WBarControl
     }
 }

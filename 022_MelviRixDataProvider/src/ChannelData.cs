@@ -105,6 +105,8 @@ namespace MelviRix.Data.Provider
             return tagInfo; 
         }
 
+        public bool IsFraming { get { return tagInfo.IsFraming(); } }
+
         /// <summary>
         /// 获取报警设置，根据报警的等级获取
         /// </summary>

@@ -115,6 +115,7 @@ namespace MelviRix.Data.Provider
         {
             return tagInfo;
         }
+        public bool IsFraming { get { return tagInfo.IsFraming(); } }
         public void GetAlarmSetting(int level, out AlarmSetting alarm)
         {
             alarm = new AlarmSetting();

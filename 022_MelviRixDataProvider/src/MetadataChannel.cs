@@ -264,6 +264,7 @@ namespace MelviRix.Data.Provider
 		{
 			return tagInfo;
 		}
+		public bool IsFraming { get { return tagInfo.IsFraming(); } }
 		/// <summary>
 		/// 工業単位を取得する
 		/// </summary>

@@ -336,6 +336,8 @@ namespace MelviRix.Data.Provider
             return _realisticChannel.GetTagInfo();
         }
 
+        public bool IsFraming { get { return _realisticChannel.IsFraming; } }
+
         public string GetUnit()
         {
             return _realisticChannel.GetUnit();

@@ -12,7 +12,7 @@ namespace MelviRix.Graph.Control
 {
 	//using (graphic-structure) AnalogMeterSetEx graphs
 
-	class AnalogMeterSetEx : GraphGroup
+	public class AnalogMeterSetEx : GraphGroup
 	{
 		const int margin = 3;
 		const int signalNum = 4;

@@ -160,6 +160,7 @@ namespace MelviRix.Graph.Trend
         public byte[] GetScanData(long dataNo) { return channel.GetScanData(ToSourceNo(dataNo)); }
 
         public TagInfo GetTagInfo() { return channel.GetTagInfo(); }
+        public bool IsFraming { get { return channel.IsFraming; } }
         public void GetAlarmSetting(int level, out AlarmSetting alarm) { channel.GetAlarmSetting(level, out alarm); }
         public int GetDeciPos() { return channel.GetDeciPos(); }
         public string GetUnit() { return channel.GetUnit(); }
