@@ -5,6 +5,7 @@ using System.Drawing;
 
 using MelviRix.Windows.Controls;
 using MelviRix.Graph.Trend;
+using MelviRix.Graph.Core;
 using MelviRix.Data.Core;
 using AxisType = MelviRix.Data.Core.AxisType;
 
