@@ -196,6 +196,50 @@ namespace MelviRix.Data.Core
         /// File name part that ties a mark image to its data: measurement start, monitor group,
         /// mark group and data number, e.g. "20240102_030405_G1_M2_100".
         /// </summary>
+        private const string LVRTPrefix = "#LVRT|";
+
+        /// <summary>
+        /// "#LVRT|waveNo|ratedValue|" then the envelope's percentages and durations, fill flag and region colour (A,R,G,B).
+        /// </summary>
+        public static string MakeMarkLVRTParam(int waveNo, double ratedValue, MarkLVRTParam p)
+        {
+            ColorValue c = p.regionColor;
+            return LVRTPrefix + waveNo + "|" + string.Join("|", Array.ConvertAll(new[] { ratedValue,
+                p.ceilingPercentageBeforeDrop, p.floorPercentageBeforeDrop, p.ceilingPercentageWhenDropped, p.floorPercentageWhenDropped,
+                p.ceilingPercentageAfterRecover, p.floorPercentageAfterRecover, p.beforeDropDurationMS, p.droppingDurationMS,
+                p.droppedDurationMS, p.risingDurationMS, p.afterRecoverDurationMS }, Num))
+                + "|" + (p.fillRegion ? "1" : "0") + "|" + c.A + "," + c.R + "," + c.G + "," + c.B;
+        }
+
+        public static bool TryParseMarkLVRTParam(string param, out int waveNo, out double ratedValue, out MarkLVRTParam p)
+        {
+            waveNo = -1;
+            ratedValue = 0;
+            p = null;
+            string[] f = Fields(param, LVRTPrefix, 15);
+            double[] v = new double[12];
+            if (f == null || !int.TryParse(f[0], out waveNo))
+                return false;
+            for (int i = 0; i < v.Length; i++)
+                if (!TryNum(f[i + 1], out v[i]))
+                    return false;
+            int[] argb = Array.ConvertAll(f[14].Split(','), s => int.TryParse(s, out int n) ? n : -1);
+            if (argb.Length != 4 || Array.IndexOf(argb, -1) >= 0)
+                return false;
+            ratedValue = v[0];
+            p = new MarkLVRTParam
+            {
+                ceilingPercentageBeforeDrop = v[1], floorPercentageBeforeDrop = v[2],
+                ceilingPercentageWhenDropped = v[3], floorPercentageWhenDropped = v[4],
+                ceilingPercentageAfterRecover = v[5], floorPercentageAfterRecover = v[6],
+                beforeDropDurationMS = v[7], droppingDurationMS = v[8], droppedDurationMS = v[9],
+                risingDurationMS = v[10], afterRecoverDurationMS = v[11],
+                fillRegion = f[13] == "1",
+                regionColor = new ColorValue(argb[0], argb[1], argb[2], argb[3])
+            };
+            return true;
+        }
+
         public static string MakeMarkImageFileSuffixName(long dataNo, int monitorGroupNo, int markNo, IDataProvider provider)
         {
             DateTime start = provider != null ? provider.OriginTime : DateTime.MinValue;

@@ -9,5 +9,6 @@ namespace MelviRix.Data.Core
         SinglePage = 0,
         /// <summary>２ページ以上</summary>
         MultiPage = 1,
+        OnePage = SinglePage, // 051 WMultiIntervalMonitorPanel
     }
 }

@@ -54,6 +54,7 @@ namespace MelviRix.Graph.Trend
         run = Realtime,
         Default = Playback, // 050: a cursor moved from outside fixes the view
         None = Playback, // 050
+        RealTime = Realtime, // 051 WMultiIntervalMonitorPanel
     }
 
     public enum GridDensity

@@ -17,6 +17,7 @@ namespace MelviRix.Graph.Trend
     {
         public static int fontSize = 12;
         public static int fontBigSize = 16;
+        public static string fontName = MelviRix.Platform.Drawer.DrawIF.DefaultFontName;
     }
 
     /// <summary>

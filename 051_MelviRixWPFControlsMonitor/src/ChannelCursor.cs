@@ -15,6 +15,7 @@ namespace MelviRix.WPF.Controls.Monitor
 
         /// <summary>B-A, empty unless both cursors read a valid value.</summary>
         public string Diff { get; private set; } = "";
+        public string DiffValueString { get { return Diff; } }
 
         public ChannelCursor(TagInfo tagInfo, DisplaySetting displaySetting, int groupNo, int waveNo)
         {
@@ -54,6 +55,8 @@ namespace MelviRix.WPF.Controls.Monitor
         public long DataNo { get; private set; } = -1;
         public DateTime Time { get; private set; }
         public string Value { get; private set; } = "";
+        public string ValueString { get { return Value; } }
+        public string ChannelLabel { get { return ChannelName; } }
         public bool IsValid { get; private set; }
 
         /// <summary>A channel is shown while its wave is in use.</summary>

@@ -28,6 +28,12 @@ namespace MelviRix.WPF.Controls.Monitor
             get { return (DataNoA < 0 || DataNoB < 0) ? "" : DataUtility.GetTimeSpanStr(TimeB - TimeA); }
         }
 
+        /// <summary>Each cursor on its own, and B minus A, under the names the printed cursor table reads.</summary>
+        public CursorPoint CursorA { get { return new CursorPoint(DataNoA, TimeA, TimeAStr); } }
+        public CursorPoint CursorB { get { return new CursorPoint(DataNoB, TimeB, TimeBStr); } }
+        public long DataNoDiff { get { return DataNoB - DataNoA; } }
+        public string DataTimeDiffStr { get { return TimeDiffStr; } }
+
         public DoubleCursorInfo(double interval)
         {
             this.interval = interval;
@@ -56,6 +62,23 @@ namespace MelviRix.WPF.Controls.Monitor
         private void OnPropertyChanged(string name)
         {
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
+        }
+    }
+
+    /// <summary>
+    /// One cursor: its data number, its date and its time (as the time mode gives it).
+    /// </summary>
+    public class CursorPoint
+    {
+        public long DataNo { get; private set; }
+        public string CursorDateStr { get; private set; }
+        public string CursorTimeStr { get; private set; }
+
+        public CursorPoint(long dataNo, DateTime time, string timeStr)
+        {
+            DataNo = dataNo;
+            CursorDateStr = dataNo < 0 ? "" : time.ToString("yyyy/MM/dd");
+            CursorTimeStr = timeStr;
         }
     }
 }

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
-using System.Windows.Data;
 using MelviRix.Data.Core;
 
 namespace MelviRix.WPF.Controls.Monitor
@@ -14,7 +13,6 @@ namespace MelviRix.WPF.Controls.Monitor
     {
         private readonly StatisticResult result;
         private readonly bool dimensionAutoConvert;
-        private readonly List<StatisticChannelItem> items = new List<StatisticChannelItem>();
         private int timeMode;
 
         public event PropertyChangedEventHandler PropertyChanged;
@@ -29,25 +27,27 @@ namespace MelviRix.WPF.Controls.Monitor
         public string EndDateStr { get { return result.EndTime.ToString("yyyy/MM/dd"); } }
         public string EndTimeStr { get { return TimeStr(result.EndTime, result.CursorB); } }
         public string DataTimeDiffStr { get { return DataUtility.GetTimeSpanStr(result.EndTime - result.StartTime); } }
-        public ICollectionView StatisticChannelItemsView { get; private set; }
+        /// <summary>
+        /// A new list on each UpdateDisplaySetting, so a binding sees the change.
+        /// </summary>
+        public List<StatisticChannelItem> StatisticChannelItemsView { get; private set; }
 
         public StatisticDataModel(StatisticResult result, LabelMode labelMode, int timeMode, bool dimensionAutoConvert)
         {
             this.result = result;
             this.dimensionAutoConvert = dimensionAutoConvert;
-            StatisticChannelItemsView = CollectionViewSource.GetDefaultView(items);
             UpdateDisplaySetting(labelMode, timeMode);
         }
 
         public void UpdateDisplaySetting(LabelMode labelMode, int timeMode)
         {
             this.timeMode = timeMode;
-            items.Clear();
+            List<StatisticChannelItem> items = new List<StatisticChannelItem>();
             foreach (SChannelStatisticResult r in result.StatisticList)
             {
                 items.Add(new StatisticChannelItem(r, labelMode, dimensionAutoConvert));
             }
-            StatisticChannelItemsView.Refresh();
+            StatisticChannelItemsView = items;
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(null));
         }
 

@@ -2408,12 +2408,12 @@ namespace MelviRix.WPF.Controls.Monitor
 
         private void OnChangeMarkChannel( MarkChannel markChannel )
         {
-            List<int> changeChannelNos;
-            List<int> changeTagIDs;
+            List<int> changeChannelNos = null;
+            List<int> changeTagIDs = null;
             bool originShowChNo = true;
             bool originShowChName = true;
             bool originShowValue = true;
-            if ( DataMarkHelper.TryParseMarkChannelParam( markChannel.Param, out changeChannelNos, out changeTagIDs, out originShowChNo, out originShowChName, out originShowValue ) )
+            if ( DataMarkHelper.TryParseMarkChannelParam( markChannel.Param, ref changeChannelNos, ref changeTagIDs, ref originShowChNo, ref originShowChName, ref originShowValue ) )
             {
                 int monitorGroupIndex = GetActiveGroupNo();
 

@@ -1,6 +1,4 @@
-using MelviRix.Data.Core;
-
-namespace MelviRix.WPF.Controls.Monitor
+namespace MelviRix.Data.Core
 {
     /// <summary>
     /// Envelope of an LVRT mark: the allowed band (percent of the rated value) and the duration of
