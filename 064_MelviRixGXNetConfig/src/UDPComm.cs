@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.Net;
 using System.Net.Sockets;
 using MelviRix.Utility;
@@ -13,7 +14,8 @@ namespace MelviRix.GXNetConfig
         UdpClient client;
         IPEndPoint endpoint;
         /// <summary>
-        /// Destination port of every broadcast.
+        /// Destination port of every broadcast, sent to the host program's appSetting
+        /// GXBroadcastAddress (default 255.255.255.255).
         /// </summary>
         const int udpPortNo = 34323;
         /// <summary>
@@ -35,7 +37,7 @@ namespace MelviRix.GXNetConfig
             //受信タイムアウトの設定
             client.Client.ReceiveTimeout = timeout;
             //ブロードキャスト
-            endpoint = new IPEndPoint(IPAddress.Parse("255.255.255.255"), udpPortNo);
+            endpoint = new IPEndPoint(IPAddress.Parse(ConfigurationManager.AppSettings["GXBroadcastAddress"] ?? "255.255.255.255"), udpPortNo);
             //ブロードキャストを許可する
             client.EnableBroadcast = true;
             client.Send(buf, length, endpoint);

@@ -30,6 +30,29 @@ namespace LoggerDrivers.Tests
                 Assert.Equal(1, server.Remote.WriteData(new Dictionary<int, double> { { 2, 50.0 } }));
                 Assert.Equal(500, slave.Registers[1]);
                 Assert.Equal(50.0, server.Remote.ReadData()[2], 6);
+
+                // A value between two register steps is written as the nearest one.
+                Assert.Equal(1, server.Remote.WriteData(new Dictionary<int, double> { { 2, 12.36 } }));
+                Assert.Equal(124, slave.Registers[1]);
+                server.Remote.Close();
+            }
+        }
+
+        [Fact]
+        public void MODBUS_ShippedProfileReadsAPlainSlave()
+        {
+            // The profile the driver part ships (Drivers/Modbus/GenericModbusTCP.xml beside the server):
+            // four INT16 holding registers 0..3 as channels CH1..CH4.
+            using (var slave = new ModbusTcpSlave(1))
+            using (var server = ServerDomain.Start())
+            {
+                slave.Registers[0] = 7;
+                slave.Registers[3] = 0xFFFE;
+                var channels = server.Remote.Open("MODBUS", slave.Port, "GenericModbusTCP,1,1000,2000");
+                Assert.Equal(new[] { "1:CH1", "2:CH2", "3:CH3", "4:CH4" }, channels);
+                var data = server.Remote.ReadData();
+                Assert.Equal(7, data[1], 6);
+                Assert.Equal(-2, data[4], 6);
                 server.Remote.Close();
             }
         }

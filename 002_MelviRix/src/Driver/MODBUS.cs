@@ -559,8 +559,8 @@ namespace MelviRix.Driver
                     switch (regInfo.dataType)
                     {
                         case SMRDATATYPE.INT16:
-                            // The casts truncate toward zero. Values outside the target type's
-                            // range are not clamped before the cast.
+                            // Values outside the target type's range are not clamped before the
+                            // cast.
                             data = ConvertDataINT16((short)value);
                             break;
                         case SMRDATATYPE.UINT16:
@@ -900,14 +900,13 @@ namespace MelviRix.Driver
                 else
                 {
                     // For integer registers, the value is undone from the read scaling and shifted
-                    // by the decimal places. For example, with value 73.4, offset -50, deciPos 1
-                    // and ratio 0.1, the result is (123.4 * 10) / 0.1 = 12340.
-                    value = (value - offset) * Math.Pow(10, decimalPoint) / ratio;
+                    // by the decimal places, to the nearest register value. For example, with value
+                    // 73.4, offset -50, deciPos 1 and ratio 0.1, the result is (123.4 * 10) / 0.1 = 12340.
+                    value = Math.Round((value - offset) * Math.Pow(10, decimalPoint) / ratio);
 
                     string transName = channel.value.value.transTableName;
                     // Bit 4 of the configured channel type selects translation-table lookup. The
-                    // value is truncated to int and then matched as text against the table's "to"
-                    // entries.
+                    // value is then matched as text against the table's "to" entries.
                     if ((_channels[chIndex].type & 4) == 4 && !string.IsNullOrEmpty(transName))
                     {
                         int v = 0;
