@@ -32,7 +32,8 @@ namespace InstrumentDrivers.Tests
         public void GL840_ReadsModelRangesAndConvertsTheBinaryScan()
         {
             // Inputs: CH1 DC 1V, CH2 thermocouple on the 100 range, CH3 humidity, the rest DC 10V.
-            // The logger echoes each query's header before the value and ends lines with CR LF.
+            // The logger echoes each query's header before the value and ends lines with CR LF;
+            // a data block ends with its last byte (the driver reads it with no tail).
             var input = Enumerable.Range(1, 20).Select(ch => ch == 2 ? "TEMP" : ch == 3 ? "RH" : "DC").ToArray();
             var range = Enumerable.Range(1, 20).Select(ch => ch == 1 ? "1V" : ch == 2 ? "100" : "10V").ToArray();
             var raw = Enumerable.Range(1, 20).Select(ch => (short)(ch == 1 ? 2000 : ch == 2 ? 5000 : ch == 3 ? 9000 : -100 * ch)).ToArray();
@@ -46,7 +47,7 @@ namespace InstrumentDrivers.Tests
                     {
                         block.Append((char)((r >> 8) & 0xFF)).Append((char)(r & 0xFF));
                     }
-                    return block.Append("\r\n").ToString();
+                    return block.ToString();
                 }
                 string value = line == "*IDN?" ? "GRAPHTEC,GL840,A1234,1.00" : line == ":DATA:SAMP?" ? "100MS" : null;
                 if (value == null && line.StartsWith(":AMP:CH"))
@@ -57,7 +58,8 @@ namespace InstrumentDrivers.Tests
                 return value == null ? null : header + " " + value + "\r\n";
             };
             using (var instrument = new FakeInstrument(logger))
-            using (var server = ServerDomain.Start("GL840", instrument.Port, 20, 2))
+            // The link settings the server makes (DeviceRunner.MakeCommParam: TMTrimTailSize 0).
+            using (var server = ServerDomain.Start("GL840", instrument.Port, 20))
             {
                 Assert.True(server.Remote.Connect());
                 Assert.Equal(100, server.Remote.ReadBasicInfo().Item2);
@@ -71,6 +73,8 @@ namespace InstrumentDrivers.Tests
                 Assert.Equal(25.0, data[2], 9);
                 Assert.Equal(45.0, data[3], 9);
                 Assert.Equal(-0.2, data[4], 9);
+                // The next poll reads the next block.
+                Assert.Equal(0.1, server.Remote.ReadData()[1], 9);
             }
         }
 
