@@ -169,7 +169,8 @@ namespace MelviRix.Data.WVFFile
         }
 
         /// <summary>
-        /// Loads samples startNo..endNo (endNo -1: to the end of the file) of every channel.
+        /// Loads samples startNo..endNo (endNo -1: to the end of the file) of every channel in place
+        /// of what was loaded before.
         /// </summary>
         public bool ReadData(long startNo, long endNo)
         {
@@ -192,6 +193,10 @@ namespace MelviRix.Data.WVFFile
             }
             try
             {
+                // The memory holds the window alone, from startNo on.
+                double interval = Interval;
+                CreateChannels(tags, startNo, DataProviderHelper.AddInterval(fileOriginTime, interval, (int)(startNo - fileOriginNo)), interval, maxDataNum, false, true);
+                ApplyScales();
                 for (int i = 0; i < channels.Count; i++)
                 {
                     byte[] buffer = new byte[(endNo - startNo + 1) * sizeof(Int16)];

@@ -50,6 +50,46 @@ namespace Osci.Tests
             }
         }
 
+        [Fact]
+        public void WaveformFileWindowsReadBackAtTheirOwnNumbers()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "OsciTests" + Guid.NewGuid().ToString("N"));
+            string file = Path.Combine(folder, "wave.wvf");
+            try
+            {
+                // UA: 4000 samples, raw n - 2000 scaled by 0.01 with offset -2.
+                var tag = new TagInfo { tagNo = "UA", tagComment = "UA", dataType = 1028, channelInfo = new ChannelInfo { no = 1, tagNo = "UA" } };
+                var writer = new WVFFileDataProvider(new System.Collections.Generic.List<TagInfo> { tag }, 0, new DateTime(2026, 1, 1), 0.001, 100000,
+                    new System.Collections.Generic.List<double> { 0.01 }, new System.Collections.Generic.List<double> { -2 });
+                writer.OpenWriter(file, folder);
+                byte[] raw = new byte[4000 * 2];
+                for (int n = 0; n < 4000; n++)
+                {
+                    BitConverter.GetBytes((short)(n - 2000)).CopyTo(raw, n * 2);
+                }
+                writer.AppendData(0, 0, raw);
+                writer.CloseWriter();
+
+                var loaded = new WVFFileDataProvider();
+                Assert.True(loaded.ReadInfo(file));
+                double value;
+                ushort status;
+                Assert.True(loaded.ReadData(3000, 3099));
+                loaded.GetData(0, 3050, out value, out status);
+                Assert.Equal(8.5, value, 6);
+                loaded.GetData(0, 1500, out value, out status);
+                Assert.NotEqual(0, status); // never read
+                Assert.True(loaded.ReadData(1000, 1099));
+                loaded.GetData(0, 1050, out value, out status);
+                Assert.Equal(0, status);
+                Assert.Equal(-11.5, value, 6);
+            }
+            finally
+            {
+                Directory.Delete(folder, true);
+            }
+        }
+
         private static void AssertWave(MemDataProvider provider, long length)
         {
             Assert.Equal(new[] { "CH1", "CH3" }, provider.Tags.ConvertAll(t => t.tagNo).ToArray());
