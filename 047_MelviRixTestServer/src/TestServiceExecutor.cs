@@ -9,7 +9,8 @@ namespace MelviRix.TestServer
     /// Runs one call on the test service through a new TestServiceClient on the address and
     /// session that Setup gave (after Login), and returns the call's ErrorCode. A link fault is
     /// logged and returned as CommunicationWithServerError (CannotConnectServer when the server
-    /// does not answer at all); the client is always disposed.
+    /// does not answer at all: no endpoint, or, under Mono, a refused socket); the client is always
+    /// disposed.
     /// </summary>
     public static class TestServiceExecutor
     {
@@ -36,7 +37,7 @@ namespace MelviRix.TestServer
                     return client.LastErrorCode;
                 }
             }
-            catch (EndpointNotFoundException ex)
+            catch (Exception ex) when (ex is EndpointNotFoundException || ex is System.Net.Sockets.SocketException)
             {
                 LogWriter.Instance.WriteToLog(ex);
                 return ErrorCode.CannotConnectServer;
