@@ -297,6 +297,24 @@ namespace Graph.Tests
                     Assert.Equal(50 + 10 * line, x, 6);
                     Assert.Equal(level, y, 6);
                 }
+
+                // The print is the spectrum as on screen (text in the fore colour, black here): its
+                // frequency axis follows the unit.
+                monitor.SetColor(Color.White, Color.Black, Color.Gray, Color.Yellow, Color.Cyan, Color.Gray, Color.Gray, Color.Magenta, Color.Red);
+                monitor.ChangeFreqUnit(FreqUnit.Hz);
+                using (Bitmap hz = monitor.PrintToImage(600, 360))
+                {
+                    monitor.ChangeFreqUnit(FreqUnit.kHz);
+                    using (Bitmap khz = monitor.PrintToImage(600, 360))
+                    {
+                        int differing = 0;
+                        for (int y = 0; y < hz.Height; y++)
+                            for (int x = 0; x < hz.Width; x++)
+                                if (hz.GetPixel(x, y) != khz.GetPixel(x, y))
+                                    differing++;
+                        Assert.True(differing > 0, "the printed axis ignores the frequency unit");
+                    }
+                }
             }
         }
     }

@@ -622,7 +622,9 @@ namespace MelviRix.Windows.Controls
             int w = (int)((width - 20) * xScale);
             int h = (int)((height - 32) * yScale);
             GraphPane gPane = new GraphPane(x0, y0, w, h);
-            WaveForm wForm = new WaveForm(gPane);
+            // The spectrum's waveform, as on screen: frequency axis from StartX, the model's unit.
+            SpectrumWaveForm wForm = new SpectrumWaveForm(gPane, YAxisAlign);
+            wForm.SetDataModel(dataModel);
             wForm.Width = w;
             wForm.Height = h;
             wForm.Create(HorizontalAlignType._RIGHT);
@@ -634,7 +636,7 @@ namespace MelviRix.Windows.Controls
             // History mode makes the view capacity depend only on data-per-line, so
             // GetViewRangeCapacity below gives the page length.
             wForm.SetHistoryMode(true);  //easy to calculate capacity, set to new mode
-            wForm.Setup(rangeDataProvider);
+            wForm.Setup(rangeDataProvider, StartX);
            
             wForm.SetScale(true, xScale, yScale);
             wForm.UpdateSetting(printSetting, groupNo, true);
