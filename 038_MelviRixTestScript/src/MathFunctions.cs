@@ -3020,9 +3020,10 @@ namespace MelviRix.Test.Script
             if (zeroPointsCnt > 2)
             {
                 start = zeroPoints[0];
-                // The window starts at the first crossing. It ends at the last crossing when the
-                // count is even, otherwise at the one before it.
-                if (zeroPointsCnt % 2 == 0)
+                // The window starts at the first crossing and ends an even number of crossings
+                // (half cycles) later: at the last crossing when the count is odd, otherwise at
+                // the one before it.
+                if (zeroPointsCnt % 2 == 1)
                 {
                     end = zeroPoints[zeroPointsCnt - 1];
                 }

@@ -1,12 +1,14 @@
 using System;
 using System.Collections.Generic;
+using System.Numerics;
+using MathNet.Numerics.IntegralTransforms;
 
 namespace MelviRix.LibPQAnalyzerProxy
 {
     /// <summary>
     /// The power-quality analysis calls of LibTestCalc (038). The native analyser library these
     /// calls once reached is not in the tree, so they are computed here in managed code: zero
-    /// crossings, DFT harmonics, a radix-2 FFT, biquad IIR filters and power sums.
+    /// crossings, DFT harmonics, an FFT (MathNet.Numerics), biquad IIR filters and power sums.
     /// Every call returns 0 on success and -1 when the input does not allow a result.
     /// </summary>
     public static class PQAnalyzerProxy
@@ -138,7 +140,7 @@ namespace MelviRix.LibPQAnalyzerProxy
         /// Harmonics 1..order of the signal at the fundamental freq (found from the signal when
         /// freq is not positive). calcResult gets the signal after the filter that attr names
         /// (fliterBandType -1: unchanged); the analysis runs over its whole cycles. Per order:
-        /// peak amplitude, phase angle in degrees, phase relative to the fundamental in degrees,
+        /// RMS amplitude, phase angle in degrees, phase relative to the fundamental in degrees,
         /// percent of the fundamental and share of the total harmonic power in percent.
         /// </summary>
         public static int CalcHarmonic(ref DATA_ATTR_C attr, double[] data, uint len, double[] calcResult, double[] amplitude, double[] angle,
@@ -174,7 +176,7 @@ namespace MelviRix.LibPQAnalyzerProxy
             {
                 double re, im;
                 Dft(calcResult, 0, win, (h + 1) * freq / attr.samp_rate, out re, out im);
-                amplitude[h] = System.Math.Sqrt(re * re + im * im);
+                amplitude[h] = System.Math.Sqrt((re * re + im * im) / 2);
                 angle[h] = System.Math.Atan2(im, re) * 180 / System.Math.PI;
                 total += amplitude[h] * amplitude[h];
             }
@@ -188,51 +190,26 @@ namespace MelviRix.LibPQAnalyzerProxy
         }
 
         /// <summary>
-        /// Single-sided amplitude spectrum of the first len samples, cut to the largest power of
-        /// two not above len (len comes back as that length). Bin k is at k*rate/len Hz.
+        /// Single-sided RMS amplitude spectrum of the first len samples (bin 0: the mean). Bin k is
+        /// at k*rate/len Hz; len comes back unchanged.
         /// </summary>
         public static int CalcFFTOnly(double[] data, ref uint len, double[] result)
         {
-            int n = 1;
-            while ((uint)n * 2 <= System.Math.Min(len, (uint)data.Length))
-            {
-                n *= 2;
-            }
+            int n = (int)System.Math.Min(len, (uint)data.Length);
             if (n < 2)
             {
                 return -1;
             }
             len = (uint)n;
-            double[] re = new double[n], im = new double[n];
-            Array.Copy(data, re, n);
-            for (int i = 1, j = 0; i < n; i++)
-            {
-                int bit = n >> 1;
-                for (; (j & bit) != 0; bit >>= 1) j ^= bit;
-                j ^= bit;
-                if (i < j)
-                {
-                    double t = re[i]; re[i] = re[j]; re[j] = t;
-                }
-            }
-            for (int size = 2; size <= n; size *= 2)
-            {
-                double a = -2 * System.Math.PI / size;
-                for (int s = 0; s < n; s += size)
-                {
-                    for (int k = 0; k < size / 2; k++)
-                    {
-                        double wr = System.Math.Cos(a * k), wi = System.Math.Sin(a * k);
-                        int p = s + k, q = p + size / 2;
-                        double tr = re[q] * wr - im[q] * wi, ti = re[q] * wi + im[q] * wr;
-                        re[q] = re[p] - tr; im[q] = im[p] - ti;
-                        re[p] += tr; im[p] += ti;
-                    }
-                }
-            }
+            Complex[] spectrum = new Complex[n];
             for (int k = 0; k < n; k++)
             {
-                result[k] = System.Math.Sqrt(re[k] * re[k] + im[k] * im[k]) / n * (k == 0 ? 1 : 2);
+                spectrum[k] = new Complex(data[k], 0);
+            }
+            Fourier.Forward(spectrum, FourierOptions.Matlab);
+            for (int k = 0; k < n; k++)
+            {
+                result[k] = spectrum[k].Magnitude / n * (k == 0 ? 1 : System.Math.Sqrt(2));
             }
             return 0;
         }

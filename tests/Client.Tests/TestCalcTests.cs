@@ -28,13 +28,25 @@ namespace Client.Tests
 
             double[] harm, phase;
             MathFunctions.CalcHarm(u.ToArray(), rate, 5, freq, out harm, out phase);
-            Assert.Equal(100, harm[0], 0);
+            // Harmonic amplitudes are RMS values.
+            Assert.Equal(100 / Math.Sqrt(2), harm[0], 1);
             Assert.True(harm[1] < 0.5);
-            Assert.Equal(10, harm[2], 0);
+            Assert.Equal(10 / Math.Sqrt(2), harm[2], 1);
 
             // 24 V DC with a 1 V, 20 Hz ripple and 0.5 V of 3 kHz noise that the 100 Hz low pass removes.
             List<double> dc = Signal(20000, 0.5, t => 24 + Math.Sin(2 * Math.PI * 20 * t) + 0.5 * Math.Sin(2 * Math.PI * 3000 * t));
             Assert.Equal(1.0, MathFunctions.CalcRippleAmplitude(dc, 20000), 1);
+        }
+
+        [Fact]
+        public void VoltageDistortionOfAMainsSignal()
+        {
+            // 311 V peak at 50 Hz with a 24 V 5th harmonic: THD 24 / 311 = 0.0772.
+            List<double> u = Signal(10000, 0.2, t => 311 * Math.Sin(2 * Math.PI * 50 * t + 0.3) + 24 * Math.Sin(5 * (2 * Math.PI * 50 * t + 0.3)));
+            double thd, freqWidth;
+            double[] fft;
+            MathFunctions.CalcSinglePhaseACVoltDistortion(u, 10000, out thd, out freqWidth, out fft);
+            Assert.Equal(0.0772, thd, 3);
         }
     }
 }
