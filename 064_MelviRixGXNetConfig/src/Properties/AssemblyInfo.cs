@@ -1,4 +1,4 @@
 using System.Runtime.CompilerServices;
 
 // The search classes are internal; the GX search test drives GXComm against a fake unit.
-[assembly: InternalsVisibleTo("LoggerDrivers.Tests")]
+[assembly: InternalsVisibleTo("Osci.Tests")]

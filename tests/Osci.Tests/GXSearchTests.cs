@@ -8,7 +8,7 @@ using MelviRix.GXNetConfig;
 using MelviRix.Utility;
 using Xunit;
 
-namespace LoggerDrivers.Tests
+namespace Osci.Tests
 {
     public class GXSearchTests
     {
