@@ -23,5 +23,6 @@ namespace MelviRix.Data.Core
         DIGIT_NUMERIC = Float,
         DecimalPoint = Float,
         F6 = Float,
+        DF_INT = Float, // 051 WBarControl: fixed point
     }
 }

@@ -29,5 +29,6 @@ namespace MelviRix.Data.Core
         ChDetail = TagComment,
         DetailName = TagComment,
         LabelCompare = TagComment,
+        HORIZONTAL_NOZONE = TagIndex, // 051 WBarControl: bars labelled by index
     }
 }

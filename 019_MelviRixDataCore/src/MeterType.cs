@@ -19,5 +19,6 @@ namespace MelviRix.Data.Core
         Linear = Bar,
         Green = Bar,
         Needle = Analog,
+        NO = Bar, // 051 WBarControl
     }
 }

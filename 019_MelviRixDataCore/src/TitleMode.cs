@@ -19,5 +19,6 @@ namespace MelviRix.Data.Core
         NameUnit = Tag,
         SameAsScalingName = Tag,
         Separate = Tag,
+        TitleOnly = AxisTitle, // 051 WBarControl
     }
 }

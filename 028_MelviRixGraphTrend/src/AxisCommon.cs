@@ -58,6 +58,7 @@ namespace MelviRix.Graph.Trend
         AUTO_START_END = Realtime,
         WhenNewData = Realtime,
         Passive = Playback,
+        RealTime = Realtime, // 051 WMultiIntervalMonitorPanel
     }
 
     public enum GridDensity
