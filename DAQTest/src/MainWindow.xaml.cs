@@ -314,6 +314,30 @@ namespace MelviRix.DAQTest
             }
         }
 
+        /// <summary>
+        /// The logged-in user's own password
+        /// </summary>
+        private void OnChangePassword(object sender, RoutedEventArgs e)
+        {
+            PasswordBox[] boxes = { new PasswordBox(), new PasswordBox(), new PasswordBox() };
+            string[] labels = { "Old password", "New password", "Confirm new password" };
+            StackPanel content = new StackPanel() { Margin = new Thickness(12), Width = 240 };
+            for (int i = 0; i < boxes.Length; i++)
+            {
+                content.Children.Add(new Label() { Content = labels[i] });
+                content.Children.Add(boxes[i]);
+            }
+            new CustomDialog(this, "Change password", true, content, dialog =>
+            {
+                ErrorCode result = serverDataModel.ChangePassword(boxes[0].Password, boxes[1].Password, boxes[2].Password);
+                if (result != ErrorCode.NoError)
+                {
+                    MessageDialog.ShowError((Window)dialog, (int)result);
+                }
+                return result == ErrorCode.NoError;
+            }).ShowDialog();
+        }
+
         private void OnExit(object sender, RoutedEventArgs e)
         {
             Close();

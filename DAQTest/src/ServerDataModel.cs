@@ -5,7 +5,6 @@ using System.Configuration;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.NetworkInformation;
 using MelviRix.Message;
 using MelviRix.Test.Base;
 using MelviRix.Test.Condition;
@@ -47,8 +46,7 @@ namespace MelviRix.DAQTest
                 IPAddress address;
                 return string.Equals(HostName, "localhost", StringComparison.OrdinalIgnoreCase)
                     || string.Equals(HostName, Dns.GetHostName(), StringComparison.OrdinalIgnoreCase)
-                    || (IPAddress.TryParse(HostName, out address) && (IPAddress.IsLoopback(address)
-                        || Dns.GetHostAddresses(Dns.GetHostName()).Contains(address)));
+                    || (IPAddress.TryParse(HostName, out address) && IPAddress.IsLoopback(address));
             }
         }
 
