@@ -20,14 +20,6 @@ namespace ClientApp.Tests
     {
         private readonly ServerFixture server;
 
-        static ClientStartTests()
-        {
-            // Mono's WCF finds a configured contract by its name, else by reading the types of
-            // every loaded assembly, which fails on one that uses WPF (not in Mono): the name
-            // leads it to the contract's assembly.
-            AppDomain.CurrentDomain.TypeResolve += (s, e) => e.Name == typeof(ITestService).FullName ? typeof(ITestService).Assembly : null;
-        }
-
         public ClientStartTests(ServerFixture server)
         {
             this.server = server;

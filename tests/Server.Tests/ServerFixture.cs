@@ -28,6 +28,16 @@ namespace Server.Tests
         public string Folder { get; }
         private Process process;
 
+        static ServerFixture()
+        {
+            // Mono's WCF finds a configured contract by its name, else by reading the types of every
+            // loaded assembly, which fails on one that uses WPF (not in Mono): the name leads it to
+            // the contract's assembly.
+            AppDomain.CurrentDomain.TypeResolve += (s, e) =>
+                e.Name == typeof(ITestService).FullName ? typeof(ITestService).Assembly :
+                e.Name == typeof(MelviRix.FileService.IFileService).FullName ? typeof(MelviRix.FileService.IFileService).Assembly : null;
+        }
+
         public ServerFixture()
         {
             Folder = Path.Combine(Path.GetTempPath(), "ServerTests_" + Guid.NewGuid().ToString("N"));
@@ -55,11 +65,7 @@ namespace Server.Tests
             }
             config.Save(configFile);
 
-            // Mono's WCF finds a client endpoint's contract by scanning the loaded assemblies; its first
-            // scan stops at LibMessage, whose WPF dialogs Mono cannot load, and later scans pass it by.
             Start();
-            try { new MelviRix.FileService.FileServiceClient(FileUri).Abort(); }
-            catch (System.Reflection.ReflectionTypeLoadException) { }
         }
 
         /// <summary>
