@@ -15,9 +15,12 @@ using Xunit;
 namespace Server.Tests
 {
     /// <summary>
-    /// DAQTestServer.exe run under Mono from a copy of this folder, with its config set to a free
-    /// port of 127.0.0.1, a new database and the administrator of this project's config. Dispose
-    /// ends it by a line on its standard input and checks that it stopped cleanly.
+    /// DAQTestServer.exe run under Mono from a copy of this folder, with its config set to free
+    /// ports of 127.0.0.1, a new database and the administrator of this project's config. Dispose
+    /// ends it by a line on its standard input and checks that it stopped cleanly. The services
+    /// answer on the server's http addresses: Mono's net.tcp listener now and then loses a
+    /// connection that comes in while it starts to wait for the next one, and the client then
+    /// waits for the link's answer until it is reset.
     /// </summary>
     public class ServerFixture : IDisposable
     {
@@ -54,8 +57,8 @@ namespace Server.Tests
                 File.Copy(file, Path.Combine(Folder, "Drivers", Path.GetFileName(file)));
             }
 
-            Uri = "net.tcp://127.0.0.1:" + FreePort() + "/TestService";
-            FileUri = "net.tcp://127.0.0.1:" + FreePort() + "/FileService";
+            Uri = "http://127.0.0.1:" + FreePort() + "/TestService";
+            FileUri = "http://127.0.0.1:" + FreePort() + "/FileService";
             string configFile = Path.Combine(Folder, "DAQTestServer.exe.config");
             XDocument config = XDocument.Load(configFile);
             foreach (XElement add in config.Root.Element("appSettings").Elements("add"))
