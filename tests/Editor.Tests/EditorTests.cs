@@ -1,13 +1,12 @@
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.IO;
+using MelviRix.DAQTest;
 using MelviRix.Math;
-using MelviRix.Message;
 using MelviRix.Test.Base;
 using MelviRix.Test.Condition;
 using MelviRix.Test.Logic;
 using MelviRix.Test.Editor;
-using MelviRix.Test.Panel;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -51,7 +50,7 @@ namespace Editor.Tests
         [Fact]
         public void CheckMathNamesTheChannelsWithBadExpressions()
         {
-            var model = new TestTypeDataModel(new ServerDataModel(), "Project", 4);
+            var model = new TestTypeDataModel(NewServerDataModel(), "Project", 4);
             model.Math.Tags[0].expression = "tag(\"A2\")*2+1";
             model.Math.Tags[3].expression = "tag(\"A1\")*";
 
@@ -69,7 +68,7 @@ namespace Editor.Tests
         [Fact]
         public void TestTypeDataReadsBackIntoTheEditor()
         {
-            var model = new TestTypeDataModel(new ServerDataModel(), "Project", 4);
+            var model = new TestTypeDataModel(NewServerDataModel(), "Project", 4);
             model.TestTypeName = "Rise";
             model.ParamItems[0] = new TestParamItem() { ParamName = "Voltage", ParamValue = "230", ParamUnit = "V" };
             model.MetricItems[0] = new TestMetricItem()
@@ -81,7 +80,7 @@ namespace Editor.Tests
             model.Math.Tags[0].expression = "tag(\"A2\")*2";
 
             var token = JObject.FromObject(model.ConvertToData());
-            var loaded = new TestTypeDataModel(new ServerDataModel(), "Project", 4);
+            var loaded = new TestTypeDataModel(NewServerDataModel(), "Project", 4);
             loaded.ConvertFromData(token);
 
             Assert.Equal("Rise", loaded.TestTypeName);
@@ -92,35 +91,18 @@ namespace Editor.Tests
             Assert.Equal("tag(\"A2\")*2", loaded.Math.Tags[0].expression);
         }
 
-        private class ServerDataModel : IServerDataModel
+        /// <summary>
+        /// The client's data model before the server's lists are loaded, with the empty device
+        /// lists its Load gives on a server that has no devices
+        /// </summary>
+        private static ServerDataModel NewServerDataModel()
         {
-            public string SelectedNodeName { get; set; }
-            public string SelectedParentNodeName { get; set; }
-            public string HostName { get; set; }
-            public bool IsLocalAccess { get { return true; } }
-            public bool IsDemoMode { get; set; }
-            public string WorkFolder { get; set; }
-            public int DataBlockSize { get; set; }
-            public SystemSetting SystemSetting { get; set; }
-            public AppSetting AppSetting { get; set; }
-            public ObservableCollection<ConditionSetting> ConditionList { get; set; }
-            public ObservableCollection<ModbusDeviceInfo> ModbusDevList { get; set; }
-            public ObservableCollection<BenchSetting> BencheList { get; set; }
-            public ObservableCollection<DeviceSetting> DeviceList { get; set; } = new ObservableCollection<DeviceSetting>();
-            public ObservableCollection<DeviceSetting> OsciloscopeDeviceList { get; set; } = new ObservableCollection<DeviceSetting>();
-            public ObservableCollection<User> UserList { get; set; }
-            public ObservableCollection<Role> RoleList { get; set; }
-            public User CurrentUser { get; set; }
-            public List<StringRes> StringList { get; set; }
-            public string OfflineTestDataPath { get; set; }
-            public TestSetting OfflineTestSetting { get; set; }
-            public ServerInfo SvrInfo { get; set; }
-            public string ProductMode { get; set; }
-            public string GetStringRes(int id, int lcid = 2052) { return ""; }
-            public string GetUserName(long id) { return ""; }
-            public ErrorCode ChangePassword(string oldPassword, string newPassword, string confirmNewPassword) { return ErrorCode.None; }
-            public ErrorCode ResetPassword(User u) { return ErrorCode.None; }
-            public string GetWorkDataFolder() { return WorkFolder; }
+            var session = new ClientSession("net.tcp://127.0.0.1:8732/TestService", "net.tcp://127.0.0.1:8733/FileService");
+            return new ServerDataModel(session)
+            {
+                DeviceList = new ObservableCollection<DeviceSetting>(),
+                OsciloscopeDeviceList = new ObservableCollection<DeviceSetting>(),
+            };
         }
     }
 }
