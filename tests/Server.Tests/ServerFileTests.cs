@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Text;
 using MelviRix.Data.Core;
 using MelviRix.FileService;
@@ -76,6 +77,11 @@ namespace Server.Tests
                 test.ClassName = "TempUpTestSetting";
                 test.InnerName = TestSetting.JoinSettingParam("TempUpProject", "TempUpTest");
                 test.Ext05 = TestSetting.JoinSettingParam("Project", "Report01");
+                DeviceSetting device = TestRunTests.AddDevice(client, "Simulator", "CH1");
+                DeviceChannelSetting channel = device.Channels[0];
+                test.Groups[0].Channels.Add(new TestChannelSetting() { Name = "CH1", DevID = channel.DevID, DevChID = channel.ID, Channel = channel });
+                // As CommonTestRunnerPanelBase lists the test's devices for the report: "id|name,".
+                string devInfo = String.Format("{0}|{1},", device.ID, device.Name);
                 tempUp.StoreExtData();
                 long testID;
                 Assert.Equal(ErrorCode.NoError, client.AddTest(test, out testID));
@@ -90,13 +96,13 @@ namespace Server.Tests
                         ["名称"] = "TempUpTest", ["类名"] = "TempUpTestSetting", ["报表模板"] = "报告模板.docx",
                     } } } },
                 }.ToString());
-                Assert.Equal(ErrorCode.ReportTemplateLoss, client.MakeTestReport(testID, "", display, "TestReport.docx", 0, 60));
+                Assert.Equal(ErrorCode.ReportTemplateLoss, client.MakeTestReport(testID, devInfo, display, "TestReport.docx", 0, 60));
                 string templateFolder = Path.Combine(server.Folder, "template", "TempUpProject", "report");
                 Directory.CreateDirectory(templateFolder);
                 byte[] template = Encoding.UTF8.GetBytes("template of Report01");
                 File.WriteAllBytes(Path.Combine(templateFolder, "报告模板.docx"), template);
 
-                Assert.Equal(ErrorCode.NoError, client.MakeTestReport(testID, "", display, "TestReport.docx", 0, 60));
+                Assert.Equal(ErrorCode.NoError, client.MakeTestReport(testID, devInfo, display, "TestReport.docx", 0, 60));
 
                 // As CommonTestRunnerPanelBase.MakeRemoteTestReport finds it: in the test's folder.
                 TestSetting opened;
@@ -113,7 +119,10 @@ namespace Server.Tests
                     Assert.Equal(template, File.ReadAllBytes(local));
                     // The report data the template is filled from, made by the test's setting class.
                     Assert.Equal(FileErrorCode.Success, FileServiceHelper.DownloadFile(Path.Combine(workDir, "TestReport.json"), local));
-                    Assert.Equal("Report01", (string)JObject.Parse(File.ReadAllText(local))["测试名称"]);
+                    JObject data = JObject.Parse(File.ReadAllText(local));
+                    Assert.Equal("Report01", (string)data["测试名称"]);
+                    // The channel's row names its device.
+                    Assert.Contains(data["设定信息"], row => row.Values<string>().Contains(device.Name));
                 }
                 finally
                 {

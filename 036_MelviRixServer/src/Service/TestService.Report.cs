@@ -62,9 +62,10 @@ namespace MelviRix.Server
             MessageManager.Manager.AppendMessage(testID, InstantMessageCode.IMStartMakeTestReport, setting.Name);
             try
             {
-                // devInfo holds "id|name," for each device of the test, as the client lists them.
+                // devInfo holds "id|name," for each device of the test, as the client lists them; the
+                // ids are 64-bit, kept as the report data compares them ((Int32)DevID).
                 sysData.deviceList = (devInfo ?? "").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries)
-                    .Select(d => new NameValueItem(d.Substring(d.IndexOf('|') + 1), int.Parse(d.Substring(0, d.IndexOf('|'))))).ToList();
+                    .Select(d => new NameValueItem(d.Substring(d.IndexOf('|') + 1), (int)long.Parse(d.Substring(0, d.IndexOf('|'))))).ToList();
                 sysData.intervalList = new List<NameValueItem>() { new NameValueItem(setting.Interval + " s", (int)(setting.Interval * 1000)) };
                 sysData.dispSetting = new DisplaySetting();
                 if (dispSetting != null)

@@ -378,7 +378,7 @@ namespace MelviRix.Windows.Controls
                     DrawBar(dc, plot, left, barWidth, list[k], yWave.scaleMin, yWave.scaleMax, ToPColor(yWave.color));
                 }
                 if (ValueTitles != null && j < ValueTitles.Count)
-                    DrawIF.DrawText(dc, new Rectangle(plot.Left, rect.Top + margin, plot.Width, FontSize), FontSize, ValueTitles[j], ToPColor(yWave.color), Alignment.LEFT);
+                    DrawIF.DrawText(dc, new Rectangle(plot.Left + plot.Width * j / series, rect.Top + margin, plot.Width / series, FontSize), FontSize, ValueTitles[j], ToPColor(yWave.color), Alignment.LEFT);
             }
         }
     }
