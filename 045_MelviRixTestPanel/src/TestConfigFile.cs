@@ -193,6 +193,17 @@ namespace MelviRix.Test.Panel
         }
 
         /// <summary>
+        ///     获取试验所在项目的名字
+        /// </summary>
+        /// <param name="test">试验 (of GetTest or FindTest)</param>
+        /// <returns>the project's key, as GetProjectName gives it and GetTest(projectName, testName) takes it</returns>
+        public static string GetTestProjectName(JToken test)
+        {
+            // The test is the value of its entry under the project's "试验", the project the value of its entry under "项目设置".
+            return ((JProperty)test.Parent.Parent.Parent.Parent.Parent).Name;
+        }
+
+        /// <summary>
         ///     获取样品参数表
         /// </summary>
         /// <param name="project"></param>

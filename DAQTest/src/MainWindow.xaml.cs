@@ -108,9 +108,19 @@ namespace MelviRix.DAQTest
                 return false;
             }
             currentItem = item;
-            // The sub-nodes are the item's children, loaded on expanding.
+            // The sub-nodes are the item's children, loaded on expanding; the tree holds no users, so
+            // the user list gets the server's.
             item.IsExpanded = true;
             List<Node> subNodes = item.Children.Where(c => c.Node != null).Select(c => c.Node).ToList();
+            if (item is UsersItemDataModel)
+            {
+                ObservableCollection<User> users = null;
+                if (TestServiceExecutor.Execute(c => c.GetUserList(out users)) == ErrorCode.NoError)
+                {
+                    serverDataModel.UserList = users;
+                }
+                subNodes = serverDataModel.UserList.Cast<Node>().ToList();
+            }
             serverDataModel.SelectedNodeName = node.Name;
             serverDataModel.SelectedParentNodeName = item.Parent?.Name;
             // The handlers are set on the shared panel before its Setup and Open read them.
@@ -162,7 +172,8 @@ namespace MelviRix.DAQTest
 
         /// <summary>
         /// The panels' events: Close closes the panel, a saved node refreshes the tree (the new
-        /// node's parent, or the node itself), the others select (or open) the node they name.
+        /// node's parent, or the node itself), an opened, searched or traversed node is selected (or
+        /// opened); a row selected in a panel's list stays in that panel.
         /// </summary>
         private void OnPanelEvent(object sender, WorkPanelEventType eventType, object param)
         {
@@ -199,7 +210,6 @@ namespace MelviRix.DAQTest
                     }
                     SelectNode(node);
                     break;
-                case WorkPanelEventType.SelectNode:
                 case WorkPanelEventType.TraversalNode:
                 case WorkPanelEventType.SearchedNode:
                     SelectNode(node);
@@ -256,27 +266,134 @@ namespace MelviRix.DAQTest
         #region Menu
 
         /// <summary>
-        /// New: a test of each type of DAQTest.json under the selected project or folder, or a user.
+        /// New: a folder or a project under the selected folder, a test of each type of
+        /// DAQTest.json under the selected project, a user under the users; each type can also be
+        /// deleted.
         /// </summary>
         private void FillNewMenu()
         {
             miNew.Items.Clear();
+            miDeleteTestType.Items.Clear();
+            NodeType[] folders = { NodeType.ProjectFolder, NodeType.TestSubFolder };
+            AddNewItem("Folder", folders, () => CreateFolderOrProject(new TestDirectory() { Type = (long)NodeType.TestSubFolder }));
+            AddNewItem("Project", folders, () => CreateFolderOrProject(new TestSetting() { Type = (long)NodeType.Project, Status = TestRunStatus.Created }));
             for (int i = 0; i < TestConfigFile.GetProjectNum(); i++)
             {
                 JToken project = TestConfigFile.GetProject(i);
                 for (int j = 0; j < TestConfigFile.GetTestNum(project); j++)
                 {
                     JToken test = TestConfigFile.GetTest(project, j);
-                    string className = (string)test["类名"];
-                    string name = TestConfigFile.GetTestName(test);
-                    MenuItem item = new MenuItem() { Header = name };
-                    item.Click += (s, e) => CreateNode(new TestNode() { Type = (long)NodeType.Test, ClassName = className, Name = name });
-                    miNew.Items.Add(item);
+                    AddNewItem(TestConfigFile.GetTestName(test), new[] { NodeType.Project }, () => CreateTest(test));
+                    MenuItem delete = new MenuItem() { Header = TestConfigFile.GetTestName(test) };
+                    delete.Click += (s, e) => DeleteTestType(test);
+                    miDeleteTestType.Items.Add(delete);
                 }
             }
-            MenuItem user = new MenuItem() { Header = "User" };
-            user.Click += (s, e) => CreateNode(new User() { Type = (long)NodeType.User });
-            miNew.Items.Add(user);
+            AddNewItem("User", new[] { NodeType.UserFolder }, () => CreateNode(new User() { Type = (long)NodeType.User }));
+        }
+
+        private void AddNewItem(string header, NodeType[] parentTypes, Action create)
+        {
+            MenuItem item = new MenuItem() { Header = header, Tag = parentTypes };
+            item.Click += (s, e) => create();
+            miNew.Items.Add(item);
+        }
+
+        /// <summary>
+        /// New offers what may go under the selected node.
+        /// </summary>
+        private void OnNewOpened(object sender, RoutedEventArgs e)
+        {
+            foreach (MenuItem item in miNew.Items)
+            {
+                item.IsEnabled = currentItem != null && ((NodeType[])item.Tag).Contains((NodeType)currentItem.Node.Type);
+            }
+        }
+
+        /// <summary>
+        /// A folder or a project (AddTest), named in a dialog, under the selected folder; the tree
+        /// reloads and selects it as after a panel's save.
+        /// </summary>
+        private void CreateFolderOrProject(Node node)
+        {
+            TextBox name = new TextBox() { Margin = new Thickness(12), Width = 240 };
+            node.ParentID = currentItem.Node.RefID;
+            node.ParentType = currentItem.Node.Type;
+            long id = 0;
+            if (new CustomDialog(this, "Name", true, name, dialog =>
+            {
+                node.Name = name.Text;
+                TestSetting project = node as TestSetting;
+                ErrorCode result = TestServiceExecutor.Execute(c =>
+                {
+                    if (project != null)
+                    {
+                        // The prefix of its tests' Ext05: their data go under "<Ext05>_<project>" as the project's own.
+                        project.Ext05 = project.Name;
+                        c.AddTest(project, out id);
+                    }
+                    else
+                    {
+                        c.AddDirectory((TestDirectory)node, out id);
+                    }
+                });
+                if (result != ErrorCode.NoError)
+                {
+                    MessageDialog.ShowError((Window)dialog, (int)result);
+                }
+                return result == ErrorCode.NoError;
+            }).ShowDialog() == true)
+            {
+                node.ID = id;
+                OnPanelEvent(this, WorkPanelEventType.CreateSave, node);
+            }
+        }
+
+        /// <summary>
+        /// A test of a DAQTest.json type under the selected project. Its inner name is "project
+        /// prefix|project type|test type": the editors' CreateSetting keeps the types as the test's
+        /// inner name (by which the runners and the report find the type) and starts Ext05 with the
+        /// prefix. A type without a Create panel of its own (one made in the test-type editor) is
+        /// made from its DAQTest.json entry and opens in Edit.
+        /// </summary>
+        private void CreateTest(JToken test)
+        {
+            TestSetting project = null;
+            ErrorCode result = TestServiceExecutor.Execute(c => c.GetProject(currentItem.Node.ID, out project));
+            if (result != ErrorCode.NoError)
+            {
+                MessageDialog.ShowError(this, (int)result);
+                return;
+            }
+            string projectType = TestConfigFile.GetTestProjectName(test);
+            string className = (string)test["类名"];
+            string name = TestConfigFile.GetTestName(test);
+            TestNode node = new TestNode() { Type = (long)NodeType.Test, ClassName = className, Name = name, InnerName = TestSetting.JoinSettingParam(project.Ext05, projectType, name) };
+            if (selector.FindWorkPanel(node.Type, WorkPanelMode.Create, className) != null)
+            {
+                CreateNode(node);
+                return;
+            }
+            // CreateTestSetting joins the project setting's inner name (here the type's project type) and the type's name.
+            project.InnerName = projectType;
+            node.ParentID = currentItem.Node.RefID;
+            node.ParentType = currentItem.Node.Type;
+            node.CreateTime = node.UpdateTime = DateTime.Now;
+            TestSetting setting;
+            long id = 0;
+            TestConfigFile.CreateTestSetting(serverDataModel, (TestNode)currentItem.Node, project, node, test, currentItem.Children.Count, out setting);
+            result = TestServiceExecutor.Execute(c => c.AddTest(setting, out id));
+            if (result != ErrorCode.NoError)
+            {
+                MessageDialog.ShowError(this, (int)result);
+                return;
+            }
+            currentItem.UpdateDataModel(currentItem.Node.Type, currentItem.Node.ID);
+            NavigationItemDataModel item = FindItem(currentItem.Children, new Node() { ID = id, Type = node.Type });
+            if (item != null && ShowItem(item, item.Node, WorkPanelMode.Edit))
+            {
+                item.IsSelected = true;
+            }
         }
 
         private void CreateNode(Node node)
@@ -305,12 +422,31 @@ namespace MelviRix.DAQTest
             string className = SubType(currentItem?.Node ?? new Node());
             JToken test = TestConfigFile.FindTest(className) ?? TestConfigFile.FindTest("CustomizedTestSetting");
             WTestTypeEditor editor = new WTestTypeEditor();
-            editor.Setup(serverDataModel, TestConfigFile.GetProjectName(0), TestConfigFile.GetTestName(test), test);
+            editor.Setup(serverDataModel, TestConfigFile.GetTestProjectName(test), TestConfigFile.GetTestName(test), test);
             if (new CustomResizableDialog(this, "Test types", true, editor, o => editor.Save()).ShowDialog() == true)
             {
                 // The editor wrote DAQTest.json: the panels read the new types.
                 TestConfigFile.LoadConfig();
                 FillNewMenu();
+            }
+        }
+
+        /// <summary>
+        /// Deletes a test type from DAQTest.json through 041's editor; New is rebuilt as after a save.
+        /// </summary>
+        private void DeleteTestType(JToken test)
+        {
+            string projectType = TestConfigFile.GetTestProjectName(test);
+            string name = TestConfigFile.GetTestName(test);
+            if (MessageDialog.ShowWarning(this, "Delete the test type [" + name + "]?"))
+            {
+                WTestTypeEditor editor = new WTestTypeEditor();
+                editor.Setup(serverDataModel, projectType, name, test);
+                if (editor.DeleteTestType(projectType, name))
+                {
+                    TestConfigFile.LoadConfig();
+                    FillNewMenu();
+                }
             }
         }
 

@@ -107,7 +107,14 @@ namespace MelviRix.DAQTest
             {
                 return result;
             }
-            SystemSetting = setting;
+            // The panels read the static SystemSetting.Setting: it takes the server's values and is the one kept here.
+            SystemSetting = SystemSetting.Setting;
+            SystemSetting.ID = setting.ID;
+            SystemSetting.ChIdentifier = setting.ChIdentifier;
+            SystemSetting.DefaultBaseTemperature = setting.DefaultBaseTemperature;
+            SystemSetting.DefaultInterval = setting.DefaultInterval;
+            SystemSetting.TimeMode = setting.TimeMode;
+            SystemSetting.DataFolder = setting.DataFolder;
             ConditionList = conditions ?? new ObservableCollection<ConditionSetting>();
             ModbusDevList = modbusDevices ?? new ObservableCollection<ModbusDeviceInfo>();
             BencheList = benches ?? new ObservableCollection<BenchSetting>();
