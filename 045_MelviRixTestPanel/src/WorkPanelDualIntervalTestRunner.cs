@@ -307,7 +307,7 @@ namespace MelviRix.Test.Panel
                 // The script path is read from a nested entry of the test's config. When no config
                 // is found, the current script is kept.
                 string path = (string)config["初始数据"]["脚本路径"];
-                dataModel.TestScript = LoadTestScript(path);
+                dataModel.TestScript = LoadTestScript(path, config);
             }
         }
 
@@ -316,7 +316,7 @@ namespace MelviRix.Test.Panel
         /// </summary>
         /// <param name="relativePath">相对路径</param>
         /// <returns>试验脚本接口</returns>
-        private ITestScript LoadTestScript(string relativePath) {
+        private ITestScript LoadTestScript(string relativePath, JToken test) {
             ITestScript testScript = null;
             string code = "";
 
@@ -331,7 +331,7 @@ namespace MelviRix.Test.Panel
                 if (code.Length > 0) {
                     var asm = RunScriptTool.CompileCode(new string[] { code });
                     if (asm != null) {
-                        testScript = RunScriptTool.MakeTestScriptInterface(asm);
+                        testScript = TestScriptRunner.MakeScript(asm, test);
                     }
                 }
             }

@@ -87,7 +87,7 @@ namespace MelviRix.Test.Panel
             lowSpeedMonitorDataModel.OnDataProviderReady += OnDataProviderReadyEvent;
             lowSpeedMonitorDataModel.OnDataUpdated += OnDataUpdatedEvent;
 
-            scriptRunner = new TestScriptRunner();
+            scriptRunner = new TestScriptRunner(node.ID, lowSpeedMonitorDataModel.GetLowSpeedDataVistor());
             scriptRunner.RunScriptErrorEvent += delegate (object sender, string args)
             {
                 if (RunScriptErrorEvent != null)

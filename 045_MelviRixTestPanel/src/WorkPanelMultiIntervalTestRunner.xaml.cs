@@ -233,7 +233,7 @@ namespace MelviRix.Test.Panel
             if (testConfig != null)
             {
                 string scriptPath = testConfig["初始数据"]["脚本路径"].Value<string>();
-                dataModel.TestScript = LoadTestScript(scriptPath);
+                dataModel.TestScript = LoadTestScript(scriptPath, testConfig);
             }
         }
 
@@ -241,7 +241,7 @@ namespace MelviRix.Test.Panel
         /// The path is resolved against the directory of the running executable. A missing or empty
         /// file, a failed compile, or any exception yields null. Exceptions are written to the log.
         /// </summary>
-        private ITestScript LoadTestScript(string relativePath)
+        private ITestScript LoadTestScript(string relativePath, JToken test)
         {
             ITestScript script = null;
 
@@ -260,7 +260,7 @@ namespace MelviRix.Test.Panel
                     Assembly assebmly = RunScriptTool.CompileCode(new string[] { scriptContent });
                     if (assebmly != null)
                     {
-                        script = RunScriptTool.MakeTestScriptInterface(assebmly);
+                        script = TestScriptRunner.MakeScript(assebmly, test);
                     }
                 }
             }

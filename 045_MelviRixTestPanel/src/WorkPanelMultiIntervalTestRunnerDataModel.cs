@@ -164,7 +164,7 @@ namespace MelviRix.Test.Panel
 
             VirtualDev = new TestVirtualDevice(node.ID);
 
-            scriptRunner = new TestScriptRunner();
+            scriptRunner = new TestScriptRunner(node.ID, lowSpeedMonitorDataModel.GetLowSpeedDataVistor());
 
             // Eventの登録
             lowSpeedMonitorDataModel.OnDataProviderReady += new EventHandler(OnDataProviderReadyEvent);

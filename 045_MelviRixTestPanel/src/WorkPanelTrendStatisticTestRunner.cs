@@ -295,7 +295,7 @@ namespace MelviRix.Test.Panel
                 msgPanel.TestDescription = testDescription;
 
                 string scriptPath = testJSNode["初始数据"]["脚本路径"].Value<string>();
-                dataModel.TestScript = LoadTestScript(scriptPath);
+                dataModel.TestScript = LoadTestScript(scriptPath, testJSNode);
 
                 triggerWaitTime = testJSNode["初始数据"]["触发等待时间"].Value<int>();
                 autoStartNextTest = testJSNode["初始数据"]["继续下个试验"].Value<bool>();
@@ -313,7 +313,7 @@ namespace MelviRix.Test.Panel
             }
         }
 
-        private ITestScript LoadTestScript(string relativePath)
+        private ITestScript LoadTestScript(string relativePath, JToken test)
         {
             ITestScript testScript = null;
             string csScript = "";
@@ -340,7 +340,7 @@ namespace MelviRix.Test.Panel
                     Assembly assembly = RunScriptTool.CompileCode(new string[] { csScript, csSystemScript });
                     if (assembly != null)
                     {
-                        testScript = RunScriptTool.MakeTestScriptInterface(assembly);
+                        testScript = TestScriptRunner.MakeScript(assembly, test);
                     }
                 }
             }
@@ -594,8 +594,9 @@ namespace MelviRix.Test.Panel
 
         public override bool IsSupportedSubType(string subType)
         {
-            // Must match the subtype name stored in the test setting.
-            return subType == "TrendStatisticTestSetting";
+            // Must match the subtype name stored in the test setting. A type made in the type
+            // editor (041) is a CustomizedTestSetting, a trend-statistic test.
+            return subType == "TrendStatisticTestSetting" || subType == "CustomizedTestSetting";
         }
 
         public override bool CanClose()

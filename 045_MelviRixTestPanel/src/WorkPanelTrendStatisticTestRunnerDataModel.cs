@@ -103,7 +103,7 @@ namespace MelviRix.Test.Panel
             lowSpeedMonitorDataModel.OnDataUpdated += OnDataUpdatedEvent;
 
 
-            scriptRunner = new TestScriptRunner();
+            scriptRunner = new TestScriptRunner(node.ID, lowSpeedMonitorDataModel.GetLowSpeedDataVistor());
             scriptRunner.RunScriptErrorEvent += (sender, args) =>
             {
                 if (RunScriptErrorEvent != null)

@@ -378,14 +378,14 @@ namespace MelviRix.Test.Panel
                 this.msgPanel.TestDescription = desc;
 
                 string path = testToken["初始数据"]["脚本路径"].Value<string>();
-                dataModel.TestScript = LoadTestScript(path);
+                dataModel.TestScript = LoadTestScript(path, testToken);
 
                 triggerWaitTime = testToken["初始数据"]["触发等待时间"].Value<int>();
                 autoStartNextTest = testToken["初始数据"]["继续下个试验"].Value<bool>();
             }
         }
 
-        private ITestScript LoadTestScript(string relativePath)
+        private ITestScript LoadTestScript(string relativePath, JToken test)
         {
             ITestScript script = null;
 
@@ -420,7 +420,7 @@ namespace MelviRix.Test.Panel
                     Assembly asm = RunScriptTool.CompileCode(new string[] { code, userCode });
                     if (asm != null)
                     {
-                        script = RunScriptTool.MakeTestScriptInterface(asm);
+                        script = TestScriptRunner.MakeScript(asm, test);
                     }
                 }
             }

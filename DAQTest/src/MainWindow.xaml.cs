@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
+using System.IO;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
@@ -371,6 +372,7 @@ namespace MelviRix.DAQTest
             btnResume.IsEnabled = recoverable != null && pausing;
             btnStatistic.IsEnabled = runner != null && runner.CanMakeStatistic();
             btnRangeMath.IsEnabled = runner != null && runner.CanMakeRangeMath();
+            btnReport.IsEnabled = runner != null && runner.CanMakeReport();
             btnExportCSV.IsEnabled = runner != null && runner.CanExportCSV();
             btnExportBinary.IsEnabled = runner != null && runner.CanExportBinary();
             btnExportImage.IsEnabled = runner != null;
@@ -413,7 +415,8 @@ namespace MelviRix.DAQTest
 
         private void OnExportBinary(object sender, RoutedEventArgs e)
         {
-            string path = AskSavePath("Data|*.*");
+            // The test's setting goes to the file named, its data (.ptf) and display (.pts) beside it.
+            string path = AskSavePath("Test data|*.pti");
             if (path != null)
             {
                 RunOnActive(r => { r.ExportBinary(path); return ErrorCode.NoError; });
@@ -436,6 +439,43 @@ namespace MelviRix.DAQTest
             {
                 ((IExportTrendImage)selector.ActivePanel).ExportTrendImage(path, false);
             }
+        }
+
+        /// <summary>
+        /// The test's report, as a runner makes it when given no system data: the temperature-rise
+        /// runner has the server fill the test type's template (kind Report), then downloads and
+        /// opens it.
+        /// </summary>
+        private void OnReport(object sender, RoutedEventArgs e)
+        {
+            RunOnActive(r => { r.MakeReportData(new JObject() { ["kind"] = (int)TemplateKind.Report }, null); return ErrorCode.NoError; });
+        }
+
+        /// <summary>
+        /// Offline data: a test's data file (.ptf) with its setting in the .pti beside it (as Export
+        /// data writes them) opens in the runner of its class, as the offline node (id 8 under 0)
+        /// whose setting and data the runners take from here.
+        /// </summary>
+        private void OnOpenDataFile(object sender, RoutedEventArgs e)
+        {
+            OpenFileDialog dialog = new OpenFileDialog() { Filter = "Trend data|*.ptf" };
+            if (dialog.ShowDialog(this) != true || (selector.ActivePanel != null && !selector.ActivePanel.CanClose()))
+            {
+                return;
+            }
+            string settingPath = Path.ChangeExtension(dialog.FileName, "pti");
+            if (!File.Exists(settingPath))
+            {
+                MessageDialog.ShowError(this, (int)ErrorCode.SpecifiedFileNotExists);
+                return;
+            }
+            TestSetting setting = TestSetting.LoadFromBinaryFile(settingPath);
+            serverDataModel.OfflineTestSetting = setting;
+            serverDataModel.OfflineTestDataPath = dialog.FileName;
+            TestNode node = new TestNode() { ID = 8, ParentID = 0, Type = (long)NodeType.Test, ClassName = setting.ClassName, Name = setting.Name };
+            AttachRunner(selector.FindWorkPanel(node.Type, WorkPanelMode.Work, node.ClassName) as ITestRunner);
+            AttachRunner(selector.ShowPanel(serverDataModel, node, new List<Node>(), WorkPanelMode.Work) as ITestRunner);
+            UpdateToolbar();
         }
 
         private string AskSavePath(string filter)
