@@ -163,7 +163,7 @@ namespace MelviRix.Test.Panel
             }
         }
 
-        protected Boolean IsEmptyGroupChannel()
+        protected virtual Boolean IsEmptyGroupChannel()
         {
             Boolean flag = true;
             // With no data model or setting, the group is treated as empty.

@@ -39,7 +39,8 @@ namespace MelviRix.Test.Panel
             {
                 if (value != null)
                 {
-                    HSSetting = new HighSpeedOfflineManualTestSetting(value);
+                    // The trend-statistic runner this model serves reads the same setting as TSSetting.
+                    TSSetting = HSSetting = new HighSpeedOfflineManualTestSetting(value);
                     TestInfo.SetSetting(HSSetting.Setting);
                     OnPropertyChanged("TestInfo");
 

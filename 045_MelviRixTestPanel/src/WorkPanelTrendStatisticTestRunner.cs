@@ -378,7 +378,7 @@ namespace MelviRix.Test.Panel
         #region ITestRunner Methods
         public override void Setup(IServerDataModel serverDataModel, Node node, List<Node> subNodes, WorkPanelMode mode, PanelEventHandler panelEvent = null)
         {
-            dataModel = new WorkPanelTrendStatisticTestRunnerDataModel(serverDataModel, node, mode);
+            dataModel = CreateDataModel(serverDataModel, node, mode);
             
             SetupDataModel(dataModel);
             _lowSpeedMonitorController.SetupDataModel(dataModel.GetLowSpeedMonitorDataModel(), CanAppendMark(), CanAckAlarm());
@@ -423,6 +423,14 @@ namespace MelviRix.Test.Panel
 
             // The metric grid stays unbound until Open assigns the loaded setting.
             dataGrid.ItemsSource = null;
+        }
+
+        /// <summary>
+        /// The data model this runner drives; a runner of a derived test type gives its own.
+        /// </summary>
+        protected virtual WorkPanelTrendStatisticTestRunnerDataModel CreateDataModel(IServerDataModel serverDataModel, Node node, WorkPanelMode mode)
+        {
+            return new WorkPanelTrendStatisticTestRunnerDataModel(serverDataModel, node, mode);
         }
         #endregion
 
