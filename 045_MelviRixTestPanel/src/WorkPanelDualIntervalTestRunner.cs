@@ -704,9 +704,9 @@ namespace MelviRix.Test.Panel
             int blockSize = WorkPanelTestRunnerDataModel.GetProcessDataNumCapacity();
             Guid targetExtendId = Guid.NewGuid();
             string targetName = Path.GetFileNameWithoutExtension(path);
-            // The two charts export to sibling files named with the suffixes -1 and -2. Both share
-            // one new extend id so the pair can be matched.
-            string lowSpeedMonitorFile = Path.Combine(Path.GetDirectoryName(path), targetName + "-1.ptf");
+            // The two charts export to sibling files, the second named with the suffix -2, as the
+            // offline data model reads them back. Both share one new extend id so the pair can be matched.
+            string lowSpeedMonitorFile = Path.Combine(Path.GetDirectoryName(path), targetName + ".ptf");
             string dualLowSpeedMonitorFile = Path.Combine(Path.GetDirectoryName(path), targetName + "-2.ptf");
             List<string> targetPathList = new List<string>() { lowSpeedMonitorFile, dualLowSpeedMonitorFile };
             List<IBinaryExporter> exporterList = new List<IBinaryExporter>() { _lowSpeedMonitorController, _dualLowSpeedMonitorController };

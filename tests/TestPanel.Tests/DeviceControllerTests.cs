@@ -76,7 +76,7 @@ namespace TestPanel.Tests
             }
         }
 
-        private static DeviceSetting AddDCPowerSimulator(TestServiceClient client)
+        internal static DeviceSetting AddDCPowerSimulator(TestServiceClient client)
         {
             DeviceSetting device = new DeviceSetting()
             {

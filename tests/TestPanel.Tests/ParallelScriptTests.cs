@@ -1,5 +1,4 @@
 using System;
-using System.Collections.ObjectModel;
 using System.Diagnostics;
 using System.Reflection;
 using MelviRix.Data.Core;
@@ -105,19 +104,7 @@ public class PowerOn : IAutoTestScript
         /// </summary>
         private static long StartTest(TestServiceClient client)
         {
-            DeviceSetting device = new DeviceSetting()
-            {
-                Name = "DCPower_" + Guid.NewGuid().ToString("N").Substring(0, 8),
-                DeviceType = ((int)DeviceHelper.DeviceType.CustomDev).ToString(),
-                Address = DeviceHelper.MakeCustomAddress("Ethernet", "127.0.0.1", 0, "Simulator-DCPower"),
-                Channels = new ObservableCollection<DeviceChannelSetting>()
-                {
-                    new DeviceChannelSetting() { Channel = new ChannelInfo() { no = 0, tagNo = "Status", tagComment = "Status", type = 2, min = 0, max = 100 } },
-                },
-            };
-            long id;
-            Assert.Equal(ErrorCode.NoError, client.AddDevice(device, out id));
-            Assert.Equal(ErrorCode.NoError, client.GetDevice(id, out device));
+            DeviceSetting device = DeviceControllerTests.AddDCPowerSimulator(client);
 
             TestSetting test = new TestSetting()
             {
