@@ -52,7 +52,6 @@ namespace MelviRix.Test.Base
         TR_RUNNING = Running,
         RUNNING = Running,
         CONFIRMING = Running,
-        TestRunning = Running,
         kRunning = Running,
         // Finished
         TR_FINISHED = Finished,

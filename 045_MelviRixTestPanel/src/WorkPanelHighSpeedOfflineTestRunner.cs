@@ -12,7 +12,6 @@ namespace MelviRix.Test.Panel
     /// </summary>
     public class WorkPanelHighSpeedOfflineTestRunner : WorkPanelTrendStatisticTestRunner
     {
-        private WorkPanelHighSpeedOfflineTestRunnerDataModel hsDataModel;
         private WMonitorPanel wavePanel;
 
         public WorkPanelHighSpeedOfflineTestRunner()
@@ -35,17 +34,16 @@ namespace MelviRix.Test.Panel
                 wavePanel.AutoLayout();
             };
             model.OnFastDataUpdatedEvent += (sender, e) => wavePanel.UpdateData();
-            hsDataModel = model;
             return model;
         }
 
         public override void Open()
         {
             // The panel is shared by all tests of this type, so the wave of the test shown before
-            // is cleared.
+            // is cleared. The model, new for each test, has not loaded its file yet, so a finished
+            // test loads and shows its wave on the first tick (the model's Setup would mark it loaded).
             wavePanel.Setup(new MemDataProvider(), new DisplaySetting(50, DataHelper.NUM_WavePerGroup), false, true, 1);
             base.Open();
-            hsDataModel.Setup(hsDataModel.Setting);
         }
 
         public override bool IsSupportedSubType(string subType)

@@ -148,10 +148,10 @@ namespace MelviRix.Test.Panel
                 }
                 else
                 {
-                    // Offline data has no server status to poll, so the running state is set
-                    // directly, deferred to ContextIdle so it runs after the current UI work has
-                    // finished.
-                    Dispatcher.CurrentDispatcher.BeginInvoke(new Action(() => { SetStatus(TestRunStatus.TestRunning); }), DispatcherPriority.ContextIdle, null);
+                    // Offline data has no server status to poll; it is stored data, so the finished
+                    // state is set directly (None -> finished loads it), deferred to ContextIdle so
+                    // it runs after the current UI work has finished.
+                    Dispatcher.CurrentDispatcher.BeginInvoke(new Action(() => { SetStatus(TestRunStatus.Finished); }), DispatcherPriority.ContextIdle, null);
                 }
             }
             // Cleared on every open so a page opened on an already created test does not show or

@@ -589,8 +589,9 @@ namespace MelviRix.DAQTest
 
         /// <summary>
         /// Offline data: a test's data file (.ptf) with its setting in the .pti beside it (as Export
-        /// data writes them) opens in the runner of its class, as the offline node (id 8 under 0)
-        /// whose setting and data the runners take from here.
+        /// data writes them) opens as the offline node (id 8 under 0), whose setting and data the
+        /// runners take from here: in the data viewer, or in its own runner where its class has
+        /// offline files of its own beside it (dual-interval "-2.ptf", multi-interval "-wave").
         /// </summary>
         private void OnOpenDataFile(object sender, RoutedEventArgs e)
         {
@@ -608,7 +609,8 @@ namespace MelviRix.DAQTest
             TestSetting setting = TestSetting.LoadFromBinaryFile(settingPath);
             serverDataModel.OfflineTestSetting = setting;
             serverDataModel.OfflineTestDataPath = dialog.FileName;
-            TestNode node = new TestNode() { ID = 8, ParentID = 0, Type = (long)NodeType.Test, ClassName = setting.ClassName, Name = setting.Name };
+            string className = new[] { "DualIntervalTestSetting", "MultiIntervalTestSetting", "MultiIntervalManualTestSetting" }.Contains(setting.ClassName) ? setting.ClassName : "DataViewerSetting";
+            TestNode node = new TestNode() { ID = 8, ParentID = 0, Type = (long)NodeType.Test, ClassName = className, Name = setting.Name };
             AttachRunner(selector.FindWorkPanel(node.Type, WorkPanelMode.Work, node.ClassName) as ITestRunner);
             AttachRunner(selector.ShowPanel(serverDataModel, node, new List<Node>(), WorkPanelMode.Work) as ITestRunner);
             UpdateToolbar();

@@ -41,7 +41,7 @@ namespace ClientApp.Tests
             // One type for each setting class that a work panel (045) serves.
             Assert.Equal(new[]
             {
-                "CustomizedTestSetting", "DataViewerSetting", "DualIntervalTestSetting", "HighSpeedOfflineManualTestSetting", "ManualTestSetting",
+                "CustomizedTestSetting", "DualIntervalTestSetting", "HighSpeedOfflineManualTestSetting", "ManualTestSetting",
                 "MultiIntervalTestSetting", "SimpleTestSetting", "TempUpTestSetting", "TrendStatisticTestSetting", "TrendWaveStatisticTestSetting",
             }, classes.OrderBy(c => c, System.StringComparer.Ordinal));
         }

@@ -102,7 +102,7 @@ public class PowerOn : IAutoTestScript
         /// <summary>
         /// A test of the DC power simulator's Status channel, one scan a second, started
         /// </summary>
-        private static long StartTest(TestServiceClient client)
+        internal static long StartTest(TestServiceClient client)
         {
             DeviceSetting device = DeviceControllerTests.AddDCPowerSimulator(client);
 
