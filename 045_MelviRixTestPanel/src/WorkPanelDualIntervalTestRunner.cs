@@ -643,6 +643,7 @@ namespace MelviRix.Test.Panel
         {
             ErrorCode result = (ErrorCode)MessageDefine.MsgNoError;
             ClearTrendMonitor();
+            dataModel.OnTestAutoStopEvent = (s, e) => Stop();
             // A test with an empty channel group is not started and returns error 3057. The start
             // time is recorded in either case.
             if (!dataModel.IsEmptyGroupChannel())

@@ -697,6 +697,7 @@ namespace MelviRix.Test.Panel
             // The monitors are cleared before the check, so they are cleared even when the start
             // is refused or fails.
             ClearTrendMonitor();
+            dataModel.OnTestAutoStopEvent = (s, e) => Stop();
 
             // A test starts if there is at least one non-empty group channel or a valid wave
             // device.

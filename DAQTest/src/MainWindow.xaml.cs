@@ -320,6 +320,7 @@ namespace MelviRix.DAQTest
             TextBox name = new TextBox() { Margin = new Thickness(12), Width = 240 };
             node.ParentID = currentItem.Node.RefID;
             node.ParentType = currentItem.Node.Type;
+            node.AccessableUserIDs.Add(User.AllUserID);
             long id = 0;
             if (new CustomDialog(this, "Name", true, name, dialog =>
             {
