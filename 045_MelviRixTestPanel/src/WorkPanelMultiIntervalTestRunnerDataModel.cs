@@ -440,6 +440,7 @@ namespace MelviRix.Test.Panel
             // Wave capture is cancelled before the base cancel, so no wave data arrives for a test
             // that is being torn down.
             highSpeedWaveMonitorDataModel.CancelTest();
+            StopScript();
             return base.CancelTest();
         }
 
@@ -538,6 +539,7 @@ namespace MelviRix.Test.Panel
                 highSpeedWaveMonitorDataModel.StopSync(true);
             }
 
+            StopScript();
             return base.StopTest();
         }
 
