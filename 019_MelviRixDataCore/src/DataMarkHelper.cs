@@ -192,10 +192,6 @@ namespace MelviRix.Data.Core
             return true;
         }
 
-        /// <summary>
-        /// File name part that ties a mark image to its data: measurement start, monitor group,
-        /// mark group and data number, e.g. "20240102_030405_G1_M2_100".
-        /// </summary>
         private const string LVRTPrefix = "#LVRT|";
 
         /// <summary>
@@ -240,6 +236,10 @@ namespace MelviRix.Data.Core
             return true;
         }
 
+        /// <summary>
+        /// File name part that ties a mark image to its data: measurement start, monitor group,
+        /// mark group and data number, e.g. "20240102_030405_G1_M2_100".
+        /// </summary>
         public static string MakeMarkImageFileSuffixName(long dataNo, int monitorGroupNo, int markNo, IDataProvider provider)
         {
             DateTime start = provider != null ? provider.OriginTime : DateTime.MinValue;

@@ -7,9 +7,6 @@ namespace MelviRix.Test.Logic {
     /// TestSettingFactory creates it by this class name (TestSetting.ClassName).
     /// </summary>
     public class CustomizedTestSetting : TrendStatisticTestSetting {
-        public CustomizedTestSetting() {
-        }
-
         public CustomizedTestSetting(TestSetting setting) : base(setting) {
         }
 

@@ -7,9 +7,6 @@ namespace MelviRix.Test.Logic {
     /// TestSettingFactory creates it by this class name (TestSetting.ClassName).
     /// </summary>
     public class SimpleTestSetting : TrendStatisticTestSetting {
-        public SimpleTestSetting() {
-        }
-
         public SimpleTestSetting(TestSetting setting) : base(setting) {
         }
 

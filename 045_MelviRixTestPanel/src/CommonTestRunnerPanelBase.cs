@@ -338,7 +338,7 @@ namespace MelviRix.Test.Panel
 
         protected String GetTemplatePath(String projectTypeName)
         {
-            String exDir = Path.GetDirectoryName(AppDomain.CurrentDomain.BaseDirectory);
+            String exDir = Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName);
             // The path ends with a separator, so the caller can append the file name directly.
             return exDir + @"\template\" + projectTypeName + @"\report\";
         }

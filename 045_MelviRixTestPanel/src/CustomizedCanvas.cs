@@ -1,6 +1,5 @@
 using System;
 using MelviRix.Data.Core;
-using MelviRix.Data.Provider;
 using MelviRix.Graph.Control;
 using MelviRix.Graph.Core;
 using MelviRix.Platform;

@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
 using MelviRix.Test.Logic;
@@ -11,7 +10,6 @@ namespace MelviRix.Test.Panel
     /// </summary>
     public class DualIntervalTestSettingPanel : TestBasicSettingPanel
     {
-        private readonly List<double> dualIntervalList = new List<double> { 0.001, 0.005, 0.01, 0.05, 0.1, 0.2, 0.5, 1, 2, 5, 10, 20, 30, 60, 120, 300, 600 };
         private readonly ComboBox comboDualInterval = new ComboBox();
         private DualIntervalTestSetting tsSetting;
 
@@ -26,10 +24,9 @@ namespace MelviRix.Test.Panel
             Grid.SetColumn(comboDualInterval, 1);
             grid.Children.Add(label);
             grid.Children.Add(comboDualInterval);
-            foreach (double interval in dualIntervalList)
+            foreach (object item in comoboxInterval.Items)
             {
-                comboDualInterval.Items.Add(interval < 1 ? (interval * 1000).ToString("0.###") + " " + Resource.IDS_MSecond
-                    : interval < 60 ? interval.ToString("0.###") + " " + Resource.IDS_Second : (interval / 60).ToString("0.###") + " " + Resource.IDS_Minute);
+                comboDualInterval.Items.Add(item);
             }
         }
 
@@ -39,9 +36,9 @@ namespace MelviRix.Test.Panel
             Setup(serverDataModel, tsSetting.Setting, panelMode, false, null);
             // The nearest listed interval is selected.
             int index = 0;
-            for (int i = 1; i < dualIntervalList.Count; i++)
+            for (int i = 1; i < intervalList.Count; i++)
             {
-                if (System.Math.Abs(dualIntervalList[i] - tsSetting.DualInterval) < System.Math.Abs(dualIntervalList[index] - tsSetting.DualInterval))
+                if (System.Math.Abs(intervalList[i] - tsSetting.DualInterval) < System.Math.Abs(intervalList[index] - tsSetting.DualInterval))
                 {
                     index = i;
                 }
@@ -55,7 +52,7 @@ namespace MelviRix.Test.Panel
             base.Finish();
             if (tsSetting != null && comboDualInterval.SelectedIndex >= 0)
             {
-                tsSetting.DualInterval = dualIntervalList[comboDualInterval.SelectedIndex];
+                tsSetting.DualInterval = intervalList[comboDualInterval.SelectedIndex];
             }
         }
     }

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using System.Windows.Controls;
 using MelviRix.Data.Core;
 
 namespace MelviRix.Test.Panel
@@ -8,7 +7,7 @@ namespace MelviRix.Test.Panel
     /// <summary>
     /// Statistics of a multi-interval test: one table for each result whose cursors are set.
     /// </summary>
-    public class MultiIntervalStatisticPanel : UserControl
+    public static class MultiIntervalStatisticPanel
     {
         /// <summary>
         /// The number of results that will be shown: those with both cursors set.

@@ -27,7 +27,7 @@ namespace MelviRix.Test.Panel
         /// the constructor. The two lists must keep the same order and length, since the selected
         /// combo index is used directly into this list.
         /// </summary>
-        private List<double> intervalList = new List<double> { 0.0001, 0.0005, 0.001, 0.005, 0.01, 0.05, 0.1, 0.2, 0.5, 1,  2, 5, 10, 20, 30, 60, 120, 300, 600 };
+        protected List<double> intervalList = new List<double> { 0.0001, 0.0005, 0.001, 0.005, 0.01, 0.05, 0.1, 0.2, 0.5, 1,  2, 5, 10, 20, 30, 60, 120, 300, 600 };
 
         private ObservableCollection<User> userList = new System.Collections.ObjectModel.ObservableCollection<User>();
 

@@ -13,8 +13,6 @@ namespace MelviRix.Test.Panel
 
         public TestNode Node { get; private set; }
 
-        public IServerDataModel ServerDataModel { get; private set; }
-
         public string Visitable
         {
             get { return visitable; }
@@ -30,7 +28,6 @@ namespace MelviRix.Test.Panel
         public TestInfo(TestNode node, IServerDataModel serverDataModel)
         {
             Node = node;
-            ServerDataModel = serverDataModel;
         }
     }
 }

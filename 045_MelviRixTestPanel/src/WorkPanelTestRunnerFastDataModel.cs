@@ -53,16 +53,6 @@ namespace MelviRix.Test.Panel
         public abstract bool StartRecord(string fullFilePath);
         public abstract List<DeviceCommStatus> GetDeviceStatus();
 
-        public IDataProvider GetDataProvider()
-        {
-            return memDataProvider;
-        }
-
-        public DisplaySetting GetDisplaySetting()
-        {
-            return displaySetting;
-        }
-
         protected void SetStatus(RunStatus status)
         {
             this.status = status;

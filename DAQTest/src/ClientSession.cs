@@ -18,10 +18,10 @@ namespace MelviRix.DAQTest
     /// executors (TestServiceExecutor with the session, FileServiceExecutor) and a KeepAlive
     /// timer; Logout ends them.
     /// </summary>
-    public class ClientSession : IDisposable
+    public class ClientSession
     {
         /// <summary>
-        /// Half the server's default session timeout (120 s).
+        /// A quarter of the server's default session timeout (120 s).
         /// </summary>
         private static readonly TimeSpan keepAlivePeriod = TimeSpan.FromSeconds(30);
 
@@ -122,11 +122,6 @@ namespace MelviRix.DAQTest
             SessionID = Guid.Empty;
             TestServiceExecutor.Setup(null, Guid.Empty);
             return result;
-        }
-
-        public void Dispose()
-        {
-            Logout();
         }
     }
 }

@@ -32,12 +32,7 @@ namespace MelviRix.FileService
                     return client.LastErrorCode;
                 }
             }
-            catch (CommunicationException ex)
-            {
-                LogWriter.Instance.WriteToLog(ex);
-                return FileErrorCode.CommunicationError;
-            }
-            catch (TimeoutException ex)
+            catch (Exception ex) when (ex is CommunicationException || ex is TimeoutException || ex is System.Net.Sockets.SocketException)
             {
                 LogWriter.Instance.WriteToLog(ex);
                 return FileErrorCode.CommunicationError;

@@ -1,5 +1,5 @@
-using System;
 using System.IO.Ports;
+using MelviRix.Driver;
 
 namespace MelviRix.LibMeasureDevice
 {
@@ -9,43 +9,23 @@ namespace MelviRix.LibMeasureDevice
     /// </summary>
     public abstract class SerialTester
     {
-        private SerialPort port;
+        private readonly SyncSerial link = new SyncSerial();
 
         public bool Open(string portName, int baudRate, Parity parity, int dataBits, StopBits stopBits)
         {
-            try
-            {
-                port = new SerialPort(portName, baudRate, parity, dataBits, stopBits) { NewLine = "\r\n", ReadTimeout = 1000, WriteTimeout = 1000 };
-                port.Open();
-                return true;
-            }
-            catch (Exception)
-            {
-                port = null;
-                return false;
-            }
+            link.Setup(new RS232C() { Port = portName, BaudRate = baudRate, Parity = parity, DataBits = dataBits, StopBits = stopBits }, 1000, null);
+            return link.Open();
         }
 
         public bool TestCommValidity()
         {
-            try
-            {
-                port.WriteLine("*IDN?");
-                return port.ReadLine().Trim().Length > 0;
-            }
-            catch (Exception)
-            {
-                return false;
-            }
+            string reply;
+            return link.SendString("*IDN?\r\n") && link.RecvString(out reply) && reply.Trim().Length > 0;
         }
 
         public void Close()
         {
-            if (port != null)
-            {
-                port.Close();
-                port = null;
-            }
+            link.Close();
         }
     }
 

@@ -20,8 +20,6 @@ typedef struct
     long size;
 } Report;
 
-static char *data_file;
-
 /* UTF-16 to UTF-8, for the file functions */
 static char *utf8(const uint16_t *s)
 {
@@ -71,16 +69,12 @@ int RTInitialize(int bDisplayExceptionInfo, int bDisplayWord)
 
 int RTFinialize(void)
 {
-    free(data_file);
-    data_file = NULL;
     return 1;
 }
 
-/* The data file the next report is filled from (kept, not read: fields stay as they are) */
+/* The data file the next report is filled from (not read: fields stay as they are) */
 int RTSetDataFile(const uint16_t *pctszDataFile)
 {
-    free(data_file);
-    data_file = utf8(pctszDataFile);
     return 1;
 }
 

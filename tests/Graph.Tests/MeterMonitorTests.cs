@@ -67,22 +67,53 @@ namespace Graph.Tests
 
         static bool IsRed(Color c) { return c.R > 150 && c.G < 60 && c.B < 60; }
 
+        // Bar heights in the image, left to right: the green pixels of each run of green columns, at its middle.
+        static List<int> Bars(BarMonitor monitor)
+        {
+            var bars = new List<int>();
+            using (Bitmap bmp = monitor.PrintToImage(400, 300))
+            {
+                int runStart = -1;
+                for (int x = 0; x <= bmp.Width; x++)
+                {
+                    bool green = false;
+                    for (int y = 0; x < bmp.Width && y < bmp.Height && !green; y++)
+                        green = bmp.GetPixel(x, y).ToArgb() == Color.FromArgb(0, 160, 0).ToArgb();
+                    if (green && runStart < 0)
+                        runStart = x;
+                    if (!green && runStart >= 0)
+                    {
+                        int mid = (runStart + x) / 2, height = 0;
+                        for (int y = 0; y < bmp.Height; y++)
+                            if (bmp.GetPixel(mid, y).ToArgb() == Color.FromArgb(0, 160, 0).ToArgb())
+                                height++;
+                        bars.Add(height);
+                        runStart = -1;
+                    }
+                }
+            }
+            return bars;
+        }
+
         [Fact]
-        public void BarMonitorDrawsTheChannelOverItsLimitInTheAlarmColour()
+        public void BarMonitorDrawsEachValueAsABarAndLimitModeDropsThoseOutsideTheXScale()
         {
             using (var monitor = new BarMonitor())
             {
                 monitor.Size = new Size(400, 300);
-                monitor.Setup(Provider(), Setting(), 0);
-                monitor.UpdateData(false);
-                using (Bitmap bmp = monitor.PrintToImage(400, 300))
-                {
-                    int[] red = Count(bmp, IsRed);
-                    int[] green = Count(bmp, c => c.ToArgb() == Color.FromArgb(0, 160, 0).ToArgb());
-                    // Channel 1: a green bar, only its limit mark red; channel 2: a red bar.
-                    Assert.True(green[0] > 1000 && green[1] < 50, $"green {green[0]} / {green[1]}");
-                    Assert.True(red[1] > 10 * red[0] && red[0] > 0, $"red {red[0]} / {red[1]}");
-                }
+                // As WBarControl.UpdateData sets it up: wave 0 the X axis (0 to Count + 1), wave 1 the values' scale.
+                DisplaySetting setting = Setting();
+                setting.groups[0].waves[0].scaleMax = 4;
+                var values = new List<List<float>> { new List<float> { 10, 80, 40 } };
+                monitor.Setup("x", new List<string> { "" }, values, setting, 0);
+                List<int> bars = Bars(monitor);
+                Assert.Equal(3, bars.Count);
+                Assert.True(bars[1] > bars[2] && bars[2] > bars[0] && bars[0] > 0, string.Join(",", bars));
+
+                setting.groups[0].waves[0].scaleMax = 2.5;
+                monitor.SetLimitMode(true);
+                monitor.UpdateData(values);
+                Assert.Equal(2, Bars(monitor).Count);
             }
         }
 

@@ -77,7 +77,7 @@ namespace Server.Tests
                 test.ClassName = "TempUpTestSetting";
                 test.InnerName = TestSetting.JoinSettingParam("TempUpProject", "TempUpTest");
                 test.Ext05 = TestSetting.JoinSettingParam("Project", "Report01");
-                DeviceSetting device = TestRunTests.AddDevice(client, "Simulator", "CH1");
+                DeviceSetting device = ServerFixture.AddDevice(client, "Simulator", "CH1");
                 DeviceChannelSetting channel = device.Channels[0];
                 test.Groups[0].Channels.Add(new TestChannelSetting() { Name = "CH1", DevID = channel.DevID, DevChID = channel.ID, Channel = channel });
                 // As CommonTestRunnerPanelBase lists the test's devices for the report: "id|name,".

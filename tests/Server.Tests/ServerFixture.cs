@@ -1,4 +1,5 @@
 using System;
+using System.Collections.ObjectModel;
 using System.Configuration;
 using System.Diagnostics;
 using System.IO;
@@ -8,7 +9,9 @@ using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Xml.Linq;
+using MelviRix.Data.Core;
 using MelviRix.Message;
+using MelviRix.Test.Base;
 using MelviRix.TestServer;
 using Xunit;
 
@@ -159,6 +162,55 @@ namespace Server.Tests
             {
                 return md5.ComputeHash(Encoding.Default.GetBytes(password));
             }
+        }
+
+        /// <summary>
+        /// A simulator device with the one channel of that tag, added and read back (with the
+        /// channel ids the database gave)
+        /// </summary>
+        internal static DeviceSetting AddDevice(TestServiceClient client, string deviceType, string tag)
+        {
+            // The simulators' own channel numbers and types: CH1 is channel 1 of the sine
+            // simulator (type 260), Status channel 0 of the DC power supply (type 2).
+            ChannelInfo channel = tag == "CH1"
+                ? new ChannelInfo() { no = 1, tagNo = tag, tagComment = tag, type = 260, decimalPoint = 3, min = 0, max = 100 }
+                : new ChannelInfo() { no = 0, tagNo = tag, tagComment = tag, type = 2, min = 0, max = 100 };
+            DeviceSetting device = new DeviceSetting()
+            {
+                Name = deviceType + "_" + Guid.NewGuid().ToString("N").Substring(0, 8),
+                DeviceType = ((int)DeviceHelper.DeviceType.CustomDev).ToString(),
+                Address = DeviceHelper.MakeCustomAddress("Ethernet", "127.0.0.1", 0, deviceType),
+                Channels = new ObservableCollection<DeviceChannelSetting>() { new DeviceChannelSetting() { Channel = channel } },
+            };
+            long id;
+            Assert.Equal(ErrorCode.NoError, client.AddDevice(device, out id));
+            DeviceSetting stored;
+            Assert.Equal(ErrorCode.NoError, client.GetDevice(id, out stored));
+            return stored;
+        }
+
+        internal static TestGroupSetting Group(params DeviceSetting[] devices)
+        {
+            TestGroupSetting group = new TestGroupSetting() { Name = "Group01" };
+            foreach (DeviceChannelSetting channel in devices.SelectMany(d => d.Channels))
+            {
+                group.Channels.Add(new TestChannelSetting() { Name = channel.Channel.tagNo, DevID = channel.DevID, DevChID = channel.ID, Channel = channel });
+            }
+            return group;
+        }
+
+        /// <summary>
+        /// A test of one group with the devices' channels, one scan a second
+        /// </summary>
+        internal static TestSetting NewTest(TestServiceClient client, string name, params DeviceSetting[] devices)
+        {
+            TestSetting test = new TestSetting()
+            {
+                Name = name, Type = (long)NodeType.Test, ParentType = (long)NodeType.Project, Interval = 1.0,
+                Ext05 = TestSetting.JoinSettingParam("Project", name), Status = TestRunStatus.Created,
+            };
+            test.Groups.Add(Group(devices));
+            return test;
         }
 
         private static int FreePort()

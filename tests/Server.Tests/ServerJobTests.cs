@@ -33,13 +33,13 @@ namespace Server.Tests
         {
             using (TestServiceClient client = server.LoginAdmin())
             {
-                DeviceSetting device = TestRunTests.AddDevice(client, "Simulator", "CH1");
+                DeviceSetting device = ServerFixture.AddDevice(client, "Simulator", "CH1");
                 long projectID;
                 Assert.Equal(ErrorCode.NoError, client.AddTest(new TestSetting() { Name = "Exported", Type = (long)NodeType.Project, ParentID = (long)NodeType.ProjectFolder, ParentType = (long)NodeType.ProjectFolder, Status = TestRunStatus.Created }, out projectID));
                 TestSetting project;
                 Assert.Equal(ErrorCode.NoError, client.GetProject(projectID, out project));
                 TestDirectory sub = AddFolder(client, "Sub", project.RefID, NodeType.Project);
-                TestSetting test = TestRunTests.NewTest(client, "ExportedTest", device);
+                TestSetting test = ServerFixture.NewTest(client, "ExportedTest", device);
                 test.ParentID = sub.RefID;
                 test.ParentType = sub.Type;
                 Assert.Equal(ErrorCode.NoError, client.AddTest(test, out long testID));

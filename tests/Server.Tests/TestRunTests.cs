@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Collections.ObjectModel;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -38,7 +37,7 @@ namespace Server.Tests
         {
             using (TestServiceClient client = server.LoginAdmin())
             {
-                TestSetting test = NewTest(client, "Run", AddDevice(client, "Simulator", "CH1"), AddDevice(client, "Simulator-DCPower", "Status"));
+                TestSetting test = ServerFixture.NewTest(client, "Run", ServerFixture.AddDevice(client, "Simulator", "CH1"), ServerFixture.AddDevice(client, "Simulator-DCPower", "Status"));
                 MathConfig math = new MathConfig();
                 Assert.True(math.LoadMathSetting(new JObject { ["MathSetting"] = new JObject { ["MathChannel"] = new JArray(new JObject
                 {
@@ -93,7 +92,7 @@ namespace Server.Tests
         {
             using (TestServiceClient client = server.LoginAdmin())
             {
-                TestSetting test = NewTest(client, "TempUp", AddDevice(client, "Simulator", "CH1"));
+                TestSetting test = ServerFixture.NewTest(client, "TempUp", ServerFixture.AddDevice(client, "Simulator", "CH1"));
                 test.ClassName = "TempUpTestSetting";
                 TempUpTestSetting tempUp = new TempUpTestSetting(test);
                 tempUp.StopCondition = new ConditionSetting() { Type = ConditionType.TimeSpecified, RunTime = TimeSpan.FromSeconds(2) };
@@ -119,9 +118,9 @@ namespace Server.Tests
         {
             using (TestServiceClient client = server.LoginAdmin())
             {
-                DeviceSetting device = AddDevice(client, "Simulator-DCPower", "Status");
+                DeviceSetting device = ServerFixture.AddDevice(client, "Simulator-DCPower", "Status");
                 TestSetting check = new TestSetting() { Name = device.Name, Type = 17, ParentType = 4, Interval = 1.0, Status = TestRunStatus.Created };
-                check.Groups.Add(Group(device));
+                check.Groups.Add(ServerFixture.Group(device));
                 long testID;
                 Assert.Equal(ErrorCode.NoError, client.StartTestDevice(check, out testID));
 
@@ -163,7 +162,7 @@ namespace Server.Tests
             long testID, before;
             using (TestServiceClient client = server.LoginAdmin())
             {
-                testID = AddAndOpen(client, NewTest(client, "Recover", AddDevice(client, "Simulator", "CH1")));
+                testID = AddAndOpen(client, ServerFixture.NewTest(client, "Recover", ServerFixture.AddDevice(client, "Simulator", "CH1")));
                 Assert.Equal(ErrorCode.NoError, client.StartTest(testID));
                 before = WaitForData(client, testID, 2);
             }
@@ -189,55 +188,6 @@ namespace Server.Tests
         }
 
         #region Helpers
-
-        /// <summary>
-        /// A simulator device with the one channel of that tag, added and read back (with the
-        /// channel ids the database gave)
-        /// </summary>
-        internal static DeviceSetting AddDevice(TestServiceClient client, string deviceType, string tag)
-        {
-            // The simulators' own channel numbers and types: CH1 is channel 1 of the sine
-            // simulator (type 260), Status channel 0 of the DC power supply (type 2).
-            ChannelInfo channel = tag == "CH1"
-                ? new ChannelInfo() { no = 1, tagNo = tag, tagComment = tag, type = 260, decimalPoint = 3, min = 0, max = 100 }
-                : new ChannelInfo() { no = 0, tagNo = tag, tagComment = tag, type = 2, min = 0, max = 100 };
-            DeviceSetting device = new DeviceSetting()
-            {
-                Name = deviceType + "_" + Guid.NewGuid().ToString("N").Substring(0, 8),
-                DeviceType = ((int)DeviceHelper.DeviceType.CustomDev).ToString(),
-                Address = DeviceHelper.MakeCustomAddress("Ethernet", "127.0.0.1", 0, deviceType),
-                Channels = new ObservableCollection<DeviceChannelSetting>() { new DeviceChannelSetting() { Channel = channel } },
-            };
-            long id;
-            Assert.Equal(ErrorCode.NoError, client.AddDevice(device, out id));
-            DeviceSetting stored;
-            Assert.Equal(ErrorCode.NoError, client.GetDevice(id, out stored));
-            return stored;
-        }
-
-        private static TestGroupSetting Group(params DeviceSetting[] devices)
-        {
-            TestGroupSetting group = new TestGroupSetting() { Name = "Group01" };
-            foreach (DeviceChannelSetting channel in devices.SelectMany(d => d.Channels))
-            {
-                group.Channels.Add(new TestChannelSetting() { Name = channel.Channel.tagNo, DevID = channel.DevID, DevChID = channel.ID, Channel = channel });
-            }
-            return group;
-        }
-
-        /// <summary>
-        /// A test of one group with the devices' channels, one scan a second
-        /// </summary>
-        internal static TestSetting NewTest(TestServiceClient client, string name, params DeviceSetting[] devices)
-        {
-            TestSetting test = new TestSetting()
-            {
-                Name = name, Type = (long)NodeType.Test, ParentType = (long)NodeType.Project, Interval = 1.0,
-                Ext05 = TestSetting.JoinSettingParam("Project", name), Status = TestRunStatus.Created,
-            };
-            test.Groups.Add(Group(devices));
-            return test;
-        }
 
         private static long AddAndOpen(TestServiceClient client, TestSetting test)
         {

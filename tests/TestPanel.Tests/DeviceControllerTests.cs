@@ -1,5 +1,4 @@
 using System;
-using System.Collections.ObjectModel;
 using System.Diagnostics;
 using System.Linq;
 using System.Threading;
@@ -33,7 +32,7 @@ namespace TestPanel.Tests
         {
             using (TestServiceClient client = server.LoginAdmin())
             {
-                DeviceSetting device = AddDCPowerSimulator(client);
+                DeviceSetting device = ServerFixture.AddDevice(client, "Simulator-DCPower", "Status");
                 long testID;
                 Assert.Equal(ErrorCode.NoError, client.StartTestDevice(DeviceCheck(device), out testID));
                 TestServiceExecutor.Setup(server.Uri, client.SessionID);
@@ -74,25 +73,6 @@ namespace TestPanel.Tests
                 // Once the check is stopped a call fails.
                 Assert.False(power.SetPowerStatus(StatusMode.Off));
             }
-        }
-
-        internal static DeviceSetting AddDCPowerSimulator(TestServiceClient client)
-        {
-            DeviceSetting device = new DeviceSetting()
-            {
-                Name = "DCPower_" + Guid.NewGuid().ToString("N").Substring(0, 8),
-                DeviceType = ((int)DeviceHelper.DeviceType.CustomDev).ToString(),
-                Address = DeviceHelper.MakeCustomAddress("Ethernet", "127.0.0.1", 0, "Simulator-DCPower"),
-                Channels = new ObservableCollection<DeviceChannelSetting>()
-                {
-                    new DeviceChannelSetting() { Channel = new ChannelInfo() { no = 0, tagNo = "Status", tagComment = "Status", type = 2, min = 0, max = 100 } },
-                },
-            };
-            long id;
-            Assert.Equal(ErrorCode.NoError, client.AddDevice(device, out id));
-            DeviceSetting stored;
-            Assert.Equal(ErrorCode.NoError, client.GetDevice(id, out stored));
-            return stored;
         }
 
         /// <summary>

@@ -13,7 +13,8 @@ namespace TestPanel.Tests
 {
     /// <summary>
     /// A data file opened offline (File › Open data file...): the runner's LowSpeedDataController,
-    /// in offline mode, builds its history from the .ptf the way the finished state loads it.
+    /// in offline mode, builds its history from a finished test's trend file taken as a .ptf. The
+    /// panel's status change that starts this load is WPF and followed through the code.
     /// </summary>
     public class OfflineDataTests : IClassFixture<ServerFixture>
     {

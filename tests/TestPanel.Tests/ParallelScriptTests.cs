@@ -104,16 +104,7 @@ public class PowerOn : IAutoTestScript
         /// </summary>
         internal static long StartTest(TestServiceClient client)
         {
-            DeviceSetting device = DeviceControllerTests.AddDCPowerSimulator(client);
-
-            TestSetting test = new TestSetting()
-            {
-                Name = "Parallel", Type = (long)NodeType.Test, ParentType = (long)NodeType.Project, Interval = 1.0,
-                Ext05 = TestSetting.JoinSettingParam("Project", "Parallel"), Status = TestRunStatus.Created,
-            };
-            TestGroupSetting group = new TestGroupSetting() { Name = "Group01" };
-            group.Channels.Add(new TestChannelSetting() { Name = "Status", DevID = device.ID, DevChID = device.Channels[0].ID, Channel = device.Channels[0] });
-            test.Groups.Add(group);
+            TestSetting test = ServerFixture.NewTest(client, "Parallel", ServerFixture.AddDevice(client, "Simulator-DCPower", "Status"));
             long testID;
             Assert.Equal(ErrorCode.NoError, client.AddTest(test, out testID));
             Assert.Equal(ErrorCode.NoError, client.OpenTest(testID, test.Type, out TestSetting opened));

@@ -122,18 +122,8 @@ namespace MelviRix.Server
             CloseHost(fileHost);
             fileHost = null;
 
-            if (host != null)
-            {
-                try
-                {
-                    host.Close(TimeSpan.FromSeconds(5));
-                }
-                catch (Exception)
-                {
-                    host.Abort();
-                }
-                host = null;
-            }
+            CloseHost(host);
+            host = null;
 
             if (service != null)
             {

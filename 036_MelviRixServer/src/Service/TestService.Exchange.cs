@@ -131,8 +131,8 @@ namespace MelviRix.Server
                     {
                         return ErrorCode.NotExist;
                     }
-                    List<string> conflicts = new List<string>(), added = new List<string>();
-                    exchange.CheckDevices(file, conflicts, new List<Tuple<string, string>>(), added);
+                    List<string> conflicts = new List<string>();
+                    exchange.CheckDevices(file, conflicts, new List<Tuple<string, string>>(), new List<string>());
                     if (conflicts.Count > 0)
                     {
                         return ErrorCode.DeviceNameAlreadyExists;

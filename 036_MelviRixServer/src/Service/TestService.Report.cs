@@ -29,7 +29,7 @@ namespace MelviRix.Server
         /// </summary>
         private static readonly object reportLock = new object();
 
-        private ErrorCode MakeReport(Guid sessionID, long testID, string devInfo, byte[] dispSetting, string reportFileName)
+        public ErrorCode MakeTestReport(Guid sessionID, Int64 testID, string devInfo, byte[] dispSetting, string reportFileName, int reportKind, int timeout)
         {
             TestSetting setting = null;
             SystemData sysData = new SystemData();

@@ -1,12 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.Collections.ObjectModel;
-using System.Linq;
 
-using MelviRix.Data.Core;
-using MelviRix.Data.Provider;
-using MelviRix.LibMailSender;
-using MelviRix.Log;
 using MelviRix.Message;
 using MelviRix.Server.Base;
 using MelviRix.Test.Base;
@@ -28,9 +22,6 @@ namespace MelviRix.Server
         {
             return openTests.Get(testID) != null;
         }
-
-
-
 
         public ErrorCode GetRunningTestList(Guid sessionID, out List<TestNode> settingList)
         {
@@ -86,11 +77,6 @@ namespace MelviRix.Server
             });
             parentID = parent;
             return result;
-        }
-
-        public ErrorCode MakeTestReport(Guid sessionID, Int64 testID, string devInfo, byte[] dispSetting, string reportFileName, int reportKind, int timeout)
-        {
-            return MakeReport(sessionID, testID, devInfo, dispSetting, reportFileName);
         }
     }
 }

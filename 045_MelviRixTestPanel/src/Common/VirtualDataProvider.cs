@@ -28,9 +28,6 @@ namespace MelviRix.Test.Panel.Common
         /// </summary>
         public EventHandler ProviderReconstructedEvent;
 
-        public List<double> ChScales { get; private set; }
-        public List<double> ChOffsets { get; private set; }
-
         private long virtualOriginNo;
         private long virtualNextNo;
         private DateTime virtualOriginTime;
@@ -62,13 +59,11 @@ namespace MelviRix.Test.Panel.Common
         }
 
         /// <summary>
-        /// A wave file's nextNo scans from 0; chScales/chOffsets are the channels' raw scale and offset.
+        /// A wave file's nextNo scans from 0; chScales/chOffsets (the channels' raw scale and offset) are not kept.
         /// </summary>
         public VirtualDataProvider(List<TagInfo> tags, long nextNo, DateTime originTime, double interval, int originMsec, int maxDataNum, bool dataStatusExist, bool fastMode, List<double> chScales, List<double> chOffsets)
             : this(tags, 0, originTime.AddMilliseconds(originMsec), interval, (int)nextNo, maxDataNum, dataStatusExist, fastMode)
         {
-            ChScales = chScales;
-            ChOffsets = chOffsets;
         }
 
         public new long OriginNo

@@ -8,7 +8,7 @@ namespace RALSANO.VTEXDigitizer.Interop
     {
         VTEXDigitizerMeasurementStateIdle = 0x3e8,
         /// <summary>A measurement is initiated and records are being taken.</summary>
-        VTEXDigitizerMeasurementStateRunning = 0x3e9,
+        VTEXDigitizerMeasurementStateMeasuring = 0x3ee,
     }
 
     public interface IVTEXDigitizer : IIviDriver

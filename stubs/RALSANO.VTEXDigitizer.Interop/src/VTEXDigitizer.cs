@@ -59,7 +59,7 @@ namespace RALSANO.VTEXDigitizer.Interop
 
             public VTEXDigitizerMeasurementStateEnum State
             {
-                get { return start == DateTime.MinValue ? VTEXDigitizerMeasurementStateEnum.VTEXDigitizerMeasurementStateIdle : VTEXDigitizerMeasurementStateEnum.VTEXDigitizerMeasurementStateRunning; }
+                get { return start == DateTime.MinValue ? VTEXDigitizerMeasurementStateEnum.VTEXDigitizerMeasurementStateIdle : VTEXDigitizerMeasurementStateEnum.VTEXDigitizerMeasurementStateMeasuring; }
             }
 
             public void ErrorQuery(ref int ErrorCode, ref string ErrorMessage)

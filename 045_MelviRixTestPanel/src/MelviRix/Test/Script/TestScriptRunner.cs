@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Reflection;
-using MelviRix.Test.Panel.Common;
 using MelviRix.Test.Panel.DeviceController;
 using MelviRix.Test.Panel.ParallelScript;
 using MelviRix.Test.Script.Parallel;

@@ -10,15 +10,14 @@ using MelviRix.Platform.Drawer;
 namespace MelviRix.Windows.Controls
 {
     /// <summary>
-    /// Bar meter monitor. Set up on a provider, it shows one bar per used wave of the display group: the channel's
-    /// value (the latest one, or the one at cursor A in playback) on the wave's scale, with the channel's alarm limits
-    /// marked; a channel in alarm is drawn in the alarm colour. Set up with value lists instead, it draws each list as
-    /// a row of bars over the X axis (value k at X = k + 1, as WBarControl builds its setting).
+    /// Bar monitor of value lists (WBarControl): it draws each list as a row of bars over the X axis (value k at
+    /// X = k + 1, as WBarControl builds its setting). It shows no provider's data, as WBarControl's own provider
+    /// Setup is empty: the cursor call does nothing and DrawAlarmAndData only redraws.
     /// </summary>
     public class BarMonitor : GraphControl, IMonitor
     {
         BarGraph graph;
-        int fontSize = 12;
+        UpdateMode mode = UpdateMode.Realtime;
 
         public BarMonitor()
             : base()
@@ -28,13 +27,11 @@ namespace MelviRix.Windows.Controls
 
         public void Setup(IDataProvider dataProvider, DisplaySetting displaySetting, int groupNo)
         {
-            graph.Setup(dataProvider, null, null, displaySetting, groupNo);
-            graph.Display();
         }
 
         public void Setup(string xTitle, List<string> valueTitleList, List<List<float>> valueList, DisplaySetting displaySetting, int groupNo)
         {
-            graph.Setup(null, xTitle, valueTitleList, displaySetting, groupNo);
+            graph.Setup(xTitle, valueTitleList, displaySetting, groupNo);
             graph.Values = valueList;
             graph.Display();
         }
@@ -52,8 +49,6 @@ namespace MelviRix.Windows.Controls
 
         public void UpdateData(bool flush = true)
         {
-            if (graph.Mode == UpdateMode.Realtime)
-                graph.DataNo = -1;
             if (flush)
                 graph.Display();
         }
@@ -72,42 +67,28 @@ namespace MelviRix.Windows.Controls
 
         public void UpdateSetting(DisplaySetting setting, int groupNo, bool flush = true)
         {
-            graph.Setup(graph.Provider, graph.XTitle, graph.ValueTitles, setting, groupNo);
+            graph.Setup(graph.XTitle, graph.ValueTitles, setting, groupNo);
             if (flush)
                 graph.Display();
         }
 
-        /// <summary>
-        /// In playback the bars show the values at cursor A.
-        /// </summary>
         public void UpdateCursor(long cursorA, long cursorB)
         {
-            if (graph.Mode == UpdateMode.Playback && cursorA >= 0)
-            {
-                graph.DataNo = cursorA;
-                graph.Display();
-            }
         }
 
         public void SetUpdateMode(UpdateMode mode)
         {
-            graph.Mode = mode;
+            this.mode = mode;
         }
 
         public UpdateMode GetUpdateMode()
         {
-            return graph.Mode;
+            return mode;
         }
 
-        /// <summary>
-        /// Shows the range's last values, in alarm where any sample of the range was.
-        /// </summary>
         public void DrawAlarmAndData(long startNo, long endNo)
         {
-            graph.RangeStartNo = startNo;
-            graph.DataNo = endNo;
             graph.Display();
-            graph.RangeStartNo = -1;
         }
 
         public void SetXAxisWaveIndex(int waveIndex)
@@ -133,7 +114,6 @@ namespace MelviRix.Windows.Controls
 
         public void SetFontSize(int fontSize)
         {
-            this.fontSize = fontSize;
             graph.FontSize = fontSize;
         }
 
@@ -146,7 +126,7 @@ namespace MelviRix.Windows.Controls
 
         public void Reset()
         {
-            graph.Setup(null, null, null, null, 0);
+            graph.Setup(null, null, null, 0);
             graph.Values = null;
             graph.Display();
         }
@@ -167,13 +147,13 @@ namespace MelviRix.Windows.Controls
             using (Graphics gr = Graphics.FromImage(bm))
             {
                 long endNo;
-                Print(gr, 1, 1, 0, 0, bmWidth, bmHeight, graph.DataNo, graph.DataNo, 0, out endNo);
+                Print(gr, 1, 1, 0, 0, bmWidth, bmHeight, -1, -1, 0, out endNo);
             }
             return bm;
         }
 
         /// <summary>
-        /// Draws the bars with the values at endNo (-1: the latest) into gr.
+        /// Draws the bars into gr.
         /// </summary>
         public void Print(Graphics gr, float xScale, float yScale, int x, int y, int width, int height, long startNo, long endNo, double gridTime, out long pageEndDataNo, bool printOut = true)
         {
@@ -184,9 +164,6 @@ namespace MelviRix.Windows.Controls
                 0, MelviRix.Platform.FillMode.Fill, PColor.Black, PColor.LightGray, null, true);
             BarGraph print = new BarGraph(printPane);
             print.CopyFrom(graph);
-            print.FontSize = fontSize;
-            print.DataNo = endNo;
-            print.RangeStartNo = startNo < endNo ? startNo : -1;
             Print(printPane, gr);
         }
     }
@@ -197,17 +174,10 @@ namespace MelviRix.Windows.Controls
     public class BarGraph : GraphGroup
     {
         const int margin = 4;
-        static readonly PColor alarmColor = PColor.Red;
 
-        public IDataProvider Provider { get; private set; }
         public string XTitle { get; private set; }
         public List<string> ValueTitles { get; private set; }
         public List<List<float>> Values;
-        public UpdateMode Mode = UpdateMode.Realtime;
-        /// <summary>Data number shown; -1 shows the latest.</summary>
-        public long DataNo = -1;
-        /// <summary>First data number of the range whose alarms are shown; -1 shows the alarm of DataNo only.</summary>
-        public long RangeStartNo = -1;
         public int XAxisWaveIndex;
         public bool LimitMode;
 
@@ -222,9 +192,8 @@ namespace MelviRix.Windows.Controls
             ForeColor = PColor.White;
         }
 
-        public void Setup(IDataProvider provider, string xTitle, List<string> valueTitles, DisplaySetting setting, int groupNo)
+        public void Setup(string xTitle, List<string> valueTitles, DisplaySetting setting, int groupNo)
         {
-            Provider = provider;
             XTitle = xTitle;
             ValueTitles = valueTitles;
             this.setting = setting;
@@ -240,9 +209,9 @@ namespace MelviRix.Windows.Controls
 
         public void CopyFrom(BarGraph other)
         {
-            Setup(other.Provider, other.XTitle, other.ValueTitles, other.setting, other.groupNo);
+            Setup(other.XTitle, other.ValueTitles, other.setting, other.groupNo);
             Values = other.Values;
-            Mode = other.Mode;
+            FontSize = other.FontSize;
             XAxisWaveIndex = other.XAxisWaveIndex;
             LimitMode = other.LimitMode;
             SetColor(other.BackColor, other.ForeColor, other.gridColor);
@@ -255,9 +224,7 @@ namespace MelviRix.Windows.Controls
             DrawIF.FillRectangle(dc, BackColor, rect);
             if (setting == null || groupNo < 0 || groupNo >= setting.groups.Length)
                 return;
-            if (Provider != null)
-                DrawChannels(dc, rect);
-            else if (Values != null)
+            if (Values != null)
                 DrawValues(dc, rect);
         }
 
@@ -289,62 +256,6 @@ namespace MelviRix.Windows.Controls
             int baseY = ValueY(plot, System.Math.Max(min, System.Math.Min(max, 0)), min, max);
             int y = ValueY(plot, value, min, max);
             DrawIF.FillRectangle(dc, color, new Rectangle(left, System.Math.Min(y, baseY), System.Math.Max(1, width), System.Math.Max(1, System.Math.Abs(baseY - y))));
-        }
-
-        void DrawChannels(object dc, Rectangle rect)
-        {
-            List<WaveSetting> waves = new List<WaveSetting>();
-            foreach (WaveSetting w in setting.groups[groupNo].waves)
-                if (w.use && w.IsValid())
-                    waves.Add(w);
-            if (waves.Count == 0)
-                return;
-            int slot = rect.Width / waves.Count;
-            int textHeight = FontSize + margin;
-            for (int i = 0; i < waves.Count; i++)
-            {
-                WaveSetting wave = waves[i];
-                Rectangle area = new Rectangle(rect.Left + slot * i, rect.Top, slot, rect.Height);
-                Rectangle plot = new Rectangle(area.Left + slot / 4, area.Top + textHeight + margin, slot / 2, System.Math.Max(1, area.Height - 2 * textHeight - 2 * margin));
-                DrawIF.DrawRectangle(dc, gridColor, plot, 1);
-                IChannel channel = DataHelper.GetProviderChannel(Provider, wave.logicalChNo, wave.tagID);
-                if (channel == null)
-                    continue;
-                DrawIF.DrawText(dc, new Rectangle(area.Left, area.Top + margin, area.Width, FontSize), FontSize,
-                    TagInfoUtility.GetTagDisplayTitle(channel.GetTagInfo(), setting.labelMode), ForeColor, Alignment.Center);
-
-                long no = DataNo >= 0 ? DataNo : channel.GetNextNo() - 1;
-                if (no >= channel.GetOriginNo() && no < channel.GetNextNo())
-                {
-                    double data;
-                    DataStatus status;
-                    byte alarm;
-                    channel.GetData(no, out data, out status, out alarm);
-                    if (RangeStartNo >= 0)
-                    {
-                        double min, max;
-                        DataStatus st;
-                        channel.GetMinMax(System.Math.Max(RangeStartNo, channel.GetOriginNo()), no, out min, out max, out st, out alarm);
-                    }
-                    PColor color = alarm != 0 && setting.showAlarm ? alarmColor : ToPColor(wave.color);
-                    if (status == DataStatus.Normal)
-                        DrawBar(dc, plot, plot.Left + 1, plot.Width - 2, data, wave.scaleMin, wave.scaleMax, color);
-                    DrawIF.DrawText(dc, new Rectangle(area.Left, plot.Bottom + margin, area.Width, FontSize), FontSize,
-                        DataHelper.FormatData(data, status, channel.GetDeciPos(), channel.GetUnit()), color, Alignment.Center);
-                }
-
-                // Alarm limits: a mark across the bar at each level's value.
-                for (int level = 0; level < AlarmHelper.NUM_Alarm; level++)
-                {
-                    AlarmSetting limit;
-                    channel.GetAlarmSetting(level, out limit);
-                    AlarmType type = (AlarmType)limit.type;
-                    if (type != AlarmType.High && type != AlarmType.Low && type != AlarmType.DelayHigh && type != AlarmType.DelayLow)
-                        continue;
-                    int y = ValueY(plot, limit.value, wave.scaleMin, wave.scaleMax);
-                    DrawIF.DrawLine(dc, new Point(plot.Left - margin, y), new Point(plot.Right + margin, y), alarmColor);
-                }
-            }
         }
 
         void DrawValues(object dc, Rectangle rect)
