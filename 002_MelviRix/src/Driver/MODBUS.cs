@@ -330,6 +330,7 @@ namespace MelviRix.Driver
                     }
                 }
                 result = modbusComm.ReadData();
+                readDataFailedSignal = !result;
                 if (result)
                 {
                     for (int i = 0; i < deviceInfo.channelNum &&
@@ -376,6 +377,7 @@ namespace MelviRix.Driver
             {
                 HashSet<string> regNames = GetRelatedRegisterNames(channelNoSet);
                 result = modbusComm.ReadData(regNames);
+                readDataFailedSignal = !result;
                 if (result)
                 {
                     foreach (int chNo in channelNoSet)
@@ -433,6 +435,7 @@ namespace MelviRix.Driver
             if (isConnect && batchReadChGroups.ContainsKey(groupNo))
             {
                 result = modbusComm.ReadData(groupNo);
+                readDataFailedSignal = !result;
                 if (result)
                 {
                     foreach (int chNo in batchReadChGroups[groupNo])
@@ -741,7 +744,7 @@ namespace MelviRix.Driver
             chInfo.min = chInfo.origMin = chInfo.rangeMin = min;
             chInfo.max = chInfo.origMax = chInfo.rangeMax = max;
 
-            for (int i = 0; i < channel.alarmNum && channel.alarms != null && i < channel.alarms.Length; ++i)
+            for (int i = 0; i < channel.alarmNum && channel.alarms != null && i < channel.alarms.Length && i < 4; ++i)
             {
                 if (IsModbusValueUsed(channel.alarms[i].type))
                 {
@@ -850,7 +853,7 @@ namespace MelviRix.Driver
             // An alarm is counted only when its register is used, its configured type is nonzero
             // and the register reads greater than zero.
             ushort[] alarmValues = new ushort[4] { 1, 2, 4, 8 };
-            for (int i = 0; i < alarmNum; ++i)
+            for (int i = 0; i < alarmNum && i < alarmValues.Length; ++i)
             {
                 val |= (IsModbusValueUsed(channel.alarms[i].value) && alarmTypes[i] != 0 && modbusComm.GetModbusLongValue(channel.alarms[i].value) > 0) ? alarmValues[i] : (ushort)0;
             }
@@ -883,7 +886,7 @@ namespace MelviRix.Driver
             SMRChannel channel = deviceInfo.channels[chIndex];
             string wrRegName = channel.value.writeValue.registerName;
             SMRRegister regInfo = deviceInfo.registers.Where((r) => r.name == wrRegName).FirstOrDefault();
-            int decimalPoint = channel.deciPos;
+            int decimalPoint = _channels[chIndex].decimalPoint;
             double ratio = channel.ratio;
             double offset = channel.offset;
 
