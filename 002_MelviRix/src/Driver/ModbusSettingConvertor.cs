@@ -111,9 +111,9 @@ namespace MelviRix.Driver
             // whose declared count is larger than its array cannot index past the end.
             if (ch.alarmNum > 0 && ch.alarms != null)
             {
-                // channelInfo.alarmTypes and alarmValues have four slots, so more than four
-                // defined alarms would overrun them.
-                for (int i = 0; i < ch.alarmNum && i < ch.alarms.Length; ++i)
+                // channelInfo.alarmTypes and alarmValues have four slots, so only the first four
+                // defined alarms are copied.
+                for (int i = 0; i < ch.alarmNum && i < ch.alarms.Length && i < 4; ++i)
                 {
                     // An empty defaultType leaves the slot as None. A null defaultType would throw
                     // here.
