@@ -439,10 +439,13 @@ namespace MelviRix.Driver
             byte[] param = BitConverter.GetBytes((int)0);
             byte[] param_recv = null;
             bool retValue = SendAndRecvOneLine(comm, cmd, param, out param_recv, _timeout);
-            // param_recv is read even when the exchange failed, in which case it is null and
-            // ToInt32 throws. The same applies to the other getters that do not check retValue.
-            int code = BitConverter.ToInt32(param_recv, 0);
             gainRatio = 0;
+            // param_recv is null when the exchange failed, so it is only decoded after success.
+            if (retValue == false)
+            {
+                return retValue;
+            }
+            int code = BitConverter.ToInt32(param_recv, 0);
             // The gain is reported as a code: 0 maps to 0.1, 1 to 1, 2 to 10 and 3 to 20. Any
             // other code leaves the ratio at 0 and is logged, but the call still returns the
             // transport result.
@@ -473,6 +476,12 @@ namespace MelviRix.Driver
             byte[] param = BitConverter.GetBytes((int)0);
             byte[] param_recv = null;
             bool retValue = SendAndRecvOneLine(comm, cmd, param, out param_recv, _timeout);
+            minVolt = 0;
+            maxVolt = 0;
+            if (retValue == false)
+            {
+                return retValue;
+            }
             // The reply packs two 16-bit values: bytes 0-1 are assigned to the max and bytes 2-3
             // to the min. The setter instead encodes max*1000+min into one int; for example, 45
             // and 35 give 45035.
@@ -490,7 +499,11 @@ namespace MelviRix.Driver
             byte[] param = BitConverter.GetBytes((int)0);
             byte[] param_recv = null;
             bool retValue = SendAndRecvOneLine(comm, cmd, param, out param_recv, _timeout);
-            ratio = BitConverter.ToInt32(param_recv, 0);
+            ratio = 0;
+            if (retValue == true)
+            {
+                ratio = BitConverter.ToInt32(param_recv, 0);
+            }
             return retValue;
         }
 
@@ -500,7 +513,11 @@ namespace MelviRix.Driver
             byte[] param = BitConverter.GetBytes((int)0);
             byte[] param_recv = null;
             bool retValue = SendAndRecvOneLine(comm, cmd, param, out param_recv, _timeout);
-            curLimit = BitConverter.ToSingle(param_recv, 0);
+            curLimit = 0;
+            if (retValue == true)
+            {
+                curLimit = BitConverter.ToSingle(param_recv, 0);
+            }
 
             return retValue;
         }
@@ -555,9 +572,9 @@ namespace MelviRix.Driver
         }
         private bool SetCurrentRatio(IComm comm, int ratio)
         {
-            // This set command is built with the query flag true, unlike the other setters. Only
+            // This set command is built with the query flag false, like the other setters. Only
             // the request is sent and no reply is read.
-            CommandSet cmd = new CommandSet(77, 1, 4, 0, 0, 0, true);
+            CommandSet cmd = new CommandSet(77, 1, 4, 0, 0, 0, false);
             byte[] param = BitConverter.GetBytes(ratio);
             return SendCommand(comm, cmd, param, _timeout);
         }
@@ -578,6 +595,10 @@ namespace MelviRix.Driver
                     LogWriter.Instance.WriteToLog(EventLogEntryType.Success, string.Format("RSG STB? return: {0}.", sts));
                     cmd = new CommandSet(10, 20, 2, 0, 0, 0, true);
                     retValue = SendAndRecvOneLine(comm, cmd, param, out param_recv, _timeout);
+                    if (retValue == false)
+                    {
+                        return;
+                    }
                     int count = BitConverter.ToInt32(param_recv, 0);
                     LogWriter.Instance.WriteToLog(EventLogEntryType.Success, string.Format("RSG EVENtqueueread? return: {0}.", count));
                     // The device's event length is range-checked before allocating. Allowing up to
