@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
+using System.Globalization;
 
 using MelviRix.Data.Core;
 using MelviRix.DriverEx;
@@ -567,7 +568,7 @@ namespace MelviRix.Driver.AinuoLoad
             // Numeric setpoints are formatted with four decimals. For example, 2.5 is sent as
             // "CURR:STAT:L1 2.5000".
             string command = string.Format("{0} {1}", TagHandlerDict[ChannelTag.CCSetCurrent].CommandLine,
-                current.ToString("F4"));
+                current.ToString("F4", CultureInfo.InvariantCulture));
             // Set commands are sent without reading any reply, so true means only that the bytes
             // were sent.
             bool ret = _comm != null && SendOneLine(_comm, command);
@@ -583,7 +584,7 @@ namespace MelviRix.Driver.AinuoLoad
         public bool SetLoadCurrentLimit(double min, double max)
         {
             string command = string.Format("{0} {1}", TagHandlerDict[ChannelTag.CVSetCurrentLimit].CommandLine,
-                max.ToString("F4"));
+                max.ToString("F4", CultureInfo.InvariantCulture));
             bool ret = _comm != null && SendOneLine(_comm, command);
             return ret;
         }
@@ -596,7 +597,7 @@ namespace MelviRix.Driver.AinuoLoad
         public bool SetLoadPower(double power)
         {
             string command = string.Format("{0} {1}", TagHandlerDict[ChannelTag.CPSetPower].CommandLine,
-                power.ToString("F4"));
+                power.ToString("F4", CultureInfo.InvariantCulture));
             bool ret = _comm != null && SendOneLine(_comm, command);
             return ret;
         }
@@ -609,7 +610,7 @@ namespace MelviRix.Driver.AinuoLoad
         public bool SetLoadResistance(double resistance)
         {
             string command = string.Format("{0} {1}", TagHandlerDict[ChannelTag.CRSetResistance].CommandLine,
-                resistance.ToString("F4"));
+                resistance.ToString("F4", CultureInfo.InvariantCulture));
             bool ret = _comm != null && SendOneLine(_comm, command);
             return ret;
         }
@@ -635,7 +636,7 @@ namespace MelviRix.Driver.AinuoLoad
         public bool SetLoadVoltage(double voltage)
         {
             string command = string.Format("{0} {1}", TagHandlerDict[ChannelTag.CVSetVoltage].CommandLine,
-                voltage.ToString("F4"));
+                voltage.ToString("F4", CultureInfo.InvariantCulture));
             bool ret = _comm != null && SendOneLine(_comm, command);
             return ret;
         }
@@ -781,7 +782,8 @@ namespace MelviRix.Driver.AinuoLoad
                         {
                             // A reply that does not parse as a number makes the read fail and
                             // leaves val at 0.
-                            ret = double.TryParse(recvResponse, out val);
+                            ret = double.TryParse(recvResponse, NumberStyles.Float | NumberStyles.AllowThousands,
+                                CultureInfo.InvariantCulture, out val);
                         }
                         else if (tagHandleInfo.ValueType == TagValueType.String)
                         {
