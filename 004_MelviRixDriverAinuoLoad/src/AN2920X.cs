@@ -4,6 +4,7 @@ using MelviRix.DriverEx;
 using MelviRix.Log;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 
@@ -72,8 +73,8 @@ namespace MelviRix.Driver.AinuoLoad
         /// </summary>
         private readonly Dictionary<ChannelTag, TagHandleInfo> TagHandlerDict = new Dictionary<ChannelTag, TagHandleInfo>
         {
-            { ChannelTag.Mode, new TagHandleInfo(ChannelTag.Mode, TagValueType.Number, null, false, "INQU {0}:STEP:STATE:MODE") },
-            { ChannelTag.ACDC, new TagHandleInfo(ChannelTag.ACDC, TagValueType.Number, null, false, "INQU {0}:SYST:ACDC") },
+            { ChannelTag.Mode, new TagHandleInfo(ChannelTag.Mode, TagValueType.String, ModeDict, false, "INQU {0}:STEP:STATE:MODE") },
+            { ChannelTag.ACDC, new TagHandleInfo(ChannelTag.ACDC, TagValueType.String, ACDCDict, false, "INQU {0}:SYST:ACDC") },
             { ChannelTag.LoadState, new TagHandleInfo(ChannelTag.LoadState, TagValueType.Bool, null, false, "INQU {0}:STARt") },
             { ChannelTag.MeasCurrent, new TagHandleInfo(ChannelTag.MeasCurrent, TagValueType.Number, null, false, "MEAS {0}:CURR") },
             { ChannelTag.MeasVoltage, new TagHandleInfo(ChannelTag.MeasVoltage, TagValueType.Number, null, false, "MEAS {0}:VOLT") },
@@ -625,7 +626,7 @@ namespace MelviRix.Driver.AinuoLoad
                     var comm = SelectCommObj(phaseIndex);
                     if (comm != null)
                     {
-                        ret = SendOneLine(comm, MakeConfigureCommand(ChannelTag.CCSetCurrent, phaseIndex, current.ToString("F4")));
+                        ret = SendOneLine(comm, MakeConfigureCommand(ChannelTag.CCSetCurrent, phaseIndex, current.ToString("F4", CultureInfo.InvariantCulture)));
                     }
                     else
                     {
@@ -746,7 +747,7 @@ namespace MelviRix.Driver.AinuoLoad
                     var comm = SelectCommObj(phaseIndex);
                     if (comm != null)
                     {
-                        ret = SendOneLine(comm,MakeConfigureCommand(ChannelTag.CPSetPower, phaseIndex, power.ToString("F4")));
+                        ret = SendOneLine(comm,MakeConfigureCommand(ChannelTag.CPSetPower, phaseIndex, power.ToString("F4", CultureInfo.InvariantCulture)));
                     }
                     else
                     {
@@ -772,7 +773,7 @@ namespace MelviRix.Driver.AinuoLoad
                     var comm = SelectCommObj(phaseIndex);
                     if (comm != null)
                     {
-                        ret = SendOneLine(comm, MakeConfigureCommand(ChannelTag.CRSetResistance, phaseIndex, resistance.ToString("F4")));
+                        ret = SendOneLine(comm, MakeConfigureCommand(ChannelTag.CRSetResistance, phaseIndex, resistance.ToString("F4", CultureInfo.InvariantCulture)));
                     }
                     else
                     {
@@ -1033,7 +1034,7 @@ namespace MelviRix.Driver.AinuoLoad
                 ret = SendAndRecvOneLine(comm, command, out string response, _timeout);
                 if (ret)
                 {
-                    ret = double.TryParse(response, out value);
+                    ret = double.TryParse(response, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out value);
                 }
             }
 
@@ -1061,7 +1062,7 @@ namespace MelviRix.Driver.AinuoLoad
                     {
                         if (tagHandleInfo.ValueType == TagValueType.Number)
                         {
-                            ret = double.TryParse(response, out val);
+                            ret = double.TryParse(response, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out val);
                         }
                         else if (tagHandleInfo.ValueType == TagValueType.String)    // keyword value
                         {
