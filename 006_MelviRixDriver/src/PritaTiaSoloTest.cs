@@ -388,10 +388,10 @@ namespace MelviRix.Driver
                 }
                 if (pPower != null)
                 {
-                    // This shutdown sends STATUS_MODE_ON and has no StopExecuteSequence call,
-                    // unlike the DC and single-phase routines, which stop the sequence and switch
-                    // the output off.
-                    pPower.SetPowerStatus(StatusMode.STATUS_MODE_ON);
+                    // As in the DC and single-phase routines, the sequence is stopped before
+                    // output is switched off.
+                    pPower.StopExecuteSequence();
+                    pPower.SetPowerStatus(StatusMode.STATUS_MODE_OFF);
                 }
                 pDev.Disconnect(pComm);
             }
