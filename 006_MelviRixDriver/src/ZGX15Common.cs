@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 using System.Threading;
@@ -380,9 +381,10 @@ namespace MelviRix.Driver
                     {
                         if (tagHandleInfo.ValueType == TagValueType.Number)
                         {
-                            // Parsed with the current culture, so a reply such as "12.5" depends
-                            // on the decimal separator of the host.
-                            ret = double.TryParse(strResult, out val);
+                            // Parsed with the invariant culture, so a reply such as "12.5" does not
+                            // depend on the decimal separator of the host.
+                            ret = double.TryParse(strResult, NumberStyles.Float | NumberStyles.AllowThousands,
+                                CultureInfo.InvariantCulture, out val);
                         }
                         else if (tagHandleInfo.ValueType == TagValueType.String)
                         {
@@ -441,7 +443,8 @@ namespace MelviRix.Driver
             ret = SendAndRecvOneLine(comm, queryCommand, out var result, _timeout);
             if (ret)
             {
-                ret = double.TryParse(result, out val);
+                ret = double.TryParse(result, NumberStyles.Float | NumberStyles.AllowThousands,
+                    CultureInfo.InvariantCulture, out val);
                 if (!ret)
                 {
                     LogWriter.Instance.WriteToLog(EventLogEntryType.Infomation, $"Can't parse result as double, result: {result}, query command: {queryCommand}.");
