@@ -301,6 +301,10 @@ namespace MelviRix.Driver
             if (phase != PhaseSelection.PhaseABC)
             {
                 bret = _comm != null && ReadDoubleValue(_comm, $"ACSET:PHASE{phase}?", out degree);
+                if (bret)
+                {
+                    degree = 0 - degree;
+                }
             }
             else
             {
