@@ -6,6 +6,7 @@ using MelviRix.DriverEx;
 using MelviRix.TMCTL;
 using MelviRix.Log;
 using System;
+using System.Globalization;
 
 namespace MelviRix.Driver
 {
@@ -582,7 +583,7 @@ namespace MelviRix.Driver
             if (ret == true)
             {
                 // Coupling is read first. A failure here skips every measurement query.
-                ret = csvr.QueryValue("OUTP:COUP?", out vStr);
+                ret = csvr != null && csvr.QueryValue("OUTP:COUP?", out vStr);
             }
             if (ret == true)
             {
@@ -838,12 +839,12 @@ namespace MelviRix.Driver
         }
 
         /// <summary>
-        /// The wrapper is not null-checked here, unlike in the setter methods.
+        /// The wrapper is null-checked here, as in the setter methods.
         /// </summary>
         public bool ExecuteOnDevice(string command)
         {
             var csvr = MakeWrapper();
-            return csvr.Send(command);
+            return (csvr != null && csvr.Send(command));
         }
 
         public bool ExecuteAndRecv(string command, out string recvMessage)
@@ -854,7 +855,7 @@ namespace MelviRix.Driver
 
             // The receive runs only if the send succeeded, and recvMessage stays empty when it
             // does not.
-            return csvr.Send(command) && csvr.Receive(out recvMessage);
+            return csvr != null && csvr.Send(command) && csvr.Receive(out recvMessage);
         }
 
         #region DevTACPower define
@@ -915,12 +916,12 @@ namespace MelviRix.Driver
             // already sent stay applied on the device.
             if (phase == PhaseSelection.ALL)
             {
-                // voltage.ToString() follows the current culture. Under a culture that uses a
-                // comma as the decimal separator, 220.5 is sent as "220,5".
-                return (csvr != null && csvr.Send("INST:EDIT ALL") && csvr.Send("SOUR:VOLT:LEV:IMM:AMPL:AC " + voltage.ToString()));
+                // The voltage is formatted with the invariant culture, so 220.5 is always sent
+                // as "220.5".
+                return (csvr != null && csvr.Send("INST:EDIT ALL") && csvr.Send("SOUR:VOLT:LEV:IMM:AMPL:AC " + voltage.ToString(CultureInfo.InvariantCulture)));
             }
 
-            return (csvr != null && csvr.Send("INST:EDIT EACH") && csvr.Send("INST:NSEL " + phaseCmd) && csvr.Send("SOUR:VOLT:LEV:IMM:AMPL:AC " + voltage.ToString()));
+            return (csvr != null && csvr.Send("INST:EDIT EACH") && csvr.Send("INST:NSEL " + phaseCmd) && csvr.Send("SOUR:VOLT:LEV:IMM:AMPL:AC " + voltage.ToString(CultureInfo.InvariantCulture)));
         }
 
         public bool SetPowerDCVoltage(PhaseSelection phase, double voltage)
@@ -933,10 +934,10 @@ namespace MelviRix.Driver
 
             if (phase == PhaseSelection.ALL)
             {
-                return (csvr != null && csvr.Send("INST:EDIT ALL") && csvr.Send("SOUR:VOLT:LEV:IMM:AMPL:DC " + voltage.ToString()));
+                return (csvr != null && csvr.Send("INST:EDIT ALL") && csvr.Send("SOUR:VOLT:LEV:IMM:AMPL:DC " + voltage.ToString(CultureInfo.InvariantCulture)));
             }
 
-            return (csvr != null && csvr.Send("INST:EDIT EACH") && csvr.Send("INST:NSEL " + phaseCmd) && csvr.Send("SOUR:VOLT:LEV:IMM:AMPL:DC " + voltage.ToString()));
+            return (csvr != null && csvr.Send("INST:EDIT EACH") && csvr.Send("INST:NSEL " + phaseCmd) && csvr.Send("SOUR:VOLT:LEV:IMM:AMPL:DC " + voltage.ToString(CultureInfo.InvariantCulture)));
         }
 
         public bool SetPowerACFrequency(PhaseSelection phase, double frequency)
@@ -949,10 +950,10 @@ namespace MelviRix.Driver
 
             if (phase == PhaseSelection.ALL)
             {
-                return (csvr != null && csvr.Send("INST:EDIT ALL") && csvr.Send("SOUR:FREQ:IMM " + frequency.ToString()));
+                return (csvr != null && csvr.Send("INST:EDIT ALL") && csvr.Send("SOUR:FREQ:IMM " + frequency.ToString(CultureInfo.InvariantCulture)));
             }
 
-            return (csvr != null && csvr.Send("INST:EDIT EACH") && csvr.Send("INST:NSEL " + phaseCmd) && csvr.Send("SOUR:FREQ:IMM " + frequency.ToString()));
+            return (csvr != null && csvr.Send("INST:EDIT EACH") && csvr.Send("INST:NSEL " + phaseCmd) && csvr.Send("SOUR:FREQ:IMM " + frequency.ToString(CultureInfo.InvariantCulture)));
         }
 
         public bool SetPowerACPhaseDegree(PhaseSelection phase, double degree)
@@ -963,11 +964,11 @@ namespace MelviRix.Driver
             // phase, including ALL, sends nothing and returns false.
             if (phase == PhaseSelection.Phase1)
             {
-                return (csvr != null && csvr.Send("SOUR:PHAS:P12 " + degree.ToString()));
+                return (csvr != null && csvr.Send("SOUR:PHAS:P12 " + degree.ToString(CultureInfo.InvariantCulture)));
             }
             else if (phase == PhaseSelection.Phase2)
             {
-                return (csvr != null && csvr.Send("SOUR:PHAS:P13 " + degree.ToString()));
+                return (csvr != null && csvr.Send("SOUR:PHAS:P13 " + degree.ToString(CultureInfo.InvariantCulture)));
             }
 
             return false;
@@ -983,10 +984,10 @@ namespace MelviRix.Driver
 
             if (phase == PhaseSelection.ALL)
             {
-                return (csvr != null && csvr.Send("INST:EDIT ALL") && csvr.Send("SOUR:CURR:LIM " + current.ToString()));
+                return (csvr != null && csvr.Send("INST:EDIT ALL") && csvr.Send("SOUR:CURR:LIM " + current.ToString(CultureInfo.InvariantCulture)));
             }
 
-            return (csvr != null && csvr.Send("INST:EDIT EACH") && csvr.Send("INST:NSEL " + phaseCmd) && csvr.Send("SOUR:CURR:LIM " + current.ToString()));
+            return (csvr != null && csvr.Send("INST:EDIT EACH") && csvr.Send("INST:NSEL " + phaseCmd) && csvr.Send("SOUR:CURR:LIM " + current.ToString(CultureInfo.InvariantCulture)));
         }
 
 		public bool SetPowerPowerLimit(PhaseSelection phase, double power)
@@ -999,10 +1000,10 @@ namespace MelviRix.Driver
 
             if (phase == PhaseSelection.ALL)
             {
-                return (csvr != null && csvr.Send("INST:EDIT ALL") && csvr.Send("SOUR:POW:PROT " + power.ToString()));
+                return (csvr != null && csvr.Send("INST:EDIT ALL") && csvr.Send("SOUR:POW:PROT " + power.ToString(CultureInfo.InvariantCulture)));
             }
 
-            return (csvr != null && csvr.Send("INST:EDIT EACH") && csvr.Send("INST:NSEL " + phaseCmd) && csvr.Send("SOUR:POW:PROT " + power.ToString()));
+            return (csvr != null && csvr.Send("INST:EDIT EACH") && csvr.Send("INST:NSEL " + phaseCmd) && csvr.Send("SOUR:POW:PROT " + power.ToString(CultureInfo.InvariantCulture)));
         }
 
 		public bool GetPowerACDCMode(out ACDCMode acdc)
@@ -1071,14 +1072,14 @@ namespace MelviRix.Driver
                 return (
                     csvr != null
                     && csvr.Send("INST:EDIT ALL")
-                    && csvr.QueryValue<double>("SOUR:VOLT:LEV:IMM:AMPL:AC?", Double.TryParse, ref voltage));
+                    && csvr.QueryValue<double>("SOUR:VOLT:LEV:IMM:AMPL:AC?", ParseInvariant, ref voltage));
             }
 
             return (
                 csvr != null
                 && csvr.Send("INST:EDIT EACH")
                 && csvr.Send("INST:NSEL " + phaseCmd)
-                && csvr.QueryValue<double>("SOUR:VOLT:LEV:IMM:AMPL:AC?", Double.TryParse, ref voltage));
+                && csvr.QueryValue<double>("SOUR:VOLT:LEV:IMM:AMPL:AC?", ParseInvariant, ref voltage));
         }
 
 		public bool GetPowerACFrequency(PhaseSelection phase, out double frequency)
@@ -1096,14 +1097,14 @@ namespace MelviRix.Driver
                 return (
                     csvr != null
                     && csvr.Send("INST:EDIT ALL")
-                    && csvr.QueryValue<double>("SOUR:FREQ?", Double.TryParse, ref frequency));
+                    && csvr.QueryValue<double>("SOUR:FREQ?", ParseInvariant, ref frequency));
             }
 
             return (
                 csvr != null
                 && csvr.Send("INST:EDIT EACH")
                 && csvr.Send("INST:NSEL " + phaseCmd)
-                && csvr.QueryValue<double>("SOUR:FREQ?", Double.TryParse, ref frequency));
+                && csvr.QueryValue<double>("SOUR:FREQ?", ParseInvariant, ref frequency));
         }
 
 		public bool GetPowerACPhaseDegree(PhaseSelection phase, out double degree)
@@ -1122,13 +1123,13 @@ namespace MelviRix.Driver
             {
                 return (
                     csvr != null &&
-                    csvr.QueryValue<double>("SOUR:PHAS:P12?", Double.TryParse, ref degree));
+                    csvr.QueryValue<double>("SOUR:PHAS:P12?", ParseInvariant, ref degree));
             }
             else if (phase == PhaseSelection.Phase2)
             {
                 return (
                     csvr != null &&
-                    csvr.QueryValue<double>("SOUR:PHAS:P13?", Double.TryParse, ref degree));
+                    csvr.QueryValue<double>("SOUR:PHAS:P13?", ParseInvariant, ref degree));
             }
 
             return false;
@@ -1149,14 +1150,14 @@ namespace MelviRix.Driver
                 return (
                     csvr != null
                     && csvr.Send("INST:EDIT ALL")
-                    && csvr.QueryValue<double>("SOUR:CURR:LIM?", Double.TryParse, ref current));
+                    && csvr.QueryValue<double>("SOUR:CURR:LIM?", ParseInvariant, ref current));
             }
 
             return (
                 csvr != null
                 && csvr.Send("INST:EDIT EACH")
                 && csvr.Send("INST:NSEL " + phaseCmd)
-                && csvr.QueryValue<double>("SOUR:CURR:LIM?", Double.TryParse, ref current));
+                && csvr.QueryValue<double>("SOUR:CURR:LIM?", ParseInvariant, ref current));
         }
 
 		public bool GetPowerPowerLimit(PhaseSelection phase, out double power)
@@ -1174,14 +1175,14 @@ namespace MelviRix.Driver
                 return (
                     csvr != null
                     && csvr.Send("INST:EDIT ALL")
-                    && csvr.QueryValue<double>("SOUR:POW:PROT?", Double.TryParse, ref power));
+                    && csvr.QueryValue<double>("SOUR:POW:PROT?", ParseInvariant, ref power));
             }
 
             return (
                 csvr != null
                 && csvr.Send("INST:EDIT EACH")
                 && csvr.Send("INST:NSEL " + phaseCmd)
-                && csvr.QueryValue<double>("SOUR:POW:PROT?", Double.TryParse, ref power));
+                && csvr.QueryValue<double>("SOUR:POW:PROT?", ParseInvariant, ref power));
         }
 
         public bool GetPowerDCVoltage(PhaseSelection phase, out double voltage)
@@ -1199,14 +1200,14 @@ namespace MelviRix.Driver
                 return (
                     csvr != null
                     && csvr.Send("INST:EDIT ALL")
-                    && csvr.QueryValue<double>("SOUR:VOLT:LEV:IMM:AMPL:DC?", Double.TryParse, ref voltage));
+                    && csvr.QueryValue<double>("SOUR:VOLT:LEV:IMM:AMPL:DC?", ParseInvariant, ref voltage));
             }
 
             return (
                 csvr != null
                 && csvr.Send("INST:EDIT EACH")
                 && csvr.Send("INST:NSEL " + phaseCmd)
-                && csvr.QueryValue<double>("SOUR:VOLT:LEV:IMM:AMPL:DC?", Double.TryParse, ref voltage));
+                && csvr.QueryValue<double>("SOUR:VOLT:LEV:IMM:AMPL:DC?", ParseInvariant, ref voltage));
         }
 
         // The driver runs the source in fixed mode only, as the 62180H driver does: the function
@@ -1284,7 +1285,7 @@ namespace MelviRix.Driver
                 return false;
             }
 
-            return comm.QueryValue<double>(command, Double.TryParse, ref result);
+            return comm.QueryValue<double>(command, ParseInvariant, ref result);
         }
 
         /// <summary>
@@ -1301,7 +1302,15 @@ namespace MelviRix.Driver
                 comm != null
                 && comm.Send("INST:COUP ALL")
                 && comm.Send("INST:NSEL " + phaseCommand.ToString())
-                && comm.QueryValue<double>(command, Double.TryParse, ref result));
+                && comm.QueryValue<double>(command, ParseInvariant, ref result));
+        }
+
+        /// <summary>
+        /// Parses an instrument reply with the invariant culture, so "12.5" reads as 12.5 on any host.
+        /// </summary>
+        private static bool ParseInvariant(string s, out double value)
+        {
+            return double.TryParse(s, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out value);
         }
 
         #endregion
