@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 
 using MelviRix.Data.Core;
 using MelviRix.DriverEx;
@@ -250,14 +251,15 @@ namespace MelviRix.Driver
 
         public bool ExecuteOnDevice(string command)
         {
-            return MakeWrapper().Send(command);
+            CommWrapper commWrapper = MakeWrapper();
+            return commWrapper != null && commWrapper.Send(command);
         }
 
         public bool ExecuteAndRecv(string command, out string recvMessage)
         {
             recvMessage = "";
             CommWrapper commWrapper = MakeWrapper();
-            return commWrapper.Send(command) && commWrapper.Receive(out recvMessage);
+            return commWrapper != null && commWrapper.Send(command) && commWrapper.Receive(out recvMessage);
         }
 
         #region IDevDCPower interface methods
@@ -310,10 +312,10 @@ namespace MelviRix.Driver
         public bool SetPowerVoltage(double voltage)
         {
             CommWrapper commWrapper = MakeWrapper();
-            // double.ToString uses the current culture; under a comma-decimal culture 12.5 goes
-            // out as "12,5".
+            // The value is formatted with the invariant culture, so 12.5 always goes out as
+            // "12.5".
             if (commWrapper != null)
-                return commWrapper.Send("SOUR:VOLT " + voltage.ToString());
+                return commWrapper.Send("SOUR:VOLT " + voltage.ToString(CultureInfo.InvariantCulture));
             return false;
         }
 
@@ -321,21 +323,22 @@ namespace MelviRix.Driver
         {
             CommWrapper commWrapper = MakeWrapper();
             if (commWrapper != null)
-                return commWrapper.Send("SOUR:CURR " + current.ToString());
+                return commWrapper.Send("SOUR:CURR " + current.ToString(CultureInfo.InvariantCulture));
             return false;
         }
 
         public bool SetPowerPower(double power)
         {
             // Uses the same over-power protection command as SetPowerPowerLimit.
-            return MakeWrapper().Send("SOUR:POW:PROT:HIGH " + power.ToString());
+            CommWrapper commWrapper = MakeWrapper();
+            return commWrapper != null && commWrapper.Send("SOUR:POW:PROT:HIGH " + power.ToString(CultureInfo.InvariantCulture));
         }
 
         public bool SetPowerVoltageLimit(double min, double max)
         {
             CommWrapper commWrapper = MakeWrapper();
             // Low is sent before high; if the low send fails, the high command is not sent.
-            if ((commWrapper != null) && commWrapper.Send("SOUR:VOLT:LIM:LOW " + min.ToString()) && commWrapper.Send("SOUR:VOLT:LIM:HIGH " + max.ToString()))
+            if ((commWrapper != null) && commWrapper.Send("SOUR:VOLT:LIM:LOW " + min.ToString(CultureInfo.InvariantCulture)) && commWrapper.Send("SOUR:VOLT:LIM:HIGH " + max.ToString(CultureInfo.InvariantCulture)))
                 return true;
             return false;
         }
@@ -343,14 +346,15 @@ namespace MelviRix.Driver
         public bool SetPowerCurrentLimit(double min, double max)
         {
             CommWrapper commWrapper = MakeWrapper();
-            // No null check here, unlike the voltage variant.
-            return commWrapper.Send("SOUR:CURR:LIM:LOW " + min.ToString()) && commWrapper.Send("SOUR:CURR:LIM:HIGH " + max.ToString());
+            // Returns false when no link is open, like the voltage variant.
+            return commWrapper != null && commWrapper.Send("SOUR:CURR:LIM:LOW " + min.ToString(CultureInfo.InvariantCulture)) && commWrapper.Send("SOUR:CURR:LIM:HIGH " + max.ToString(CultureInfo.InvariantCulture));
         }
 
         public bool SetPowerPowerLimit(double min, double max)
         {
             // The device takes only an upper power limit, so min is ignored.
-            return MakeWrapper().Send("SOUR:POW:PROT:HIGH " + max.ToString());
+            CommWrapper commWrapper = MakeWrapper();
+            return commWrapper != null && commWrapper.Send("SOUR:POW:PROT:HIGH " + max.ToString(CultureInfo.InvariantCulture));
         }
 
         public bool StartExecuteSequence(List<DCPowerSequenceStep> stepList, int repeatCount, out string errorMsg)
@@ -409,14 +413,14 @@ namespace MelviRix.Driver
             CommWrapper commWrapper = MakeWrapper();
             // On a parse failure the query still returns true and voltage stays 0, because
             // QueryValue only reports send and receive success.
-            return commWrapper != null && commWrapper.QueryValue<double>("SOUR:VOLT?", double.TryParse, ref voltage);
+            return commWrapper != null && commWrapper.QueryValue<double>("SOUR:VOLT?", ParseInvariant, ref voltage);
         }
 
         public bool GetPowerCurrent(out double current)
         {
             current = 0;
             CommWrapper commWrapper = MakeWrapper();
-            return commWrapper != null && commWrapper.QueryValue<double>("SOUR:CURR?", double.TryParse, ref current);
+            return commWrapper != null && commWrapper.QueryValue<double>("SOUR:CURR?", ParseInvariant, ref current);
         }
 
         public bool GetPowerPower(out double power)
@@ -440,7 +444,7 @@ namespace MelviRix.Driver
             min = 0;
             max = 0;
             CommWrapper commWrapper = MakeWrapper();
-            return commWrapper != null && commWrapper.QueryValue<double>("SOUR:VOLT:LIM:LOW?", double.TryParse, ref min) && commWrapper.QueryValue<double>("SOUR:VOLT:LIM:HIGH?", double.TryParse, ref max);
+            return commWrapper != null && commWrapper.QueryValue<double>("SOUR:VOLT:LIM:LOW?", ParseInvariant, ref min) && commWrapper.QueryValue<double>("SOUR:VOLT:LIM:HIGH?", ParseInvariant, ref max);
         }
 
         public bool GetPowerCurrentLimit(out double min, out double max)
@@ -448,7 +452,7 @@ namespace MelviRix.Driver
             min = 0;
             max = 0;
             CommWrapper commWrapper = MakeWrapper();
-            return commWrapper != null && commWrapper.QueryValue<double>("SOUR:CURR:LIM:LOW?", double.TryParse, ref min) && commWrapper.QueryValue<double>("SOUR:CURR:LIM:HIGH?", double.TryParse, ref max);
+            return commWrapper != null && commWrapper.QueryValue<double>("SOUR:CURR:LIM:LOW?", ParseInvariant, ref min) && commWrapper.QueryValue<double>("SOUR:CURR:LIM:HIGH?", ParseInvariant, ref max);
         }
 
         public bool GetPowerPowerLimit(out double min, out double max)
@@ -457,7 +461,7 @@ namespace MelviRix.Driver
             max = 0;
             CommWrapper commWrapper = MakeWrapper();
             // min is always reported as 0, since only the upper protection limit is queried.
-            return commWrapper != null && commWrapper.QueryValue<double>("SOUR:POW:PROT:HIGH?", double.TryParse, ref max);
+            return commWrapper != null && commWrapper.QueryValue<double>("SOUR:POW:PROT:HIGH?", ParseInvariant, ref max);
         }
         #endregion
 
@@ -522,15 +526,23 @@ namespace MelviRix.Driver
             if (retVal) retVal = GetDCMeasureValue(commWrapper, "SOUR:POW:PROT:HIGH?", out measure_value);
             if (retVal) data.PowerLimit = measure_value; else data.PowerLimit = 0;
 
-            // Always returns true, even after a failed query, so ReadData still publishes the
-            // values already set and zeros for the rest.
-            return true;
+            // Returns false after a failed query, so ReadData publishes nothing for that
+            // cycle.
+            return retVal;
         }
 
         private bool GetDCMeasureValue(CommWrapper comm, string command, out double result)
         {
             result = 0;
-            return comm != null ? comm.QueryValue<double>(command, double.TryParse, ref result) : false;
+            return comm != null ? comm.QueryValue<double>(command, ParseInvariant, ref result) : false;
+        }
+
+        /// <summary>
+        /// Parses an instrument reply with the invariant culture, so "12.5" reads as 12.5 on any host.
+        /// </summary>
+        private static bool ParseInvariant(string s, out double value)
+        {
+            return double.TryParse(s, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out value);
         }
 
         private CommWrapper MakeWrapper()
