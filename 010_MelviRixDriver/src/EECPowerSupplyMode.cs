@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO.Ports;
 using System.Text;
 using System.Threading;
@@ -141,7 +142,7 @@ namespace MelviRix.Driver {
                  
                  // A failed send or an unparsable reply leaves NaN on the channel and marks the
                  // whole read as failed, yet the other channels are still polled.
-                 if (SendAndRecvOneLine(comm, "TDVOLT?", out response) && double.TryParse(response, out dResponse))
+                 if (SendAndRecvOneLine(comm, "TDVOLT?", out response) && double.TryParse(response, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out dResponse))
                  {
                      datas.Add(1, new List<double> { dResponse });
                  }
@@ -153,7 +154,7 @@ namespace MelviRix.Driver {
 
                  // The query follows the current mode, TDFREQ? or TDCURR?, so channel 2 switches
                  // meaning when mode 4 is written.
-                 if (SendAndRecvOneLine(comm, "TD"+ parameterCommand + "?", out response) && double.TryParse(response, out dResponse))
+                 if (SendAndRecvOneLine(comm, "TD"+ parameterCommand + "?", out response) && double.TryParse(response, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out dResponse))
                  {
                      datas.Add(2, new List<double> { dResponse });
                  }
@@ -166,7 +167,7 @@ namespace MelviRix.Driver {
                  // Channel 3 is never read from the device and always reports NaN.
                  datas.Add(3, new List<double> { double.NaN });
 
-                 if (SendAndRecvOneLine(comm, "OM?", out response) && double.TryParse(response, out dResponse))
+                 if (SendAndRecvOneLine(comm, "OM?", out response) && double.TryParse(response, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out dResponse))
                  {
                      datas.Add(4, new List<double> { dResponse });
                  }
@@ -197,13 +198,13 @@ namespace MelviRix.Driver {
             // dictionary holding several keys writes just one of them.
             if (dataDict.ContainsKey(1))    // power volt
             {
-                isOK = SendCommand(comm, string.Format("VOLT {0}", dataDict[1]));
+                isOK = SendCommand(comm, string.Format(CultureInfo.InvariantCulture, "VOLT {0}", dataDict[1]));
             }
             else if (dataDict.ContainsKey(2))    // power freq or curr
             {
                 // Sent with the mode's keyword, so a value written here is taken as frequency or
                 // current according to the last mode written through this instance.
-                isOK = SendCommand(comm, parameterCommand + " " + dataDict[2]);
+                isOK = SendCommand(comm, parameterCommand + " " + dataDict[2].ToString(CultureInfo.InvariantCulture));
             }
             else if (dataDict.ContainsKey(3))    // power test
             {
@@ -333,7 +334,7 @@ namespace MelviRix.Driver {
 
         protected bool RecvString(IComm comm, out string s, byte endMark = 0x0A)
         {
-            int recvLength = 0;
+            int recvLength = _recvBuffer.Length;
             // A reply ending in 0x15 is treated as refused: the string comes back empty while the
             // return value can still be true.
             byte endMark1 = 0x15;
