@@ -125,12 +125,13 @@ namespace MelviRix.Driver
                 }
                 else
                 {
-                    // Whenever no recipe was applied or saved, the driver is closed, but the call
-                    // still returns true because no COM error occurred.
+                    // Whenever no recipe was applied or saved, the driver is closed and the call
+                    // returns false.
                     _driver.Close();
                     _driver = null;
                 }
             });
+            retb = retb && configSucceed;
             if(retb)
             {
                 LogWriter.Instance.WriteToLog(EventLogEntryType.Information, string.Format("Connect EX1000A[{0}] OK.", resource_string));
@@ -240,13 +241,13 @@ namespace MelviRix.Driver
 
         public override bool ReadData(IComm comm, out DateTime dataTime, out Dictionary<int, List<double>> dataDict, out bool configChanged, out bool sessionChanged)
         {
-            bool retb;
+            bool retb = false;
             configChanged = false;
             sessionChanged = false;
             DateTime retTime = DateTime.MinValue;
             Dictionary<int, List<double>> retData = null;
 
-            retb = TryExecute(() =>
+            bool executed = TryExecute(() =>
             {
                 int num = 0;
                 double[] rt = new double[0];
@@ -336,6 +337,7 @@ namespace MelviRix.Driver
                 }
             });
 
+            retb = retb && executed;
             dataTime = retTime;
             dataDict = retData;
 
