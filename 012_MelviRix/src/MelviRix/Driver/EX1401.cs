@@ -168,8 +168,8 @@ namespace MelviRix.Driver
         {
             configChanged = false;  // no use for now
             sessionChanged = false;
-            DateTime time = DateTime.MinValue;
-            Dictionary<int, List<double>> datas = null;
+            DateTime time = DateTime.Now;
+            Dictionary<int, List<double>> datas = new Dictionary<int, List<double>>();
             bool changed = false;
 
             bool ret = TryExecute(() =>
