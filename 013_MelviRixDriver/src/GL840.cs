@@ -115,14 +115,15 @@ namespace MelviRix.Driver
                 else
                 {
                     LogWriter.Instance.WriteToLog(EventLogEntryType.Error, string.Format("Device type is error in GL840.ReadBasicInfo. Ret:{0}", ret));
+                    success = false;
                 }
             }
             else
             {
                 LogWriter.Instance.WriteToLog(EventLogEntryType.Error, "Send *IDN? command error in GL840.ReadBasicInfo.");
             }
-            // If *IDN? succeeds but the model does not match, success stays true and the method
-            // still reports success.
+            // If *IDN? succeeds but the model does not match, success is set to false and the
+            // method reports failure.
             return success;
         }
 
@@ -262,14 +263,14 @@ namespace MelviRix.Driver
             configChanged = false;
             sessionChanged = false;
 
-            // The result of the block receive does not affect the return value; only the send
-            // result is returned.
+            // Both the send result and the block receive result decide the return value.
             var ret = SendOneLine(comm, ":MEAS:OUTP:ONE?");
             if(ret)
             {
                 // The block is read into the shared receive buffer, up to 2048 bytes starting at
                 // offset 0.
-                if(comm.ReceiveSCPIBlock(ref _recvBuffer, 0, 1024 * 2))
+                ret = comm.ReceiveSCPIBlock(ref _recvBuffer, 0, 1024 * 2);
+                if(ret)
                 {
                     // Requires SetConfig to have been given a channel list; the number of values
                     // read follows that list.
@@ -387,7 +388,7 @@ namespace MelviRix.Driver
                     }
                     else if (range == "50V" || range == "100V")
                     {
-                        val *= 100.0;   // 10V/Digit
+                        val /= 100.0;   // 10V/Digit
                     }
                     else
                     {
