@@ -3,6 +3,7 @@ using MelviRix.DriverEx;
 using MelviRix.Log;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Threading;
 
@@ -189,7 +190,7 @@ namespace MelviRix.Driver
                 // fills channels[0] ("Load_Volt") and key 10 fills channels[9] ("QC2"). Each query
                 // is sent and parsed in turn; a failed send, receive or parse stores NaN for that
                 // key and the loop moves on to the next query.
-                if (SendAndRecv(comm, "MEAS:VOLT?", out recv_str) && double.TryParse(recv_str, out dValue))
+                if (SendAndRecv(comm, "MEAS:VOLT?", out recv_str) && double.TryParse(recv_str, NumberStyles.Float, CultureInfo.InvariantCulture, out dValue))
                 {
                     mDataDict.Add(1, new List<double> { dValue });
                 }
@@ -199,7 +200,7 @@ namespace MelviRix.Driver
                     bRet = false;
                 }
 
-                if (SendAndRecv(comm, "MEAS:CURR?", out recv_str) && double.TryParse(recv_str, out dValue))
+                if (SendAndRecv(comm, "MEAS:CURR?", out recv_str) && double.TryParse(recv_str, NumberStyles.Float, CultureInfo.InvariantCulture, out dValue))
                 {
                     mDataDict.Add(2, new List<double> { dValue });
                 }
@@ -208,7 +209,7 @@ namespace MelviRix.Driver
                     mDataDict.Add(2, new List<double> { double.NaN });
                     bRet = false;
                 }
-                if (SendAndRecv(comm, "MEAS:POWer?", out recv_str) && double.TryParse(recv_str, out dValue))
+                if (SendAndRecv(comm, "MEAS:POWer?", out recv_str) && double.TryParse(recv_str, NumberStyles.Float, CultureInfo.InvariantCulture, out dValue))
                 {
                     mDataDict.Add(3, new List<double> { dValue });
                 }
@@ -221,7 +222,7 @@ namespace MelviRix.Driver
                 // with NaN so that every key from 1 to 19 is present whenever the loop runs to the
                 // end.
                 mDataDict.Add(4, new List<double> { double.NaN });
-                if (SendAndRecv(comm, "INP?", out recv_str) && double.TryParse(recv_str, out dValue))
+                if (SendAndRecv(comm, "INP?", out recv_str) && double.TryParse(recv_str, NumberStyles.Float, CultureInfo.InvariantCulture, out dValue))
                 {
                     mDataDict.Add(5, new List<double> { dValue });
                 }
@@ -237,7 +238,7 @@ namespace MelviRix.Driver
                 mDataDict.Add(9, new List<double> { double.NaN });
 
 
-                if (SendAndRecv(comm, "QC2QC:classB?", out recv_str) && double.TryParse(recv_str, out dValue))
+                if (SendAndRecv(comm, "QC2QC:classB?", out recv_str) && double.TryParse(recv_str, NumberStyles.Float, CultureInfo.InvariantCulture, out dValue))
                 {
                     mDataDict.Add(10, new List<double> { dValue });
                 }
@@ -246,7 +247,7 @@ namespace MelviRix.Driver
                     mDataDict.Add(10, new List<double> { double.NaN });
                     bRet = false;
                 }
-                if (SendAndRecv(comm, "QC3QC:classB?", out recv_str) && double.TryParse(recv_str, out dValue))
+                if (SendAndRecv(comm, "QC3QC:classB?", out recv_str) && double.TryParse(recv_str, NumberStyles.Float, CultureInfo.InvariantCulture, out dValue))
                 {
                     mDataDict.Add(11, new List<double> { dValue });
                 }
@@ -255,7 +256,7 @@ namespace MelviRix.Driver
                     mDataDict.Add(11, new List<double> { double.NaN });
                     bRet = false;
                 }
-                if (SendAndRecv(comm, "PE1PE:VOLT?", out recv_str) && double.TryParse(recv_str, out dValue))
+                if (SendAndRecv(comm, "PE1PE:VOLT?", out recv_str) && double.TryParse(recv_str, NumberStyles.Float, CultureInfo.InvariantCulture, out dValue))
                 {
                     mDataDict.Add(12, new List<double> { dValue });
                 }
@@ -264,7 +265,7 @@ namespace MelviRix.Driver
                     mDataDict.Add(12, new List<double> { double.NaN });
                     bRet = false;
                 }
-                if (SendAndRecv(comm, "PE2PE:VOLT?", out recv_str) && double.TryParse(recv_str, out dValue))
+                if (SendAndRecv(comm, "PE2PE:VOLT?", out recv_str) && double.TryParse(recv_str, NumberStyles.Float, CultureInfo.InvariantCulture, out dValue))
                 {
                     mDataDict.Add(13, new List<double> { dValue });
                 }
@@ -273,7 +274,7 @@ namespace MelviRix.Driver
                     mDataDict.Add(13, new List<double> { double.NaN });
                     bRet = false;
                 }
-                if (SendAndRecv(comm, "PD2PD:VOLT?", out recv_str) && double.TryParse(recv_str, out dValue))
+                if (SendAndRecv(comm, "PD2PD:VOLT?", out recv_str) && double.TryParse(recv_str, NumberStyles.Float, CultureInfo.InvariantCulture, out dValue))
                 {
                     mDataDict.Add(14, new List<double> { dValue });
                 }
@@ -282,7 +283,7 @@ namespace MelviRix.Driver
                     mDataDict.Add(14, new List<double> { double.NaN });
                     bRet = false;
                 }
-                if (SendAndRecv(comm, "PD3PD:FIXED:VOLT?", out recv_str) && double.TryParse(recv_str, out dValue))
+                if (SendAndRecv(comm, "PD3PD:FIXED:VOLT?", out recv_str) && double.TryParse(recv_str, NumberStyles.Float, CultureInfo.InvariantCulture, out dValue))
                 {
                     mDataDict.Add(15, new List<double> { dValue });
                 }
@@ -291,7 +292,7 @@ namespace MelviRix.Driver
                     mDataDict.Add(15, new List<double> { double.NaN });
                     bRet = false;
                 }
-                if (SendAndRecv(comm, "FCP:VOLT?", out recv_str) && double.TryParse(recv_str, out dValue))
+                if (SendAndRecv(comm, "FCP:VOLT?", out recv_str) && double.TryParse(recv_str, NumberStyles.Float, CultureInfo.InvariantCulture, out dValue))
                 {
                     mDataDict.Add(16, new List<double> { dValue });
                 }
@@ -300,7 +301,7 @@ namespace MelviRix.Driver
                     mDataDict.Add(16, new List<double> { double.NaN });
                     bRet = false;
                 }
-                if (SendAndRecv(comm, "SCP:VOLT?", out recv_str) && double.TryParse(recv_str, out dValue))
+                if (SendAndRecv(comm, "SCP:VOLT?", out recv_str) && double.TryParse(recv_str, NumberStyles.Float, CultureInfo.InvariantCulture, out dValue))
                 {
                     mDataDict.Add(17, new List<double> { dValue });
                 }
@@ -309,7 +310,7 @@ namespace MelviRix.Driver
                     mDataDict.Add(17, new List<double> { double.NaN });
                     bRet = false;
                 }
-                if (SendAndRecv(comm, "QC:DISConnect?", out recv_str) && double.TryParse(recv_str, out dValue))
+                if (SendAndRecv(comm, "QC:DISConnect?", out recv_str) && double.TryParse(recv_str, NumberStyles.Float, CultureInfo.InvariantCulture, out dValue))
                 {
                     mDataDict.Add(18, new List<double> { dValue });
                 }
@@ -339,7 +340,7 @@ namespace MelviRix.Driver
             // must send them one at a time.
             if (dataDict.ContainsKey(7))
             {
-                string strValue = dataDict[7].ToString();
+                string strValue = dataDict[7].ToString(CultureInfo.InvariantCulture);
                 string strValue1;
                 // The setpoint goes to whatever function the device reports right now. For
                 // example, if the reply is "CURR" and the value is 1.5, the line sent is "CURR
@@ -395,42 +396,42 @@ namespace MelviRix.Driver
             }
             else if (dataDict.ContainsKey(10))
             {
-                bRet = SendValue(comm, "QC2QC:classB", dataDict[10].ToString());
+                bRet = SendValue(comm, "QC2QC:classB", dataDict[10].ToString(CultureInfo.InvariantCulture));
 
             }
             else if (dataDict.ContainsKey(11))
             {
 
-                bRet = SendValue(comm, "QC3QC:classB", dataDict[11].ToString());
+                bRet = SendValue(comm, "QC3QC:classB", dataDict[11].ToString(CultureInfo.InvariantCulture));
 
             }
             else if (dataDict.ContainsKey(12))
             {
 
-                bRet = SendValue(comm, "PE1PE:VOLT", dataDict[12].ToString());
+                bRet = SendValue(comm, "PE1PE:VOLT", dataDict[12].ToString(CultureInfo.InvariantCulture));
             }
             else if (dataDict.ContainsKey(13))
             {
 
-                bRet = SendValue(comm, "PE2PE:VOLT", dataDict[13].ToString());
+                bRet = SendValue(comm, "PE2PE:VOLT", dataDict[13].ToString(CultureInfo.InvariantCulture));
             }
             else if (dataDict.ContainsKey(14))
             {
 
-                bRet = SendValue(comm, "PD2PD:VOLT", dataDict[14].ToString());
+                bRet = SendValue(comm, "PD2PD:VOLT", dataDict[14].ToString(CultureInfo.InvariantCulture));
             }
             else if (dataDict.ContainsKey(15))
             {
               
-                bRet = SendValue(comm, "PD3PD:FIXED:VOLT", dataDict[15].ToString());
+                bRet = SendValue(comm, "PD3PD:FIXED:VOLT", dataDict[15].ToString(CultureInfo.InvariantCulture));
             }
             else if (dataDict.ContainsKey(16))
             {
-                bRet = SendValue(comm, "FCP:VOLT", dataDict[16].ToString());
+                bRet = SendValue(comm, "FCP:VOLT", dataDict[16].ToString(CultureInfo.InvariantCulture));
             }
             else if (dataDict.ContainsKey(17))
             {
-                bRet = SendValue(comm, "SCP:VOLT", dataDict[17].ToString());
+                bRet = SendValue(comm, "SCP:VOLT", dataDict[17].ToString(CultureInfo.InvariantCulture));
             }
             else if (dataDict.ContainsKey(18))
             {
@@ -668,10 +669,18 @@ namespace MelviRix.Driver
             output = LoadWorkMode.Current;
             if (SendAndRecv(dev_comm, "FUNC?", out recv_str))
             {
-                // Enum.Parse throws on any reply that is not an exact LoadWorkMode name, for
-                // example the short form "CURR". Nothing catches it here.
-                output = (LoadWorkMode)Enum.Parse(typeof(LoadWorkMode), recv_str);
-                return true;
+                // The reply is the function name that WriteData sends (CURR, RES, VOLT or POW, in
+                // short or long form) or a LoadWorkMode name. Any other reply returns false.
+                var modes = new Dictionary<string, LoadWorkMode> { { "CURR", LoadWorkMode.CC }, { "RES", LoadWorkMode.CR }, { "VOLT", LoadWorkMode.CV }, { "POW", LoadWorkMode.CP } };
+                foreach (var mode in modes)
+                {
+                    if (recv_str.ToUpper().StartsWith(mode.Key))
+                    {
+                        output = mode.Value;
+                        return true;
+                    }
+                }
+                return Enum.TryParse(recv_str, out output);
             }
             return false;
         }
@@ -698,7 +707,7 @@ namespace MelviRix.Driver
             string recv_str = "";
             voltage = double.NaN;
             double dValue;
-            if (SendAndRecv(dev_comm, "MEAS:VOLT?", out recv_str) && double.TryParse(recv_str, out dValue))
+            if (SendAndRecv(dev_comm, "MEAS:VOLT?", out recv_str) && double.TryParse(recv_str, NumberStyles.Float, CultureInfo.InvariantCulture, out dValue))
             {
                 voltage = dValue;
                 return true;
@@ -711,7 +720,7 @@ namespace MelviRix.Driver
             string recv_str = "";
             current = double.NaN;
             double dValue;
-            if (SendAndRecv(dev_comm, "MEAS:CURR?", out recv_str) && double.TryParse(recv_str, out dValue))
+            if (SendAndRecv(dev_comm, "MEAS:CURR?", out recv_str) && double.TryParse(recv_str, NumberStyles.Float, CultureInfo.InvariantCulture, out dValue))
             {
                 current = dValue;
                 return true;
@@ -724,7 +733,7 @@ namespace MelviRix.Driver
             string recv_str = "";
             power = double.NaN;
             double dValue;
-            if (SendAndRecv(dev_comm, "MEAS:POWer?", out recv_str) && double.TryParse(recv_str, out dValue))
+            if (SendAndRecv(dev_comm, "MEAS:POWer?", out recv_str) && double.TryParse(recv_str, NumberStyles.Float, CultureInfo.InvariantCulture, out dValue))
             {
                 power = dValue;
                 return true;
@@ -751,7 +760,7 @@ namespace MelviRix.Driver
             string recv_str = "";
             resistance = double.NaN;
             double dValue;
-            if (SendAndRecv(dev_comm, "MEAS:RES?", out recv_str) && double.TryParse(recv_str, out dValue))
+            if (SendAndRecv(dev_comm, "MEAS:RES?", out recv_str) && double.TryParse(recv_str, NumberStyles.Float, CultureInfo.InvariantCulture, out dValue))
             {
                 resistance = dValue;
                 return true;
