@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Threading;
 using MelviRix.Data;
 using MelviRix.Data.Core;
@@ -176,7 +177,7 @@ namespace MelviRix.Driver
 
                 //get load info
 
-                if (SendAndRecv(comm, "MEAS:VOLT?", out strRecieved) && Double.TryParse(strRecieved, out value))
+                if (SendAndRecv(comm, "MEAS:VOLT?", out strRecieved) && Double.TryParse(strRecieved, NumberStyles.Float, CultureInfo.InvariantCulture, out value))
                 {
                     // Each key is added once per call; a repeated key would make Dictionary.Add
                     // throw and end the lambda early.
@@ -188,7 +189,7 @@ namespace MelviRix.Driver
                     success = false;
                 }
 
-                if (SendAndRecv(comm, "MEAS:CURR?", out strRecieved) && Double.TryParse(strRecieved, out value))
+                if (SendAndRecv(comm, "MEAS:CURR?", out strRecieved) && Double.TryParse(strRecieved, NumberStyles.Float, CultureInfo.InvariantCulture, out value))
                 {
                     datas.Add(2, new List<double>() { (double)value });
                 }
@@ -198,7 +199,7 @@ namespace MelviRix.Driver
                     success = false;
                 }
 
-                if (SendAndRecv(comm, "MEAS:POWer?", out strRecieved) && Double.TryParse(strRecieved, out value))
+                if (SendAndRecv(comm, "MEAS:POWer?", out strRecieved) && Double.TryParse(strRecieved, NumberStyles.Float, CultureInfo.InvariantCulture, out value))
                 {
                     datas.Add(3, new List<double>() { (double)value });
                 }
@@ -211,7 +212,7 @@ namespace MelviRix.Driver
                 // Channel 4 has no query on this model and is always reported as NaN.
                 datas.Add(4, new List<double>() { Double.NaN });
 
-                if (SendAndRecv(comm, "INP?", out strRecieved) && Double.TryParse(strRecieved, out value))
+                if (SendAndRecv(comm, "INP?", out strRecieved) && Double.TryParse(strRecieved, NumberStyles.Float, CultureInfo.InvariantCulture, out value))
                 {
                     datas.Add(5, new List<double>() { (double)value });
                 }
@@ -234,7 +235,7 @@ namespace MelviRix.Driver
 
                 // Protocol queries run one after another; a failed one reports NaN for its channel
                 // but does not stop the later ones.
-                if (SendAndRecv(comm, "QC2QC:classB?", out strRecieved) && Double.TryParse(strRecieved, out value))
+                if (SendAndRecv(comm, "QC2QC:classB?", out strRecieved) && Double.TryParse(strRecieved, NumberStyles.Float, CultureInfo.InvariantCulture, out value))
                 {
                     datas.Add(10, new List<double>() { (double)value });
                 }
@@ -243,7 +244,7 @@ namespace MelviRix.Driver
                     datas.Add(10, new List<double>() { Double.NaN });
                     success = false;
                 }
-                if (SendAndRecv(comm, "QC3QC:classB?", out strRecieved) && Double.TryParse(strRecieved, out value))
+                if (SendAndRecv(comm, "QC3QC:classB?", out strRecieved) && Double.TryParse(strRecieved, NumberStyles.Float, CultureInfo.InvariantCulture, out value))
                 {
                     datas.Add(11, new List<double>() { (double)value });
                 }
@@ -252,7 +253,7 @@ namespace MelviRix.Driver
                     datas.Add(11, new List<double>() { Double.NaN });
                     success = false;
                 }
-                if (SendAndRecv(comm, "PE1PE:VOLT?", out strRecieved) && Double.TryParse(strRecieved, out value))
+                if (SendAndRecv(comm, "PE1PE:VOLT?", out strRecieved) && Double.TryParse(strRecieved, NumberStyles.Float, CultureInfo.InvariantCulture, out value))
                 {
                     datas.Add(12, new List<double>() { (double)value });
                 }
@@ -261,7 +262,7 @@ namespace MelviRix.Driver
                     datas.Add(12, new List<double>() { Double.NaN });
                     success = false;
                 }
-                if (SendAndRecv(comm, "PE2PE:VOLT?", out strRecieved) && Double.TryParse(strRecieved, out value))
+                if (SendAndRecv(comm, "PE2PE:VOLT?", out strRecieved) && Double.TryParse(strRecieved, NumberStyles.Float, CultureInfo.InvariantCulture, out value))
                 {
                     datas.Add(13, new List<double>() { (double)value });
                 }
@@ -270,7 +271,7 @@ namespace MelviRix.Driver
                     datas.Add(13, new List<double>() { Double.NaN });
                     success = false;
                 }
-                if (SendAndRecv(comm, "PD2PD:VOLT?", out strRecieved) && Double.TryParse(strRecieved, out value))
+                if (SendAndRecv(comm, "PD2PD:VOLT?", out strRecieved) && Double.TryParse(strRecieved, NumberStyles.Float, CultureInfo.InvariantCulture, out value))
                 {
                     datas.Add(14, new List<double>() { (double)value });
                 }
@@ -279,7 +280,7 @@ namespace MelviRix.Driver
                     datas.Add(14, new List<double>() { Double.NaN });
                     success = false;
                 }
-                if (SendAndRecv(comm, "PD3PD:FIXED:VOLT?", out strRecieved) && Double.TryParse(strRecieved, out value))
+                if (SendAndRecv(comm, "PD3PD:FIXED:VOLT?", out strRecieved) && Double.TryParse(strRecieved, NumberStyles.Float, CultureInfo.InvariantCulture, out value))
                 {
                     datas.Add(15, new List<double>() { (double)value });
                 }
@@ -288,7 +289,7 @@ namespace MelviRix.Driver
                     datas.Add(15, new List<double>() { Double.NaN });
                     success = false;
                 }
-                if (SendAndRecv(comm, "FCP:VOLT?", out strRecieved) && Double.TryParse(strRecieved, out value))
+                if (SendAndRecv(comm, "FCP:VOLT?", out strRecieved) && Double.TryParse(strRecieved, NumberStyles.Float, CultureInfo.InvariantCulture, out value))
                 {
                     datas.Add(16, new List<double>() { (double)value });
                 }
@@ -297,7 +298,7 @@ namespace MelviRix.Driver
                     datas.Add(16, new List<double>() { Double.NaN });
                     success = false;
                 }
-                if (SendAndRecv(comm, "SCP:VOLT?", out strRecieved) && Double.TryParse(strRecieved, out value))
+                if (SendAndRecv(comm, "SCP:VOLT?", out strRecieved) && Double.TryParse(strRecieved, NumberStyles.Float, CultureInfo.InvariantCulture, out value))
                 {
                     datas.Add(17, new List<double>() { (double)value });
                 }
@@ -306,7 +307,7 @@ namespace MelviRix.Driver
                     datas.Add(17, new List<double>() { Double.NaN });
                     success = false;
                 }
-                if (SendAndRecv(comm, "QC:DISConnect?", out strRecieved) && Double.TryParse(strRecieved, out value))
+                if (SendAndRecv(comm, "QC:DISConnect?", out strRecieved) && Double.TryParse(strRecieved, NumberStyles.Float, CultureInfo.InvariantCulture, out value))
                 {
                     datas.Add(18, new List<double>() { (double)value });
                 }
@@ -337,9 +338,9 @@ namespace MelviRix.Driver
             // dictionary are ignored.
             if (dataDict.ContainsKey(7))
             {
-                // The value is sent with the current culture's ToString, so a culture with a comma
-                // separator sends a comma.
-                var Valuechanged = dataDict[7].ToString();
+                // The value is sent with invariant-culture formatting, so the decimal separator is
+                // always a dot.
+                var Valuechanged = dataDict[7].ToString(CultureInfo.InvariantCulture);
                 string data;
 
 
@@ -384,35 +385,35 @@ namespace MelviRix.Driver
             }
             else if (dataDict.ContainsKey(10))
             {
-                result = SendValue(comm, "QC2QC:classB", dataDict[10].ToString());
+                result = SendValue(comm, "QC2QC:classB", dataDict[10].ToString(CultureInfo.InvariantCulture));
             }
             else if (dataDict.ContainsKey(11))
             {
-                result = SendValue(comm, "QC3QC:classB", dataDict[11].ToString());
+                result = SendValue(comm, "QC3QC:classB", dataDict[11].ToString(CultureInfo.InvariantCulture));
             }
             else if (dataDict.ContainsKey(12))
             {
-                result = SendValue(comm, "PE1PE:VOLT", dataDict[12].ToString());
+                result = SendValue(comm, "PE1PE:VOLT", dataDict[12].ToString(CultureInfo.InvariantCulture));
             }
             else if (dataDict.ContainsKey(13))
             {
-                result = SendValue(comm, "PE2PE:VOLT", dataDict[13].ToString());
+                result = SendValue(comm, "PE2PE:VOLT", dataDict[13].ToString(CultureInfo.InvariantCulture));
             }
             else if (dataDict.ContainsKey(14))
             {
-                result = SendValue(comm, "PD2PD:VOLT", dataDict[14].ToString());
+                result = SendValue(comm, "PD2PD:VOLT", dataDict[14].ToString(CultureInfo.InvariantCulture));
             }
             else if (dataDict.ContainsKey(15))
             {
-                result = SendValue(comm, "PD3PD:FIXED:VOLT", dataDict[15].ToString());
+                result = SendValue(comm, "PD3PD:FIXED:VOLT", dataDict[15].ToString(CultureInfo.InvariantCulture));
             }
             else if (dataDict.ContainsKey(16))
             {
-                result = SendValue(comm, "FCP:VOLT", dataDict[16].ToString());
+                result = SendValue(comm, "FCP:VOLT", dataDict[16].ToString(CultureInfo.InvariantCulture));
             }
             else if (dataDict.ContainsKey(17))
             {
-                result = SendValue(comm, "SCP:VOLT", dataDict[17].ToString());
+                result = SendValue(comm, "SCP:VOLT", dataDict[17].ToString(CultureInfo.InvariantCulture));
             }
             else if (dataDict.ContainsKey(18))
             {
