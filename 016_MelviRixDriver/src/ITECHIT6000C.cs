@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text.RegularExpressions;
 using MelviRix.Data.Core;
@@ -565,10 +566,10 @@ namespace MelviRix.Driver
                     {
                         if (tagHandleInfo.ValueType == TagValueType.Number)
                         {
-                            // The parse uses the current culture, so a reply of "1.500" only reads
-                            // as 1.5 where '.' is the decimal separator. A failed parse makes the
+                            // The parse uses the invariant culture, so a reply of "1.500" reads
+                            // as 1.5 whatever the host culture. A failed parse makes the
                             // whole ReadData pass fail.
-                            ret = double.TryParse(resp, out val);
+                            ret = double.TryParse(resp, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out val);
                         }
                         else if (tagHandleInfo.ValueType == TagValueType.String)
                         {
@@ -637,9 +638,9 @@ namespace MelviRix.Driver
             {
                 if (tagHandleInfo.ValueType == TagValueType.Number)
                 {
-                    // The double is formatted with the current culture. Under a culture that uses
-                    // a comma decimal separator, 1.5 would be sent as "1,5".
-                    cmd = String.Format("{0} {1}", tagHandleInfo.CommandLine, val);
+                    // The double is formatted with the invariant culture, so 1.5 is sent as
+                    // "1.5" whatever the host culture.
+                    cmd = String.Format(CultureInfo.InvariantCulture, "{0} {1}", tagHandleInfo.CommandLine, val);
                 }
                 else if (tagHandleInfo.ValueType == TagValueType.Bool)
                 {
