@@ -385,13 +385,17 @@ namespace MelviRix.Driver
 
                 if (bRet)
                 {
-                    // ReadDataList ignores send and receive failures and returns whatever it got.
-                    // A short trace therefore shifts every later value to a lower channel number
-                    // while bRet stays true.
-                    dataList.AddRange(ReadDataList(comm, 1));
-                    dataList.AddRange(ReadDataList(comm, 2));
-                    dataList.AddRange(ReadDataList(comm, 3));
-                    dataList.AddRange(ReadDataList(comm, 4));
+                    // ReadDataList returns null when a send or receive fails, and the sweep then
+                    // fails, so a missing trace never shifts later values to other channels.
+                    for (int measNo = 1; bRet && measNo <= 4; measNo++)
+                    {
+                        List<double> traceData = ReadDataList(comm, measNo);
+                        bRet = (traceData != null);
+                        if (bRet)
+                        {
+                            dataList.AddRange(traceData);
+                        }
+                    }
                 }
             }
             catch (Exception ex)
@@ -406,9 +410,10 @@ namespace MelviRix.Driver
         {
             List<double> dataList = new List<double>();
 
-            if (SendOneLineString(tmComm, string.Format("CALC1:MEAS{0}:DATA:{1}?", measNo, recvDataType)))
+            if (!SendOneLineString(tmComm, string.Format("CALC1:MEAS{0}:DATA:{1}?", measNo, recvDataType))
+                || !RecvBlockData(tmComm, out dataList))
             {
-                RecvBlockData(tmComm, out dataList);
+                dataList = null;
             }
 
             return dataList;
