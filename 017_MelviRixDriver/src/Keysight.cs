@@ -218,9 +218,8 @@ namespace MelviRix.Driver
             // 12.5, giving Norm 12, h 0, m 0, s 12 and Extend "5" padded to 500 ms.
             if (bRet1&&SendAndRecv(tmComm, "TRIGger:TIMer?", out sampling))
             {
-                // Splitting on '.' assumes the current culture writes a dot decimal separator.
-                // Under a comma culture, any fraction is lost.
-                string[] samps = this.ChangeDataToD(sampling).ToString().Split('.'); ;
+                // The value is written with the invariant culture, so '.' separates the fraction.
+                string[] samps = this.ChangeDataToD(sampling).ToString(CultureInfo.InvariantCulture).Split('.'); ;
                 int Norm = int.Parse(samps[0]);
                 int Extend = 0;
                 // Whole days are dropped by the modulo, so a timer of 24 h or more wraps.
@@ -390,7 +389,7 @@ namespace MelviRix.Driver
                 }
                 else
                 {
-                    devTime = DateTime.ParseExact(strDate1 + " " + strDate2, "yyyy,MM,dd HH,mm,ss.fff", CultureInfo.CurrentCulture);
+                    DateTime.TryParseExact(strDate1 + " " + strDate2, "yyyy,MM,dd HH,mm,ss.fff", CultureInfo.CurrentCulture, DateTimeStyles.None, out devTime);
                 }
             }
 
@@ -426,7 +425,7 @@ namespace MelviRix.Driver
                         {
                             if (i < chItems.Length - 3)
                             {
-                                double Relativetime = double.Parse(chItems[i + 1]);
+                                double Relativetime = double.Parse(chItems[i + 1], CultureInfo.InvariantCulture);
                                 string value = chItems[i].Split(' ')[0];
 
                                 double sensorValue = ChangeDataToD(value);
@@ -474,9 +473,12 @@ namespace MelviRix.Driver
             catch (Exception ex)
             {
                 Check_Error(tmComm);
-                // On failure the scan is aborted. bRet then reflects only whether ABORt was sent,
-                // so a failed read can still return true with empty data.
-                bRet = SendOneLineString(tmComm, "ABORt");
+                // On failure the scan is aborted and started again, and the read returns false.
+                if (SendOneLineString(tmComm, "ABORt"))
+                {
+                    SendOneLineString(tmComm, "INITiate");
+                }
+                bRet = false;
                 MelviRix.Log.LogWriter.Instance.WriteToLog(MelviRix.Log.EventLogEntryType.Error, string.Format("Failed to ReadData. Exception:{0}", ex.Message));
             }
 
@@ -502,7 +504,7 @@ namespace MelviRix.Driver
             {
                 value = double.MinValue;
             }
-            else if (!double.TryParse(ch3,out value))
+            else if (!double.TryParse(ch3, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out value))
             {
                 value = double.NaN;
             }
