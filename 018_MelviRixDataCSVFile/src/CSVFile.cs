@@ -48,7 +48,7 @@ namespace MelviRix.Data.CSVFile
                             if (data[i].ToString() == "")
                                 temp += ",";
                             else
-                                temp += "\"" + data[i] + "\",";
+                                temp += "\"" + data[i].ToString().Replace("\"", "\"\"") + "\",";
                         }
                         else if (data[i] is double)
                         {
@@ -66,7 +66,7 @@ namespace MelviRix.Data.CSVFile
                     case CSV_FILECOMMENT:
                         if (data[i] is string)
                         {
-                            temp += "\"" + data[i] + "\",";
+                            temp += "\"" + data[i].ToString().Replace("\"", "\"\"") + "\",";
                         }
                         else
                         {
