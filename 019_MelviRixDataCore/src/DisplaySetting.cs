@@ -196,7 +196,8 @@ namespace MelviRix.Data.Core
                 DateTime dt;
                 if (provider != null && provider.GetTime(mark.dataNo, out dt))
                 {
-                    if (dt >= startDataTime && dt <= endDataTime)
+                    if (((mark.groupMask & groupMask) > 0) &&
+                        dt >= startDataTime && dt <= endDataTime)
                     {
                         deleteList.Add(mark);
                     }
@@ -448,6 +449,7 @@ namespace MelviRix.Data.Core
                         catch (Exception ex)
                         {
                             MelviRix.Log.LogWriter.Instance.WriteToLog(ex);
+                            return null;
                         }
 
                         writer.Close();
@@ -636,6 +638,7 @@ namespace MelviRix.Data.Core
                     catch (Exception ex)
                     {
                         MelviRix.Log.LogWriter.Instance.WriteToLog(ex);
+                        result = false;
                     }
                     reader.Close();
                 }
