@@ -156,7 +156,7 @@ namespace MelviRix.Data.Core
                 }
                 else
                 {
-                    title = tag.tagNo;
+                    title = tag.tagNo ?? "";
                 }
             }
 
@@ -168,7 +168,7 @@ namespace MelviRix.Data.Core
                 }
                 else
                 {
-                    title = tag.tagComment;
+                    title = tag.tagComment ?? "";
                 }
             }
 
