@@ -101,6 +101,7 @@ namespace MelviRix.Data.Engine {
                 setting = this.deviceSetting;
 
                 device.Disconnect();
+                SetCommStatus(DeviceCommStatus.Idle);
                 LogWriter.Instance.WriteToLog(EventLogEntryType.Information, string.Format("Device[{0}] disconnected.", deviceSetting.Name));
             }
             else {
@@ -207,6 +208,7 @@ namespace MelviRix.Data.Engine {
             using (new ReaderLockWrapper(rwLock, lockTimeout)) {
                 if (provider != null) {
                     dataBuf = DataProviderHelper.MakeScanData(provider, ref startNo, ref endNo, int.MaxValue);
+                    bRet = dataBuf != null;
                 }
                 else {
                     dataBuf = null;
