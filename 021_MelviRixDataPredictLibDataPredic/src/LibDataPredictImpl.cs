@@ -280,7 +280,7 @@ namespace MelviRix.DataPredict.LibDataPredictImpl
                 IDataPredict predict = CreatePredictAlgorithmInstance("LinearSVR", "");
                 // The warm-up result is ignored, so a script that fails to load here still leaves
                 // Initialize returning true.
-                if (predict != null && predict is DataPredict)
+                if (retVal && predict != null && predict is DataPredict)
                 {
                     (predict as DataPredict).WarmUp();
                 }
