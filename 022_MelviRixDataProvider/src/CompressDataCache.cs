@@ -101,11 +101,15 @@ namespace MelviRix.Data.Provider
                 if (newFirstDataNo > firstDataNo)
                 {
                     // Both starts are block-aligned, so the difference is a whole number of
-                    // blocks. If fewer blocks exist than that, nothing is removed.
+                    // blocks. If fewer blocks exist than that, all of them are removed.
                     int numToRemove = (int)((newFirstDataNo - firstDataNo) / CompressRatio);
                     if (_compressDataList.Count >= numToRemove)
                     {
                         _compressDataList.RemoveRange(0, numToRemove);
+                    }
+                    else
+                    {
+                        _compressDataList.Clear();
                     }
                 }
                 _validStartDataNo = newStartDataNo;
@@ -228,8 +232,8 @@ namespace MelviRix.Data.Provider
             // Rounds the target start up and the end down to block boundaries. With ratio 1000 and
             // offset 0, targets 1500..4200 give 2000..3999, so blocks cover 2000-3999 and the raw
             // reads are 1500-1999 and 4000-4200.
-            long actualTargetStartNo = (targetStartNo - compressedStartNo % compressRatio + compressRatio - 1) / compressRatio * compressRatio;
-            long actualTargetEndNo = (targetEndNo - compressedStartNo % compressRatio + 1) / compressRatio * compressRatio - 1;
+            long actualTargetStartNo = (targetStartNo - compressedStartNo % compressRatio + compressRatio - 1) / compressRatio * compressRatio + compressedStartNo % compressRatio;
+            long actualTargetEndNo = (targetEndNo - compressedStartNo % compressRatio + 1) / compressRatio * compressRatio - 1 + compressedStartNo % compressRatio;
 
             // A span shorter than one whole block falls back to a single raw range.
             if (actualTargetStartNo < actualTargetEndNo)
