@@ -68,7 +68,8 @@ namespace MelviRix.Data.Provider
                 {
                     // period is converted from seconds to records, e.g. period 10 with interval
                     // 0.1 gives 100 records.
-                    double dvalue = CalcData(waveType, chNo, min, max, currentNo, (int)(period / interval));
+                    int periodRecords = (int)(period / interval);
+                    double dvalue = CalcData(waveType, chNo, min, max, currentNo, periodRecords == 0 ? 1 : periodRecords);
                     ushort status = 0;
                     // Only channel 0 gets status bits from its value: above max/2 sets Ppos, below
                     // -max/2 adds Pneg.
