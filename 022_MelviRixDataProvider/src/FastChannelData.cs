@@ -101,6 +101,17 @@ namespace MelviRix.Data.Provider
             this.alarmHold = false;
         }
 
+        [OnDeserialized]
+        private void OnDeserialized(StreamingContext context)
+        {
+            _compressDataCache = new CompressDataCache<CompressDataValue>(
+                dataNumToCompress,
+                compressOffset: 0,
+                startDataNo: 0,
+                calcFunc: (s, e) => CalcMinMaxDataFrowRaw(s, e),
+                mergeFunc: (a, b) => MergeCompressData(a, b));
+        }
+
         public List<float> GetFloatDataList()
         {
             List<float> fDataList = new List<float>(dataList.Count);
