@@ -98,8 +98,8 @@ namespace MelviRix.Data.Provider
                 int aveTagNum = (tags.Count + concurrentCount - 1) / concurrentCount;
                 for (int i = 0; i < concurrentCount; i++)
                 {
-                    concurrentTagIndex[i] = aveTagNum * i;
-                    concurrentTagNum[i] = Math.Min(aveTagNum, tags.Count - aveTagNum * i);
+                    concurrentTagIndex[i] = Math.Min(aveTagNum * i, tags.Count);
+                    concurrentTagNum[i] = Math.Max(0, Math.Min(aveTagNum, tags.Count - aveTagNum * i));
                     if (i == 0)
                         concurrentScanDataOffsets[i] = 0;
                     else
@@ -244,7 +244,7 @@ namespace MelviRix.Data.Provider
             }
             else
             {
-                for (int pos = 0; pos < length && availCapa > 0; availCapa--)
+                for (int pos = 0; pos + scanSize <= length && availCapa > 0; availCapa--)
                 {
                     for (int n = 0; n < TagNum; n++)
                     {
