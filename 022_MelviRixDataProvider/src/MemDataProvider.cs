@@ -341,7 +341,7 @@ namespace MelviRix.Data.Provider
 			if (dataNo >= start && dataNo <= end)
 			{
 				// プロバイダの原点と間隔から時刻を算出
-				time = DataProviderHelper.AddInterval(OriginTime, Interval, (int)(dataNo - start));
+				time = DataProviderHelper.AddInterval(OriginTime, Interval, (int)(dataNo - OriginNo));
 				ret = true;
 			}
 			return ret;
