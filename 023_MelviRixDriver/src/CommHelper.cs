@@ -140,9 +140,9 @@ namespace MelviRix.Driver
         {
             buf = null;
             byte[] b = new byte[32];
-            bool ret = Receive(commObj, b, 0, 2);
+            bool ret = Receive(commObj, b, 0, 2) && b[0] == '#';
             // #
-            if (ret && b[0] == '#')
+            if (ret)
             {
                 // 长度字段的长度
                 int szBytes = b[1] - '0';
