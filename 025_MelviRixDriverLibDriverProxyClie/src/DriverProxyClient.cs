@@ -690,14 +690,15 @@ namespace MelviRix.Driver.LibDriverProxyClient
         private void CheckAndPrepareProxyExecutor(IComm comm)
         {
             // A pipe address derived from the comm identity differs from the cached one, so a
-            // different device gets a fresh executor and proxy; the old executor is replaced
-            // without being disposed here.
+            // different device gets a fresh executor and proxy; the old executor is disposed
+            // before being replaced.
             string commIdForPipeAddr = MakeCommIdForPipeAddr(comm);
             string namedPipeAddr = String.Format("net.pipe://localhost/DAQTestDriverProxy_{0}", commIdForPipeAddr);
             if (_proxyExecutor == null || _pipeAddr != namedPipeAddr)
             {
                 string proxyExePath = GetProxyExePath();
                 string driverDllPath = GetDriverDllPath();
+                _proxyExecutor?.Dispose();
                 _proxyExecutor = new DriverProxyExecutor(proxyExePath, driverDllPath, _driverImplClassName, namedPipeAddr, _reuseExistProxy);
                 _pipeAddr = namedPipeAddr;
 
