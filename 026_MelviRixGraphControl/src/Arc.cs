@@ -58,12 +58,12 @@ namespace MelviRix.Graph.Control
 			BeginAngle = (double)ParamHelper.GetParamValue(setting, "BeginAngle", typeof(double));
 			EndAngle = (double)ParamHelper.GetParamValue(setting, "EndAngle", typeof(double));
 
-			// Reversed angles are reordered; the end becomes 360 minus the old begin.
+			// Reversed angles are reordered; the end becomes the old begin.
 			if (BeginAngle > EndAngle)
 			{
 				double tmp = BeginAngle;
 				BeginAngle = EndAngle;
-				EndAngle = 360 - tmp;
+				EndAngle = tmp;
 			}
 		}
 
@@ -95,7 +95,8 @@ namespace MelviRix.Graph.Control
 					lineColor = act.BorderColor;
 				}
 
-				DrawIF.DrawArc(dc, rect,(float)BeginAngle, (float)EndAngle, lineColor, (float)BorderWidth);//draws only the border
+				if (BorderOn)
+					DrawIF.DrawArc(dc, rect,(float)BeginAngle, (float)EndAngle, lineColor, (float)BorderWidth);//draws only the border
 
 				//Text
 				if (fontSize > 0)
