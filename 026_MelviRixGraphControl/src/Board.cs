@@ -177,6 +177,7 @@ namespace MelviRix.Graph.Control
 			{
 				image = null;
 			}
+			bitmap = null;
 		}
 	}
 }
