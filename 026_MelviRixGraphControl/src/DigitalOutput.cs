@@ -277,7 +277,7 @@ namespace MelviRix.Graph.Control
                 backColor = attr.BackColor;
             }
 
-            DrawBorder(dc, rect, borderColor, BorderWidth, backColor, Fill);
+            DrawBorder(dc, rect, borderColor, BorderOn ? BorderWidth : 0, backColor, Fill);
 
             double value = 0;
             DataStatus status = DataStatus.NotDefined;
