@@ -116,7 +116,8 @@ namespace MelviRix.Graph.Control
 				fillColor = et.BackColor;
 			}
 
-			DrawIF.DrawEllipse(dc, abs, borderColor, this.BorderWidth);
+			if (this.BorderOn)
+				DrawIF.DrawEllipse(dc, abs, borderColor, this.BorderWidth);
 
 			// A positive size centres one line vertically; for height 40 and a 16 px font the text
 			// starts 12 px down. A size of zero or less fits the text to the rect instead.
@@ -159,8 +160,8 @@ namespace MelviRix.Graph.Control
 			this.Text = (string)ParamHelper.GetParamValue(setting,
 											"Text", typeof(string));
 
-			this.FontSize = (int)ParamHelper.GetParamValue(
-								setting, "FontSize", typeof(int));
+			this.FontSize = ParamHelper.PixelsToPoints((int)ParamHelper.GetParamValue(
+								setting, "FontSize", typeof(int)));
 
 			this.FontColor = (PColor)ParamHelper.GetParamValue(setting,
 											"FontColor", typeof(PColor));
