@@ -107,7 +107,8 @@ namespace MelviRix.Graph.Control
 						else
 						{
 							// 资源
-							using (MemoryStream stream = new MemoryStream(blockContent))
+							// The stream stays open for as long as the image uses it.
+							MemoryStream stream = new MemoryStream(blockContent);
 							{
 								System.Drawing.Image resImage = System.Drawing.Image.FromStream(stream);
 								// For a duplicate key, the first image is kept.
