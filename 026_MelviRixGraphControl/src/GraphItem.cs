@@ -140,9 +140,12 @@ namespace MelviRix.Graph.Control
                 else if (line.StartsWith(lineTail))
                 {
                     lineList.Add(line);
-                    // CreateExtAction can return null, and that null is still added to the list.
+                    // CreateExtAction can return null, and a null result is not added to the list.
                     var oneAction = CreateExtAction(lineList, resMgr, eventMgr);
-                    ExtActions.Add(oneAction);
+                    if (oneAction != null)
+                    {
+                        ExtActions.Add(oneAction);
+                    }
                     lineList.Clear();
                 }
                 else if (readStart == true)
