@@ -177,9 +177,9 @@ namespace MelviRix.Graph.Core.UI
                 hScrollbar.X = 0;
                 hScrollbar.Width = (int)fullWidth;
                 hScrollbar.Height = YS(buttonSize);
-                if (hScrollbarSecond != null)
+                if (hScrollbarSecond != null && hScrollbarSecond.Visible)
                 {
-                    // With a second bar present, the first sits one bar height higher and the
+                    // With a second bar visible, the first sits one bar height higher and the
                     // second takes the bottom row.
                     hScrollbar.Y = (int)(height - YS(buttonSize) - YS(buttonSize));
                 }
