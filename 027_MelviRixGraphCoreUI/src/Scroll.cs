@@ -36,7 +36,7 @@ namespace MelviRix.Graph.Core.UI
                 VtoR(x0, y0, out x, out y);
                 // Rectangle from the content origin to the virtual extent, shifted by the view
                 // origin so that it scrolls.
-                Rectangle rect2 = new Rectangle((int)x, (int)y, (int)(vsizeX - x), (int)(vsizeY - y));
+                Rectangle rect2 = new Rectangle((int)x, (int)y, (int)(vsizeX - x0), (int)(vsizeY - y0));
                 rect2.Offset(rect.Location);
 
                 Drawer.DrawIF.FillShadowedRect(dc, rect2, 1, PColor.DarkGray, PColor.LightGray, PColor.Black);
