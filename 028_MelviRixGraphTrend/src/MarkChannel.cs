@@ -549,7 +549,10 @@ namespace MelviRix.Graph.Trend
             rcNotes[waveNo] = rc;
             TrendAxis xAxis = (GetParent(typeof(TrendGraph)) as TrendGraph).XAxis;
             DataStatus st = DataStatus.OK;
-            int x = xAxis.GetX(dataNo, ref st);
+            TrendScreen sc = (GetParent(typeof(TrendGraph)) as TrendGraph).scroll as TrendScreen;
+            Point pointOrigin = Point.Empty;
+            sc.GetOrigin(out pointOrigin);
+            int x = xAxis.GetX(dataNo, ref st) + pointOrigin.X;
             int left = x;
             int right = x;
 
