@@ -55,7 +55,7 @@ namespace MelviRix.Graph.Trend
 		override public void DrawPrivate(object dc)
 		{
 			Wave wave = GetWave();
-			if( wave.Visible)
+			if( wave != null && wave.Visible)
 			{
 				DrawIF.SaveState(dc);
 				Clip(dc);
@@ -308,7 +308,7 @@ namespace MelviRix.Graph.Trend
 		{
 			MarkPartType ret = MarkPartType.None;
 			Wave wave = GetWave();
-			if( wave.Visible)
+			if( wave != null && wave.Visible)
 			{
 				TrendGraph graph = this.GetParent(typeof(TrendGraph)) as TrendGraph;
 				TrendScreen screen = graph.scroll as TrendScreen;
