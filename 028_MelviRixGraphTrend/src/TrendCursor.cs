@@ -406,7 +406,7 @@ namespace MelviRix.Graph.Trend
 		public override void MouseUp(MouseButtons button, Point point, Gesture gesture = null)
 		{
 			// startDragging is still true only if a cursor was pressed and never moved. Such a
-			// release changes nothing. Otherwise the moving cursor is placed at the release point
+			// release only clears the drag state. Otherwise the moving cursor is placed at the release point
 			// and both cursors go back to the back view.
 			if (button == MouseButtons.Left && !startDragging)
 			{
@@ -435,6 +435,11 @@ namespace MelviRix.Graph.Trend
 				Flush(dc, backDC);
 				DrawIF.RestoreState(backDC);
 				DrawIF.RestoreState(dc);
+			}
+			else if (button == MouseButtons.Left)
+			{
+				moveCursor = MoveCursorType.None;
+				startDragging = false;
 			}
 			if (showContextMenu)
 			{
