@@ -279,7 +279,7 @@ namespace MelviRix.Monitor
         /// </summary>
         public static void CheckDisplaySetting(List<IDataProvider> providers, List<DisplaySetting> settings)
         {
-            if (providers != null && settings != null)
+            if (providers != null && settings != null && settings.Count > 0)
             {
                 DisplaySetting mergedSetting = MergeDisplaySetting(settings);
 
@@ -604,7 +604,13 @@ namespace MelviRix.Monitor
                 }
             }
 
-            // If no slot holds a channel number, groupNo stays -1 and this index throws.
+            // If no slot holds a channel number, filling starts at the first wave of group 0.
+            if (groupNo < 0)
+            {
+                groupNo = 0;
+                waveNo = -1;
+                setting.groups[0].use = true;
+            }
             GroupSetting srcGroup = setting.groups[groupNo];
 
             if (waveNo == setting.groups[0].waves.Length - 1) // If last wave of current group has an assigned logical channel
@@ -738,7 +744,13 @@ namespace MelviRix.Monitor
                 }
             }
 
-            // If no slot holds a channel number, groupNo stays -1 and this index throws.
+            // If no slot holds a channel number, filling starts at the first wave of group 0.
+            if (groupNo < 0)
+            {
+                groupNo = 0;
+                waveNo = -1;
+                setting.groups[0].use = true;
+            }
             GroupSetting srcGroup = setting.groups[groupNo];
 
             // The wrap test uses the wave count of group 0, so every group is expected to hold the
