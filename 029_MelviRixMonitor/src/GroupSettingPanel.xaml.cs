@@ -189,6 +189,9 @@ namespace MelviRix.Monitor
       // The wave fields above are written directly, so no notification fires for them; each bound
       // property is raised by hand to refresh the row.
       item.OnPropertyChanged("GridUsed");
+      item.OnPropertyChanged("GridValueStr");
+      item.OnPropertyChanged("ScaleMinStr");
+      item.OnPropertyChanged("ScaleMaxStr");
       item.OnPropertyChanged("ZoneMinStr");
       item.OnPropertyChanged("ZoneMaxStr");
       item.OnPropertyChanged("WaveColor");
@@ -312,7 +315,7 @@ namespace MelviRix.Monitor
               if (selectedTags[i - index] == null) continue;
 
               var wave = dataModel.ItemListView[i] as GroupSettingItem;
-              wave.SetTag(selectedTags[i - index], 1);
+              wave.SetTag(selectedTags[i - index], DataHelper.CalcTagMonitorGroupNo(dataProviders, selectedTags[i - index]));
               wave.WaveUsed = true;
             }
           }
