@@ -92,10 +92,10 @@ namespace MelviRix.Math
             double value = double.NaN;
             DataStatus stat = DataStatus.Valid;
             byte alarm = 0;
-            if (provider != null)
+            if (CheckTagIndex(provider, tagIndex))
             {
-                // Reads two records before NextNo, the one before the newest; the index is not
-                // range-checked here.
+                // Reads two records before NextNo, the one before the newest; an out-of-range
+                // index returns NaN.
                 GetChData(provider.GetChannel(tagIndex), provider.NextNo - 2, out value, out stat, out alarm);
                 if (stat != DataStatus.Valid)
                 {
