@@ -21,7 +21,7 @@ namespace MelviRix.Math
         // 演算設定を読み込む(Json)
         public bool LoadMathSetting(String jsonSetting)
         {
-            // An empty string returns false; any other string returns true even if parsing fails.
+            // An empty string or a string that fails to load returns false.
             bool t = jsonSetting.Length > 0;
             // The list is cleared first, so a failed load leaves it empty rather than unchanged.
             TagList.Clear();
@@ -32,12 +32,13 @@ namespace MelviRix.Math
                     JObject jasonObject = JObject.Parse(jsonSetting);
                     if (jasonObject != null)
                     {
-                        LoadMathSetting(jasonObject);
+                        t = LoadMathSetting(jasonObject);
                     }
                 }
                 catch (Exception)
                 {
                     // 不正な形式
+                    t = false;
                 }
             }
             return t;
@@ -101,6 +102,7 @@ namespace MelviRix.Math
                 catch (Exception)
                 {
                     // 不正な形式
+                    ret = false;
                 }
             }
             return ret;
