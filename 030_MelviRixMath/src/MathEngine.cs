@@ -184,6 +184,11 @@ namespace MelviRix.Math
                 byte[] measDataBuffer = measDataProvider.GetScanData(tempNo);
                 byte[] resultDataBuffer = CalculateNoData(tempNo, measDataBuffer);
 
+                // Keeps the math provider in step so a later Execute continues after this scan.
+                byte[] mathNoDataBuffer = new byte[resultDataBuffer.Length - measDataBuffer.Length];
+                Array.Copy(resultDataBuffer, measDataBuffer.Length, mathNoDataBuffer, 0, mathNoDataBuffer.Length);
+                mathDataProvider.AppendData(tempNo, mathNoDataBuffer);
+
                 this.fullDataProvider.AppendData(tempNo, resultDataBuffer);
             }
         }
