@@ -53,6 +53,11 @@ namespace MelviRix.Osci
                     result = _comm.Send(":TIMebase:MODE MAIN");
                     result = result && _comm.Send(":TIMebase:ROLL 0");
                 }
+                if (!result)
+                {
+                    _comm.Close();
+                    _comm = null;
+                }
             }
             return result;
         }
@@ -569,7 +574,7 @@ namespace MelviRix.Osci
                     result = _comm.ReceiveBlockData(out buf, 1, 2048, false);
                 }
                 // An empty or missing image leaves the file unwritten. A write error is printed,
-                // but the result stays true.
+                // and the result becomes false.
                 if (result && buf != null && buf.Length != 0)
                 {
                     try
@@ -580,6 +585,7 @@ namespace MelviRix.Osci
                     catch (Exception e)
                     {
                         Console.WriteLine(e);
+                        result = false;
                     }
                 }
             }
