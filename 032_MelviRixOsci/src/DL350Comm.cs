@@ -713,7 +713,7 @@ namespace MelviRix.Osci
                 // fit the seven-field pattern.
                 if (buf.Count == 8)
                 {
-                    buf.Remove(buf.Last());
+                    buf.RemoveAt(buf.Count - 1);
                 }
                 if (buf.Count >= 7)
                 {
@@ -808,7 +808,7 @@ namespace MelviRix.Osci
                 long srate = 1; // 0割対策
                 if(ret && comm.QueryValue(":ACQuire:RECorder:SINTerval?", double.TryParse, ref interval))
                 {
-                    srate = (long)Math.Round(1 / interval);
+                    srate = Math.Max(1, (long)Math.Round(1 / interval));
                 }
                 // This is integer division, so the result is whole seconds. Example: 1000
                 // samples/s gives 1000 s. The value is never below 100 s. A rate above 1000000
@@ -964,13 +964,14 @@ namespace MelviRix.Osci
                 Int32 tempValue = 0;
 
                 //供試値を渡す場合、値は以下の方法で取得
-                if (value.Replace("EXT", "").Substring(value.Length - 2, 1) == "m")
+                string strValue = value.Replace("EXT", "");
+                if (strValue.Substring(strValue.Length - 2, 1) == "m")
                 {
-                    tempValue = Convert.ToInt32(value.Substring(0, value.Length - 2));
+                    tempValue = Convert.ToInt32(strValue.Substring(0, strValue.Length - 2));
                 }
                 else
                 {
-                    tempValue = Convert.ToInt32(value.Substring(0, value.Length - 1)) * 1000;
+                    tempValue = Convert.ToInt32(strValue.Substring(0, strValue.Length - 1)) * 1000;
                 }
 
                 RangeType range = (RangeType)(tempValue);
