@@ -699,7 +699,7 @@ namespace MelviRix.Osci
                 if (values.Count == 8)
                 {
                     // 要素が8個の時は最後の要素を取り除く
-                    values.Remove(values.Last());
+                    values.RemoveAt(values.Count - 1);
                 }
                 // A reply that ends up with fewer than seven fields does not match the format, and
                 // TryParseExact then returns false.
@@ -808,17 +808,21 @@ namespace MelviRix.Osci
         public bool SetRange(List<OsciChannel> newRanges)
         {
             bool bSucceeded = false;
+            bool bFailed = false;
             foreach (var ch in newRanges)
             {
-                string chPrefix = string.Format(":channel{0}:", ch.ChNo);
+                string chPrefix = (ch.SubChNo > 0)
+                    ? string.Format(":channel{0}:schannel{1}:", ch.ChNo, ch.SubChNo)
+                    : string.Format(":channel{0}:", ch.ChNo);
                 double dDiv = CalcDiv(ch.Range);
                 if (0 < dDiv)
                 {
                     bSucceeded = comm.Send(chPrefix + "vdiv " + dDiv.ToString("F3"));
+                    bFailed |= !bSucceeded;
                 }
             }
 
-            return bSucceeded;
+            return bSucceeded && !bFailed;
         }
 
         /// <summary>
@@ -892,18 +896,18 @@ namespace MelviRix.Osci
             else if (func == CalibProperty.ExtInputRange)
             {
                 int iValue = 0;
-                // Replace returns a new string, but the index is computed from the length of the
-                // original value. A value containing "EXT" therefore tests a character shifted by
-                // three places, and a value shorter than two characters throws.
-                if (value.Replace("EXT", "").Substring(value.Length - 2, 1) == "m")
+                // The "EXT" prefix is removed first and the unit is tested on what remains. A
+                // value shorter than two characters after that throws.
+                string strRange = value.Replace("EXT", "");
+                if (strRange.Substring(strRange.Length - 2, 1) == "m")
                 {
                     // mV単位
-                    iValue = Convert.ToInt32(value.Substring(0, value.Length - 2));
+                    iValue = Convert.ToInt32(strRange.Substring(0, strRange.Length - 2));
                 }
                 else
                 {
                     // 1V -> 1000mV
-                    iValue = Convert.ToInt32(value.Substring(0, value.Length - 1)) * 1000;
+                    iValue = Convert.ToInt32(strRange.Substring(0, strRange.Length - 1)) * 1000;
                 }
                 RangeType range = (RangeType)iValue;
                 double dDiv = CalcDiv(range);
