@@ -769,7 +769,7 @@ namespace MelviRix.Osci
                 // parse format.
                 if (timeElList.Count == 8)
                 {
-                    timeElList.Remove(timeElList.Last());
+                    timeElList.RemoveAt(timeElList.Count - 1);
                 }
 
                 if (timeElList.Count >= 7)
@@ -911,18 +911,22 @@ namespace MelviRix.Osci
         public bool SetRange(List<OsciChannel> newRanges)
         {
             bool retv = false;
+            bool failed = false;
 
             foreach (var item in newRanges)
             {
-                string chCmd = string.Format(":channel{0}:", item.ChNo);
+                string chCmd = (item.SubChNo > 0)
+                    ? string.Format(":channel{0}:schannel{1}:", item.ChNo, item.SubChNo)
+                    : string.Format(":channel{0}:", item.ChNo);
                 double div = this.CalcDiv(item.Range);
                 if (div>0)
                 {
                     retv=comm.Send(chCmd + "vdiv " + div.ToString("F3"));
+                    failed |= !retv;
                 }
             }
 
-            return retv;
+            return retv && !failed;
         }
 
         public int GetStatusCondition()
@@ -986,7 +990,8 @@ namespace MelviRix.Osci
                 int range = 0;
                 // The character before the last one decides the unit: "500mV" gives 500, and
                 // otherwise the value times 1000 is used, so "2V" gives 2000.
-                if (value.Replace("EXT", "").Substring(value.Length - 2, 1) == "m")
+                value = value.Replace("EXT", "");
+                if (value.Substring(value.Length - 2, 1) == "m")
                 {
                     range = Convert.ToInt32(value.Substring(0, value.Length - 2));
                 }
