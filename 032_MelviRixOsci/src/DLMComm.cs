@@ -1,6 +1,7 @@
 using MelviRix.Osci;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -59,6 +60,7 @@ namespace MelviRix.Osci
                             // value of 2400.
                             return s;
                         }
+                        isDLSeries = false;
                         division = 3200;
                     }
                     return s;
@@ -68,6 +70,10 @@ namespace MelviRix.Osci
                 {
                     // Replies come back without headers, so QueryValue can parse bare numbers.
                     _comm.Send("communicate:header off");
+                }
+                else
+                {
+                    _comm = null;
                 }
             }
 
@@ -113,7 +119,7 @@ namespace MelviRix.Osci
 
         public bool SetTriggerPosition(double percent)
         {
-            return _comm.Send(":TRIGGER:POSITION " + percent.ToString("F1"));
+            return _comm.Send(":TRIGGER:POSITION " + percent.ToString("F1", CultureInfo.InvariantCulture));
         }
 
         #endregion
@@ -130,7 +136,7 @@ namespace MelviRix.Osci
 
             if (div > 0)
             {
-                ret = _comm.Send(paramCh + "vdiv " + div.ToString("F3"));
+                ret = _comm.Send(paramCh + "vdiv " + div.ToString("F3", CultureInfo.InvariantCulture));
             }
             
             return ret;
@@ -152,7 +158,7 @@ namespace MelviRix.Osci
         {
             string ChName = ConvertChNameToParam(ch);
 
-            return _comm.Send(":TRIGger:source" + ChName +  "level " + level.ToString());
+            return _comm.Send(":TRIGger:source" + ChName +  "level " + level.ToString(CultureInfo.InvariantCulture));
         }
 
         /// <summary>
@@ -202,7 +208,7 @@ namespace MelviRix.Osci
 
             if (result)
             {
-                result = _comm.Send(":TRIGGER:SIMPLE:LEVEL " + level.ToString());
+                result = _comm.Send(":TRIGGER:SIMPLE:LEVEL " + level.ToString(CultureInfo.InvariantCulture));
             }
 
             return result;
@@ -233,7 +239,7 @@ namespace MelviRix.Osci
                 // s/div.
                 double recordTime = (double)recordLength/(double)sampleRate/10;
                 result = _comm.Send(":acquire:rlength " + recordLength.ToString())
-                    && _comm.Send(":timebase:tdiv " + recordTime.ToString() + "S");
+                    && _comm.Send(":timebase:tdiv " + recordTime.ToString(CultureInfo.InvariantCulture) + "S");
             }
 
             return result;
@@ -611,7 +617,7 @@ namespace MelviRix.Osci
                 }
 
                 // An empty reply leaves ret true even though no file is written; a failed write is
-                // logged and also returns true.
+                // logged and returns false.
                 if (ret && data != null && data.Length != 0)
                 {
                     try
@@ -622,6 +628,7 @@ namespace MelviRix.Osci
                     catch (Exception ex)
                     {
                         Console.WriteLine(ex);
+                        ret = false;
                     }
                 }
             }
