@@ -35,6 +35,10 @@ namespace MelviRix.Osci
                 ret = _comm.Open(host, 8, (string modelStr) => {
                     return modelStr.StartsWith("DPO4054B");   
                 });
+                if (!ret)
+                {
+                    _comm = null;
+                }
             }
 
             return ret;
@@ -228,7 +232,7 @@ namespace MelviRix.Osci
                 if (_comm.QueryValue("WFMOutpre?", out existStr))
                 {
                     // 通道存在时返回的字符串类似于："1;8;RP;INT;128;0;1.000E0;0,-5.000E-5;0.000E0;2.400E-2,"V";2.000E1,"V";5.000E-4;300;100000;1,0;-4.600E1;2.000E-2;NONE"
-                    exist = existStr.Count(c => c == ';') > 4; // 通道不存在时，返回类似于："0;2;RI;ANA;1000;5.000E-7;-5.000E-5;0.000E0;-4.680E0,"V";8.000E-2,"V";0.000E0;300;0,1;-4.600E1;2.000E-2;NONE"
+                    exist = existStr.Count(c => c == ';') > 15; // 通道不存在时，返回类似于："0;2;RI;ANA;1000;5.000E-7;-5.000E-5;0.000E0;-4.680E0,"V";8.000E-2,"V";0.000E0;300;0,1;-4.600E1;2.000E-2;NONE"
 
                     ret = true;
                 }
