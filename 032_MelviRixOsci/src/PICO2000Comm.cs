@@ -335,10 +335,10 @@ namespace MelviRix.Osci
                         // before any offsets are read.
                         if (nAckType == (int)AckPacketType.PACKETTYPE_GET_DATAS_ACK && pAckPacket[0] == 1 && pAckPacket.Length > 8)
                         {
-                            _preGotDataInfo = new PreGotDataInfo();
-                            _preGotDataInfo.LastLatchCount = lastLatchCount;
-                            _preGotDataInfo.LatchCount = latchCount;
-                            _preGotDataInfo.ChannelDatas = new List<byte[]>();
+                            PreGotDataInfo gotInfo = new PreGotDataInfo();
+                            gotInfo.LastLatchCount = lastLatchCount;
+                            gotInfo.LatchCount = latchCount;
+                            gotInfo.ChannelDatas = new List<byte[]>();
 
                             // Layout: byte 1 holds the channel count, and from byte 4 there is one
                             // validity byte per channel. The int32 sample count follows those
@@ -370,8 +370,10 @@ namespace MelviRix.Osci
                                     startIndex += datanum * 2;
                                 }
 
-                                _preGotDataInfo.ChannelDatas.Add(chData);
+                                gotInfo.ChannelDatas.Add(chData);
                             }
+
+                            _preGotDataInfo = gotInfo;
                         }
                     }
                 });
