@@ -290,14 +290,15 @@ namespace MelviRix.Osci
         public bool StartSingleAcq()
         {
             bool ret;
+            bool started = false;
 
             ret = _executor.Execute((client) =>
             {
                 // Reports whether the device accepted the start of a capture.
-                ret = client.StartTrigger();
+                started = client.StartTrigger();
             });
 
-            return ret;
+            return ret && started;
         }
 
         /// <summary>
