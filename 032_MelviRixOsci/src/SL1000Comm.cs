@@ -668,7 +668,7 @@ namespace MelviRix.Osci
             if (ret && Device.AcquisitionMode == AcquisitionModeType.TRIGGER)
             {
                 // Pre-Trigger
-                ret = comm.Send(":TRIGGER:POSITION " + Device.PreTrigger.ToString("F1"));
+                ret = comm.Send(":TRIGGER:POSITION " + Device.PreTrigger.ToString("F1", System.Globalization.CultureInfo.InvariantCulture));
             }
             return ret;
         }
@@ -716,7 +716,7 @@ namespace MelviRix.Osci
                     double div = CalcDiv(ch.Range, ch.Probe);
                     // This is the inverse of CalcRange. For example, range 5000 is sent as
                     // "0.500". Three decimals drop any finer resolution.
-                    ret = comm.Send(header + "vdiv " + div.ToString("F3"));
+                    ret = comm.Send(header + "vdiv " + div.ToString("F3", System.Globalization.CultureInfo.InvariantCulture));
                 }
 
                 if (ret)
@@ -733,12 +733,12 @@ namespace MelviRix.Osci
 
                 if (ret && ch.ABModeOn)
                 {
-                    ret = comm.Send(header + "LScale:AValue " + ch.A.ToString("F3"));
+                    ret = comm.Send(header + "LScale:AValue " + ch.A.ToString("F3", System.Globalization.CultureInfo.InvariantCulture));
                 }
 
                 if (ret && ch.ABModeOn)
                 {
-                    ret = comm.Send(header + "LScale:BValue " + ch.B.ToString("F3"));
+                    ret = comm.Send(header + "LScale:BValue " + ch.B.ToString("F3", System.Globalization.CultureInfo.InvariantCulture));
                 }
 
                 if (ret && ch.ABModeOn)
@@ -759,12 +759,12 @@ namespace MelviRix.Osci
 
                 if (ret && Device.AcquisitionMode == AcquisitionModeType.TRIGGER)
                 {
-                    ret = comm.Send(":TRIGger:source" + header + "level " + ch.TriggerLevel.ToString());
+                    ret = comm.Send(":TRIGger:source" + header + "level " + ch.TriggerLevel.ToString(System.Globalization.CultureInfo.InvariantCulture));
                 }
 
                 if (ret && Device.AcquisitionMode == AcquisitionModeType.TRIGGER)
                 {
-                    ret = comm.Send(":TRIGger:source" + header + "width " + ch.TriggerWin.ToString());
+                    ret = comm.Send(":TRIGger:source" + header + "width " + ch.TriggerWin.ToString(System.Globalization.CultureInfo.InvariantCulture));
                 }
             }
             return ret;
