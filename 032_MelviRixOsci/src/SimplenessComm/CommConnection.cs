@@ -227,6 +227,10 @@ namespace MelviRix.Osci.SimplenessComm
             int recvedLen = 0;
             while (recvedLen < desiredLen)
             {
+                if (_socket == null)
+                {
+                    break;
+                }
                 try
                 {
                     int recved = _socket.Receive(recvBuf, recvedLen, desiredLen - recvedLen, SocketFlags.None);
