@@ -278,6 +278,7 @@ namespace MelviRix.Osci
                     // factor, so this step has to run after the range-based scale is set.
                     if (int.Parse(isScale[ch]) == 1)
                     {
+                        Device.Channels[ch * 2].ABModeOn = true;
                         Device.Channels[ch * 2].A = double.Parse(vt[ch]);
                         Device.Channels[ch * 2 + 1].Ratio = double.Parse(ct[ch]);
                         Device.Channels[ch * 2].Scale = Device.Channels[ch * 2].Scale * Device.Channels[ch * 2].A;
@@ -321,9 +322,9 @@ namespace MelviRix.Osci
                 {
                     if (df[ch + 1] == "OFF")
                     {
-                        // OFF is stored as 100, and values read back are capped at 1000.
-                        Device.Channels[ch * 2].FreqCutoff = 100; 
-                        Device.Channels[ch * 2+1].FreqCutoff  = 100;
+                        // OFF is stored as 0, and values read back are capped at 1000.
+                        Device.Channels[ch * 2].FreqCutoff = 0; 
+                        Device.Channels[ch * 2+1].FreqCutoff  = 0;
                     }
                     else
                     {
@@ -1013,6 +1014,7 @@ namespace MelviRix.Osci
 
         protected void MakeOsciDeviceChannels(string[] modules)
         {
+            Device.Channels.Clear();
             for (int ch = 0; ch < modules.Length; ch++)
             {
                 string serialNumberStr = "";
