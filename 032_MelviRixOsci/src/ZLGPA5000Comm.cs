@@ -112,6 +112,7 @@ namespace MelviRix.Osci
         {
             bool isSuccess = true;
             int elementNum = 0;
+            List<int> elementNos = new List<int>();
             string strResult = "";
 
             // The device reports its update period, either in milliseconds ("10mS") or in seconds
@@ -136,6 +137,7 @@ namespace MelviRix.Osci
             if (isSuccess)
             {
                 // read modules
+                Device.Channels.Clear();
                 for (int i = 1; i <= 7; i++)
                 {
                     int flagPresent = 0;
@@ -151,6 +153,7 @@ namespace MelviRix.Osci
                         isSuccess = comm.QueryValue(":SYSTem:UPDAte:SN" + i + "?", out sn);
                         MakeOsciDeviceChannel(i - 1, moduleType, sn);
 
+                        elementNos.Add(i);
                         elementNum++;
                     }
                 }
@@ -180,13 +183,13 @@ namespace MelviRix.Osci
                     {
                         int t = 0;
                         double at = 1;
-                        if (isSuccess) isSuccess = comm.QueryValue<int>(":SCALing:STATe:VOLTage:ELEMent" + (i + 1) + "?", int.TryParse, ref t);
+                        if (isSuccess) isSuccess = comm.QueryValue<int>(":SCALing:STATe:VOLTage:ELEMent" + elementNos[i] + "?", int.TryParse, ref t);
                         if (isSuccess)
                         {
                             if (t == 1) 
                             {
                                 Device.Channels[i * 2].ABModeOn = true;
-                                isSuccess = comm.QueryValue<double>(":SCALing:PT:ELEMent" + (i + 1) + "?", double.TryParse, ref at);
+                                isSuccess = comm.QueryValue<double>(":SCALing:PT:ELEMent" + elementNos[i] + "?", double.TryParse, ref at);
                                 if (isSuccess) 
                                 {
                                     Device.Channels[i * 2].A = at;
@@ -225,7 +228,7 @@ namespace MelviRix.Osci
                                 Device.Channels[i * 2 + 1].Range = (RangeType)(int)(t * 1000);
                                 Device.Channels[i * 2 + 1].Ratio = 1;
                                 double recvD = 0;
-                                if (comm.QueryValue<double>(":CURRent:SRATio:ELEMent" + (i + 1) + "?", double.TryParse, ref recvD))
+                                if (comm.QueryValue<double>(":CURRent:SRATio:ELEMent" + elementNos[i] + "?", double.TryParse, ref recvD))
                                 {
                                     // The current span is recomputed from the sensor ratio, with
                                     // 1000 treated as the neutral ratio. For example, a range of 5
@@ -258,10 +261,10 @@ namespace MelviRix.Osci
                                 Device.Channels[i * 2 + 1].B = 0;
                                 Device.Channels[i * 2 + 1].A = 1;
 
-                                if (isSuccess) isSuccess = comm.QueryValue<int>(":SCALing:STATe:CURRent:ELEMent" + (i + 1) + "?", int.TryParse, ref ctFlag);
+                                if (isSuccess) isSuccess = comm.QueryValue<int>(":SCALing:STATe:CURRent:ELEMent" + elementNos[i] + "?", int.TryParse, ref ctFlag);
                                 if (isSuccess && ctFlag == 1)
                                 {
-                                    isSuccess = comm.QueryValue<double>(":SCALing:CT:ELEMent" + (i + 1) + "?", double.TryParse, ref ctValue);
+                                    isSuccess = comm.QueryValue<double>(":SCALing:CT:ELEMent" + elementNos[i] + "?", double.TryParse, ref ctValue);
                                     if (isSuccess)
                                     {
                                         Device.Channels[i * 2 + 1].Ratio = ctValue;
@@ -291,8 +294,8 @@ namespace MelviRix.Osci
                     string strCTF = "";
                     // Line filter replies are read but not stored. The bandwidth of both channels
                     // is always set to 0.
-                    isSuccess = comm.QueryValue(":FILTer:VOLTage:LINE:ELEMent" + (i + 1) + "?", out strF);
-                    isSuccess = comm.QueryValue(":FILTer:CURRent:LINE:ELEMent" + (i + 1) + "?", out strCTF);
+                    isSuccess = comm.QueryValue(":FILTer:VOLTage:LINE:ELEMent" + elementNos[i] + "?", out strF);
+                    isSuccess = comm.QueryValue(":FILTer:CURRent:LINE:ELEMent" + elementNos[i] + "?", out strCTF);
                     Device.Channels[i * 2].BWidth = 0;
                     Device.Channels[i * 2 + 1].BWidth = 0;
                 }
@@ -306,14 +309,14 @@ namespace MelviRix.Osci
                     int chF = 0;
                     if (isSuccess)
                     {
-                        isSuccess = comm.QueryValue(":FILTer:VOLTage:FREQuency:ELEMent" + (i + 1) + "?", out strF)
-                            && comm.QueryValue(":FILTer:CURRent:FREQuency:ELEMent" + (i + 1) + "?", out strCTF);
+                        isSuccess = comm.QueryValue(":FILTer:VOLTage:FREQuency:ELEMent" + elementNos[i] + "?", out strF)
+                            && comm.QueryValue(":FILTer:CURRent:FREQuency:ELEMent" + elementNos[i] + "?", out strCTF);
                         if (isSuccess)
                         {
                             // A single cutoff is kept per element and applied to both its
                             // channels, taken from the voltage setting. A mismatch is only logged.
                             if (strF != strCTF)
-                                LogWriter.Instance.WriteToLog(EventLogEntryType.Warning, string.Format("The voltage frequency filtering and current frequency filtering settings of Element{0} are inconsistent.", i+1));
+                                LogWriter.Instance.WriteToLog(EventLogEntryType.Warning, string.Format("The voltage frequency filtering and current frequency filtering settings of Element{0} are inconsistent.", elementNos[i]));
                             // Strings other than the four listed leave the cutoff at 0, the same
                             // as "OFF".
                             if (strF == "OFF")
@@ -414,7 +417,7 @@ namespace MelviRix.Osci
               
                 for (int i = 0; i < Device.Channels.Count; i++)
                 {
-                    s += string.Format(sFOnePattern, (i % 2 == 0) ? "U" : "I", i / 2 + 1);
+                    s += string.Format(sFOnePattern, (i % 2 == 0) ? "U" : "I", (Device.Channels[i].ChNo + 1) / 2);
                 }
                 // The trailing comma from the last item is cut. If there are no channels, the
                 // substring is just the command with its final space removed.
