@@ -211,6 +211,7 @@ namespace MelviRix.Osci
                     if( ret )
                     {
                         stopFlag = false;
+                        commStatus = CommStatus.IDLE;
                         // The old buffer is dropped before the rebuild, so
                         // IsDataProviderConstructed reports false while ConstructDataProvider
                         // waits.
@@ -236,24 +237,24 @@ namespace MelviRix.Osci
         }
 
         /// <summary>
-        /// The device is stopped before the task is joined, so the task's final UpdateMemData call
-        /// sees the device stopped.
+        /// The task is joined before the device is stopped, so the task's final UpdateMemData call
+        /// still sees the device running.
         /// </summary>
         public void StopAcq()
         {
+            if( acqTask != null )
+            {
+                stopFlag = true;
+                acqTask.Wait();
+                acqTask = null;
+            }
+
             lock(commLockObject)
             {
                 if( comm != null )
                 {
                     comm.StopAcq();
                 }
-            }
-
-            if( acqTask != null )
-            {
-                stopFlag = true;
-                acqTask.Wait();
-                acqTask = null;
             }
         }
 
@@ -564,17 +565,23 @@ namespace MelviRix.Osci
         /// </summary>
         public bool SendConfig(OsciDevice device)
         {
-            comm.Device = device;
-            return comm.SendSetting();
+            lock (commLockObject)
+            {
+                comm.Device = device;
+                return comm.SendSetting();
+            }
         }
 
         public bool SendInitSetting(OsciDevice device)
         {
-            if (device != null)
+            lock (commLockObject)
             {
-                comm.Device = device;
+                if (device != null)
+                {
+                    comm.Device = device;
+                }
+                return comm.SendInitSetting();
             }
-            return comm.SendInitSetting();
         }
 
         public bool TestCommand(string cmd, out string buf)
@@ -604,14 +611,17 @@ namespace MelviRix.Osci
         public bool RecvConfig(string[] allowedModel , out OsciDevice device)
         {
             bool ret = false;
-            if (allowedModel != null)
+            lock (commLockObject)
             {
-                // A non-null list restricts the models accepted by the device's settings read.
-                ret = comm.ReceiveSetting(allowedModel);
-            }
-            else
-            {
-                ret = comm.ReceiveSetting();
+                if (allowedModel != null)
+                {
+                    // A non-null list restricts the models accepted by the device's settings read.
+                    ret = comm.ReceiveSetting(allowedModel);
+                }
+                else
+                {
+                    ret = comm.ReceiveSetting();
+                }
             }
             if (ret)
             {
