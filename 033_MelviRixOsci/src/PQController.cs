@@ -153,9 +153,9 @@ namespace MelviRix.Osci
          {
             bool isAcq = false;
             bool isRec = false;
-            result = true;
-            // If the status query fails, no acquisition starts, yet result stays true.
-            if (GetDevStatus(out isAcq, out isRec))
+            // If the status query fails, no acquisition starts and false is returned.
+            result = GetDevStatus(out isAcq, out isRec);
+            if (result)
             {
                // Monitoring is started only when the device is not already monitoring, so a
                // running session is joined rather than restarted.
@@ -169,6 +169,7 @@ namespace MelviRix.Osci
                if (result)
                {
                   stopFlag = false;
+                  commStatus = CommStatus.eStatusOpened;
                   {
                      memDataProvider = null;
                   }
@@ -575,12 +576,12 @@ namespace MelviRix.Osci
 
             // After a clean stop, one last fetch drains samples that came in since the final poll;
             // skipped after an error because the provider may be missing or the link is down.
-            if (commStatus != CommStatus.eStatusError)
+            if (commStatus != CommStatus.eStatusError && memDataProvider != null)
             {
                lock (dataLockObject)
                {
-                  // memDataProvider is dereferenced without a null check, so this runs only when
-                  // the loop has built it before stopFlag was set.
+                  // This runs only when the loop has built memDataProvider before stopFlag was
+                  // set.
                   long s = memDataProvider.NextNo + offsetDataNo;
                   long e = -1;
                   byte[] buf = null;
