@@ -194,7 +194,8 @@ namespace MelviRix.Osci
                 }
 
                 bool isAcq = false, isRec = false;
-                if (res && this.GetDevStatus(out isAcq, out isRec))
+                res = res && this.GetDevStatus(out isAcq, out isRec);
+                if (res)
                 {
                     //stop acq first
                     if (isAcq)
@@ -206,6 +207,7 @@ namespace MelviRix.Osci
                     if (res)
                     {
                         this.stopFlag = false;
+                        this.commStatus = CommStatus.DATA_TRANSFERING_READY;
                         this.memDataProvider = null;
                         this.acqTask = new Task(this.StartAcqMemData);
                         this.acqTask.Start();
