@@ -384,9 +384,15 @@ namespace MelviRix.Osci
 
             lock (_lockObj)
             {
-                // This is also called without a null check on _comm, so the connection must be
-                // open.
-                retVal = _comm.TestCommand(cmd, out buf);
+                // Without an open connection, this returns false with an empty buffer.
+                if (_comm != null)
+                {
+                    retVal = _comm.TestCommand(cmd, out buf);
+                }
+                else
+                {
+                    buf = "";
+                }
             }
 
             return retVal;
@@ -409,9 +415,8 @@ namespace MelviRix.Osci
 
             lock (_lockObj)
             {
-                // This is called on _comm without checking it for null, unlike the public
-                // wrappers. It therefore expects an open connection.
-                retVal = _comm.GetSampleRate(out recordLen, out sampleRate);
+                // Without an open connection, the query counts as failed.
+                retVal = _comm != null && _comm.GetSampleRate(out recordLen, out sampleRate);
             }
 
             if (!retVal)
@@ -479,11 +484,10 @@ namespace MelviRix.Osci
                         if (retVal)
                         {
                             // The trigger sample number is read only after every chunk has
-                            // arrived. The file writer is closed only on this path, so after a
-                            // failed download it is left unclosed.
+                            // arrived.
                             retVal = GetWaveformTriggerPos(chList, out triggerDataNo);
-                            CloseFileWriter(fileDataprovider);
                         }
+                        CloseFileWriter(fileDataprovider);
 
                         // On any failure the caller gets no provider, even if some chunks were
                         // already stored in it.
