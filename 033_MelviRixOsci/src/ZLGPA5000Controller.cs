@@ -147,7 +147,7 @@ namespace MelviRix.Osci
                 }
 
                 bool isAcq = false, isRec = false;
-                if (result && GetDevStatus(out isAcq, out isRec))
+                if (result && (result = GetDevStatus(out isAcq, out isRec)))
                 {
                     // A device already acquiring is stopped first so the new run starts from a
                     // fresh state.
@@ -161,6 +161,7 @@ namespace MelviRix.Osci
                     if (result)
                     {
                         stopFlag = false;
+                        commStatus = CommStatus.OpenComm;
                         // Dropping the provider makes the first received block rebuild it, with
                         // StartTime set from that block's arrival.
                         memDataProvider = null;
