@@ -53,15 +53,19 @@ namespace MelviRix.Driver
                         {
                             // Up to five one-second waits give the helper about 5 seconds to print
                             // its ready line; an exception from the read is swallowed and retried.
+                            var readLine = p.StandardOutput.ReadLineAsync();
                             for (int i = 0; i < 5; ++i)
                             {
                                 try
                                 {
-                                    Thread.Sleep(1000);
+                                    if (!readLine.Wait(1000))
+                                    {
+                                        continue;
+                                    }
                                     // Only a first output line beginning with "Proxy is running"
                                     // counts as started; any other first line ends the loop with
                                     // failure, with no further retry.
-                                    result = p.StandardOutput.ReadLine().StartsWith("Proxy is running");
+                                    result = readLine.Result.StartsWith("Proxy is running");
                                     break;
                                 }
                                 catch
