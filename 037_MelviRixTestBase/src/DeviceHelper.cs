@@ -141,7 +141,10 @@ namespace MelviRix.Test.Base
 			DevicePorts = new SortedDictionary<string, int>();
 			foreach (ModbusDeviceInfo d in devices)
 			{
-				DevicePorts.Add(d.description.devName, d.portNo);
+				if (!DevicePorts.ContainsKey(d.description.devName))
+				{
+					DevicePorts.Add(d.description.devName, d.portNo);
+				}
 			}
 		}
 
