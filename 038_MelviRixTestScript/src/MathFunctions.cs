@@ -1960,8 +1960,11 @@ namespace MelviRix.Test.Script
                 }
                 transientChange.Value2 = listfilter[transientChange.T3];
                 transientChangeList.Add(transientChange);
-                // The next search starts at T4. A T4 of -1 makes the next midpoint search start at
-                // index -1 and throw.
+                // The next search starts at T4. The loop ends when no steady point follows.
+                if (transientChange.T4 <= 0)
+                {
+                    break;
+                }
                 startingPoint = transientChange.T4;
             }
             if (transientChangeList.Count > 0)
@@ -2327,6 +2330,10 @@ namespace MelviRix.Test.Script
                 transientChange.Value2 = rmsList[transientChange.T3];
                 transientChange.Time2 = 1000 / (2 * freq);
                 transientChangeList.Add(transientChange);
+                if (transientChange.T4 <= 0)
+                {
+                    break;
+                }
                 startIndex = transientChange.T4;
             }
             if (transientChangeList.Count > 0)
