@@ -83,9 +83,9 @@ namespace MelviRix.Test.Script
             if (r)
             {
                 // Reactive power is taken as sqrt(S² − P²). For example, S = 100 and P = 80 give Q
-                // = 60. If rounding makes P exceed S, the square root returns NaN. The sign of Q
+                // = 60. If rounding makes P exceed S, Q is taken as 0. The sign of Q
                 // is never recovered, so the result is always zero or positive.
-                reactivePow =Math.Sqrt(apparentPow*apparentPow - activePow*activePow );
+                reactivePow =Math.Sqrt(Math.Max(0.0, apparentPow*apparentPow - activePow*activePow ));
             }
 
             return r;
