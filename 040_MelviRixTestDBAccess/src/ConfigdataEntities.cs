@@ -68,6 +68,14 @@ namespace MelviRix.Test.DBAccess
         }
 
         /// <summary>
+        /// Stops tracking a row, so the next SaveChanges leaves it out
+        /// </summary>
+        public void Detach(object entity)
+        {
+            Entry(entity).State = EntityState.Detached;
+        }
+
+        /// <summary>
         /// Refreshes the rows of the collection from the database. StoreWins takes the stored
         /// values; ClientWins keeps the changed values to be written over the stored ones.
         /// </summary>

@@ -42,10 +42,11 @@ namespace MelviRix.Test.DBAccess
                 }
 
                 // Channels are saved only after the device row succeeds, since each channel takes
-                // the device id as DevID; a channel save failure is logged but does not change the
-                // returned result.
+                // the device id as DevID; a channel save failure is logged and makes the returned
+                // result false.
                 if (isSuccess && setting.Channels != null)
                 {
+                    List<TBChannel> addedChannels = new List<TBChannel>();
                     foreach (DeviceChannelSetting dChSetting in setting.Channels)
                     {
                         TBChannel nddChannel = new TBChannel();
@@ -55,6 +56,7 @@ namespace MelviRix.Test.DBAccess
                         dChSetting.DevID = nddDevice.id;
                         DataConvertor.Convert(dChSetting, nddChannel);
                         context.TBChannel.AddObject(nddChannel);
+                        addedChannels.Add(nddChannel);
                     }
                     try
                     {
@@ -63,6 +65,8 @@ namespace MelviRix.Test.DBAccess
                     catch (Exception ex)
                     {
                         LogWriter.Instance.WriteToLog(ex);
+                        isSuccess = false;
+                        addedChannels.ForEach(context.Detach);
                     }
                 }
             }
@@ -384,14 +388,17 @@ namespace MelviRix.Test.DBAccess
                             setting.ID, readSetting.Name));
                     }
 
-                    // The insert runs even when the delete failed, but replaced and the result
-                    // stay false because of the &=; a failed delete can leave two rows for one id
-                    // attempt, which then fails on insert.
-                    isSuccess &= Insert(context, setting);
+                    // The insert runs only after the delete succeeded; if the insert then fails,
+                    // the old setting is inserted again so the device is not lost.
+                    isSuccess = isSuccess && Insert(context, setting);
                     if (isSuccess)
                     {
                         LogWriter.Instance.WriteToLog(EventLogEntryType.Information, string.Format("Insert new device setting when import device, devId: {0}, new devName: {1}",
                             setting.ID, setting.Name));
+                    }
+                    else if (!GetItem(context, setting.ID, out _))
+                    {
+                        Insert(context, readSetting);
                     }
 
                     replaced = isSuccess;
@@ -442,6 +449,7 @@ namespace MelviRix.Test.DBAccess
 
                     if (isSuccess && setting.Channels != null)
                     {
+                        List<TBChannel> addedChannels = new List<TBChannel>();
                         foreach (DeviceChannelSetting dChSetting in setting.Channels)
                         {
                             TBChannel nddChannel = new TBChannel();
@@ -450,16 +458,18 @@ namespace MelviRix.Test.DBAccess
                             dChSetting.DevID = nddDevice.id;
                             DataConvertor.Convert(dChSetting, nddChannel);
                             context.TBChannel.AddObject(nddChannel);
+                            addedChannels.Add(nddChannel);
                         }
                         try
                         {
-                            // A failed channel save is logged only, and the method still returns
-                            // the device result.
+                            // A failed channel save is logged and makes the method return false.
                             context.SaveChanges();
                         }
                         catch (Exception ex)
                         {
                             LogWriter.Instance.WriteToLog(ex);
+                            isSuccess = false;
+                            addedChannels.ForEach(context.Detach);
                         }
                     }
                 }
