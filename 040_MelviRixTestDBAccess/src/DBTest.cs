@@ -193,11 +193,11 @@ namespace MelviRix.Test.DBAccess
 		/// <summary>
 		/// Upsert: updates the node and the test row if the row exists, otherwise adds a new row
 		/// with the id taken from setting. Returns true when the save reports no exception and at
-		/// least one row changed, and also when the save throws, because ret starts as true.
+		/// least one row changed, and false when the save throws.
 		/// </summary>
 		public static bool Update(ConfigdataEntities context, TestSetting setting)
 		{
-			bool ret = true;
+			bool ret = false;
 			using (new WriterLockWrapper(DBLocker.rwLock))
 			{
 				DBNode.Update(context, setting);
@@ -512,14 +512,14 @@ namespace MelviRix.Test.DBAccess
 									  ((TestRunStatus)t.status & TestRunStatus.FILED) != TestRunStatus.FILED
 							select n).FirstOrDefault();
 
-				// The fallback walks up from nodeID through GetProjectNode and does not check that
-				// the project node's parentId is negative.
+				// The fallback walks up from nodeID through GetProjectNode; the project node is
+				// restored only when its parentId is negative.
 				if (item==null)
 				{
 					item=GetProjectNode(context, nodeID);
 				}
 
-				if (item != null && item.id>0)
+				if (item != null && item.id>0 && item.parentId < 0)
 				{
 					hasRecover = true;
 					item.parentId = item.parentId * (-1);
