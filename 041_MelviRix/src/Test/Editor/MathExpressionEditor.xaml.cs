@@ -102,7 +102,7 @@ namespace MelviRix.Test.Editor
                     InputStringToExpression(string.Format("tag(\"{0}\")", item.TagNo));
                     return;
                 }
-                Parameter param = ((ParameterViewItem)dgParam.SelectedItem).Value;
+                Parameter param = (dgParam.SelectedItem as ParameterViewItem)?.Value;
                 if (param != null)
                 {
                     if (param.Type == ParamTypes.TagIndex)
