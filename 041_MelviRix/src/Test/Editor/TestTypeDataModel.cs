@@ -748,7 +748,7 @@ namespace MelviRix.Test.Editor
                 {
                     // 兼容1298
                     devCh = device.Channels
-                        .Where(c => c.Channel.tagComment == chSetting.chNo)
+                        .Where(c => c.Channel.tagComment == chSetting.chName)
                         .FirstOrDefault();
                 }
             }
