@@ -199,8 +199,8 @@ namespace MelviRix.Test.Logic
         {
             System.Drawing.Image img = null;
 
-            // A null buffer gives a null image.
-            if (buf != null)
+            // A null or empty buffer gives a null image.
+            if (buf != null && buf.Length > 0)
             {
                 MemoryStream stream = new MemoryStream(buf);
                 BinaryReader br = new BinaryReader(stream);
