@@ -57,9 +57,10 @@ namespace MelviRix.Test.Logic
         /// <param name="initData">初始化数据</param>
         public StatisticProjectSetting(Newtonsoft.Json.Linq.JToken initData)
         {
-            // This constructor does not chain to this() and never reads initData, so paramSource
-            // stays null until assigned. It must be set before StoreExtData or MakeReportData.
+            // This constructor does not chain to this() and never reads initData; paramSource
+            // starts as an empty collection.
             Setting = new TestSetting();
+            paramSource = new ObservableCollection<TestParamItem>();
             SampleLevel = 1;
         }
 
