@@ -122,7 +122,7 @@ namespace MelviRix.Test.Logic
             newItem.formulaParamNames = new List<String>(formulaParamNames);
 
             // 采用方法的值拷贝克隆判定条件（暂只支持全局判定）(允许用户移动判定项)
-            newItem.TestCheckCondition = TestCheckCondition.Copy();
+            newItem.TestCheckCondition = TestCheckCondition != null ? TestCheckCondition.Copy() : null;
 
             return newItem;
         }
