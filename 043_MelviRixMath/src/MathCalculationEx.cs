@@ -117,9 +117,9 @@ namespace MelviRix.Math
 
         private void ResetTlog()
         {
-            // Values are replaced while iterating Keys, so entries stay registered and their data
+            // Values are replaced while iterating a copy of Keys, so entries stay registered and their data
             // is cleared.
-            foreach (int key in TLogCalcDict.Keys)
+            foreach (int key in new List<int>(TLogCalcDict.Keys))
             {
                 TLogCalcDict[key] = new List<double>();
             }
