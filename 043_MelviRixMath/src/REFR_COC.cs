@@ -54,7 +54,7 @@ namespace MelviRix.Math
             double 大气压 = 101325;
             double c1 = -5800.2206;
             double c2 = 1.3914993;
-            double c3 = -0.04860239;
+            double c3 = -0.048640239;
             double c4 = 0.00004176480;
             double c5 = -0.0000000144520930;
             double c6 = 6.54596730;
