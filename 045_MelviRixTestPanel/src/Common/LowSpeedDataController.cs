@@ -1157,7 +1157,7 @@ namespace MelviRix.Test.Panel.Common
                 {
                     indicator?.HideProgressIndicator();
                     // Result is always a bool set by DoWork when it finishes normally.
-                    bool ok = (bool)args.Result;
+                    bool ok = args.Error == null && (bool)args.Result;
                     postAction?.Invoke(ok);
                 };
 
@@ -1649,9 +1649,9 @@ namespace MelviRix.Test.Panel.Common
                             long count = 0;
                             double sum = 0;
                             bool hasInvalid = false;
-                            // The upper bound is exclusive, so endNo is not counted, and startNo
-                            // == endNo gives no records.
-                            for (long i = startNo; i < endNo; ++i)
+                            // The upper bound is inclusive, so endNo is counted, and startNo
+                            // == endNo gives one record.
+                            for (long i = startNo; i <= endNo; ++i)
                             {
                                 double v;
                                 DataStatus status;
