@@ -60,9 +60,9 @@ namespace MelviRix.Test.Panel.Common
             dataMark = new DataMark();
             dataMark.MarkNo = -1;
             dataMark.dataNo = markNowDataNo;
-            dataMark.dataTime = DateTime.Now;
+            dataMark.dataTime = time;
             dataMark.groupMask = groupMask;
-            dataMark.time = time;
+            dataMark.time = DateTime.Now;
             dataMark.label = mark;
             dataMark.monitorGroupNo = monitorGroupNo;
             var data = dataMark;
