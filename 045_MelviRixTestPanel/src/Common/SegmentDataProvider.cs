@@ -5,8 +5,8 @@ namespace MelviRix.Test.Panel.Common
     using System.Collections.Generic;
     
     /// <summary>
-    /// Passes every member straight to the wrapped provider. The stored segment bounds are checked
-    /// and kept, but no shown member reads them, so queries, ranges and appends all act on the
+    /// Passes every member except GetDataRange straight to the wrapped provider. The stored segment
+    /// bounds are checked and kept, and GetDataRange reports them; queries and appends act on the
     /// whole raw data, not just the segment.
     /// </summary>
     public class SegmentDataProvider : IDataProvider
@@ -175,11 +175,12 @@ namespace MelviRix.Test.Panel.Common
         }
 
         /// <summary>
-        /// Returns the raw provider's range, not _startNo and _endNo.
+        /// Returns the segment range, _startNo and _endNo.
         /// </summary>
         public void GetDataRange(out long start, out long end)
         {
-             _rawDataProvider.GetDataRange(out start, out end);
+             start = _startNo;
+             end = _endNo;
         }
 
         [Obsolete]
