@@ -197,7 +197,7 @@ namespace MelviRix.Test.Panel.DeviceController
                                 if (Int32.TryParse(str, out num)) //先尝试转换成数值，如果是数值说明输入参数是通过数值传入的，此时直接输出数值
                                     outParam[key] = Enum.ToObject(enumType, num);
                                 else //否则输出字符串的枚举参数值
-                                    outParam[key] = JsonConvert.DeserializeObject(str, enumType);
+                                    outParam[key] = JsonConvert.DeserializeObject(JsonConvert.SerializeObject(str), enumType);
                             }
                             else if (type.IsByRef && type.GetElementType() != null) //ref/out类型，返回具体类型的参数
                             {
