@@ -403,11 +403,12 @@ namespace MelviRix.Test.Panel.LowSpeedMonitor
                 {
                     if (!string.IsNullOrEmpty(dstFilePath) && File.Exists(dstFilePath))
                     {
-                        // The image is decoded while the stream is open and the stream is then
-                        // closed, and the file is deleted after that.
+                        // The image is decoded and copied while the stream is open and the stream
+                        // is then closed, and the file is deleted after that.
                         using (Stream stream = File.Open(dstFilePath, FileMode.Open))
+                        using (System.Drawing.Image decoded = System.Drawing.Image.FromStream(stream))
                         {
-                            image = System.Drawing.Image.FromStream(stream);
+                            image = new System.Drawing.Bitmap(decoded);
                         }
                         File.Delete(dstFilePath);
                     }
