@@ -211,10 +211,9 @@ namespace MelviRix.Test.Panel.LowSpeedMonitor
                 Guid fileStartGuid, Action<bool> postAction) {
             string tmp = Path.ChangeExtension(path, "pts");
             var saveDispSetting = DisplaySetting.Clone(displaySetting, false);
-            // This reads marks from displaySetting, while the full export reads them from the mark
-            // controller. Marks held only in the controller are not included here.
-            foreach (var pair in displaySetting.dataMarks) {
-                saveDispSetting.AddMark(MarkAdjuster.ConvertDataMark(pair.Value, cursorA, pair.Value.groupMask));
+            // Like the full export, this reads marks from the mark controller.
+            foreach (var mark in lowSpeedMarkController.GetAllMarks()) {
+                saveDispSetting.AddMark(MarkAdjuster.ConvertDataMark(mark, cursorA, mark.groupMask));
             }
             for (int i = 0; i < saveDispSetting.groups.Length; i++) {
                 saveDispSetting.groups[i].cursorA = -1;
@@ -493,12 +492,14 @@ namespace MelviRix.Test.Panel.LowSpeedMonitor
 
             int groupIndex = 0;
             long chNo = 0;
+            int lastChannelCount = 0;
 
             for (int i = 0; i < testSetting.Groups.Count; i++) {
                 if (testSetting.Groups[i] != null && testSetting.Groups[i].Channels != null &&
                         testSetting.Groups[i].Channels.Count > 0) {
                     bool groupUse = false;
                     GroupSetting grp = displaySetting.groups[groupIndex++];
+                    lastChannelCount = testSetting.Groups[i].Channels.Count;
                     grp.groupName = testSetting.Groups[i].Name;
                     grp.zoneMode = 1;
                     grp.dataPerLine = 1;
@@ -573,9 +574,8 @@ namespace MelviRix.Test.Panel.LowSpeedMonitor
                 // they are kept apart from physical channels, which start at 0.
                 chNo = 1073741825;
 
-                // testSetting.Groups is indexed by display group position here. That only lines up
-                // when no empty groups came before.
-                int waveIndex = testSetting.Groups[groupIndex].Channels.Count;
+                // The channel count of the last filled group gives the first free wave slot.
+                int waveIndex = lastChannelCount;
                 for (int i = 0; i < mathConfig.TagList.Count; i++) {
                     if (waveIndex >= DataHelper.NUM_WavePerGroup) {
                         waveIndex = 0;
