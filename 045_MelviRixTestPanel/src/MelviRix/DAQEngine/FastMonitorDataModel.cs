@@ -263,7 +263,7 @@ namespace MelviRix.DAQEngine
                 ret = this.StartMonitor();
             }
 
-            if (ret)
+            if (ret && this.memDataProvider != null)
             {
                 lock (this.lockObject)
                 {
@@ -273,8 +273,8 @@ namespace MelviRix.DAQEngine
                         this.SetStatus(RunStatus.Recording);
                     }
 
-                    // Assumes memDataProvider exists. If StartRecord runs before the first scan
-                    // has built it, this throws.
+                    // memDataProvider exists here. Before it is built, the scan that builds it
+                    // starts the recording on DataFileFullPath.
                     long endDataNo = this.memDataProvider.NextNo;
                     if (endDataNo > startDataNo)
                     {
@@ -607,7 +607,7 @@ namespace MelviRix.DAQEngine
 			min = 0;
 			max = 100;
 			// For these two ranges the enum value is used as volts directly. Every other range
-			// value is divided by 1000 in integer division before the A/B scaling.
+			// value is divided by 1000 before the A/B scaling.
 			if (ch.Range == ChannelRange.TEST_2V || ch.Range == ChannelRange.TEST_5V)
 			{
 				int maxRange = (int)ch.Range;
@@ -617,9 +617,9 @@ namespace MelviRix.DAQEngine
 			else
 			{
 				int maxRange = (int)ch.Range;
-				// This is integer division. A value of 500 gives 0, not 0.5.
-				min = -maxRange / 1000;
-				max = maxRange / 1000;
+				// The value is divided as a double, so 1500 gives 1.5.
+				min = -maxRange / 1000.0;
+				max = maxRange / 1000.0;
 			}
 			// Linear scaling: displayed = raw * A + B.
 			min = min * ch.A + ch.B;
@@ -794,9 +794,9 @@ namespace MelviRix.DAQEngine
             {
                 LogWriter.Instance.WriteToLog(EventLogEntryType.Information, string.Format("SplitDataFile, StartNo:{0}, DataNum:{1}, FileName:{2}",
                     this.recordStartNo, this.fileDataProvider.DataNum, this.RecordingFileFullPath));
-                // recordStartNo moves forward by the samples the old file held. A new file begins
-                // where the old one ended.
-                this.recordStartNo += this.fileDataProvider.NextNo;
+                // recordStartNo moves forward by the buffer samples the old file covered. A new file
+                // begins where the old one ended.
+                this.recordStartNo += this.fileDataProvider.NextNo * (long)System.Math.Round(this.fileDataProvider.Interval / this.memDataProvider.Interval);
                 this.recordDataNo = 0;
 
                 WVFFileDataProvider p = this.fileDataProvider;
@@ -850,8 +850,8 @@ namespace MelviRix.DAQEngine
 
                 // After a successful open, DataFileFullPath moves to the next name by adding 1 to
                 // the last "_" part. For example, run_3.wvf becomes run_4.wvf. If the last part is
-                // not an integer, int.Parse throws and the catch reports failure, even though the
-                // file is already open.
+                // not an integer, int.Parse throws, and the catch closes the already open file and
+                // reports failure.
                 string[] files = recordDataFile.Split(new char[] { '_' });
                 int id = int.Parse(files[files.Length - 1]);
                 ++id;
@@ -864,6 +864,10 @@ namespace MelviRix.DAQEngine
             catch (Exception ex)
             {
                 ret = false;
+                if (!string.IsNullOrEmpty(filePath))
+                {
+                    this.fileDataProvider.CloseWriter();
+                }
                 // fileDataProvider is set to null, so later scans skip file writes until a new
                 // file opens.
                 this.fileDataProvider = null;
@@ -910,8 +914,8 @@ namespace MelviRix.DAQEngine
         {
             int itemSize = 2;
             // Keeps only sample numbers that are multiples of rate. For example, rate 10 with
-            // startNo 23 gives first offset 3, so number 30 is taken. Samples are 2 bytes each.
-            int firstNo = (int)(startNo % rate);
+            // startNo 23 gives first offset 7, so number 30 is taken. Samples are 2 bytes each.
+            int firstNo = (int)((rate - startNo % rate) % rate);
             List<byte> newData = new List<byte>();
 
             // The bound i <= endNo - startNo and the data length together keep the loop inside the
@@ -922,10 +926,9 @@ namespace MelviRix.DAQEngine
                 newData.Add(data[2 * i + 1]);
             }
 
-            // All channels write at the same recordDataNo, then read back NextNo. So channels
-            // written in parallel rely on NextNo not moving until every channel has been written.
+            // All channels write at the same recordDataNo. The caller reads back NextNo once every
+            // channel has been written.
             this.fileDataProvider.AppendData(chIndex, this.recordDataNo, newData.ToArray());
-            this.recordDataNo = this.fileDataProvider.NextNo;
         }
 
 
@@ -996,9 +999,9 @@ namespace MelviRix.DAQEngine
                         {
                             startNo = this.memDataProvider.NextNo + this.diffDataNum;
                         }
-                        // The batch is capped at the end of the current file, so one file never
-                        // holds more than splitDataNum samples past recordStartNo.
-                        if (endNo > this.recordStartNo + this.splitDataNum - 1 + this.diffDataNum)
+                        // While recording, the batch is capped at the end of the current file, so one
+                        // file never holds more than splitDataNum samples past recordStartNo.
+                        if (this.IsStatus(RunStatus.Recording) && endNo > this.recordStartNo + this.splitDataNum - 1 + this.diffDataNum)
                         {
                             endNo = this.recordStartNo + this.splitDataNum - 1 + this.diffDataNum;
                         }
@@ -1099,6 +1102,7 @@ namespace MelviRix.DAQEngine
                     });
                 }
                 Task.WaitAll(list);
+                this.recordDataNo = this.fileDataProvider.NextNo;
                 for (int i = 0; i < list.Length; i++)
                 {
                     list[i].Dispose();
