@@ -149,8 +149,19 @@ namespace MelviRix.Data.Engine
 
                 if (eventTrigger && this.insertAction != null)
                 {
-                    this.insertAction.Invoke();
-                    this.actionFinishedEvent.Set();
+                    try
+                    {
+                        this.insertAction.Invoke();
+                    }
+                    catch (Exception ex)
+                    {
+                        LogWriter.Instance.WriteToLog(EventLogEntryType.Warning, "insertAction got exception.");
+                        LogWriter.Instance.WriteToLog(ex);
+                    }
+                    finally
+                    {
+                        this.actionFinishedEvent.Set();
+                    }
                 }
             }
             try
