@@ -315,8 +315,8 @@ namespace MelviRix.Test.Panel
 
         /// <summary>
         /// Span before scaling is 0..100 by default, but both branches overwrite it. Ranges 200 and
-        /// 500 are used as-is, and any other range is divided by 1000 in integer arithmetic, so
-        /// 1500 gives -1..1 and values below 1000 give 0..0.
+        /// 500 are used as-is, and any other range is divided by 1000, so
+        /// 1500 gives -1.5..1.5 and 100 gives -0.1..0.1.
         /// </summary>
         static void CalcOsciChSpan(OsciChannel ch, out double min, out double max)
         {
@@ -331,8 +331,8 @@ namespace MelviRix.Test.Panel
             else
             {
                 var vv = (int)ch.Range;
-                min = -vv / 1000;
-                max = vv / 1000;
+                min = -vv / 1000.0;
+                max = vv / 1000.0;
             }
             // Applies the channel's linear factor: value * A + B. For example, a span of -1..1
             // with A 2 and B 0.5 becomes -1.5..2.5.
