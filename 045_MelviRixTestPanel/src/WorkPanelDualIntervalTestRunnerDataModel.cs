@@ -501,11 +501,12 @@ namespace MelviRix.Test.Panel
         /// </summary>
         protected virtual void UpdateVirutalDeviceCursor()
         {
-            long cursorA = lowSpeedMonitorDataModel.GetDisplaySetting().groups[0].cursorA;
-            long cursorB = lowSpeedMonitorDataModel.GetDisplaySetting().groups[0].cursorB;
+            DisplaySetting setting = lowSpeedMonitorDataModel.GetDisplaySetting();
 
-            if (lowSpeedMonitorDataModel.IsDataReady())
+            if (setting != null && lowSpeedMonitorDataModel.IsDataReady())
             {
+                long cursorA = setting.groups[0].cursorA;
+                long cursorB = setting.groups[0].cursorB;
                 VirtualDev.SetCursorA(System.Math.Min(cursorA, cursorB));
                 VirtualDev.SetCursorB(System.Math.Max(cursorA, cursorB));
             }
