@@ -74,7 +74,7 @@ namespace MelviRix.Test.Panel
         public virtual void Setup(TestSetting setting)
         {
             Setting = setting;
-            dataLoaded = TestRunnerStatusHelper.IsTestFinished(setting.Status);
+            dataLoaded = false;
         }
 
         public string MakeWaveDataFile()
@@ -97,9 +97,8 @@ namespace MelviRix.Test.Panel
             if (TestRunnerStatusHelper.IsTestRunning(testStatus) ||
                 TestRunnerStatusHelper.IsTestFinished(testStatus))
             {
-                // dataLoaded makes sure the file is loaded only once per run. StartTest clears it,
-                // and Setup sets it for a test that has already finished, so reopening a finished
-                // test loads its file once here.
+                // dataLoaded makes sure the file is loaded only once per run. StartTest and Setup
+                // clear it, so reopening a finished test loads its file once here.
                 if (!dataLoaded)
                 {
                     dataLoaded = true;
