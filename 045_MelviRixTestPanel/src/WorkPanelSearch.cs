@@ -347,7 +347,7 @@ namespace MelviRix.Test.Panel
             // Administrators skip every check and always see results as visitable.
             if (dataModel.ServerDataModel.CurrentUser.IsAdmin == false) //如果当前用户不是管理员
             {
-                while (node.Type != 2 || node.Type != 3)
+                while (node.Type != 2 && node.Type != 3)
                 {
                     TestServiceExecutor.Execute(client =>
                     {
@@ -375,6 +375,7 @@ namespace MelviRix.Test.Panel
                 // 2 with the same access rule.
                 while (node.Type != 2)
                 {
+                    dir = null;
                     TestServiceExecutor.Execute(client =>
                     {
                         client.GetDirectoryByNodeID(node.ParentID, out dir);
