@@ -173,7 +173,7 @@ namespace MelviRix.Test.Panel
                                    Type[] types = assembly.GetTypes();
                                    for (int i = 0; i < types.Length; i++)
                                    {
-                                       if (types[i].GetInterface("IWorkPanel") != null)
+                                       if ((types[i].GetInterface("IWorkPanel") != null) && (!types[i].IsAbstract))
                                        {
                                            IWorkPanel panel = Activator.CreateInstance(types[i]) as IWorkPanel;
                                            if (null != panel)
