@@ -300,10 +300,9 @@ namespace MelviRix.Test.Panel
                 {
                     string fileName = Path.GetFileName(file);
                     string toPath = Path.Combine(targeFilePath, fileName);
-                    // File.Copy without overwrite throws when a target file already exists; the
-                    // catch below then reports the whole export as failed, while files already
-                    // copied stay in place.
-                    File.Copy(file, toPath);
+                    // A target file that already exists is overwritten, so exporting again to the
+                    // same place replaces the earlier copy.
+                    File.Copy(file, toPath, true);
                 }
 
                 isExported = true;
