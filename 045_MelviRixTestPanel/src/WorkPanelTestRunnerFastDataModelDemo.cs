@@ -77,6 +77,7 @@ namespace MelviRix.Test.Panel
 
             // Rebuilt on every start, so monitoring always begins from a fresh provider.
             memDataProvider = CreateMemDataProvider();
+            dataNum = 0;
             if ( memDataProvider != null )
             {
                 // A saved display setting wins; a default one is built only when none loads.
