@@ -298,10 +298,9 @@ namespace MelviRix.Test.Panel
                             chNum++;
                         }
                     }
-                    // This loop starts at the channel count rather than the wave count, so when
-                    // some channels were skipped, the slots after the last control wave up to that
-                    // count are left untouched.
-                    for (k = Setting.Groups[j].Channels.Count; k < DataHelper.NUM_WavePerGroup; k++)
+                    // This loop starts at the wave count, so every slot after the last control
+                    // wave is marked unused.
+                    for (k = waveNum; k < DataHelper.NUM_WavePerGroup; k++)
                     {
                         var wave = grp.waves[waveNum++];
                         wave.logicalChNo = -1;
