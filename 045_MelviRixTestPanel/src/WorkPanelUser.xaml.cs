@@ -52,9 +52,11 @@ namespace MelviRix.Test.Panel
             }
             else
             {
-                // The return value is ignored: when the node ID is not in the cached user list,
-                // userEditing is null and the role loop below throws.
-                LoadUser(dataModel.Node.ID, out userEditing);
+                // When the node ID is not in the cached user list, an empty user is shown instead.
+                if (!LoadUser(dataModel.Node.ID, out userEditing))
+                {
+                    userEditing = new User();
+                }
             }
 
             roleListBinding.Clear();
