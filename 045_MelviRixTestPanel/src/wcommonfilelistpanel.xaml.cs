@@ -221,7 +221,7 @@ namespace MelviRix.Test.Panel
                 // Only changed rows take the server's FileName, FolderPath and ID, which replaces
                 // the -1 of a new row. Clearing the flag stops the next save from sending the same
                 // picture again.
-                if (info.IsAnnexFileChanged)
+                if (ec == ErrorCode.SUCCESS && info.IsAnnexFileChanged)
                 {
                     info.FileName = list[i].FileName;
                     info.FolderPath = list[i].FolderPath;
@@ -298,6 +298,8 @@ namespace MelviRix.Test.Panel
 
         private void btnView_OnClick(object sender, RoutedEventArgs e)
         {
+            if (SelectedItem == null)
+                return;
             ShowDetail.Source = SelectedItem.AnnexImg;
             gdList.Visibility = Visibility.Hidden;
             spDetail.Visibility = Visibility.Visible;
@@ -305,6 +307,8 @@ namespace MelviRix.Test.Panel
 
         private void btnSelectFile_Click(object sender, RoutedEventArgs e)
         {
+            if (SelectedItem == null)
+                return;
             System.Windows.Forms.OpenFileDialog openFileDialog = new System.Windows.Forms.OpenFileDialog();
             openFileDialog.Filter = "图片文件 (*.JPG;*.PNG;*.BMP;*.ICO;*.GIF)|*.JPG;*.PNG;*.BMP;*.ICO;*.GIF;*.JPEG";
             if (openFileDialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
