@@ -178,13 +178,16 @@ namespace MelviRix.Windows.Controls
         }
 
         /// <summary>
-        /// Both the manager and the wave form drop marks in start..end, so later prints match the
-        /// screen.
+        /// The manager drops the group's marks in start..end; the wave form drops all of them and
+        /// gets back the ones the manager keeps, so later prints match the screen.
         /// </summary>
         public void DeleteMark(int group, long start, long end)
         {
             markDataMgr.DeleteMark(group, start, end);
             waveForm.DeleteMark(start, end);
+            foreach (var mark in markDataMgr.GetMark(start, end))
+                waveForm.AppendMark(mark, false);
+            waveForm.Display();
         }
 
         public void UpdateMark(MarkBase mark, long dataNo, string param)
@@ -554,7 +557,7 @@ namespace MelviRix.Windows.Controls
                 if (gridTime <= 0.0)
                 {
                     // 줌률 = (출력 영역 / 타겟 범위)
-                    long actualRange = viewB - startNo + 1;
+                    long actualRange = viewB - viewA + 1;
                     long targetRange = endNo - startNo + 1;
                     double zoomRatio = (actualRange * 1.0) / targetRange;
                     printWaveForm.SetTrendGridZoom(printWaveForm.GetTrendGridZoom() * zoomRatio);
