@@ -245,6 +245,9 @@ namespace MelviRix.Windows.Controls
         {
             markDataMgr.DeleteMark(group, start, end);
             this.waveForm.DeleteMark(start, end);
+            foreach (var mark in markDataMgr.GetMark(start, end))
+                this.waveForm.AppendMark(mark, false);
+            this.waveForm.Display();
         }
 
         public void ClearMark()
@@ -584,7 +587,7 @@ namespace MelviRix.Windows.Controls
                 rval++;
             }
 
-            return rval;
+            return Math.Min(rval, TBTime.timeGrids.Count() - 1);
         }
 
         /// <summary>
@@ -606,9 +609,14 @@ namespace MelviRix.Windows.Controls
             // 선택된 gridTime표시에 적합한 dataPerLine을 찾도록함.
             if (gridTime > 0)
             {
-                // This can be -1 when gridTime is not in timeGrids; the index into timeGrids
-                // further down would then fail.
+                // This can be -1 when gridTime is not in timeGrids; the fitting grid is then
+                // chosen after layout, as for a gridTime that is not positive.
                 saveSetting.groups[groupNo].dataPerLine = CalcPrintDataPerLine(gridTime);
+                if (saveSetting.groups[groupNo].dataPerLine < 0)
+                {
+                    gridTime = 0;
+                    saveSetting.groups[groupNo].dataPerLine = 1;
+                }
             }
             else
             {
