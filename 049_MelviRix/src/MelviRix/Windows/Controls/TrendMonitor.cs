@@ -259,6 +259,9 @@ namespace MelviRix.Windows.Controls
 		{
 			markDataMgr.DeleteMark(group, start, end);
 			waveForm.DeleteMark(start, end);
+			foreach (var mark in markDataMgr.GetMark(start, end))
+				waveForm.AppendMark(mark, false);
+			waveForm.Display();
 		}
 
 		public void UpdateMark(MarkBase mark, Int64 dataNo, String param)
@@ -707,11 +710,11 @@ namespace MelviRix.Windows.Controls
 				xValues.Add((dt.Ticks - dataProvider.OriginTime.Ticks) / 1e7);
 			}
 
-			for (int i = 0; i < disSet.groups[0].waves.Length; i++)
+			for (int i = 0; i < disSet.groups[groupNo].waves.Length; i++)
 			{
-				if (disSet.groups[0].waves[i].use == true)
+				if (disSet.groups[groupNo].waves[i].use == true)
 				{
-					long chNo = disSet.groups[0].waves[i].logicalChNo;
+					long chNo = disSet.groups[groupNo].waves[i].logicalChNo;
 					// FirstOrDefault returns null when no tag has this channel number, and tag is
 					// used without a check.
 					TagInfo tag = dataProvider.Tags.Where(c => c.channelInfo.no == chNo).FirstOrDefault();
@@ -719,13 +722,13 @@ namespace MelviRix.Windows.Controls
 
 					// The first Y axis title becomes y1Title. Any later, different title
 					// overwrites y2Title, so only the last one is kept.
-					if ((y1Title == "") || (y1Title == disSet.groups[0].waves[i].yAxis.title))
+					if ((y1Title == "") || (y1Title == disSet.groups[groupNo].waves[i].yAxis.title))
 					{
-						y1Title = disSet.groups[0].waves[i].yAxis.title;
+						y1Title = disSet.groups[groupNo].waves[i].yAxis.title;
 					}
 					else
 					{
-						y2Title = disSet.groups[0].waves[i].yAxis.title;
+						y2Title = disSet.groups[groupNo].waves[i].yAxis.title;
 					}
 					// no2 counts the series added so far, so every wave and trip line gets the
 					// next color from LVRTTrendGraph.GetColor.
@@ -744,12 +747,12 @@ namespace MelviRix.Windows.Controls
 					}
 					// Waves that share the first wave's yAxis.no go on the primary axis and widen
 					// minValue1/maxValue1. All other waves go on the secondary axis.
-					if ((no1 < 0) || (no1 == disSet.groups[0].waves[i].yAxis.no))
+					if ((no1 < 0) || (no1 == disSet.groups[groupNo].waves[i].yAxis.no))
 					{
 						yAxises.Add(true);
 						minValue1 = Math.Min(minValue1, wave.Min());
 						maxValue1 = Math.Max(maxValue1, wave.Max());
-						no1 = disSet.groups[0].waves[i].yAxis.no;
+						no1 = disSet.groups[groupNo].waves[i].yAxis.no;
 					}
 					else
 					{
@@ -940,7 +943,7 @@ namespace MelviRix.Windows.Controls
 					// The grid zoom is scaled by visible span over requested span so a short range
 					// still fills the page. Example: view span 1000 and print span 500 give rate
 					// 2.0, which doubles the grid zoom.
-					long viewSpanNo = endDataNo - startNo + 1;
+					long viewSpanNo = endDataNo - startDataNo + 1;
 					long printSpanNo = endNo - startNo + 1;
 
 					double rate = (double)viewSpanNo / printSpanNo;
@@ -1092,7 +1095,7 @@ namespace MelviRix.Windows.Controls
 				// gridTime에 -가 아니면, 전체 페이지에 얼마나 차도록 그릴 수 있게 grid zoom값 적용.
 				if (gridTime <= 0)
 				{
-					long viewSpanNo = endDataNo - startNo + 1;
+					long viewSpanNo = endDataNo - startDataNo + 1;
 					long printSpanNo = endNo - startNo + 1;
 
 					double rate = (double)viewSpanNo / printSpanNo;
@@ -1190,7 +1193,7 @@ namespace MelviRix.Windows.Controls
 				// gridTime에 -가 아니면, 전체 페이지에 얼마나 차도록 그릴 수 있게 grid zoom값 적용.
 				if (gridTime <= 0)
 				{
-					long viewSpanNo = endDataNo - startNo + 1;
+					long viewSpanNo = endDataNo - startDataNo + 1;
 					long printSpanNo = endNo - startNo + 1;
 
 					double rate = (double)viewSpanNo / printSpanNo;
