@@ -6,6 +6,6 @@ namespace MelviRix.Monitor
 	public enum CharType
 	{
 		Column = 10,
-		Spline = 3
+		Spline = 4
 	}
 }
