@@ -270,6 +270,8 @@ namespace MelviRix.Monitor {
             this.ChannelView = CollectionViewSource.GetDefaultView(this.channels);
             this.GroupedChannelView = new ListCollectionView(this.channels);
             this.GroupedChannelView.GroupDescriptions.Add(new PropertyGroupDescription("GroupName"));
+            this.OnPropertyChanged("ChannelView");
+            this.OnPropertyChanged("GroupedChannelView");
         }
 
         /// <summary>
