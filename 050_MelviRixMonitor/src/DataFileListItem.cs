@@ -116,6 +116,7 @@ namespace MelviRix.Monitor {
                 this.ItemInfo = new DataFileInfo { FileName = tmp.FileName, FolderName = tmp.FolderName, DataNum = dataNum
                     , StartTime = tmp.StartTime, EndTime = endTime, FileSize = fileSize, Interval = tmp.Interval };
                 this.OnPropertyChanged("FileSizeStr");
+                this.OnPropertyChanged("DataNumStr");
                 this.OnPropertyChanged("EndTimeStr");
                 this.OnPropertyChanged("StartTimeStr");
                 this.OnPropertyChanged("ItemInfo");
