@@ -19,7 +19,17 @@ namespace MelviRix.Monitor
             this.DataContext = this;
         }
 
-        public string TestItemName { get; set; }
+        private string testItemName;
+
+        public string TestItemName
+        {
+            get => testItemName;
+            set
+            {
+                testItemName = value;
+                OnPropertyChanged("TestItemName");
+            }
+        }
 
         public string TestDescription
         {
