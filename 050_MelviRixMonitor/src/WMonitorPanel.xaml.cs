@@ -524,7 +524,12 @@ namespace MelviRix.Monitor
                 using (Stream stream = new MemoryStream())
                 {
                     encoder.Save(stream);
-                    img = Image.FromStream(stream);
+                    using (Image streamImg = Image.FromStream(stream))
+                    {
+                        Bitmap copy = new Bitmap(streamImg);
+                        copy.SetResolution(streamImg.HorizontalResolution, streamImg.VerticalResolution);
+                        img = copy;
+                    }
                     using (Graphics graph = Graphics.FromImage(img))
                     {
                         var trendW = (int)trendMonitor.ActualWidth;
