@@ -217,9 +217,9 @@ namespace MelviRix.Monitor
                 if (whost != null)
                 {
                     // The 40 offsets the 20-pixel host margin on each side, so the host fits the
-                    // tab area.
-                    whost.Width = this.tabControlPicture.ActualWidth - 40.0;
-                    whost.Height = this.tabControlPicture.ActualHeight - 40.0;
+                    // tab area. Below 40 pixels the size is held at zero.
+                    whost.Width = System.Math.Max(0, this.tabControlPicture.ActualWidth - 40.0);
+                    whost.Height = System.Math.Max(0, this.tabControlPicture.ActualHeight - 40.0);
                 }
             }
         }
@@ -448,8 +448,8 @@ namespace MelviRix.Monitor
         #region アプリ起動
         /// <summary>
         /// Blocks the UI thread: up to 5 s for input idle, then delay ms, then 200 ms polls until
-        /// the process shows a main window. The poll never ends if no window appears. The handle is
-        /// kept in appWindowHandle for the file drop that follows.
+        /// the process shows a main window or exits; it returns false when the process exits
+        /// without one. The handle is kept in appWindowHandle for the file drop that follows.
         /// </summary>
         private bool StartApp(string fileName, string arguments, int delay = 1000)
         {
@@ -471,9 +471,9 @@ namespace MelviRix.Monitor
                     {
                         appWindowHandle = p.MainWindowHandle;
                         System.Threading.Thread.Sleep(200);
-                    } while (appWindowHandle == System.IntPtr.Zero);
+                    } while (appWindowHandle == System.IntPtr.Zero && !p.HasExited);
 
-                    bRet = true;
+                    bRet = (appWindowHandle != System.IntPtr.Zero);
                 }
             }
             catch (Exception ex)
