@@ -265,7 +265,13 @@ namespace MelviRix.Monitor
 			this.chart.ChartAreas[0].AxisX.LabelStyle.Format = string.Format("0.00");
 
 			var seriesCount = yValues.Count;
-			this.chart.Series.Clear();
+			for (var k = this.chart.Series.Count - 1; k >= 0; k--)
+			{
+				if (this.chart.Series[k].YAxisType == AxisType.Secondary)
+				{
+					this.chart.Series.RemoveAt(k);
+				}
+			}
 			bool isValidPoint = false;
 
 			for (var i = 0; i < seriesCount; i++)
@@ -346,10 +352,10 @@ namespace MelviRix.Monitor
 
 				if (host != null)
 				{
-					// Leaves room for the 20 px host margin on each side. Below 40 px the result
-					// is negative and the assignment throws.
-					host.Width = this.tabControlPicture.ActualWidth - 40;
-					host.Height = this.tabControlPicture.ActualHeight - 40;
+					// Leaves room for the 20 px host margin on each side. Below 40 px the size
+					// is held at zero.
+					host.Width = System.Math.Max(0, this.tabControlPicture.ActualWidth - 40);
+					host.Height = System.Math.Max(0, this.tabControlPicture.ActualHeight - 40);
 				}
 			}
 		}
