@@ -247,7 +247,7 @@ namespace MelviRix.WPF.Controls.Monitor
                     for (int c = 0; c < group.waves.Length; c++)
                     {
                         WaveSetting wv = group.waves[c];
-                        if (!wv.IsValid()) continue;
+                        if (!wv.use || !wv.IsValid()) continue;
 
                         TagInfo tagInfo = DataHelper.GetProviderTag(dataProvider, wv.logicalChNo, wv.tagID);
                         IChannel channel = tagInfo != null ? dataProvider.GetChannel((int)tagInfo.index) : null;
@@ -265,6 +265,8 @@ namespace MelviRix.WPF.Controls.Monitor
             this.ChannelView = System.Windows.Data.CollectionViewSource.GetDefaultView(this.channels);
             this.GroupedChannelView = new ListCollectionView(this.channels);
             this.GroupedChannelView.GroupDescriptions.Add(new PropertyGroupDescription("GroupName"));
+            this.OnPropertyChanged("ChannelView");
+            this.OnPropertyChanged("GroupedChannelView");
         }
 
         /// <summary>
