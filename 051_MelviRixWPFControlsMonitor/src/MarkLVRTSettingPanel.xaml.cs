@@ -265,7 +265,7 @@ namespace MelviRix.WPF.Controls.Monitor
         private void BtnUpdateRatedValue_Click(object sender, RoutedEventArgs e)
         {
             double ratedValue = 100;
-            if (this._LVRTRatedValueGetter == null || !this._LVRTRatedValueGetter(waveSettingDisp.tagNo, out ratedValue)) { ratedValue = 100; }
+            if (this._LVRTRatedValueGetter == null || waveSettingDisp == null || !this._LVRTRatedValueGetter(waveSettingDisp.tagNo, out ratedValue)) { ratedValue = 100; }
             // Four decimals keep the bound text box short, e.g. 220.123456 shows as 220.1235.
             this.RatedValue = Math.Round(ratedValue, 4);
             OnPropertyChanged("RatedValue");
@@ -279,7 +279,7 @@ namespace MelviRix.WPF.Controls.Monitor
         private void BtnSaveTemplate_Click(object sender, RoutedEventArgs e)
         {
             if (this.TemplateSelectIndex >= 0 &&
-                this.TemplateSelectIndex < this.TemplateList.Count && null != MarkTemplateManager)
+                null != this.TemplateList && this.TemplateSelectIndex < this.TemplateList.Count && null != MarkTemplateManager)
             {
                 // Saves under the selected template's ID, using the name typed in the text box and
                 // the current parameters.
