@@ -76,7 +76,7 @@ namespace MelviRix.WPF.Controls
                 {
                     // Wave i is first tried at provider slot i. When that slot is empty, the
                     // channel is looked up by logical channel number and tag ID.
-                    IChannel ch = channels[i];
+                    IChannel ch = i < channels.Length ? channels[i] : null;
                     if (ch == null) ch = DataHelper.GetChannel(channels, (int)ws.logicalChNo, ws.tagID);
 
                     ChannelValue cv = new ChannelValue(groupNo, i, dataProvider, ws);
