@@ -140,7 +140,11 @@ namespace MelviRix.WPF.Controls.Monitor
             DataGridCell cell = DataGridHelper.GetDataGridCell((DependencyObject)e.OriginalSource);
             if (cell != null && preClickCell != null && preClickCell == cell)
             {
-                dataGrid.SelectedItems.Clear();
+                // The cell selects its row on this click even when it is handled, so the
+                // selection is cleared once the click has been processed.
+                Dispatcher.BeginInvoke(new Action(dataGrid.SelectedItems.Clear));
+                e.Handled = true;
+                cell = null;
             }
             preClickCell = cell;
         }
