@@ -639,7 +639,9 @@ namespace MelviRix.WPF.Controls.Monitor {
 					encoder.Frames.Add( BitmapFrame.Create( targetBitmap ) );
 					using( var stream = (Stream)new MemoryStream() ) {
 						encoder.Save( stream );
-						img = System.Drawing.Image.FromStream( stream );
+						using( var streamImg = System.Drawing.Image.FromStream( stream ) ) {
+							img = new System.Drawing.Bitmap( streamImg );
+						}
 						using( var g = System.Drawing.Graphics.FromImage( img ) ) {
 							g.DrawImage( mainImg, 0, 0 );
 							g.DrawImage( subImg, 0, mainImg.Height );
