@@ -57,11 +57,31 @@ namespace MelviRix.WPF.Controls.Monitor
             {
                 try
                 {
-                    _bitmap.Save(sfd.FileName);
+                    _bitmap.Save(sfd.FileName, GetImageFormat(sfd.FileName));
                 }
                 catch
                 {
+                    MessageBox.Show(Resource.IDS_SaveImageFileFailed);
                 }
+            }
+        }
+
+        private static ImageFormat GetImageFormat(string fileName)
+        {
+            switch ((Path.GetExtension(fileName) ?? string.Empty).ToLowerInvariant())
+            {
+                case ".jpg":
+                case ".jpeg":
+                    return ImageFormat.Jpeg;
+                case ".bmp":
+                    return ImageFormat.Bmp;
+                case ".gif":
+                    return ImageFormat.Gif;
+                case ".tif":
+                case ".tiff":
+                    return ImageFormat.Tiff;
+                default:
+                    return ImageFormat.Png;
             }
         }
 
