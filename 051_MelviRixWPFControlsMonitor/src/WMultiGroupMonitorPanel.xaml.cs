@@ -1245,13 +1245,12 @@ namespace MelviRix.WPF.Controls.Monitor
         private void OnAddMarkAll(object sender, RoutedEventArgs e)
         {
             long cursorA, cursorB;
-            WSingleGroupMonitorPanel monitor = this.GetFocusMonitor();
-            monitor.GetCursor(out cursorA, out cursorB);
+            this.GetCursor(out cursorA, out cursorB);
             for (int i = 0; i < this.tabControlGroupMonitor.Items.Count; i++)
             {
                 TabItem tabItem = this.tabControlGroupMonitor.Items[i] as TabItem;
                 WSingleGroupMonitorPanel tabMonitor = tabItem.Content as WSingleGroupMonitorPanel;
-                int gm = (1 << i);
+                int gm = (1 << tabMonitor.GroupNo);
                 this.AppendMarkEvent?.Invoke(this, 0, cursorB, gm, tbMark.Text);
             }
         }
