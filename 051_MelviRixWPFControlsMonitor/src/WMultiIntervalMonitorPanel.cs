@@ -584,7 +584,10 @@ namespace MelviRix.WPF.Controls.Monitor
                     using ( System.IO.Stream outStream = new System.IO.MemoryStream() )
                     {
                         pngEncoder.Save( outStream );
-                        image = System.Drawing.Image.FromStream( outStream );
+                        using ( System.Drawing.Image streamImage = System.Drawing.Image.FromStream( outStream ) )
+                        {
+                            image = new Bitmap( streamImage );
+                        }
                         using ( Graphics gr = Graphics.FromImage( image ) )
                         {
                             // For example, with two panels and the first 300 pixels high, the
@@ -645,7 +648,10 @@ namespace MelviRix.WPF.Controls.Monitor
                     using ( System.IO.Stream outStream = new System.IO.MemoryStream() )
                     {
                         pngEncoder.Save( outStream );
-                        image = System.Drawing.Image.FromStream( outStream );
+                        using ( System.Drawing.Image streamImage = System.Drawing.Image.FromStream( outStream ) )
+                        {
+                            image = new Bitmap( streamImage );
+                        }
                         using ( Graphics gr = Graphics.FromImage( image ) )
                         {
                             int trendHeaderHeight = 25;
@@ -1305,7 +1311,10 @@ namespace MelviRix.WPF.Controls.Monitor
                     using ( System.IO.Stream outStream = new System.IO.MemoryStream() )
                     {
                         pngEncoder.Save( outStream );
-                        image = System.Drawing.Image.FromStream( outStream );
+                        using ( System.Drawing.Image streamImage = System.Drawing.Image.FromStream( outStream ) )
+                        {
+                            image = new Bitmap( streamImage );
+                        }
                         using ( Graphics gr = Graphics.FromImage( image ) )
                         {
                             int trendHeaderHeight = 25;
@@ -1354,7 +1363,10 @@ namespace MelviRix.WPF.Controls.Monitor
                     using( System.IO.Stream outStream = new System.IO.MemoryStream() )
                     {
                         pngEncoder.Save( outStream );
-                        image = System.Drawing.Image.FromStream( outStream );
+                        using( System.Drawing.Image streamImage = System.Drawing.Image.FromStream( outStream ) )
+                        {
+                            image = new Bitmap( streamImage );
+                        }
                         using( Graphics gr = Graphics.FromImage( image ) )
                         {
                             int trendHeaderHeight = 25;
@@ -1999,7 +2011,14 @@ namespace MelviRix.WPF.Controls.Monitor
                 WSingleIntervalMonitorPanel focusedPanal = GetFocusedMonitorPanel();
                 // The focused panel's cursor is used for every group. Once cursorA is filled in
                 // from one group's newest sample, later groups keep that same number.
-                focusedPanal.GetCursor(out cursorA, out cursorB);
+                if ( focusedPanal != null )
+                {
+                    focusedPanal.GetCursor(out cursorA, out cursorB);
+                }
+                else
+                {
+                    cursorA = cursorB = -1;
+                }
 
                 foreach( object item in tabControlGroupMonitor.Items )
                 {
