@@ -248,6 +248,8 @@ namespace MelviRix.WPF.Controls.Monitor
             // the binding only updates on this notification.
             OnPropertyChanged("IsToolbarEnabled");
             OnPropertyChanged("IsHistoryMode");
+            OnPropertyChanged("RealTimeModeToolVisibility");
+            OnPropertyChanged("HistoryModeToolVisibility");
             OnPropertyChanged("IsZoomXEnable");
             OnPropertyChanged("IsZoomYEnable");
 
@@ -295,7 +297,7 @@ namespace MelviRix.WPF.Controls.Monitor
             {
                 if (trends[i].Visibility == Visibility.Visible)
                 {
-                    trends[i].UpdateSetting(setting, i);
+                    trends[i].UpdateSetting(setting, GetGroupIndex(this.displaySetting, i));
                 }
             }
         }
@@ -979,6 +981,24 @@ namespace MelviRix.WPF.Controls.Monitor
         {
             this.UpdateZoneTypeTool(this.GetSelectedZoneType());
             this.UpdateLineWidthTool(this.GetTrendLineSize());
+        }
+
+        /// <summary>
+        /// Returns the group shown in a trend slot, using the same mapping as Setup.
+        /// </summary>
+        private int GetGroupIndex(DisplaySetting setting, int slot)
+        {
+            if (setting == null) { return slot; }
+            int j = 0;
+            for (int i = 0; i < setting.groups.Length; i++)
+            {
+                if (setting.groups[i].use)
+                {
+                    if (j == slot) { return i; }
+                    j++;
+                }
+            }
+            return slot;
         }
 
         private void UpdateZoneTypeTool(TrendZone zone)
