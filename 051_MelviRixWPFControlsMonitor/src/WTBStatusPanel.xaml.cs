@@ -36,7 +36,9 @@ namespace MelviRix.WPF.Controls.Monitor
 
 			// The live and min/max tabs start hidden, leaving the cursor tab as the one in use.
 			maxminItem.Visibility = Visibility.Collapsed;
+			channelMaxCtrl.Visibility = Visibility.Collapsed;
 			rtItem.Visibility = Visibility.Collapsed;
+			channelRTCtrl.Visibility = Visibility.Collapsed;
 
 			DataContext = this;
 			
