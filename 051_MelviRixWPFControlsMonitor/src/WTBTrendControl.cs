@@ -289,20 +289,21 @@ namespace MelviRix.WPF.Controls.Monitor
             monitor.SetZoom(scale);
         }
         /// <summary>
-        /// In auto mode the X axis zooms out every time data runs past the view. This replaces any
-        /// DataOutOfView handler on the monitor, and turning auto mode off removes that handler.
+        /// In auto mode the X axis zooms out every time data runs past the view. The monitor's
+        /// DataOutOfView handler is replaced in both modes and still relays to DataOutOfView.
         /// </summary>
         public void SetZoomAutoMode (bool auto)
         {
             if(auto == false)
             {
-                monitor.DataOutOfView = null;
+                monitor.DataOutOfView = (sender, args) => DataOutOfView?.Invoke(sender, args);
             }
             else
             {
                 monitor.DataOutOfView = (sender, args) =>
                     {
                         monitor.ZoomOut();
+                        DataOutOfView?.Invoke(sender, args);
                     };
             }
         }
