@@ -281,6 +281,9 @@ namespace MelviRix.WPF.Controls.Monitor
             // The toolbar bindings re-read these properties only when notified, so they keep their
             // old values until these calls.
             OnPropertyChanged("IsToolbarEnabled");
+            OnPropertyChanged("RealTimeModeToolVisibility");
+            OnPropertyChanged("HistoryModeToolVisibility");
+            OnPropertyChanged("ExtendMarkVisibility");
             OnPropertyChanged("IsHistoryMode");
             OnPropertyChanged("IsZoomXEnable");
             OnPropertyChanged("IsZoomYEnable");
@@ -399,11 +402,11 @@ namespace MelviRix.WPF.Controls.Monitor
             {
                 if (trends[i].Visibility == Visibility.Visible)
                 {
-                    trends[i].UpdateSetting(setting, i, true);
+                    trends[i].UpdateSetting(setting, GetGroupIndexOfSlot(setting, i), true);
                 }
                 if (digitals[i].Visibility == Visibility.Visible)
                 {
-                    digitals[i].UpdateSetting(setting, i, true);
+                    digitals[i].UpdateSetting(setting, GetGroupIndexOfSlot(setting, i), true);
                 }
             }
         }
@@ -1315,7 +1318,7 @@ namespace MelviRix.WPF.Controls.Monitor
                     // The candidates are waves of the focused slot's group that are in use, valid,
                     // and in the same monitor group as the cursor's sample. If there are none, no
                     // mark is added.
-                    var waveSettings = displaySetting.groups[focusTrendIndex].waves.ToList().FindAll(item => item.use && item.IsValid() && item.monitorGroupNo == monitorGroupNo).Select(item => item.index).ToList();
+                    var waveSettings = displaySetting.groups[GetGroupIndexOfSlot(displaySetting, focusTrendIndex)].waves.ToList().FindAll(item => item.use && item.IsValid() && item.monitorGroupNo == monitorGroupNo).Select(item => item.index).ToList();
                     if (waveSettings.Count > 0)
                     {
                         //이전에 선택한 번호가 waveSettings에 존재하지 않을 경우 변경 필요
@@ -1391,7 +1394,7 @@ namespace MelviRix.WPF.Controls.Monitor
                     long dataNo = -1;
                     GetDataNoOnTime(cursorA, out dataNo, out monitorGroupNo);
 
-                    var waveSettings = displaySetting.groups[focusTrendIndex].waves.ToList().FindAll(item => item.use && item.IsValid() && item.monitorGroupNo == monitorGroupNo).Select(item => item.index).ToList();
+                    var waveSettings = displaySetting.groups[GetGroupIndexOfSlot(displaySetting, focusTrendIndex)].waves.ToList().FindAll(item => item.use && item.IsValid() && item.monitorGroupNo == monitorGroupNo).Select(item => item.index).ToList();
                     if (waveSettings.Count > 0)
                     {
                         //이전에 선택한 번호가 waveSettings에 존재하지 않을 경우 변경 필요
@@ -1551,7 +1554,7 @@ namespace MelviRix.WPF.Controls.Monitor
             {
                 // The dialog lists all usable waves of the focused slot's group, from any monitor
                 // group, so a note can be moved onto a wave fed by another provider.
-                var waveSettings = displaySetting.groups[focusTrendIndex].waves.ToList().FindAll(item => item.use && item.IsValid());
+                var waveSettings = displaySetting.groups[GetGroupIndexOfSlot(displaySetting, focusTrendIndex)].waves.ToList().FindAll(item => item.use && item.IsValid());
 
                 MarkNoteSettingPanel panel = new MarkNoteSettingPanel(dataProviderList, waveSettings, waveNo, text, showChNo, showChName, showValue, showTime);
                 // The dialog height depends on the panel's static edit mode.
@@ -1657,7 +1660,7 @@ namespace MelviRix.WPF.Controls.Monitor
 
             if (DataMarkHelper.TryParseMarkVerticalParam(markVertical.Param, out waveNo, out yAxisMin, out yAxisMax, out text, out showDiffInfo))
             {
-                var waveSettings = displaySetting.groups[focusTrendIndex].waves.ToList().FindAll(item => item.use && item.IsValid());
+                var waveSettings = displaySetting.groups[GetGroupIndexOfSlot(displaySetting, focusTrendIndex)].waves.ToList().FindAll(item => item.use && item.IsValid());
 
                 MarkVerticalSettingPanel panel = new MarkVerticalSettingPanel(dataProviderList, waveSettings, waveNo, text, showDiffInfo);
                 var dialogResult = new CustomDialog(Application.Current.MainWindow, Resource.IDS_VerticalMarkSetting, true, panel, (sender0) =>
@@ -2157,6 +2160,26 @@ namespace MelviRix.WPF.Controls.Monitor
         {
             btnShowTrend.IsChecked = monitorType == GroupMonitorType.Trend;
             btnShowDigital.IsChecked = monitorType == GroupMonitorType.Digital;
+        }
+
+        /// <summary>
+        /// Returns the group index shown in the given slot, in the same order as Setup fills slots.
+        /// </summary>
+        private int GetGroupIndexOfSlot(DisplaySetting setting, int slot)
+        {
+            if (setting == null)
+                return slot;
+            int count = 0;
+            for (int i = 0; i < setting.groups.Length; ++i)
+            {
+                if (setting.groups[i].use)
+                {
+                    if (count == slot)
+                        return i;
+                    ++count;
+                }
+            }
+            return slot;
         }
         #endregion
         #endregion
