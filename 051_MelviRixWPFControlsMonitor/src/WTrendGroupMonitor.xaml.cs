@@ -414,14 +414,17 @@ namespace MelviRix.WPF.Controls.Monitor
             if (mark.groupMask == -1)
             {
                 int i = 0;
-                // With groupMask -1, the mark is added to trends from index 0 upward and stops at
-                // the first trend that is not Visible. Each trend gets its own single-bit mask.
-                // For example, if trends 0, 1 and 3 are visible, only trends 0 and 1 receive the
+                // With groupMask -1, the mark is added to every Visible trend from index 0 upward.
+                // Each trend gets its own single-bit mask.
+                // For example, if trends 0, 1 and 3 are visible, trends 0, 1 and 3 receive the
                 // mark.
-                while (i < trends.Length && trends[i].Visibility == Visibility.Visible)
+                while (i < trends.Length)
                 {
-                    var groupMask = ((long)1) << i;
-                    trends[i].AppendMark(mark.MarkNo, groupMask, mark.dataNo, mark.label, true);
+                    if (trends[i].Visibility == Visibility.Visible)
+                    {
+                        var groupMask = ((long)1) << i;
+                        trends[i].AppendMark(mark.MarkNo, groupMask, mark.dataNo, mark.label, true);
+                    }
                     i++;
                 }
             }
@@ -1947,15 +1950,14 @@ namespace MelviRix.WPF.Controls.Monitor
 
         private void UpdateMark(MarkBase mark, long dataNo, string param)
         {
-            // This walks the trends from index 0 and stops at the first one that is not Visible.
-            // Among the visible trends before that point, only those whose bit is set in
-            // mark.Group are updated.
-            for (int i = 0; i < trends.Length && trends[i].Visibility == Visibility.Visible; i++)
+            // This walks all the trends from index 0. Among the visible trends, only those whose
+            // bit is set in mark.Group are updated.
+            for (int i = 0; i < trends.Length; i++)
             {
                 var groupMask = ((long)1) << i;
                 // Bit i of the mark's group mask stands for trend i. For example, a Group of 6
                 // (binary 110) matches i = 1 and i = 2.
-                if ((mark.Group & groupMask) > 0)
+                if ((mark.Group & groupMask) > 0 && trends[i].Visibility == Visibility.Visible)
                 {
                     trends[i].UpdateMark(mark, dataNo, param);
                 }
