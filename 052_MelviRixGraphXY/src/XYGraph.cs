@@ -104,6 +104,7 @@ namespace MelviRix.Graph.XY
 
         public virtual void SetDataPerLine(int dataPerLine, bool scroll = true)
         {
+            this.dataPerLine = dataPerLine;
             if (XAxis != null)
             {                
                 GetChild(typeof(XYScreen));
