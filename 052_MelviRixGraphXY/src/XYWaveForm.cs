@@ -984,6 +984,7 @@ namespace MelviRix.Graph.XY
 					if (yAxisGraphNo > trendGraphNo)
 					{
 						splitter = new HSplitter(this, 0, 0, 0, 0, 1, minYAxisGraphWidth, 500);
+						splitter.Activated += OnSplitterActivated;
 						RemoveAllGraph();
 						AddGraph(yAxisGraph);
 						AddGraph(splitter);
@@ -998,6 +999,7 @@ namespace MelviRix.Graph.XY
 					if (yAxisGraphNo < trendGraphNo)
 					{
 						splitter = new HSplitter(this, 0, 0, 0, 0, 1, 500, minYAxisGraphWidth);
+						splitter.Activated += OnSplitterActivated;
 						RemoveAllGraph();
 						AddGraph(trendGraph);
 						AddGraph(splitter);
