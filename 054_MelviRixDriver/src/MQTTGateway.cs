@@ -254,7 +254,19 @@ namespace MelviRix.Driver
             string json = System.Text.Encoding.Default.GetString(e.Message);
             LogWriter.Instance.WriteDebugLog(EventLogEntryType.Information, $"MQTTGateway.OnMqttMsgPublishReceived:" + json);
 
-            DeviceData data = JsonConvert.DeserializeObject<DeviceData>(json);
+            DeviceData data = null;
+            try
+            {
+                data = JsonConvert.DeserializeObject<DeviceData>(json);
+            }
+            catch (JsonException ex)
+            {
+                LogWriter.Instance.WriteToLog(EventLogEntryType.Error, string.Format("MQTTGateway.OnMqttMsgPublishReceived(): Failed to parse message. Ex:{0}", ex));
+            }
+            if (data == null)
+            {
+                return;
+            }
             // devindex and ch arrive 1-based and are shifted to 0-based before building the tag
             // name.
             string tagNo = MakeChannelNo(data.devindex - 1, data.ch - 1);
