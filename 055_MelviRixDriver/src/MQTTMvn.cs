@@ -104,9 +104,10 @@ namespace MelviRix.Driver
                     // after subscribing is missed.
                     _client.MqttMsgPublishReceived += new MqttClient.MqttMsgPublishEventHandler(OnMqttMsgPublishReceived);
 
-                    // A fresh GUID per connect keeps client ids unique, so the broker does not
-                    // drop another session that uses the same id.
-                    string clientId = "DAQTest-" + Guid.NewGuid().ToString();
+                    // Part of a fresh GUID per connect keeps client ids unique within the 23
+                    // characters MQTT 3.1 allows, so the broker does not drop another session
+                    // that uses the same id.
+                    string clientId = "DAQTest-" + Guid.NewGuid().ToString("N").Substring(0, 15);
                     _client.Connect(clientId, account, pwd);
 
                     // The subscription uses QoS 0, so readings can be lost and are never
@@ -460,22 +461,26 @@ namespace MelviRix.Driver
             LogWriter.Instance.WriteDebugLog(EventLogEntryType.Information, "MQTTMvn.OnMqttMsgPublishReceived:" + msgStr);
             // Blank payloads are ignored and do not refresh the heartbeat.
             if (!string.IsNullOrWhiteSpace(msgStr)) {
-                DeviceData device = JsonConvert.DeserializeObject<DeviceData>(msgStr);
-                lock (_lockObject) {
-                    // Any non-blank message refreshes the online state, even if none of its tags
-                    // match a channel.
-                    heartbeatTime = DateTime.Now;
-                    foreach (DateItem sDate in device.data) {
-                        // Tags are matched case-sensitively against "paramN" keys. Unknown tags
-                        // are ignored rather than added.
-                        if (_valueDict.ContainsKey(sDate.tag)) {
-                            Console.WriteLine(sDate.tag);
-                            // A value that is not exactly 8 hex characters stores NaN, so the
-                            // channel reads as no data.
-                            Single val = HexToFloat(sDate.val);
-                            _valueDict[sDate.tag] = val;
+                try {
+                    DeviceData device = JsonConvert.DeserializeObject<DeviceData>(msgStr);
+                    lock (_lockObject) {
+                        // Any non-blank message refreshes the online state, even if none of its tags
+                        // match a channel.
+                        heartbeatTime = DateTime.Now;
+                        foreach (DateItem sDate in device.data) {
+                            // Tags are matched case-sensitively against "paramN" keys. Unknown tags
+                            // are ignored rather than added.
+                            if (_valueDict.ContainsKey(sDate.tag)) {
+                                Console.WriteLine(sDate.tag);
+                                // A value that is not exactly 8 hex characters stores NaN, so the
+                                // channel reads as no data.
+                                Single val = HexToFloat(sDate.val);
+                                _valueDict[sDate.tag] = val;
+                            }
                         }
                     }
+                } catch (Exception ex) {
+                    LogWriter.Instance.WriteDebugLog(EventLogEntryType.Warning, "MQTTMvn.OnMqttMsgPublishReceived failed to process message:" + ex.Message);
                 }
             }
         }
