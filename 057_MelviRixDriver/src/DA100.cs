@@ -266,8 +266,13 @@ namespace MelviRix.Driver
                         p.measGetDataDA100(0, channel.no, out data, out status);
                     });
 
-                    // Unlike MX100, this runs even when the Execute call failed. The locals then
-                    // stay at data 0 and status 1, giving a 0 reading. 32767 means over-range and
+                    if (!succeeded)
+                    {
+                        LogWriter.Instance.WriteToLog(EventLogEntryType.Error, string.Format("Failed to read channel {0} in DA100.ReadData().", channel.no));
+                        return false;
+                    }
+
+                    // A failed Execute call ends the read as a failure. 32767 means over-range and
                     // 32769 means under-range. Any status other than 1 becomes NaN.
                     if (status == 32767)
                         data = Double.MaxValue;
