@@ -396,9 +396,9 @@ namespace MelviRix.Driver
                 }
                 else
                 {
-                    // Parsing follows the current culture, so in a culture with a comma decimal
-                    // separator these values would be read differently.
-                    val = double.Parse(items[i]);
+                    // Parsing uses the invariant culture, so the period is always read as the
+                    // decimal separator whatever the host culture.
+                    val = double.Parse(items[i], System.Globalization.CultureInfo.InvariantCulture);
                 }
 
                 vals.Add(val);
