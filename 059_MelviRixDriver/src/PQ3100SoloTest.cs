@@ -61,8 +61,8 @@ namespace MelviRix.Driver
                         if (dic != null)
                         {
                             // FirstOrDefault on an empty dictionary gives a default pair whose
-                            // Value is null, so an empty poll result would throw here.
-                            if (dic.FirstOrDefault().Value.Count > 0)
+                            // Value is null, so the dictionary count is checked first.
+                            if (dic.Count > 0 && dic.FirstOrDefault().Value.Count > 0)
                             {
                                 Console.WriteLine("---------------------------Start ChNum:{0}, DataNum:{1}---------------------", dic.Count, dic.FirstOrDefault().Value.Count);
                                 foreach (var pair in dic)
