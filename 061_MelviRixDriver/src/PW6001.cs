@@ -547,9 +547,9 @@ namespace MelviRix.Driver
                 // list built in ReadChannelInfo must keep this same order, or values land on the
                 // wrong channel.
                 var idx11 = UInt32.Parse(tokens[0], System.Globalization.NumberStyles.AllowHexSpecifier);
-                var idx1 = float.Parse(tokens[1]);
-                var idx2 = float.Parse(tokens[2]);
-                var idx3 = float.Parse(tokens[3]);
+                var idx1 = float.Parse(tokens[1], CultureInfo.InvariantCulture);
+                var idx2 = float.Parse(tokens[2], CultureInfo.InvariantCulture);
+                var idx3 = float.Parse(tokens[3], CultureInfo.InvariantCulture);
                 // Tokens 1 to 3 are hours, minutes and seconds, folded into seconds. For example
                 // 1,2,3.5 gives 3600 + 120 + 3.5 = 3723.5.
                 var time1 = idx1 * 3600 + idx2 * 60 + idx3;
@@ -571,7 +571,7 @@ namespace MelviRix.Driver
                     }
                     else
                     {
-                        idxValue = double.Parse(tokens[i]);
+                        idxValue = double.Parse(tokens[i], CultureInfo.InvariantCulture);
                     }
                     datas.Add(chNo++, new List<double>() { idxValue });
                 }
