@@ -76,6 +76,11 @@ namespace MelviRix.Driver
                 {
                     LogWriter.Instance.WriteToLog(ex);
                 }
+                if(!bflag && _udpClient != null)
+                {
+                    _udpClient.Close();
+                    _udpClient = null;
+                }
             }
             return bflag;
         }
