@@ -531,7 +531,7 @@ namespace MelviRix.Driver {
 								}
 							}
 							// read harmonic list data
-							if (G5OptionOn && !highSpeed) {
+							if (b && G5OptionOn && !highSpeed) {
 								b = SendOneLine(comm, sendQueryListMessage);
 								if (b) {
 									int rb = 0;
@@ -765,10 +765,10 @@ namespace MelviRix.Driver {
 			int idx = 0;
 			for (int i = 0; i < flickModuleNos.Length; i++) {
 				if (flickModuleNos[i]) {
-					// The channel start is fixed at eight per module slot, so a module without
-					// flicker still leaves a gap; the values themselves are packed and consumed in
-					// order only for modules with flicker on.
-					int chNo = startChNo + i * 8;
+					// The channel start is fixed at eight per valid module, so a valid module
+					// without flicker still leaves a gap; the values themselves are packed and
+					// consumed in order only for modules with flicker on.
+					int chNo = startChNo + moduleTypes.Take(i).Count(m => IsModuleValid(m)) * flickChNumPerModule;
 					for (int k = 0; k < flickChNumPerModule; k++) {
 						// A short reply leaves the remaining channels of that poll without a value
 						// instead of failing.
