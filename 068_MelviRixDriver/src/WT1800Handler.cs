@@ -239,7 +239,7 @@ namespace MelviRix.Driver
 					}
 				}
 				// G5,G6 Option
-				if (G5G6OptionOn)
+				if (ret && G5G6OptionOn)
 				{
 					// Requst Data
 					ret = SendOneLine(comm, sendQueryListMessage);
