@@ -394,12 +394,12 @@ namespace MelviRix.Driver
                 channels.Add(chFlickCounter);
                 this.flickCounterChNo = chFlickCounter.no;
 
-                // Flicker channels start after the count channel; ParseFlickData places module i
-                // at flickChStartNo + i * 8, so these eight per-module channels must keep this
-                // order.
+                // Flicker channels start after the count channel; ParseFlickData places the n-th
+                // valid module at flickChStartNo + n * 8, so these eight per-module channels must
+                // keep this order.
                 this.flickChStartNo = flickCounterChNo + 1;
-                // Channels are only added for valid modules, while ParseFlickData offsets by raw
-                // module index.
+                // Channels are only added for valid modules, and ParseFlickData offsets by the
+                // module's position among valid modules.
                 for (int i = 0; i < moduleTypes.Length; i++)
                 {
                     if (!IsModuleValid(moduleTypes[i])) continue;
@@ -577,7 +577,7 @@ namespace MelviRix.Driver
 
                             // Read Harmonic Data
 
-                            if (G7OptionOn && !highSpeed)
+                            if (result && G7OptionOn && !highSpeed)
                             {
                                 result = SendOneLine(comm, sendQueryListMessage);
                                 if (result)
@@ -694,7 +694,7 @@ namespace MelviRix.Driver
         {
             DateTime utc1sec = new DateTime(1970, 1, 1);
             devTime = utc1sec.AddSeconds(devUtcTime).AddTicks((long)(devUtcMicroSeconds / 100));
-            return (int)Math.Round((pcTime - devTime).TotalMilliseconds);
+            return (int)Math.Round((pcTime.ToUniversalTime() - devTime).TotalMilliseconds);
         }
 
         public override WTCmdParam MakeCommand(int commandValue)
@@ -876,7 +876,7 @@ namespace MelviRix.Driver
             {
                 if (flickModuleNos[i])
                 {
-                    int chNo = startChNo + i * flickChNumPerModule;
+                    int chNo = startChNo + moduleTypes.Take(i).Count(m => IsModuleValid(m)) * flickChNumPerModule;
                     for (int j = 0; j < flickChNumPerModule; j++)
                     {
                         if (cnt < flickDatas.Count)
