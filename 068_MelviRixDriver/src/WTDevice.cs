@@ -202,6 +202,7 @@ namespace MelviRix.Driver
                 // partly filled.
                 LogWriter.Instance.WriteToLog(EventLogEntryType.Error,
                     string.Format("Failed to load WT define file[{0}], Exception:{1}!", path, ex.Message));
+                setting = null;
             }
             // Null for a wrong header, wrong version or exception; callers must check it.
             return setting;
