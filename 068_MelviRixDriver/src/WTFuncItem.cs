@@ -68,9 +68,8 @@ namespace MelviRix.Driver
                 Unit = paramsStr[1];
                 Min = double.Parse(paramsStr[2]);
                 Max = double.Parse(paramsStr[3]);
-                // Needs at least 9 fields, so a line of exactly 8 passes the check above and
-                // throws IndexOutOfRangeException here.
-                Func = paramsStr[8];
+                // Field 8 is the function name; a line of exactly 8 fields gives an empty name.
+                Func = paramsStr.Length > 8 ? paramsStr[8] : "";
                 if (paramsStr.Length > 9)
                     Module = paramsStr[9];
                 else
