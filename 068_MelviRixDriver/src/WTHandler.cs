@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Threading;
 using MelviRix.Log;
 using MelviRix.Data.Core;
@@ -102,7 +103,7 @@ namespace MelviRix.Driver {
         /// uCodeTable has 9 entries. This length is passed as an exclusive end, and
         /// GetCodeIndexByValue only reads indexes below it.
         /// </summary>
-        protected int uCodeTableLength = 10;
+        protected int uCodeTableLength = 9;
 
         protected IComm comm;
         protected WTSetting setting;
@@ -508,7 +509,14 @@ namespace MelviRix.Driver {
                 result = SendAndRecvOneLine(comm, cmdParam.queriesResultCommand, out cmdParam.strSettedVal);
                 if (result)
                 {
-                    cmdResult = ParseCommandResult(cmdParam);
+                    try
+                    {
+                        cmdResult = ParseCommandResult(cmdParam);
+                    }
+                    catch (Exception)
+                    {
+                        cmdResult = WTCmdResults.SET_ERR;
+                    }
                 }
                 else
                 {
@@ -685,6 +693,7 @@ namespace MelviRix.Driver {
                     case (int)WTCmdResults.WT_NULL_OFF:
                     case (int)WTCmdResults.LOCK_HOLD_OFF:
                     case (int)WTCmdResults.LOCK_TLOCK_OFF:
+                    case (int)WTCmdResults.HARMONIC_STATE_OFF:
                         {
                             if (cmd.strSettedVal == "0")
                             {
@@ -701,6 +710,7 @@ namespace MelviRix.Driver {
                     case (int)WTCmdResults.WT_NULL_ON:
                     case (int)WTCmdResults.LOCK_HOLD_ON:
                     case (int)WTCmdResults.LOCK_TLOCK_ON:
+                    case (int)WTCmdResults.HARMONIC_STATE_ON:
                         {
                             if (cmd.strSettedVal == "1")
                             {
@@ -717,9 +727,8 @@ namespace MelviRix.Driver {
                     default:
                         if (cmd.commandValue > (int)WTCmdResults.UPDDT_0 && cmd.commandValue <= (int)WTCmdResults.UPDDT_9)
                         {
-                            // float.Parse throws on a reply that is not a number. It uses the
-                            // current culture.
-                            float fValue = float.Parse(cmd.strSettedVal);
+                            // float.Parse throws on a reply that is not a number.
+                            float fValue = float.Parse(cmd.strSettedVal, CultureInfo.InvariantCulture);
                             if (fValue == this.uCodeTable[cmd.codeIndex].fSetValue)
                             {
                                 cmdRet = WTCmdResults.SET_OK;
@@ -748,6 +757,7 @@ namespace MelviRix.Driver {
             cmd.commandGroup = ElementIndex * 1000;
             int commandType = cmd.commandValue % 1000;
             cmd.commandType = commandType;
+            cmd.codeIndex = commandType;
             if (cmd.commandType == this.uRangeStart)
             {
                 cmd.commandString = String.Format(this.U_Auto, ElementIndex);
@@ -905,7 +915,7 @@ namespace MelviRix.Driver {
             }
             else if (cmd.commandType > this.uRangeStart && cmd.commandType < this.uRangeEnd)
             {
-                float dValue = float.Parse(cmd.strSettedVal);
+                float dValue = float.Parse(cmd.strSettedVal, CultureInfo.InvariantCulture);
                 if (dValue == this.eCodeTable[cmd.codeIndex].fSetValue)
                 {
                     cmdRet = WTCmdResults.SET_OK;
@@ -919,7 +929,7 @@ namespace MelviRix.Driver {
             {
                 if (cmd.strSettedVal.StartsWith("EXT"))//this.I_EXTSensor
                 {
-                    float dValue = float.Parse(cmd.strSettedVal);
+                    float dValue = float.Parse(cmd.strSettedVal.Substring(cmd.strSettedVal.IndexOf(',') + 1), CultureInfo.InvariantCulture);
                     if (dValue == this.eCodeTable[cmd.codeIndex].fSetValue)
                     {
                         cmdRet = WTCmdResults.SET_OK;
@@ -935,9 +945,15 @@ namespace MelviRix.Driver {
                     // there is no ',', the whole reply is parsed.
                     int starti = cmd.strSettedVal.IndexOf(',');
                     string strVaild = cmd.strSettedVal.Substring(starti + 1);
-                    float dValue = float.Parse(strVaild);
-
-                    cmdRet = GetCodeIndexByValue(eCodeTable, cmd.commandGroup, dValue, this.eiRangeStart, this.eiRangeEnd);
+                    float dValue = float.Parse(strVaild, CultureInfo.InvariantCulture);
+                    if (dValue == this.eCodeTable[cmd.codeIndex].fSetValue)
+                    {
+                        cmdRet = WTCmdResults.SET_OK;
+                    }
+                    else
+                    {
+                        cmdRet = GetCodeIndexByValue(eCodeTable, cmd.commandGroup, dValue, this.iRangeStart, this.iRangeEnd);
+                    }
                 }
             }
             else if (cmd.commandType > this.eiRangeStart && cmd.commandType < this.eiRangeEnd)
@@ -947,7 +963,7 @@ namespace MelviRix.Driver {
                     int starti = cmd.strSettedVal.IndexOf(',');
                     string strVaild = cmd.strSettedVal.Substring(starti + 1);
 
-                    float dValue = float.Parse(strVaild);
+                    float dValue = float.Parse(strVaild, CultureInfo.InvariantCulture);
                     if (dValue == this.eCodeTable[cmd.codeIndex].fSetValue)
                     {
                         cmdRet = WTCmdResults.SET_OK;
@@ -959,7 +975,7 @@ namespace MelviRix.Driver {
                 }
                 else//this.I_DIRect
                 {
-                    float dValue = float.Parse(cmd.strSettedVal);
+                    float dValue = float.Parse(cmd.strSettedVal, CultureInfo.InvariantCulture);
                     cmdRet = GetCodeIndexByValue(eCodeTable, cmd.commandGroup, dValue, this.iRangeStart, this.iRangeEnd);
                 }
             }
@@ -981,7 +997,7 @@ namespace MelviRix.Driver {
             }
             else if (cmd.commandType > this.mSpeedStart && cmd.commandType < this.mSpeedEnd)
             {
-                float dValue = float.Parse(cmd.strSettedVal);
+                float dValue = float.Parse(cmd.strSettedVal, CultureInfo.InvariantCulture);
                 if (dValue == this.mCodeTable[cmd.codeIndex].fSetValue)
                 {
                     cmdRet = WTCmdResults.SET_OK;
@@ -993,7 +1009,7 @@ namespace MelviRix.Driver {
             }
             else if (cmd.commandType > this.mTorqueStart && cmd.commandType < this.mTorqueEnd)
             {
-                float dValue = float.Parse(cmd.strSettedVal);
+                float dValue = float.Parse(cmd.strSettedVal, CultureInfo.InvariantCulture);
                 if (dValue == this.mCodeTable[cmd.codeIndex].fSetValue)
                 {
                     cmdRet = WTCmdResults.SET_OK;
