@@ -79,9 +79,9 @@ namespace MelviRix.Driver
                         Console.WriteLine("");
                         Console.WriteLine("");
                     }
-                    // Sleeps 500 ms less than the reported period; a period below 500 ms gives a
-                    // negative value and ArgumentOutOfRangeException.
-                    Thread.Sleep((int)period.TotalMilliseconds-500);
+                    // Sleeps 500 ms less than the reported period, and not at all when the
+                    // period is 500 ms or shorter.
+                    Thread.Sleep(Math.Max(0, (int)period.TotalMilliseconds-500));
                     if (setCommand != null)
                     {
                         // Setpoint 9000 is sent every cycle, so the positive check below always
