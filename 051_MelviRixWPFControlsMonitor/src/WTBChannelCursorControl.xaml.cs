@@ -172,7 +172,11 @@ namespace MelviRix.WPF.Controls.Monitor
             {
                 if (preClickCell == cell)
                 {
-                    dataGrid.SelectedItems.Clear();
+                    // The cell selects its row on this click even when it is handled, so the
+                    // selection is cleared once the click has been processed.
+                    Dispatcher.BeginInvoke(new Action(dataGrid.SelectedItems.Clear));
+                    e.Handled = true;
+                    cell = null;
                 }
             }
 
