@@ -123,8 +123,8 @@ namespace MelviRix.WPF.Controls.Monitor
         public void ZoomOut() { monitor.ZoomOut(); }
         public void SetZoom(int scale) { monitor.SetZoom(scale); }
         /// <summary>
-        /// In auto mode, data leaving the view zooms the X axis out. This writes the monitor's
-        /// handler directly, so it replaces whatever DataOutOfView delegate was set there before.
+        /// In auto mode, data leaving the view zooms the X axis out. The monitor's DataOutOfView
+        /// handler is replaced in both modes and still relays to DataOutOfView.
         /// </summary>
         public void SetZoomAutoMode(bool auto)
         {
@@ -133,9 +133,10 @@ namespace MelviRix.WPF.Controls.Monitor
                 monitor.DataOutOfView = (object sender, EventArgs args) =>
                 {
                     monitor.ZoomOut();
+                    DataOutOfView?.Invoke(sender, args);
                 };
             }
-            else monitor.DataOutOfView = null;
+            else monitor.DataOutOfView = (object sender, EventArgs args) => DataOutOfView?.Invoke(sender, args);
         }
         public void AppendMark(int markNo, long group, string mark, bool flush = true)
         {
