@@ -169,9 +169,12 @@ namespace MelviRix.WPF.Controls
             var cell = DataGridHelper.GetDataGridCell(e.OriginalSource as DependencyObject);
 
             // A second click on the same cell clears the selection, which makes a selection
-            // removable by clicking it again.
+            // removable by clicking it again. The cell selects its row on this click even when it
+            // is handled, so the selection is cleared once the click has been processed.
             if (cell != null && preClickCell == cell) {
-                this.dataGrid.SelectedItems.Clear();
+                Dispatcher.BeginInvoke(new Action(this.dataGrid.SelectedItems.Clear));
+                e.Handled = true;
+                cell = null;
             }
             preClickCell = cell;
         }
