@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using MelviRix.Log;
 using MelviRix.Data;
@@ -150,7 +151,7 @@ namespace MelviRix.Driver
 
                 //get load info
 
-                if (SendAndRecv(comm, "MEAS:VOLT?", out strRecieved) && Double.TryParse(strRecieved, out value))
+                if (SendAndRecv(comm, "MEAS:VOLT?", out strRecieved) && Double.TryParse(strRecieved, NumberStyles.Float, CultureInfo.InvariantCulture, out value))
                 {
                     datas.Add(1, new List<double>() { (double)value });
                 }
@@ -160,7 +161,7 @@ namespace MelviRix.Driver
                     success = false;
                 }
 
-                if (SendAndRecv(comm, "MEAS:CURR?", out strRecieved) && Double.TryParse(strRecieved, out value))
+                if (SendAndRecv(comm, "MEAS:CURR?", out strRecieved) && Double.TryParse(strRecieved, NumberStyles.Float, CultureInfo.InvariantCulture, out value))
                 {
                     datas.Add(2, new List<double>() { (double)value });
                 }
@@ -170,7 +171,7 @@ namespace MelviRix.Driver
                     success = false;
                 }
 
-                if (SendAndRecv(comm, "MEAS:POW?", out strRecieved) && Double.TryParse(strRecieved, out value))
+                if (SendAndRecv(comm, "MEAS:POW?", out strRecieved) && Double.TryParse(strRecieved, NumberStyles.Float, CultureInfo.InvariantCulture, out value))
                 {
                     datas.Add(3, new List<double>() { (double)value });
                 }
@@ -181,7 +182,7 @@ namespace MelviRix.Driver
                 }
 
         
-                if (SendAndRecv(comm, "MEAS:POWer:PFAC?", out strRecieved) && Double.TryParse(strRecieved, out value))
+                if (SendAndRecv(comm, "MEAS:POWer:PFAC?", out strRecieved) && Double.TryParse(strRecieved, NumberStyles.Float, CultureInfo.InvariantCulture, out value))
                 {
                     datas.Add(4, new List<double>() { (double)value });
                 }
@@ -191,7 +192,7 @@ namespace MelviRix.Driver
                     success = false;
                 }
 
-                if (SendAndRecv(comm, "INPUT?", out strRecieved) && Double.TryParse(strRecieved, out value))
+                if (SendAndRecv(comm, "INPUT?", out strRecieved) && Double.TryParse(strRecieved, NumberStyles.Float, CultureInfo.InvariantCulture, out value))
                 {
                     datas.Add(5, new List<double>() { (double)value });
                 }
@@ -213,7 +214,7 @@ namespace MelviRix.Driver
                 // The mode name plus "?" queries that mode's set value, for example "CURR?". If
                 // FUNC? failed, strRecieved holds whatever was last received, or an empty string
                 // when the receive gives nothing back, so a different query may be sent.
-                if (SendAndRecv(comm, strRecieved + "?", out strRecieved) && Double.TryParse(strRecieved, out value))
+                if (SendAndRecv(comm, strRecieved + "?", out strRecieved) && Double.TryParse(strRecieved, NumberStyles.Float, CultureInfo.InvariantCulture, out value))
                 {
                     datas.Add(7, new List<double>() { (double)value });
                 }
@@ -277,7 +278,7 @@ namespace MelviRix.Driver
             }
             else if (dataDict.ContainsKey(7))
             {
-                var value = dataDict[7].ToString();
+                var value = dataDict[7].ToString(CultureInfo.InvariantCulture);
                 string data;
 
  
