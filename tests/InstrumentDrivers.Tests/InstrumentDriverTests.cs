@@ -120,6 +120,21 @@ namespace InstrumentDrivers.Tests
         }
 
         [Fact]
+        public void ITECHElectronicLoad_ReadsTheFunctionAsItsWorkMode()
+        {
+            // The load answers FUNC? with the short function name, here CURR.
+            var s = Settings("FUNC", "CURR", "CURR", "0", "INP", "0");
+            using (var instrument = IT8511(s))
+            using (var server = ServerDomain.Start("ITECHElectronicLoad", instrument.Port, 19))
+            {
+                Assert.True(server.Remote.Connect());
+                var mode = server.Remote.Execute("GetLoadWorkMode", "Boolean", new object[] { null }, new[] { "output" });
+                Assert.True(mode.Item1);
+                Assert.Equal(LoadWorkMode.CC, mode.Item2["output"]);
+            }
+        }
+
+        [Fact]
         public void ITECHElectronicLoadDCQC_WritesAProtocolVoltage_AndReadsItBack()
         {
             var s = Settings("FUNC", "CURR", "CURR", "0", "INP", "0");

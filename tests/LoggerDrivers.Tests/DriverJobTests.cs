@@ -58,6 +58,25 @@ namespace LoggerDrivers.Tests
         }
 
         [Fact]
+        public void MODBUS_WritesASetpointWithTheDecimalPlacesTheSlaveReports()
+        {
+            // The slave holds its setpoint with two decimal places (register 2); the define
+            // file's own deciPos of 1 applies only when no register gives it.
+            using (var slave = new ModbusTcpSlave(1))
+            using (var server = ServerDomain.Start())
+            {
+                slave.Registers[0] = 1234;
+                slave.Registers[2] = 2;
+                Assert.Equal(new[] { "1:SP" }, server.Remote.Open("MODBUS", slave.Port, "FakeSlaveDecimals,1,1000,2000"));
+                Assert.Equal(12.34, server.Remote.ReadData()[1], 6);
+
+                Assert.Equal(1, server.Remote.WriteData(new Dictionary<int, double> { { 1, 50.0 } }));
+                Assert.Equal(5000, slave.Registers[0]);
+                server.Remote.Close();
+            }
+        }
+
+        [Fact]
         public void AN23600E_SetsModeCurrentAndLoad_AndReadsThemBackAsChannels()
         {
             // A DC load: set values are kept; it draws its set current from a 12 V source when the
@@ -193,12 +212,13 @@ namespace LoggerDrivers.Tests
     {
         /// <summary>
         /// One phase unit of a fake AN2920X set: keeps what is configured (CONF n:KEY value) and
-        /// answers INQU n:KEY?; while the set is loaded it draws its CC current at 220 V.
+        /// answers INQU n:KEY? (mode and AC/DC as keywords: CC, AC); while the set is loaded it draws
+        /// its CC current at 220 V.
         /// </summary>
         private static LineInstrument FakeUnit(string address, int port, bool master, bool[] loaded)
         {
-            var store = new Dictionary<string, string>();
-            System.Func<double> current = () => loaded[0] && (store.ContainsKey("STEP:STATE:MODE") ? store["STEP:STATE:MODE"] : "0") == "0"
+            var store = new Dictionary<string, string> { { "STEP:STATE:MODE", "CC" } };
+            System.Func<double> current = () => loaded[0] && store["STEP:STATE:MODE"] == "CC"
                 ? double.Parse(store.ContainsKey("STEP:LEVE:CC") ? store["STEP:LEVE:CC"] : "0", CultureInfo.InvariantCulture) : 0;
             return new LineInstrument(line =>
             {
@@ -211,6 +231,7 @@ namespace LoggerDrivers.Tests
                 if (key == "VOLT") return "220";
                 if (key == "PPOW") return (current() * 220).ToString(CultureInfo.InvariantCulture);
                 if (key == "FREQU") return "50";
+                if (key == "SYST:ACDC") return "AC";
                 if (key == "PFREQU") return "1";
                 return store.ContainsKey(key) ? store[key] : "0";
             }, "\r\n", address, port);

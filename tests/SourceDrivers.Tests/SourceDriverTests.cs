@@ -49,6 +49,21 @@ namespace SourceDrivers.Tests
         }
 
         [Fact]
+        public void RSG3CTest_SetsTheCurrentRatio_AndReadsItBack()
+        {
+            using (var rsg = new FrameInstrument())
+            using (var server = ServerDomain.Start())
+            {
+                Assert.True(server.Remote.Setup("RSG3CTest", CommType.SOCKET, "127.0.0.1", rsg.Port));
+                Assert.True(server.Remote.Connect());
+                Assert.True(server.Remote.Execute("ExecuteOnDevice", "CURRENTRATIO 3"));
+
+                var data = server.Remote.ReadData();
+                Assert.Equal(3, data[6]);      // current ratio
+            }
+        }
+
+        [Fact]
         public void ZGX15DCPower_SetsVoltageAndOutput_AndSumsTheThreeParallelPhases()
         {
             // A 10 ohm load on three phases in parallel, each carrying a third of the current.
