@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using MelviRix.Data.Core;
 using MelviRix.Driver;
 using MelviRix.DriverEx;
@@ -172,7 +173,7 @@ namespace ITECHPowerSupplyDC
                 var success = true;
                 string datastring = "";
                 double ch_data;
-                if (SendAndRecv(comm, "VOLT?", out datastring) && double.TryParse(datastring, out ch_data))
+                if (SendAndRecv(comm, "VOLT?", out datastring) && double.TryParse(datastring, NumberStyles.Float, CultureInfo.InvariantCulture, out ch_data))
                 {
                     datas.Add(1, new List<double> { ch_data });
                 }
@@ -182,7 +183,7 @@ namespace ITECHPowerSupplyDC
                     success = false; 
                 }
 
-                if (SendAndRecv(comm, "FREQ?", out datastring) && double.TryParse(datastring, out ch_data))
+                if (SendAndRecv(comm, "FREQ?", out datastring) && double.TryParse(datastring, NumberStyles.Float, CultureInfo.InvariantCulture, out ch_data))
                 {
                     datas.Add(2, new List<double> { ch_data });
                 }
@@ -191,7 +192,7 @@ namespace ITECHPowerSupplyDC
                     datas.Add(2, new List<double> { double.NaN });
                     success = false;
                 }
-                if (SendAndRecv(comm, "OUTP?", out datastring) && double.TryParse(datastring, out ch_data))
+                if (SendAndRecv(comm, "OUTP?", out datastring) && double.TryParse(datastring, NumberStyles.Float, CultureInfo.InvariantCulture, out ch_data))
                 {
                     datas.Add(3, new List<double> { ch_data });
                 }
@@ -231,21 +232,21 @@ namespace ITECHPowerSupplyDC
                 var success = false;
                 // The value is sent as text and must echo back as the same string to count as a
                 // success.
-                var cmd = dataDict[1].ToString();
+                var cmd = Convert.ToString(dataDict[1], CultureInfo.InvariantCulture);
                 success = SendValue(comm, "VOLT", cmd);
                 ret = success;
             }
             else if (dataDict.ContainsKey(2))
             {
                 var success = false;
-                var cmd = dataDict[2].ToString();
+                var cmd = Convert.ToString(dataDict[2], CultureInfo.InvariantCulture);
                 success = SendValue(comm, "FREQ", cmd);
                 ret = success;
             }
             else if (dataDict.ContainsKey(3))
             {
                 var success = false;
-                var cmd = dataDict[3].ToString();
+                var cmd = Convert.ToString(dataDict[3], CultureInfo.InvariantCulture);
                 success = SendValue(comm, "OUTP", cmd);
                 ret = success;
             }
@@ -366,7 +367,7 @@ namespace ITECHPowerSupplyDC
                     if (IsSend)
                     {
                         double val = 0;
-                        if (double.TryParse(response,out val))
+                        if (double.TryParse(response, NumberStyles.Float, CultureInfo.InvariantCulture, out val))
                         {
                             // The read-back value must parse and equal the sent value; if it does
                             // not parse, the result stays true from the receive step.
@@ -573,7 +574,7 @@ namespace ITECHPowerSupplyDC
             var response = "";
             voltage = double.NaN;
             double voltageValue;
-            if (SendAndRecv(dev_comm, "VOLT?", out response) && double.TryParse(response, out voltageValue))
+            if (SendAndRecv(dev_comm, "VOLT?", out response) && double.TryParse(response, NumberStyles.Float, CultureInfo.InvariantCulture, out voltageValue))
             {
                 voltage = voltageValue;
                 return true;
@@ -598,7 +599,7 @@ namespace ITECHPowerSupplyDC
             var response = "";
             current = double.NaN;
             double currentValue;
-            if (SendAndRecv(dev_comm, "CURR?", out response) && double.TryParse(response, out currentValue))
+            if (SendAndRecv(dev_comm, "CURR?", out response) && double.TryParse(response, NumberStyles.Float, CultureInfo.InvariantCulture, out currentValue))
             {
                 current = currentValue;
                 return true;
@@ -623,7 +624,7 @@ namespace ITECHPowerSupplyDC
             var response = "";
             frequency = double.NaN;
             double frequencyValue;
-            if (SendAndRecv(dev_comm, "FREQ?", out response) && double.TryParse(response, out frequencyValue))
+            if (SendAndRecv(dev_comm, "FREQ?", out response) && double.TryParse(response, NumberStyles.Float, CultureInfo.InvariantCulture, out frequencyValue))
             {
                 frequency = frequencyValue;
                 return true;
@@ -644,10 +645,10 @@ namespace ITECHPowerSupplyDC
             double voltageMax;
             // The minimum is read first; if the maximum query fails, min may already be filled
             // even though the result is false.
-            if (SendAndRecv(dev_comm, "CONF:VOLT:MIN?", out response) && double.TryParse(response, out voltageMin))
+            if (SendAndRecv(dev_comm, "CONF:VOLT:MIN?", out response) && double.TryParse(response, NumberStyles.Float, CultureInfo.InvariantCulture, out voltageMin))
             {
                 min = voltageMin;
-                if (SendAndRecv(dev_comm, "CONF:VOLT:MAX?", out response) && double.TryParse(response, out voltageMax))
+                if (SendAndRecv(dev_comm, "CONF:VOLT:MAX?", out response) && double.TryParse(response, NumberStyles.Float, CultureInfo.InvariantCulture, out voltageMax))
                 {
                     max = voltageMax;
                     return true;
