@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using MelviRix.Data.Core;
 
@@ -191,7 +192,7 @@ namespace MelviRix.Driver
 			}
 			else
 			{
-				Double.TryParse(strValue, out ret);
+				Double.TryParse(strValue, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out ret);
 			}
 			return ret;
 		}
