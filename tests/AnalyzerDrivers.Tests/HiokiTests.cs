@@ -107,6 +107,21 @@ namespace AnalyzerDrivers.Tests
         }
 
         [Fact]
+        public void PQ3100_ReadsPointDecimals_OnAHostWithCommaDecimals()
+        {
+            var pq = new PQ3100Fake();
+            using (var instrument = new FakeInstrument(pq.Answer))
+            using (var server = ServerDomain.Start())
+            {
+                server.Remote.SetCulture("de-DE");
+                Assert.True(server.Remote.Setup("PQ3100", CommType.Ethernet, instrument.Port, ""));
+                Assert.True(server.Remote.Connect());
+                Assert.Equal(5, server.Remote.ReadChannelInfo().Length);
+                Assert.Equal(new[] { 14 * 3600 + 5 * 60 + 9, 230, 5, 1150, 50.0 }, server.Remote.ReadData().OrderBy(kv => kv.Key).Select(kv => kv.Value));
+            }
+        }
+
+        [Fact]
         public void PW6001_ItemMasksItSets_MatchTheChannelsItBuilds()
         {
             var pw = new PowerAnalyserFake("HIOKI,PW6001,123456789,V1.00", "14,05,09", q =>

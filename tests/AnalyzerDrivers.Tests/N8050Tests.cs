@@ -18,9 +18,9 @@ namespace AnalyzerDrivers.Tests
         /// An NGI N8050 card on 127.0.0.1 (UDP): answers register reads (0x1A frames) from its
         /// register map with 0x8A frames; a frame with a wrong checksum gets no answer.
         /// </summary>
-        private static UdpClient StartCard(Dictionary<ushort, byte[]> registers)
+        private static UdpClient StartCard(Dictionary<ushort, byte[]> registers, int port = 0)
         {
-            var udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+            var udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, port));
             new Thread(() =>
             {
                 try
@@ -77,6 +77,29 @@ namespace AnalyzerDrivers.Tests
                 Assert.Equal(new[] { "1:U1:V", "2:U2:V", "3:U3:V", "4:U4:V" }, server.Remote.ReadChannelInfo());
                 Assert.Equal(new[] { 100.5, 201, 301.5, 402 }, server.Remote.ReadData().OrderBy(kv => kv.Key).Select(kv => kv.Value));
                 Assert.True(server.Remote.Disconnect());
+            }
+        }
+
+        [Fact]
+        public void N8050_ConnectsOnceTheCardAnswers_AfterAFailedConnect()
+        {
+            var registers = new Dictionary<ushort, byte[]>();
+            byte[] version = new byte[36];
+            Encoding.UTF8.GetBytes("N8050C V1.00").CopyTo(version, 0);
+            for (int r = 0; r < 9; r++) registers[(ushort)(0xF800 + r)] = version.Skip(r * 4).Take(4).ToArray();
+            int port;
+            using (var probe = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0))) port = ((IPEndPoint)probe.Client.LocalEndPoint).Port;
+
+            using (var server = ServerDomain.Start())
+            {
+                Assert.True(server.Remote.Setup("N8050", CommType.Ethernet_UDP, port, ""));
+                // The card is not up yet; the engine retries Connect without a Disconnect between.
+                Assert.False(server.Remote.Connect());
+                using (var card = StartCard(registers, port))
+                {
+                    Assert.True(server.Remote.Connect());
+                    Assert.Equal("N8050C V1.00", server.Remote.ReadSerialNo());
+                }
             }
         }
     }

@@ -148,15 +148,22 @@ namespace LoggerDrivers.Tests
         /// <summary>
         /// A fake WT310 on 127.0.0.1: keeps the numeric items the driver sets, answers
         /// ":NUMeric:VALue?" with those items of element 1 (U 100 V, I 2.5 A, P = U * I, PF 1,
-        /// f 50 Hz) as a block of big-endian floats ended by LF, and keeps the integration state;
-        /// text replies end with CR LF.
+        /// f 50 Hz) as a block of big-endian floats ended by LF, and keeps the integration state,
+        /// the voltage range and the update rate (250 ms; a rate the WT310 lacks leaves it as it
+        /// is); text replies end with CR LF.
         /// </summary>
         private static LineInstrument FakeWT310(System.Collections.Generic.Dictionary<int, string> items, System.Func<string> integ, System.Action<string> setInteg)
         {
             var element = new System.Collections.Generic.Dictionary<string, float> { { "U", 100f }, { "I", 2.5f }, { "P", 250f }, { "LAMBDA", 1f }, { "FU", 50f } };
+            var rates = new Dictionary<string, string> { { "100ms", "100.0E-03" }, { "250ms", "250.0E-03" }, { "500ms", "500.0E-03" }, { "1s", "1.0E+00" }, { "2s", "2.0E+00" }, { "5s", "5.0E+00" }, { "10s", "10.0E+00" }, { "20s", "20.0E+00" } };
+            string range = "600.0E+00", rate = rates["250ms"];
             return new LineInstrument(line =>
             {
                 if (line == "*IDN?") return "YOKOGAWA,WT310,C2TEST01,F1.01\r\n";
+                if (line.StartsWith(":VOLTage:RANGE ")) { range = line.Substring(15).TrimEnd('V') + ".0E+00"; return null; }
+                if (line == ":VOLTage:RANGE?") return range + "\r\n";
+                if (line.StartsWith(":RATE ")) { rate = rates.ContainsKey(line.Substring(6)) ? rates[line.Substring(6)] : rate; return null; }
+                if (line == ":RATE?") return rate + "\r\n";
                 if (line.StartsWith(":NUMeric:ITEM"))
                 {
                     var parts = line.Substring(13).Split(' ');
@@ -200,6 +207,29 @@ namespace LoggerDrivers.Tests
                 // The next poll queries the state and reports on ReadBack_Result whether it was set.
                 Assert.Equal(1, server.Remote.ReadData()[7]);   // WTCmdResults.SET_OK
                 Assert.Equal("RES", state);
+                server.Remote.Close();
+            }
+        }
+
+        [Fact]
+        public void WT_ReportsWhetherARangeOrRateCommandWasSet_AndKeepsPolling()
+        {
+            var items = new Dictionary<int, string>();
+            string state = "";
+            using (var wt = FakeWT310(items, () => state, s => state = s))
+            using (var server = ServerDomain.Start())
+            {
+                Assert.NotNull(server.Remote.Open("WT", wt.Port, "WT300"));
+
+                // Element 1, voltage range code 10 (300 V): the read-back range matches.
+                Assert.Equal(1, server.Remote.WriteData(new Dictionary<int, double> { { 6, 1010 } }));
+                Assert.Equal(1, server.Remote.ReadData()[7]);   // WTCmdResults.SET_OK
+
+                // Update rate UPDDT_0 + 3 (200 ms), which the WT310 lacks: it stays at 250 ms, a
+                // rate with no code, and polling goes on.
+                Assert.Equal(1, server.Remote.WriteData(new Dictionary<int, double> { { 6, 9103 } }));
+                Assert.Equal(0, server.Remote.ReadData()[7]);   // WTCmdResults.SET_ERR
+                Assert.Equal(100, server.Remote.ReadData()[1], 3);
                 server.Remote.Close();
             }
         }
