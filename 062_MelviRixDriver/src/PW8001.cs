@@ -667,7 +667,7 @@ namespace MelviRix.Driver
                     }
                     else
                     {
-                        data = Double.Parse(recvArray[i]);
+                        data = Double.Parse(recvArray[i], CultureInfo.InvariantCulture);
                     }
                     valueDict.Add(index++, new List<double> { data });
                 }
