@@ -108,8 +108,7 @@ namespace MelviRix.Graph.Control
 			base.SetSetting(setting, resMgr, eventMgr);
 
 			Text = (string)ParamHelper.GetParamValue(setting, "Text", typeof(string));
-			// Unlike Label, this value is used as points directly without conversion from pixels.
-			FontSize = (int)ParamHelper.GetParamValue(setting, "FontSize", typeof(int));
+			FontSize = ParamHelper.PixelsToPoints((int)ParamHelper.GetParamValue(setting, "FontSize", typeof(int)));
 			FontColor = (PColor)ParamHelper.GetParamValue(setting, "FontColor", typeof(PColor));
 			BorderColor = (PColor)ParamHelper.GetParamValue(setting, "LineColorDef", typeof(PColor));
 			PColor fillColor = (PColor)ParamHelper.GetParamValue(setting, "FillColor", typeof(PColor));
