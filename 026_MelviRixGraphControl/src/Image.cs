@@ -43,12 +43,12 @@ namespace MelviRix.Graph.Control
 			{
 				this.image = null;
 			}
+			this.bitmap = null;
 		}
 
 		public override void DrawPrivate(Object dc)
 		{
-			// The bitmap is built once on first draw and reused, so a new image set later is not
-			// picked up while a bitmap exists.
+			// The bitmap is built once on first draw and reused until a new setting clears it.
 			if (this.bitmap == null && image != null)
 			{
 				Bitmap cimage = new Bitmap(image);
@@ -115,6 +115,7 @@ namespace MelviRix.Graph.Control
 			{
 				this.image = null;
 			}
+			this.bitmap = null;
 		}
 
 		/// <summary>
