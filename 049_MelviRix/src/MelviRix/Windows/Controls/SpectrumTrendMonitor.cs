@@ -229,6 +229,9 @@ namespace MelviRix.Windows.Controls
         {
             markDataMgr.DeleteMark(group, start, end);
             waveForm.DeleteMark(start, end);
+            foreach (var mark in markDataMgr.GetMark(start, end))
+                waveForm.AppendMark(mark, false);
+            waveForm.Display();
         }
 
         public void UpdateMark(MarkBase mark, long dataNo, string param)
