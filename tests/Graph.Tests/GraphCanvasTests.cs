@@ -45,6 +45,11 @@ namespace Graph.Tests
                 "",
                 "EditorEnd",
             };
+            return WriteScd(lines);
+        }
+
+        static string WriteScd(string[] lines)
+        {
             string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".scd");
             using (var w = new BinaryWriter(File.Create(path)))
                 WriteBlock(w, "DisplayConf.SCD", Encoding.UTF8.GetBytes(string.Join("\r\n", lines)));
@@ -103,6 +108,50 @@ namespace Graph.Tests
                         }
                 Assert.True(changedInside > 20, "changed pixels in the part: " + changedInside);
                 Assert.Equal(0, changedOutside);
+            }
+            finally
+            {
+                File.Delete(path);
+            }
+        }
+
+        // An arc with an extended action block: arcs have no ext action type of their own.
+        [Fact]
+        public void ArcWithAnExtendedActionIsSetUpAndDrawn()
+        {
+            string[] lines =
+            {
+                "EditorBegin",
+                "PartsType\tBoard", "DisplayNo\t1", "ScreenName\tMain", "Width\t300", "Height\t200",
+                "BgColor\tSelectColor", "BgColorDef\t255\t255\t255", "BasePict\tOff", "BasePictName\t", "ImageConfig\tStretch",
+                "",
+                "PartsType\tArc", "ID\t1", "X\t20", "Y\t20", "Width\t160", "Height\t160", "Text\t", "FontType\tArial",
+                "FontSize\t12", "FontColor\t0\t0\t0", "Arrangement\tCenter", "LineWidth\t3", "LineColor\tSelectColor",
+                "LineColorDef\t0\t0\t255", "LineType\tNormal", "Fill\tNone", "FillColor\t255\t255\t255", "TransLevel\t0",
+                "BeginAngle\t0", "EndAngle\t180",
+                "ActAttribute\tNone", "CondBegin", "CondType\tCompValue", "CondEnd",
+                "ExtActBegin", "CondBegin", "CondType\tCompValue", "CondEnd", "ExtActEnd",
+                "",
+                "EditorEnd",
+            };
+            var tag = new TagInfo { index = 0, tagNo = "CH1", tagComment = "CH1", dataType = (int)DataType.Float };
+            tag.channelInfo = new ChannelInfo { no = 1, tagNo = "CH1", tagComment = "CH1", unit = "V", decimalPoint = 1 };
+            var provider = new MemDataProvider(new List<TagInfo> { tag }, 0, DateTime.Now, 1.0, 100);
+
+            string path = WriteScd(lines);
+            try
+            {
+                var canvas = new GraphCanvas(0, 0, 300, 200, 0, MelviRix.Platform.FillMode.Fill, PColor.Black, PColor.White, null, true);
+                Assert.True(canvas.LoadSettingFile(path));
+                canvas.Setup(provider, new DisplaySetting(1, 1));
+                canvas.Arrange();
+                Bitmap bmp = Render(canvas);
+                int blue = 0;
+                for (int y = 0; y < 200; y++)
+                    for (int x = 0; x < 300; x++)
+                        if (bmp.GetPixel(x, y).ToArgb() == Color.FromArgb(0, 0, 255).ToArgb())
+                            blue++;
+                Assert.True(blue > 50, "arc pixels: " + blue);
             }
             finally
             {

@@ -93,6 +93,41 @@ namespace Graph.Tests
                 }
             }
         }
+        // Horizontal extent of the pixels of a colour.
+        static int SpanX(Bitmap bmp, Color color)
+        {
+            int min = int.MaxValue, max = -1;
+            for (int y = 0; y < bmp.Height; y++)
+                for (int x = 0; x < bmp.Width; x++)
+                    if (bmp.GetPixel(x, y).ToArgb() == color.ToArgb())
+                    {
+                        min = Math.Min(min, x);
+                        max = Math.Max(max, x);
+                    }
+            return max < 0 ? 0 : max - min;
+        }
+
+        // The range between the cursors, late in the data, is stretched across the page.
+        [Fact]
+        public void TrendMonitorPrintsTheCursorRangeAcrossThePage()
+        {
+            var setting = MakeSetting();
+            setting.groups[0].cursorA = 2000;
+            setting.groups[0].cursorB = 2299;
+            using (var monitor = new TrendMonitor())
+            {
+                monitor.Size = new Size(800, 400);
+                monitor.Setup(MakeProvider(3000), setting, 0);
+                monitor.UpdateData(false);
+
+                using (Bitmap bmp = monitor.PrintToRangeImage(800, 400))
+                {
+                    int span = SpanX(bmp, Red);
+                    Assert.True(span > 600, "red spans " + span + " px");
+                }
+            }
+        }
+
         // Channel 1 rises 0..99 while channel 2 falls 100..1: plotted against channel 1 the
         // second channel is a line falling from the top left to the bottom right.
         static MemDataProvider RampProvider()
