@@ -92,6 +92,12 @@ namespace MelviRix.Data.Provider
             _compressDataCache = new CompressDataCache<CompressDataValue>(dataNumToCompress, 0, 0, CalcMinMaxDataFrowRaw, MergeCompressData);
         }
 
+        [OnDeserialized]
+        private void OnDeserialized(StreamingContext context)
+        {
+            _compressDataCache = new CompressDataCache<CompressDataValue>(dataNumToCompress, 0, 0, CalcMinMaxDataFrowRaw, MergeCompressData);
+        }
+
         public bool DataStatusExist
         {
             get
