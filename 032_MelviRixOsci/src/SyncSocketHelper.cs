@@ -114,8 +114,8 @@ namespace MelviRix.Driver
         {
             buf = null;
             byte[] numCharBuf = new byte[32];
-            bool ok = Receive(commObj, numCharBuf, 0, 2);
-            if (ok && numCharBuf[0] == '#')
+            bool ok = Receive(commObj, numCharBuf, 0, 2) && numCharBuf[0] == '#';
+            if (ok)
             {
                 int numLength = numCharBuf[1] - 48;
                 // N = 0 passes this check, reads no length digits, leaves buf null and returns
