@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.Serialization;
 using MelviRix.Data.Core;
 using MelviRix.Data.CSVFile;
 using MelviRix.Data.Provider;
@@ -117,6 +118,22 @@ namespace Data.Tests
 
             Assert.Contains("\"Meas Ch.\",,    2", lines);
             Assert.Equal(ExpectedRows, RowsAfterChannelHeader(lines));
+        }
+
+        // The client gets the provider through WCF's DataContractSerializer, and its monitors
+        // ask it for min/max.
+        [Fact]
+        public void ProviderSentToTheClientGivesMinMax()
+        {
+            var serializer = new DataContractSerializer(typeof(MemDataProvider));
+            var stream = new MemoryStream();
+            serializer.WriteObject(stream, MakeProvider());
+            stream.Position = 0;
+            var received = (MemDataProvider)serializer.ReadObject(stream);
+
+            received.GetMinMax(0, 0, 2, out double min, out double max, out DataStatus status, out byte alarm);
+            Assert.Equal(21.5, min);
+            Assert.Equal(22.5, max);
         }
     }
 }

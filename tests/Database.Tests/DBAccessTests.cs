@@ -117,6 +117,20 @@ namespace Database.Tests
             Assert.True(DBTest.GetItem(context, testID, out node));
         }
 
+        [Fact]
+        public void RecoveringATestThatIsNotFiledLeavesItsProjectLive()
+        {
+            long projectID, testID;
+            TestSetting project = NewTest("Project C", NodeType.Project, (long)NodeType.ProjectFolder, NodeType.ProjectFolder);
+            Assert.True(DBTest.Add(context, project, out projectID));
+            TestSetting test = NewTest("Test C", NodeType.Test, project.RefID, NodeType.Project);
+            Assert.True(DBTest.Add(context, test, out testID));
+
+            long parentID;
+            Assert.False(DBTest.RecoverTest(context, test.RefID, out parentID));
+            Assert.True(context.TBNode.Single(n => n.id == project.RefID).parentId > 0);
+        }
+
         private static DeviceChannelSetting Channel(int no, string tag)
         {
             return new DeviceChannelSetting() { Channel = new ChannelInfo() { no = no, tagNo = tag, unit = "V", decimalPoint = 2 } };
