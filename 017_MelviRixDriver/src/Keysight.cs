@@ -637,12 +637,12 @@ namespace MelviRix.Driver
         {
             buf = null;
             byte[] recvBuf = new byte[32];
-            bool bRet = Receive(commObj, recvBuf, 0, 2);
+            bool bRet = Receive(commObj, recvBuf, 0, 2) && recvBuf[0] == '#';
 
             var enterBuf = new byte[] { 0x0A };
 
 
-            if (bRet && recvBuf[0] == '#')
+            if (bRet)
             {
                 // n is one ASCII digit, 0 to 9. The header is read into a 32-byte buffer, so it
                 // always fits.
