@@ -291,8 +291,6 @@ namespace MelviRix.Driver
 
                     if (succeeded)
                     {
-                        // The locals start as data 0 and status 1, so if the call fails they stay
-                        // as a plain 0 reading and are still added below.
                         if (valid != 1) // Use NaN for invalid
                             data = double.NaN;
 
@@ -306,10 +304,15 @@ namespace MelviRix.Driver
                         else if (status != 1)
                             data = Double.NaN;
                     }
+                    else
+                    {
+                        // A failed Execute call ends the read as a failure.
+                        LogWriter.Instance.WriteToLog(EventLogEntryType.Error, string.Format("Failed to read channel {0} in MX100.ReadData().", channel.no));
+                        return false;
+                    }
 
-                    // Every configured channel gets exactly one entry, so a failed read for one
-                    // channel neither drops the key nor fails the whole poll. A duplicate
-                    // channel.no in _channels would throw here.
+                    // Every configured channel gets exactly one entry. A duplicate channel.no in
+                    // _channels would throw here.
                     dataDict.Add(channel.no, new List<double> { data });
                 }
 
