@@ -13,7 +13,8 @@ namespace Osci.Tests
     /// A fake ZLG PA5000 power analyser on 127.0.0.1: SCPI lines ending in CR LF. Element 1 is
     /// fitted (600 V range, 5 A range, built-in shunt); the update rate and the numeric items
     /// follow what the driver sets. ":NUMeric:AVALue?" answers 4000 Int16 samples per set item,
-    /// sample i of item k being ItemSample(k, i), then CR LF.
+    /// sample i of item k being ItemSample(k, i), then CR LF. Another element number fits the
+    /// same module in that slot instead, its voltage scaled by a PT ratio of 10.
     /// </summary>
     internal sealed class FakePA5000 : IDisposable
     {
@@ -24,9 +25,11 @@ namespace Osci.Tests
         private string rate = "1S";
         private string[] items = new string[0];
         private bool frameCache;
+        private readonly int element;
 
-        public FakePA5000()
+        public FakePA5000(int element = 1)
         {
+            this.element = element;
             listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             thread = new Thread(Serve) { IsBackground = true };
@@ -122,15 +125,17 @@ namespace Osci.Tests
             {
                 case "*IDN?": return "ZLG,PA5000,PA50001234,V1.20";
                 case ":RATE?": return rate;
-                case ":SYSTem:CHANnel:ELEMent1?": return "1";
-                case ":SYSTem:UPDAte:CHCardType1?": return "PA-60A";
-                case ":SYSTem:UPDAte:SN1?": return "CARD0001";
                 case ":VOLTage:RANGe?": return "600;0;0;0;0;0;0";
                 case ":CURRent:EXTSensor?": return "0;0;0;0;0;0;0";
                 case ":CURRent:RANGe?": return "5;0;0;0;0;0;0";
                 case ":SYNChronize?": return "U1";
                 case ":WIRing?": return "1P2W";
             }
+            if (q == ":SYSTem:CHANnel:ELEMent" + element + "?") return "1";
+            if (q == ":SYSTem:UPDAte:CHCardType" + element + "?") return "PA-60A";
+            if (q == ":SYSTem:UPDAte:SN" + element + "?") return "CARD0001";
+            if (element != 1 && q == ":SCALing:STATe:VOLTage:ELEMent" + element + "?") return "1";
+            if (element != 1 && q == ":SCALing:PT:ELEMent" + element + "?") return "10";
             if (q.StartsWith(":SYSTem:CHANnel:ELEMent")) return "0";
             if (q.StartsWith(":SCALing:STATe:")) return "0";
             if (q.StartsWith(":FILTer:VOLTage:FREQuency:") || q.StartsWith(":FILTer:CURRent:FREQuency:")) return "1KHz";

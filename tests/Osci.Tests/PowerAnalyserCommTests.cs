@@ -34,5 +34,24 @@ namespace Osci.Tests
                 comm.Close();
             }
         }
+
+        [Fact]
+        public void PA5000SettingsReadTwice_KeepOneChannelPairPerElement_OfTheFittedElementNumber()
+        {
+            using (var fake = new FakePA5000(2))
+            {
+                var comm = new ZLGPA5000Comm();
+                Assert.True(comm.Open("127.0.0.1," + fake.Port));
+
+                // ZLGPA5000Controller.StartAcq reads the settings again at every start.
+                Assert.True(comm.ReceiveSetting());
+                Assert.True(comm.ReceiveSetting());
+                Assert.Equal(new[] { "U2", "I2" }, comm.Device.Channels.ConvertAll(c => c.ChLabel).ToArray());
+                Assert.True(comm.Device.Channels[0].ABModeOn);
+                Assert.Equal(10, comm.Device.Channels[0].A);
+                Assert.Equal(600 * 2 * 1.2 / ZLGPA5000Comm.ADRange * 10, comm.Device.Channels[0].Scale, 12);
+                comm.Close();
+            }
+        }
     }
 }
