@@ -357,8 +357,8 @@ namespace MelviRix.Driver
                                     devName = items[1],
                                     unit = items[2],
                                     chNum = int.Parse(items[3]),
-                                    max = double.Parse(items[4]),
-                                    min = double.Parse(items[5])
+                                    max = double.Parse(items[4], System.Globalization.CultureInfo.InvariantCulture),
+                                    min = double.Parse(items[5], System.Globalization.CultureInfo.InvariantCulture)
                                 };
                                 settingList.Add(data);
                             }
