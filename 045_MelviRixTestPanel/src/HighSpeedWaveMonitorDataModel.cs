@@ -143,9 +143,9 @@ namespace MelviRix.Test.Panel
             {
                 MarkNo = -1,
                 dataNo = adjustedDataNo,
-                dataTime = DateTime.Now,
+                dataTime = markTime,
                 groupMask = groupMask,
-                time = markTime,
+                time = DateTime.Now,
                 label = mark
             };
 
