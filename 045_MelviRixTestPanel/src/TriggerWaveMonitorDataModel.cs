@@ -442,9 +442,9 @@ namespace MelviRix.Test.Panel
             {
                 MarkNo = -1 
                 , dataNo = no
-                , dataTime = DateTime.Now
+                , dataTime = time
                 , groupMask = groupMask
-                , time = time
+                , time = DateTime.Now
                 , label = label
             };
             // Marks can be added from script threads and from the UI. All DisplaySetting mark
@@ -1155,7 +1155,7 @@ namespace MelviRix.Test.Panel
                     {
                         busyIndicator.HideProgressIndicator();
                     }
-                    bool res = (bool)args.Result;
+                    bool res = args.Error == null && (bool)args.Result;
                     postAction?.Invoke(res);
                 }
             );
