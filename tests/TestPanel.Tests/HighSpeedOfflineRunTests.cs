@@ -1,8 +1,10 @@
 using System.IO;
 using MelviRix.Data.Core;
 using MelviRix.Message;
+using MelviRix.Osci;
 using MelviRix.Test.Base;
 using MelviRix.Test.Logic;
+using MelviRix.Test.Panel;
 using MelviRix.TestServer;
 using Server.Tests;
 using Xunit;
@@ -68,6 +70,17 @@ namespace TestPanel.Tests
                 Assert.Equal(ErrorCode.NoError, client.StopTest(testID));
                 Assert.Equal(ErrorCode.NoError, client.CloseTest(testID));
             }
+        }
+
+        [Fact]
+        public void WaveChannelSpanKeepsTheFractionOfItsRange()
+        {
+            // A wave tag as the high-speed controller makes it for its provider: the channel's range
+            // in millivolts gives its span in volts, times A plus B.
+            OsciChannel channel = new OsciChannel() { Range = RangeType.RT_1_5V, A = 2, B = 0.5 };
+            TagInfo tag = WaveDataFile.Convert(0, channel);
+            Assert.Equal(-2.5, tag.channelInfo.min);
+            Assert.Equal(3.5, tag.channelInfo.max);
         }
     }
 }
