@@ -27,11 +27,11 @@ namespace MelviRix.Test.Panel
         public ImageSource AnnexImg
         {
             // Decodes Content and re-encodes it as PNG on every read, so each read returns a new
-            // image. A null Content gives no image.
+            // image. A null or empty Content gives no image.
             get
             {
                 ImageSource imgSource = null;
-                if (Content != null)
+                if (Content != null && Content.Length > 0)
                 {
                     Image img = SerializerHelper.RestoreImage(Content);
                     MemoryStream ms = new MemoryStream();
