@@ -48,5 +48,21 @@ namespace Client.Tests
             MathFunctions.CalcSinglePhaseACVoltDistortion(u, 10000, out thd, out freqWidth, out fft);
             Assert.Equal(0.0772, thd, 3);
         }
+
+        [Fact]
+        public void MultiTransientEndingNearTheRecordEndIsMeasured()
+        {
+            // 10 V with a 10 ms rise to 20 V at 0.3 s and a 10 ms dip to 5 V at 0.35 s; the record ends
+            // 6 ms after the dip, before the level can be seen steady again. The 1 kHz low pass
+            // overshoots the edges a little.
+            List<double> u = Signal(10000, 0.366, t => t >= 0.30 && t < 0.31 ? 20 : t >= 0.35 && t < 0.36 ? 5 : 10);
+            List<MultiTransientChange> changes;
+            double u1, time1, u2, time2;
+            MathFunctions.CalcDCVoltageMultiTrannsientFilter(u, 10000, 10, 20, 5, out changes, out u1, out time1, out u2, out time2);
+
+            Assert.Single(changes);
+            Assert.True(u1 > 19, "peak of the rise");
+            Assert.True(u2 < 6, "bottom of the dip");
+        }
     }
 }

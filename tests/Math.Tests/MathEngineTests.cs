@@ -113,6 +113,17 @@ namespace Math.Tests
         }
 
         [Fact]
+        public void CoolingCapacityUsesTheSaturationPressureOfWater()
+        {
+            // Inlet 20 C at 100 % RH, outlet 20 C dry, 3600 m3/h: the capacity is the latent heat of
+            // the inlet's water, set by the saturation pressure at 20 C (2339 Pa), about 44920 W.
+            var results = Run(new MathCalculationEx(), new[] { new[] { 20.0, 100.0 } },
+                "REFR_COC(tag(\"A1\"), tag(\"A2\"), 20, 0, 0, 3600)");
+
+            Assert.InRange(results[0][0].Item1, 44870.0, 44970.0);
+        }
+
+        [Fact]
         public void OperatorsFollowPrecedence()
         {
             var results = Run(new MathCalculationEx(), new[] { new[] { 2.0, 3.0 } },
