@@ -133,7 +133,7 @@ namespace MelviRix.Driver
         {
             // Setting the current also resets the negative current limit to 0; the second command
             // is sent only if the first succeeded.
-            return _comm != null && SendCommand(_comm, $"DCSET0:I+ {current}", _timeout)
+            return _comm != null && SendCommand(_comm, FormattableString.Invariant($"DCSET0:I+ {current}"), _timeout)
                                  && SendCommand(_comm, "DCSET0:I- 0", _timeout);
         }
 
@@ -153,8 +153,8 @@ namespace MelviRix.Driver
                 min = 0;
             }
 
-            return _comm != null && SendCommand(_comm, $"DCSET0:I+ {max}", _timeout)
-                                 && SendCommand(_comm, $"DCSET0:I- {min}", _timeout);
+            return _comm != null && SendCommand(_comm, FormattableString.Invariant($"DCSET0:I+ {max}"), _timeout)
+                                 && SendCommand(_comm, FormattableString.Invariant($"DCSET0:I- {min}"), _timeout);
         }
 
         /// <summary>
@@ -188,7 +188,7 @@ namespace MelviRix.Driver
             // Interface watts are sent as kW, e.g. 2500 W sends "P+ 2.5"; the negative power limit
             // is reset to 0.
             power /= 1000;
-            return _comm != null && SendCommand(_comm, $"DCSET0:P+ {power}", _timeout)
+            return _comm != null && SendCommand(_comm, FormattableString.Invariant($"DCSET0:P+ {power}"), _timeout)
                                  && SendCommand(_comm, "DCSET0:P- 0", _timeout);
         }
 
@@ -204,8 +204,8 @@ namespace MelviRix.Driver
             // clamping, unlike the current limit.
             min /= 1000;
             max /= 1000;
-            return _comm != null && SendCommand(_comm, $"DCSET0:P+ {max}", _timeout)
-                                 && SendCommand(_comm, $"DCSET0:P- {min}", _timeout);
+            return _comm != null && SendCommand(_comm, FormattableString.Invariant($"DCSET0:P+ {max}"), _timeout)
+                                 && SendCommand(_comm, FormattableString.Invariant($"DCSET0:P- {min}"), _timeout);
         }
 
         /// <summary>
@@ -215,7 +215,7 @@ namespace MelviRix.Driver
         /// <returns>成功返回true，失败返回false。</returns>
         public Boolean SetPowerVoltage(Double voltage)
         {
-            return _comm != null && SendCommand(_comm, $"DCSET0:U {voltage}", _timeout);
+            return _comm != null && SendCommand(_comm, FormattableString.Invariant($"DCSET0:U {voltage}"), _timeout);
         }
 
         /// <summary>
@@ -234,7 +234,7 @@ namespace MelviRix.Driver
                     "This device's voltage limit low can only be set to 0.");
             }
 
-            return _comm != null && SendCommand(_comm, $"DCSET0:U {max}", _timeout);
+            return _comm != null && SendCommand(_comm, FormattableString.Invariant($"DCSET0:U {max}"), _timeout);
         }
 
         #endregion
@@ -361,7 +361,7 @@ namespace MelviRix.Driver
                 }
 
                 // Only the high voltage is sent; the two following fields are always 0.
-                cmd += $" DCV {step.VoltageHigh},0,0;";
+                cmd += FormattableString.Invariant($" DCV {step.VoltageHigh},0,0;");
                 // Current and power lows are sent as positive magnitudes of the negative limits,
                 // clamped at 0, e.g. a low of -20 A becomes 20.
                 var curLow = 0.0 - step.CurrentLow;
@@ -370,7 +370,7 @@ namespace MelviRix.Driver
                     curLow = 0;
                 }
 
-                cmd += $" DCC {step.CurrentHigh},{curLow};";
+                cmd += FormattableString.Invariant($" DCC {step.CurrentHigh},{curLow};");
                 var powLow = 0.0 - step.PowerLow;
                 if (powLow < 0)
                 {
@@ -379,12 +379,12 @@ namespace MelviRix.Driver
 
                 // Power is converted from W to kW, e.g. 3000 W high and -1000 W low give "DCP
                 // 3,1".
-                cmd += $" DCP {step.PowerHigh / 1000},{powLow / 1000};";
+                cmd += FormattableString.Invariant($" DCP {step.PowerHigh / 1000},{powLow / 1000};");
                 cmd += " DCR 0;";
                 // Ramp and duration are given in seconds and sent in milliseconds, e.g. 2.5 s
                 // becomes 2500.
-                cmd += $" RAMP {step.RampTimeSec * 1000};";
-                cmd += $" Duration {step.DurationTimeSec * 1000};";
+                cmd += FormattableString.Invariant($" RAMP {step.RampTimeSec * 1000};");
+                cmd += FormattableString.Invariant($" Duration {step.DurationTimeSec * 1000};");
                 strList.Add(cmd);
             }
 

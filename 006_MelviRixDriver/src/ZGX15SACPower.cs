@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Collections.Generic;
 using System.Linq;
 using MelviRix.Data.Core;
@@ -317,7 +318,7 @@ namespace MelviRix.Driver
         {
             // Only phase A carries the setting; the B and C limits are forced to 0. The chain
             // stops at the first failed send, which can leave A changed while B/C are not.
-            return _comm != null && SendCommand(_comm, string.Format("ACSET:ILIMA {0}", current), _timeout)
+            return _comm != null && SendCommand(_comm, string.Format(CultureInfo.InvariantCulture, "ACSET:ILIMA {0}", current), _timeout)
                 && SendCommand(_comm, "ACSET:ILIMB 0", _timeout)
                 && SendCommand(_comm, "ACSET:ILIMC 0", _timeout);
         }
@@ -326,7 +327,7 @@ namespace MelviRix.Driver
         public bool SetPowerCurrentLimit(double min, double max)
         {
             // min is ignored; only max is sent, as the phase A current limit.
-            return _comm != null && SendCommand(_comm, string.Format("ACSET:ILIMA {0}", max), _timeout)
+            return _comm != null && SendCommand(_comm, string.Format(CultureInfo.InvariantCulture, "ACSET:ILIMA {0}", max), _timeout)
                 && SendCommand(_comm, "ACSET:ILIMB 0", _timeout)
                 && SendCommand(_comm, "ACSET:ILIMC 0", _timeout);
         }
@@ -338,7 +339,7 @@ namespace MelviRix.Driver
             // Frequencies outside 0-1000 return false without any send.
             if (frequency >= 0.0 && frequency <= 1000)
             {
-                ret = _comm != null && SendCommand(_comm, string.Format("ACSET:FREQ {0}", frequency), _timeout);
+                ret = _comm != null && SendCommand(_comm, string.Format(CultureInfo.InvariantCulture, "ACSET:FREQ {0}", frequency), _timeout);
             }
 
             return ret;
@@ -366,7 +367,7 @@ namespace MelviRix.Driver
             // 2.5.
             power = power / 1000;
 
-            return _comm != null && SendCommand(_comm, string.Format("ACSET:PLIMA {0}", power), _timeout)
+            return _comm != null && SendCommand(_comm, string.Format(CultureInfo.InvariantCulture, "ACSET:PLIMA {0}", power), _timeout)
                 && SendCommand(_comm, "ACSET:PLIMB 0", _timeout)
                 && SendCommand(_comm, "ACSET:PLIMC 0", _timeout);
         }
@@ -374,7 +375,7 @@ namespace MelviRix.Driver
         // 设置AC电压（A路）
         public bool SetPowerACVoltage(double voltage)
         {
-            return _comm != null && SendCommand(_comm, string.Format("ACSET:UA {0}", voltage), _timeout)
+            return _comm != null && SendCommand(_comm, string.Format(CultureInfo.InvariantCulture, "ACSET:UA {0}", voltage), _timeout)
                   && SendCommand(_comm, "ACSET:UB 0", _timeout)
                   && SendCommand(_comm, "ACSET:UC 0", _timeout);
         }
@@ -383,7 +384,7 @@ namespace MelviRix.Driver
         public bool SetPowerDCVoltage(double voltage)
         {
             // 设置直流偏移电压
-            return _comm != null && SendCommand(_comm, string.Format("ACSET:OFFSETA {0}", voltage), _timeout)
+            return _comm != null && SendCommand(_comm, string.Format(CultureInfo.InvariantCulture, "ACSET:OFFSETA {0}", voltage), _timeout)
                  && SendCommand(_comm, "ACSET:OFFSETB 0", _timeout)
                  && SendCommand(_comm, "ACSET:OFFSETC 0", _timeout);
         }
@@ -500,14 +501,14 @@ namespace MelviRix.Driver
                 }
 
                 // Only phase A gets the step amplitude; phases B and C are set to 0.
-                cmd += string.Format(" AMP {0},0,0;", step.ACVoltage); // 设置各相的幅值。最大幅值会被限制成放大器的额定幅值。
+                cmd += string.Format(CultureInfo.InvariantCulture, " AMP {0},0,0;", step.ACVoltage); // 设置各相的幅值。最大幅值会被限制成放大器的额定幅值。
                 cmd += " PHASE 0,-120,-240;";// 设置各相的相位 
-                cmd += string.Format(" FREQ {0};", step.Frequency); // 设置频率
-                cmd += string.Format(" OFFSET {0},0,0;", step.DCVoltage); // 直流偏移
+                cmd += string.Format(CultureInfo.InvariantCulture, " FREQ {0};", step.Frequency); // 设置频率
+                cmd += string.Format(CultureInfo.InvariantCulture, " OFFSET {0},0,0;", step.DCVoltage); // 直流偏移
                 // The step times are given in seconds but sent in ms. Example: RampTimeSec 0.5 is
                 // sent as RAMP 500.
-                cmd += string.Format(" RAMP {0};", step.RampTimeSec * 1000); // 步骤从上一步跳到本步所用的时间，单位：ms
-                cmd += string.Format(" Duration {0};", step.DurationTimeSec * 1000); // 保持本步输出的时间
+                cmd += string.Format(CultureInfo.InvariantCulture, " RAMP {0};", step.RampTimeSec * 1000); // 步骤从上一步跳到本步所用的时间，单位：ms
+                cmd += string.Format(CultureInfo.InvariantCulture, " Duration {0};", step.DurationTimeSec * 1000); // 保持本步输出的时间
 
                 cmdList.Add(cmd);
             }

@@ -420,7 +420,7 @@ namespace MelviRix.Driver
             // entry.
             if (frequency >= 0 && frequency <= 1000)
             {
-                bret = _comm != null && SendCommand(_comm, $"ACSET:FREQ {frequency}", _timeout);
+                bret = _comm != null && SendCommand(_comm, FormattableString.Invariant($"ACSET:FREQ {frequency}"), _timeout);
             }
             return bret;
         }
@@ -438,7 +438,7 @@ namespace MelviRix.Driver
                     // range check runs first, and since ±360 is symmetric, the negated value stays
                     // within it.
                     degree = 0 - degree;
-                    bret = _comm != null && SendCommand(_comm, $"ACSET:PHASE{phase} {degree}", _timeout);
+                    bret = _comm != null && SendCommand(_comm, FormattableString.Invariant($"ACSET:PHASE{phase} {degree}"), _timeout);
                 }
                 else
                 {
@@ -460,15 +460,15 @@ namespace MelviRix.Driver
             {
                 if (phase != PhaseSelection.PhaseABC)
                 {
-                    bret = _comm != null && SendCommand(_comm, $"ACSET:U{phase} {voltage}", _timeout);
+                    bret = _comm != null && SendCommand(_comm, FormattableString.Invariant($"ACSET:U{phase} {voltage}"), _timeout);
                 }
                 else
                 {
                     // Phases are written one at a time. If B fails, A has already been changed and
                     // C is not sent.
-                    bret = _comm != null && SendCommand(_comm, $"ACSET:UA {voltage}", _timeout)
-                        && SendCommand(_comm, $"ACSET:UB {voltage}", _timeout)
-                        && SendCommand(_comm, $"ACSET:UC {voltage}", _timeout);
+                    bret = _comm != null && SendCommand(_comm, FormattableString.Invariant($"ACSET:UA {voltage}"), _timeout)
+                        && SendCommand(_comm, FormattableString.Invariant($"ACSET:UB {voltage}"), _timeout)
+                        && SendCommand(_comm, FormattableString.Invariant($"ACSET:UC {voltage}"), _timeout);
                 }
             }
             else
@@ -485,15 +485,15 @@ namespace MelviRix.Driver
             {
                 if (phase != PhaseSelection.PhaseABC)
                 {
-                    bret = _comm != null && SendCommand(_comm, $"ACSET:ILIM{phase} {current}", _timeout);
+                    bret = _comm != null && SendCommand(_comm, FormattableString.Invariant($"ACSET:ILIM{phase} {current}"), _timeout);
                 }
                 else
                 {
                     // Same per-phase sequence as the voltage: a failure mid-way leaves the earlier
                     // phases updated.
-                    bret = _comm != null && SendCommand(_comm, $"ACSET:ILIMA {current}", _timeout)
-                        && SendCommand(_comm, $"ACSET:ILIMB {current}", _timeout)
-                        && SendCommand(_comm, $"ACSET:ILIMC {current}", _timeout);
+                    bret = _comm != null && SendCommand(_comm, FormattableString.Invariant($"ACSET:ILIMA {current}"), _timeout)
+                        && SendCommand(_comm, FormattableString.Invariant($"ACSET:ILIMB {current}"), _timeout)
+                        && SendCommand(_comm, FormattableString.Invariant($"ACSET:ILIMC {current}"), _timeout);
                 }
             }
             else
@@ -509,14 +509,14 @@ namespace MelviRix.Driver
             // No range check is applied, so negative offsets pass through to the device.
             if (phase != PhaseSelection.PhaseABC)
             {
-                bret = _comm != null && SendCommand(_comm, $"ACSET:OFFSET{phase} {voltage}", _timeout);
+                bret = _comm != null && SendCommand(_comm, FormattableString.Invariant($"ACSET:OFFSET{phase} {voltage}"), _timeout);
             }
             else
             {
                 // Written phase by phase, so a failure leaves earlier phases changed.
-                bret = _comm != null && SendCommand(_comm, $"ACSET:OFFSETA {voltage}", _timeout)
-                    && SendCommand(_comm, $"ACSET:OFFSETB {voltage}", _timeout)
-                    && SendCommand(_comm, $"ACSET:OFFSETC {voltage}", _timeout);
+                bret = _comm != null && SendCommand(_comm, FormattableString.Invariant($"ACSET:OFFSETA {voltage}"), _timeout)
+                    && SendCommand(_comm, FormattableString.Invariant($"ACSET:OFFSETB {voltage}"), _timeout)
+                    && SendCommand(_comm, FormattableString.Invariant($"ACSET:OFFSETC {voltage}"), _timeout);
             }
             return bret;
         }
@@ -538,15 +538,15 @@ namespace MelviRix.Driver
 
                 if (phase != PhaseSelection.PhaseABC)
                 {
-                    bret = _comm != null && SendCommand(_comm, $"ACSET:PLIM{phase} {power}", _timeout);
+                    bret = _comm != null && SendCommand(_comm, FormattableString.Invariant($"ACSET:PLIM{phase} {power}"), _timeout);
                 }
                 else
                 {
                     // Each phase receives the same kilowatt value. A mid-way failure leaves
                     // earlier phases updated.
-                    bret = _comm != null && SendCommand(_comm, $"ACSET:PLIMA {power}", _timeout)
-                        && SendCommand(_comm, $"ACSET:PLIMB {power}", _timeout)
-                        && SendCommand(_comm, $"ACSET:PLIMC {power}", _timeout);
+                    bret = _comm != null && SendCommand(_comm, FormattableString.Invariant($"ACSET:PLIMA {power}"), _timeout)
+                        && SendCommand(_comm, FormattableString.Invariant($"ACSET:PLIMB {power}"), _timeout)
+                        && SendCommand(_comm, FormattableString.Invariant($"ACSET:PLIMC {power}"), _timeout);
                 }
             }
             else
@@ -693,14 +693,14 @@ namespace MelviRix.Driver
                 {
                     cmd += $" LOOPE {repeatCount};";
                 }
-                cmd += $" AMP {step.ACVoltageA},{step.ACVoltageB},{step.ACVoltageC};";
-                cmd += $" PHASE {step.PhaseDegreeA},{step.PhaseDegreeB},{step.PhaseDegreeC};";
-                cmd += $" FREQ {step.Frequency};";
-                cmd += $" OFFSET {step.DCVoltageA},{step.DCVoltageB},{step.DCVoltageC};";
+                cmd += FormattableString.Invariant($" AMP {step.ACVoltageA},{step.ACVoltageB},{step.ACVoltageC};");
+                cmd += FormattableString.Invariant($" PHASE {step.PhaseDegreeA},{step.PhaseDegreeB},{step.PhaseDegreeC};");
+                cmd += FormattableString.Invariant($" FREQ {step.Frequency};");
+                cmd += FormattableString.Invariant($" OFFSET {step.DCVoltageA},{step.DCVoltageB},{step.DCVoltageC};");
                 // Step times are given in seconds and the device takes milliseconds, so 0.5 s
                 // becomes 500. The same applies to Duration.
-                cmd += $" RAMP {step.RampTimeSec * 1000};";
-                cmd += $" Duration {step.DurationTimeSec * 1000};";
+                cmd += FormattableString.Invariant($" RAMP {step.RampTimeSec * 1000};");
+                cmd += FormattableString.Invariant($" Duration {step.DurationTimeSec * 1000};");
                 ret.Add(cmd);
             }
             return ret;
