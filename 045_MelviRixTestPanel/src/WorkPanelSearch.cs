@@ -347,7 +347,7 @@ namespace MelviRix.Test.Panel
             // Administrators skip every check and always see results as visitable.
             if (dataModel.ServerDataModel.CurrentUser.IsAdmin == false) //如果当前用户不是管理员
             {
-                while (node.Type != 2 && node.Type != 3)
+                while (node.Type != (long)NodeType.ProjectFolder && node.Type != (long)NodeType.ProjectSubFolder)
                 {
                     TestServiceExecutor.Execute(client =>
                     {
@@ -371,9 +371,9 @@ namespace MelviRix.Test.Panel
                         break;
                     }
                 }
-                // After the test-setting levels, walks the parent directories up to a node of type
-                // 2 with the same access rule.
-                while (node.Type != 2)
+                // After the test-setting levels, walks the parent directories up to the project folder
+                // with the same access rule.
+                while (node.Type != (long)NodeType.ProjectFolder)
                 {
                     dir = null;
                     TestServiceExecutor.Execute(client =>
