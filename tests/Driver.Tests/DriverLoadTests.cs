@@ -8,7 +8,7 @@ namespace Driver.Tests
 {
     public class DriverLoadTests
     {
-        // No licence (DESIGN.md): empty end-user name, product bytes all zero. 100 bytes reach
+        // No licence: empty end-user name, product bytes all zero. 100 bytes reach
         // every driver id (40031 to 40100); IsValid lets an empty user name pass them.
         private static byte[] NoLicence() => new byte[100];
 

@@ -11,7 +11,7 @@ namespace Engine.Tests
 {
     public class DataEngineTests
     {
-        // No licence (DESIGN.md): empty end-user name, product bytes all zero. 100 bytes reach
+        // No licence: empty end-user name, product bytes all zero. 100 bytes reach
         // every driver id (40031 to 40100).
         private static byte[] NoLicence() => new byte[100];
 

@@ -17,7 +17,7 @@ namespace Tests.Shared
         private CommParam param;
 
         /// <summary>
-        /// Loads the drivers with no licence (DESIGN.md: empty end-user name, product bytes all
+        /// Loads the drivers with no licence (empty end-user name, product bytes all
         /// zero). Sets the driver up on a socket link, connects and reads its channel list; then
         /// sets it up again with that list, as the engine does before it polls.
         /// </summary>

@@ -58,7 +58,7 @@ namespace Tests.Shared
         }
 
         /// <summary>
-        /// No licence (DESIGN.md): empty end-user name, product bytes all zero.
+        /// No licence: empty end-user name, product bytes all zero.
         /// </summary>
         public string[] LoadDrivers()
         {

@@ -13,7 +13,7 @@ namespace Tests.Shared
     public partial class ServerDomain
     {
         /// <summary>
-        /// No licence (DESIGN.md): empty end-user name, product bytes all zero; then the driver
+        /// No licence: empty end-user name, product bytes all zero; then the driver
         /// is set up on a socket link to host:port, as the engine does.
         /// </summary>
         public bool Setup(string driverName, CommType commType, string host, int port)
