@@ -23,8 +23,8 @@ namespace MelviRix.Data.Provider
         public static byte[] MakeScanData(IDataProvider provider, ref long startNo, ref long endNo, int maxReqNum = int.MaxValue)
         {
             long originNo;
-            long nextNo;
-            provider.GetDataRange(out originNo, out nextNo);
+            long lastNo;
+            provider.GetDataRange(out originNo, out lastNo);
 
             // -1 means open-ended; startNo is also clamped to the oldest kept record.
             if (startNo == -1)
@@ -37,7 +37,7 @@ namespace MelviRix.Data.Provider
             }
             if (endNo == -1)
             {
-                endNo = nextNo;
+                endNo = lastNo;
             }
             // Caps the count, e.g. start 100 with max 10 gives end 109.
             if (endNo - startNo + 1 > maxReqNum)
@@ -45,9 +45,9 @@ namespace MelviRix.Data.Provider
                 endNo = startNo + maxReqNum - 1;
             }
             byte[] data = null;
-            // endNo may equal nextNo, so the last record requested can be one past the stored
-            // data. Returns null when the range is empty or inverted.
-            if (startNo >= originNo && startNo <= nextNo && endNo >= originNo && endNo <= nextNo && endNo >= startNo)
+            // endNo may equal lastNo, the last stored record, and not beyond it.
+            // Returns null when the range is empty or inverted.
+            if (startNo >= originNo && startNo <= lastNo && endNo >= originNo && endNo <= lastNo && endNo >= startNo)
             {
                 int recSize = provider.GetScanSize();
                 int num = (int)(endNo - startNo + 1);
