@@ -618,11 +618,11 @@ namespace MelviRix.Driver {
 			datas.Add(setting.ItemList.Count + 2, new List<double>() { (int)cmdResult });
 		}
 
-		protected static int CalcTimeDiff(double devUtcTime, double devUtcMicroSeconds, DateTime pcTime, out DateTime devTime) {
-			// The device time is seconds since 1970 plus a microsecond part, and dividing by 100
+		protected static int CalcTimeDiff(double devUtcTime, double devUtcNanoSeconds, DateTime pcTime, out DateTime devTime) {
+			// The device time is seconds since 1970 plus a nanosecond part, and dividing by 100
 			// turns that part into 100 ns ticks; the return value is PC time minus device time in
 			// milliseconds.
-			devTime = (new DateTime(1970, 1, 1)).AddSeconds(devUtcTime).AddTicks((long)(devUtcMicroSeconds / 100));
+			devTime = (new DateTime(1970, 1, 1)).AddSeconds(devUtcTime).AddTicks((long)(devUtcNanoSeconds / 100));
 			return (int)Math.Round((pcTime - devTime).TotalMilliseconds);
 		}
 
@@ -693,30 +693,30 @@ namespace MelviRix.Driver {
 			if (cmd.commandValue >= 9500 && cmd.commandValue < 9600) {
 				string val = cmd.strSettedVal.Trim().ToUpper();
 				if (val == "NORM" || val == "NORMAL") {
-					res = (WTCmdResults)9500;
+					res = WTCmdResults.MEAS_NORMAL;
 				} else if (val == "IECH" || val == "IECHARM") {
-					res = (WTCmdResults)9501;
+					res = WTCmdResults.MEAS_IECHARM;
 				}
 				// This is a separate if, not else-if; for a flicker reply it overrides the earlier
 				// checks.
 				if (val == "FLIC" || val == "FLICKER") {
-					res = (WTCmdResults)9502;
+					res = WTCmdResults.MEAS_FLICKER;
 				}
 			} else if (cmd.commandValue >= 9600 && cmd.commandValue < 9700) {
 				string val = cmd.strSettedVal.Trim().ToUpper();
 				if (val == "RES" || val == "RESET") {
-					res = (WTCmdResults)9600;
+					res = WTCmdResults.FLIC_RESET;
 				}
 				else if (val == "INIT" || val == "INITIALIZE") {
-					res = (WTCmdResults)9601;
+					res = WTCmdResults.FLIC_INITIALIZE;
 				}
 				else if (val == "READ" || val == "READY") {
-					res = (WTCmdResults)9601;
+					res = WTCmdResults.FLIC_INITIALIZE;
 				}
 				else if (val == "STAR" || val == "START") {
-					res = (WTCmdResults)9602;
+					res = WTCmdResults.FLIC_START;
 				} else if (val == "COMP" || val == "COMPLETE") {
-					res = (WTCmdResults)9602;
+					res = WTCmdResults.FLIC_START;
 				}
 			} else {
 				res = base.ParseCommandResult(cmd);

@@ -690,10 +690,10 @@ namespace MelviRix.Driver
         /// ticks, e.g. 500000000 becomes 5000000 ticks, 0.5 s. The result is PC time minus device
         /// time in whole milliseconds.
         /// </summary>
-        protected static int CalcTimeDiff(double devUtcTime, double devUtcMicroSeconds, DateTime pcTime, out DateTime devTime)
+        protected static int CalcTimeDiff(double devUtcTime, double devUtcNanoSeconds, DateTime pcTime, out DateTime devTime)
         {
             DateTime utc1sec = new DateTime(1970, 1, 1);
-            devTime = utc1sec.AddSeconds(devUtcTime).AddTicks((long)(devUtcMicroSeconds / 100));
+            devTime = utc1sec.AddSeconds(devUtcTime).AddTicks((long)(devUtcNanoSeconds / 100));
             return (int)Math.Round((pcTime.ToUniversalTime() - devTime).TotalMilliseconds);
         }
 
