@@ -340,7 +340,7 @@ namespace MelviRix.Driver
             {
                 // The value is sent with invariant-culture formatting, so the decimal separator is
                 // always a dot.
-                var Valuechanged = dataDict[7].ToString(CultureInfo.InvariantCulture);
+                var value = dataDict[7].ToString(CultureInfo.InvariantCulture);
                 string data;
 
 
@@ -348,7 +348,7 @@ namespace MelviRix.Driver
                 // so the value goes to whichever mode is set now.
                 if (SendAndRecv(comm, "FUNC?", out data))
                 {
-                    result = SendValue(comm, data, Valuechanged);
+                    result = SendValue(comm, data, value);
                 }
 
             }

@@ -33,8 +33,8 @@ namespace Jace
             this.engine = engine;
             this.text = text;
             decimalSeparator = engine.Culture.NumberFormat.NumberDecimalSeparator[0];
-            string list = engine.Culture.TextInfo.ListSeparator;
-            argumentSeparator = (string.IsNullOrEmpty(list) || list[0] == decimalSeparator) ? ',' : list[0];
+            string listSeparator = engine.Culture.TextInfo.ListSeparator;
+            argumentSeparator = (string.IsNullOrEmpty(listSeparator) || listSeparator[0] == decimalSeparator) ? ',' : listSeparator[0];
             if (argumentSeparator == decimalSeparator)
             {
                 argumentSeparator = ';';

@@ -67,8 +67,8 @@ namespace RALSANO.VTEX10xxA.Interop
             {
                 string[] parts = resourceName.Split(new[] { "::" }, StringSplitOptions.None);
                 SerialNumber = parts.Length > 1 ? parts[1] : resourceName;
-                int model = optionString.IndexOf("Model=");
-                Model = model < 0 ? "EX1000A" : optionString.Substring(model + 6).Split(',')[0].Trim();
+                int modelIndex = optionString.IndexOf("Model=");
+                Model = modelIndex < 0 ? "EX1000A" : optionString.Substring(modelIndex + 6).Split(',')[0].Trim();
                 Measurement = new Acquisition(this);
             }
 
