@@ -566,9 +566,9 @@ namespace MelviRix.Driver
         /// <summary>
         /// Runs every query in a fixed order, and each step runs only if all earlier ones
         /// succeeded. The first failure skips the rest, so fields after it keep the values they had
-        /// on entry, and the caller must discard data when this returns false. csvr is used without
-        /// a null check, so the communication type must be Serial or LAN, or UsbTmctl with an open
-        /// TMCTL session.
+        /// on entry, and the caller must discard data when this returns false. A null csvr (a
+        /// communication type other than Serial or LAN, or UsbTmctl without an open TMCTL session)
+        /// fails the first query.
         /// </summary>
         private bool ReadDeviceData(IComm comm, ref PowerDeviceData data)
         {

@@ -39,8 +39,7 @@ namespace MelviRix.PQClient
 
             for (int i = 0; i < 50; i++)
             {
-                bool monitoring = false;
-                if (executor.Execute(client => { monitoring = client.IsMonitoring(); }))
+                if (executor.Execute(client => client.IsMonitoring()))
                 {
                     return true;
                 }
