@@ -1263,6 +1263,10 @@ namespace MelviRix.WPF.Controls.Monitor
         private void OnDeleteMark(object sender, RoutedEventArgs e)
         {
             WSingleGroupMonitorPanel monitor = this.GetFocusMonitor();
+            if (monitor == null)
+            {
+                return;
+            }
             long cursorA, cursorB;
             monitor.GetCursor(out cursorA, out cursorB);
             long start, end;
