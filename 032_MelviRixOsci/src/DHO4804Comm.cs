@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -99,11 +100,11 @@ namespace MelviRix.Osci
         public bool SetTriggerPosition(double percent)
         {
             double range = 0;
-            bool result = _comm.QueryValue(":TIMebase:MAIN:SCALe?", double.TryParse, ref range);
+            bool result = _comm.QueryValue(":TIMebase:MAIN:SCALe?", ParseInvariant, ref range);
             var offset = range * 10 * (0.5 - percent * 0.01);
             if (result)
             {
-                result &= _comm.Send(":TIMebase:MAIN:OFFSet " + offset.ToString());
+                result &= _comm.Send(":TIMebase:MAIN:OFFSet " + offset.ToString(CultureInfo.InvariantCulture));
             }
             return result;
         }
@@ -113,12 +114,12 @@ namespace MelviRix.Osci
             // The RangeType value is read as millivolts for the full range over four divisions.
             // For example 2000 gives 2000 / 1000 / 4 = 0.5 V per division.
             double rangeV = (int)range / 1000.0 / 4.0;
-            var result = _comm.Send(":CHANnel" + ch.Substring(2) + ":SCALe " + rangeV.ToString());
+            var result = _comm.Send(":CHANnel" + ch.Substring(2) + ":SCALe " + rangeV.ToString(CultureInfo.InvariantCulture));
 
             double scale = 0;
             // Non-short-circuit & makes every command run even after a failure. Only the combined
             // result reports it.
-            result = result & _comm.QueryValue(":CHANnel" + ch.Substring(2) + ":SCALe?", double.TryParse, ref scale);
+            result = result & _comm.QueryValue(":CHANnel" + ch.Substring(2) + ":SCALe?", ParseInvariant, ref scale);
             result = result & _comm.Send(":CHANnel" + ch.Substring(2) + ":OFFSet 0");
 
             return result;
@@ -131,7 +132,7 @@ namespace MelviRix.Osci
 
         public bool SetChTrigger(string ch, double level)
         {
-            return _comm.Send(":TRIGger:EDGE:SOURce CHANnel" + ch.Substring(2)) & _comm.Send(":TRIGger:EDGE:LEVel " + level.ToString());
+            return _comm.Send(":TRIGger:EDGE:SOURce CHANnel" + ch.Substring(2)) & _comm.Send(":TRIGger:EDGE:LEVel " + level.ToString(CultureInfo.InvariantCulture));
         }
 
         /// <summary>
@@ -159,7 +160,7 @@ namespace MelviRix.Osci
             }
             if (result)
             {
-                result &= _comm.Send(":TIMebase:MAIN:SCALe " + range.ToString());
+                result &= _comm.Send(":TIMebase:MAIN:SCALe " + range.ToString(CultureInfo.InvariantCulture));
             }
 
             return result;
@@ -177,12 +178,12 @@ namespace MelviRix.Osci
             if (_comm != null)
             {
                 double mdepth = 0;
-                ret = _comm.QueryAndParseValue(":ACQuire:MDEPth?", double.TryParse, ref mdepth);
+                ret = _comm.QueryAndParseValue(":ACQuire:MDEPth?", ParseInvariant, ref mdepth);
                 if (ret)
                 {
                     recordLength = (long)Math.Round(mdepth);
                     double srate = 0;
-                    ret = _comm.QueryAndParseValue(":ACQuire:SRATe?", double.TryParse, ref srate);
+                    ret = _comm.QueryAndParseValue(":ACQuire:SRATe?", ParseInvariant, ref srate);
                     if (ret)
                     {
                         sampleRate = (long)Math.Round(srate);
@@ -275,7 +276,7 @@ namespace MelviRix.Osci
             double dur = 0;
             if (_comm != null)
             {
-                if (_comm.QueryValue(":ACQuire:MDEPth?", double.TryParse, ref dur))
+                if (_comm.QueryValue(":ACQuire:MDEPth?", ParseInvariant, ref dur))
                 {
                     length = Convert.ToInt64(dur);
                     result = true;
@@ -299,16 +300,16 @@ namespace MelviRix.Osci
 
             var result = true;
             double mainScale = 1, srate = 1;
-            result = result & _comm.QueryValue(":TIMebase:MAIN:SCALe?", double.TryParse, ref mainScale);
+            result = result & _comm.QueryValue(":TIMebase:MAIN:SCALe?", ParseInvariant, ref mainScale);
             double mainOffset = 0;
-            result = result & _comm.QueryValue(":TIMebase:MAIN:OFFSet?", double.TryParse, ref mainOffset);
+            result = result & _comm.QueryValue(":TIMebase:MAIN:OFFSet?", ParseInvariant, ref mainOffset);
 
             double tmp = 0;
             double promain = 0;
-            result = result & _comm.QueryValue(":TIMebase:MAIN:SCALe?", double.TryParse, ref tmp);
+            result = result & _comm.QueryValue(":TIMebase:MAIN:SCALe?", ParseInvariant, ref tmp);
             promain = tmp * 10;
             double mdepth = 0;
-            result = result & _comm.QueryValue(":ACQuire:MDEPth?", double.TryParse, ref mdepth) & _comm.QueryValue(":ACQuire:SRATe?", double.TryParse, ref srate);
+            result = result & _comm.QueryValue(":ACQuire:MDEPth?", ParseInvariant, ref mdepth) & _comm.QueryValue(":ACQuire:SRATe?", ParseInvariant, ref srate);
             if (result)
             {
                 interval = 1 / srate;
@@ -327,7 +328,7 @@ namespace MelviRix.Osci
             scale = 1;
 
             double yIncr = 0;
-            var result = _comm.Send(":WAVeform:FORMat WORD") & _comm.QueryValue(":WAVeform:YINCrement?", double.TryParse, ref yIncr);
+            var result = _comm.Send(":WAVeform:FORMat WORD") & _comm.QueryValue(":WAVeform:YINCrement?", ParseInvariant, ref yIncr);
             int yorign = 0;
             result = result & _comm.QueryValue(":WAVeform:YORigin?", int.TryParse, ref yorign);
             if (result)
@@ -659,6 +660,12 @@ namespace MelviRix.Osci
                 result = SetChTrigger(ch, level);
             }
             return result;
+        }
+
+        // Replies are parsed with the invariant culture, so "12.5" reads as 12.5 on any host.
+        private static bool ParseInvariant(string s, out double value)
+        {
+            return double.TryParse(s, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out value);
         }
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Threading;
 using MelviRix.Log;
@@ -202,7 +203,7 @@ namespace MelviRix.Osci
                 }
 
                 double interval = 1;
-                if (ret && comm.QueryValue(":ACQuire:RECorder:SINTerval?", double.TryParse, ref interval))
+                if (ret && comm.QueryValue(":ACQuire:RECorder:SINTerval?", ParseInvariant, ref interval))
                 {
                     // Stores the sample interval as a rate in samples per second. Example: 0.001 s
                     // gives 1000. A zero interval would produce infinity before the cast.
@@ -218,7 +219,7 @@ namespace MelviRix.Osci
             else
             {
                 double dRTime = 1;
-                if (ret && comm.QueryValue(":acquire:rlength?", double.TryParse, ref dRTime))
+                if (ret && comm.QueryValue(":acquire:rlength?", ParseInvariant, ref dRTime))
                 {
                     Device.RecordTime = (long)dRTime;
                 }
@@ -228,7 +229,7 @@ namespace MelviRix.Osci
                 }
 
                 double dSrate = 1;
-                if (ret && comm.QueryValue(":timebase:srate?", double.TryParse, ref dSrate))
+                if (ret && comm.QueryValue(":timebase:srate?", ParseInvariant, ref dSrate))
                 {
                     Device.SampleRate = (long)dSrate;
                 }
@@ -238,7 +239,7 @@ namespace MelviRix.Osci
                 }
 
                 double dPreTrig = 10;
-                if (ret && comm.QueryValue(":TRIGGER:POSITION?", double.TryParse, ref dPreTrig))
+                if (ret && comm.QueryValue(":TRIGGER:POSITION?", ParseInvariant, ref dPreTrig))
                 {
                     Device.PreTrigger = dPreTrig;
                 }
@@ -335,7 +336,7 @@ namespace MelviRix.Osci
                 }
 
                 double interval = 1;
-                if (ret && comm.QueryValue(":ACQuire:RECorder:SINTerval?", double.TryParse, ref interval))
+                if (ret && comm.QueryValue(":ACQuire:RECorder:SINTerval?", ParseInvariant, ref interval))
                 {
                     Device.SampleRate = (long)Math.Round(1 / interval);
                 }
@@ -349,7 +350,7 @@ namespace MelviRix.Osci
             else
             {
                 double dRTime = 1;
-                if (ret && comm.QueryValue(":acquire:rlength?", double.TryParse, ref dRTime))
+                if (ret && comm.QueryValue(":acquire:rlength?", ParseInvariant, ref dRTime))
                 {
                     Device.RecordTime = (long)dRTime;
                 }
@@ -359,7 +360,7 @@ namespace MelviRix.Osci
                 }
 
                 double dSrate = 1;
-                if (ret && comm.QueryValue(":timebase:srate?", double.TryParse, ref dSrate))
+                if (ret && comm.QueryValue(":timebase:srate?", ParseInvariant, ref dSrate))
                 {
                     Device.SampleRate = (long)dSrate;
                 }
@@ -369,7 +370,7 @@ namespace MelviRix.Osci
                 }
 
                 double dPreTrig = 10;
-                if (ret && comm.QueryValue(":TRIGGER:POSITION?", double.TryParse, ref dPreTrig))
+                if (ret && comm.QueryValue(":TRIGGER:POSITION?", ParseInvariant, ref dPreTrig))
                 {
                     Device.PreTrigger = dPreTrig;
                 }
@@ -480,7 +481,7 @@ namespace MelviRix.Osci
                     // 「:STARt」コマンドで測定が始まるため、測定開始時にこの設定を変更する。    2017/12/4
 
                     //サンプリング間隔
-                    ret = comm.Send(":ACQuire:RECorder:SINTerval " + (1.0 / Device.SampleRate).ToString());
+                    ret = comm.Send(":ACQuire:RECorder:SINTerval " + (1.0 / Device.SampleRate).ToString(CultureInfo.InvariantCulture));
                 }
             }
             else
@@ -515,7 +516,7 @@ namespace MelviRix.Osci
                 }
                 if (ret && Device.AcquisitionMode == AcquisitionModeType.RECS)
                 {
-                    ret = comm.Send(":TRIGGER:POSITION " + Device.PreTrigger.ToString("F1"));
+                    ret = comm.Send(":TRIGGER:POSITION " + Device.PreTrigger.ToString("F1", CultureInfo.InvariantCulture));
                 }
             }
 
@@ -806,7 +807,7 @@ namespace MelviRix.Osci
                 // Starts at 1 so the division below cannot be by zero when the interval query
                 // fails.
                 long srate = 1; // 0割対策
-                if(ret && comm.QueryValue(":ACQuire:RECorder:SINTerval?", double.TryParse, ref interval))
+                if(ret && comm.QueryValue(":ACQuire:RECorder:SINTerval?", ParseInvariant, ref interval))
                 {
                     srate = Math.Max(1, (long)Math.Round(1 / interval));
                 }
@@ -865,7 +866,7 @@ namespace MelviRix.Osci
                 double div = CalcDiv(ch.Range);
                 if (div > 0)
                 {
-                    ret = comm.Send(strChNo + "vdiv " + div.ToString("F3"));
+                    ret = comm.Send(strChNo + "vdiv " + div.ToString("F3", CultureInfo.InvariantCulture));
                 }
 
                 if (ret)
@@ -879,7 +880,7 @@ namespace MelviRix.Osci
                     {
                         range = range * ch.A;
                     }
-                    ret = comm.Send(strChNo + "scale -" + range.ToString("F3") + "," + range.ToString("F3"));
+                    ret = comm.Send(strChNo + "scale -" + range.ToString("F3", CultureInfo.InvariantCulture) + "," + range.ToString("F3", CultureInfo.InvariantCulture));
                 }
             }
 
@@ -947,16 +948,16 @@ namespace MelviRix.Osci
             {
                 // The value is given in volts and converted to millivolts to get the RangeType.
                 // Example: "0.5" gives 500.
-                RangeType range = (RangeType)(Convert.ToInt32(Convert.ToDouble(value) * 1000));
+                RangeType range = (RangeType)(Convert.ToInt32(Convert.ToDouble(value, CultureInfo.InvariantCulture) * 1000));
                 double div = CalcDiv(range);
                 if (div > 0)
                 {
-                    ret = calibComm.Send(strChNo + "vdiv " + div.ToString("F3"));
+                    ret = calibComm.Send(strChNo + "vdiv " + div.ToString("F3", CultureInfo.InvariantCulture));
 
                     // The scale spans ±10 divisions. Example: 0.5 V/div gives -5.000,5.000. The
                     // result of the vdiv send is overwritten by the scale send.
                     double big = div * 10;
-                    ret = calibComm.Send(strChNo + "scale -" + big.ToString("F3") + "," + big.ToString("F3"));
+                    ret = calibComm.Send(strChNo + "scale -" + big.ToString("F3", CultureInfo.InvariantCulture) + "," + big.ToString("F3", CultureInfo.InvariantCulture));
                 }
             }
             else if (func == CalibProperty.Direct)
@@ -979,15 +980,15 @@ namespace MelviRix.Osci
                 double div = CalcDiv(range);
                 if (div > 0)
                 {
-                    ret = calibComm.Send(strChNo + "vdiv " + div.ToString("F3"));
+                    ret = calibComm.Send(strChNo + "vdiv " + div.ToString("F3", CultureInfo.InvariantCulture));
 
                     double big = div * 10;
-                    ret = calibComm.Send(strChNo + "scale -" + big.ToString("F3") + "," + big.ToString("F3"));
+                    ret = calibComm.Send(strChNo + "scale -" + big.ToString("F3", CultureInfo.InvariantCulture) + "," + big.ToString("F3", CultureInfo.InvariantCulture));
                 }
             }
             else if (func == CalibProperty.LogicABGain)
             {
-                double gain = Convert.ToDouble(value);
+                double gain = Convert.ToDouble(value, CultureInfo.InvariantCulture);
                 // A gain of 1000 means 1:1, so linear scaling is switched off. The A value is
                 // still sent as 1000/gain. Example: a gain of 500 gives A = 2. A gain of 0 would
                 // send an infinite value.
@@ -1002,7 +1003,7 @@ namespace MelviRix.Osci
 
                 if (ret)
                 {
-                    ret = calibComm.Send(strChNo + "LScale:AValue " + (1000.0 / gain));
+                    ret = calibComm.Send(strChNo + "LScale:AValue " + (1000.0 / gain).ToString(CultureInfo.InvariantCulture));
                 }
             }
 
@@ -1123,7 +1124,7 @@ namespace MelviRix.Osci
             if (ret)
             {
                 double div = 1;
-                ret = comm.QueryValue(strMAIN + "vdiv?", double.TryParse, ref div);
+                ret = comm.QueryValue(strMAIN + "vdiv?", ParseInvariant, ref div);
                 if (ret)
                 {
                     ch.Range = CalcRange(div);
@@ -1141,7 +1142,7 @@ namespace MelviRix.Osci
             if (ret && ch.ABModeOn)
             {
                 double a = 1;
-                ret = comm.QueryValue(strMAIN + "LScale:AValue?", double.TryParse, ref a);
+                ret = comm.QueryValue(strMAIN + "LScale:AValue?", ParseInvariant, ref a);
                 if (ret)
                 {
                     ch.A = a;
@@ -1150,7 +1151,7 @@ namespace MelviRix.Osci
             if (ret && ch.ABModeOn)
             {
                 double b = 1;
-                ret = comm.QueryValue(strMAIN + "LScale:BValue?", double.TryParse, ref b);
+                ret = comm.QueryValue(strMAIN + "LScale:BValue?", ParseInvariant, ref b);
                 if (ret)
                 {
                     ch.B = b;
@@ -1170,7 +1171,7 @@ namespace MelviRix.Osci
             if (ret)
             {
                 double scale = 1;
-                ret = comm.QueryValue(String.Format(":MONITOR:GAIN:CHANNEL{0}?", ch.ChNo), double.TryParse, ref scale);
+                ret = comm.QueryValue(String.Format(":MONITOR:GAIN:CHANNEL{0}?", ch.ChNo), ParseInvariant, ref scale);
                 if (ret)
                 {
                     ch.Scale = scale;
@@ -1179,7 +1180,7 @@ namespace MelviRix.Osci
             if (ret)
             {
                 double offset = 0;
-                ret = comm.QueryValue(String.Format(":MONITOR:OFFSET:CHANNEL{0}?", ch.ChNo), double.TryParse, ref offset);
+                ret = comm.QueryValue(String.Format(":MONITOR:OFFSET:CHANNEL{0}?", ch.ChNo), ParseInvariant, ref offset);
                 if (ret)
                 {
                     ch.Offset = offset;
@@ -1218,7 +1219,7 @@ namespace MelviRix.Osci
             if (ret && Device.AcquisitionMode == AcquisitionModeType.RECS)
             {
                 double trigLevel = 0;
-                ret = comm.QueryValue(":TRIGger:source" + strMAIN + "level?", double.TryParse, ref trigLevel);
+                ret = comm.QueryValue(":TRIGger:source" + strMAIN + "level?", ParseInvariant, ref trigLevel);
                 if (ret)
                 {
                     ch.TriggerLevel = trigLevel; //0.001 Vfsが単位 EX. 1Vf.s => 1000表示
@@ -1227,7 +1228,7 @@ namespace MelviRix.Osci
             if (ret && Device.AcquisitionMode == AcquisitionModeType.RECS)
             {
                 double window = 0;
-                ret = comm.QueryValue(":TRIGger:source" + strMAIN + "width?", double.TryParse, ref window);
+                ret = comm.QueryValue(":TRIGger:source" + strMAIN + "width?", ParseInvariant, ref window);
                 if (ret)
                 {
                     ch.TriggerWin = window; //0.01 divが単位 EX. 2.5div => 250表示
@@ -1299,7 +1300,7 @@ namespace MelviRix.Osci
                 if (ret)
                 {
                     double div = 1;
-                    ret = comm.QueryValue(strSUBCH + "vdiv?", double.TryParse, ref div);
+                    ret = comm.QueryValue(strSUBCH + "vdiv?", ParseInvariant, ref div);
                     if (ret)
                     {
                         ch.Range = CalcRange(div);
@@ -1317,7 +1318,7 @@ namespace MelviRix.Osci
                 if (ret && ch.ABModeOn)
                 {
                     double a = 1;
-                    ret = comm.QueryValue(strSUBCH + "LScale:AValue?", double.TryParse, ref a);
+                    ret = comm.QueryValue(strSUBCH + "LScale:AValue?", ParseInvariant, ref a);
                     if (ret)
                     {
                         ch.A = a;
@@ -1326,7 +1327,7 @@ namespace MelviRix.Osci
                 if (ret && ch.ABModeOn)
                 {
                     double b = 1;
-                    ret = comm.QueryValue(strSUBCH + "LScale:BValue?", double.TryParse, ref b);
+                    ret = comm.QueryValue(strSUBCH + "LScale:BValue?", ParseInvariant, ref b);
                     if (ret)
                     {
                         ch.B = b;
@@ -1344,7 +1345,7 @@ namespace MelviRix.Osci
                 if (ret)
                 {
                     double scale = 1;
-                    ret = comm.QueryValue(String.Format(":MONITOR:GAIN:CHANNEL{0}:SCHANNEL{1}?", mainChNo, subChNo), double.TryParse, ref scale);
+                    ret = comm.QueryValue(String.Format(":MONITOR:GAIN:CHANNEL{0}:SCHANNEL{1}?", mainChNo, subChNo), ParseInvariant, ref scale);
                     if (ret)
                     {
                         ch.Scale = scale;
@@ -1353,7 +1354,7 @@ namespace MelviRix.Osci
                 if (ret)
                 {
                     double offset = 0;
-                    ret = comm.QueryValue(String.Format(":MONITOR:OFFSET:CHANNEL{0}:SCHANNEL{1}?", mainChNo, subChNo), double.TryParse, ref offset);
+                    ret = comm.QueryValue(String.Format(":MONITOR:OFFSET:CHANNEL{0}:SCHANNEL{1}?", mainChNo, subChNo), ParseInvariant, ref offset);
                     if (ret)
                     {
                         ch.Offset = offset;
@@ -1390,7 +1391,7 @@ namespace MelviRix.Osci
                 if (ret && Device.AcquisitionMode == AcquisitionModeType.RECS)
                 {
                     double trigLevel = 0;
-                    ret = comm.QueryValue(":TRIGger:source" + strSUBCH + "level?", double.TryParse, ref trigLevel);
+                    ret = comm.QueryValue(":TRIGger:source" + strSUBCH + "level?", ParseInvariant, ref trigLevel);
                     if (ret)
                     {
                         ch.TriggerLevel = trigLevel; //0.001 Vfsが単位 EX. 1Vf.s => 1000表示
@@ -1399,7 +1400,7 @@ namespace MelviRix.Osci
                 if (ret && Device.AcquisitionMode == AcquisitionModeType.RECS)
                 {
                     double window = 0;
-                    ret = comm.QueryValue(":TRIGger:source" + strSUBCH + "width?", double.TryParse, ref window);
+                    ret = comm.QueryValue(":TRIGger:source" + strSUBCH + "width?", ParseInvariant, ref window);
                     if (ret)
                     {
                         ch.TriggerWin = window; //0.01 divが単位 EX. 2.5div => 250表示
@@ -1454,7 +1455,7 @@ namespace MelviRix.Osci
             if (ret)
             {
                 double scale = 1;
-                ret = comm.QueryValue(String.Format(":MONITOR:GAIN:CHANNEL{0}?", ch.ChNo), double.TryParse, ref scale);
+                ret = comm.QueryValue(String.Format(":MONITOR:GAIN:CHANNEL{0}?", ch.ChNo), ParseInvariant, ref scale);
                 if (ret)
                 {
                     ch.Scale = scale;
@@ -1463,7 +1464,7 @@ namespace MelviRix.Osci
             if (ret)
             {
                 double offset = 0;
-                ret = comm.QueryValue(String.Format(":MONITOR:OFFSET:CHANNEL{0}?", ch.ChNo), double.TryParse, ref offset);
+                ret = comm.QueryValue(String.Format(":MONITOR:OFFSET:CHANNEL{0}?", ch.ChNo), ParseInvariant, ref offset);
                 if (ret)
                 {
                     ch.Offset = offset;
@@ -1528,7 +1529,7 @@ namespace MelviRix.Osci
                 double div = CalcDiv(ch.Range);
                 if (div > 0)
                 {
-                    ret = comm.Send(strChNo + "vdiv " + div.ToString("F3"));
+                    ret = comm.Send(strChNo + "vdiv " + div.ToString("F3", CultureInfo.InvariantCulture));
                     // The vdiv result is overwritten by the scale send that follows, so only a
                     // failed scale send stops the remaining steps.
                     double range = div * 10;
@@ -1536,7 +1537,7 @@ namespace MelviRix.Osci
                     {
                         range = range * ch.A;
                     }
-                    ret = comm.Send(strChNo + "scale -" + range.ToString("F3") + "," + range.ToString("F3"));
+                    ret = comm.Send(strChNo + "scale -" + range.ToString("F3", CultureInfo.InvariantCulture) + "," + range.ToString("F3", CultureInfo.InvariantCulture));
                 }
             }
 
@@ -1553,11 +1554,11 @@ namespace MelviRix.Osci
             }
             if (ret && ch.ABModeOn)
             {
-                ret = comm.Send(strChNo + "LScale:AValue " + ch.A.ToString("F3"));
+                ret = comm.Send(strChNo + "LScale:AValue " + ch.A.ToString("F3", CultureInfo.InvariantCulture));
             }
             if (ret && ch.ABModeOn)
             {
-                ret = comm.Send(strChNo + "LScale:BValue " + ch.B.ToString("F3"));
+                ret = comm.Send(strChNo + "LScale:BValue " + ch.B.ToString("F3", CultureInfo.InvariantCulture));
             }
             if (ret && ch.ABModeOn)
             {
@@ -1573,11 +1574,11 @@ namespace MelviRix.Osci
             }
             if (ret && Device.AcquisitionMode == AcquisitionModeType.RECS)
             {
-                ret = comm.Send(":TRIGger:source" + strChNo + "level " + ch.TriggerLevel.ToString());
+                ret = comm.Send(":TRIGger:source" + strChNo + "level " + ch.TriggerLevel.ToString(CultureInfo.InvariantCulture));
             }
             if (ret && Device.AcquisitionMode == AcquisitionModeType.RECS)
             {
-                ret = comm.Send(":TRIGger:source" + strChNo + "width " + ch.TriggerWin.ToString());
+                ret = comm.Send(":TRIGger:source" + strChNo + "width " + ch.TriggerWin.ToString(CultureInfo.InvariantCulture));
             }
             return ret;
         }
@@ -1669,6 +1670,12 @@ namespace MelviRix.Osci
             return (int)range / 10000.0;
         }
 
+        // Replies are parsed with the invariant culture, so "12.5" reads as 12.5 on any host.
+        private static bool ParseInvariant(string s, out double value)
+        {
+            return double.TryParse(s, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out value);
+        }
+
         /// <summary>
         /// Builds a "ch,sub" pair when there is a sub-channel and just "ch" when there is not.
         /// Example: 2 and 1 give "2,1".
@@ -1700,7 +1707,7 @@ namespace MelviRix.Osci
             }
             else
             {
-                retBWidth = (int)(Convert.ToDouble(strBWidth) * 1000);
+                retBWidth = (int)(Convert.ToDouble(strBWidth, CultureInfo.InvariantCulture) * 1000);
             }
             return retBWidth;
         }
@@ -1740,7 +1747,7 @@ namespace MelviRix.Osci
                     num2 = value / 1000000000.0;
                     str2 = "MHz";
                 }
-                val = num2.ToString() + str2;
+                val = num2.ToString(CultureInfo.InvariantCulture) + str2;
             }
             return val;
         }

@@ -2,6 +2,7 @@ namespace MelviRix.Osci
 {
     using System;
     using System.Collections.Generic;
+    using System.Globalization;
     using System.Linq;
     using MelviRix.TMCTL;
 
@@ -218,7 +219,7 @@ namespace MelviRix.Osci
             }
 
             double recordTime = 1;
-            if (bSucceeded && comm.QueryValue(":acquire:rlength?", double.TryParse, ref recordTime))
+            if (bSucceeded && comm.QueryValue(":acquire:rlength?", ParseInvariant, ref recordTime))
             {
                 Device.RecordTime = (long)recordTime;
             }
@@ -228,7 +229,7 @@ namespace MelviRix.Osci
             }
 
             double sampleRate = 1;
-            if (bSucceeded && comm.QueryValue(":timebase:srate?", double.TryParse, ref sampleRate))
+            if (bSucceeded && comm.QueryValue(":timebase:srate?", ParseInvariant, ref sampleRate))
             {
                 Device.SampleRate = (long)sampleRate;
             }
@@ -238,7 +239,7 @@ namespace MelviRix.Osci
             }
 
             double preTrigger = 10;
-            if (bSucceeded && comm.QueryValue(":TRIGGER:POSITION?", double.TryParse, ref preTrigger))
+            if (bSucceeded && comm.QueryValue(":TRIGGER:POSITION?", ParseInvariant, ref preTrigger))
             {
                 Device.PreTrigger = preTrigger;
             }
@@ -311,7 +312,7 @@ namespace MelviRix.Osci
             }
 
             double recordTime = 1;
-            if (bSucceeded && comm.QueryValue(":acquire:rlength?", double.TryParse, ref recordTime))
+            if (bSucceeded && comm.QueryValue(":acquire:rlength?", ParseInvariant, ref recordTime))
             {
                 Device.RecordTime = (long)recordTime;
             }
@@ -321,7 +322,7 @@ namespace MelviRix.Osci
             }
 
             double sampleRate = 1;
-            if (bSucceeded && comm.QueryValue(":timebase:srate?", double.TryParse, ref sampleRate))
+            if (bSucceeded && comm.QueryValue(":timebase:srate?", ParseInvariant, ref sampleRate))
             {
                 Device.SampleRate = (long)sampleRate;
             }
@@ -331,7 +332,7 @@ namespace MelviRix.Osci
             }
 
             double preTrigger = 10;
-            if (bSucceeded && comm.QueryValue(":TRIGGER:POSITION?", double.TryParse, ref preTrigger))
+            if (bSucceeded && comm.QueryValue(":TRIGGER:POSITION?", ParseInvariant, ref preTrigger))
             {
                 Device.PreTrigger = preTrigger;
             }
@@ -460,7 +461,7 @@ namespace MelviRix.Osci
             {
                 // The pre-trigger value is sent with one decimal place, for example 10 is sent as
                 // "10.0".
-                bSucceeded = comm.Send(":TRIGGER:POSITION " + Device.PreTrigger.ToString("F1"));
+                bSucceeded = comm.Send(":TRIGGER:POSITION " + Device.PreTrigger.ToString("F1", CultureInfo.InvariantCulture));
             }
 
             return bSucceeded;
@@ -817,7 +818,7 @@ namespace MelviRix.Osci
                 double dDiv = CalcDiv(ch.Range);
                 if (0 < dDiv)
                 {
-                    bSucceeded = comm.Send(chPrefix + "vdiv " + dDiv.ToString("F3"));
+                    bSucceeded = comm.Send(chPrefix + "vdiv " + dDiv.ToString("F3", CultureInfo.InvariantCulture));
                     bFailed |= !bSucceeded;
                 }
             }
@@ -876,7 +877,7 @@ namespace MelviRix.Osci
                 int iValue = 0;
                 if (value.ToUpper().EndsWith("MV"))
                 {
-                    iValue = Convert.ToInt32(Convert.ToDouble(value.ToUpper().Replace("MV", "")));
+                    iValue = Convert.ToInt32(Convert.ToDouble(value.ToUpper().Replace("MV", ""), CultureInfo.InvariantCulture));
                 }
                 else
                 {
@@ -884,13 +885,13 @@ namespace MelviRix.Osci
                     // "2V" gives 2000) and then cast directly to RangeType. That is a different
                     // scale from CalcRange, which uses units of 1/10000 V/div, so the cast is only
                     // meaningful if the RangeType values are defined in millivolts.
-                    iValue = Convert.ToInt32(Convert.ToDouble(value.ToUpper().Replace("V", "")) * 1000);
+                    iValue = Convert.ToInt32(Convert.ToDouble(value.ToUpper().Replace("V", ""), CultureInfo.InvariantCulture) * 1000);
                 }
                 RangeType range = (RangeType)iValue;
                 double dDiv = CalcDiv(range);
                 if (0 < dDiv)
                 {
-                    bSucceeded = calibComm.Send(chPrefix + "vdiv " + dDiv.ToString("F3"));
+                    bSucceeded = calibComm.Send(chPrefix + "vdiv " + dDiv.ToString("F3", CultureInfo.InvariantCulture));
                 }
             }
             else if (func == CalibProperty.ExtInputRange)
@@ -913,12 +914,12 @@ namespace MelviRix.Osci
                 double dDiv = CalcDiv(range);
                 if (0 < dDiv)
                 {
-                    bSucceeded = calibComm.Send(chPrefix + "vdiv " + dDiv.ToString("F3"));
+                    bSucceeded = calibComm.Send(chPrefix + "vdiv " + dDiv.ToString("F3", CultureInfo.InvariantCulture));
                 }
             }
             else if (func == CalibProperty.ABMode)
             {
-                double dCnvRatio = Convert.ToDouble(value);
+                double dCnvRatio = Convert.ToDouble(value, CultureInfo.InvariantCulture);
                 if (dCnvRatio == 1000)
                 {
                     bSucceeded = calibComm.Send(chPrefix + "LScale:MODE OFF");
@@ -931,7 +932,7 @@ namespace MelviRix.Osci
                 {
                     // The A coefficient is 1000 divided by the ratio, so a ratio of 500 sends 2
                     // and a ratio of 1000 sends 1. A ratio of 0 sends Infinity.
-                    bSucceeded = calibComm.Send(chPrefix + "LScale:AValue " + (1000 / dCnvRatio));
+                    bSucceeded = calibComm.Send(chPrefix + "LScale:AValue " + (1000 / dCnvRatio).ToString(CultureInfo.InvariantCulture));
                 }
             }
             else if (func == CalibProperty.BWidth)
@@ -1086,7 +1087,7 @@ namespace MelviRix.Osci
             if (bSucceeded)
             {
                 double range = 1;
-                bSucceeded = comm.QueryValue(strPre2 + "vdiv?", double.TryParse, ref range);
+                bSucceeded = comm.QueryValue(strPre2 + "vdiv?", ParseInvariant, ref range);
                 if (bSucceeded)
                 {
                     ch.Range = CalcRange(range);
@@ -1104,7 +1105,7 @@ namespace MelviRix.Osci
             if (bSucceeded && ch.ABModeOn)
             {
                 double dValue = 1;
-                bSucceeded = comm.QueryValue(strPre2 + "LScale:AValue?", double.TryParse, ref dValue);
+                bSucceeded = comm.QueryValue(strPre2 + "LScale:AValue?", ParseInvariant, ref dValue);
                 if (bSucceeded)
                 {
                     ch.A = dValue;
@@ -1113,7 +1114,7 @@ namespace MelviRix.Osci
             if (bSucceeded && ch.ABModeOn)
             {
                 double dValue = 1;
-                bSucceeded = comm.QueryValue(strPre2 + "LScale:BValue?", double.TryParse, ref dValue);
+                bSucceeded = comm.QueryValue(strPre2 + "LScale:BValue?", ParseInvariant, ref dValue);
                 if (bSucceeded)
                 {
                     ch.B = dValue;
@@ -1146,7 +1147,7 @@ namespace MelviRix.Osci
             if (bSucceeded)
             {
                 double monGain = 1;
-                bSucceeded = comm.QueryValue(string.Format(":MONITOR:GAIN:CHANNEL{0}?", chNo), double.TryParse, ref monGain);
+                bSucceeded = comm.QueryValue(string.Format(":MONITOR:GAIN:CHANNEL{0}?", chNo), ParseInvariant, ref monGain);
                 if (bSucceeded)
                 {
                     ch.Scale = monGain;
@@ -1155,7 +1156,7 @@ namespace MelviRix.Osci
             if (bSucceeded)
             {
                 double monOffset = 0;
-                bSucceeded = comm.QueryValue(string.Format(":MONITOR:OFFSET:CHANNEL{0}?", chNo), double.TryParse, ref monOffset);
+                bSucceeded = comm.QueryValue(string.Format(":MONITOR:OFFSET:CHANNEL{0}?", chNo), ParseInvariant, ref monOffset);
                 if (bSucceeded)
                 {                    
                     ch.Offset = monOffset;
@@ -1194,7 +1195,7 @@ namespace MelviRix.Osci
             if (bSucceeded && (Device.AcquisitionMode == AcquisitionModeType.FAST))
             {
                 double triggerLevel = 0;
-                bSucceeded = comm.QueryValue(":TRIGger:source" + strPre + "level?", double.TryParse, ref triggerLevel);
+                bSucceeded = comm.QueryValue(":TRIGger:source" + strPre + "level?", ParseInvariant, ref triggerLevel);
                 if (bSucceeded)
                 {
                     ch.TriggerLevel = triggerLevel;
@@ -1203,7 +1204,7 @@ namespace MelviRix.Osci
             if (bSucceeded && (Device.AcquisitionMode == AcquisitionModeType.FAST))
             {
                 double triggerWin = 0;
-                bSucceeded = comm.QueryValue(":TRIGger:source" + strPre + "width?", double.TryParse, ref triggerWin);
+                bSucceeded = comm.QueryValue(":TRIGger:source" + strPre + "width?", ParseInvariant, ref triggerWin);
                 if (bSucceeded)
                 {
                     ch.TriggerWin = triggerWin;
@@ -1293,7 +1294,7 @@ namespace MelviRix.Osci
                 if (bSucceeded)
                 {
                     double range = 1;
-                    bSucceeded = comm.QueryValue(strPre2 + "vdiv?", double.TryParse, ref range);
+                    bSucceeded = comm.QueryValue(strPre2 + "vdiv?", ParseInvariant, ref range);
                     if (bSucceeded)
                     {
                         ch.Range = CalcRange(range);
@@ -1311,7 +1312,7 @@ namespace MelviRix.Osci
                 if (bSucceeded && ch.ABModeOn)
                 {
                     double dValue = 1;
-                    bSucceeded = comm.QueryValue(strPre2 + "LScale:AValue?", double.TryParse, ref dValue);
+                    bSucceeded = comm.QueryValue(strPre2 + "LScale:AValue?", ParseInvariant, ref dValue);
                     if (bSucceeded)
                     {
                         ch.A = dValue;
@@ -1320,7 +1321,7 @@ namespace MelviRix.Osci
                 if (bSucceeded && ch.ABModeOn)
                 {
                     double dValue = 1;
-                    bSucceeded = comm.QueryValue(strPre2 + "LScale:BValue?", double.TryParse, ref dValue);
+                    bSucceeded = comm.QueryValue(strPre2 + "LScale:BValue?", ParseInvariant, ref dValue);
                     if (bSucceeded)
                     {
                         ch.B = dValue;
@@ -1338,7 +1339,7 @@ namespace MelviRix.Osci
                 if (bSucceeded)
                 {
                     double monGain = 1;
-                    bSucceeded = comm.QueryValue(string.Format(":MONITOR:GAIN:CHANNEL{0}:SCHANNEL{1}?", mainChNo, subChNo), double.TryParse, ref monGain);
+                    bSucceeded = comm.QueryValue(string.Format(":MONITOR:GAIN:CHANNEL{0}:SCHANNEL{1}?", mainChNo, subChNo), ParseInvariant, ref monGain);
                     if (bSucceeded)
                     {
                         ch.Scale = monGain;
@@ -1347,7 +1348,7 @@ namespace MelviRix.Osci
                 if (bSucceeded)
                 {
                     double monOffset = 0;
-                    bSucceeded = comm.QueryValue(string.Format(":MONITOR:OFFSET:CHANNEL{0}:SCHANNEL{1}?", mainChNo, subChNo), double.TryParse, ref monOffset);
+                    bSucceeded = comm.QueryValue(string.Format(":MONITOR:OFFSET:CHANNEL{0}:SCHANNEL{1}?", mainChNo, subChNo), ParseInvariant, ref monOffset);
                     if (bSucceeded)
                     {
                         ch.Offset = monOffset;
@@ -1384,7 +1385,7 @@ namespace MelviRix.Osci
                 if (bSucceeded && (Device.AcquisitionMode == AcquisitionModeType.FAST))
                 {
                     double triggerLevel = 0;
-                    bSucceeded = comm.QueryValue(":TRIGger:source" + strPre2 + "level?", double.TryParse, ref triggerLevel);
+                    bSucceeded = comm.QueryValue(":TRIGger:source" + strPre2 + "level?", ParseInvariant, ref triggerLevel);
                     if (bSucceeded)
                     {
                         ch.TriggerLevel = triggerLevel;
@@ -1393,7 +1394,7 @@ namespace MelviRix.Osci
                 if (bSucceeded && (Device.AcquisitionMode == AcquisitionModeType.FAST))
                 {
                     double triggerWin = 0;
-                    bSucceeded = comm.QueryValue(":TRIGger:source" + strPre2 + "width?", double.TryParse, ref triggerWin);
+                    bSucceeded = comm.QueryValue(":TRIGger:source" + strPre2 + "width?", ParseInvariant, ref triggerWin);
                     if (bSucceeded)
                     {
                         ch.TriggerWin = triggerWin;
@@ -1462,7 +1463,7 @@ namespace MelviRix.Osci
             if (bSucceeded)
             {
                 double monGain = 1;
-                bSucceeded = comm.QueryValue(string.Format(":MONITOR:GAIN:CHANNEL{0}?", chNo), double.TryParse, ref monGain);
+                bSucceeded = comm.QueryValue(string.Format(":MONITOR:GAIN:CHANNEL{0}?", chNo), ParseInvariant, ref monGain);
                 if (bSucceeded)
                 {
                     ch.Scale = monGain;
@@ -1471,7 +1472,7 @@ namespace MelviRix.Osci
             if (bSucceeded)
             {
                 double monOffset = 0;
-                bSucceeded = comm.QueryValue(string.Format(":MONITOR:OFFSET:CHANNEL{0}?", chNo), double.TryParse, ref monOffset);
+                bSucceeded = comm.QueryValue(string.Format(":MONITOR:OFFSET:CHANNEL{0}?", chNo), ParseInvariant, ref monOffset);
                 if (bSucceeded)
                 {                    
                     ch.Offset = monOffset;
@@ -1542,7 +1543,7 @@ namespace MelviRix.Osci
                 double dDiv = CalcDiv(ch.Range);
                 if (0 < dDiv)
                 {
-                    bSucceeded = comm.Send(strPre2 + "vdiv " + dDiv.ToString("F3"));
+                    bSucceeded = comm.Send(strPre2 + "vdiv " + dDiv.ToString("F3", CultureInfo.InvariantCulture));
                 }
             }
             if (bSucceeded)
@@ -1558,11 +1559,11 @@ namespace MelviRix.Osci
             }
             if (bSucceeded && ch.ABModeOn)
             {
-                bSucceeded = comm.Send(strPre2 + "LScale:AValue " + ch.A.ToString("F3"));
+                bSucceeded = comm.Send(strPre2 + "LScale:AValue " + ch.A.ToString("F3", CultureInfo.InvariantCulture));
             }
             if (bSucceeded && ch.ABModeOn)
             {
-                bSucceeded = comm.Send(strPre2 + "LScale:BValue " + ch.B.ToString("F3"));
+                bSucceeded = comm.Send(strPre2 + "LScale:BValue " + ch.B.ToString("F3", CultureInfo.InvariantCulture));
             }
             if (bSucceeded && ch.ABModeOn)
             {
@@ -1581,11 +1582,11 @@ namespace MelviRix.Osci
             }
             if (bSucceeded && (Device.AcquisitionMode == AcquisitionModeType.FAST))
             {
-                bSucceeded = comm.Send(":TRIGger:source" + strPre + "level " + ch.TriggerLevel);
+                bSucceeded = comm.Send(":TRIGger:source" + strPre + "level " + ch.TriggerLevel.ToString(CultureInfo.InvariantCulture));
             }
             if (bSucceeded && (Device.AcquisitionMode == AcquisitionModeType.FAST))
             {
-                bSucceeded = comm.Send(":TRIGger:source" + strPre + "width " + ch.TriggerWin);
+                bSucceeded = comm.Send(":TRIGger:source" + strPre + "width " + ch.TriggerWin.ToString(CultureInfo.InvariantCulture));
             }
 
             return bSucceeded;
@@ -1715,6 +1716,12 @@ namespace MelviRix.Osci
             return (((int)range) / 10000.0);
         }
 
+        // Replies are parsed with the invariant culture, so "12.5" reads as 12.5 on any host.
+        private static bool ParseInvariant(string s, out double value)
+        {
+            return double.TryParse(s, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out value);
+        }
+
         /// <summary>
         /// コマンドのチャンネル番号部分を生成する
         /// </summary>
@@ -1751,7 +1758,7 @@ namespace MelviRix.Osci
             {
                 // Bandwidth is kept as the device's numeric reply times 1000 and truncated to an
                 // integer. CMakeBWidth reverses this, and 0 stands for FULL in both directions.
-                bw = (int)(Convert.ToDouble(strBWidth) * 1000);
+                bw = (int)(Convert.ToDouble(strBWidth, CultureInfo.InvariantCulture) * 1000);
             }
             return bw;
         }
@@ -1775,8 +1782,7 @@ namespace MelviRix.Osci
                 string sUnit = "Hz";
                 // The stored value is a thousandth of a hertz unit, so 500000 gives "500Hz",
                 // 40000000 gives "40kHz" and 2000000000 gives "2MHz". The formatting uses the
-                // current culture, so a culture with a comma decimal separator will put a comma
-                // into the command.
+                // invariant culture, so the decimal separator is always a point.
                 if (iBW < 1000 * 1000)
                 {
                     dBW = iBW / 1000.0;
@@ -1792,7 +1798,7 @@ namespace MelviRix.Osci
                     dBW = iBW / (1000.0 * 1000.0 * 1000.0);
                     sUnit = "MHz";
                 }
-                strBW = dBW.ToString() + sUnit;
+                strBW = dBW.ToString(CultureInfo.InvariantCulture) + sUnit;
             }
             return strBW;
         }

@@ -256,7 +256,7 @@ namespace MelviRix.Osci
             double rLength = 1;
             if (retv)
             {
-                retv = comm.QueryValue<double>(":acquire:rlength?", double.TryParse, ref rLength);
+                retv = comm.QueryValue<double>(":acquire:rlength?", ParseInvariant, ref rLength);
                 if (retv)
                 {
                     // The record length and the sample rate are truncated to whole numbers, so 2.5
@@ -268,7 +268,7 @@ namespace MelviRix.Osci
             double samplerateF = 1;
             if (retv)
             {
-                retv = comm.QueryValue<double>(":timebase:srate?", double.TryParse, ref samplerateF);
+                retv = comm.QueryValue<double>(":timebase:srate?", ParseInvariant, ref samplerateF);
                 if (retv)
                 {
                     Device.SampleRate = (long)samplerateF;
@@ -278,7 +278,7 @@ namespace MelviRix.Osci
             double pretrigger = 10;
             // A failed pre-trigger query keeps the old value and does not make the method fail.
             // Note that retv is not updated here.
-            if (retv && comm.QueryValue<double>(":TRIGGER:POSITION?", double.TryParse, ref pretrigger))
+            if (retv && comm.QueryValue<double>(":TRIGGER:POSITION?", ParseInvariant, ref pretrigger))
             {
                 Device.PreTrigger = pretrigger;
             }
@@ -356,7 +356,7 @@ namespace MelviRix.Osci
             double rLength = 1;
             if (retv)
             {
-                retv = comm.QueryValue<double>(":acquire:rlength?", double.TryParse, ref rLength);
+                retv = comm.QueryValue<double>(":acquire:rlength?", ParseInvariant, ref rLength);
                 if (retv)
                 {
                     Device.RecordTime = (long)rLength;
@@ -366,7 +366,7 @@ namespace MelviRix.Osci
             double samplerateF = 1;
             if (retv)
             {
-                retv = comm.QueryValue<double>(":timebase:srate?", double.TryParse, ref samplerateF);
+                retv = comm.QueryValue<double>(":timebase:srate?", ParseInvariant, ref samplerateF);
                 if (retv)
                 {
                     Device.SampleRate = (long)samplerateF;
@@ -374,7 +374,7 @@ namespace MelviRix.Osci
             }
   
             double pretrigger = 10;
-            if (retv && comm.QueryValue<double>(":TRIGGER:POSITION?", double.TryParse, ref pretrigger))
+            if (retv && comm.QueryValue<double>(":TRIGGER:POSITION?", ParseInvariant, ref pretrigger))
             {
                 Device.PreTrigger = pretrigger;
             }
@@ -497,7 +497,7 @@ namespace MelviRix.Osci
             if (retv && Device.AcquisitionMode == AcquisitionModeType.Roll)
             {
                 // One decimal place is sent, so 12.34 goes out as "12.3".
-                retv = comm.Send(":TRIGGER:POSITION " + Device.PreTrigger.ToString("F1"));
+                retv = comm.Send(":TRIGGER:POSITION " + Device.PreTrigger.ToString("F1", CultureInfo.InvariantCulture));
             }
 
             return retv;
@@ -594,7 +594,7 @@ namespace MelviRix.Osci
                     {
                         // The rate read before the mode change is sent again after it, so free-run
                         // acquisition keeps that rate.
-                        retv = comm.QueryValue<double>(":timebase:srate?", double.TryParse, ref saveSampleRateF);
+                        retv = comm.QueryValue<double>(":timebase:srate?", ParseInvariant, ref saveSampleRateF);
                     }
                     
 
@@ -605,7 +605,7 @@ namespace MelviRix.Osci
 
                     if (retv && isReadDevSampleRate)
                     {
-                        retv=comm.Send(":timebase:srate " + saveSampleRateF.ToString());
+                        retv=comm.Send(":timebase:srate " + saveSampleRateF.ToString(CultureInfo.InvariantCulture));
                     }
 
                     if (retv)
@@ -921,7 +921,7 @@ namespace MelviRix.Osci
                 double div = this.CalcDiv(item.Range);
                 if (div>0)
                 {
-                    retv=comm.Send(chCmd + "vdiv " + div.ToString("F3"));
+                    retv=comm.Send(chCmd + "vdiv " + div.ToString("F3", CultureInfo.InvariantCulture));
                     failed |= !retv;
                 }
             }
@@ -971,18 +971,18 @@ namespace MelviRix.Osci
                 // RangeType.
                 if (value.ToUpper().EndsWith("MV"))
                 {
-                    range = Convert.ToInt32(Convert.ToDouble(value.ToUpper().Replace("MV", "")));
+                    range = Convert.ToInt32(Convert.ToDouble(value.ToUpper().Replace("MV", ""), CultureInfo.InvariantCulture));
                 }
                 else
                 {
-                    range = Convert.ToInt32(Convert.ToDouble(value.ToUpper().Replace("V", "")) * 1000);
+                    range = Convert.ToInt32(Convert.ToDouble(value.ToUpper().Replace("V", ""), CultureInfo.InvariantCulture) * 1000);
                 }
                 var rangeEnum = (RangeType)range;
 
                 double div = this.CalcDiv(rangeEnum);
                 if (div > 0)
                 {
-                    retv = calibComm.Send(chCmd + "vdiv " + div.ToString("F3"));
+                    retv = calibComm.Send(chCmd + "vdiv " + div.ToString("F3", CultureInfo.InvariantCulture));
                 }
             }
             else if (func == CalibProperty.ProbeRange)
@@ -1004,12 +1004,12 @@ namespace MelviRix.Osci
                 var div = this.CalcDiv(rangeEnum);
                 if (div > 0)
                 {
-                    retv = calibComm.Send(chCmd + "vdiv " + div.ToString("F3"));
+                    retv = calibComm.Send(chCmd + "vdiv " + div.ToString("F3", CultureInfo.InvariantCulture));
                 }
             }
             else if (func == CalibProperty.ABLevel)
             {
-                double abLevelValue = Convert.ToDouble(value);
+                double abLevelValue = Convert.ToDouble(value, CultureInfo.InvariantCulture);
                 // A level of exactly 1000 turns scaling off. The A value 1000 / level is still
                 // sent, so a level of 500 sends A = 2.
                 if (abLevelValue == 1000)
@@ -1022,7 +1022,7 @@ namespace MelviRix.Osci
                 }
                 if (retv)
                 {
-                    retv = calibComm.Send(chCmd + "LScale:AValue " + (1000 / abLevelValue));
+                    retv = calibComm.Send(chCmd + "LScale:AValue " + (1000 / abLevelValue).ToString(CultureInfo.InvariantCulture));
                 }
             }
             else if (func == CalibProperty.BWidth)
@@ -1184,7 +1184,7 @@ namespace MelviRix.Osci
             if (retv)
             {
                 double dSens = 1;
-                retv = comm.QueryValue<double>(channelCommand1 + "vdiv?", double.TryParse, ref dSens);
+                retv = comm.QueryValue<double>(channelCommand1 + "vdiv?", ParseInvariant, ref dSens);
                 if (retv)
                 {
                     ch.Range = this.CalcRange(dSens);
@@ -1204,7 +1204,7 @@ namespace MelviRix.Osci
             if (retv && ch.ABModeOn)
             {
                 double A = 1;
-                retv = comm.QueryValue<double>(channelCommand1 + "LScale:AValue?", double.TryParse, ref A);
+                retv = comm.QueryValue<double>(channelCommand1 + "LScale:AValue?", ParseInvariant, ref A);
                 if (retv)
                 {
                     ch.A = A;
@@ -1214,7 +1214,7 @@ namespace MelviRix.Osci
             if (retv && ch.ABModeOn)
             {
                 double B = 1;
-                retv = comm.QueryValue<double>(channelCommand1 + "LScale:BValue?", double.TryParse, ref B);
+                retv = comm.QueryValue<double>(channelCommand1 + "LScale:BValue?", ParseInvariant, ref B);
                 if (retv)
                 {
                     ch.B = B;
@@ -1250,7 +1250,7 @@ namespace MelviRix.Osci
             if (retv)
             {
                 double scale = 1;
-                retv = comm.QueryValue<double>(string.Format(":MONITOR:GAIN:CHANNEL{0}?", chNo), double.TryParse, ref scale);
+                retv = comm.QueryValue<double>(string.Format(":MONITOR:GAIN:CHANNEL{0}?", chNo), ParseInvariant, ref scale);
                 if (retv)
                 {
                     ch.Scale = scale;
@@ -1260,7 +1260,7 @@ namespace MelviRix.Osci
             if (retv)
             {
                 double offset = 0;
-                retv = comm.QueryValue<double>(string.Format(":MONITOR:OFFSET:CHANNEL{0}?", chNo), double.TryParse, ref offset);
+                retv = comm.QueryValue<double>(string.Format(":MONITOR:OFFSET:CHANNEL{0}?", chNo), ParseInvariant, ref offset);
                 if (retv)
                 {
                     ch.Offset = offset;
@@ -1303,7 +1303,7 @@ namespace MelviRix.Osci
             if (retv && this.Device.AcquisitionMode == AcquisitionModeType.Roll)
             {
                 double triggerLevel = 0;
-                retv = comm.QueryValue<double>(":TRIGger:source" + channelCommand + "level?", double.TryParse, ref triggerLevel);
+                retv = comm.QueryValue<double>(":TRIGger:source" + channelCommand + "level?", ParseInvariant, ref triggerLevel);
                 if (retv)
                 {
                     ch.TriggerLevel = triggerLevel;
@@ -1313,7 +1313,7 @@ namespace MelviRix.Osci
             if (retv && this.Device.AcquisitionMode == AcquisitionModeType.Roll)
             {
                 double triggerWin = 0;
-                retv = comm.QueryValue<double>(":TRIGger:source" + channelCommand + "width?", double.TryParse, ref triggerWin);
+                retv = comm.QueryValue<double>(":TRIGger:source" + channelCommand + "width?", ParseInvariant, ref triggerWin);
                 if (retv)
                 {
                     ch.TriggerWin = triggerWin;
@@ -1397,7 +1397,7 @@ namespace MelviRix.Osci
                 if (retv)
                 {
                     double dSens = 1;
-                    retv = comm.QueryValue<double>(schCommand + "vdiv?", double.TryParse, ref dSens);
+                    retv = comm.QueryValue<double>(schCommand + "vdiv?", ParseInvariant, ref dSens);
                     if (retv)
                     {
                         ch.Range = this.CalcRange(dSens);
@@ -1417,7 +1417,7 @@ namespace MelviRix.Osci
                 if (retv && ch.ABModeOn)
                 {
                     double A = 1;
-                    retv = comm.QueryValue<double>(schCommand + "LScale:AValue?", double.TryParse, ref A);
+                    retv = comm.QueryValue<double>(schCommand + "LScale:AValue?", ParseInvariant, ref A);
                     if (retv)
                     {
                         ch.A = A;
@@ -1427,7 +1427,7 @@ namespace MelviRix.Osci
                 if (retv && ch.ABModeOn)
                 {
                     double B = 1;
-                    retv = comm.QueryValue<double>(schCommand + "LScale:BValue?", double.TryParse, ref B);
+                    retv = comm.QueryValue<double>(schCommand + "LScale:BValue?", ParseInvariant, ref B);
                     if (retv)
                     {
                         ch.B = B;
@@ -1447,7 +1447,7 @@ namespace MelviRix.Osci
                 if (retv)
                 {
                     double scale = 1;
-                    retv = comm.QueryValue<double>(string.Format(":MONITOR:GAIN:CHANNEL{0}:SCHANNEL{1}?", mainChNo, subChNo), double.TryParse, ref scale);
+                    retv = comm.QueryValue<double>(string.Format(":MONITOR:GAIN:CHANNEL{0}:SCHANNEL{1}?", mainChNo, subChNo), ParseInvariant, ref scale);
                     if (retv)
                     {
                         ch.Scale = scale;
@@ -1457,7 +1457,7 @@ namespace MelviRix.Osci
                 if (retv)
                 {
                     double offset = 0;
-                    retv = comm.QueryValue<double>(string.Format(":MONITOR:OFFSET:CHANNEL{0}:SCHANNEL{1}?", mainChNo, subChNo), double.TryParse, ref offset);
+                    retv = comm.QueryValue<double>(string.Format(":MONITOR:OFFSET:CHANNEL{0}:SCHANNEL{1}?", mainChNo, subChNo), ParseInvariant, ref offset);
                     if (retv)
                     {
                         ch.Offset = offset;
@@ -1498,7 +1498,7 @@ namespace MelviRix.Osci
                 if (retv && this.Device.AcquisitionMode == AcquisitionModeType.Roll)
                 {
                     double triggerLevel = 0;
-                    retv = comm.QueryValue<double>(":TRIGger:source" + schCommand + "level?", double.TryParse, ref triggerLevel);
+                    retv = comm.QueryValue<double>(":TRIGger:source" + schCommand + "level?", ParseInvariant, ref triggerLevel);
                     if (retv)
                     {
                         ch.TriggerLevel = triggerLevel;
@@ -1508,7 +1508,7 @@ namespace MelviRix.Osci
                 if (retv && this.Device.AcquisitionMode == AcquisitionModeType.Roll)
                 {
                     double triggerWin = 0;
-                    retv = comm.QueryValue<double>(":TRIGger:source" + schCommand + "width?", double.TryParse, ref triggerWin);
+                    retv = comm.QueryValue<double>(":TRIGger:source" + schCommand + "width?", ParseInvariant, ref triggerWin);
                     if (retv)
                     {
                         ch.TriggerWin = triggerWin;
@@ -1569,7 +1569,7 @@ namespace MelviRix.Osci
             if (retv)
             {
                 double scale = 1;
-                retv = comm.QueryValue<double>(string.Format(":MONITOR:GAIN:CHANNEL{0}?", chNo), double.TryParse, ref scale);
+                retv = comm.QueryValue<double>(string.Format(":MONITOR:GAIN:CHANNEL{0}?", chNo), ParseInvariant, ref scale);
                 if (retv)
                 {
                     ch.Scale = scale;
@@ -1579,7 +1579,7 @@ namespace MelviRix.Osci
             if (retv)
             {
                 double offset = 0;
-                retv = comm.QueryValue<double>(string.Format(":MONITOR:OFFSET:CHANNEL{0}?", chNo), double.TryParse, ref offset);
+                retv = comm.QueryValue<double>(string.Format(":MONITOR:OFFSET:CHANNEL{0}?", chNo), ParseInvariant, ref offset);
                 if (retv)
                 {
                     ch.Offset = offset;
@@ -1668,7 +1668,7 @@ namespace MelviRix.Osci
                 // a success.
                 if (div>0)
                 {
-                    retv = comm.Send(channelCommand1 + "vdiv " + div.ToString("F3"));
+                    retv = comm.Send(channelCommand1 + "vdiv " + div.ToString("F3", CultureInfo.InvariantCulture));
                 }
             }
 
@@ -1686,12 +1686,12 @@ namespace MelviRix.Osci
 
             if (retv && ch.ABModeOn)
             {
-                retv = comm.Send(channelCommand1 + "LScale:AValue " + ch.A.ToString("F3"));
+                retv = comm.Send(channelCommand1 + "LScale:AValue " + ch.A.ToString("F3", CultureInfo.InvariantCulture));
             }
 
             if (retv && ch.ABModeOn)
             {
-                retv = comm.Send(channelCommand1 + "LScale:BValue " + ch.B.ToString("F3"));
+                retv = comm.Send(channelCommand1 + "LScale:BValue " + ch.B.ToString("F3", CultureInfo.InvariantCulture));
             }
 
             if (retv && ch.ABModeOn)
@@ -1712,12 +1712,12 @@ namespace MelviRix.Osci
 
             if (retv && this.Device.AcquisitionMode == AcquisitionModeType.Roll)
             {
-                retv = comm.Send(":TRIGger:source" + channelCommand + "level " + ch.TriggerLevel.ToString());
+                retv = comm.Send(":TRIGger:source" + channelCommand + "level " + ch.TriggerLevel.ToString(CultureInfo.InvariantCulture));
             }
 
             if (retv && this.Device.AcquisitionMode == AcquisitionModeType.Roll)
             {
-                retv = comm.Send(":TRIGger:source" + channelCommand + "width " + ch.TriggerWin.ToString());
+                retv = comm.Send(":TRIGger:source" + channelCommand + "width " + ch.TriggerWin.ToString(CultureInfo.InvariantCulture));
             }
 
             return retv;
@@ -1812,6 +1812,12 @@ namespace MelviRix.Osci
             return (int)range / 10000.0;
         }
 
+        // Replies are parsed with the invariant culture, so "12.5" reads as 12.5 on any host.
+        private static bool ParseInvariant(string s, out double value)
+        {
+            return double.TryParse(s, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out value);
+        }
+
         string MakeChNoParam(int chNo, int subChNo)
         {
             string paramStr = "";
@@ -1839,7 +1845,7 @@ namespace MelviRix.Osci
             }
             else
             {
-                bwidth = (int)(Convert.ToDouble(strBWidth) * 1000);
+                bwidth = (int)(Convert.ToDouble(strBWidth, CultureInfo.InvariantCulture) * 1000);
             }
             return bwidth;
         }
@@ -1876,7 +1882,7 @@ namespace MelviRix.Osci
                     bwd = bw / 1000000000.0;
                     bwu = "MHz";
                 }
-                bwidthstr = bwd.ToString()+bwu;
+                bwidthstr = bwd.ToString(CultureInfo.InvariantCulture)+bwu;
             }
             return bwidthstr;
         }

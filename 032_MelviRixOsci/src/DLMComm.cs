@@ -252,12 +252,12 @@ namespace MelviRix.Osci
             recordLength = 100000;
 
             double rl = 0, sr = 0;
-            bool result = _comm.QueryValue(":acquire:rlength?", double.TryParse, ref rl);
+            bool result = _comm.QueryValue(":acquire:rlength?", ParseInvariant, ref rl);
 
             if (result)
             {
                 recordLength = (long)Math.Round(rl);
-                result = _comm.QueryValue(":timebase:srate?", double.TryParse, ref sr);
+                result = _comm.QueryValue(":timebase:srate?", ParseInvariant, ref sr);
                 if (result)
                 {
                     sampleRate = (long)Math.Round(sr);
@@ -410,7 +410,7 @@ namespace MelviRix.Osci
 
             double sr = 1;
             bool result = ToggleHeaderOnOff(false) 
-                && _comm.QueryValue(":WAVEFORM:SRATE?", double.TryParse, ref sr)
+                && _comm.QueryValue(":WAVEFORM:SRATE?", ParseInvariant, ref sr)
                 && _comm.QueryValue(":WAVEFORM:TRIGGER?", long.TryParse, ref triggerPos);
 
             if (result)
@@ -428,8 +428,8 @@ namespace MelviRix.Osci
             bool result = SelectWaveformSlice(ch, 0, 2);
             if (result)
             {
-                result = ToggleHeaderOnOff(false) && _comm.QueryValue(":WAVEFORM:OFFSET?", double.TryParse, ref offset)
-                        && _comm.QueryValue(":WAVEFORM:RANGE?", double.TryParse, ref scale);
+                result = ToggleHeaderOnOff(false) && _comm.QueryValue(":WAVEFORM:OFFSET?", ParseInvariant, ref offset)
+                        && _comm.QueryValue(":WAVEFORM:RANGE?", ParseInvariant, ref scale);
                 if (result)
                 {
                     // Example: with a range of 10 and a divisor of 3200, each count is 0.003125.
@@ -844,6 +844,12 @@ namespace MelviRix.Osci
         static double CalcDiv(RangeType range)
         {
             return (int)range / 10000.0;
+        }
+
+        // Replies are parsed with the invariant culture, so "12.5" reads as 12.5 on any host.
+        private static bool ParseInvariant(string s, out double value)
+        {
+            return double.TryParse(s, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out value);
         }
 
         #endregion

@@ -1,6 +1,7 @@
 using MelviRix.Osci;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 
 namespace MelviRix.Osci
@@ -79,7 +80,7 @@ namespace MelviRix.Osci
 
         public bool SetTriggerPosition(double percent)
         {
-            return _comm.Send("HORizontal:POSition " + percent.ToString("F1"));
+            return _comm.Send("HORizontal:POSition " + percent.ToString("F1", CultureInfo.InvariantCulture));
         }
 
         #endregion
@@ -91,7 +92,7 @@ namespace MelviRix.Osci
             // This family divides by 1000, not 10000 like the DLM class, so the same RangeType
             // value gives a scale ten times larger.
             double div = ((int)range) / 1000.0;
-            return _comm.Send(ConvertChNameToParam(ch) + ":SCALE " + div.ToString("F3"));
+            return _comm.Send(ConvertChNameToParam(ch) + ":SCALE " + div.ToString("F3", CultureInfo.InvariantCulture));
         }
 
         public bool SetChCoupling(string ch, CouplingMode coupling)
@@ -124,7 +125,7 @@ namespace MelviRix.Osci
 
             if (result)
             {
-                result = _comm.Send("TRIGger:A:LEVel:" + ConvertChNameToParam(ch) + " " + level.ToString("F1"));
+                result = _comm.Send("TRIGger:A:LEVel:" + ConvertChNameToParam(ch) + " " + level.ToString("F1", CultureInfo.InvariantCulture));
             }
 
             return result;
@@ -149,7 +150,7 @@ namespace MelviRix.Osci
         {
             // Sends 1/sampleRate as the horizontal scale; recordLength is ignored.
             double time = 1.0 / sampleRate;
-            return _comm.Send("HORizontal:SCAle " + time.ToString());
+            return _comm.Send("HORizontal:SCAle " + time.ToString(CultureInfo.InvariantCulture));
         }
 
         public bool GetSampleRate(out long sampleRate, out long recordLength)
@@ -274,8 +275,8 @@ namespace MelviRix.Osci
             {
                 double xOffset = 0, xIncr = 0;
                 string xUnit = "";
-                result = ToggleHeaderOnOff(false) && _comm.QueryValue(":WFMOutpre:XZEro?", double.TryParse, ref xOffset)
-                    && _comm.QueryValue(":WFMOutpre:XINcr?", double.TryParse, ref xIncr)
+                result = ToggleHeaderOnOff(false) && _comm.QueryValue(":WFMOutpre:XZEro?", ParseInvariant, ref xOffset)
+                    && _comm.QueryValue(":WFMOutpre:XINcr?", ParseInvariant, ref xIncr)
                     && _comm.QueryValue(":WFMOutpre:XUNit?", out xUnit);
 
                 if (result)
@@ -304,8 +305,8 @@ namespace MelviRix.Osci
             bool result = SelectWaveformSlice(ch, 0, 1);
             if (result)
             {
-                result = ToggleHeaderOnOff(false) && _comm.QueryValue(":WFMOutpre:YZEro?", double.TryParse, ref offset)
-                        && _comm.QueryValue(":WFMOutpre:YMUlt?", double.TryParse, ref scale);
+                result = ToggleHeaderOnOff(false) && _comm.QueryValue(":WFMOutpre:YZEro?", ParseInvariant, ref offset)
+                        && _comm.QueryValue(":WFMOutpre:YMUlt?", ParseInvariant, ref scale);
             }
             return result;
         }
@@ -514,6 +515,12 @@ namespace MelviRix.Osci
         List<string> GetSupportChList()
         {
             return new List<string> { "CH1", "CH2", "CH3", "CH4" };
+        }
+
+        // Replies are parsed with the invariant culture, so "12.5" reads as 12.5 on any host.
+        private static bool ParseInvariant(string s, out double value)
+        {
+            return double.TryParse(s, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out value);
         }
 
         #endregion

@@ -196,7 +196,7 @@ namespace MelviRix.Osci
             }
 
             double recordLength = 1.0;
-            if (ret && comm.QueryValue<double>(":acquire:rlength?", double.TryParse, ref recordLength))
+            if (ret && comm.QueryValue<double>(":acquire:rlength?", ParseInvariant, ref recordLength))
             {
                 // The record length is truncated toward zero when stored. For example, 850.7
                 // becomes 850.
@@ -208,7 +208,7 @@ namespace MelviRix.Osci
             }
 
             double sampleRate = 1.0;
-            if (ret && comm.QueryValue<double>(":timebase:srate?", double.TryParse, ref sampleRate))
+            if (ret && comm.QueryValue<double>(":timebase:srate?", ParseInvariant, ref sampleRate))
             {
                 Device.SampleRate = (long)sampleRate;
             }
@@ -220,7 +220,7 @@ namespace MelviRix.Osci
             double trigPosition = 10; // 10%
             // A failed trigger-position query leaves PreTrigger unchanged and does not make the
             // method fail.
-            if (ret && comm.QueryValue<double>(":TRIGGER:POSITION?", double.TryParse, ref trigPosition))
+            if (ret && comm.QueryValue<double>(":TRIGGER:POSITION?", ParseInvariant, ref trigPosition))
             {
                 Device.PreTrigger = trigPosition;
             }
@@ -286,7 +286,7 @@ namespace MelviRix.Osci
                     {
                         // query vdiv parameter for each channel
                         double vdiv = 1.0;
-                        ret = comm.QueryValue<double>(header + "vdiv?", double.TryParse, ref vdiv);
+                        ret = comm.QueryValue<double>(header + "vdiv?", ParseInvariant, ref vdiv);
                         if (ret)
                         {
                             // vdiv is stored scaled by 10000. For example, 0.5 V/div gives range
@@ -311,7 +311,7 @@ namespace MelviRix.Osci
                     if (ret && ch.ABModeOn)
                     {
                         double sAparam = 1.0;
-                        ret = comm.QueryValue<double>(header + "LScale:AValue?", double.TryParse, ref sAparam);
+                        ret = comm.QueryValue<double>(header + "LScale:AValue?", ParseInvariant, ref sAparam);
                         if (ret)
                         {
                             ch.A = sAparam;
@@ -321,7 +321,7 @@ namespace MelviRix.Osci
                     if (ret && ch.ABModeOn)
                     {
                         double sBparam = 1.0;
-                        ret = comm.QueryValue<double>(header + "LScale:BValue?", double.TryParse, ref sBparam);
+                        ret = comm.QueryValue<double>(header + "LScale:BValue?", ParseInvariant, ref sBparam);
                         if (ret)
                         {
                             ch.B = sBparam;
@@ -347,7 +347,7 @@ namespace MelviRix.Osci
                     {
                         // Get V gain (need when get analyzed data)
                         double gain = 1.0;
-                        ret = comm.QueryValue<double>(string.Format(":MONITOR:GAIN:CHANNEL{0}?", i), double.TryParse, ref gain);
+                        ret = comm.QueryValue<double>(string.Format(":MONITOR:GAIN:CHANNEL{0}?", i), ParseInvariant, ref gain);
                         if (ret)
                         {
                             ch.Scale = gain;
@@ -358,7 +358,7 @@ namespace MelviRix.Osci
                     {
                         // Get V offset (need when get analyzed data)
                         double offset = 0.0;
-                        ret = comm.QueryValue<double>(string.Format(":MONITOR:OFFSET:CHANNEL{0}?", i), double.TryParse, ref offset);
+                        ret = comm.QueryValue<double>(string.Format(":MONITOR:OFFSET:CHANNEL{0}?", i), ParseInvariant, ref offset);
                         if (ret)
                         {
                             ch.Offset = offset;
@@ -401,7 +401,7 @@ namespace MelviRix.Osci
             }
 
             double recordLength = 1.0;
-            if (ret && comm.QueryValue<double>(":acquire:rlength?", double.TryParse, ref recordLength))
+            if (ret && comm.QueryValue<double>(":acquire:rlength?", ParseInvariant, ref recordLength))
             {
                 Device.RecordTime = (long)recordLength;
             }
@@ -411,7 +411,7 @@ namespace MelviRix.Osci
             }
 
             double sampleRate = 1.0;
-            if (ret && comm.QueryValue<double>(":timebase:srate?", double.TryParse, ref sampleRate))
+            if (ret && comm.QueryValue<double>(":timebase:srate?", ParseInvariant, ref sampleRate))
             {
                 Device.SampleRate = (long)sampleRate;
             }
@@ -421,7 +421,7 @@ namespace MelviRix.Osci
             }
 
             double trigPosition = 10; // 10%
-            if (ret && comm.QueryValue<double>(":TRIGGER:POSITION?", double.TryParse, ref trigPosition))
+            if (ret && comm.QueryValue<double>(":TRIGGER:POSITION?", ParseInvariant, ref trigPosition))
             {
                 Device.PreTrigger = trigPosition;
             }
@@ -496,7 +496,7 @@ namespace MelviRix.Osci
                         {
                             // query vdiv parameter for each channel
                             double vdiv = 1.0;
-                            ret = comm.QueryValue<double>(header + "vdiv?", double.TryParse, ref vdiv);
+                            ret = comm.QueryValue<double>(header + "vdiv?", ParseInvariant, ref vdiv);
                             if (ret)
                             {
                                 ch.Range = CalcRange(vdiv, ch.Probe);
@@ -517,7 +517,7 @@ namespace MelviRix.Osci
                         if (ret && ch.ABModeOn)
                         {
                             double sAparam = 1.0;
-                            ret = comm.QueryValue<double>(header + "LScale:AValue?", double.TryParse, ref sAparam);
+                            ret = comm.QueryValue<double>(header + "LScale:AValue?", ParseInvariant, ref sAparam);
                             if (ret)
                             {
                                 ch.A = sAparam;
@@ -527,7 +527,7 @@ namespace MelviRix.Osci
                         if (ret && ch.ABModeOn)
                         {
                             double sBparam = 1.0;
-                            ret = comm.QueryValue<double>(header + "LScale:BValue?", double.TryParse, ref sBparam);
+                            ret = comm.QueryValue<double>(header + "LScale:BValue?", ParseInvariant, ref sBparam);
                             if (ret)
                             {
                                 ch.B = sBparam;
@@ -551,7 +551,7 @@ namespace MelviRix.Osci
                         {
                             // Get V gain (need when get analyzed data)
                             double gain = 1.0;
-                            ret = comm.QueryValue<double>(string.Format(":MONITOR:GAIN:CHANNEL{0}?", i), double.TryParse, ref gain);
+                            ret = comm.QueryValue<double>(string.Format(":MONITOR:GAIN:CHANNEL{0}?", i), ParseInvariant, ref gain);
                             if (ret)
                             {
                                 ch.Scale = gain;
@@ -562,7 +562,7 @@ namespace MelviRix.Osci
                         {
                             // Get V offset (need when get analyzed data)
                             double offset = 0.0;
-                            ret = comm.QueryValue<double>(string.Format(":MONITOR:OFFSET:CHANNEL{0}?", i), double.TryParse, ref offset);
+                            ret = comm.QueryValue<double>(string.Format(":MONITOR:OFFSET:CHANNEL{0}?", i), ParseInvariant, ref offset);
                             if (ret)
                             {
                                 ch.Offset = offset;
@@ -604,7 +604,7 @@ namespace MelviRix.Osci
                         if (ret && Device.AcquisitionMode == AcquisitionModeType.TRIGGER)
                         {
                             double threshold = 0;
-                            ret = comm.QueryValue<double>(":TRIGger:source" + header + "level?", double.TryParse, ref threshold);
+                            ret = comm.QueryValue<double>(":TRIGger:source" + header + "level?", ParseInvariant, ref threshold);
                             if (ret)
                             {
                                 ch.TriggerLevel = threshold;
@@ -614,7 +614,7 @@ namespace MelviRix.Osci
                         if (ret && Device.AcquisitionMode == AcquisitionModeType.TRIGGER)
                         {
                             double upper = 0;
-                            ret = comm.QueryValue<double>(":TRIGger:source" + header + "width?", double.TryParse, ref upper);
+                            ret = comm.QueryValue<double>(":TRIGger:source" + header + "width?", ParseInvariant, ref upper);
                             if (ret)
                             {
                                 ch.TriggerWin = upper;
@@ -1124,6 +1124,12 @@ namespace MelviRix.Osci
         {
             // probe does not change the result. For example, range 200 gives 0.02.
             return (int)range / 10000.0;
+        }
+
+        // Replies are parsed with the invariant culture, so "12.5" reads as 12.5 on any host.
+        private static bool ParseInvariant(string s, out double value)
+        {
+            return double.TryParse(s, System.Globalization.NumberStyles.Float | System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.InvariantCulture, out value);
         }
     }
 }

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System;
+using System.Globalization;
 using System.Linq;
 using System.Threading;
 using MelviRix.TMCTL;
@@ -112,7 +113,7 @@ namespace MelviRix.Osci
             int channelCount = 0;
 
             double sampleRate = 1;
-            if (ret && comm.QueryValue(":ACQuisition:STReaming:SRATe?", double.TryParse, ref sampleRate))
+            if (ret && comm.QueryValue(":ACQuisition:STReaming:SRATe?", ParseInvariant, ref sampleRate))
             {
                 Device.SampleRate = (long)sampleRate;
             }
@@ -124,7 +125,7 @@ namespace MelviRix.Osci
             if (ret)
             {
                 double interval = 1;
-                if (ret && comm.QueryValue(":UPDATE:RATE?", double.TryParse, ref interval))
+                if (ret && comm.QueryValue(":UPDATE:RATE?", ParseInvariant, ref interval))
                 {
                     Device.Interval = (int)(interval * 1000);
                 }
@@ -159,7 +160,7 @@ namespace MelviRix.Osci
                 string[] uRanges = strBuf.Split(';');
                 for (int ch = 0; ch < channelCount && ch < uRanges.Length; ch++)
                 {
-                    double uRange = double.Parse(uRanges[ch]);
+                    double uRange = double.Parse(uRanges[ch], CultureInfo.InvariantCulture);
                     // Full scale is taken as 1.2 times the range on each side of zero, spread over
                     // 32767 counts. For example, a 100 V range gives 100*2*1.2/32767, about
                     // 0.00732 V per count.
@@ -188,9 +189,9 @@ namespace MelviRix.Osci
                         Device.Channels[ch * 2 + 1].ConType = (int)IConTypes.EXT;
                         // The reply looks like "EXT,<value>", so the first four characters are
                         // skipped. The PROB branch below skips "PROB," in the same way.
-                        iRange = double.Parse(iRanges[ch].Substring(4, iRanges[ch].Length - 4));
+                        iRange = double.Parse(iRanges[ch].Substring(4, iRanges[ch].Length - 4), CultureInfo.InvariantCulture);
                         Device.Channels[ch * 2 + 1].Range = (RangeType)(int)(iRange * 1000);
-                        double sRatio = double.Parse(iSratios[ch]);
+                        double sRatio = double.Parse(iSratios[ch], CultureInfo.InvariantCulture);
                         // A sensor ratio of 1000 means unity gain. Any other ratio turns on A/B
                         // scaling with A = 1000/ratio, e.g. ratio 500 gives A = 2.
                         iRange = iRange * 1000 / sRatio;
@@ -208,12 +209,12 @@ namespace MelviRix.Osci
                     else if(iRanges[ch].StartsWith("PROB"))
                     {
                         Device.Channels[ch * 2 + 1].ConType = (int)IConTypes.EXT;
-                        iRange = double.Parse(iRanges[ch].Substring(5, iRanges[ch].Length - 5));
+                        iRange = double.Parse(iRanges[ch].Substring(5, iRanges[ch].Length - 5), CultureInfo.InvariantCulture);
                         Device.Channels[ch * 2 + 1].Range = (RangeType)(int)(iRange * 1000);
 
                         string probRateStr;
                         ret = comm.QueryValue($":CURRent:PROBe:RATE:ELEMent{ch+1}?", out probRateStr);
-                        var rate = double.Parse(probRateStr);
+                        var rate = double.Parse(probRateStr, CultureInfo.InvariantCulture);
                         // The probe rate divides the range. A rate of 10 turns a 50 range into 5
                         // and sets A to 0.1.
                         iRange = iRange / rate;
@@ -238,8 +239,8 @@ namespace MelviRix.Osci
                         // The instrument reports CT resistance as a ratio, and it is stored times
                         // ten as an integer. SendElementSetting divides by 10.0 when writing it
                         // back.
-                        Device.Channels[ch * 2 + 1].Resistance = Convert.ToInt32(Convert.ToDouble(ctResistanceStr) * 10); //To STR specification.
-                        iRange = double.Parse(iRanges[ch]);
+                        Device.Channels[ch * 2 + 1].Resistance = Convert.ToInt32(Convert.ToDouble(ctResistanceStr, CultureInfo.InvariantCulture) * 10); //To STR specification.
+                        iRange = double.Parse(iRanges[ch], CultureInfo.InvariantCulture);
                         Device.Channels[ch * 2 + 1].Range = (RangeType)(int)(iRange * 1000);
                         Device.Channels[ch * 2 + 1].ABModeOn = false;
                         Device.Channels[ch * 2 + 1].B = 0.0;
@@ -248,7 +249,7 @@ namespace MelviRix.Osci
                     else
                     {
                         Device.Channels[ch * 2 + 1].ConType = (int)IConTypes.DIRECT;
-                        iRange = double.Parse(iRanges[ch]);
+                        iRange = double.Parse(iRanges[ch], CultureInfo.InvariantCulture);
                         Device.Channels[ch * 2 + 1].Range = (RangeType)(int)(iRange * 1000);
                         Device.Channels[ch * 2 + 1].ABModeOn = false;
                         Device.Channels[ch * 2 + 1].B = 0.0;
@@ -279,8 +280,8 @@ namespace MelviRix.Osci
                     if (int.Parse(isScale[ch]) == 1)
                     {
                         Device.Channels[ch * 2].ABModeOn = true;
-                        Device.Channels[ch * 2].A = double.Parse(vt[ch]);
-                        Device.Channels[ch * 2 + 1].Ratio = double.Parse(ct[ch]);
+                        Device.Channels[ch * 2].A = double.Parse(vt[ch], CultureInfo.InvariantCulture);
+                        Device.Channels[ch * 2 + 1].Ratio = double.Parse(ct[ch], CultureInfo.InvariantCulture);
                         Device.Channels[ch * 2].Scale = Device.Channels[ch * 2].Scale * Device.Channels[ch * 2].A;
                         Device.Channels[ch * 2 + 1].Scale = Device.Channels[ch * 2 + 1].Scale * Device.Channels[ch * 2 + 1].Ratio;
                     }
@@ -307,8 +308,8 @@ namespace MelviRix.Osci
                         {
                             // The cutoff is kept in thousandths to match SendElementSetting, which
                             // divides BWidth by 1000.
-                            Device.Channels[ch * 2].BWidth = (int)(double.Parse(lf[ch+2])*1000);
-                            Device.Channels[ch * 2 + 1].BWidth = (int)(double.Parse(lf[ch+2])*1000);
+                            Device.Channels[ch * 2].BWidth = (int)(double.Parse(lf[ch+2], CultureInfo.InvariantCulture)*1000);
+                            Device.Channels[ch * 2 + 1].BWidth = (int)(double.Parse(lf[ch+2], CultureInfo.InvariantCulture)*1000);
                         }
                     }
             }
@@ -328,7 +329,7 @@ namespace MelviRix.Osci
                     }
                     else
                     {
-                        int freqCutoff = (int)double.Parse(df[ch + 1]);
+                        int freqCutoff = (int)double.Parse(df[ch + 1], CultureInfo.InvariantCulture);
                         if (freqCutoff > 1000)
                             freqCutoff = 1000;
                         
@@ -891,21 +892,21 @@ namespace MelviRix.Osci
 
                 if(isUChannel)
                 {
-                    ret = comm.Send(":VOLTage:RANGe" + element + " " + CalcRange(cn.Range));       
+                    ret = comm.Send(":VOLTage:RANGe" + element + " " + CalcRange(cn.Range).ToString(CultureInfo.InvariantCulture));       
                 }
                 else
                 {
                     if(cn.ConType == (int)IConTypes.DIRECT)
                     {
-                        ret = comm.Send(":CURRent:RANGe" + element + " " + CalcRange(cn.Range));
+                        ret = comm.Send(":CURRent:RANGe" + element + " " + CalcRange(cn.Range).ToString(CultureInfo.InvariantCulture));
                     }
                     else if(cn.ConType == (int)IConTypes.EXT)
                     {
-                        ret = comm.Send(":CURRent:RANGe" + element + " ext," + CalcRange(cn.Range));
+                        ret = comm.Send(":CURRent:RANGe" + element + " ext," + CalcRange(cn.Range).ToString(CultureInfo.InvariantCulture));
                     }
                     else if(cn.ConType == (int)IConTypes.CT)
                     {
-                        ret = comm.Send(":CURRent:RANGe" + element + " " + CalcRange(cn.Range));
+                        ret = comm.Send(":CURRent:RANGe" + element + " " + CalcRange(cn.Range).ToString(CultureInfo.InvariantCulture));
                     }
                 }
             }
@@ -1081,12 +1082,12 @@ namespace MelviRix.Osci
 
             // chI.ChNo is always 2n for element n, so halving it gives the element number.
             string elementIndex = string.Format(":ELEMent{0}", chI.ChNo / 2);
-            ret = comm.Send(":VOLTage:RANGe"+elementIndex + " " +CalcRange(chU.Range));
+            ret = comm.Send(":VOLTage:RANGe"+elementIndex + " " +CalcRange(chU.Range).ToString(CultureInfo.InvariantCulture));
             if(ret)
             {
                 if(chI.ConType == (int)IConTypes.DIRECT)
                 {
-                    ret = comm.Send(":CURRent:RANGe" + elementIndex + " " + CalcRange(chI.Range));
+                    ret = comm.Send(":CURRent:RANGe" + elementIndex + " " + CalcRange(chI.Range).ToString(CultureInfo.InvariantCulture));
                     
                 }
                 else if(chI.ConType == (int)IConTypes.EXT)
@@ -1095,16 +1096,16 @@ namespace MelviRix.Osci
                     if (chI.Module == ElementModuleType.CT.ToString())  //If is ACsensoe
                             prbStr = " prob,";
                     
-                    ret = comm.Send(":CURRent:RANGe" + elementIndex +prbStr+CalcRange(chI.Range));
+                    ret = comm.Send(":CURRent:RANGe" + elementIndex +prbStr+CalcRange(chI.Range).ToString(CultureInfo.InvariantCulture));
                 }
                 else if(chI.ConType == (int)IConTypes.CT)
                 {
                     string IConTypeStr = IConTypes.CT.ToString();
                     ret = comm.Send(":CURRent:TERMinal" + elementIndex +" "+IConTypeStr);
 
-                    ret = comm.Send(":CURRent:CT:RESistance" + elementIndex + " " + chI.Resistance/10.0);
+                    ret = comm.Send(":CURRent:CT:RESistance" + elementIndex + " " + (chI.Resistance/10.0).ToString(CultureInfo.InvariantCulture));
 
-                    ret = comm.Send(":CURRent:RANGe" + elementIndex + " " + CalcRange(chI.Range));
+                    ret = comm.Send(":CURRent:RANGe" + elementIndex + " " + CalcRange(chI.Range).ToString(CultureInfo.InvariantCulture));
                 }
             }
 
@@ -1118,12 +1119,12 @@ namespace MelviRix.Osci
                     ret = comm.Send($":SCALing:STATe{elementIndex} ON");
                     if (ret)
                     {
-                        ret = comm.Send($":SCALing:VT{elementIndex} {chU.A}");
+                        ret = comm.Send(FormattableString.Invariant($":SCALing:VT{elementIndex} {chU.A}"));
                     }
 
                     if (ret)
                     {
-                        ret = comm.Send($":SCALing:CT{elementIndex} {chI.Ratio}");
+                        ret = comm.Send(FormattableString.Invariant($":SCALing:CT{elementIndex} {chI.Ratio}"));
                     }
                     
                 }
@@ -1138,9 +1139,9 @@ namespace MelviRix.Osci
                 if (chI.ABModeOn || chI.A == 1)
                 {
                     if(chI.Module == ElementModuleType.CT.ToString())  //If is ACsensoe
-                        ret = comm.Send(":CURRent:PROBe:Rate"+elementIndex+" "+1.0 / chI.A);
+                        ret = comm.Send(":CURRent:PROBe:Rate"+elementIndex+" "+(1.0 / chI.A).ToString(CultureInfo.InvariantCulture));
                     else
-                        ret = comm.Send(":CURRent:SRATio" + elementIndex + " " + 1000.0 / chI.A);
+                        ret = comm.Send(":CURRent:SRATio" + elementIndex + " " + (1000.0 / chI.A).ToString(CultureInfo.InvariantCulture));
                 }
             }
 
@@ -1201,6 +1202,12 @@ namespace MelviRix.Osci
         protected double CalcRange(RangeType range)
         {
             return (int)range / 1000.0;
+        }
+
+        // Replies are parsed with the invariant culture, so "12.5" reads as 12.5 on any host.
+        private static bool ParseInvariant(string s, out double value)
+        {
+            return double.TryParse(s, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out value);
         }
 
         #endregion

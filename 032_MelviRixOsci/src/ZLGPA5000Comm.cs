@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using MelviRix;
 using MelviRix.TMCTL;
@@ -121,9 +122,9 @@ namespace MelviRix.Osci
             {
                 double t = 1;
                 if (strResult.EndsWith("mS"))
-                    t = Convert.ToDouble(strResult.Replace("mS", "")) / 1000;
+                    t = Convert.ToDouble(strResult.Replace("mS", ""), CultureInfo.InvariantCulture) / 1000;
                 else
-                    t = Convert.ToDouble(strResult.Replace("S", ""));
+                    t = Convert.ToDouble(strResult.Replace("S", ""), CultureInfo.InvariantCulture);
                 // The stored rate is 2000 divided by the period in seconds. For example, "10mS"
                 // gives t = 0.01, which is stored as 200000. A period of zero would make t zero
                 // and the division produce infinity before the cast.
@@ -169,7 +170,7 @@ namespace MelviRix.Osci
                     string[] vs = strResult.Split(';');
                     for (int i = 0; (i < elementNum) && (i < vs.Length); i++)
                     {
-                        double t = double.Parse(vs[i]);
+                        double t = double.Parse(vs[i], CultureInfo.InvariantCulture);
                         // v = (range range * 2)  * 1.2 / 32767
                         Device.Channels[i * 2].Scale = t * 2 * 1.2 / ADRange;
                         Device.Channels[i * 2].Offset = 0;
@@ -189,7 +190,7 @@ namespace MelviRix.Osci
                             if (t == 1) 
                             {
                                 Device.Channels[i * 2].ABModeOn = true;
-                                isSuccess = comm.QueryValue<double>(":SCALing:PT:ELEMent" + elementNos[i] + "?", double.TryParse, ref at);
+                                isSuccess = comm.QueryValue<double>(":SCALing:PT:ELEMent" + elementNos[i] + "?", ParseInvariant, ref at);
                                 if (isSuccess) 
                                 {
                                     Device.Channels[i * 2].A = at;
@@ -224,11 +225,11 @@ namespace MelviRix.Osci
                             if (vs2[i] == "1") // with external CT
                             {
                                 Device.Channels[i * 2 + 1].ConType = 2; // 0-Shunt, 1-CT and Shunt, 2-CT only
-                                t = double.Parse(vs[i]);
+                                t = double.Parse(vs[i], CultureInfo.InvariantCulture);
                                 Device.Channels[i * 2 + 1].Range = (RangeType)(int)(t * 1000);
                                 Device.Channels[i * 2 + 1].Ratio = 1;
                                 double recvD = 0;
-                                if (comm.QueryValue<double>(":CURRent:SRATio:ELEMent" + elementNos[i] + "?", double.TryParse, ref recvD))
+                                if (comm.QueryValue<double>(":CURRent:SRATio:ELEMent" + elementNos[i] + "?", ParseInvariant, ref recvD))
                                 {
                                     // The current span is recomputed from the sensor ratio, with
                                     // 1000 treated as the neutral ratio. For example, a range of 5
@@ -255,7 +256,7 @@ namespace MelviRix.Osci
                                 double ctValue = 1;
 
                                 Device.Channels[i * 2 + 1].ConType = 0; // 0-Shunt, 1-CT and Shunt, 2-CT only
-                                t = double.Parse(vs[i]);
+                                t = double.Parse(vs[i], CultureInfo.InvariantCulture);
                                 Device.Channels[i * 2 + 1].Range = (RangeType)(int)(t * 1000);
                                 Device.Channels[i * 2 + 1].ABModeOn = false;
                                 Device.Channels[i * 2 + 1].B = 0;
@@ -264,7 +265,7 @@ namespace MelviRix.Osci
                                 if (isSuccess) isSuccess = comm.QueryValue<int>(":SCALing:STATe:CURRent:ELEMent" + elementNos[i] + "?", int.TryParse, ref ctFlag);
                                 if (isSuccess && ctFlag == 1)
                                 {
-                                    isSuccess = comm.QueryValue<double>(":SCALing:CT:ELEMent" + elementNos[i] + "?", double.TryParse, ref ctValue);
+                                    isSuccess = comm.QueryValue<double>(":SCALing:CT:ELEMent" + elementNos[i] + "?", ParseInvariant, ref ctValue);
                                     if (isSuccess)
                                     {
                                         Device.Channels[i * 2 + 1].Ratio = ctValue;
@@ -795,6 +796,12 @@ namespace MelviRix.Osci
         {
             // The range value is the enum stored in thousandths, so 600000 becomes 600.0.
             return (int)range / 1000.0;
+        }
+
+        // Replies are parsed with the invariant culture, so "12.5" reads as 12.5 on any host.
+        private static bool ParseInvariant(string s, out double value)
+        {
+            return double.TryParse(s, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out value);
         }
     }
 }
