@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Collections.Generic;
 using System.Text;
 using System.Linq;
@@ -156,7 +157,7 @@ namespace MelviRix.Driver
                         {
                             case "CURLIMIT":
                                 {
-                                    float curLimit = float.Parse(array[1]);
+                                    float curLimit = float.Parse(array[1], CultureInfo.InvariantCulture);
                                     retValue = SetCurrentLimit(_comm, curLimit);
                                     break;
                                 }

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
@@ -163,7 +164,7 @@ namespace MelviRix.Driver
                             double max = 100;
                             // A failed parse sets max to 0, not the 100 set on the line before,
                             // because TryParse always writes its out argument.
-                            double.TryParse(ret2.Substring(0, ret2.Length - 2), out max);
+                            double.TryParse(ret2.Substring(0, ret2.Length - 2), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out max);
                             var vch = new ChannelInfo()
                             {
                                 no = chNo,
@@ -182,7 +183,7 @@ namespace MelviRix.Driver
                             double max = 100;
                             // The last character, expected to be V, is removed before parsing;
                             // "1-5V" does not parse and is corrected to 1..5 below.
-                            double.TryParse(ret2.Substring(0, ret2.Length - 1), out max);
+                            double.TryParse(ret2.Substring(0, ret2.Length - 1), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out max);
                             var vch = new ChannelInfo()
                             {
                                 no = chNo,

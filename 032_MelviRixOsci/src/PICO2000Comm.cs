@@ -2,6 +2,7 @@ using MelviRix.Log;
 using EventLogEntryType = MelviRix.Log.EventLogEntryType;
 using MelviRix.Osci.SimplenessComm;
 using System;
+using System.Globalization;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
@@ -853,7 +854,7 @@ namespace MelviRix.Osci
                                 // Range keys must match exactly, in upper case such as "500MV". An
                                 // unknown key throws and the parse fails.
                                 devConfig.ChannelConfigs[i].Range = map[chVals[3]];
-                                devConfig.ChannelConfigs[i].Offset = float.Parse(chVals[4]);
+                                devConfig.ChannelConfigs[i].Offset = float.Parse(chVals[4], CultureInfo.InvariantCulture);
                             }
                         }
                     }

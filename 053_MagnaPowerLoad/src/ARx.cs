@@ -1,6 +1,7 @@
 using MelviRix.Driver;
 using MelviRix.Log;
 using System;
+using System.Globalization;
 using System.Collections.Generic;
 using System.Linq;
 using MelviRix.Data.Core;
@@ -173,7 +174,7 @@ namespace MagnaPowerLoad
             string valueStr = "";
             double value;
             // volt
-            if (SendAndRecv(comm, "MEAS:VOLT?", out valueStr) && double.TryParse(valueStr, out value))
+            if (SendAndRecv(comm, "MEAS:VOLT?", out valueStr) && double.TryParse(valueStr, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out value))
             {
                // Keys 1 to 4 always get one value each, NaN when the query or parse fails, so
                // every key is present.
@@ -185,7 +186,7 @@ namespace MagnaPowerLoad
                ret = false;
             }
             // curr
-            if (SendAndRecv(comm, "MEAS:CURR?", out valueStr) && double.TryParse(valueStr, out value))
+            if (SendAndRecv(comm, "MEAS:CURR?", out valueStr) && double.TryParse(valueStr, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out value))
             {
                datas.Add(2, new List<double>() { value });
             }
@@ -195,7 +196,7 @@ namespace MagnaPowerLoad
                ret = false;
             }
             // pow
-            if (SendAndRecv(comm, "MEAS:POW?", out valueStr) && double.TryParse(valueStr, out value))
+            if (SendAndRecv(comm, "MEAS:POW?", out valueStr) && double.TryParse(valueStr, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out value))
             {
                datas.Add(3, new List<double>() { value });
             }
@@ -205,7 +206,7 @@ namespace MagnaPowerLoad
                ret = false;
             }
             // res
-            if (SendAndRecv(comm, "MEAS:RES?", out valueStr) && double.TryParse(valueStr, out value))
+            if (SendAndRecv(comm, "MEAS:RES?", out valueStr) && double.TryParse(valueStr, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out value))
             {
                datas.Add(4, new List<double>() { value });
             }
@@ -246,7 +247,7 @@ namespace MagnaPowerLoad
                      cmd = "RES";
                      break;
                }
-               if (SendAndRecv(comm, cmd + "?", out valueStr) && double.TryParse(valueStr, out value))
+               if (SendAndRecv(comm, cmd + "?", out valueStr) && double.TryParse(valueStr, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out value))
                {
                   datas.Add(6, new List<double>() { value });
                }
@@ -298,7 +299,7 @@ namespace MagnaPowerLoad
          else if (dataDict.ContainsKey(6))
          {
             // The setpoint goes to the command of the mode now active on the device.
-            string val = dataDict[6].ToString();
+            string val = Convert.ToString(dataDict[6], CultureInfo.InvariantCulture);
             string mode;
             if (SendAndRecv(comm, "CONF:CONT?", out mode))
             {
@@ -426,7 +427,7 @@ namespace MagnaPowerLoad
                ret = RecvOneLineString(comm, out info);
                if (ret)
                {
-                  ret = Math.Abs(double.Parse(dataValue) - double.Parse(info)) < 1;
+                  ret = Math.Abs(double.Parse(dataValue, CultureInfo.InvariantCulture) - double.Parse(info, CultureInfo.InvariantCulture)) < 1;
                }
             }
          }

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Collections.Generic;
 using System.Linq;
 using MelviRix.Data.Core;
@@ -266,7 +267,7 @@ namespace MelviRix.Driver
             {
                 // Takes the token after the first space as the number. A reply without a space
                 // throws here instead of returning false.
-                success = double.TryParse(value.Split(' ')[1], out dvalue);
+                success = double.TryParse(value.Split(' ')[1], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out dvalue);
             }
 
             if (success)

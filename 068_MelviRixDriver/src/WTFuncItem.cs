@@ -1,6 +1,7 @@
 using MelviRix.Data.Core;
 using MelviRix.Log;
 using System;
+using System.Globalization;
 
 namespace MelviRix.Driver
 {
@@ -66,8 +67,8 @@ namespace MelviRix.Driver
                 // Failed number parses throw FormatException to the caller.
                 Index = int.Parse(paramsStr[0]);
                 Unit = paramsStr[1];
-                Min = double.Parse(paramsStr[2]);
-                Max = double.Parse(paramsStr[3]);
+                Min = double.Parse(paramsStr[2], CultureInfo.InvariantCulture);
+                Max = double.Parse(paramsStr[3], CultureInfo.InvariantCulture);
                 // Field 8 is the function name; a line of exactly 8 fields gives an empty name.
                 Func = paramsStr.Length > 8 ? paramsStr[8] : "";
                 if (paramsStr.Length > 9)

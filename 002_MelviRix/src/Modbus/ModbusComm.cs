@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Collections.Generic;
 using System.Linq;
 using MelviRix.Log;
@@ -112,7 +113,7 @@ namespace MelviRix.Modbus
             double raw = GetRawValue(value);
             string text;
             double translated;
-            if (TryTranslate(value, raw, out text) && double.TryParse(text, out translated))
+            if (TryTranslate(value, raw, out text) && double.TryParse(text, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out translated))
             {
                 raw = translated;
             }
