@@ -483,7 +483,7 @@ namespace MelviRix.Driver
 
             string outputMode = "";
             if (retVal)
-                retVal = commWrapper.QueryValue("OUTP:MODE?", out outputMode);
+                retVal = commWrapper != null && commWrapper.QueryValue("OUTP:MODE?", out outputMode);
             if (retVal)
                 data.OutputMode = (short)(outputMode == "CVCC" ? 4 : 0);
 

@@ -272,8 +272,7 @@ namespace MelviRix.Driver
                         return false;
                     }
 
-                    // A failed Execute call ends the read as a failure. 32767 means over-range and
-                    // 32769 means under-range. Any status other than 1 becomes NaN.
+                    // 32767 means over-range and 32769 means under-range. Any status other than 1 becomes NaN.
                     if (status == 32767)
                         data = Double.MaxValue;
                     else if (status == 32769)

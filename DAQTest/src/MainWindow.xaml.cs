@@ -611,7 +611,7 @@ namespace MelviRix.DAQTest
             serverDataModel.OfflineTestSetting = setting;
             serverDataModel.OfflineTestDataPath = dialog.FileName;
             string className = new[] { "DualIntervalTestSetting", "MultiIntervalTestSetting", "MultiIntervalManualTestSetting" }.Contains(setting.ClassName) ? setting.ClassName : "DataViewerSetting";
-            TestNode node = new TestNode() { ID = 8, ParentID = 0, Type = (long)NodeType.Test, ClassName = className, Name = setting.Name };
+            TestNode node = new TestNode() { ID = WorkPanelTestRunnerDataModel.offlineDataNodeID, ParentID = 0, Type = (long)NodeType.Test, ClassName = className, Name = setting.Name };
             AttachRunner(selector.FindWorkPanel(node.Type, WorkPanelMode.Work, node.ClassName) as ITestRunner);
             AttachRunner(selector.ShowPanel(serverDataModel, node, new List<Node>(), WorkPanelMode.Work) as ITestRunner);
             UpdateToolbar();

@@ -683,8 +683,8 @@ namespace MelviRix.Driver.LibDriverProxyClient
         {            
             // The driver DLL is the one that holds this proxy class (in Drivers/), not a file beside
             // this library.
-            string driverFolder = Path.GetDirectoryName(GetType().Assembly.Location);            
-            return Path.Combine(driverFolder, _driverImplDllName);
+            string executingPath = Path.GetDirectoryName(GetType().Assembly.Location);            
+            return Path.Combine(executingPath, _driverImplDllName);
         }
 
         private void CheckAndPrepareProxyExecutor(IComm comm)

@@ -10,6 +10,7 @@ using MelviRix.TMCTL;
 using System.Collections.Generic;
 using System.Diagnostics;
 using EventLogEntryType = MelviRix.Log.EventLogEntryType;
+using static MelviRix.Osci.InvariantNumber;
 
 namespace MelviRix.Osci
 {
@@ -660,12 +661,6 @@ namespace MelviRix.Osci
                 result = SetChTrigger(ch, level);
             }
             return result;
-        }
-
-        // Replies are parsed with the invariant culture, so "12.5" reads as 12.5 on any host.
-        private static bool ParseInvariant(string s, out double value)
-        {
-            return double.TryParse(s, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out value);
         }
     }
 }

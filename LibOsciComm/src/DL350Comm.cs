@@ -5,6 +5,7 @@ using System.Linq;
 using System.Threading;
 using MelviRix.Log;
 using MelviRix.TMCTL;
+using static MelviRix.Osci.InvariantNumber;
 
 namespace MelviRix.Osci
 {
@@ -1668,12 +1669,6 @@ namespace MelviRix.Osci
         private double CalcDiv(RangeType range)
         {
             return (int)range / 10000.0;
-        }
-
-        // Replies are parsed with the invariant culture, so "12.5" reads as 12.5 on any host.
-        private static bool ParseInvariant(string s, out double value)
-        {
-            return double.TryParse(s, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out value);
         }
 
         /// <summary>

@@ -5,6 +5,7 @@ namespace MelviRix.Osci
     using System.Globalization;
     using System.Linq;
     using MelviRix.TMCTL;
+    using static MelviRix.Osci.InvariantNumber;
 
     public class DL850Comm : IOsciDeviceComm
     {
@@ -1714,12 +1715,6 @@ namespace MelviRix.Osci
             // with "F3", which keeps only three decimals, so a range below 5 becomes 0.000 on the
             // wire even though it passes the 0 < dDiv check.
             return (((int)range) / 10000.0);
-        }
-
-        // Replies are parsed with the invariant culture, so "12.5" reads as 12.5 on any host.
-        private static bool ParseInvariant(string s, out double value)
-        {
-            return double.TryParse(s, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out value);
         }
 
         /// <summary>

@@ -7,6 +7,7 @@ using MelviRix.TMCTL;
 using MelviRix.Log;
 using System.IO;
 using System.Globalization;
+using static MelviRix.Osci.InvariantNumber;
 
 namespace MelviRix.Osci
 { 
@@ -1810,12 +1811,6 @@ namespace MelviRix.Osci
         double CalcDiv(RangeType range)
         {
             return (int)range / 10000.0;
-        }
-
-        // Replies are parsed with the invariant culture, so "12.5" reads as 12.5 on any host.
-        private static bool ParseInvariant(string s, out double value)
-        {
-            return double.TryParse(s, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out value);
         }
 
         string MakeChNoParam(int chNo, int subChNo)

@@ -5,6 +5,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using static MelviRix.Osci.InvariantNumber;
 
 namespace MelviRix.Osci
 {
@@ -844,12 +845,6 @@ namespace MelviRix.Osci
         static double CalcDiv(RangeType range)
         {
             return (int)range / 10000.0;
-        }
-
-        // Replies are parsed with the invariant culture, so "12.5" reads as 12.5 on any host.
-        private static bool ParseInvariant(string s, out double value)
-        {
-            return double.TryParse(s, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out value);
         }
 
         #endregion

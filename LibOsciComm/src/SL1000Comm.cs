@@ -5,6 +5,7 @@ namespace MelviRix.Osci
     using System.Linq;
 
     using TMCTL;
+    using static MelviRix.Osci.InvariantNumber;
 
     /// <summary>
     /// Implements IOsciDeviceComm over one TMCTLComm link. Most members expect Open to have
@@ -1124,12 +1125,6 @@ namespace MelviRix.Osci
         {
             // probe does not change the result. For example, range 200 gives 0.02.
             return (int)range / 10000.0;
-        }
-
-        // Replies are parsed with the invariant culture, so "12.5" reads as 12.5 on any host.
-        private static bool ParseInvariant(string s, out double value)
-        {
-            return double.TryParse(s, System.Globalization.NumberStyles.Float | System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.InvariantCulture, out value);
         }
     }
 }

@@ -4,6 +4,7 @@ using System.Globalization;
 using System.Linq;
 using System.Threading;
 using MelviRix.TMCTL;
+using static MelviRix.Osci.InvariantNumber;
 
 namespace MelviRix.Osci
 {
@@ -1202,12 +1203,6 @@ namespace MelviRix.Osci
         protected double CalcRange(RangeType range)
         {
             return (int)range / 1000.0;
-        }
-
-        // Replies are parsed with the invariant culture, so "12.5" reads as 12.5 on any host.
-        private static bool ParseInvariant(string s, out double value)
-        {
-            return double.TryParse(s, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out value);
         }
 
         #endregion

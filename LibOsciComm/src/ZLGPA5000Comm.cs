@@ -6,6 +6,7 @@ using MelviRix;
 using MelviRix.TMCTL;
 using MelviRix.Log;
 using SyncSocket = MelviRix.Driver.SyncSocket;
+using static MelviRix.Osci.InvariantNumber;
 
 namespace MelviRix.Osci
 {
@@ -796,12 +797,6 @@ namespace MelviRix.Osci
         {
             // The range value is the enum stored in thousandths, so 600000 becomes 600.0.
             return (int)range / 1000.0;
-        }
-
-        // Replies are parsed with the invariant culture, so "12.5" reads as 12.5 on any host.
-        private static bool ParseInvariant(string s, out double value)
-        {
-            return double.TryParse(s, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out value);
         }
     }
 }

@@ -147,7 +147,8 @@ namespace MelviRix.Osci
                 }
 
                 bool isAcq = false, isRec = false;
-                if (result && (result = GetDevStatus(out isAcq, out isRec)))
+                result = result && GetDevStatus(out isAcq, out isRec);
+                if (result)
                 {
                     // A device already acquiring is stopped first so the new run starts from a
                     // fresh state.

@@ -42,8 +42,8 @@ namespace MelviRix.Test.DBAccess
                 }
 
                 // Channels are saved only after the device row succeeds, since each channel takes
-                // the device id as DevID; a channel save failure is logged and makes the returned
-                // result false.
+                // the device id as DevID; a channel save failure is logged, removes the device again
+                // and makes the returned result false.
                 if (isSuccess && setting.Channels != null)
                 {
                     List<TBChannel> addedChannels = new List<TBChannel>();
@@ -67,6 +67,7 @@ namespace MelviRix.Test.DBAccess
                         LogWriter.Instance.WriteToLog(ex);
                         isSuccess = false;
                         addedChannels.ForEach(context.Detach);
+                        Delete(context, nddDevice.id);
                     }
                 }
             }
@@ -462,7 +463,8 @@ namespace MelviRix.Test.DBAccess
                         }
                         try
                         {
-                            // A failed channel save is logged and makes the method return false.
+                            // A failed channel save is logged, removes the device again and makes the
+                            // method return false.
                             context.SaveChanges();
                         }
                         catch (Exception ex)
@@ -470,6 +472,7 @@ namespace MelviRix.Test.DBAccess
                             LogWriter.Instance.WriteToLog(ex);
                             isSuccess = false;
                             addedChannels.ForEach(context.Detach);
+                            Delete(context, nddDevice.id);
                         }
                     }
                 }

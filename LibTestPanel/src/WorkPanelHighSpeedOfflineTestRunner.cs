@@ -41,7 +41,7 @@ namespace MelviRix.Test.Panel
         {
             // The panel is shared by all tests of this type, so the wave of the test shown before
             // is cleared. The model, new for each test, has not loaded its file yet, so a finished
-            // test loads and shows its wave on the first tick (the model's Setup would mark it loaded).
+            // test loads and shows its wave on the first tick.
             wavePanel.Setup(new MemDataProvider(), new DisplaySetting(50, DataHelper.NUM_WavePerGroup), false, true, 1);
             base.Open();
         }

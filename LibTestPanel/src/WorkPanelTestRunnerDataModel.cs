@@ -34,7 +34,7 @@ namespace MelviRix.Test.Panel
         protected Timer updateDataTimer;
         protected long timerCount;
         protected DateTime testStartTime = DateTime.MaxValue;
-        protected const long offlineDataNodeID = 8;
+        public const long offlineDataNodeID = 8;
         protected LowSpeedMonitorDataModel lowSpeedMonitorDataModel;
         protected DataProgressBarCounter dataProgressBarCounter;
 

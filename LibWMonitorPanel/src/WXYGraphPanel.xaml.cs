@@ -265,13 +265,7 @@ namespace MelviRix.Monitor
 			this.chart.ChartAreas[0].AxisX.LabelStyle.Format = string.Format("0.00");
 
 			var seriesCount = yValues.Count;
-			for (var k = this.chart.Series.Count - 1; k >= 0; k--)
-			{
-				if (this.chart.Series[k].YAxisType == AxisType.Secondary)
-				{
-					this.chart.Series.RemoveAt(k);
-				}
-			}
+			RemoveRightSeries();
 			bool isValidPoint = false;
 
 			for (var i = 0; i < seriesCount; i++)
@@ -300,7 +294,19 @@ namespace MelviRix.Monitor
 
 			if (!isValidPoint)
 			{
-				this.chart.Series.Clear();
+				RemoveRightSeries();
+			}
+		}
+
+		// Only the right-axis series go, so the left-axis series stay on the chart.
+		private void RemoveRightSeries()
+		{
+			for (var k = this.chart.Series.Count - 1; k >= 0; k--)
+			{
+				if (this.chart.Series[k].YAxisType == AxisType.Secondary)
+				{
+					this.chart.Series.RemoveAt(k);
+				}
 			}
 		}
 

@@ -297,7 +297,7 @@ namespace MelviRix.WPF.Controls.Monitor
             {
                 if (trends[i].Visibility == Visibility.Visible)
                 {
-                    trends[i].UpdateSetting(setting, GetGroupIndex(this.displaySetting, i));
+                    trends[i].UpdateSetting(setting, WTBTrendGroupMonitor.GetGroupIndexOfSlot(this.displaySetting, i));
                 }
             }
         }
@@ -981,24 +981,6 @@ namespace MelviRix.WPF.Controls.Monitor
         {
             this.UpdateZoneTypeTool(this.GetSelectedZoneType());
             this.UpdateLineWidthTool(this.GetTrendLineSize());
-        }
-
-        /// <summary>
-        /// Returns the group shown in a trend slot, using the same mapping as Setup.
-        /// </summary>
-        private int GetGroupIndex(DisplaySetting setting, int slot)
-        {
-            if (setting == null) { return slot; }
-            int j = 0;
-            for (int i = 0; i < setting.groups.Length; i++)
-            {
-                if (setting.groups[i].use)
-                {
-                    if (j == slot) { return i; }
-                    j++;
-                }
-            }
-            return slot;
         }
 
         private void UpdateZoneTypeTool(TrendZone zone)

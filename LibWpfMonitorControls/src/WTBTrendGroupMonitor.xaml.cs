@@ -2165,7 +2165,7 @@ namespace MelviRix.WPF.Controls.Monitor
         /// <summary>
         /// Returns the group index shown in the given slot, in the same order as Setup fills slots.
         /// </summary>
-        private int GetGroupIndexOfSlot(DisplaySetting setting, int slot)
+        internal static int GetGroupIndexOfSlot(DisplaySetting setting, int slot)
         {
             if (setting == null)
                 return slot;

@@ -104,12 +104,7 @@ namespace MelviRix.Data.Provider
         [OnDeserialized]
         private void OnDeserialized(StreamingContext context)
         {
-            _compressDataCache = new CompressDataCache<CompressDataValue>(
-                dataNumToCompress,
-                compressOffset: 0,
-                startDataNo: 0,
-                calcFunc: (s, e) => CalcMinMaxDataFrowRaw(s, e),
-                mergeFunc: (a, b) => MergeCompressData(a, b));
+            _compressDataCache = new CompressDataCache<CompressDataValue>(dataNumToCompress, 0, 0, CalcMinMaxDataFrowRaw, MergeCompressData);
         }
 
         public List<float> GetFloatDataList()

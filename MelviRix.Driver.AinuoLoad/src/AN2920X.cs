@@ -596,7 +596,7 @@ namespace MelviRix.Driver.AinuoLoad
                     var comm = SelectCommObj((PhaseSelection)phaseIndex);
                     if (comm != null)
                     {
-                        ret = SendOneLine(comm, $"CONF {phaseIndex}:STEP:WAVE:CREST {crestFactor}");
+                        ret = SendOneLine(comm, FormattableString.Invariant($"CONF {phaseIndex}:STEP:WAVE:CREST {crestFactor}"));
                     }
                     else
                     {

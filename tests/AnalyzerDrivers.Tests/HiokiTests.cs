@@ -95,6 +95,7 @@ namespace AnalyzerDrivers.Tests
             using (var instrument = new FakeInstrument(pq.Answer))
             using (var server = ServerDomain.Start())
             {
+                server.Remote.SetCulture("de-DE");   // a comma-decimal host
                 Assert.True(server.Remote.Setup("PQ3100", CommType.Ethernet, instrument.Port, ""));
                 Assert.True(server.Remote.Connect());
                 Assert.Equal("987654321", server.Remote.ReadSerialNo());
@@ -103,21 +104,6 @@ namespace AnalyzerDrivers.Tests
                 var data = server.Remote.ReadData();
                 Assert.Equal(new[] { 14 * 3600 + 5 * 60 + 9, 230, 5, 1150, 50.0 }, data.OrderBy(kv => kv.Key).Select(kv => kv.Value));
                 Assert.Contains(":HEADer OFF", instrument.Received);
-            }
-        }
-
-        [Fact]
-        public void PQ3100_ReadsPointDecimals_OnAHostWithCommaDecimals()
-        {
-            var pq = new PQ3100Fake();
-            using (var instrument = new FakeInstrument(pq.Answer))
-            using (var server = ServerDomain.Start())
-            {
-                server.Remote.SetCulture("de-DE");
-                Assert.True(server.Remote.Setup("PQ3100", CommType.Ethernet, instrument.Port, ""));
-                Assert.True(server.Remote.Connect());
-                Assert.Equal(5, server.Remote.ReadChannelInfo().Length);
-                Assert.Equal(new[] { 14 * 3600 + 5 * 60 + 9, 230, 5, 1150, 50.0 }, server.Remote.ReadData().OrderBy(kv => kv.Key).Select(kv => kv.Value));
             }
         }
 

@@ -92,6 +92,8 @@ namespace AnalyzerDrivers.Tests
                 Assert.Equal(new[] { "1:在线状态:", "2:心跳:", "3:T1:C", "4:T2:C" }, server.Remote.ReadChannelInfo());
 
                 var gateway = broker.Client();
+                // An empty payload is how a retained message is cleared on the broker; reading goes on after it.
+                gateway.Publish("/prod/D030/user/update", new byte[0]);
                 gateway.Publish("/prod/D030/user/update", Encoding.ASCII.GetBytes("{\"pow\":1,\"cmd\":7,\"devindex\":1,\"ch\":2,\"data\":21.5}"));
                 var data = WaitFor(server.Remote.ReadData, d => d[4] == 21.5);
                 gateway.Disconnect();
@@ -100,32 +102,6 @@ namespace AnalyzerDrivers.Tests
                 Assert.True(double.IsNaN(data[3]));
                 Assert.Equal(7, data[2]);
                 Assert.Equal(1, data[1]);
-                Assert.True(server.Remote.Disconnect());
-            }
-        }
-
-        [Fact]
-        public void MQTTGateway_KeepsReading_AfterAnEmptyMessage()
-        {
-            string modbus = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Drivers", "Modbus");
-            Directory.CreateDirectory(modbus);
-            File.WriteAllText(Path.Combine(modbus, "MQTTGateway-D030.csv"), "devIndex,devName,unit,chNum,max,min\r\n1,T,C,2,100,0\r\n", Encoding.ASCII);
-
-            using (var broker = new Broker())
-            using (var server = ServerDomain.Start())
-            {
-                Assert.True(server.Remote.Setup("MQTTGateway", CommType.ctMqtt, broker.Port, "MQTTGateway,D030,prod,"));
-                Assert.True(server.Remote.Connect());
-                Assert.Equal(4, server.Remote.ReadChannelInfo().Length);
-
-                // An empty payload is how a retained message is cleared on the broker.
-                var gateway = broker.Client();
-                gateway.Publish("/prod/D030/user/update", new byte[0]);
-                gateway.Publish("/prod/D030/user/update", Encoding.ASCII.GetBytes("{\"pow\":1,\"cmd\":7,\"devindex\":1,\"ch\":1,\"data\":20.5}"));
-                var data = WaitFor(server.Remote.ReadData, d => d[3] == 20.5);
-                gateway.Disconnect();
-
-                Assert.Equal(20.5, data[3]);
                 Assert.True(server.Remote.Disconnect());
             }
         }

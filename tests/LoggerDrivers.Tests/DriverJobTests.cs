@@ -290,6 +290,8 @@ namespace LoggerDrivers.Tests
                 var data = server.Remote.ReadData();
                 for (int phase = 0; phase < 3; phase++)
                 {
+                    Assert.Equal(0, data[0 * 3 + phase]);        // Mode: CC
+                    Assert.Equal(1, data[1 * 3 + phase]);        // ACDC: AC
                     Assert.Equal(1, data[2 * 3 + phase]);        // LoadState
                     Assert.Equal(3.0, data[3 * 3 + phase], 6);   // MeasCurrent
                     Assert.Equal(660, data[6 * 3 + phase], 6);   // MeasPower

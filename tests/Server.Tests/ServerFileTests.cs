@@ -78,8 +78,7 @@ namespace Server.Tests
                 test.InnerName = TestSetting.JoinSettingParam("TempUpProject", "TempUpTest");
                 test.Ext05 = TestSetting.JoinSettingParam("Project", "Report01");
                 DeviceSetting device = ServerFixture.AddDevice(client, "Simulator", "CH1");
-                DeviceChannelSetting channel = device.Channels[0];
-                test.Groups[0].Channels.Add(new TestChannelSetting() { Name = "CH1", DevID = channel.DevID, DevChID = channel.ID, Channel = channel });
+                test.Groups[0].Channels.Add(ServerFixture.Group(device).Channels[0]);
                 // As CommonTestRunnerPanelBase lists the test's devices for the report: "id|name,".
                 string devInfo = String.Format("{0}|{1},", device.ID, device.Name);
                 tempUp.StoreExtData();

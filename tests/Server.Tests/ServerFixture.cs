@@ -202,7 +202,7 @@ namespace Server.Tests
         /// <summary>
         /// A test of one group with the devices' channels, one scan a second
         /// </summary>
-        internal static TestSetting NewTest(TestServiceClient client, string name, params DeviceSetting[] devices)
+        internal static TestSetting NewTest(string name, params DeviceSetting[] devices)
         {
             TestSetting test = new TestSetting()
             {
@@ -211,6 +211,19 @@ namespace Server.Tests
             };
             test.Groups.Add(Group(devices));
             return test;
+        }
+
+        /// <summary>
+        /// Adds the test and opens it as the client does; returns its id
+        /// </summary>
+        internal static long AddAndOpen(TestServiceClient client, TestSetting test)
+        {
+            long testID;
+            Assert.Equal(ErrorCode.NoError, client.AddTest(test, out testID));
+            TestSetting opened;
+            Assert.Equal(ErrorCode.NoError, client.OpenTest(testID, test.Type, out opened));
+            Assert.Equal(test.Name, opened.Name);
+            return testID;
         }
 
         private static int FreePort()

@@ -39,7 +39,7 @@ namespace Server.Tests
                 TestSetting project;
                 Assert.Equal(ErrorCode.NoError, client.GetProject(projectID, out project));
                 TestDirectory sub = AddFolder(client, "Sub", project.RefID, NodeType.Project);
-                TestSetting test = ServerFixture.NewTest(client, "ExportedTest", device);
+                TestSetting test = ServerFixture.NewTest("ExportedTest", device);
                 test.ParentID = sub.RefID;
                 test.ParentType = sub.Type;
                 Assert.Equal(ErrorCode.NoError, client.AddTest(test, out long testID));

@@ -37,7 +37,7 @@ namespace Server.Tests
         {
             using (TestServiceClient client = server.LoginAdmin())
             {
-                TestSetting test = ServerFixture.NewTest(client, "Run", ServerFixture.AddDevice(client, "Simulator", "CH1"), ServerFixture.AddDevice(client, "Simulator-DCPower", "Status"));
+                TestSetting test = ServerFixture.NewTest("Run", ServerFixture.AddDevice(client, "Simulator", "CH1"), ServerFixture.AddDevice(client, "Simulator-DCPower", "Status"));
                 MathConfig math = new MathConfig();
                 Assert.True(math.LoadMathSetting(new JObject { ["MathSetting"] = new JObject { ["MathChannel"] = new JArray(new JObject
                 {
@@ -45,7 +45,7 @@ namespace Server.Tests
                     ["Expression"] = "tag(\"CH1\")*2+1", ["TLOGTime"] = 3600,
                 }) } }.ToString()));
                 test.SetTestMathConfig(math);
-                long testID = AddAndOpen(client, test);
+                long testID = ServerFixture.AddAndOpen(client, test);
 
                 Assert.Equal(ErrorCode.NoError, client.StartTest(testID));
                 Assert.Equal(TestRunStatus.Running, StoredStatus(client, testID) & TestRunStatus.RunMask);
@@ -92,12 +92,12 @@ namespace Server.Tests
         {
             using (TestServiceClient client = server.LoginAdmin())
             {
-                TestSetting test = ServerFixture.NewTest(client, "TempUp", ServerFixture.AddDevice(client, "Simulator", "CH1"));
+                TestSetting test = ServerFixture.NewTest("TempUp", ServerFixture.AddDevice(client, "Simulator", "CH1"));
                 test.ClassName = "TempUpTestSetting";
                 TempUpTestSetting tempUp = new TempUpTestSetting(test);
                 tempUp.StopCondition = new ConditionSetting() { Type = ConditionType.TimeSpecified, RunTime = TimeSpan.FromSeconds(2) };
                 tempUp.StoreExtData();
-                long testID = AddAndOpen(client, test);
+                long testID = ServerFixture.AddAndOpen(client, test);
 
                 Assert.Equal(ErrorCode.NoError, client.StartTest(testID));
                 TestRunStatus status = TestRunStatus.Running;
@@ -162,7 +162,7 @@ namespace Server.Tests
             long testID, before;
             using (TestServiceClient client = server.LoginAdmin())
             {
-                testID = AddAndOpen(client, ServerFixture.NewTest(client, "Recover", ServerFixture.AddDevice(client, "Simulator", "CH1")));
+                testID = ServerFixture.AddAndOpen(client, ServerFixture.NewTest("Recover", ServerFixture.AddDevice(client, "Simulator", "CH1")));
                 Assert.Equal(ErrorCode.NoError, client.StartTest(testID));
                 before = WaitForData(client, testID, 2);
             }
@@ -188,16 +188,6 @@ namespace Server.Tests
         }
 
         #region Helpers
-
-        private static long AddAndOpen(TestServiceClient client, TestSetting test)
-        {
-            long testID;
-            Assert.Equal(ErrorCode.NoError, client.AddTest(test, out testID));
-            TestSetting opened;
-            Assert.Equal(ErrorCode.NoError, client.OpenTest(testID, test.Type, out opened));
-            Assert.Equal(test.Name, opened.Name);
-            return testID;
-        }
 
         private static TestRunStatus StoredStatus(TestServiceClient client, long testID)
         {

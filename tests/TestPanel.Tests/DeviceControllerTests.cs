@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.Linq;
 using System.Threading;
-using MelviRix.Data.Core;
 using MelviRix.Data.Provider;
 using MelviRix.DriverEx;
 using MelviRix.Message;

@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.Reflection;
-using MelviRix.Data.Core;
 using MelviRix.Message;
 using MelviRix.Test.Base;
 using MelviRix.Test.Panel.Common;
@@ -104,10 +103,8 @@ public class PowerOn : IAutoTestScript
         /// </summary>
         internal static long StartTest(TestServiceClient client)
         {
-            TestSetting test = ServerFixture.NewTest(client, "Parallel", ServerFixture.AddDevice(client, "Simulator-DCPower", "Status"));
-            long testID;
-            Assert.Equal(ErrorCode.NoError, client.AddTest(test, out testID));
-            Assert.Equal(ErrorCode.NoError, client.OpenTest(testID, test.Type, out TestSetting opened));
+            TestSetting test = ServerFixture.NewTest("Parallel", ServerFixture.AddDevice(client, "Simulator-DCPower", "Status"));
+            long testID = ServerFixture.AddAndOpen(client, test);
             Assert.Equal(ErrorCode.NoError, client.StartTest(testID));
             return testID;
         }

@@ -193,11 +193,11 @@ namespace MelviRix.Test.Panel.DeviceController
                                     enumType = type.GetElementType();
                                 int num = 0;
                                 // A numeric value maps straight to the enum, for example 2 becomes
-                                // the member with value 2; otherwise the name is parsed as JSON.
+                                // the member with value 2; otherwise the member is found by its name.
                                 if (Int32.TryParse(str, out num)) //先尝试转换成数值，如果是数值说明输入参数是通过数值传入的，此时直接输出数值
                                     outParam[key] = Enum.ToObject(enumType, num);
                                 else //否则输出字符串的枚举参数值
-                                    outParam[key] = JsonConvert.DeserializeObject(JsonConvert.SerializeObject(str), enumType);
+                                    outParam[key] = Enum.Parse(enumType, str, true);
                             }
                             else if (type.IsByRef && type.GetElementType() != null) //ref/out类型，返回具体类型的参数
                             {

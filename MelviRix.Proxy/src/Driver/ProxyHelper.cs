@@ -52,7 +52,7 @@ namespace MelviRix.Driver
                         if (p != null)
                         {
                             // Up to five one-second waits give the helper about 5 seconds to print
-                            // its ready line; an exception from the read is swallowed and retried.
+                            // its ready line; a failed read or closed output counts as not started.
                             var readLine = p.StandardOutput.ReadLineAsync();
                             for (int i = 0; i < 5; ++i)
                             {
@@ -70,6 +70,7 @@ namespace MelviRix.Driver
                                 }
                                 catch
                                 {
+                                    break;
                                 }
                             }
                         }
