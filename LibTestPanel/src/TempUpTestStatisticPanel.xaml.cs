@@ -20,11 +20,10 @@ namespace MelviRix.Test.Panel
         private DisplaySetting displaySetting;
 
         /// <summary>
-        /// The getter is private, but the XAML binding still reads it through reflection on
-        /// DataContext.
+        /// The XAML binding reads it through DataContext, so its getter is public.
         /// </summary>
         public ICollectionView StatisticView {
-            private get;
+            get;
             set;
         }
 
