@@ -147,12 +147,18 @@ namespace MelviRix.Test.Panel
 				twSetting.StoreExtData();
 			}
 
-			// Only Edit mode sends anything to the server here; in Create or View mode nothing is
-			// sent, yet a zero error still raises the Create or Update event.
+			// Create adds the test and writes its id to the node for the Create event; Edit updates
+			// it; in View mode nothing is sent, yet a zero error still raises the Update event.
 			ErrorCode error = 0;
+			long testID = -1;
             error = TestServiceExecutor.Execute((client) =>
             {
-                if (dataModel.PanelMode == WorkPanelMode.Edit)
+                if (dataModel.PanelMode == WorkPanelMode.Create)
+                {
+                    client.AddTest(setting, out testID);
+                    dataModel.Node.ID = testID;
+                }
+                else if (dataModel.PanelMode == WorkPanelMode.Edit)
                 {
                     error = client.UpdateTest(setting);
                 }
