@@ -303,11 +303,16 @@ namespace MelviRix.Osci
         {
             offset = 0;
             scale = 1;
+            double yOff = 0;
             bool result = SelectWaveformSlice(ch, 0, 1);
             if (result)
             {
+                // A sample is (raw - YOFf) * YMUlt + YZEro, so the vertical position YOFf is
+                // folded into offset.
                 result = ToggleHeaderOnOff(false) && _comm.QueryValue(":WFMOutpre:YZEro?", ParseInvariant, ref offset)
-                        && _comm.QueryValue(":WFMOutpre:YMUlt?", ParseInvariant, ref scale);
+                        && _comm.QueryValue(":WFMOutpre:YMUlt?", ParseInvariant, ref scale)
+                        && _comm.QueryValue(":WFMOutpre:YOFf?", ParseInvariant, ref yOff);
+                offset -= yOff * scale;
             }
             return result;
         }
