@@ -736,9 +736,9 @@ namespace MelviRix.Driver {
 			List<double> firstDatas = new List<double>();
 			byte[] val = new byte[4];
 			for (int i = 0; i < bufferSize / 4; i++) {
-				// With little-endian transfer the four bytes are reversed so BitConverter reads
-				// them in the same order as the big-endian branch.
-				if (cmdByteOrder == WTCmdByteOrders.LSB_First) {
+				// With big-endian transfer the four bytes are reversed so BitConverter reads them
+				// in host order, as ParseBinaryData does.
+				if (cmdByteOrder == WTCmdByteOrders.MSB_First) {
 					for (int k = 0; k < 4; k++) {
 						val[3 - k] = buffer[i * 4 + k];
 					}

@@ -233,6 +233,36 @@ namespace LoggerDrivers.Tests
                 server.Remote.Close();
             }
         }
+
+        [Fact]
+        public void WT_PA5000ReadsFlickerValuesInTheByteOrderOfItsOtherBlocks()
+        {
+            // A fake PA5000 with one module in element 1, in flicker mode after its first
+            // measurement: the flicker values (TIME, UN, FU, DC, DMAX, TMAX, PST, PLT) come as a
+            // block of big-endian floats ended by LF, as the numeric blocks do.
+            var flicker = new[] { 600f, 230f, 50f, 0.5f, 1.2f, 0f, 0.4f, 0.3f };
+            var replies = new Dictionary<string, string> { { "*IDN?", "ZHIYUAN Electronics,PA5000,PA5TEST01,F1.00" }, { ":INPUT:MODULE?", "PA5M,,,,,," },
+                { ":FLICKER:ELEMENT1?", "1" }, { ":DISPLAY:Mode?", "FLIC" }, { ":FLICKER:STATE?", "COMP" }, { ":NUMeric:FLICker:COUNt?", "1" } };
+            using (var pa = new LineInstrument(line =>
+            {
+                if (replies.ContainsKey(line)) return replies[line] + "\r\n";
+                if (line != ":NUMeric:FLICker:FUNCtion:VALue?") return null;
+                var data = flicker.SelectMany(f => System.BitConverter.GetBytes(f).Reverse()).ToArray();
+                return "#2" + data.Length + new string(data.Select(b => (char)b).ToArray()) + "\n";
+            }, ""))
+            using (var server = ServerDomain.Start())
+            {
+                // ExtData: the model file Drivers/WT/PA5000.ini; flicker channels of element 1 from 9003.
+                Assert.NotNull(server.Remote.Open("WT", pa.Port, "PA5000"));
+                Assert.Contains("9004:F1:UN", server.Remote.ReadChannelInfo());
+                var data = server.Remote.ReadData();
+                Assert.Equal(2, data[8]);   // MeasureMode: flicker
+                Assert.Equal(230, data[9004], 3);
+                Assert.Equal(50, data[9005], 3);
+                Assert.Equal(0.4, data[9009], 3);
+                server.Remote.Close();
+            }
+        }
     }
 }
 

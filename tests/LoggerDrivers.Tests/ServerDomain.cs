@@ -81,6 +81,20 @@ namespace Tests.Shared
             return read && service.Shutdown.WaitOne(0) ? channels.Select(c => c.no + ":" + c.tagNo + ":" + c.unit).ToArray() : null;
         }
 
+        /// <summary>
+        /// What the engine reads on each connect before it polls: the basic info, then the
+        /// channels (no:tagNo), or null.
+        /// </summary>
+        public string[] ReadChannelInfo()
+        {
+            string serialNo;
+            TimeSpan interval;
+            bool fifoMode, timeCalib;
+            List<ChannelInfo> channels;
+            return device.ReadBasicInfo(out serialNo, out interval, out fifoMode, out timeCalib) && device.ReadChannelInfo(out channels)
+                ? channels.Select(c => c.no + ":" + c.tagNo).ToArray() : null;
+        }
+
         /// <summary>Every value of each channel, or null when the read fails.</summary>
         public Dictionary<int, List<double>> ReadScans()
         {
