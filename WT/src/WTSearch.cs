@@ -76,8 +76,8 @@ namespace MelviRix.Driver
 			if (comm.Open(host, commType, null))
 			{
 				string idnValue = "";
-				ret = comm.QueryValue("*IDN?", out idnValue);
-				if (ret && idnValue.Length > 0)
+				ret = comm.QueryValue("*IDN?", out idnValue) && idnValue.Length > 0;
+				if (ret)
 				{
 					var idnFields = idnValue.Split(new char[] { ',' });
 					// Needs at least the model and serial fields (index 1 and 2) of the
@@ -103,6 +103,10 @@ namespace MelviRix.Driver
 							// A device with no matching driver is not added to the result.
 							ret = false;
 						}
+					}
+					else
+					{
+						ret = false;
 					}
 				}
 				comm.Close();
