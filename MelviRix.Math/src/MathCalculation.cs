@@ -562,9 +562,9 @@ namespace MelviRix.Math
         private ushort CalcDataStatus(double value)
         {
             ushort ret = 0;
-            // NaN and both infinities are caught here, so the infinity checks below only match
-            // MaxValue and MinValue.
-            if (Double.IsNaN(value) || Double.IsInfinity(value))
+            // NaN gives the NaN code; an infinity, like MaxValue or MinValue, gives the over-range
+            // or under-range code.
+            if (Double.IsNaN(value))
             {
                 ret = 0x0200;
             }

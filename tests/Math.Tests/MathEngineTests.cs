@@ -84,7 +84,7 @@ namespace Math.Tests
         public void InvalidFormulaIsReportedAndYieldsNaNWithStatus()
         {
             var calc = new MathCalculationEx();
-            var results = Run(calc, new[] { new[] { 1.0, 3.0 } }, "tag(\"A1\")*", "nosuch(tag(\"A1\"))", "tag(\"A1\")");
+            var results = Run(calc, new[] { new[] { 1.0, 3.0 } }, "tag(\"A1\")*", "nosuch(tag(\"A1\"))", "tag(\"A1\")", "tag(\"A1\")/0", "-tag(\"A1\")/0");
 
             string error = "";
             bool hasTagSymbol = false;
@@ -99,6 +99,8 @@ namespace Math.Tests
             Assert.True(double.IsNaN(results[0][1].Item1));
             Assert.Equal(DataStatus.STATUS_NA, results[0][1].Item2);
             Assert.Equal(1.0, results[0][2].Item1);
+            Assert.Equal(DataStatus.STATUS_PlusOver, results[0][3].Item2);
+            Assert.Equal(DataStatus.STATUS_MinusOver, results[0][4].Item2);
         }
 
         [Fact]
