@@ -349,12 +349,6 @@ namespace MelviRix.Test.Panel
         public void Stop(bool controlStop = true)
         {
             this.StopOsciAcq(controlStop);
-            // Display settings and marks are saved beside the current wave file before it is
-            // renamed below. The .pts path is derived from waveFilePath.
-            if (this.fastDataProvider != null && this.fastDisplaySetting != null)
-            {
-                this.SaveFastDisplaySetting();
-            }
             string newFileName =  this.waveFilePath;
             if (this.normalizeFilePathGetter != null)
             {
@@ -365,6 +359,12 @@ namespace MelviRix.Test.Panel
             // never moved.
             NormalizeWaveDataFile(this.waveFilePath, newFileName);
             this.waveFilePath = newFileName;
+            // Display settings and marks are saved beside the wave file under its normalized
+            // name. The .pts path is derived from waveFilePath.
+            if (this.fastDataProvider != null && this.fastDisplaySetting != null)
+            {
+                this.SaveFastDisplaySetting();
+            }
         }
 
         public void Cancel()
