@@ -89,9 +89,9 @@ namespace MelviRix.Driver
                           && ReadDoubleValue(_comm, "DCSET0:P-?", out min);
             if (ret)
             {
-                // Unlike the current limit, the power minimum is not negated; only the unit is
-                // converted.
-                min = min * 1000.0; //kW 转换成 W
+                // As for the current limit, the "P-" magnitude is negated to give a signed minimum,
+                // e.g. a reply of 1 kW becomes -1000 W.
+                min = (0 - min) * 1000.0; //kW 转换成 W
                 max = max * 1000.0; //kW 转换成 W
             }
 
@@ -200,9 +200,15 @@ namespace MelviRix.Driver
         /// <returns>成功返回true，失败返回false。</returns>
         public Boolean SetPowerPowerLimit(Double min, Double max)
         {
-            // Both values are only scaled from W to kW; min is sent without sign change or
-            // clamping, unlike the current limit.
-            min /= 1000;
+            // Both values are scaled from W to kW; as for the current limit, a signed minimum is
+            // sent as the device's positive magnitude, e.g. -1000 W sends "P- 1", and a positive
+            // minimum is clamped to 0.
+            min = (0.0 - min) / 1000;
+            if (min < 0)
+            {
+                min = 0;
+            }
+
             max /= 1000;
             return _comm != null && SendCommand(_comm, FormattableString.Invariant($"DCSET0:P+ {max}"), _timeout)
                                  && SendCommand(_comm, FormattableString.Invariant($"DCSET0:P- {min}"), _timeout);

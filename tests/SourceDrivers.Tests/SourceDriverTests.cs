@@ -67,8 +67,10 @@ namespace SourceDrivers.Tests
         public void ZGX15DCPower_SetsVoltageAndOutput_AndSumsTheThreeParallelPhases()
         {
             // A 10 ohm load on three phases in parallel, each carrying a third of the current.
+            Dictionary<string, string> device = null;
             using (var zgx = new LineInstrument((line, s) =>
             {
+                device = s;
                 bool on = s.ContainsKey("POWER") && s["POWER"] == "ON" && s.ContainsKey("OUTPUT") && s["OUTPUT"] == "ON";
                 double volt = on ? Num(s, "DCSET0:U") : 0;
                 switch (line)
@@ -85,6 +87,8 @@ namespace SourceDrivers.Tests
                     case "MEAS:IDCC?": return Text(volt / 10 / 3) + "\r\n";
                     case "MEAS:OUTP?": return Text(volt * volt / 10 / 1000) + "\r\n";
                     case "MEAS:OUTQ?": return "0\r\n";
+                    case "DCSET0:P+?":
+                    case "DCSET0:P-?": return s[line.TrimEnd('?')] + "\r\n";
                 }
                 return null;
             }))
@@ -99,6 +103,12 @@ namespace SourceDrivers.Tests
                 Assert.Equal(new double[] { 1, 1, 0, 1, 30 }, new[] { data[0], data[1], data[2], data[3], data[4] });
                 Assert.Equal(3, data[5], 6);       // A + B + C
                 Assert.Equal(0.09, data[6], 6);    // kW
+
+                // The device holds the negative power limit as a magnitude in kW.
+                Assert.True(server.Remote.Execute("SetPowerPowerLimit", -1000.0, 3000.0));
+                var limit = server.Remote.Execute("GetPowerPowerLimit", "Boolean", new object[] { null, null }, new[] { "min", "max" });
+                Assert.Equal("1", device["DCSET0:P-"]);
+                Assert.Equal(new object[] { -1000.0, 3000.0 }, new[] { limit.Item2["min"], limit.Item2["max"] });
             }
         }
 
