@@ -369,8 +369,8 @@ namespace MelviRix.Driver
                     bool rc = true;
                     bv = false;
 
-                    // The parse result is ignored by QueryValue, which means an unparsable reply
-                    // still returns true with loadOn unchanged.
+                    // QueryValue returns this parse result, so an unparsable reply returns false
+                    // with loadOn unchanged.
                     if (v == "0")
                         bv = false;
                     else  if (v == "1")
@@ -599,8 +599,8 @@ namespace MelviRix.Driver
         }
 
         /// <summary>
-        /// Returns the transport result only. When parsing fails, value keeps its prior contents
-        /// and the call still returns true.
+        /// Returns false when the transport or the parse fails. When parsing fails, value keeps
+        /// its prior contents.
         /// </summary>
         public bool QueryValue<DataType>(string command, TMCTLComm.ParseFun<DataType> parseFunc, ref DataType value)
         {
@@ -617,7 +617,8 @@ namespace MelviRix.Driver
                     msg = msg.Substring(0, msg.Length - 1);
 
                 DataType parsedValue;
-                if (parseFunc(msg, out parsedValue))
+                rc = parseFunc(msg, out parsedValue);
+                if (rc)
                     value = parsedValue;
             }
 
