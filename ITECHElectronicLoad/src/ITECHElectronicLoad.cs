@@ -177,10 +177,10 @@ namespace MelviRix.Driver
             configChanged = false;
             sessionChanged = false;
 
-            // The result of TryExecute is ignored, so ReadData returns true even when every query
-            // failed or an exception stopped the loop. After an exception, keys that were not
+            // The result of TryExecute is returned, so a failed query or an exception that stopped
+            // the loop makes the whole read report failure. After an exception, keys that were not
             // reached yet are absent from the dictionary rather than NaN.
-            TryExecute(() => {
+            bool bResult = TryExecute(() => {
                 bool bRet = true;
 
                 string recv_str = "";
@@ -323,7 +323,6 @@ namespace MelviRix.Driver
 
                 return bRet;
             });
-            bool bResult = true;
 
             // dataTime stays DateTime.MinValue, so no timestamp comes from this driver.
             dataTime = mDataTime;

@@ -167,9 +167,9 @@ namespace MelviRix.Driver
             configChanged = false;
             sessionChanged = false;
 
-            // The result of TryExecute is discarded here, so ReadData returns true even when every
-            // query fails or an exception escapes the lambda.
-            TryExecute(() =>
+            // The result of TryExecute is returned, so ReadData reports failure when any query
+            // fails or an exception escapes the lambda.
+            var result = TryExecute(() =>
             {
                 var success = true;
                 var strRecieved = "";
@@ -321,8 +321,6 @@ namespace MelviRix.Driver
 
                 return success;
             });
-            // Always true, whatever the queries returned.
-            var result = true;
 
             // dataTime stays DateTime.MinValue; no timestamp is read from the instrument.
             dataTime = timeVal;

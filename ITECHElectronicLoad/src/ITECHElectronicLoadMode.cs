@@ -140,8 +140,8 @@ namespace MelviRix.Driver
             sessionChanged = false;
 
 
-            // Unlike the DCQC driver, this result is returned, so a single failed query makes the
-            // whole read report failure.
+            // As in the other ITECH load drivers, this result is returned, so a single failed query
+            // makes the whole read report failure.
             var result = TryExecute(() =>
             {
                 var success = true;

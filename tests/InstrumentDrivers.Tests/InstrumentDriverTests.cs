@@ -116,6 +116,9 @@ namespace InstrumentDrivers.Tests
                 var data = server.Remote.ReadData();
                 Assert.Equal(new double[] { 20, 1.5, 30, 1 }, new[] { data[1], data[2], data[3], data[5] });
                 Assert.Contains("CURR 1.5", instrument.Received);
+                // With the link closed every query fails, and so does the read.
+                Assert.True(server.Remote.Disconnect());
+                Assert.Null(server.Remote.ReadData());
             }
         }
 
@@ -147,6 +150,8 @@ namespace InstrumentDrivers.Tests
                 var data = server.Remote.ReadData();
                 Assert.Equal(19, data.Count);
                 Assert.Equal(new double[] { 20, 9 }, new[] { data[1], data[12] });
+                Assert.True(server.Remote.Disconnect());
+                Assert.Null(server.Remote.ReadData());
             }
         }
 
