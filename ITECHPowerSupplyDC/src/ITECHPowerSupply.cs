@@ -353,9 +353,8 @@ namespace ITECHPowerSupplyDC
         private bool SendValue(IComm comm, string subCommand, double dataValue)
         {
             var response = "";
-            // The double is turned into text with the current culture's formatting, so the decimal
-            // separator follows the host settings.
-            var command = subCommand + " " + dataValue;
+            // The double is sent with a decimal point, whatever the host's culture.
+            var command = subCommand + " " + dataValue.ToString(CultureInfo.InvariantCulture);
             var IsSend = SendOneLineString(comm, command);
             if (IsSend)
             {

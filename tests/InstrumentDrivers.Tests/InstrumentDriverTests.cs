@@ -206,6 +206,10 @@ namespace InstrumentDrivers.Tests
                 Assert.Equal(new double[] { 230, 50, 1 }, new[] { data[1], data[2], data[3] });
                 var get = server.Remote.Execute("GetPowerStatus", "Boolean", new object[] { null }, new[] { "status" });
                 Assert.Equal(StatusMode.ON, get.Item2["status"]);
+
+                server.Remote.SetCulture("de-DE");   // a comma-decimal host
+                Assert.True(server.Remote.Execute("SetPowerACVoltage", "Boolean", new object[] { 115.5 }, new[] { "voltage" }).Item1);
+                Assert.Equal("115.5", s["VOLT"]);
             }
         }
 
