@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO.Ports;
 using MelviRix.Data.Core;
 using MelviRix.TMCTL;
@@ -479,9 +480,9 @@ namespace MelviRix.Driver
 
         private bool SetCrestFactor(CommWrapper comm, float cf)
         {
-            // Always sent with three decimals, for example 1.41421 becomes "1.414". The current
-            // culture's decimal separator is used.
-            return (comm == null ? false : comm.Send("CFAC " + cf.ToString("F3")));
+            // Always sent with three decimals and a decimal point, for example 1.41421 becomes
+            // "1.414".
+            return (comm == null ? false : comm.Send("CFAC " + cf.ToString("F3", CultureInfo.InvariantCulture)));
         }
 
         private bool GetCrestFactor(CommWrapper comm, out float cf)
@@ -489,12 +490,12 @@ namespace MelviRix.Driver
             cf = 0;
 
             return (comm == null ? false :
-                comm.QueryValue<float>("CFAC?", float.TryParse, ref cf));
+                comm.QueryValue<float>("CFAC?", TryParseInvariant, ref cf));
         }
 
         private bool SetPowerFactor(CommWrapper comm, float pf)
         {
-            return (comm == null ? false : comm.Send("PFAC " + pf.ToString("F3")));
+            return (comm == null ? false : comm.Send("PFAC " + pf.ToString("F3", CultureInfo.InvariantCulture)));
         }
 
         private bool GetPowerFactor(CommWrapper comm, out float pf)
@@ -502,11 +503,11 @@ namespace MelviRix.Driver
             pf = 0;
 
             return (comm == null ? false :
-                comm.QueryValue<float>("PFAC?", float.TryParse, ref pf));
+                comm.QueryValue<float>("PFAC?", TryParseInvariant, ref pf));
         }
         private bool SetRLCPowerFactor(CommWrapper comm, float pf)
         {
-            return (comm == null ? false : comm.Send("RLC:PFAC " + pf.ToString("F3")));
+            return (comm == null ? false : comm.Send("RLC:PFAC " + pf.ToString("F3", CultureInfo.InvariantCulture)));
         }
 
         private bool GetRLCPowerFactor(CommWrapper comm, out float pf)
@@ -514,13 +515,13 @@ namespace MelviRix.Driver
             pf = 0;
 
             return (comm == null ? false :
-                comm.QueryValue<float>("RLC:PFAC?", float.TryParse, ref pf));
+                comm.QueryValue<float>("RLC:PFAC?", TryParseInvariant, ref pf));
         }
 
         private bool SetCurrentPeek(CommWrapper comm, float Ip)
         {
             // Rounded to one decimal, for example 12.34 becomes "12.3".
-            return (comm == null ? false : comm.Send("CURR:PEAK:MAX " + Ip.ToString("F1")));
+            return (comm == null ? false : comm.Send("CURR:PEAK:MAX " + Ip.ToString("F1", CultureInfo.InvariantCulture)));
         }
 
         private bool GetCurrentPeek(CommWrapper comm, out float Ip)
@@ -528,7 +529,12 @@ namespace MelviRix.Driver
             Ip = 0;
 
             return (comm == null ? false :
-                comm.QueryValue<float>("CURR:PEAK:MAX?", float.TryParse, ref Ip));
+                comm.QueryValue<float>("CURR:PEAK:MAX?", TryParseInvariant, ref Ip));
+        }
+
+        private static bool TryParseInvariant(string text, out float value)
+        {
+            return float.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out value);
         }
 
         private string MakeSerialConnectString(string portName, int baudRate, Parity parity, int dataBits, StopBits stopBits)
