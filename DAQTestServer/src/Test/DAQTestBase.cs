@@ -1181,6 +1181,10 @@ namespace MelviRix.Server.Test
                         {
                             string argStr = array[i].ToString();
                             Type mpType = info.Method.Parameters[i].Type;
+                            if (!IsDeviceParameterType(mpType))
+                            {
+                                throw new ArgumentException("Parameter type not allowed: " + mpType);
+                            }
                             if (mpType == typeof(string))
                             {
                                 info.Args[i] = argStr;
@@ -1268,6 +1272,19 @@ namespace MelviRix.Server.Test
                 LogWriter.Instance.WriteToLog(e);
             }
             return info;
+        }
+
+        /// <summary>
+        /// Whether a device method may take the type: a primitive, a string or a type of the device
+        /// interfaces' assembly, by reference or in a list.
+        /// </summary>
+        private static bool IsDeviceParameterType(Type type)
+        {
+            if (type.IsByRef)
+                type = type.GetElementType();
+            if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>))
+                type = type.GetGenericArguments()[0];
+            return type.IsPrimitive || type == typeof(string) || type.Assembly == typeof(DevExecuteInfo).Assembly;
         }
 
         /// <summary>
