@@ -527,9 +527,9 @@ namespace MelviRix.Test.Logic
                                     var maxSignle = FindPeaks(result1, 1);
                                     var max2 = maxSignle.OrderByDescending(t => t.Item2).FirstOrDefault();
                                     LogWriter.Instance.WriteToLog(EventLogEntryType.Debug, "1小时到2小时 谷 索引" + string.Join(",", maxSignle.Select(t=>t.Item1+":"+ t.Item2)));
-                                    // If no turning point passes the 50-sample check, the default
-                                    // tuple has Item2 0 and the stored value stays unchanged.
-                                    if (max2.Item2 > double.Parse(dicptResult["1到2小时内最大复位温度"].ToString()))
+                                    // If no turning point passes the 50-sample check, there is no
+                                    // tuple and the stored value stays unchanged.
+                                    if (max2?.Item2 > double.Parse(dicptResult["1到2小时内最大复位温度"].ToString()))
                                     {
                                         dicptResult["1到2小时内最大复位温度"] = System.Math.Round(max2.Item2, 2);
                                         dicptResult["1到2小时内最大复位温度NO"] = this.setting.Setting.Groups[i].Channels[j].Name;
@@ -587,7 +587,7 @@ namespace MelviRix.Test.Logic
                                     var maxSignle = FindPeaks(result1, 1);
                                     var max2 = maxSignle.OrderByDescending(t => t.Item2).FirstOrDefault();
                                     LogWriter.Instance.WriteToLog(EventLogEntryType.Debug, "71小时到72小时 谷 索引" + string.Join(",", maxSignle.Select(t => t.Item1 + ":" + t.Item2)));
-                                    if (max2.Item2 > double.Parse(dicptResult["71到72小时内最大复位温度"].ToString()))
+                                    if (max2?.Item2 > double.Parse(dicptResult["71到72小时内最大复位温度"].ToString()))
                                     {
                                         dicptResult["71到72小时内最大复位温度"] = System.Math.Round(max2.Item2, 2);
                                         dicptResult["71到72小时内最大复位温度NO"] = this.setting.Setting.Groups[i].Channels[j].Name;
@@ -730,8 +730,10 @@ namespace MelviRix.Test.Logic
                                 var maxSignle1 = FindPeaks(result1, 1);//波峰
                                 var maxSignle2 = FindPeaks(result1, 0);//波谷
                                 //启动的上升波形  找到蜂值最大的的启动温度
-                                var start1 = maxSignle1.FirstOrDefault();
-                                var start2 = maxSignle2.FirstOrDefault();
+                                // Without a turning point data number -1 stands in; it has no
+                                // time, so the keys below keep their defaults.
+                                var start1 = maxSignle1.FirstOrDefault() ?? new Tuple<long, double, int, int>(-1, 0, 0, 0);
+                                var start2 = maxSignle2.FirstOrDefault() ?? new Tuple<long, double, int, int>(-1, 0, 0, 0);
                                 int startIndex = 0;
                                 // Leading turning points with the same value as the first are
                                 // stepped over, and the last of that run becomes the on point;

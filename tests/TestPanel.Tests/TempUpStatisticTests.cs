@@ -124,5 +124,31 @@ namespace TestPanel.Tests
             Assert.Equal("78.0", (string)winding[15]);
             Assert.Equal("45.5", (string)winding[23]);
         }
+
+        [Fact]
+        public void ResetReportOfARiseWithoutTurningPointsHasNoResetTemperature()
+        {
+            // 73 hours of a winding that only rises (no protector cycle), a scan every 10 minutes.
+            var winding = Channel(11, 1, "Winding");
+            var test = new TestSetting { Name = "Reset", Interval = 600 };
+            var group = new TestGroupSetting { Name = "Motor" };
+            group.Channels.Add(new TestChannelSetting { Name = "Winding", DevID = 1, DevChID = 11, Channel = winding });
+            test.Groups.Add(group);
+            var provider = new MemDataProvider(new List<TagInfo> { Tag(winding) }, 0, Start, 600.0, 1000);
+            var records = new List<byte>();
+            for (int i = 0; i <= 73 * 6; i++)
+            {
+                records.AddRange(BitConverter.GetBytes((ushort)0));
+                records.AddRange(BitConverter.GetBytes(20.0f + i * 0.1f));
+            }
+            provider.AppendData(0, records.ToArray());
+
+            var dic = TempUpTestReportGenerator.GenResetTestReport(new TempUpTestSetting(test), DisplaySettingHelper.ConstructDisplaySetting(provider), provider, new JObject());
+            Assert.Equal(21.2, (double)dic["1到2小时内最大温度"], 3);
+            Assert.Equal("0", dic["1到2小时内最大复位温度"].ToString());
+            Assert.Equal(63.2, (double)dic["71到72小时内最大温度"], 3);
+            Assert.Equal("0", dic["71到72小时内最大复位温度"].ToString());
+            Assert.Equal("0", dic["36循环周期中通电的时间"]);
+        }
     }
 }
