@@ -1949,6 +1949,8 @@ namespace MelviRix.Test.Script
                     transientChange.T2 = FindMinPoint(listfilter, transientChange.Mid1, transientChange.Mid2);
                 }
                 transientChange.Value1 = listfilter[transientChange.T2];
+                // Each reported duration is one sample, since the value is a single extreme point.
+                transientChange.Time1 = 1000.0 / sampleRate;
 
                 if (uSet2 > uPre)
                 {
@@ -1959,6 +1961,7 @@ namespace MelviRix.Test.Script
                     transientChange.T3 = FindMinPoint(listfilter, transientChange.Mid3, transientChange.Mid4);
                 }
                 transientChange.Value2 = listfilter[transientChange.T3];
+                transientChange.Time2 = 1000.0 / sampleRate;
                 transientChangeList.Add(transientChange);
                 // The next search starts at T4. The loop ends when no steady point follows.
                 if (transientChange.T4 <= 0)

@@ -63,6 +63,9 @@ namespace Client.Tests
             Assert.Single(changes);
             Assert.True(u1 > 19, "peak of the rise");
             Assert.True(u2 < 6, "bottom of the dip");
+            // Each value is one filtered sample, 0.1 ms at 10 kHz.
+            Assert.Equal(0.1, time1, 6);
+            Assert.Equal(0.1, time2, 6);
         }
     }
 }
