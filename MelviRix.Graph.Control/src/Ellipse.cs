@@ -116,6 +116,9 @@ namespace MelviRix.Graph.Control
 				fillColor = et.BackColor;
 			}
 
+			if (this.Fill)
+				DrawIF.FillEllipse(dc, abs, fillColor);
+
 			if (this.BorderOn)
 				DrawIF.DrawEllipse(dc, abs, borderColor, this.BorderWidth);
 
