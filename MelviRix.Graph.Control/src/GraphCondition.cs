@@ -124,10 +124,11 @@ namespace MelviRix.Graph.Control
 			DataStatus status = DataStatus.Error;
 			byte alarmLevel = 0;
 			DataAccess.GetChannelData(this.dataProvider, this.Tag, out doubleValue, out status, out alarmLevel);
-			// AlarmLevel is used as a bit mask on the channel's alarm byte. With AlarmCond false,
-			// the condition matches when none of those bits is set.
-			bool ret = (this.AlarmCond && ((alarmLevel & ((byte)this.AlarmLevel)) > 0))
-			            || (!this.AlarmCond && (alarmLevel & ((byte)this.AlarmLevel)) == 0);
+			// Level n is bit n-1 of the channel's alarm byte; All takes every bit. With AlarmCond
+			// false, the condition matches when none of those bits is set.
+			byte mask = (this.AlarmLevel == CondAlarmLevel.All) ? (byte)AlarmHelper.MASK_Alarm : (byte)(1 << (int)this.AlarmLevel);
+			bool ret = (this.AlarmCond && ((alarmLevel & mask) > 0))
+			            || (!this.AlarmCond && (alarmLevel & mask) == 0);
 			return ret;
 		}
 
