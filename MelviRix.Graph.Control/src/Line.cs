@@ -69,12 +69,12 @@ namespace MelviRix.Graph.Control
             Start = new Point((int)ParamHelper.GetParamValue(setting, "StartX", typeof(int)), (int)ParamHelper.GetParamValue(setting, "StartY", typeof(int)));
             End = new Point((int)ParamHelper.GetParamValue(setting, "EndX", typeof(int)), (int)ParamHelper.GetParamValue(setting, "EndY", typeof(int)));
 
-            // The bounding box includes both endpoints, e.g. (10,5) to (3,5) gives X=3, Width=8,
-            // Height=1.
-            Width = Math.Abs(Start.X - End.X) + 1;
-            Height = Math.Abs(Start.Y - End.Y) + 1;
-            X = Math.Min(Start.X, End.X);
-            Y = Math.Min(Start.Y, End.Y);
+            // The bounding box includes both endpoints and the line's width, e.g. (10,5) to (3,5)
+            // gives X=3, Width=8, Height=1 at width 1, and X=1, Width=12, Height=5 at width 5.
+            Width = Math.Abs(Start.X - End.X) + LineWidth;
+            Height = Math.Abs(Start.Y - End.Y) + LineWidth;
+            X = Math.Min(Start.X, End.X) - LineWidth / 2;
+            Y = Math.Min(Start.Y, End.Y) - LineWidth / 2;
 
             // Overwrites the Black constructor default. With a two-field colour line the line
             // becomes transparent.
@@ -85,8 +85,7 @@ namespace MelviRix.Graph.Control
         {
             if (IsVisible() == true)
             {
-                // LineWidth is not passed to the draw call here.
-                Drawer.DrawIF.DrawArrowLine(dc, Start, End, LineColor, LineType, LineArrow);
+                Drawer.DrawIF.DrawArrowLine(dc, Start, End, LineColor, LineType, LineArrow, LineWidth);
             }
         }
     }
