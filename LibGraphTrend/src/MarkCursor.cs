@@ -311,14 +311,6 @@ namespace MelviRix.Graph.Trend
 			// The note is centred horizontally between the two cursor X positions.
 			int Xc = (A+B)/2 - (sz.Width)/2;
 			
-			TrendScreen screen = this.GetParent(typeof(TrendScreen)) as TrendScreen;
-			if( screen.HorizontalAlign == HorizontalAlignType.Left)
-			{
-				Point origin = Point.Empty;
-				screen.GetOrigin(out origin);
-				Xc += origin.X;
-			}
-			
 			Point offset = Point.Empty;
 			GetOrigin(out offset);
 			
@@ -334,9 +326,8 @@ namespace MelviRix.Graph.Trend
 			rcNote = rc;
 			
 			TrendAxis Axis = (this.GetParent(typeof(TrendGraph)) as TrendGraph).XAxis;
-			DataStatus status = DataStatus.Good;
-			int XpA = Axis.GetX(dataNo, ref status);
-			int XpB = Axis.GetX(cursorB, ref status);
+			int XpA = GetPosition(dataNo);
+			int XpB = GetPosition(cursorB);
 
 			// When the note sticks out past cursor B, rightPadDataNo is pushed to the data number
 			// under the note's right edge.
