@@ -404,12 +404,12 @@ namespace MelviRix.Graph.XY
                 case DataStatus.PosInf:
                     // Infinities map to the extreme edge matching the axis direction and are
                     // reported as OK.
-                    num = (axisMin < axisMax) ? Int16.MinValue : Int16.MaxValue;
+                    num = (axisMin < axisMax) ? Int16.MaxValue : Int16.MinValue;
                     status = DataStatus.OK;
                     break;
 
                 case DataStatus.NegInf:
-                    num = (axisMin < axisMax) ? Int16.MaxValue : Int16.MinValue;
+                    num = (axisMin < axisMax) ? Int16.MinValue : Int16.MaxValue;
                     status = DataStatus.OK;
                     break;
 
