@@ -56,10 +56,10 @@ namespace Graph.Tests
             return path;
         }
 
-        static byte[] Scan(float value)
+        static byte[] Scan(float value, ushort status = 0)
         {
             var scan = new List<byte>();
-            scan.AddRange(BitConverter.GetBytes((ushort)0));
+            scan.AddRange(BitConverter.GetBytes(status));
             scan.AddRange(BitConverter.GetBytes(value));
             return scan.ToArray();
         }
@@ -115,7 +115,8 @@ namespace Graph.Tests
             }
         }
 
-        // An arc with an extended action block: arcs have no ext action type of their own.
+        // An arc with an extended action block: arcs have no ext action type of their own. Beside
+        // it a filled ellipse shown while tag 1 is in level-1 alarm, and a line 5 wide.
         [Fact]
         public void ArcWithAnExtendedActionIsSetUpAndDrawn()
         {
@@ -132,11 +133,21 @@ namespace Graph.Tests
                 "ActAttribute\tNone", "CondBegin", "CondType\tCompValue", "CondEnd",
                 "ExtActBegin", "CondBegin", "CondType\tCompValue", "CondEnd", "ExtActEnd",
                 "",
+                "PartsType\tEllipse", "ID\t2", "X\t190", "Y\t20", "Width\t100", "Height\t60", "Text\t", "FontType\tArial",
+                "FontSize\t12", "FontColor\t0\t0\t0", "Arrangement\tCenter", "LineWidth\t1", "LineColor\tNone",
+                "LineColorDef\t0\t0\t0", "LineType\tNormal", "Fill\tSelectColor", "FillColor\t255\t0\t0", "TransLevel\t0",
+                "ActAttribute\tVisible", "ActOnValue\tOn", "CondBegin", "CondType\tAlarm", "Tag\t1", "ActAlmLevel\t1", "CondEnd",
+                "",
+                "PartsType\tLine", "ID\t3", "LineType\tNormal", "LineWidth\t5", "LineArrow\tDisable", "StartX\t190",
+                "StartY\t150", "EndX\t290", "EndY\t150", "LineColorDef\t0\t160\t0",
+                "ActAttribute\tNone", "CondBegin", "CondType\tCompValue", "CondEnd",
+                "",
                 "EditorEnd",
             };
             var tag = new TagInfo { index = 0, tagNo = "CH1", tagComment = "CH1", dataType = (int)DataType.Float };
             tag.channelInfo = new ChannelInfo { no = 1, tagNo = "CH1", tagComment = "CH1", unit = "V", decimalPoint = 1 };
             var provider = new MemDataProvider(new List<TagInfo> { tag }, 0, DateTime.Now, 1.0, 100);
+            provider.AppendData(0, Scan(10f, 0x0001));
 
             string path = WriteScd(lines);
             try
@@ -152,6 +163,12 @@ namespace Graph.Tests
                         if (bmp.GetPixel(x, y).ToArgb() == Color.FromArgb(0, 0, 255).ToArgb())
                             blue++;
                 Assert.True(blue > 50, "arc pixels: " + blue);
+                Assert.Equal(Color.FromArgb(255, 0, 0).ToArgb(), bmp.GetPixel(240, 50).ToArgb());
+                int green = 0;
+                for (int y = 140; y < 160; y++)
+                    if (bmp.GetPixel(240, y).ToArgb() == Color.FromArgb(0, 160, 0).ToArgb())
+                        green++;
+                Assert.True(green >= 5, "line width: " + green);
             }
             finally
             {

@@ -5,6 +5,9 @@ using System.Linq;
 using MelviRix.Data.Core;
 using MelviRix.Data.Provider;
 using MelviRix.Windows.Controls;
+using MelviRix.Graph.Core;
+using MelviRix.Graph.Trend;
+using MelviRix.Platform;
 using Xunit;
 
 namespace Graph.Tests
@@ -128,6 +131,38 @@ namespace Graph.Tests
             }
         }
 
+        // A cursor mark on a trend printed 100 px from the page's left edge, its Y axis on the
+        // right (as SpectrumTrendMonitor.Print lays it out): the note sits centred under the arrow.
+        [Fact]
+        public void TrendCursorMarkNoteSitsUnderItsArrow()
+        {
+            var pane = new GraphPane(100, 0, 600, 300, 0, MelviRix.Platform.FillMode.Solid, PColor.Black, PColor.LightGray, null, true);
+            var form = new WaveForm(pane) { Width = 600, Height = 300 };
+            form.Create(HorizontalAlignType.Right);
+            form.SetColor(PColor.White, PColor.Black, PColor.LightGray, PColor.Black, PColor.LightGray, PColor.LightGray, new PColor(0, 200, 0), PColor.LightGray);
+            form.SetScrollbarSize(0);
+            form.SetHistoryMode(true);
+            form.Setup(MakeProvider(300));
+            form.UpdateSetting(MakeSetting(), 0, false);
+            form.AppendMark(new MarkData(1, 1, 100, DataMarkHelper.MakeMarkCursorParam(200, "", 0.3, false, true)), false);
+            form.Arrange();
+            using (var bmp = new Bitmap(700, 300))
+            {
+                using (Graphics g = Graphics.FromImage(bmp))
+                    pane.Draw(g);
+                Color green = Color.FromArgb(0, 200, 0);
+                Func<int, List<int>> row = y => Enumerable.Range(0, bmp.Width).Where(x => bmp.GetPixel(x, y).ToArgb() == green.ToArgb()).ToList();
+                int arrowY = Enumerable.Range(0, bmp.Height).OrderByDescending(y => row(y).Count).First();
+                var note = Enumerable.Range(arrowY + 6, bmp.Height - arrowY - 6).SelectMany(row).ToList();
+                Assert.True(note.Count > 10, "note pixels: " + note.Count);
+                double arrowMid = (row(arrowY).Min() + row(arrowY).Max()) / 2.0, noteMid = (note.Min() + note.Max()) / 2.0;
+                Assert.True(Math.Abs(noteMid - arrowMid) < 5, $"arrow centre {arrowMid}, note centre {noteMid}");
+                // The note is narrower than the span, so the mark reaches no further than cursor B.
+                var marks = (MarkCursorManager)form.GetChild(typeof(TrendGraph)).GetChild(typeof(TrendScreen)).GetChild(typeof(MarkCursorManager));
+                Assert.Equal(200, marks.GetMark(0).RightPadDataNo);
+            }
+        }
+
         // Channel 1 rises 0..99 while channel 2 falls 100..1: plotted against channel 1 the
         // second channel is a line falling from the top left to the bottom right.
         static MemDataProvider RampProvider()
@@ -158,6 +193,10 @@ namespace Graph.Tests
         public void XYMonitorPlotsOneChannelAgainstTheOther()
         {
             var provider = RampProvider();
+            // A last scan with channel 1 over its range (+ overflow) and channel 2 at 0: it is
+            // pinned to the right edge, at the bottom.
+            provider.AppendData(100, BitConverter.GetBytes((ushort)0x0600).Concat(BitConverter.GetBytes(0f))
+                .Concat(BitConverter.GetBytes((ushort)0)).Concat(BitConverter.GetBytes(0f)).ToArray());
             var setting = XYSetting();
             Color magenta = Magenta;
 
@@ -176,6 +215,9 @@ namespace Graph.Tests
                                 (x < bmp.Width / 2 ? left : right).Add(y);
                     Assert.True(left.Count > 20 && right.Count > 20, $"pixels left {left.Count}, right {right.Count}");
                     Assert.True(left.Average() < right.Average(), $"left at {left.Average()}, right at {right.Average()}");
+                    // Nothing runs along the bottom through the middle of the plot.
+                    int bottom = Enumerable.Range(100, 300).Sum(x => Enumerable.Range(320, 60).Count(y => bmp.GetPixel(x, y).ToArgb() == magenta.ToArgb()));
+                    Assert.True(bottom == 0, "pixels along the bottom: " + bottom);
                 }
             }
         }
