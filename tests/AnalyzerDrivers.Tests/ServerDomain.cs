@@ -42,14 +42,6 @@ namespace Tests.Shared
             return device.ReadChannelInfo(out channels) ? channels.Select(c => c.no + ":" + c.tagNo + ":" + c.unit).ToArray() : null;
         }
 
-        /// <summary>
-        /// The host culture the server runs under, e.g. "de-DE".
-        /// </summary>
-        public void SetCulture(string name)
-        {
-            System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo(name);
-        }
-
         public string ExecuteOnDevice(string command)
         {
             string reply;

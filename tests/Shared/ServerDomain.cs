@@ -91,6 +91,14 @@ namespace Tests.Shared
         }
 
         /// <summary>
+        /// The host culture the server runs under, e.g. "de-DE".
+        /// </summary>
+        public void SetCulture(string name)
+        {
+            System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo(name);
+        }
+
+        /// <summary>
         /// Calls a driver method as the test layer does; returns its result and out values.
         /// </summary>
         public Tuple<bool, Dictionary<string, object>> Execute(string method, string returnType, object[] args, string[] paramNames)
