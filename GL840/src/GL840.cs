@@ -398,9 +398,9 @@ namespace MelviRix.Driver
                 }
                 else if (inputType == "TEMP")
                 {
-                    // 32765 marks an invalid reading and is reported as Double.MaxValue; any other
-                    // value, error codes included, goes through the normal conversion.
-                    if (adValue != 32765) // 7FFD normal. 8003 err open, 8004 err IMP, 8005 err Over, 8008 err Noisy
+                    // 32765 and the error codes 0x8003 to 0x8008 mark an invalid reading and are
+                    // reported as Double.MaxValue; any other value goes through the normal conversion.
+                    if (adValue != 32765 && ((ushort)adValue < 0x8003 || (ushort)adValue > 0x8008)) // 7FFD normal. 8003 err open, 8004 err IMP, 8005 err Over, 8008 err Noisy
                     {
 
                         // ConvertRange to value handle.

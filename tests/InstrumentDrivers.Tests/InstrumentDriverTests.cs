@@ -73,8 +73,12 @@ namespace InstrumentDrivers.Tests
                 Assert.Equal(25.0, data[2], 9);
                 Assert.Equal(45.0, data[3], 9);
                 Assert.Equal(-0.2, data[4], 9);
-                // The next poll reads the next block.
-                Assert.Equal(0.1, server.Remote.ReadData()[1], 9);
+                // The next poll reads the next block; there CH2's thermocouple is open (error
+                // code 0x8003), an invalid reading, not a temperature.
+                raw[1] = unchecked((short)0x8003);
+                var next = server.Remote.ReadData();
+                Assert.Equal(0.1, next[1], 9);
+                Assert.Equal(double.MaxValue, next[2]);
             }
         }
 
