@@ -244,8 +244,7 @@ namespace MelviRix.Test.Panel
                         {
                             oldSetting = new TestSetting();
                         }
-                        client.UpdateTest(setting);
-                        if (TestSetting.IsTestSettingChannelChanged(oldSetting, setting))
+                        if (client.UpdateTest(setting) == ErrorCode.Success && TestSetting.IsTestSettingChannelChanged(oldSetting, setting))
                         {
                             TryToDeleteLocalDisplaySettingFile(dataModel, setting);
                         }
