@@ -146,9 +146,8 @@ namespace MelviRix.Driver
             {
                 // 长度字段的长度
                 int szBytes = b[1] - '0';
-                // The digit count must be 0 to 9. A zero passes but leaves size at 0, so no
-                // payload is read, buf stays null, and the result is still true.
-                ret = szBytes >= 0 && szBytes <= 9 && Receive(commObj, b, 0, szBytes);
+                // The digit count must be 1 to 9; a zero (an indefinite-length block) fails.
+                ret = szBytes >= 1 && szBytes <= 9 && Receive(commObj, b, 0, szBytes);
                 if (ret)
                 {
                     // 长度

@@ -118,9 +118,8 @@ namespace MelviRix.Driver
             if (ok)
             {
                 int numLength = numCharBuf[1] - 48;
-                // N = 0 passes this check, reads no length digits, leaves buf null and returns
-                // true.
-                ok = numLength >= 0 && numLength <= 9;
+                // N = 0 (an indefinite-length block) is not read here and fails.
+                ok = numLength >= 1 && numLength <= 9;
                 if (ok)
                 {
                     ok = Receive(commObj, numCharBuf, 0, numLength);

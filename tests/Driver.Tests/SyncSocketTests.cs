@@ -40,7 +40,7 @@ namespace Driver.Tests
             listener.Start();
             try
             {
-                var instrument = Serve(listener, "FAKE,DAQ,1,0\n", "#210ABCDEFGHIJ\n", "+1.5E+00\n");
+                var instrument = Serve(listener, "FAKE,DAQ,1,0\n", "#210ABCDEFGHIJ\n", "+1.5E+00\n", "#0ABC\n");
 
                 var param = new CommParam() { CommType = CommType.SOCKET, TMTrimTailSize = 1 };
                 param.Ethernet.Host = "127.0.0.1";
@@ -62,6 +62,10 @@ namespace Driver.Tests
                 Assert.True(comm.SendString(":READ?\n"));
                 Assert.True(comm.RecvString(out reply, new byte[] { 0x0a }));
                 Assert.Equal("+1.5E+00\n", reply);
+
+                // An indefinite-length block (digit count 0) is not read as a block.
+                Assert.True(comm.SendString(":DATA?\n"));
+                Assert.False(comm.ReceiveSCPIBlock(ref block, 0, 2048));
 
                 comm.Close();
                 await instrument;
