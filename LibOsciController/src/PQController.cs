@@ -414,8 +414,9 @@ namespace MelviRix.Osci
       public bool RecvConfig(string[] allowedModel, out OsciDevice device)
       {
          // Acquisition is started just to read the fast metadata, then stopped; a stream that was
-         // already running is also stopped here.
-         bool result = StartAcq(false);
+         // already running is read as it is and left running.
+         bool running = (acqTask != null);
+         bool result = running || StartAcq(false);
          OsciDevice dev = new OsciDevice();
          if (result)
          {
@@ -462,9 +463,12 @@ namespace MelviRix.Osci
                   }
                }
             });
-            // Stops acquisition only when StartAcq succeeded, so a failed start leaves no task
-            // behind.
-            StopAcq();
+            // Stops acquisition only when StartAcq started it here, so a failed start leaves no
+            // task behind.
+            if (!running)
+            {
+               StopAcq();
+            }
          }
 
          device = dev;
