@@ -210,6 +210,9 @@ namespace MelviRix.Osci
                     else if(iRanges[ch].StartsWith("PROB"))
                     {
                         Device.Channels[ch * 2 + 1].ConType = (int)IConTypes.EXT;
+                        // Only a current sensor element has the probe input; the mark makes
+                        // SendElementSetting send it back as probe range and probe rate.
+                        Device.Channels[ch * 2 + 1].Module = ElementModuleType.CT.ToString();
                         iRange = double.Parse(iRanges[ch].Substring(5, iRanges[ch].Length - 5), CultureInfo.InvariantCulture);
                         Device.Channels[ch * 2 + 1].Range = (RangeType)(int)(iRange * 1000);
 
@@ -230,7 +233,7 @@ namespace MelviRix.Osci
                             Device.Channels[ch * 2 + 1].A = 1.0 / rate;
                         }
                     }
-                    else if(Device.Channels[ch * 2 + 1].Module == ElementModuleType.CT.ToString())
+                    else if(comm.QueryValue($":CURRent:TERMinal:ELEMent{ch + 1}?", out string terminalStr) && terminalStr == IConTypes.CT.ToString())
                     {
                         //Get CT Resistance Infomation.
                         string ctResistanceStr = "";  //Resitance is in ratio specification.
