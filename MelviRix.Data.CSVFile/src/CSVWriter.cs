@@ -501,7 +501,7 @@ namespace MelviRix.Data.CSVFile
             file.appendData(ref csvDataList, CSVFile.CSV_COMMON);
 
             // v3.3.0.1 ディジタルの場合はユニットの行は不要
-            if (IsDispData(channels[0]))
+            if (channels.Any(IsDispData))
             {
                 //    ４：UNIT
                 csvData = GetTagHeader("Unit", channels);
@@ -548,10 +548,10 @@ namespace MelviRix.Data.CSVFile
         /// <returns>ヘッダ行</returns>
         private string[] GetTagHeader(string tagStr, IChannel[] channels, List<string> deviceNameList = null)
         {
-            // The column width is taken from the first channel only, so all channels in one export
-            // are laid out with that channel's width.
-            int colNum = CalcColNumPerChannel(this.AlarmDataOutput, channels[0]);
-            csvData = CreateHeadLine(channels.Length, colNum);
+            // Each channel's block is as wide as the columns its data rows write, so a display
+            // channel's block is one column wider than a normal channel's.
+            int[] col = CalcChColumns(channels);
+            csvData = CreateHeadLine(col[channels.Length]);
 
             csvData[0] = "";
             csvData[1] = "";
@@ -574,16 +574,15 @@ namespace MelviRix.Data.CSVFile
                     for (int i = 0; i < channels.Length; i++)
                     {
                         var info = channels[i].GetTagInfo();
-                        // Each channel's value goes in the first column of its block, at offset 3
-                        // plus colNum times the channel index. The remaining columns of the block
-                        // stay empty.
-                        csvData[(colNum * i) + 3] = TagInfoUtility.GetTagDisplayTitle(info, LabelMode.Channel);
+                        // Each channel's value goes in the first column of its block, col[i]. The
+                        // remaining columns of the block stay empty.
+                        csvData[col[i]] = TagInfoUtility.GetTagDisplayTitle(info, LabelMode.Channel);
                         // v3.3.0.2 異なるレコーダのデータが混ざる場合に機器名.ch名でh表示するように変更
                         if(deviceNameList != null && deviceNameList.Count > i && !string.IsNullOrEmpty(deviceNameList[i]))
                         {
                             // Entries with a device name are prefixed as "device-channel" so that
                             // channels from different devices can be told apart.
-                            csvData[(colNum * i) + 3] = deviceNameList[i] + "-" + csvData[(colNum * i) + 3];
+                            csvData[col[i]] = deviceNameList[i] + "-" + csvData[col[i]];
                         }
                     }
                     break;
@@ -593,7 +592,7 @@ namespace MelviRix.Data.CSVFile
                     for (int i = 0; i < channels.Length; i++)
                     {
                         var tag = channels[i].GetTagInfo();
-                        csvData[(colNum * i) + 3] = tag.tagComment;
+                        csvData[col[i]] = tag.tagComment;
                     }
                     break;
 
@@ -602,7 +601,7 @@ namespace MelviRix.Data.CSVFile
                     for (int i = 0; i < channels.Length; i++)
                     {
                         var tag = channels[i].GetTagInfo();
-                        csvData[(colNum * i) + 3] = tag.tagNo;
+                        csvData[col[i]] = tag.tagNo;
                     }
                     break;
 
@@ -611,7 +610,7 @@ namespace MelviRix.Data.CSVFile
                     for (int i = 0; i < channels.Length; i++)
                     {
                         var tag = channels[i].GetTagInfo();
-                        csvData[(colNum * i) + 3] = tag.channelInfo.unit;
+                        csvData[col[i]] = tag.channelInfo.unit;
                     }
                     break;
                 default:
@@ -627,36 +626,32 @@ namespace MelviRix.Data.CSVFile
         /// <returns>チャンネルに関するヘッダ行</returns>
         private string[] GetChHeader(IChannel[] channels)
         {
-            int colNum = CalcColNumPerChannel(this.AlarmDataOutput, channels[0]);
-            csvData = CreateHeadLine(channels.Length, colNum);
+            int[] col = CalcChColumns(channels);
+            csvData = CreateHeadLine(col[channels.Length]);
 
             // Non-display channels get the unit in their value column. Display channels get MIN
             // and MAX headings instead, and the alarm column follows after them.
-            if (!IsDispData(channels[0]))
+            for (int i = 0; i < channels.Length; i++)
             {
-                for (int i = 0; i < channels.Length; i++)
+                if (!IsDispData(channels[i]))
                 {
                     // v3.3.0.1 タグ単位を廃止
-                    csvData[(colNum * i) + 3] = channels[i].GetUnit();
+                    csvData[col[i]] = channels[i].GetUnit();
                     // 状態ラベル
                     if (this.AlarmDataOutput)
                     {
-                        csvData[(colNum * i) + 3 + 1] = "Alarm";
+                        csvData[col[i] + 1] = "Alarm";
                     }
                 }
-            }
-            else
-            {
-                // 表示クリップの場合はMAX/MINを出力（状態ラベルも出力する）
-                for (int i = 0; i < channels.Length; i++)
+                else
                 {
-                    // 表示クリップの場合はMAX/MINを出力
-                    csvData[(colNum * i) + 3] = "MIN";
-                    csvData[(colNum * i) + 3 + 1] = "MAX";
+                    // 表示クリップの場合はMAX/MINを出力（状態ラベルも出力する）
+                    csvData[col[i]] = "MIN";
+                    csvData[col[i] + 1] = "MAX";
                     // 状態ラベル
                     if (this.AlarmDataOutput)
                     {
-                        csvData[(colNum * i) + 3 + 2] = "Alarm";
+                        csvData[col[i] + 2] = "Alarm";
                     }
                 }
             }
@@ -687,15 +682,12 @@ namespace MelviRix.Data.CSVFile
         }
 
         /// <summary>
-        /// 指定したch数におけるヘッダー行を生成する
+        /// 指定した列数のヘッダー行を生成する
         /// </summary>
-        /// <param name="channelNum"></param>
-        /// <param name="colNumPerCh"></param>
+        /// <param name="columns"></param>
         /// <returns></returns>
-        private string[] CreateHeadLine(int channelNum, int colNumPerCh)
+        private string[] CreateHeadLine(int columns)
         {
-            // v3.3.0.1 状態出力設定の追加とCSVの1chあたりの列数追加
-            int columns = colNumPerCh * channelNum + preChColNum;
             // Every cell starts as an empty string, so unused columns come out as bare commas
             // rather than null.
             string[] s = new string[columns];
@@ -726,6 +718,24 @@ namespace MelviRix.Data.CSVFile
                 num += 1;
 
             return num;
+        }
+
+        /// <summary>
+        /// 各chの先頭列を算出する（最後の要素は1行の列数）
+        /// </summary>
+        /// <returns></returns>
+        private int[] CalcChColumns(IChannel[] channels)
+        {
+            // v3.3.0.1 状態出力設定の追加とCSVの1chあたりの列数追加
+            // For example, a display channel then a normal channel, with alarms, start at
+            // columns 3 and 6, and the row has 8 columns.
+            int[] col = new int[channels.Length + 1];
+            col[0] = preChColNum;
+            for (int i = 0; i < channels.Length; i++)
+            {
+                col[i + 1] = col[i] + CalcColNumPerChannel(this.AlarmDataOutput, channels[i]);
+            }
+            return col;
         }
 
         /// <summary>

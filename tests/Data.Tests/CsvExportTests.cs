@@ -120,6 +120,43 @@ namespace Data.Tests
             Assert.Equal(ExpectedRows, RowsAfterChannelHeader(lines));
         }
 
+        // A display channel (a min/max pair per scan) beside a normal channel: each heading
+        // stands over its own channel's data.
+        [Fact]
+        public void DisplayAndNormalChannelsKeepTheirOwnColumns()
+        {
+            var tags = new List<TagInfo>
+            {
+                Tag(0, 1, "VI-301", "Ripple", DataType.Float, 1, "V"),
+                Tag(1, 2, "TI-101", "Inlet temp", DataType.Float, 1, "degC"),
+            };
+            tags[0].channelInfo.type = (int)ChannelType.MFloat;
+            var provider = new MemDataProvider(tags, 0, Start, 1.0, 1000);
+            var scan = Scan(1.5f, 0).Take(6).Concat(BitConverter.GetBytes(2.5f)).Concat(Scan(21.5f, 0).Take(6));
+            Assert.Equal(1, provider.AppendData(0, scan.ToArray()));
+
+            var lines = Export(writer =>
+            {
+                writer.WriteHeader(provider, 1);
+                writer.AppendOneData(provider, 0);
+            });
+
+            Assert.Equal(new[]
+            {
+                ",,\"Tag No.\",\"VI-301\",,\"TI-101\"",
+                ",,\"Unit\",\"V\",,\"degC\"",
+                "\"Date\",\"Time\",\"sec\",\"MIN\",\"MAX\",\"degC\"",
+                "\"2026/01/01\",\"10:00:00\",    0.000,\"1.5\",\"2.5\",\"21.5\"",
+            }, lines.Skip(2));
+        }
+
+        [Fact]
+        public void SettingsThatMatchNoTagGiveOnlyTheTimeColumns()
+        {
+            var lines = Export(writer => writer.WriteHeader(MakeProvider(), 0, new List<ExportSetting> { new ExportSetting { Channel = 9 } }));
+            Assert.Equal("\"Date\",\"Time\",\"sec\"", lines.Last());
+        }
+
         // The client gets the provider through WCF's DataContractSerializer, and its monitors
         // ask it for min/max.
         [Fact]
