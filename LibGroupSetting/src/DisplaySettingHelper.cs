@@ -433,7 +433,7 @@ namespace MelviRix.Monitor
             // 
             // Does not any display setting
             //
-            if (providers != null && displaySettings == null)
+            if (displaySettings == null)
             {
                 isLack = true;
             }

@@ -150,5 +150,12 @@ namespace TestPanel.Tests
             Assert.Equal("0", dic["71到72小时内最大复位温度"].ToString());
             Assert.Equal("0", dic["36循环周期中通电的时间"]);
         }
+
+        // A report needs a display setting; with neither providers nor settings there is none.
+        [Fact]
+        public void NoProvidersAndNoDisplaySettingsLackADisplaySetting()
+        {
+            Assert.True(DisplaySettingHelper.LackDisplaySetting(null, null));
+        }
     }
 }
