@@ -103,7 +103,7 @@ namespace MelviRix.Test.Logic
                     this.statisticResult.statisticGroups[i].statisticChannels[j].baseTemper = this.setting.BaseTemperature;
                     //稳态温度
                     this.statisticResult.statisticGroups[i].statisticChannels[j].SteadyStateTempers = this.GenerateSteadyStateTemper(
-                        j,
+                        chIndex,
                         this.setting,
                         this.provider,
                         out this.statisticResult.statisticGroups[i].statisticChannels[j].SteadyStateHours,
@@ -259,17 +259,18 @@ namespace MelviRix.Test.Logic
                             if (testEndNo1 > -1)
                             {
                                 GetChannelData(this.provider, chIndex_tot, testStartNo, testEndNo1, out result2);
-                                if (result2.Any() == false)
+                                if (result2.Any() == false && "0".Equals(dicptResult["1小时内最大温度"]))
                                 {
                                     dicptResult["1小时内最大温度"] = "N/A";
                                 }
-                                else
+                                else if (result2.Any())
                                 {
                                     double chTemp = 0.0;
                                     // The running maximum is kept as a string-or-number object, so
                                     // it is parsed back before merging with this channel. Because
                                     // the start value is "0", a result below zero is reported as
-                                    // 0.
+                                    // 0. A channel without valid samples writes N/A only while no
+                                    // channel has set a value.
                                     if (double.TryParse(dicptResult["1小时内最大温度"].ToString(), out chTemp))
                                     {
                                         dicptResult["1小时内最大温度"] = System.Math.Round(System.Math.Max(result2.Max(t => t.Item2), chTemp), 2);
@@ -292,11 +293,11 @@ namespace MelviRix.Test.Logic
                             if (testEndNo2 > -1 )
                             {
                                 GetChannelData(this.provider, chIndex_tot,  testEndNo1,testEndNo2, out result2);
-                                if (result2.Any() == false)
+                                if (result2.Any() == false && "0".Equals(dicptResult["1小时后最大温度"]))
                                 {
                                     dicptResult["1小时后最大温度"] = "N/A";
                                 }
-                                else
+                                else if (result2.Any())
                                 {
                                     double chTemp = 0.0;
                                     if (double.TryParse(dicptResult["1小时后最大温度"].ToString(), out chTemp))
@@ -368,8 +369,8 @@ namespace MelviRix.Test.Logic
             {
                 int chlNum = this.statisticResult.statisticGroups[i].statisticChannels.Length;
                 // Value keys start as number 0 so the first channel's maximum can be compared with
-                // double.Parse; the NO keys carry the channel name and the TIME keys the sample
-                // time of the winner.
+                // them; an N/A left by the first channel counts as lower than any value. The NO keys
+                // carry the channel name and the TIME keys the sample time of the winner.
                 dicptResult["2到72小时内最大温度"] = 0;
                 dicptResult["1小时内最大温度"] = 0;
                 dicptResult["1到2小时内最大温度"] = 0;
@@ -493,7 +494,9 @@ namespace MelviRix.Test.Logic
                                 // is counted in only one of the 1 to 2 hour and first hour
                                 // windows.
                                 GetChannelData(this.provider, chIndex_tot, testEndNo1+1, testEndNo2,out result1);
-                                if (result1.Any() == false)
+                                // Only the first channel writes N/A for a window without valid
+                                // samples; a later such channel leaves the values of the others.
+                                if (result1.Any() == false && FirstIndex == j)
                                 {
                                     dicptResult["1到2小时内最大温度"] = "N/A";
                                     dicptResult["1到2小时内最大复位温度"] = "N/A";
@@ -506,14 +509,14 @@ namespace MelviRix.Test.Logic
                                     dicptResult["1到2小时内平均温度TIME"] = "N/A";
 
                                 }
-                                else
+                                else if (result1.Any())
                                 {
                                     //温度
                                     var max1 = result1.OrderByDescending(t => t.Item2).FirstOrDefault();
                                     // A channel replaces the stored maximum only when strictly
                                     // higher, so on a tie the earlier channel keeps the name and
                                     // time.
-                                    if (max1.Item2 > double.Parse(dicptResult["1到2小时内最大温度"].ToString()))
+                                    if (max1.Item2 > (double.TryParse(dicptResult["1到2小时内最大温度"].ToString(), out double last) ? last : double.MinValue))
                                     {
                                         dicptResult["1到2小时内最大温度"] = System.Math.Round(max1.Item2,2);
                                         dicptResult["1到2小时内最大温度NO"] = this.setting.Setting.Groups[i].Channels[j].Name;
@@ -529,7 +532,7 @@ namespace MelviRix.Test.Logic
                                     LogWriter.Instance.WriteToLog(EventLogEntryType.Debug, "1小时到2小时 谷 索引" + string.Join(",", maxSignle.Select(t=>t.Item1+":"+ t.Item2)));
                                     // If no turning point passes the 50-sample check, there is no
                                     // tuple and the stored value stays unchanged.
-                                    if (max2?.Item2 > double.Parse(dicptResult["1到2小时内最大复位温度"].ToString()))
+                                    if (max2?.Item2 > (double.TryParse(dicptResult["1到2小时内最大复位温度"].ToString(), out double lastReset) ? lastReset : double.MinValue))
                                     {
                                         dicptResult["1到2小时内最大复位温度"] = System.Math.Round(max2.Item2, 2);
                                         dicptResult["1到2小时内最大复位温度NO"] = this.setting.Setting.Groups[i].Channels[j].Name;
@@ -558,7 +561,7 @@ namespace MelviRix.Test.Logic
                             if (testEndNo72 > -1)
                             {
                                 GetChannelData(this.provider, chIndex_tot, testEndNo71+1, testEndNo72, out result1);
-                                if (result1.Any() == false)
+                                if (result1.Any() == false && FirstIndex == j)
                                 {
                                     dicptResult["71到72小时内最大温度"] = "N/A";
                                     dicptResult["71到72小时内最大复位温度"] = "N/A";
@@ -571,11 +574,11 @@ namespace MelviRix.Test.Logic
                                     dicptResult["71到72小时内平均温度TIME"] = "N/A";
 
                                 }
-                                else
+                                else if (result1.Any())
                                 {
                                     //温度
                                     var max1 = result1.OrderByDescending(t => t.Item2).FirstOrDefault();
-                                    if (max1.Item2 > double.Parse(dicptResult["71到72小时内最大温度"].ToString()))
+                                    if (max1.Item2 > (double.TryParse(dicptResult["71到72小时内最大温度"].ToString(), out double last) ? last : double.MinValue))
                                     {
                                         dicptResult["71到72小时内最大温度"] = System.Math.Round(max1.Item2, 2);
                                         dicptResult["71到72小时内最大温度NO"] = this.setting.Setting.Groups[i].Channels[j].Name;
@@ -587,7 +590,7 @@ namespace MelviRix.Test.Logic
                                     var maxSignle = FindPeaks(result1, 1);
                                     var max2 = maxSignle.OrderByDescending(t => t.Item2).FirstOrDefault();
                                     LogWriter.Instance.WriteToLog(EventLogEntryType.Debug, "71小时到72小时 谷 索引" + string.Join(",", maxSignle.Select(t => t.Item1 + ":" + t.Item2)));
-                                    if (max2?.Item2 > double.Parse(dicptResult["71到72小时内最大复位温度"].ToString()))
+                                    if (max2?.Item2 > (double.TryParse(dicptResult["71到72小时内最大复位温度"].ToString(), out double lastReset) ? lastReset : double.MinValue))
                                     {
                                         dicptResult["71到72小时内最大复位温度"] = System.Math.Round(max2.Item2, 2);
                                         dicptResult["71到72小时内最大复位温度NO"] = this.setting.Setting.Groups[i].Channels[j].Name;
@@ -618,18 +621,18 @@ namespace MelviRix.Test.Logic
                             if (testEndNo1 > -1)
                             {
                                 GetChannelData(this.provider, chIndex_tot, testStartNo , testEndNo1, out result1);
-                                if (result1.Any() == false)
+                                if (result1.Any() == false && FirstIndex == j)
                                 {
                                     dicptResult["1小时内最大温度"] = "N/A";
                                     dicptResult["1小时内最大温度NO"] = "N/A";
                                     dicptResult["1小时内最大温度TIME"] = "N/A";
 
                                 }
-                                else
+                                else if (result1.Any())
                                 {
                                     //温度
                                     var max = result1.OrderByDescending(t => t.Item2).FirstOrDefault();
-                                    if (max.Item2 > double.Parse(dicptResult["1小时内最大温度"].ToString()))
+                                    if (max.Item2 > (double.TryParse(dicptResult["1小时内最大温度"].ToString(), out double last) ? last : double.MinValue))
                                     {
                                         dicptResult["1小时内最大温度"] = System.Math.Round(max.Item2, 2);
                                         dicptResult["1小时内最大温度NO"] = this.setting.Setting.Groups[i].Channels[j].Name;
@@ -651,21 +654,21 @@ namespace MelviRix.Test.Logic
                             //计算数据并写值
                             if (testEndNo72 > -1)
                             {
-                                // The 2 to 72 hour window starts one sample after the one-hour
-                                // boundary, so it overlaps the 1 to 2 hour window.
-                                GetChannelData(this.provider, chIndex_tot, testEndNo1 + 1, testEndNo72, out result1);
-                                if (result1.Any() == false)
+                                // The 2 to 72 hour window starts one sample after the two-hour
+                                // boundary, so it does not overlap the 1 to 2 hour window.
+                                GetChannelData(this.provider, chIndex_tot, testEndNo2 + 1, testEndNo72, out result1);
+                                if (result1.Any() == false && FirstIndex == j)
                                 {
                                     dicptResult["2到72小时内最大温度"] = "N/A";
                                     dicptResult["2到72小时内最大温度NO"] = "N/A";
                                     dicptResult["2到72小时内最大温度TIME"] = "N/A";
 
                                 }
-                                else
+                                else if (result1.Any())
                                 {
                                     //温度
                                     var max = result1.OrderByDescending(t => t.Item2).FirstOrDefault();
-                                    if (max.Item2 > double.Parse(dicptResult["2到72小时内最大温度"].ToString()))
+                                    if (max.Item2 > (double.TryParse(dicptResult["2到72小时内最大温度"].ToString(), out double last) ? last : double.MinValue))
                                     {
                                         dicptResult["2到72小时内最大温度"] = System.Math.Round(max.Item2, 2);
                                         dicptResult["2到72小时内最大温度NO"] = this.setting.Setting.Groups[i].Channels[j].Name;

@@ -6,6 +6,7 @@ using MelviRix.Monitor;
 using MelviRix.Test.Base;
 using MelviRix.Test.Logic;
 using MelviRix.Test.Panel;
+using MelviRix.Test.Condition;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -125,25 +126,44 @@ namespace TestPanel.Tests
             Assert.Equal("45.5", (string)winding[23]);
         }
 
+        // One group of the named channels, a scan every 10 minutes; value(channel, scan) gives each
+        // sample, NaN for a scan without a valid reading.
+        static TempUpTestSetting Recorded(int scans, Func<int, int, float> value, out MemDataProvider provider, params string[] names)
+        {
+            var test = new TestSetting { Name = "Reset", Interval = 600 };
+            var group = new TestGroupSetting { Name = "Motor" };
+            var tags = new List<TagInfo>();
+            for (int c = 0; c < names.Length; c++)
+            {
+                var ch = Channel(11 + c, c + 1, names[c]);
+                group.Channels.Add(new TestChannelSetting { Name = names[c], DevID = 1, DevChID = 11 + c, Channel = ch });
+                tags.Add(Tag(ch));
+            }
+            test.Groups.Add(group);
+            provider = new MemDataProvider(tags, 0, Start, 600.0, 1000);
+            var records = new List<byte>();
+            for (int i = 0; i < scans; i++)
+                for (int c = 0; c < names.Length; c++)
+                {
+                    float v = value(c, i);
+                    records.AddRange(BitConverter.GetBytes((ushort)(float.IsNaN(v) ? 0x0100 : 0)));
+                    records.AddRange(BitConverter.GetBytes(v));
+                }
+            provider.AppendData(0, records.ToArray());
+            return new TempUpTestSetting(test);
+        }
+
+        static Dictionary<string, object> ResetReport(int scans, Func<int, int, float> value, params string[] names)
+        {
+            var setting = Recorded(scans, value, out MemDataProvider provider, names);
+            return TempUpTestReportGenerator.GenResetTestReport(setting, DisplaySettingHelper.ConstructDisplaySetting(provider), provider, new JObject());
+        }
+
         [Fact]
         public void ResetReportOfARiseWithoutTurningPointsHasNoResetTemperature()
         {
             // 73 hours of a winding that only rises (no protector cycle), a scan every 10 minutes.
-            var winding = Channel(11, 1, "Winding");
-            var test = new TestSetting { Name = "Reset", Interval = 600 };
-            var group = new TestGroupSetting { Name = "Motor" };
-            group.Channels.Add(new TestChannelSetting { Name = "Winding", DevID = 1, DevChID = 11, Channel = winding });
-            test.Groups.Add(group);
-            var provider = new MemDataProvider(new List<TagInfo> { Tag(winding) }, 0, Start, 600.0, 1000);
-            var records = new List<byte>();
-            for (int i = 0; i <= 73 * 6; i++)
-            {
-                records.AddRange(BitConverter.GetBytes((ushort)0));
-                records.AddRange(BitConverter.GetBytes(20.0f + i * 0.1f));
-            }
-            provider.AppendData(0, records.ToArray());
-
-            var dic = TempUpTestReportGenerator.GenResetTestReport(new TempUpTestSetting(test), DisplaySettingHelper.ConstructDisplaySetting(provider), provider, new JObject());
+            var dic = ResetReport(73 * 6 + 1, (c, i) => 20.0f + i * 0.1f, "Winding");
             Assert.Equal(21.2, (double)dic["1到2小时内最大温度"], 3);
             Assert.Equal("0", dic["1到2小时内最大复位温度"].ToString());
             Assert.Equal(63.2, (double)dic["71到72小时内最大温度"], 3);
@@ -156,6 +176,58 @@ namespace TestPanel.Tests
         public void NoProvidersAndNoDisplaySettingsLackADisplaySetting()
         {
             Assert.True(DisplaySettingHelper.LackDisplaySetting(null, null));
+        }
+
+        [Fact]
+        public void ResetReportTwoTo72HourMaximumLeavesOutTheSecondHour()
+        {
+            // The winding peaks at 100 an hour and a half in, then rises slowly to 63.2 at 72 hours.
+            var dic = ResetReport(73 * 6 + 1, (c, i) => i == 9 ? 100f : 20.0f + i * 0.1f, "Winding");
+            Assert.Equal(100.0, (double)dic["1到2小时内最大温度"], 3);
+            Assert.Equal(63.2, (double)dic["2到72小时内最大温度"], 3);
+        }
+
+        // Three hours: the first winding has no valid reading in the first hour, the second none
+        // after it.
+        static float Broken(int c, int i) { return (c == 0 ? i <= 6 : i >= 6) ? float.NaN : (c == 0 ? 50f : 40f); }
+
+        [Fact]
+        public void ResetReportTakesTheMaximumOfTheChannelsThatHaveSamples()
+        {
+            var dic = ResetReport(19, Broken, "W1", "W2");
+            Assert.Equal(40.0, (double)dic["1小时内最大温度"], 3);
+            Assert.Equal("W2", dic["1小时内最大温度NO"]);
+            Assert.Equal(50.0, (double)dic["1到2小时内最大温度"], 3);
+            Assert.Equal(50.0, (double)dic["2到72小时内最大温度"], 3);
+        }
+
+        [Fact]
+        public void SingleActionReportKeepsAMaximumAfterAChannelWithoutSamples()
+        {
+            var setting = Recorded(19, Broken, out MemDataProvider provider, "W1", "W2");
+            var dic = TempUpTestReportGenerator.GenSingleActionReport(setting, DisplaySettingHelper.ConstructDisplaySetting(provider), provider, new JObject());
+            Assert.Equal(40.0, (double)dic["1小时内最大温度"], 3);
+            Assert.Equal(50.0, (double)dic["1小时后最大温度"], 3);
+        }
+
+        [Fact]
+        public void SteadyStateTemperatureOfTheSecondGroupReadsItsOwnChannel()
+        {
+            // Group 2's only channel is the provider's second; the steady point is the third scan.
+            var setting = Recorded(5, (c, i) => c == 0 ? 30f : 60f + i, out MemDataProvider provider, "A", "B");
+            var second = new TestGroupSetting { Name = "Second" };
+            second.Channels.Add(setting.Setting.Groups[0].Channels[1]);
+            setting.Setting.Groups[0].Channels.RemoveAt(1);
+            setting.Setting.Groups.Add(second);
+            setting.Setting.StartTime = Start;
+            setting.Setting.Status = TestRunStatus.StopConditionMatched;
+            setting.Setting.Ext02 = Start.AddMinutes(20).ToString("yyyy-MM-dd HH:mm:ss");
+            setting.StopCondition.Type = ConditionType.TemperTimeRatio;
+            setting.StopCondition.SampleDataNum = 1;
+
+            var rslt = new MelviRix.Test.Logic.DataStatistics(setting, DisplaySettingHelper.ConstructDisplaySetting(provider), provider).GenerateStatisticResult();
+            Assert.Equal(new[] { 30.0 }, rslt.statisticGroups[0].statisticChannels[0].SteadyStateTempers);
+            Assert.Equal(new[] { 62.0 }, rslt.statisticGroups[1].statisticChannels[0].SteadyStateTempers);
         }
     }
 }
